@@ -1,0 +1,11 @@
+namespace Elcs
+{
+    internal class EXPRCAST : EXPR
+    {
+        /// <summary>
+        /// Expression being converted.
+        /// </summary>
+        internal EXPR Operand;
+
+    }
+}

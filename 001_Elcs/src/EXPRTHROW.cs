@@ -1,0 +1,11 @@
+namespace Elcs
+{
+    internal class EXPRTHROW : EXPRSTMT
+    {
+        /// <summary>
+        /// Exception expression being thrown.
+        /// </summary>
+        internal EXPR ObjectExpr;
+
+    }
+}
