@@ -589,7 +589,7 @@ namespace Elcs
                 return;
 
             //stack overflows need to be reported from the right place
-            bool fFatalError = error.Kind == ERRORKIND.ERROR && error.ErrorID != CSCERRID.FTL_StackOverflow; //don't need to throw if called from stack overflow recovery
+            bool fFatalError = error.Kind == ERRORKIND.FATAL && error.ErrorID != CSCERRID.FTL_StackOverflow; //don't need to throw if called from stack overflow recovery
 
             // If there is a source location, may need to filter out warnings on per-file/pragma basis
             if (error.LocationCount > 0)
@@ -2231,7 +2231,7 @@ namespace Elcs
 
                 // System.Deployment.dll
                 case "system.deployment.dll":
-                    containingAssembly = Assembly.GetAssembly(typeof(System.Deployment.Application.DeploymentServiceCom));    // System.Deployment.Application.DeploymentServiceCom
+                    containingAssembly = Type.GetType("System.Deployment.Application.DeploymentServiceCom, System.Deployment, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")?.Assembly;    // System.Deployment.Application.DeploymentServiceCom
                     break;
 
                 // System.DirectoryServices.dll
@@ -2306,12 +2306,12 @@ namespace Elcs
 
                 // System.Web.Mobile.dll
                 case "system.web.mobile.dll":
-                    containingAssembly = Assembly.GetAssembly(typeof(System.Web.Mobile.MobileCapabilities));    // System.Web.Mobile.MobileCapabilities
+                    containingAssembly = Type.GetType("System.Web.Mobile.MobileCapabilities, System.Web.Mobile, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")?.Assembly;    // System.Web.Mobile.MobileCapabilities
                     break;
 
                 // System.Web.RegularExpressions.dll
                 case "system.web.regularexpressions.dll":
-                    containingAssembly = Assembly.GetAssembly(typeof(System.Web.RegularExpressions.TagRegex));    // System.Web.RegularExpressions.TagRegex
+                    containingAssembly = Type.GetType("System.Web.RegularExpressions.TagRegex, System.Web.RegularExpressions, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")?.Assembly;    // System.Web.RegularExpressions.TagRegex
                     break;
 
                 // System.Web.Services.dll
@@ -2326,17 +2326,17 @@ namespace Elcs
 
                 // System.Workflow.Activities.dll
                 case "system.workflow.activities.dll":
-                    containingAssembly = Assembly.GetAssembly(typeof(System.Workflow.Activities.WorkflowRole));    // System.Workflow.Activities.WorkflowRole
+                    containingAssembly = Type.GetType("System.Workflow.Activities.WorkflowRole, System.Workflow.Activities, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")?.Assembly;    // System.Workflow.Activities.WorkflowRole
                     break;
 
                 // System.Workflow.ComponentModel.dll
                 case "system.workflow.componentmodel.dll":
-                    containingAssembly = Assembly.GetAssembly(typeof(System.Workflow.ComponentModel.CompositeActivity));    // System.Workflow.ComponentModel.CompositeActivity
+                    containingAssembly = Type.GetType("System.Workflow.ComponentModel.CompositeActivity, System.Workflow.ComponentModel, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")?.Assembly;    // System.Workflow.ComponentModel.CompositeActivity
                     break;
 
                 // System.Workflow.Runtime.dll
                 case "system.workflow.runtime.dll":
-                    containingAssembly = Assembly.GetAssembly(typeof(System.Workflow.Runtime.WorkflowRuntime));    // System.Workflow.Runtime.WorkflowRuntime
+                    containingAssembly = Type.GetType("System.Workflow.Runtime.WorkflowRuntime, System.Workflow.Runtime, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")?.Assembly;    // System.Workflow.Runtime.WorkflowRuntime
                     break;
 
                 // System.Xml.dll

@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Generic;
+
+namespace Elcs
+{
+    // A member symbol together with the (instantiated) type it is found in.
+    internal class SymWithType
+    {
+        internal SYM Sym;
+        internal AGGTYPESYM AggTypeSym;
+        internal bool IsNull => Sym == null;
+    }
+
+    internal class MethPropWithType : SymWithType
+    {
+    }
+
+    internal class MethWithType : MethPropWithType
+    {
+    }
+
+    internal class PropWithType : MethPropWithType
+    {
+    }
+
+    internal class FieldWithType : SymWithType
+    {
+        internal MEMBVARSYM FieldSym => Sym as MEMBVARSYM;
+    }
+
+    internal class EventWithType : SymWithType
+    {
+        internal EVENTSYM EventSym => Sym as EVENTSYM;
+    }
+
+    // A method or property with its method type arguments as well.
+    internal class MethPropWithInst : MethPropWithType
+    {
+        internal TypeArray TypeArguments;
+    }
+
+    internal class MethWithInst : MethPropWithInst
+    {
+        internal METHSYM MethSym => Sym as METHSYM;
+    }
+}

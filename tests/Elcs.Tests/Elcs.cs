@@ -1,0 +1,45 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace Elcs.Tests
+{
+    // Runs the built elcs.exe, and what it builds, under mono in a temp folder of the test's own.
+    public sealed class Elcs : IDisposable
+    {
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "elcs-" + Guid.NewGuid().ToString("N"));
+
+        public Elcs() { Directory.CreateDirectory(Dir); }
+
+        public void Dispose() { try { Directory.Delete(Dir, true); } catch (IOException) { } }
+
+        static string ExePath()
+        {
+            for (DirectoryInfo d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+            {
+                string bin = Path.Combine(d.FullName, "001_Elcs", "bin");
+                if (Directory.Exists(bin))
+                    foreach (string exe in Directory.GetFiles(bin, "elcs.exe", SearchOption.AllDirectories)) return exe;
+            }
+            throw new FileNotFoundException("elcs.exe: build 001_Elcs/Elcs.csproj first");
+        }
+
+        public string Write(string name, string text) { File.WriteAllText(Path.Combine(Dir, name), text); return name; }
+
+        // Runs "mono program args" in Dir; returns the exit code and what it printed.
+        public int Run(string program, string args, out string output)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + program + "\" " + args)
+            { WorkingDirectory = Dir, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            using (Process p = Process.Start(psi))
+            {
+                string err = p.StandardError.ReadToEndAsync().Result;
+                output = p.StandardOutput.ReadToEnd() + err;
+                p.WaitForExit();
+                return p.ExitCode;
+            }
+        }
+
+        public int Compile(string args, out string output) { return Run(ExePath(), args, out output); }
+    }
+}

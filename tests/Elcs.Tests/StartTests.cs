@@ -1,0 +1,60 @@
+using Xunit;
+
+namespace Elcs.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void NoArgumentsPrintsBannerAndNeedsSources()
+        {
+            using (Elcs elcs = new Elcs())
+            {
+                string output;
+                Assert.Equal(1, elcs.Compile("", out output));
+                Assert.Contains("Microsoft (R) Shared Source CLI C# Compiler version", output);
+                Assert.Contains("error CS1562:", output);
+            }
+        }
+
+        [Fact]
+        public void NoLogoDropsBanner()
+        {
+            using (Elcs elcs = new Elcs())
+            {
+                string output;
+                Assert.Equal(1, elcs.Compile("/nologo", out output));
+                Assert.DoesNotContain("Compiler version", output);
+                Assert.StartsWith("error CS1562:", output.Trim());
+            }
+        }
+
+        [Theory]
+        [InlineData("-nologo nothere.cs", "error CS2001: The source file 'nothere.cs' was not found")]
+        [InlineData("/nologo /nosuchoption", "error CS2007: Unknown option: '/nosuchoption'")]
+        [InlineData("/nologo /target:dll", "error CS2019:")]
+        [InlineData("/nologo /reference:nothere.dll", "error CS0006: Metadata file 'nothere.dll' was not found")]
+        [InlineData("/nologo /warn:7", "error CS1900:")]
+        [InlineData("/nologo /out:", "error CS2005:")]
+        public void BadUsageIsReported(string args, string expected)
+        {
+            using (Elcs elcs = new Elcs())
+            {
+                string output;
+                Assert.Equal(1, elcs.Compile(args, out output));
+                Assert.Contains(expected, output);
+            }
+        }
+
+        [Fact]
+        public void ResponseFileIsRead()
+        {
+            using (Elcs elcs = new Elcs())
+            {
+                elcs.Write("args.rsp", "# options\n/nologo \"nothere 2.cs\"\n");
+                string output;
+                Assert.Equal(1, elcs.Compile("@args.rsp", out output));
+                Assert.Equal("error CS2001: The source file 'nothere 2.cs' was not found", output.Trim());
+            }
+        }
+    }
+}
