@@ -19,7 +19,8 @@ namespace Elcs
         internal bool IsSource, HasParseTree, IsAbstract, IsSealed, HasExternReference;
         internal bool IsAttribute, IsMultipleAttribute, IsComImport, HasLinkDemand, IsParameterProcuct;
         internal AttributeTargets AttributeClass;
-        internal string ComImportCoClass;
+        internal string ComImportCoClass, DeprecatedMessage;
+        internal bool HasExtensionMethods;
         internal List<string> ConditionalSymbolNameList = new List<string>();
         internal AGGTYPESYM BaseClassSym, UnderlyingTypeSym;
         internal TypeArray Interfaces, AllInterfaces, TypeVariables, AllTypeVariables;

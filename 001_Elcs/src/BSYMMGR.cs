@@ -18,8 +18,8 @@ namespace Elcs
         static readonly Type[] symTypes = new Type[Enum.GetValues(typeof(SYMKIND)).Length];
 
         Dictionary<TypeArray, TypeArray> typeArrays;
-        Dictionary<KeyValuePair<string, PARENTSYM>, SYM> globalTable;
-        Dictionary<KeyValuePair<NSSYM, int>, NSAIDSYM> nsAids;
+        Dictionary<(string, PARENTSYM), SYM> globalTable;
+        Dictionary<(NSSYM, int), NSAIDSYM> nsAids;
         List<SYM> aidSyms, moduleSyms;
         protected AGGSYM[] predefSyms;
 
@@ -35,20 +35,23 @@ namespace Elcs
         {
             typeArrays = new Dictionary<TypeArray, TypeArray>(new TypeArrayComparer());
             typeArrays.Add(EmptyTypeArray, EmptyTypeArray);
-            globalTable = new Dictionary<KeyValuePair<string, PARENTSYM>, SYM>();
-            nsAids = new Dictionary<KeyValuePair<NSSYM, int>, NSAIDSYM>();
+            globalTable = new Dictionary<(string, PARENTSYM), SYM>();
+            nsAids = new Dictionary<(NSSYM, int), NSAIDSYM>();
             aidSyms = new List<SYM>();
             moduleSyms = new List<SYM>();
             predefSyms = new AGGSYM[(int)PREDEFTYPE.UNDEFINED];
+            typeSyms = new Dictionary<(SYM, SYMKIND, object), TYPESYM>();
             GlobalAssemblyBitset = new BitSet();
             FileRootSym = CreateGlobalSym(SYMKIND.SCOPESYM, null, null) as PARENTSYM;
             MetadataFileRootSym = CreateGlobalSym(SYMKIND.OUTFILESYM, null, FileRootSym) as OUTFILESYM;
             RootNamespaceSym = CreateGlobalSym(SYMKIND.NSSYM, "", null) as NSSYM;
+            RootNamespaceSym.AddToAlias(kaidGlobal);
+            RootNamespaceSym.AddToAlias(kaidThisAssembly);
         }
 
         internal void Term()
         {
-            typeArrays = null; globalTable = null; nsAids = null; aidSyms = moduleSyms = null; predefSyms = null;
+            typeArrays = null; typeSyms = null; globalTable = null; nsAids = null; aidSyms = moduleSyms = null; predefSyms = null;
             FileRootSym = null; MetadataFileRootSym = null; RootNamespaceSym = null;
             MsCorLibSym = SystemDllSym = SystemCoreDllSym = null;
         }
@@ -65,9 +68,10 @@ namespace Elcs
         }
 
         // Creates a symbol named name as the last child of parent; a named child goes into the lookup table.
-        internal SYM CreateGlobalSym(SYMKIND kind, string name, PARENTSYM parent)
+        internal SYM CreateGlobalSym(SYMKIND kind, string name, PARENTSYM parent) => AddGlobalSym(NewSym(kind), name, parent);
+
+        internal SYM AddGlobalSym(SYM sym, string name, PARENTSYM parent)
         {
-            SYM sym = NewSym(kind);
             sym.Name = name;
             if (parent != null)
             {
@@ -79,7 +83,7 @@ namespace Elcs
 
         void AddToGlobalTable(SYM sym)
         {
-            var key = new KeyValuePair<string, PARENTSYM>(sym.Name, sym.ParentSym);
+            var key = (sym.Name, sym.ParentSym);
             SYM first;
             if (!globalTable.TryGetValue(key, out first)) { globalTable.Add(key, sym); return; }
             while (first.NextSameNameSym != null) first = first.NextSameNameSym;
@@ -90,7 +94,7 @@ namespace Elcs
         internal SYM LookupGlobalSymCore(string name, PARENTSYM parent, SYMBMASK mask)
         {
             SYM sym;
-            if (name == null || parent == null || !globalTable.TryGetValue(new KeyValuePair<string, PARENTSYM>(name, parent), out sym)) return null;
+            if (name == null || parent == null || !globalTable.TryGetValue((name, parent), out sym)) return null;
             for (; sym != null; sym = sym.NextSameNameSym) if ((sym.Mask & mask) != 0) return sym;
             return null;
         }
@@ -118,7 +122,7 @@ namespace Elcs
         // The namespace ns as seen through assembly id aid.
         internal NSAIDSYM GetNsAid(NSSYM ns, int aid)
         {
-            var key = new KeyValuePair<NSSYM, int>(ns, aid);
+            var key = (ns, aid);
             NSAIDSYM nsa;
             if (!nsAids.TryGetValue(key, out nsa))
             {
@@ -186,6 +190,7 @@ namespace Elcs
 
         internal AGGSYM GetOptPredefAgg(PREDEFTYPE pt) => predefSyms[(int)pt];
         internal AGGSYM GetReqPredefAgg(PREDEFTYPE pt) => predefSyms[(int)pt];
+        internal AGGTYPESYM GetReqPredefType(PREDEFTYPE pt) => predefSyms[(int)pt]?.GetThisType();
         internal AGGSYM GetNullable() => GetOptPredefAgg(PREDEFTYPE.G_OPTIONAL);
 
         // Compares the substituted type arguments with the constraints of the type variables.
@@ -199,18 +204,245 @@ namespace Elcs
             }
         }
 
-        internal bool InitPredefinedTypes() { throw new NotImplementedException(); }
-        internal void InitAuxiliaryTypes() { throw new NotImplementedException(); }
-        internal void ReportMissingPredefTypeError(PREDEFTYPE pt) { throw new NotImplementedException(); }
-        internal AGGTYPESYM GetInstAgg(AGGSYM agg, TypeArray typeArgs) { throw new NotImplementedException(); }
-        internal TypeArray BuildIfacesAll(AGGSYM agg, List<AGGTYPESYM> ifaces, UnifyContext unifyContext) { throw new NotImplementedException(); }
-        internal TYPESYM SubstType(TYPESYM type, SubstContext context) { throw new NotImplementedException(); }
-        internal TYPESYM SubstType(TYPESYM type, AGGTYPESYM ats, TypeArray methodTypeArgs) { throw new NotImplementedException(); }
-        internal TYPESYM SubstType(TYPESYM type, TypeArray classTypeArgs, TypeArray methodTypeArgs, SubstTypeFlagsEnum flags) { throw new NotImplementedException(); }
-        internal TypeArray SubstTypeArray(TypeArray types, SubstContext context) { throw new NotImplementedException(); }
-        internal TypeArray SubstTypeArray(TypeArray types, AGGTYPESYM ats, TypeArray methodTypeArgs) { throw new NotImplementedException(); }
-        internal TypeArray SubstTypeArray(TypeArray types, TypeArray classTypeArgs, TypeArray methodTypeArgs, SubstTypeFlagsEnum flags) { throw new NotImplementedException(); }
-        internal bool SubstEqualTypeArrays(TypeArray dst, TypeArray src, SubstContext context) { throw new NotImplementedException(); }
+        // Finds the predefined types among the declared and imported ones; false if a required one is missing.
+        internal bool InitPredefinedTypes()
+        {
+            bool ok = true;
+            for (PREDEFTYPE pt = 0; pt < PREDEFTYPE.UNDEFINED; pt++)
+            {
+                AGGSYM agg = FindPredefAgg(PredefType.FullName(pt));
+                if (agg != null)
+                {
+                    agg.IsPredefined = true;
+                    agg.PredefinedTypeID = pt;
+                    predefSyms[(int)pt] = agg;
+                }
+                else if (PredefType.IsRequired(pt))
+                {
+                    ReportMissingPredefTypeError(pt);
+                    ok = false;
+                }
+            }
+            return ok;
+        }
+
+        // The aggregate of the given metadata name (namespace.Name`arity) visible through the global alias;
+        // one of mscorlib wins over the others.
+        AGGSYM FindPredefAgg(string fullName)
+        {
+            string[] parts = fullName.Split('.');
+            NSSYM ns = RootNamespaceSym;
+            for (int i = 0; ns != null && i < parts.Length - 1; i++) ns = LookupGlobalSymCore(parts[i], ns, SYMBMASK.NSSYM) as NSSYM;
+            if (ns == null) return null;
+            Compiler.Importer.LoadTypesInNsAid(ns, kaidGlobal, null);
+            string name = parts[parts.Length - 1];
+            int arity = 0, tick = name.IndexOf('`');
+            if (tick >= 0) { arity = int.Parse(name.Substring(tick + 1)); name = name.Substring(0, tick); }
+            AGGSYM found = null;
+            for (SYM s = LookupGlobalSymCore(name, ns, SYMBMASK.AGGSYM); s != null; s = s.NextSameNameSym)
+            {
+                AGGSYM agg = s as AGGSYM;
+                if (agg == null || agg.IsUnresolved || !agg.InAlias(kaidGlobal) || TypeArray.Size(agg.TypeVariables) != arity) continue;
+                if (found == null || agg.GetInputFile() == MsCorLibSym) found = agg;
+            }
+            return found;
+        }
+
+        // Nothing beyond what InitPredefinedTypes sets up is needed.
+        internal void InitAuxiliaryTypes() { }
+
+        internal void ReportMissingPredefTypeError(PREDEFTYPE pt)
+        {
+            Compiler.Error(CSCERRID.ERR_PredefinedTypeNotFound, new ErrArg(PredefType.FullName(pt)));
+        }
+
+        // Constructed types are shared: one symbol per kind, parent (the element, base or aggregate) and extra.
+        Dictionary<(SYM, SYMKIND, object), TYPESYM> typeSyms;
+
+        TYPESYM GetTypeSym(SYMKIND kind, SYM parent, object extra, Action<TYPESYM> init)
+        {
+            var key = (parent, kind, extra);
+            TYPESYM t;
+            if (typeSyms.TryGetValue(key, out t)) return t;
+            t = (TYPESYM)NewSym(kind);
+            t.ParentSym = parent as PARENTSYM;
+            typeSyms.Add(key, t);
+            if (init != null) init(t);
+            return t;
+        }
+
+        // The aggregate instantiated with typeArgs (all its type arguments, the outer types' first).
+        internal AGGTYPESYM GetInstAgg(AGGSYM agg, TypeArray typeArgs)
+        {
+            typeArgs = AllocParams(typeArgs);
+            return GetTypeSym(SYMKIND.AGGTYPESYM, agg, typeArgs, t =>
+            {
+                AGGTYPESYM ats = (AGGTYPESYM)t;
+                int outer = typeArgs.Count - TypeArray.Size(agg.TypeVariables);
+                ats.Name = agg.Name;
+                ats.AllTypeArguments = typeArgs;
+                ats.TypeArguments = AllocParams(typeArgs.List.GetRange(outer, typeArgs.Count - outer));
+                AGGSYM outerAgg = agg.ParentSym as AGGSYM;
+                if (outerAgg != null) ats.OuterTypeSym = GetInstAgg(outerAgg, AllocParams(typeArgs.List.GetRange(0, outer)));
+            }) as AGGTYPESYM;
+        }
+
+        internal ARRAYSYM GetArray(TYPESYM elem, int rank) => GetTypeSym(SYMKIND.ARRAYSYM, elem, rank, t => ((ARRAYSYM)t).Rank = rank) as ARRAYSYM;
+        internal PTRSYM GetPtrType(TYPESYM baseType) => GetTypeSym(SYMKIND.PTRSYM, baseType, null, null) as PTRSYM;
+        internal NUBSYM GetNubType(TYPESYM baseType) => GetTypeSym(SYMKIND.NUBSYM, baseType, null, null) as NUBSYM;
+        internal PINNEDSYM GetPinnedType(TYPESYM baseType) => GetTypeSym(SYMKIND.PINNEDSYM, baseType, null, null) as PINNEDSYM;
+
+        internal PARAMMODSYM GetParamModifier(TYPESYM paramType, bool isOut) => GetTypeSym(SYMKIND.PARAMMODSYM, paramType, isOut, t =>
+        {
+            ((PARAMMODSYM)t).IsOut = isOut;
+            ((PARAMMODSYM)t).IsRef = !isOut;
+        }) as PARAMMODSYM;
+
+        // Nullable<T> instantiated with T: the NUBSYM of T.
+        internal TYPESYM GetNubFromNullable(AGGTYPESYM ats) =>
+            ats.GetAggregate().IsPredefAgg(PREDEFTYPE.G_OPTIONAL) && ats.TypeArguments.Count == 1 ? GetNubType(ats.TypeArguments[0]) : (TYPESYM)ats;
+
+        // A type named name (with type arguments) that could not be found in parent; without a parent, the error type.
+        internal ERRORSYM GetErrorSym(PARENTSYM parent, string name, TypeArray typeArgs)
+        {
+            typeArgs = AllocParams(typeArgs);
+            return GetTypeSym(SYMKIND.ERRORSYM, parent, (name, typeArgs), t =>
+            {
+                ((ERRORSYM)t).ErrorName = name;
+                ((ERRORSYM)t).TypeArguments = typeArgs;
+            }) as ERRORSYM;
+        }
+
+        internal ERRORSYM GetErrorSym() => GetErrorSym(null, null, null);
+
+        // The types that stand alone: void, null, method group, anonymous method, lambda, implicit types.
+        internal TYPESYM GetSingleType(SYMKIND kind) => GetTypeSym(kind, null, null, null);
+        internal VOIDSYM GetVoid() => GetSingleType(SYMKIND.VOIDSYM) as VOIDSYM;
+        internal NULLSYM GetNullType() => GetSingleType(SYMKIND.NULLSYM) as NULLSYM;
+
+        // Interfaces and, for each, its own interfaces after it (substituted), each once.
+        internal TypeArray BuildIfacesAll(AGGSYM agg, List<AGGTYPESYM> ifaces, UnifyContext unifyContext)
+        {
+            List<TYPESYM> all = new List<TYPESYM>();
+            foreach (AGGTYPESYM iface in ifaces)
+            {
+                if (iface == null || all.Contains(iface)) continue;
+                all.Add(iface);
+                if (iface.GetAggregate().AllInterfaces == null) Compiler.EnsureState(iface.GetAggregate(), AggStateEnum.Inheritance);
+                foreach (TYPESYM t in iface.GetIfacesAll().List) if (!all.Contains(t)) all.Add(t);
+            }
+            return AllocParams(all);
+        }
+
+        internal TYPESYM SubstType(TYPESYM type, SubstContext context) =>
+            context == null || context.FNop() ? type : SubstType(type, context.ClassTypes, context.MethodTypes, context.Flags);
+
+        internal TYPESYM SubstType(TYPESYM type, AGGTYPESYM ats, TypeArray methodTypeArgs) =>
+            SubstType(type, ats?.AllTypeArguments, methodTypeArgs, SubstTypeFlagsEnum.NormNone);
+
+        // Replaces the class type variables (by TotalIndex) and method type variables (by Index).
+        internal TYPESYM SubstType(TYPESYM type, TypeArray classTypeArgs, TypeArray methodTypeArgs, SubstTypeFlagsEnum flags)
+        {
+            if (type == null || (TypeArray.Size(classTypeArgs) == 0 && TypeArray.Size(methodTypeArgs) == 0)) return type;
+            switch (type.Kind)
+            {
+                case SYMKIND.AGGTYPESYM:
+                    AGGTYPESYM ats = (AGGTYPESYM)type;
+                    if (ats.AllTypeArguments.Count == 0) return ats;
+                    TypeArray args = SubstTypeArray(ats.AllTypeArguments, classTypeArgs, methodTypeArgs, flags);
+                    return args == ats.AllTypeArguments ? ats : GetInstAgg(ats.GetAggregate(), args);
+                case SYMKIND.TYVARSYM:
+                    TYVARSYM tv = (TYVARSYM)type;
+                    TypeArray ta = tv.IsMethodTypeVariable ? methodTypeArgs : classTypeArgs;
+                    int i = tv.IsMethodTypeVariable ? tv.Index : tv.TotalIndex;
+                    return i >= 0 && i < TypeArray.Size(ta) ? ta[i] : tv;
+                case SYMKIND.ERRORSYM:
+                    ERRORSYM err = (ERRORSYM)type;
+                    if (err.NoTypeArguments) return err;
+                    return GetErrorSym(err.ParentSym, err.ErrorName, SubstTypeArray(err.TypeArguments, classTypeArgs, methodTypeArgs, flags));
+            }
+            TYPESYM inner = type.ParentSym as TYPESYM, sub = SubstType(inner, classTypeArgs, methodTypeArgs, flags);
+            if (sub == inner) return type;
+            switch (type.Kind)
+            {
+                case SYMKIND.ARRAYSYM: return GetArray(sub, ((ARRAYSYM)type).Rank);
+                case SYMKIND.PTRSYM: return GetPtrType(sub);
+                case SYMKIND.NUBSYM: return GetNubType(sub);
+                case SYMKIND.PINNEDSYM: return GetPinnedType(sub);
+                case SYMKIND.PARAMMODSYM: return GetParamModifier(sub, ((PARAMMODSYM)type).IsOut);
+                default: return type;
+            }
+        }
+
+        internal TypeArray SubstTypeArray(TypeArray types, SubstContext context) =>
+            context == null || context.FNop() ? types : SubstTypeArray(types, context.ClassTypes, context.MethodTypes, context.Flags);
+
+        internal TypeArray SubstTypeArray(TypeArray types, AGGTYPESYM ats, TypeArray methodTypeArgs) =>
+            SubstTypeArray(types, ats?.AllTypeArguments, methodTypeArgs, SubstTypeFlagsEnum.NormNone);
+
+        internal TypeArray SubstTypeArray(TypeArray types, TypeArray classTypeArgs, TypeArray methodTypeArgs, SubstTypeFlagsEnum flags)
+        {
+            if (TypeArray.Size(types) == 0) return types;
+            List<TYPESYM> list = types.List.ConvertAll(t => SubstType(t, classTypeArgs, methodTypeArgs, flags));
+            for (int i = 0; i < list.Count; i++) if (list[i] != types[i]) return AllocParams(list);
+            return types;
+        }
+
+        // Whether substituting context into src gives dst.
+        internal bool SubstEqualTypeArrays(TypeArray dst, TypeArray src, SubstContext context)
+        {
+            if (dst == src) return true;
+            if (TypeArray.Size(dst) != TypeArray.Size(src)) return false;
+            for (int i = 0; i < dst.Count; i++) if (SubstType(src[i], context) != dst[i]) return false;
+            return true;
+        }
+
+        internal bool SubstEqualTypes(TYPESYM dst, TYPESYM src, SubstContext context) => dst == SubstType(src, context);
+
+        // The namespace name in parent, created if need be.
+        internal NSSYM GetNamespace(string name, NSSYM parent) =>
+            LookupGlobalSymCore(name, parent, SYMBMASK.NSSYM) as NSSYM ?? CreateGlobalSym(SYMKIND.NSSYM, name, parent) as NSSYM;
+
+        // A declaration of ns in infile (in parentDecl); the namespace and its parents become visible through infile's aliases.
+        internal NSDECLSYM CreateNamespaceDecl(NSSYM ns, NSDECLSYM parentDecl, INFILESYM infile, BASENODE tree)
+        {
+            NSDECLSYM decl = CreateGlobalSym(SYMKIND.NSDECLSYM, null, parentDecl) as NSDECLSYM;
+            decl.Name = ns.Name;
+            decl.InputFile = infile;
+            decl.ParseTreeNode = tree;
+            ns.AddDecl(decl);
+            for (NSSYM n = ns; n != null; n = n.ParentSym as NSSYM) n.AliasBits.Union(infile.AliasBits);
+            return decl;
+        }
+
+        // A new aggregate in the namespace or aggregate of declPar, visible through the aliases of its file.
+        internal AGGSYM CreateAgg(string name, DECLSYM declPar)
+        {
+            PARENTSYM bag = declPar is NSDECLSYM ? (PARENTSYM)((NSDECLSYM)declPar).NamespaceSym : ((AGGDECLSYM)declPar).AggSym;
+            AGGSYM agg = CreateGlobalSym(SYMKIND.AGGSYM, name, bag) as AGGSYM;
+            agg.AliasBits = declPar.GetInputFile().AliasBits;
+            return agg;
+        }
+
+        internal AGGDECLSYM CreateAggDecl(AGGSYM agg, DECLSYM declPar)
+        {
+            AGGDECLSYM decl = CreateGlobalSym(SYMKIND.AGGDECLSYM, null, declPar) as AGGDECLSYM;
+            decl.Name = agg.Name;
+            agg.AddDecl(decl);
+            return decl;
+        }
+
+        // A member (field, method, property, indexer, event) or type variable of parent, declared in decl.
+        internal SYM CreateMember(SYMKIND kind, string name, PARENTSYM parent, AGGDECLSYM decl) => CreateMember(NewSym(kind), name, parent, decl);
+
+        internal SYM CreateMember(SYM sym, string name, PARENTSYM parent, AGGDECLSYM decl)
+        {
+            AddGlobalSym(sym, name, parent);
+            if (sym is METHPROPSYM) ((METHPROPSYM)sym).ContainingAggDeclSym = decl;
+            else if (sym is MEMBVARSYM) ((MEMBVARSYM)sym).ContainingAggDeclSym = decl;
+            else if (sym is EVENTSYM) ((EVENTSYM)sym).ContainingAggDeclSym = decl;
+            return sym;
+        }
     }
 
     // The global symbol manager of a compilation: creates the file symbols.

@@ -4795,7 +4795,7 @@ namespace Elcs
                 string libEnv = Environment.GetEnvironmentVariable("LIB");
                 if (!String.IsNullOrEmpty(libEnv))
                 {
-                    string[] libDirs = libEnv.Split(';');
+                    string[] libDirs = libEnv.Split(';', Path.PathSeparator);
                     if (libDirs != null && libDirs.Length > 0)
                     {
                         for (int i = 0; i < libDirs.Length; i++)
@@ -4854,9 +4854,9 @@ namespace Elcs
 
                 pathBuilder.Length = 0;
                 pathBuilder.Append(dirInfo.FullName);
-                if (pathBuilder[pathBuilder.Length - 1] != '\\')
+                if (pathBuilder[pathBuilder.Length - 1] != Path.DirectorySeparatorChar)
                 {
-                    pathBuilder.Append('\\');
+                    pathBuilder.Append(Path.DirectorySeparatorChar);
                 }
                 pathBuilder.Append(file);
 

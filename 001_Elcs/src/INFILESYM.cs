@@ -14,6 +14,7 @@ namespace Elcs
         internal BitSet AliasBits = new BitSet();   // assembly ids (aliases) this file is visible through
         internal FileInfo FileInfo;
         internal bool IsSource, IsModule, IsDefined, AreConstsEvaled, FriendAccessUsed, HasModuleCLSAttribute;
+        internal bool InternalsVisible;     // a referenced assembly that makes its internals visible to the output
         internal CModuleEx ModuleEx;
         internal CAssemblyEx AssemblyEx;
         internal NAMESPACENODE NamespaceNode;

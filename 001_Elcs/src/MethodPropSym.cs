@@ -99,6 +99,7 @@ namespace Elcs
         internal bool HasLinkDemand;
         internal bool IsVarargs;
         internal bool IsNewSlot;
+        internal bool IsExtension;
         private MethodKindEnum methodKind;
         internal CanInferStateEnum CanInferState;
         internal TypeArray TypeVariables;

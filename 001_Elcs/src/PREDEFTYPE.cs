@@ -8,10 +8,14 @@ namespace Elcs
     {
         BYTE, SHORT, INT, LONG, FLOAT, DOUBLE, DECIMAL, CHAR, BOOL, SBYTE, USHORT, UINT, ULONG,
         INTPTR, UINTPTR, OBJECT, STRING, ARRAY, TYPE, VALUE, ENUM, REFANY,
+        DELEGATE, MULTIDEL, EXCEPTION, ATTRIBUTE, ATTRIBUTETARGETS, IDISPOSABLE, IENUMERABLE, IENUMERATOR,
+        IASYNCRESULT, ASYNCCBDEL, CRITICAL, RUNTIMEHELPERS, ARGITERATOR, ARGUMENTHANDLE, TYPEHANDLE, FIELDHANDLE, METHODHANDLE,
         SECURITYACTION, SECURITYATTRIBUTE, SECURITYPERMATTRIBUTE, UNVERIFCODEATTRIBUTE, DEBUGGABLEATTRIBUTE,
-        ATTRIBUTEUSAGE, OBSOLETE, CONDITIONAL, CLSCOMPLIANT, DECIMALCONSTANT, FIXEDBUFFER,
+        ATTRIBUTEUSAGE, OBSOLETE, CONDITIONAL, CLSCOMPLIANT, PARAMS, DEFAULTMEMBER, INDEXERNAME, EXTENSION,
+        COMIMPORT, COCLASS, STRUCTOFFSET, DEFAULTCHARSET, FRIENDASSEMBLY, KEYFILE, KEYNAME, DELAYSIGN, DEBUGGERHIDDEN,
+        DECIMALCONSTANT, FIXEDBUFFER,
         RUNTIMECOMPATIBILITY, COMPILATIONRELAXATIONS, COMPILERGENERATED, UNSAFEVALUETYPE,
-        G_ILIST, G_OPTIONAL, LINQ_ENUMERABLE,
+        G_IENUMERABLE, G_IENUMERATOR, G_ICOLLECTION, G_ILIST, G_OPTIONAL, LINQ_ENUMERABLE, EXPRESSION, G_EXPRESSION,
         UNDEFINED,
     }
 
@@ -26,6 +30,63 @@ namespace Elcs
             byte[] table = new byte[(int)PREDEFTYPE.UNDEFINED + 1];
             first.CopyTo(table, 0);
             return table;
+        }
+
+        // Full metadata names by PREDEFTYPE, in the enum's order; '!' marks the required ones.
+        static readonly string[] names = {
+            "!System.Byte", "!System.Int16", "!System.Int32", "!System.Int64", "!System.Single", "!System.Double", "!System.Decimal",
+            "!System.Char", "!System.Boolean", "!System.SByte", "!System.UInt16", "!System.UInt32", "!System.UInt64",
+            "!System.IntPtr", "!System.UIntPtr", "!System.Object", "!System.String", "!System.Array", "!System.Type",
+            "!System.ValueType", "!System.Enum", "System.TypedReference",
+            "!System.Delegate", "!System.MulticastDelegate", "!System.Exception", "!System.Attribute", "System.AttributeTargets",
+            "!System.IDisposable", "!System.Collections.IEnumerable", "!System.Collections.IEnumerator",
+            "System.IAsyncResult", "System.AsyncCallback", "System.Threading.Monitor", "System.Runtime.CompilerServices.RuntimeHelpers",
+            "System.ArgIterator", "System.RuntimeArgumentHandle", "System.RuntimeTypeHandle", "System.RuntimeFieldHandle", "System.RuntimeMethodHandle",
+            "System.Security.Permissions.SecurityAction", "System.Security.Permissions.SecurityAttribute",
+            "System.Security.Permissions.SecurityPermissionAttribute", "System.Security.UnverifiableCodeAttribute",
+            "System.Diagnostics.DebuggableAttribute",
+            "System.AttributeUsageAttribute", "System.ObsoleteAttribute", "System.Diagnostics.ConditionalAttribute",
+            "System.CLSCompliantAttribute", "System.ParamArrayAttribute", "System.Reflection.DefaultMemberAttribute",
+            "System.Runtime.CompilerServices.IndexerNameAttribute", "System.Runtime.CompilerServices.ExtensionAttribute",
+            "System.Runtime.InteropServices.ComImportAttribute", "System.Runtime.InteropServices.CoClassAttribute",
+            "System.Runtime.InteropServices.FieldOffsetAttribute", "System.Runtime.InteropServices.DefaultCharSetAttribute",
+            "System.Runtime.CompilerServices.InternalsVisibleToAttribute", "System.Reflection.AssemblyKeyFileAttribute",
+            "System.Reflection.AssemblyKeyNameAttribute", "System.Reflection.AssemblyDelaySignAttribute",
+            "System.Diagnostics.DebuggerHiddenAttribute",
+            "System.Runtime.CompilerServices.DecimalConstantAttribute", "System.Runtime.CompilerServices.FixedBufferAttribute",
+            "System.Runtime.CompilerServices.RuntimeCompatibilityAttribute", "System.Runtime.CompilerServices.CompilationRelaxationsAttribute",
+            "System.Runtime.CompilerServices.CompilerGeneratedAttribute", "System.Runtime.CompilerServices.UnsafeValueTypeAttribute",
+            "System.Collections.Generic.IEnumerable`1", "System.Collections.Generic.IEnumerator`1", "System.Collections.Generic.ICollection`1",
+            "System.Collections.Generic.IList`1", "System.Nullable`1", "System.Linq.Enumerable",
+            "System.Linq.Expressions.Expression", "System.Linq.Expressions.Expression`1",
+        };
+
+        internal static string FullName(PREDEFTYPE pt) => names[(int)pt].TrimStart('!');
+        internal static bool IsRequired(PREDEFTYPE pt) => names[(int)pt][0] == '!';
+
+        // The predefined attribute a PREDEFTYPE stands for (NONE if it is no such attribute).
+        internal static PREDEFATTR Attr(PREDEFTYPE pt)
+        {
+            switch (pt)
+            {
+                case PREDEFTYPE.ATTRIBUTEUSAGE: return PREDEFATTR.ATTRIBUTEUSAGE;
+                case PREDEFTYPE.OBSOLETE: return PREDEFATTR.OBSOLETE;
+                case PREDEFTYPE.CLSCOMPLIANT: return PREDEFATTR.CLSCOMPLIANT;
+                case PREDEFTYPE.CONDITIONAL: return PREDEFATTR.CONDITIONAL;
+                case PREDEFTYPE.COMIMPORT: return PREDEFATTR.COMIMPORT;
+                case PREDEFTYPE.COCLASS: return PREDEFATTR.COCLASS;
+                case PREDEFTYPE.STRUCTOFFSET: return PREDEFATTR.STRUCTOFFSET;
+                case PREDEFTYPE.FIXEDBUFFER: return PREDEFATTR.FIXED;
+                case PREDEFTYPE.DEFAULTCHARSET: return PREDEFATTR.DEFAULTCHARSET;
+                case PREDEFTYPE.COMPILATIONRELAXATIONS: return PREDEFATTR.COMPILATIONRELAXATIONS;
+                case PREDEFTYPE.RUNTIMECOMPATIBILITY: return PREDEFATTR.RUNTIMECOMPATIBILITY;
+                case PREDEFTYPE.FRIENDASSEMBLY: return PREDEFATTR.FRIENDASSEMBLY;
+                case PREDEFTYPE.DEBUGGABLEATTRIBUTE: return PREDEFATTR.DEBUGGABLE;
+                case PREDEFTYPE.KEYFILE: return PREDEFATTR.KEYFILE;
+                case PREDEFTYPE.KEYNAME: return PREDEFATTR.KEYNAME;
+                case PREDEFTYPE.DELAYSIGN: return PREDEFATTR.DELAYSIGN;
+                default: return PREDEFATTR.NONE;
+            }
         }
     }
 

@@ -14,6 +14,7 @@ namespace Elcs
         internal SYM NextSameNameSym;   // next symbol of the same name and parent in the global table
         internal ACCESS Access;
         internal bool HasBogus, IsBogus, HasCLSAttribute, IsCLS, HadAttributeError;
+        internal bool IsDeprecated, IsDeprecatedError;  // [Obsolete], as an error
 
         internal SYM() { Kind = KindOf(GetType()); }
 
@@ -34,6 +35,17 @@ namespace Elcs
 
         internal SYMBMASK Mask => (SYMBMASK)(1UL << (int)Kind);
         internal void SetBogus(bool b) { IsBogus = b; HasBogus = true; }
+
+        // [Obsolete(message, isError)]; the message goes to the field of the symbol's kind.
+        internal void SetDeprecated(bool isError, string message)
+        {
+            IsDeprecated = true;
+            IsDeprecatedError = isError;
+            if (this is METHPROPSYM) ((METHPROPSYM)this).deprecatedMessage = message;
+            else if (this is MEMBVARSYM) ((MEMBVARSYM)this).deprecatedMessage = message;
+            else if (this is EVENTSYM) ((EVENTSYM)this).deprecatedMessage = message;
+            else if (this is AGGSYM) ((AGGSYM)this).DeprecatedMessage = message;
+        }
 
         internal void copyInto(SYM dst) { dst.Access = Access; dst.HasCLSAttribute = HasCLSAttribute; dst.IsCLS = IsCLS; }
         internal virtual void CopyFrom(SYM sym) { sym.copyInto(this); }
@@ -345,11 +357,19 @@ namespace Elcs
     [Flags]
     internal enum SYMBMASK : ulong
     {
+        NSSYM = 1UL << (int)SYMKIND.NSSYM,
         AGGSYM = 1UL << (int)SYMKIND.AGGSYM,
+        FWDAGGSYM = 1UL << (int)SYMKIND.FWDAGGSYM,
+        TYVARSYM = 1UL << (int)SYMKIND.TYVARSYM,
+        MEMBVARSYM = 1UL << (int)SYMKIND.MEMBVARSYM,
+        LOCVARSYM = 1UL << (int)SYMKIND.LOCVARSYM,
         INFILESYM = 1UL << (int)SYMKIND.INFILESYM,
         METHSYM = 1UL << (int)SYMKIND.METHSYM,
+        PROPSYM = 1UL << (int)SYMKIND.PROPSYM,
         EVENTSYM = 1UL << (int)SYMKIND.EVENTSYM,
+        ALIASSYM = 1UL << (int)SYMKIND.ALIASSYM,
         EXTERNALIASSYM = 1UL << (int)SYMKIND.EXTERNALIASSYM,
+        ALL = ~0UL,
     }
 
     internal enum ACCESS
