@@ -18,7 +18,7 @@ namespace Elcs
         static readonly Type[] symTypes = new Type[Enum.GetValues(typeof(SYMKIND)).Length];
 
         Dictionary<TypeArray, TypeArray> typeArrays;
-        Dictionary<(string, PARENTSYM), SYM> globalTable;
+        SYMTBL globalTable;
         Dictionary<(NSSYM, int), NSAIDSYM> nsAids;
         List<SYM> aidSyms, moduleSyms;
         protected AGGSYM[] predefSyms;
@@ -35,7 +35,7 @@ namespace Elcs
         {
             typeArrays = new Dictionary<TypeArray, TypeArray>(new TypeArrayComparer());
             typeArrays.Add(EmptyTypeArray, EmptyTypeArray);
-            globalTable = new Dictionary<(string, PARENTSYM), SYM>();
+            globalTable = new SYMTBL();
             nsAids = new Dictionary<(NSSYM, int), NSAIDSYM>();
             aidSyms = new List<SYM>();
             moduleSyms = new List<SYM>();
@@ -57,11 +57,17 @@ namespace Elcs
         }
 
         // A new symbol of the given kind (of the class named like the kind, if there is one).
-        internal SYM NewSym(SYMKIND kind)
+        internal static SYM MakeSym(SYMKIND kind)
         {
             Type t = symTypes[(int)kind] ?? (symTypes[(int)kind] = Type.GetType("Elcs." + kind) ?? typeof(SYM));
             SYM sym = (SYM)Activator.CreateInstance(t, true);
             sym.Kind = kind;
+            return sym;
+        }
+
+        internal SYM NewSym(SYMKIND kind)
+        {
+            SYM sym = MakeSym(kind);
             if (sym is AGGSYM) ((AGGSYM)sym).SymbolManager = this;
             if (sym is NUBSYM) ((NUBSYM)sym).SymbolManager = this;
             return sym;
@@ -76,28 +82,12 @@ namespace Elcs
             if (parent != null)
             {
                 parent.AddToChildList(sym);
-                if (name != null) AddToGlobalTable(sym);
+                if (name != null) globalTable.Add(sym);
             }
             return sym;
         }
 
-        void AddToGlobalTable(SYM sym)
-        {
-            var key = (sym.Name, sym.ParentSym);
-            SYM first;
-            if (!globalTable.TryGetValue(key, out first)) { globalTable.Add(key, sym); return; }
-            while (first.NextSameNameSym != null) first = first.NextSameNameSym;
-            first.NextSameNameSym = sym;
-        }
-
-        // The first symbol named name in parent whose kind is in mask; the others follow through NextSameNameSym.
-        internal SYM LookupGlobalSymCore(string name, PARENTSYM parent, SYMBMASK mask)
-        {
-            SYM sym;
-            if (name == null || parent == null || !globalTable.TryGetValue((name, parent), out sym)) return null;
-            for (; sym != null; sym = sym.NextSameNameSym) if ((sym.Mask & mask) != 0) return sym;
-            return null;
-        }
+        internal SYM LookupGlobalSymCore(string name, PARENTSYM parent, SYMBMASK mask) => globalTable.Lookup(name, parent, mask);
 
         internal SYM LookupAggMember(string name, PARENTSYM agg, SYMBMASK mask) => LookupGlobalSymCore(name, agg, mask);
 
@@ -126,7 +116,8 @@ namespace Elcs
             NSAIDSYM nsa;
             if (!nsAids.TryGetValue(key, out nsa))
             {
-                nsa = CreateGlobalSym(SYMKIND.NSAIDSYM, null, ns) as NSAIDSYM;
+                nsa = NewSym(SYMKIND.NSAIDSYM) as NSAIDSYM;
+                nsa.ParentSym = ns;     // not a child: namespaces list their members only
                 nsa.AssemblyID = aid;
                 nsAids.Add(key, nsa);
             }
@@ -520,9 +511,50 @@ namespace Elcs
         }
     }
 
-    // Symbols local to a method body.
+    // Symbols by (name, parent); those of one name and parent are chained through NextSameNameSym.
+    internal class SYMTBL
+    {
+        readonly Dictionary<(string, PARENTSYM), SYM> table = new Dictionary<(string, PARENTSYM), SYM>();
+
+        internal void Add(SYM sym)
+        {
+            var key = (sym.Name, sym.ParentSym);
+            SYM first;
+            if (!table.TryGetValue(key, out first)) { table.Add(key, sym); return; }
+            while (first.NextSameNameSym != null) first = first.NextSameNameSym;
+            first.NextSameNameSym = sym;
+        }
+
+        // The first symbol named name in parent whose kind is in mask.
+        internal SYM Lookup(string name, PARENTSYM parent, SYMBMASK mask)
+        {
+            SYM sym;
+            if (name == null || parent == null || !table.TryGetValue((name, parent), out sym)) return null;
+            for (; sym != null; sym = sym.NextSameNameSym) if ((sym.Mask & mask) != 0) return sym;
+            return null;
+        }
+
+        internal void Clear() { table.Clear(); }
+    }
+
+    // Symbols local to a method body (scopes, locals, labels); dropped after each method.
     internal class LSYMMGR
     {
-        internal void DestroyLocalSymbols() { }
+        readonly SYMTBL localTable = new SYMTBL();
+
+        internal SYM CreateLocalSym(SYMKIND kind, string name, PARENTSYM parent)
+        {
+            SYM sym = BSYMMGR.MakeSym(kind);
+            sym.Name = name;
+            if (parent != null)
+            {
+                parent.AddToChildList(sym);
+                if (name != null) localTable.Add(sym);
+            }
+            return sym;
+        }
+
+        internal SYM LookupLocalSym(string name, PARENTSYM parent, SYMBMASK mask) => localTable.Lookup(name, parent, mask);
+        internal void DestroyLocalSymbols() { localTable.Clear(); }
     }
 }

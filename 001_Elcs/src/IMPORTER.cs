@@ -46,11 +46,14 @@ namespace Elcs
         // Opens every metadata file and notes, for each namespace, which files have types in it.
         internal void ImportAllTypes()
         {
-            foreach (INFILESYM infile in SymIterator<SYM>.Children<INFILESYM>(Mgr.MetadataFileRootSym).ToList())
+            List<INFILESYM> infiles = SymIterator<SYM>.Children<INFILESYM>(Mgr.MetadataFileRootSym).ToList();
+            foreach (INFILESYM infile in infiles) infile.AddToAlias(infile.GetAssemblyID());
+            List<Type[]> allTypes = infiles.ConvertAll(OpenFile);
+            for (int f = 0; f < infiles.Count; f++)
             {
-                Type[] types = OpenFile(infile);
+                INFILESYM infile = infiles[f];
+                Type[] types = allTypes[f];
                 if (types == null) continue;
-                infile.AddToAlias(infile.GetAssemblyID());
                 bool all = infile.IsModule || infile.InternalsVisible;
                 foreach (Type t in types)
                 {
@@ -84,7 +87,15 @@ namespace Elcs
             {
                 Assembly asm = CAssemblyEx.LoadFrom(CAssemblyEx.LoadMethod.LoadFrom, path, out excp);
                 if (asm == null) return BadFile(infile, excp);
-                if (infileOfAssembly.ContainsKey(asm.FullName)) return null;   // the same assembly referenced twice
+                INFILESYM first;
+                if (infileOfAssembly.TryGetValue(asm.FullName, out first))
+                {
+                    // The same assembly referenced twice: the first file stands for both, with the aliases of both.
+                    first.AliasBits.Union(infile.AliasBits);
+                    for (SYM s = Compiler.ExternalAilasParentSym.FirstChildSym; s != null; s = s.NextSym)
+                        if (((EXTERNALIASSYM)s).AssembliesBitset.TestBit(infile.GetAssemblyID())) ((EXTERNALIASSYM)s).AssembliesBitset.SetBit(first.GetAssemblyID());
+                    return null;
+                }
                 infileOfAssembly.Add(asm.FullName, infile);
                 infile.AssemblyEx = assemblySet.CreateInstance(Compiler.Controller, asm);
                 file = infile.AssemblyEx;
