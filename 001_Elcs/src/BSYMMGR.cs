@@ -275,6 +275,7 @@ namespace Elcs
                 ats.TypeArguments = AllocParams(typeArgs.List.GetRange(outer, typeArgs.Count - outer));
                 AGGSYM outerAgg = agg.ParentSym as AGGSYM;
                 if (outerAgg != null) ats.OuterTypeSym = GetInstAgg(outerAgg, AllocParams(typeArgs.List.GetRange(0, outer)));
+                if (typeArgs.Count == 0 && !agg.IsSource) ats.SetSystemType(agg.Type, false);
             }) as AGGTYPESYM;
         }
 
