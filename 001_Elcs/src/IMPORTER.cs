@@ -151,12 +151,13 @@ namespace Elcs
         {
             List<KeyValuePair<INFILESYM, Type>> list;
             if (unloaded == null || !unloaded.TryGetValue(nsSym, out list)) return;
-            var todo = list.Where(e => (infile == null || e.Key == infile) && (aid < 0 || e.Key.InAlias(aid))).ToList();
+            var todo = new List<KeyValuePair<INFILESYM, Type>>();
+            var rest = new List<KeyValuePair<INFILESYM, Type>>();
+            foreach (var e in list) ((infile == null || e.Key == infile) && (aid < 0 || e.Key.InAlias(aid)) ? todo : rest).Add(e);
             if (todo.Count == 0) return;
-            list.RemoveAll(todo.Contains);
             nsSym.TypesUnloadedBits = new BitSet();
-            foreach (var e in list) nsSym.TypesUnloadedBits.SetBit(e.Key.GetAssemblyID());
-            if (list.Count == 0) unloaded.Remove(nsSym);
+            foreach (var e in rest) nsSym.TypesUnloadedBits.SetBit(e.Key.GetAssemblyID());
+            if (rest.Count == 0) unloaded.Remove(nsSym); else unloaded[nsSym] = rest;
 
             List<AGGSYM> created = new List<AGGSYM>();
             foreach (var e in todo) ImportAgg(e.Value, DeclOf(e.Key, nsSym), e.Key, created);
@@ -395,6 +396,7 @@ namespace Elcs
                 if (type == null) continue;
                 MEMBVARSYM field = Mgr.CreateMember(SYMKIND.MEMBVARSYM, f.Name, agg, decl) as MEMBVARSYM;
                 field.FieldInfo = f;
+                field.ImportedFieldToken = f.MetadataToken;
                 field.Access = access;
                 field.TypeSym = type;
                 field.IsStatic = f.IsStatic;
@@ -410,7 +412,13 @@ namespace Elcs
                         field.ConstVal = new CONSTVAL(f.GetCustomAttributes(false).OfType<System.Runtime.CompilerServices.DecimalConstantAttribute>().First().Value);
                     }
                     else if (a.AttributeType.FullName == PredefType.FullName(PREDEFTYPE.FIXEDBUFFER))
-                        field.FixedAggSym = AggOf((Type)a.ConstructorArguments[0].Value, agg);
+                    {
+                        // A fixed buffer: its type is a pointer to the element; the nested struct holds the storage.
+                        TYPESYM elem = ImportTypeRef((Type)a.ConstructorArguments[0].Value, agg, null);
+                        if (elem == null) continue;
+                        field.FixedAggSym = type.GetAggregate();
+                        field.TypeSym = Mgr.GetPtrType(elem);
+                    }
             }
 
             foreach (MethodBase m in t.GetConstructors(AllDeclared).Cast<MethodBase>().Concat(t.GetMethods(AllDeclared)))
@@ -433,6 +441,7 @@ namespace Elcs
                 if (isIndexer) ((INDEXERSYM)prop).RealName = p.Name;
                 prop.PropertyInfo = p;
                 prop.ImportedMemberInfo = p;
+                prop.ImportedMethPropToken = p.MetadataToken;
                 prop.IsOperator = isIndexer;
                 prop.UseMethodInstead = pars.Length > 0 && !isIndexer;
                 prop.ReturnTypeSym = type;
@@ -456,6 +465,7 @@ namespace Elcs
                 if (add == null || remove == null || type == null) continue;
                 EVENTSYM ev = Mgr.CreateMember(SYMKIND.EVENTSYM, e.Name, agg, decl) as EVENTSYM;
                 ev.EventInfo = e;
+                ev.ImportedEventToken = e.MetadataToken;
                 ev.TypeSym = type;
                 ev.AddMethodSym = add;
                 ev.RemoveMethodSym = remove;
@@ -498,6 +508,7 @@ namespace Elcs
             METHSYM meth = Mgr.CreateMember(SYMKIND.METHSYM, m.Name, agg, decl) as METHSYM;
             meth.Access = access;
             meth.ImportedMemberInfo = m;
+            meth.ImportedMethPropToken = m.MetadataToken;
             meth.IsStatic = m.IsStatic;
             meth.IsMetadataVirtual = m.IsVirtual;
             meth.IsVirtual = m.IsVirtual && !m.IsFinal;
@@ -519,8 +530,11 @@ namespace Elcs
             meth.ReturnTypeSym = m is MethodInfo ? ImportTypeRef(((MethodInfo)m).ReturnType, agg, meth) : Mgr.GetVoid();
             if (meth.ParameterTypes == null || meth.ReturnTypeSym == null)
             {
+                // A type that is not imported: the method stays, unusable.
+                meth.ParameterTypes = meth.ParameterTypes ?? BSYMMGR.EmptyTypeArray;
+                meth.ReturnTypeSym = meth.ReturnTypeSym ?? Mgr.GetErrorSym();
                 meth.SetBogus(true);
-                return null;
+                return meth;
             }
             SetBounds(meth.TypeVariables, gps, agg, meth);
             meth.IsParameterArray = pars.Length > 0 && IsParamArray(pars[pars.Length - 1]);
