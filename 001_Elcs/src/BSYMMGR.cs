@@ -181,7 +181,6 @@ namespace Elcs
 
         internal AGGSYM GetOptPredefAgg(PREDEFTYPE pt) => predefSyms[(int)pt];
         internal AGGSYM GetReqPredefAgg(PREDEFTYPE pt) => predefSyms[(int)pt];
-        internal AGGTYPESYM GetReqPredefType(PREDEFTYPE pt) => predefSyms[(int)pt]?.GetThisType();
         internal AGGSYM GetNullable() => GetOptPredefAgg(PREDEFTYPE.G_OPTIONAL);
 
         // Compares the substituted type arguments with the constraints of the type variables.
@@ -290,10 +289,6 @@ namespace Elcs
             ((PARAMMODSYM)t).IsRef = !isOut;
         }) as PARAMMODSYM;
 
-        // Nullable<T> instantiated with T: the NUBSYM of T.
-        internal TYPESYM GetNubFromNullable(AGGTYPESYM ats) =>
-            ats.GetAggregate().IsPredefAgg(PREDEFTYPE.G_OPTIONAL) && ats.TypeArguments.Count == 1 ? GetNubType(ats.TypeArguments[0]) : (TYPESYM)ats;
-
         // A type named name (with type arguments) that could not be found in parent; without a parent, the error type.
         internal ERRORSYM GetErrorSym(PARENTSYM parent, string name, TypeArray typeArgs)
         {
@@ -307,10 +302,7 @@ namespace Elcs
 
         internal ERRORSYM GetErrorSym() => GetErrorSym(null, null, null);
 
-        // The types that stand alone: void, null, method group, anonymous method, lambda, implicit types.
-        internal TYPESYM GetSingleType(SYMKIND kind) => GetTypeSym(kind, null, null, null);
-        internal VOIDSYM GetVoid() => GetSingleType(SYMKIND.VOIDSYM) as VOIDSYM;
-        internal NULLSYM GetNullType() => GetSingleType(SYMKIND.NULLSYM) as NULLSYM;
+        internal VOIDSYM GetVoid() => GetTypeSym(SYMKIND.VOIDSYM, null, null, null) as VOIDSYM;
 
         // Interfaces and, for each, its own interfaces after it (substituted), each once.
         internal TypeArray BuildIfacesAll(AGGSYM agg, List<AGGTYPESYM> ifaces, UnifyContext unifyContext)
@@ -388,8 +380,6 @@ namespace Elcs
             for (int i = 0; i < dst.Count; i++) if (SubstType(src[i], context) != dst[i]) return false;
             return true;
         }
-
-        internal bool SubstEqualTypes(TYPESYM dst, TYPESYM src, SubstContext context) => dst == SubstType(src, context);
 
         // The namespace name in parent, created if need be.
         internal NSSYM GetNamespace(string name, NSSYM parent) =>

@@ -18,8 +18,6 @@ namespace Elcs
             bits[i >> 6] |= 1UL << (i & 63);
         }
 
-        internal void ClearBit(int i) { if (TestBit(i)) bits[i >> 6] &= ~(1UL << (i & 63)); }
-
         internal void Union(BitSet other)
         {
             if (other.bits.Length > bits.Length) Array.Resize(ref bits, other.bits.Length);
