@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using System.Security;
 using System.Security.Permissions;
 
@@ -27,7 +29,7 @@ namespace Elcs
         protected void Init(SYM sym)
         {
             this.sym = sym;
-            contextSym = sym.ContainingDeclaration() as PARENTSYM;
+            contextSym = sym.ContainingDeclaration() as PARENTSYM ?? sym.ParentSym as PARENTSYM;
             attributeTargets = ElementKind(sym);
             attrTarget = TargetOf(attributeTargets);
         }
@@ -82,25 +84,205 @@ namespace Elcs
             }
         }
 
-        // Binds the attribute lists of a declaration (or of every declaration of an aggregate),
-        // then calls ValidateAttrs. permissionSets, when given, collects declarative security.
-        protected void ProcessAll(BASENODE attributes, Dictionary<SecurityAction, PermissionSet> permissionSets) { throw new NotImplementedException(); }
-        protected void ProcessAll(AGGSYM agg, Dictionary<SecurityAction, PermissionSet> permissionSets) { throw new NotImplementedException(); }
+        // Binds the attribute sections that apply here (their target is this binder's, or none is given), calls
+        // BindAttr and VerifyAndEmitPredef for each attribute, then ValidateAttrs.
+        protected void ProcessAll(BASENODE attributes, Dictionary<SecurityAction, PermissionSet> permissionSets)
+        {
+            ProcessSections(attributes);
+            ValidateAttrs();
+        }
+
+        protected void ProcessAll(AGGSYM agg, Dictionary<SecurityAction, PermissionSet> permissionSets)
+        {
+            PARENTSYM context = contextSym;
+            for (AGGDECLSYM decl = agg.FirstDeclSym; decl != null; decl = decl.NextDeclSym)
+            {
+                contextSym = decl;
+                ProcessSections((decl.ParseTreeNode as AGGREGATENODE)?.AttributesNode ?? (decl.ParseTreeNode as DELEGATENODE)?.AttributesNode);
+            }
+            contextSym = context;
+            ValidateAttrs();
+        }
+
+        void ProcessSections(BASENODE attributes)
+        {
+            foreach (ATTRDECLNODE section in TypeBind.Nodes(attributes).OfType<ATTRDECLNODE>())
+            {
+                if (section.Target != attrTarget && (section.Target != ATTRTARGET.NONE || attrTarget == ATTRTARGET.UNKNOWN)) continue;
+                foreach (ATTRNODE attr in TypeBind.Nodes(section.AttributesNode).OfType<ATTRNODE>())
+                {
+                    attributeTypeSym = BindAttributeType(attr.NameNode);
+                    if (attributeTypeSym == null) continue;
+                    predefinedAttribute = PredefAttrOf(attributeTypeSym);
+                    ctorExpr = namedArgumentsExpr = null;
+                    if (BindAttr(attr)) VerifyAndEmitPredef(attr);
+                }
+            }
+        }
+
+        // The attribute class named Name or NameAttribute (CS0246 if neither, CS0616 if not an attribute class).
+        AGGTYPESYM BindAttributeType(BASENODE name)
+        {
+            NAMENODE last = (name.Kind == NODEKIND.DOT ? name.AsDOT.Operand2 : name) as NAMENODE;
+            TypeBind binder = compiler.ClsDeclRec.TypeBinder;
+            AGGTYPESYM type = null;
+            if (last != null && !last.Name.EndsWith("Attribute", StringComparison.Ordinal))
+            {
+                string plain = last.Name;
+                last.Name = plain + "Attribute";
+                type = binder.BindQuietly(name, contextSym) as AGGTYPESYM;
+                last.Name = plain;
+            }
+            TYPESYM t = type ?? binder.BindType(new NAMEDTYPENODE { NameNode = name, TokenIndex = name.TokenIndex, ParentNode = name.ParentNode }, contextSym);
+            if (t.IsERRORSYM) return null;
+            AGGSYM agg = t.GetAggregate();
+            if (agg == null || !agg.IsAttribute && !agg.IsPredefAgg(PREDEFTYPE.ATTRIBUTE))
+            {
+                compiler.Error(name, CSCERRID.ERR_NotAnAttributeClass, new ErrArg(t));
+                return null;
+            }
+            return t as AGGTYPESYM;
+        }
+
+        static readonly Dictionary<string, PREDEFATTR> predefAttrs = new Dictionary<string, PREDEFATTR>
+        {
+            { "System.AttributeUsageAttribute", PREDEFATTR.ATTRIBUTEUSAGE }, { "System.ObsoleteAttribute", PREDEFATTR.OBSOLETE },
+            { "System.CLSCompliantAttribute", PREDEFATTR.CLSCOMPLIANT }, { "System.Diagnostics.ConditionalAttribute", PREDEFATTR.CONDITIONAL },
+            { "System.Runtime.InteropServices.ComImportAttribute", PREDEFATTR.COMIMPORT }, { "System.Runtime.InteropServices.CoClassAttribute", PREDEFATTR.COCLASS },
+            { "System.Runtime.InteropServices.FieldOffsetAttribute", PREDEFATTR.STRUCTOFFSET }, { "System.Runtime.CompilerServices.FixedBufferAttribute", PREDEFATTR.FIXED },
+            { "System.Runtime.InteropServices.DefaultCharSetAttribute", PREDEFATTR.DEFAULTCHARSET },
+            { "System.Runtime.CompilerServices.CompilationRelaxationsAttribute", PREDEFATTR.COMPILATIONRELAXATIONS },
+            { "System.Runtime.CompilerServices.RuntimeCompatibilityAttribute", PREDEFATTR.RUNTIMECOMPATIBILITY },
+            { "System.Runtime.CompilerServices.InternalsVisibleToAttribute", PREDEFATTR.FRIENDASSEMBLY }, { "System.Diagnostics.DebuggableAttribute", PREDEFATTR.DEBUGGABLE },
+            { "System.Reflection.AssemblyKeyFileAttribute", PREDEFATTR.KEYFILE }, { "System.Reflection.AssemblyKeyNameAttribute", PREDEFATTR.KEYNAME },
+            { "System.Reflection.AssemblyDelaySignAttribute", PREDEFATTR.DELAYSIGN },
+        };
+
+        static PREDEFATTR PredefAttrOf(AGGTYPESYM type)
+        {
+            PREDEFATTR pa;
+            string name = type.GetAggregate().Type?.FullName;
+            return name != null && predefAttrs.TryGetValue(name, out pa) ? pa : PREDEFATTR.NONE;
+        }
 
         // Binds an attribute the compiler makes itself (no source node).
         protected void ProcessSynthAttr(AGGTYPESYM attrType, EXPR ctor, EXPR namedArgs) { ProcessSynthAttr(attrType, ctor, namedArgs, null); }
-        protected void ProcessSynthAttr(AGGTYPESYM attrType, EXPRBLOCK ctor, Dictionary<SecurityAction, PermissionSet> permissionSets) { ProcessSynthAttr(attrType, ctor, null, permissionSets); }
-        protected void ProcessSynthAttr(AGGTYPESYM attrType, EXPR ctor, EXPR namedArgs, Dictionary<SecurityAction, PermissionSet> permissionSets) { throw new NotImplementedException(); }
+        protected void ProcessSynthAttr(AGGTYPESYM attrType, EXPRBLOCK ctor, Dictionary<SecurityAction, PermissionSet> permissionSets)
+        {
+            ProcessSynthAttr(attrType, (ctor?.StatementsExpr as EXPRSTMTAS)?.Expr ?? ctor, null, permissionSets);
+        }
 
-        // Emits the attributes the compiler adds to sym on its own (CompilerGenerated ...).
-        protected void CompileFabricatedAttr() { throw new NotImplementedException(); }
+        protected void ProcessSynthAttr(AGGTYPESYM attrType, EXPR ctor, EXPR namedArgs, Dictionary<SecurityAction, PermissionSet> permissionSets)
+        {
+            attributeTypeSym = attrType;
+            predefinedAttribute = PredefAttrOf(attrType);
+            ctorExpr = ctor;
+            namedArgumentsExpr = namedArgs;
+            if (ctor != null) VerifyAndEmitCore(null);
+        }
 
-        protected virtual bool BindAttr(ATTRNODE attr) { throw new NotImplementedException(); }
-        internal virtual void EmitCustomAttribute(System.Reflection.Emit.CustomAttributeBuilder caBuilder) { throw new NotImplementedException(); }
-        protected virtual void VerifyAndEmitPredef(ATTRNODE attrNode) { throw new NotImplementedException(); }
-        protected virtual void VerifyAndEmitCore(ATTRNODE attrNode) { throw new NotImplementedException(); }
+        // Marks sym as made by the compiler (CompilerGenerated) when it has no source of its own.
+        protected void CompileFabricatedAttr()
+        {
+            if (sym != null && sym.Name != null && sym.Name.StartsWith("<")) CompilerGeneratedAttrBind.EmitAttribute(compiler, sym);
+        }
+
+        // Binds the constructor call and named arguments through FUNCBREC.
+        protected virtual bool BindAttr(ATTRNODE attr)
+        {
+            ctorExpr = compiler.FuncBRec.BindAttribute(contextSym, attributeTypeSym, attr, out namedArgumentsExpr);
+            return ctorExpr is EXPRCALL;
+        }
+
+        // Sets the attribute on the builder of sym.
+        internal virtual void EmitCustomAttribute(System.Reflection.Emit.CustomAttributeBuilder caBuilder)
+        {
+            Exception ex = null;
+            switch (sym)
+            {
+                case METHSYM m: m.SetCustomAttribute(caBuilder, out ex); break;
+                case PROPSYM p: p.SetCustomAttribute(caBuilder, out ex); break;
+                case MEMBVARSYM f: f.SetCustomAttribute(caBuilder, out ex); break;
+                case EVENTSYM e: e.SetCustomAttribute(caBuilder, out ex); break;
+                case AGGSYM a:
+                    try { a.TypeBuilder?.SetCustomAttribute(caBuilder); }
+                    catch (ArgumentException e) { ex = e; }
+                    break;
+            }
+            if (ex != null) compiler.Error(ERRORKIND.ERROR, ex);
+        }
+
+        // The predefined attributes that change the symbol (CLSCompliant, Conditional); then, in the late pass,
+        // the attribute is emitted.
+        protected virtual void VerifyAndEmitPredef(ATTRNODE attrNode)
+        {
+            EXPR first = FirstArg(ctorExpr);
+            bool isCLS;
+            string name;
+            if (predefinedAttribute == PREDEFATTR.CLSCOMPLIANT && sym != null && GetValue(first, out isCLS))
+            {
+                sym.HasCLSAttribute = true;
+                sym.IsCLS = isCLS;
+            }
+            else if (predefinedAttribute == PREDEFATTR.CONDITIONAL && GetValue(first, out name)) AddConditionalName(name);
+            if (!isEarly) VerifyAndEmitCore(attrNode);
+        }
+
+        static EXPR FirstArg(EXPR call)
+        {
+            EXPR args = (call as EXPRCALL)?.ArgumentsExpr;
+            return args != null && args.Kind == EXPRKIND.LIST ? args.AsBIN.Operand1 : args;
+        }
+
+        static IEnumerable<EXPR> Exprs(EXPR list)
+        {
+            for (; list != null; list = list.Kind == EXPRKIND.LIST ? list.AsBIN.Operand2 : null)
+                yield return list.Kind == EXPRKIND.LIST ? list.AsBIN.Operand1 : list;
+        }
+
+        // Builds the CustomAttributeBuilder from the bound constructor and named arguments and emits it.
+        protected virtual void VerifyAndEmitCore(ATTRNODE attrNode)
+        {
+            EXPRCALL call = ctorExpr as EXPRCALL;
+            ConstructorInfo ctor = call?.MethodWithInst.MethSym?.ConstructorInfo;
+            if (ctor == null || (attrNode != null && attrNode.Emitted)) return;
+            List<PropertyInfo> props = new List<PropertyInfo>();
+            List<FieldInfo> fields = new List<FieldInfo>();
+            List<object> propValues = new List<object>(), fieldValues = new List<object>();
+            foreach (EXPR named in Exprs(namedArgumentsExpr))
+            {
+                EXPR lhs = named.AsBIN.Operand1;
+                object value = ValueOf(GetNamedArgumentValue(named));
+                if (lhs.Kind == EXPRKIND.FIELD) { fields.Add((lhs as EXPRFIELD).FieldWithType.FieldSym.FieldInfo); fieldValues.Add(value); }
+                else { props.Add(((lhs as EXPRPROP).SlotPropWithType.Sym as PROPSYM).PropertyInfo); propValues.Add(value); }
+            }
+            try
+            {
+                EmitCustomAttribute(ReflectionUtil.CreateCustomAttributeBuilder(ctor, Exprs(call.ArgumentsExpr).Select(ValueOf).ToArray(),
+                    props.ToArray(), propValues.ToArray(), fields.ToArray(), fieldValues.ToArray()));
+                if (attrNode != null) attrNode.Emitted = true;
+            }
+            catch (ArgumentException e) { compiler.Error(attrNode, ERRORKIND.ERROR, e); }
+        }
+
+        // The value of a constant or typeof argument as a custom attribute builder takes it.
+        static object ValueOf(EXPR expr)
+        {
+            if (expr is EXPRTYPEOF) return (expr as EXPRTYPEOF).SourceTypeSym?.Type;
+            object value = (expr as EXPRCONSTANT)?.ConstVal.GetObject();
+            Type type = expr?.TypeSym?.Type;
+            if (value == null || type == null || type == value.GetType() || value is string) return value;
+            if (type.IsEnum && !(type is System.Reflection.Emit.TypeBuilder)) return Enum.ToObject(type, value);
+            return type.IsPrimitive ? Convert.ChangeType(value, type) : value;
+        }
+
         protected virtual void ValidateAttrs() { }
-        protected virtual void AddConditionalName(string name) { throw new NotImplementedException(); }
+
+        protected virtual void AddConditionalName(string name)
+        {
+            METHSYM meth = sym as METHSYM;
+            if (meth != null) (meth.ConditionalSymbolNameList ?? (meth.ConditionalSymbolNameList = new List<string>())).Add(name);
+        }
 
         // Values of bound attribute arguments: constants and typeof.
         protected bool GetValue(EXPR expr, out int value)
@@ -146,6 +328,7 @@ namespace Elcs
     internal enum ATTRTARGET
     {
         ASSEMBLY, MODULE, TYPE, METHOD, FIELD, PROPERTY, EVENT, PARAM, RETURN, TYPEVAR, UNKNOWN,
+        NONE,   // a section with no target given
     }
 
     internal enum PREDEFATTR

@@ -77,6 +77,16 @@ namespace Elcs
             return sym;
         }
 
+        // As CreateGlobalSym, for a symbol class with no kind of its own (INDEXERSYM).
+        internal T CreateGlobalSym<T>(string name, PARENTSYM parent) where T : SYM, new()
+        {
+            T sym = new T();
+            sym.Name = name;
+            parent.AddToChildList(sym);
+            if (name != null) AddToGlobalTable(sym);
+            return sym;
+        }
+
         void AddToGlobalTable(SYM sym)
         {
             var key = new KeyValuePair<string, PARENTSYM>(sym.Name, sym.ParentSym);
@@ -197,6 +207,42 @@ namespace Elcs
                 ClassTypeVariables = classTypeVariables;
                 MethodTypeVariables = methodTypeVariables;
             }
+        }
+
+        // The shared error, void and constructed types; constructed types are children of what they are made of.
+        ERRORSYM errorSym;
+        VOIDSYM voidSym;
+        internal ERRORSYM GetErrorSym() => errorSym ?? (errorSym = NewSym(SYMKIND.ERRORSYM) as ERRORSYM);
+        internal VOIDSYM GetVoid()
+        {
+            if (voidSym == null) { voidSym = NewSym(SYMKIND.VOIDSYM) as VOIDSYM; voidSym.AggState = AggStateEnum.Compiled; }
+            return voidSym;
+        }
+
+        T GetDerived<T>(SYMKIND kind, TYPESYM baseType, Func<T, bool> match) where T : TYPESYM
+        {
+            foreach (T t in SymIterator<SYM>.Children<T>(baseType)) if (match(t)) return t;
+            T n = CreateGlobalSym(kind, null, baseType) as T;
+            n.AggState = baseType.AggState;
+            return n;
+        }
+
+        internal ARRAYSYM GetArray(TYPESYM elementType, int rank)
+        {
+            ARRAYSYM a = GetDerived<ARRAYSYM>(SYMKIND.ARRAYSYM, elementType, t => t.Rank == rank);
+            a.Rank = rank;
+            return a;
+        }
+
+        internal PTRSYM GetPtrType(TYPESYM baseType) => GetDerived<PTRSYM>(SYMKIND.PTRSYM, baseType, t => true);
+        internal NUBSYM GetNubType(TYPESYM baseType) => GetDerived<NUBSYM>(SYMKIND.NUBSYM, baseType, t => true);
+
+        internal PARAMMODSYM GetParamModifier(TYPESYM paramType, bool isOut)
+        {
+            PARAMMODSYM p = GetDerived<PARAMMODSYM>(SYMKIND.PARAMMODSYM, paramType, t => t.IsOut == isOut);
+            p.IsOut = isOut;
+            p.IsRef = !isOut;
+            return p;
         }
 
         internal bool InitPredefinedTypes() { throw new NotImplementedException(); }

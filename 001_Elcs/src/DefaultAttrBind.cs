@@ -88,8 +88,7 @@ namespace Elcs
 
         internal override void EmitCustomAttribute(CustomAttributeBuilder caBuilder)
         {
-            // Only events are emitted through this binder. Any other symbol kind reaching this
-            // method throws.
+            // Events set the attribute here; other symbols through the base.
             if (sym is EVENTSYM)
             {
                 EventBuilder evbBuilder = (sym as EVENTSYM).EventBuilder;
@@ -112,7 +111,7 @@ namespace Elcs
             }
             else
             {
-                throw new NotImplementedException("DefaultAttrBind.EmitCustomAttribute");
+                base.EmitCustomAttribute(caBuilder);
             }
         }
     }

@@ -10,6 +10,9 @@ namespace Elcs
         internal COMPILER Compiler;
         internal ILGENREC(COMPILER compiler) { Compiler = compiler; }
 
+        // Called by CLSDREC.CompileNamespace with the body bound by FUNCBREC.
+        internal void Compile(METHSYM meth, AGGINFO aggInfo, METHINFO info, EXPR body) { throw new NotImplementedException(); }
+
         // Marks a block reachable; false if it was already.
         internal static bool MarkAsVisited(BBLOCK block)
         {

@@ -17,6 +17,7 @@ namespace Elcs
         internal void LoadTypesInNsAid(NSSYM nsSym, int aid, INFILESYM infile) { throw new NotImplementedException(); }
         internal void LoadTypesInNsAid(string name, NSSYM nsSym, int arity, int aid, INFILESYM infile) { throw new NotImplementedException(); }
         internal void DefineBounds(AGGSYM agg) { throw new NotImplementedException(); }
+        internal void ResolveInheritance(AGGSYM agg) { throw new NotImplementedException(); }  // called by CLSDREC.ResolveInheritanceRec
         internal void DefineImportedType(AGGSYM agg) { throw new NotImplementedException(); }
         internal AssemblyName GetOutputAssemblyName(OUTFILESYM outfile, out string outputName) { throw new NotImplementedException(); }
         internal bool CheckFriendAssemblyName(BASENODE tree, string friendName, OUTFILESYM outfile) { throw new NotImplementedException(); }

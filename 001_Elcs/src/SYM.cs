@@ -191,6 +191,15 @@ namespace Elcs
         internal NSSYM NamespaceSym;
         internal NSDECLSYM NextDeclSym;
         internal INFILESYM InputFile;
+        internal List<NSAIDSYM> UsingNamespaces;    // of the using directives, once bound
+    }
+
+    // A using alias or extern alias of a namespace declaration (its parent); Sym is what it names, once bound.
+    internal class ALIASSYM : SYM
+    {
+        internal BASENODE ParseTreeNode;
+        internal bool IsExtern, IsBound;
+        internal SYM Sym;
     }
 
     // A namespace seen through one assembly id (alias); its parent is the NSSYM.

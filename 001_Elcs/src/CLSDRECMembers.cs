@@ -1,0 +1,583 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Elcs
+{
+    // CLSDREC: the members of the aggregates (fields, constants, methods, constructors, operators, properties,
+    // indexers, events, enum values, delegate methods) and the evaluation of the constants.
+    internal partial class CLSDREC
+    {
+        internal void DefineObject()
+        {
+            AGGSYM obj = compiler.GetReqPredefAgg(PREDEFTYPE.OBJECT, false);
+            if (obj != null && obj.IsSource) DefineAggregate(obj);
+        }
+
+        internal void DefineNamespace(NSDECLSYM nsDecl)
+        {
+            foreach (AGGSYM agg in Aggs(nsDecl)) DefineAggregate(agg);
+        }
+
+        void DefineAggregate(AGGSYM agg)
+        {
+            if (agg.AggState >= AggStateEnum.DefinedMembers || !agg.IsSource) return;
+            agg.AggState = AggStateEnum.DefinedMembers;
+            EarlyAggAttrBind.Compile(compiler, agg);
+            bool hasCtor = false, hasStaticCtor = false, hasStaticInit = false;
+            MEMBVARSYM prevEnum = null;
+            foreach (AGGDECLSYM decl in Decls(agg))
+            {
+                if (agg.IsDelegate) DefineDelegate(agg, decl);
+                foreach (MEMBERNODE m in MemberNodes(decl.ParseTreeNode))
+                {
+                    switch (m)
+                    {
+                        case FIELDNODE f: hasStaticInit |= DefineFields(f, agg, decl); break;
+                        case METHODBASENODE mb:
+                            METHSYM meth = DefineMethod(mb, agg, decl);
+                            if (meth != null && meth.IsCtor) { if (meth.IsStatic) hasStaticCtor = true; else hasCtor = true; }
+                            break;
+                        case PROPERTYNODE p: DefineProperty(p, agg, decl); break;
+                        case ENUMMBRNODE e:
+                            MEMBVARSYM v = NewField(e.NameNode, agg, decl, e, agg.GetThisType());
+                            if (v == null) break;
+                            v.IsConst = v.IsStatic = v.IsUnevaled = true;
+                            v.Access = ACCESS.PUBLIC;
+                            v.SetPreviousEnumerator(prevEnum);
+                            prevEnum = v;
+                            break;
+                    }
+                }
+            }
+            BASENODE aggNode = agg.FirstDeclSym.ParseTreeNode;
+            if (agg.IsClass && !agg.IsStatic && !hasCtor)
+            {
+                METHSYM ctor = NewMethod(PredefName(PREDEFNAME.CTOR), agg, agg.FirstDeclSym, aggNode, MethodKindEnum.Ctor);
+                ctor.Access = agg.IsAbstract ? ACCESS.PROTECTED : ACCESS.PUBLIC;
+            }
+            if (hasStaticInit && !hasStaticCtor)
+            {
+                METHSYM cctor = NewMethod(".cctor", agg, agg.FirstDeclSym, aggNode, MethodKindEnum.Ctor);
+                cctor.IsStatic = true;
+                cctor.Access = ACCESS.PRIVATE;
+            }
+            CheckOperatorPairs(agg);
+        }
+
+        METHSYM NewMethod(string name, AGGSYM agg, AGGDECLSYM decl, BASENODE node, MethodKindEnum kind)
+        {
+            METHSYM meth = SymMgr.CreateGlobalSym(SYMKIND.METHSYM, name, agg) as METHSYM;
+            meth.ContainingAggDeclSym = decl;
+            meth.ParseTreeNode = node;
+            meth.MethodKind = kind;
+            meth.TypeVariables = BSYMMGR.EmptyTypeArray;
+            meth.ReturnTypeSym = SymMgr.GetVoid();
+            meth.ParameterTypes = BSYMMGR.EmptyTypeArray;
+            return meth;
+        }
+
+        // Reports a clash of a new member with one of agg (CS0102, CS0111, CS0542); true if it may be added.
+        bool CheckDuplicate(string name, AGGSYM agg, SYMKIND kind, TypeArray parameters, TYPESYM conversionType, BASENODE errNode)
+        {
+            if (name == null) return true;
+            if (name == agg.Name)
+            {
+                compiler.Error(errNode, CSCERRID.ERR_MemberNameSameAsType, new ErrArg(name));
+                return false;
+            }
+            bool overloadable = kind == SYMKIND.METHSYM || name == PredefName(PREDEFNAME.INDEXERINTERNAL);
+            for (SYM s = SymMgr.LookupGlobalSymCore(name, agg, (SYMBMASK)ulong.MaxValue); s != null; s = s.NextSameNameSym)
+            {
+                if (!(s is AGGSYM || s is MEMBVARSYM || s is METHPROPSYM || s is EVENTSYM) || s.ParentSym != agg) continue;
+                METHPROPSYM mp = s as METHPROPSYM;
+                if (overloadable && mp != null && s.Kind == kind)
+                {
+                    if (!SameTypes(mp.ParameterTypes, parameters) || (conversionType != null && mp.ReturnTypeSym != conversionType)) continue;
+                    if (conversionType != null) compiler.Error(errNode, CSCERRID.ERR_DuplicateConversionInClass, new ErrArg(agg));
+                    else compiler.Error(errNode, CSCERRID.ERR_MemberAlreadyExists, new ErrArg(name), new ErrArg(agg));
+                }
+                else compiler.Error(errNode, CSCERRID.ERR_DuplicateNameInClass, new ErrArg(agg), new ErrArg(name));
+                return false;
+            }
+            return true;
+        }
+
+        static bool SameTypes(TypeArray a, TypeArray b) => a == b || (a != null && b != null && a.Count == b.Count && a.List.SequenceEqual(b.List));
+
+        MEMBVARSYM NewField(NAMENODE name, AGGSYM agg, AGGDECLSYM decl, BASENODE node, TYPESYM type)
+        {
+            if (!CheckDuplicate(name.Name, agg, SYMKIND.MEMBVARSYM, null, null, name)) return null;
+            MEMBVARSYM field = SymMgr.CreateGlobalSym(SYMKIND.MEMBVARSYM, name.Name, agg) as MEMBVARSYM;
+            field.TypeSym = type;
+            field.ParseTreeNode = node;
+            field.ContainingAggDeclSym = decl;
+            return field;
+        }
+
+        // Fields, constants and field-like events of one declaration; true if a static field has an initializer.
+        bool DefineFields(FIELDNODE node, AGGSYM agg, AGGDECLSYM decl)
+        {
+            bool isConst = node.Kind == NODEKIND.CONST, isEvent = (node.Flags & NODEFLAGS.MEMBER_EVENT) != 0, staticInit = false;
+            List<VARDECLNODE> vars = Nodes(node.DeclarationsNode).OfType<VARDECLNODE>().ToList();
+            if (vars.Count == 0) return false;
+            NODEFLAGS allowed = agg.IsInterface ? NODEFLAGS.MOD_NEW :
+                NODEFLAGS.MOD_NEW | ACCESSMODS | (isConst ? 0 : NODEFLAGS.MOD_STATIC | NODEFLAGS.MOD_UNSAFE) |
+                (isEvent ? VIRTUALMODS | NODEFLAGS.MOD_EXTERN : isConst ? 0 : NODEFLAGS.MOD_READONLY | NODEFLAGS.MOD_VOLATILE);
+            if (agg.IsStruct) allowed &= ~(NODEFLAGS.MOD_PROTECTED | VIRTUALMODS);
+            NODEFLAGS flags = CheckFlags(node.Flags, allowed, vars[0].NameNode);
+            TYPESYM type = TypeBinder.BindType(node.TypeNode, decl);
+            if (isConst && !type.IsERRORSYM && !type.IsSimpleType() && !type.IsEnumType() && !type.IsPredefType(PREDEFTYPE.STRING) &&
+                !type.IsPredefType(PREDEFTYPE.DECIMAL) && !type.IsReferenceType())
+                compiler.Error(vars[0].NameNode, CSCERRID.ERR_BadConstType, new ErrArg(type));
+            foreach (VARDECLNODE v in vars)
+            {
+                if (isEvent)
+                {
+                    DefineEvent(v.NameNode, v, flags, type, agg, decl, true);
+                    continue;
+                }
+                MEMBVARSYM field = NewField(v.NameNode, agg, decl, v, type);
+                if (field == null) continue;
+                field.Access = agg.IsInterface ? ACCESS.PUBLIC : AccessOf(flags, ACCESS.PRIVATE, v.NameNode);
+                field.IsConst = field.IsUnevaled = isConst;
+                field.IsStatic = isConst || (flags & NODEFLAGS.MOD_STATIC) != 0;
+                field.IsReadOnly = (flags & NODEFLAGS.MOD_READONLY) != 0;
+                field.IsVolatile = (flags & NODEFLAGS.MOD_VOLATILE) != 0;
+                field.IsUnsafe = (flags & NODEFLAGS.MOD_UNSAFE) != 0;
+                if (agg.IsStatic && !field.IsStatic) compiler.Error(v.NameNode, CSCERRID.ERR_InstanceMemberInStaticClass, new ErrArg(field));
+                if (v.ArgumentsNode == null || isConst) continue;
+                if (field.IsStatic) staticInit = true;
+                else if (agg.IsStruct) compiler.Error(v.NameNode, CSCERRID.ERR_FieldInitializerInStruct, new ErrArg(field));
+            }
+            return staticInit;
+        }
+
+        // The modifiers of a method, property or event: checks them and sets the symbol's flags.
+        NODEFLAGS SetMemberFlags(SYM sym, NODEFLAGS flags, NODEFLAGS allowed, AGGSYM agg, bool isExplicit, BASENODE errNode)
+        {
+            if (agg.IsInterface) allowed = NODEFLAGS.MOD_NEW | NODEFLAGS.MOD_UNSAFE;
+            else if (isExplicit) allowed &= NODEFLAGS.MOD_EXTERN | NODEFLAGS.MOD_UNSAFE;
+            else if (agg.IsStruct) allowed &= ~(NODEFLAGS.MOD_PROTECTED | NODEFLAGS.MOD_VIRTUAL | NODEFLAGS.MOD_ABSTRACT | NODEFLAGS.MOD_SEALED);
+            flags = CheckFlags(flags, allowed, errNode);
+            if (agg.IsInterface) flags |= NODEFLAGS.MOD_ABSTRACT;
+            bool isStatic = (flags & NODEFLAGS.MOD_STATIC) != 0;
+            sym.Access = agg.IsInterface ? ACCESS.PUBLIC : isExplicit ? ACCESS.PRIVATE : AccessOf(flags, ACCESS.PRIVATE, errNode);
+            if (isStatic && (flags & (NODEFLAGS.MOD_VIRTUAL | NODEFLAGS.MOD_ABSTRACT | NODEFLAGS.MOD_OVERRIDE)) != 0)
+                compiler.Error(errNode, CSCERRID.ERR_StaticNotVirtual, new ErrArg(sym));
+            else if ((flags & NODEFLAGS.MOD_OVERRIDE) != 0 && (flags & (NODEFLAGS.MOD_NEW | NODEFLAGS.MOD_VIRTUAL)) != 0)
+                compiler.Error(errNode, CSCERRID.ERR_OverrideNotNew, new ErrArg(sym));
+            else if ((flags & NODEFLAGS.MOD_ABSTRACT) != 0 && (flags & NODEFLAGS.MOD_VIRTUAL) != 0)
+                compiler.Error(errNode, CSCERRID.ERR_AbstractNotVirtual, new ErrArg(sym));
+            else if ((flags & NODEFLAGS.MOD_SEALED) != 0 && (flags & NODEFLAGS.MOD_OVERRIDE) == 0)
+                compiler.Error(errNode, CSCERRID.ERR_SealedNonOverride, new ErrArg(sym));
+            else if ((flags & NODEFLAGS.MOD_ABSTRACT) != 0 && (flags & NODEFLAGS.MOD_EXTERN) != 0)
+                compiler.Error(errNode, CSCERRID.ERR_AbstractAndExtern, new ErrArg(sym));
+            else if ((flags & (NODEFLAGS.MOD_VIRTUAL | NODEFLAGS.MOD_ABSTRACT | NODEFLAGS.MOD_OVERRIDE)) != 0 && sym.Access == ACCESS.PRIVATE && !agg.IsInterface)
+                compiler.Error(errNode, CSCERRID.ERR_VirtualPrivate, new ErrArg(sym));
+            else if ((flags & NODEFLAGS.MOD_ABSTRACT) != 0 && agg.IsClass && !agg.IsAbstract)
+                compiler.Error(errNode, CSCERRID.ERR_AbstractInConcreteClass, new ErrArg(sym), new ErrArg(agg));
+            else if ((flags & NODEFLAGS.MOD_VIRTUAL) != 0 && agg.IsSealed)
+                compiler.Error(errNode, CSCERRID.ERR_NewVirtualInSealed, new ErrArg(sym), new ErrArg(agg));
+            else if (agg.IsStatic && !isStatic)
+                compiler.Error(errNode, CSCERRID.ERR_InstanceMemberInStaticClass, new ErrArg(sym));
+            if (sym is METHPROPSYM mp)
+            {
+                mp.IsStatic = isStatic;
+                mp.IsOverride = (flags & NODEFLAGS.MOD_OVERRIDE) != 0;
+                mp.IsUnsafe = (flags & NODEFLAGS.MOD_UNSAFE) != 0;
+            }
+            if (sym is EVENTSYM ev)
+            {
+                ev.IsStatic = isStatic;
+                ev.IsOverride = (flags & NODEFLAGS.MOD_OVERRIDE) != 0;
+                ev.IsUnsafe = (flags & NODEFLAGS.MOD_UNSAFE) != 0;
+            }
+            return flags;
+        }
+
+        // Virtual, abstract, override and extern of a method (or accessor) from the modifiers of its member.
+        static void SetVirtual(METHSYM meth, NODEFLAGS flags)
+        {
+            meth.IsAbstract = (flags & NODEFLAGS.MOD_ABSTRACT) != 0;
+            meth.IsOverride = (flags & NODEFLAGS.MOD_OVERRIDE) != 0;
+            meth.IsMetadataVirtual = (flags & (NODEFLAGS.MOD_VIRTUAL | NODEFLAGS.MOD_ABSTRACT | NODEFLAGS.MOD_OVERRIDE)) != 0;
+            meth.IsVirtual = meth.IsMetadataVirtual && (flags & NODEFLAGS.MOD_SEALED) == 0;
+            meth.IsNewSlot = meth.IsMetadataVirtual && !meth.IsOverride;
+            meth.IsExternal = (flags & NODEFLAGS.MOD_EXTERN) != 0;
+        }
+
+        // The interface of an explicit implementation name (I.M); its simple name goes to name.
+        AGGTYPESYM BindExplicitInterface(BASENODE nameNode, AGGDECLSYM decl, out NAMENODE name)
+        {
+            name = nameNode as NAMENODE;
+            BASENODE iface = nameNode;
+            if (nameNode != null && nameNode.Kind == NODEKIND.DOT)
+            {
+                name = nameNode.AsDOT.Operand2 as NAMENODE;
+                iface = nameNode.AsDOT.Operand1;
+            }
+            else if (nameNode == null || nameNode is NAMENODE) return null;
+            TYPESYM t = TypeBinder.BindType(new NAMEDTYPENODE { NameNode = iface, TokenIndex = iface.TokenIndex, ParentNode = iface.ParentNode }, decl);
+            if (!t.IsERRORSYM && !t.IsInterfaceType()) compiler.Error(iface, CSCERRID.ERR_ExplicitInterfaceImplementationNotInterface, new ErrArg(t));
+            return t as AGGTYPESYM;
+        }
+
+        TypeArray DefineParams(BASENODE parameters, PARENTSYM context, out bool isParams)
+        {
+            isParams = false;
+            List<TYPESYM> types = new List<TYPESYM>();
+            HashSet<string> names = new HashSet<string>();
+            foreach (PARAMETERNODE p in Nodes(parameters).OfType<PARAMETERNODE>())
+            {
+                TYPESYM t = TypeBinder.BindType(p.TypeNode, context);
+                if (p.NameNode != null && !names.Add(p.NameNode.Name)) compiler.Error(p.NameNode, CSCERRID.ERR_DuplicateParamName, new ErrArg(p.NameNode.Name));
+                if ((p.Flags & (NODEFLAGS.PARMMOD_REF | NODEFLAGS.PARMMOD_OUT)) != 0 && !t.IsERRORSYM)
+                    t = SymMgr.GetParamModifier(t, (p.Flags & NODEFLAGS.PARMMOD_OUT) != 0);
+                else if ((p.Flags & NODEFLAGS.PARMMOD_PARAMS) != 0)
+                {
+                    isParams = true;
+                    if (!t.IsERRORSYM && !(t is ARRAYSYM && (t as ARRAYSYM).Rank == 1)) compiler.Error(p, CSCERRID.ERR_ParamsMustBeArray);
+                }
+                types.Add(t);
+            }
+            return SymMgr.AllocParams(types);
+        }
+
+        METHSYM DefineMethod(METHODBASENODE node, AGGSYM agg, AGGDECLSYM decl)
+        {
+            METHODNODE mn = node as METHODNODE;
+            OPERATORMETHODNODE on = node as OPERATORMETHODNODE;
+            NAMENODE nameNode = null;
+            AGGTYPESYM iface = mn != null ? BindExplicitInterface(mn.NameNode, decl, out nameNode) : null;
+            BASENODE errNode = (BASENODE)nameNode ?? node;
+            bool isStatic = (node.Flags & NODEFLAGS.MOD_STATIC) != 0;
+            MethodKindEnum kind = MethodKindEnum.None;
+            NODEFLAGS allowed = METHODMODS;
+            string name;
+            OPERATOR op = OPERATOR.NONE;
+            switch (node.Kind)
+            {
+                case NODEKIND.CTOR:
+                    name = isStatic ? ".cctor" : PredefName(PREDEFNAME.CTOR);
+                    kind = MethodKindEnum.Ctor;
+                    allowed = isStatic ? NODEFLAGS.MOD_STATIC | NODEFLAGS.MOD_EXTERN | NODEFLAGS.MOD_UNSAFE : ACCESSMODS | NODEFLAGS.MOD_EXTERN | NODEFLAGS.MOD_UNSAFE;
+                    if (isStatic && (node.Flags & ACCESSMODS) != 0) compiler.Error(node, CSCERRID.ERR_StaticConstructorWithAccessModifiers, new ErrArg(agg));
+                    else if (!isStatic && agg.IsStatic) compiler.Error(node, CSCERRID.ERR_ConstructorInStaticClass);
+                    else if (!isStatic && agg.IsStruct && node.ParametersNode == null) compiler.Error(node, CSCERRID.ERR_StructsCantContainDefaultContructor);
+                    break;
+                case NODEKIND.DTOR:
+                    name = "Finalize";
+                    kind = MethodKindEnum.Dtor;
+                    allowed = NODEFLAGS.MOD_EXTERN | NODEFLAGS.MOD_UNSAFE;
+                    if (!agg.IsClass) { compiler.Error(node, CSCERRID.ERR_OnlyClassesCanContainDestructors); return null; }
+                    break;
+                case NODEKIND.OPERATOR:
+                    op = on.Operator;
+                    int count = Nodes(node.ParametersNode).Count();
+                    if (count == 1 && (op == OPERATOR.ADD || op == OPERATOR.SUB)) op = op == OPERATOR.ADD ? OPERATOR.UPLUS : OPERATOR.NEG;
+                    name = opNames.TryGetValue(op, out name) ? name : op.ToString();
+                    kind = op == OPERATOR.IMPLICIT ? MethodKindEnum.ImplicitConv : op == OPERATOR.EXPLICIT ? MethodKindEnum.ExplicitConv : MethodKindEnum.None;
+                    allowed = NODEFLAGS.MOD_PUBLIC | NODEFLAGS.MOD_STATIC | NODEFLAGS.MOD_EXTERN | NODEFLAGS.MOD_UNSAFE;
+                    if (agg.IsStatic) compiler.Error(node, CSCERRID.ERR_OperatorInStaticClass, new ErrArg(agg));
+                    break;
+                default:
+                    if (nameNode == null) return null;
+                    name = iface != null ? null : nameNode.Name;
+                    break;
+            }
+            METHSYM meth = NewMethod(name, agg, decl, node, kind);
+            meth.IsOperator = node.Kind == NODEKIND.OPERATOR;
+            if (nameNode is GENERICNAMENODE g)
+                meth.TypeVariables = SymMgr.AllocParams(NewTypeVars(Nodes(g.ParametersNode).Select(TypeParamName).Where(n => n != null).ToList(), meth, 0, true));
+            if (node.ReturnTypeNode != null) meth.ReturnTypeSym = TypeBinder.BindType(node.ReturnTypeNode, meth);
+            bool isParams;
+            meth.ParameterTypes = DefineParams(node.ParametersNode, meth, out isParams);
+            meth.IsParameterArray = isParams;
+            meth.SlotSymWithType.AggTypeSym = iface;
+            NODEFLAGS flags = SetMemberFlags(meth, node.Flags, allowed, agg, iface != null, errNode);
+            if (kind == MethodKindEnum.Dtor)
+            {
+                flags |= NODEFLAGS.MOD_OVERRIDE;
+                meth.IsOverride = true;
+                meth.Access = ACCESS.PROTECTED;
+            }
+            SetVirtual(meth, flags);
+            if (meth.IsOperator) CheckOperator(meth, op, errNode);
+            if (mn != null) DefineBounds(meth.TypeVariables, mn.ConstraintsNode, meth, meth);
+            ResolveBounds(meth.TypeVariables);
+            bool hasBody = HasBody(node, decl.GetInputFile());
+            if (hasBody && meth.IsAbstract && !agg.IsInterface) compiler.Error(errNode, CSCERRID.ERR_AbstractHasBody, new ErrArg(meth));
+            else if (!hasBody && !meth.IsAbstract && !meth.IsExternal) compiler.Error(errNode, CSCERRID.ERR_ConcreteMissingBody, new ErrArg(meth));
+            if (!CheckDuplicate(name, agg, SYMKIND.METHSYM, meth.ParameterTypes, meth.IsConversionOperator ? meth.ReturnTypeSym : null, errNode))
+                meth.Name = null;   // keeps it out of lookups and checks, but still compiles its body
+            return meth;
+        }
+
+        // Whether a method or accessor node has a body: parsed already, or a '{' at its open index.
+        static bool HasBody(BASENODE node, INFILESYM infile)
+        {
+            METHODBASENODE m = node as METHODBASENODE;
+            ACCESSORNODE a = node as ACCESSORNODE;
+            if ((m != null && m.BodyNode != null) || (a != null && a.BodyNode != null)) return true;
+            int open = m != null ? m.OpenIndex : a != null ? a.OpenCurlyIndex : -1;
+            if (open < 0 || infile?.SourceData == null) return false;
+            CParser parser = infile.SourceData.Module.Parser;
+            parser.Rewind(open);
+            return parser.CurrentTokenID() == TOKENID.OPENCURLY;
+        }
+
+        static readonly Dictionary<OPERATOR, string> opNames = new Dictionary<OPERATOR, string>
+        {
+            { OPERATOR.UPLUS, "op_UnaryPlus" }, { OPERATOR.NEG, "op_UnaryNegation" }, { OPERATOR.BITNOT, "op_OnesComplement" },
+            { OPERATOR.LOGNOT, "op_LogicalNot" }, { OPERATOR.PREINC, "op_Increment" }, { OPERATOR.PREDEC, "op_Decrement" },
+            { OPERATOR.TRUE, "op_True" }, { OPERATOR.FALSE, "op_False" }, { OPERATOR.ADD, "op_Addition" }, { OPERATOR.SUB, "op_Subtraction" },
+            { OPERATOR.MUL, "op_Multiply" }, { OPERATOR.DIV, "op_Division" }, { OPERATOR.MOD, "op_Modulus" }, { OPERATOR.BITAND, "op_BitwiseAnd" },
+            { OPERATOR.BITOR, "op_BitwiseOr" }, { OPERATOR.BITXOR, "op_ExclusiveOr" }, { OPERATOR.LSHIFT, "op_LeftShift" },
+            { OPERATOR.RSHIFT, "op_RightShift" }, { OPERATOR.EQ, "op_Equality" }, { OPERATOR.NEQ, "op_Inequality" },
+            { OPERATOR.LT, "op_LessThan" }, { OPERATOR.GT, "op_GreaterThan" }, { OPERATOR.LE, "op_LessThanOrEqual" },
+            { OPERATOR.GE, "op_GreaterThanOrEqual" }, { OPERATOR.IMPLICIT, "op_Implicit" }, { OPERATOR.EXPLICIT, "op_Explicit" },
+        };
+
+        // Operators that must be declared in pairs, with the token of the partner.
+        static readonly Dictionary<OPERATOR, KeyValuePair<OPERATOR, string>> opPairs = new Dictionary<OPERATOR, KeyValuePair<OPERATOR, string>>
+        {
+            { OPERATOR.EQ, new KeyValuePair<OPERATOR, string>(OPERATOR.NEQ, "!=") }, { OPERATOR.NEQ, new KeyValuePair<OPERATOR, string>(OPERATOR.EQ, "==") },
+            { OPERATOR.LT, new KeyValuePair<OPERATOR, string>(OPERATOR.GT, ">") }, { OPERATOR.GT, new KeyValuePair<OPERATOR, string>(OPERATOR.LT, "<") },
+            { OPERATOR.LE, new KeyValuePair<OPERATOR, string>(OPERATOR.GE, ">=") }, { OPERATOR.GE, new KeyValuePair<OPERATOR, string>(OPERATOR.LE, "<=") },
+            { OPERATOR.TRUE, new KeyValuePair<OPERATOR, string>(OPERATOR.FALSE, "false") }, { OPERATOR.FALSE, new KeyValuePair<OPERATOR, string>(OPERATOR.TRUE, "true") },
+        };
+
+        internal OPERATOR OperatorOfName(string name)
+        {
+            if (name == PredefName(PREDEFNAME.OPEQUALS)) return OPERATOR.EQUALS;
+            foreach (KeyValuePair<OPERATOR, string> p in opNames) if (p.Value == name) return p.Key;
+            return OPERATOR.NONE;
+        }
+
+        void CheckOperator(METHSYM meth, OPERATOR op, BASENODE errNode)
+        {
+            if (!meth.IsStatic || meth.Access != ACCESS.PUBLIC) compiler.Error(errNode, CSCERRID.ERR_OperatorsMustBeStatic, new ErrArg(meth));
+            AGGTYPESYM self = meth.ClassSym.GetThisType();
+            Func<TYPESYM, bool> isSelf = t => t == self || (t is NUBSYM && (t as NUBSYM).BaseTypeSym == self);
+            TypeArray ps = meth.ParameterTypes;
+            if (ps.List.Any(t => t.IsERRORSYM) || meth.ReturnTypeSym.IsERRORSYM) return;
+            if (meth.IsConversionOperator)
+            {
+                if (ps.Count == 1 && isSelf(ps[0]) == isSelf(meth.ReturnTypeSym)) compiler.Error(errNode, CSCERRID.ERR_ConversionNotInvolvingContainedType);
+            }
+            else if (op == OPERATOR.PREINC || op == OPERATOR.PREDEC)
+            {
+                if (ps.Count == 1 && !isSelf(ps[0])) compiler.Error(errNode, CSCERRID.ERR_BadIncDecSignature);
+            }
+            else if (ps.Count == 1)
+            {
+                if (!isSelf(ps[0])) compiler.Error(errNode, CSCERRID.ERR_BadUnaryOperatorSignature);
+            }
+            else if (op == OPERATOR.LSHIFT || op == OPERATOR.RSHIFT)
+            {
+                if (ps.Count == 2 && (!isSelf(ps[0]) || !ps[1].IsPredefType(PREDEFTYPE.INT))) compiler.Error(errNode, CSCERRID.ERR_BadShiftOperatorSignature);
+            }
+            else if (ps.Count == 2 && !isSelf(ps[0]) && !isSelf(ps[1])) compiler.Error(errNode, CSCERRID.ERR_BadBinaryOperatorSignature);
+        }
+
+        void CheckOperatorPairs(AGGSYM agg)
+        {
+            foreach (METHSYM meth in Members(agg).OfType<METHSYM>().Where(m => m.IsOperator && m.Name != null))
+            {
+                KeyValuePair<OPERATOR, string> partner;
+                if (!opPairs.TryGetValue(OperatorOfName(meth.Name), out partner)) continue;
+                string other = opNames[partner.Key];
+                if (!Members(agg).OfType<METHSYM>().Any(m => m.Name == other && SameTypes(m.ParameterTypes, meth.ParameterTypes)))
+                    compiler.Error(ErrNode(meth), CSCERRID.ERR_OperatorNeedsMatch, new ErrArg(meth), new ErrArg(partner.Value));
+            }
+        }
+
+        void DefineProperty(PROPERTYNODE node, AGGSYM agg, AGGDECLSYM decl)
+        {
+            NAMENODE nameNode;
+            AGGTYPESYM iface = BindExplicitInterface(node.NameNode, decl, out nameNode);
+            bool isIndexer = node.Kind == NODEKIND.INDEXER;
+            BASENODE errNode = (BASENODE)nameNode ?? node;
+            TYPESYM type = TypeBinder.BindType(node.TypeNode, decl);
+            if ((node.Flags & NODEFLAGS.MEMBER_EVENT) != 0)
+            {
+                if (nameNode != null) DefineEvent(nameNode, node, node.Flags, type, agg, decl, false, iface);
+                return;
+            }
+            if (!isIndexer && nameNode == null) return;
+            string name = isIndexer ? PredefName(PREDEFNAME.INDEXERINTERNAL) : nameNode.Name;
+            PROPSYM prop = isIndexer ? SymMgr.CreateGlobalSym<INDEXERSYM>(iface != null ? null : name, agg) : SymMgr.CreateGlobalSym(SYMKIND.PROPSYM, iface != null ? null : name, agg) as PROPSYM;
+            if (isIndexer) (prop as INDEXERSYM).RealName = "Item";
+            prop.IsOperator = isIndexer;
+            prop.ParseTreeNode = node;
+            prop.ContainingAggDeclSym = decl;
+            prop.ReturnTypeSym = type;
+            bool isParams = false;
+            prop.ParameterTypes = isIndexer ? DefineParams(node.ParametersNode, decl, out isParams) : BSYMMGR.EmptyTypeArray;
+            prop.IsParameterArray = isParams;
+            prop.SlotSymWithType.AggTypeSym = iface;
+            NODEFLAGS flags = SetMemberFlags(prop, node.Flags, METHODMODS, agg, iface != null, errNode);
+            if (!CheckDuplicate(prop.Name, agg, prop.Kind, prop.ParameterTypes, null, errNode)) prop.Name = null;
+            string realName = isIndexer ? "Item" : name;
+            if (node.GetNode != null)
+                prop.GetMethodSym = DefineAccessor(prop, node.GetNode, "get_" + realName, type, prop.ParameterTypes, flags, agg, decl, errNode);
+            if (node.SetNode != null)
+                prop.SetMethodSym = DefineAccessor(prop, node.SetNode, "set_" + realName, SymMgr.GetVoid(),
+                    SymMgr.AllocParams(prop.ParameterTypes.List.Concat(new[] { type })), flags, agg, decl, errNode);
+            if (((node.GetNode?.IsAutoImplemented ?? false) || (node.SetNode?.IsAutoImplemented ?? false)) && !agg.IsInterface && (flags & (NODEFLAGS.MOD_ABSTRACT | NODEFLAGS.MOD_EXTERN)) == 0)
+            {
+                MEMBVARSYM back = SymMgr.CreateGlobalSym(SYMKIND.MEMBVARSYM, "<" + name + ">k__BackingField", agg) as MEMBVARSYM;
+                back.TypeSym = type;
+                back.IsStatic = prop.IsStatic;
+                back.Access = ACCESS.PRIVATE;
+                back.IsReferenced = back.IsAssigned = true;
+                back.ContainingAggDeclSym = decl;
+                prop.BackFieldSym = back;
+            }
+        }
+
+        METHSYM DefineAccessor(SYM owner, BASENODE node, string name, TYPESYM ret, TypeArray parameters, NODEFLAGS flags, AGGSYM agg, AGGDECLSYM decl, BASENODE errNode)
+        {
+            METHPROPSYM mp = owner as METHPROPSYM;
+            bool isEvent = owner is EVENTSYM;
+            METHSYM meth = NewMethod(owner.Name == null ? null : name, agg, decl, node ?? (owner as EVENTSYM)?.ParseTreeNode,
+                isEvent ? MethodKindEnum.EventAccessor : MethodKindEnum.PropAccessor);
+            meth.ReturnTypeSym = ret;
+            meth.ParameterTypes = parameters;
+            meth.Access = owner.Access;
+            if (node != null && (node.Flags & ACCESSMODS) != 0) meth.Access = AccessOf(node.Flags, owner.Access, errNode);
+            meth.IsStatic = mp != null ? mp.IsStatic : (owner as EVENTSYM).IsStatic;
+            meth.IsUnsafe = mp != null ? mp.IsUnsafe : (owner as EVENTSYM).IsUnsafe;
+            SetVirtual(meth, flags);
+            if (isEvent) meth.EventSym = owner as EVENTSYM; else meth.PropertySym = owner as PROPSYM;
+            if (mp != null) meth.SlotSymWithType.AggTypeSym = mp.SlotSymWithType.AggTypeSym;
+            ACCESSORNODE acc = node as ACCESSORNODE;
+            if (acc != null && !acc.IsAutoImplemented)
+            {
+                bool hasBody = HasBody(acc, decl.GetInputFile());
+                if (hasBody && meth.IsAbstract && !agg.IsInterface) compiler.Error(errNode, CSCERRID.ERR_AbstractHasBody, new ErrArg(meth));
+                else if (!hasBody && !meth.IsAbstract && !meth.IsExternal) compiler.Error(errNode, CSCERRID.ERR_ConcreteMissingBody, new ErrArg(meth));
+            }
+            CheckDuplicate(meth.Name, agg, SYMKIND.METHSYM, parameters, null, errNode);
+            return meth;
+        }
+
+        // An event: field-like (with a backing field unless abstract) or with accessors (GetNode: add, SetNode: remove).
+        void DefineEvent(NAMENODE nameNode, BASENODE node, NODEFLAGS nodeFlags, TYPESYM type, AGGSYM agg, AGGDECLSYM decl, bool fieldLike, AGGTYPESYM iface = null)
+        {
+            EVENTSYM ev = SymMgr.CreateGlobalSym(SYMKIND.EVENTSYM, iface != null ? null : nameNode.Name, agg) as EVENTSYM;
+            ev.TypeSym = type;
+            ev.ParseTreeNode = node;
+            ev.ContainingAggDeclSym = decl;
+            ev.SlotEventWithType.AggTypeSym = iface;
+            NODEFLAGS flags = SetMemberFlags(ev, nodeFlags, METHODMODS, agg, iface != null, nameNode);
+            if (!CheckDuplicate(ev.Name, agg, SYMKIND.EVENTSYM, null, null, nameNode)) ev.Name = null;
+            if (!type.IsERRORSYM && !(type.GetAggregate()?.IsDelegate ?? false)) compiler.Error(nameNode, CSCERRID.ERR_EventNotDelegate, new ErrArg(ev));
+            if (fieldLike && !agg.IsInterface && (flags & (NODEFLAGS.MOD_ABSTRACT | NODEFLAGS.MOD_EXTERN)) == 0 && ev.Name != null)
+            {
+                MEMBVARSYM field = SymMgr.CreateGlobalSym(SYMKIND.MEMBVARSYM, ev.Name, agg) as MEMBVARSYM;
+                field.TypeSym = type;
+                field.IsEvent = true;
+                field.IsStatic = ev.IsStatic;
+                field.Access = ACCESS.PRIVATE;
+                field.ParseTreeNode = node;
+                field.ContainingAggDeclSym = decl;
+                ev.EventImplementSym = field;
+            }
+            PROPERTYNODE p = node as PROPERTYNODE;
+            TypeArray ps = SymMgr.AllocParams(new[] { type });
+            ev.AddMethodSym = DefineAccessor(ev, p?.GetNode, "add_" + nameNode.Name, SymMgr.GetVoid(), ps, flags, agg, decl, nameNode);
+            ev.RemoveMethodSym = DefineAccessor(ev, p?.SetNode, "remove_" + nameNode.Name, SymMgr.GetVoid(), ps, flags, agg, decl, nameNode);
+        }
+
+        // The constructor and Invoke, BeginInvoke and EndInvoke of a delegate.
+        void DefineDelegate(AGGSYM agg, AGGDECLSYM decl)
+        {
+            DELEGATENODE node = decl.ParseTreeNode as DELEGATENODE;
+            bool isParams;
+            TYPESYM ret = TypeBinder.BindType(node.ReturnTypeNode, decl);
+            TypeArray ps = DefineParams(node.ParametersNode, decl, out isParams);
+            Func<string, MethodKindEnum, TYPESYM, IEnumerable<TYPESYM>, METHSYM> make = (name, kind, r, p) =>
+            {
+                METHSYM m = NewMethod(name, agg, decl, node, kind);
+                m.Access = ACCESS.PUBLIC;
+                m.ReturnTypeSym = r;
+                m.ParameterTypes = SymMgr.AllocParams(p);
+                m.IsVirtual = m.IsMetadataVirtual = m.IsNewSlot = kind != MethodKindEnum.Ctor;
+                return m;
+            };
+            make(PredefName(PREDEFNAME.CTOR), MethodKindEnum.Ctor, SymMgr.GetVoid(),
+                new TYPESYM[] { compiler.GetReqPredefType(PREDEFTYPE.OBJECT, false), compiler.GetReqPredefType(PREDEFTYPE.INTPTR, false) });
+            make("Invoke", MethodKindEnum.Invoke, ret, ps.List).IsParameterArray = isParams;
+            AGGTYPESYM result = compiler.GetOptPredefType(PREDEFTYPE.IASYNCRESULT, false), callback = compiler.GetOptPredefType(PREDEFTYPE.ASYNCCBDEL, false);
+            if (result == null || callback == null) return;
+            make("BeginInvoke", MethodKindEnum.None, result, ps.List.Concat(new TYPESYM[] { callback, compiler.GetReqPredefType(PREDEFTYPE.OBJECT, false) }));
+            make("EndInvoke", MethodKindEnum.None, ret, ps.List.Where(t => t is PARAMMODSYM).Concat(new[] { result }));
+        }
+
+        #region Constants
+
+        internal void EvaluateConstants(AGGSYM agg)
+        {
+            if (!agg.IsSource) return;
+            foreach (MEMBVARSYM field in Members(agg).OfType<MEMBVARSYM>()) if (field.IsConst) EvaluateFieldConstant(field);
+        }
+
+        // Evaluates a constant field (its initializer through FUNCBREC, or the previous enumerator plus one);
+        // false if it has no value. FUNCBREC calls it for the constants an initializer refers to.
+        internal bool EvaluateFieldConstant(MEMBVARSYM field)
+        {
+            if (!field.IsUnevaled) return field.ConstVal != null;
+            AGGSYM agg = field.ClassSym;
+            Type clr = ClrTypeOf(agg.IsEnum ? agg.UnderlyingTypeSym : field.TypeSym);
+            if (!evaluating.Add(field))
+            {
+                compiler.Error(ErrNode(field), CSCERRID.ERR_CircConstValue, new ErrArg(field));
+                field.ConstVal = new CONSTVAL(clr != null ? Convert.ChangeType(0, clr) : null);
+                field.IsUnevaled = false;
+                return false;
+            }
+            BASENODE tree = field.GetConstExprTree();
+            if (agg.IsEnum && tree == null)
+            {
+                MEMBVARSYM prev = field.GetPreviousEnumerator();
+                decimal value = prev != null && EvaluateFieldConstant(prev) ? prev.ConstVal.GetDecimal() + 1 : 0;
+                try { field.ConstVal = new CONSTVAL(Convert.ChangeType(value, clr)); }
+                catch (OverflowException)
+                {
+                    compiler.Error(ErrNode(field), CSCERRID.ERR_EnumeratorOverflow, new ErrArg(field));
+                    field.ConstVal = new CONSTVAL(Convert.ChangeType(0, clr));
+                }
+            }
+            else if (tree != null)
+            {
+                int errors = compiler.ErrorCount();
+                EXPR expr = compiler.FuncBRec.BindConstInitializer(field, tree);
+                if (expr is EXPRCONSTANT) field.ConstVal = (expr as EXPRCONSTANT).ConstVal;
+                else if (errors == compiler.ErrorCount()) compiler.Error(tree, CSCERRID.ERR_NotConstantExpression, new ErrArg(field));
+            }
+            evaluating.Remove(field);
+            field.IsUnevaled = false;
+            return field.ConstVal != null;
+        }
+
+        static Type ClrTypeOf(TYPESYM type)
+        {
+            switch (type?.GetPredefType() ?? PREDEFTYPE.UNDEFINED)
+            {
+                case PREDEFTYPE.BYTE: return typeof(byte);
+                case PREDEFTYPE.SBYTE: return typeof(sbyte);
+                case PREDEFTYPE.SHORT: return typeof(short);
+                case PREDEFTYPE.USHORT: return typeof(ushort);
+                case PREDEFTYPE.INT: return typeof(int);
+                case PREDEFTYPE.UINT: return typeof(uint);
+                case PREDEFTYPE.LONG: return typeof(long);
+                case PREDEFTYPE.ULONG: return typeof(ulong);
+                default: return null;
+            }
+        }
+
+        #endregion
+    }
+}
