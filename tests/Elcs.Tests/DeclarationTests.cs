@@ -1,0 +1,120 @@
+using Xunit;
+
+namespace Elcs.Tests
+{
+    // Declarations (CLSDREC, TypeBind): the errors of the declaration rules, each at its line, and a program
+    // whose declarations (partial, nested, override, interfaces, enums, constants) run.
+    public class DeclarationTests
+    {
+        const string Skip = "needs the parser";
+
+        static string Compile(string source, out int exit)
+        {
+            using (Elcs elcs = new Elcs())
+            {
+                string output;
+                exit = elcs.Compile("/nologo " + elcs.Write("a.cs", source), out output);
+                return output;
+            }
+        }
+
+        [Theory(Skip = Skip)]
+        [InlineData("namespace N {\n    class A {}\n    class A {}\n}\n", "a.cs(3,11): error CS0101:")]
+        [InlineData("class C {\n    void M(int x) {}\n    void M(int y) {}\n}\n", "a.cs(3,10): error CS0111:")]
+        [InlineData("class C {\n    public override void M() {}\n}\n", "a.cs(2,26): error CS0115:")]
+        [InlineData("interface I { void M(); }\nclass C : I {}\n", "a.cs(2,7): error CS0535:")]
+        [InlineData("abstract class B { public abstract void M(); }\nclass C : B {}\n", "a.cs(2,7): error CS0534:")]
+        [InlineData("class A : B {}\nclass B : A {}\n", "a.cs(2,7): error CS0146:")]
+        [InlineData("class A { class P {} }\nclass B { A.P f; }\n", "a.cs(2,13): error CS0122:")]
+        [InlineData("class C {\n    virtual int x;\n}\n", "a.cs(2,17): error CS0106:")]
+        public void MustShowErrors(string source, string expected)
+        {
+            int exit;
+            Assert.Contains(expected, Compile(source, out exit));
+            Assert.Equal(1, exit);
+        }
+
+        [Fact(Skip = Skip)]
+        public void UnusedPrivateFieldWarns()
+        {
+            int exit;
+            string output = Compile("class C {\n    int x;\n    static void Main() {}\n}\n", out exit);
+            Assert.Contains("a.cs(2,9): warning CS0169:", output);
+            Assert.Equal(0, exit);
+        }
+
+        // Rules the phases rest on: names, bases, members, modifiers, constants.
+        [Theory(Skip = Skip)]
+        [InlineData("class C : Missing {}\n", "a.cs(1,11): error CS0246:")]
+        [InlineData("namespace N {}\nclass C : N.Missing {}\n", "a.cs(2,13): error CS0234:")]
+        [InlineData("extern alias X;\nclass C {}\n", "a.cs(1,14): error CS0430:")]
+        [InlineData("class G<T> {}\nclass C : G {}\n", "a.cs(2,11): error CS0305:")]
+        [InlineData("sealed class S {}\nclass C : S {}\n", "a.cs(2,11): error CS0509:")]
+        [InlineData("struct S {}\nclass C : System.Object, S {}\n", "a.cs(2,26): error CS0527:")]
+        [InlineData("interface I : J {}\ninterface J : I {}\n", "a.cs(2,11): error CS0529:")]
+        [InlineData("static class S { void M() {} }\n", "a.cs(1,23): error CS0708:")]
+        [InlineData("class C { public void M(params int x) {} }\n", "a.cs(1,25): error CS0225:")]
+        [InlineData("class C { const int A = B; const int B = A; }\n", "error CS0110:")]
+        [InlineData("struct S { S s; }\n", "a.cs(1,14): error CS0523:")]
+        [InlineData("public class C { public static C operator +(int a, int b) { return null; } }\n", "error CS0563:")]
+        [InlineData("class C { public static bool operator ==(C a, C b) { return true; } }\n", "error CS0216:")]
+        [InlineData("interface I { void M(); }\nclass C : I { void I.N() {} }\n", "a.cs(2,22): error CS0539:")]
+        [InlineData("class B { public void M() {} }\nclass C : B { public override void M() {} }\n", "a.cs(2,36): error CS0506:")]
+        [InlineData("class B { public virtual int M() { return 0; } }\nclass C : B { public override void M() {} }\n", "a.cs(2,36): error CS0508:")]
+        [InlineData("namespace N { using X = System; using X = System; }\n", "error CS1537:")]
+        [InlineData("class C {\n    public abstract void M();\n}\n", "a.cs(2,26): error CS0513:")]
+        public void RuleErrors(string source, string expected)
+        {
+            int exit;
+            Assert.Contains(expected, Compile(source, out exit));
+            Assert.Equal(1, exit);
+        }
+
+        [Theory(Skip = Skip)]
+        [InlineData("class B { public void M() {} }\nclass C : B { public void M() {} static void Main() {} }\n", "a.cs(2,27): warning CS0108:")]
+        [InlineData("class B { public virtual void M() {} }\nclass C : B { public void M() {} static void Main() {} }\n", "a.cs(2,27): warning CS0114:")]
+        [InlineData("class C { public new void M() {} static void Main() {} }\n", "a.cs(1,27): warning CS0109:")]
+        public void HidingWarns(string source, string expected)
+        {
+            int exit;
+            Assert.Contains(expected, Compile(source, out exit));
+            Assert.Equal(0, exit);
+        }
+
+        [Fact(Skip = Skip)]
+        public void DeclarationsRun()
+        {
+            using (Elcs elcs = new Elcs())
+            {
+                elcs.Write("a.cs", @"using System;
+using Con = System.Console;
+namespace N.M {
+    enum E { A, B = 5, C }
+    interface I { string Name { get; } }
+    abstract class Base : I {
+        public const int K = (int)E.C + 1;
+        public abstract string Name { get; }
+        string I.Name { get { return ""explicit""; } }
+        public virtual string Say() { return ""base""; }
+    }
+    partial class D : Base {
+        public override string Name { get { return ""D""; } }
+    }
+    partial class D {
+        public override string Say() { return ""d:"" + Inner.V; }
+        class Inner { public static int V = K; }
+        static void Main() {
+            Base b = new D();
+            Con.WriteLine(b.Name + "" "" + ((I)b).Name + "" "" + b.Say() + "" "" + (int)E.C);
+        }
+    }
+}
+");
+                string output;
+                Assert.Equal(0, elcs.Compile("/nologo a.cs", out output));
+                Assert.Equal(0, elcs.Run("a.exe", "", out output));
+                Assert.Equal("D explicit d:7 6", output.Trim());
+            }
+        }
+    }
+}
