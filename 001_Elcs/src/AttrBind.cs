@@ -84,7 +84,8 @@ namespace Elcs
             }
         }
 
-        // Binds the attribute sections that apply here (their target is this binder's, or none is given), calls
+        // Binds the attribute sections that apply here (their target is this binder's, or none (UNKNOWN) is given: the
+        // UNKNOWN binder takes none), calls
         // BindAttr and VerifyAndEmitPredef for each attribute, then ValidateAttrs.
         protected void ProcessAll(BASENODE attributes, Dictionary<SecurityAction, PermissionSet> permissionSets)
         {
@@ -108,7 +109,7 @@ namespace Elcs
         {
             foreach (ATTRDECLNODE section in TypeBind.Nodes(attributes).OfType<ATTRDECLNODE>())
             {
-                if (section.Target != attrTarget && (section.Target != ATTRTARGET.NONE || attrTarget == ATTRTARGET.UNKNOWN)) continue;
+                if (attrTarget == ATTRTARGET.UNKNOWN || (section.Target != attrTarget && section.Target != ATTRTARGET.UNKNOWN)) continue;
                 foreach (ATTRNODE attr in TypeBind.Nodes(section.AttributesNode).OfType<ATTRNODE>())
                 {
                     attributeTypeSym = BindAttributeType(attr.NameNode);
@@ -328,7 +329,6 @@ namespace Elcs
     internal enum ATTRTARGET
     {
         ASSEMBLY, MODULE, TYPE, METHOD, FIELD, PROPERTY, EVENT, PARAM, RETURN, TYPEVAR, UNKNOWN,
-        NONE,   // a section with no target given
     }
 
     internal enum PREDEFATTR

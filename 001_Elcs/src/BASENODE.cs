@@ -32,10 +32,16 @@ namespace Elcs
 
     internal enum NODEKIND
     {
-        ACCESSOR, ALIASNAME, ARRAYTYPE, CLASS, CONST, CTOR, DOT, DTOR, ENUMMBR, GENERICNAME, INDEXER, LIST, METHOD, NAME,
-        NAMEDTYPE, NULLABLETYPE, OPENNAME, OPENTYPE, OPERATOR, POINTERTYPE, PREDEFINEDTYPE, PROPERTY, STRUCT, VARDECL,
+        ACCESSOR, ALIASNAME, ANONBLOCK, ARRAYINIT, ARRAYTYPE, ARROW, ATTR, ATTRARG, ATTRDECL, BINOP, BLOCK, BREAK, CALL, CASE,
+        CASELABEL, CATCH, CHECKED, CLASS, CONST, CONSTRAINT, CONSTVAL, CONTINUE, CTOR, DECLSTMT, DELEGATE, DEREF, DO, DOT,
+        DTOR, EMPTYSTMT, ENUM, ENUMMBR, EXPRSTMT, FIELD, FOR, FROMCLAUSE, FROMCLAUSE2, GENERICNAME, GOTO, GROUPCLAUSE, IF,
+        IMPLICITTYPE, INDEXER, INTERFACE, JOINCLAUSE, LABEL, LAMBDAEXPR, LETCLAUSE, LIST, LOCK, METHOD, NAME, NAMEDTYPE,
+        NAMESPACE, NESTEDTYPE, NEW, NULLABLETYPE, OP, OPENNAME, OPENTYPE, OPERATOR, ORDERBYCLAUSE, PARAMETER,
+        PARTIALMEMBER, POINTERTYPE, PREDEFINEDTYPE, PROPERTY, QUERYCONTINUATION, QUERYEXPR, RETURN, SELECTCLAUSE, STRUCT,
+        SWITCH, THROW, TRY, TYPEWITHATTR, UNOP, UNSAFE, USING, VARDECL, WHERECLAUSE, WHILE, YIELD,
     }
 
+    // MOD_* are the modifiers of declarations. The other names reuse bits; each applies to the node kinds named.
     [Flags]
     internal enum NODEFLAGS
     {
@@ -47,6 +53,7 @@ namespace Elcs
         MOD_PROTECTED = 0x10,
         MOD_INTERNAL = 0x20,
         MOD_PUBLIC = 0x40,
+        MOD_ACCESSMODIFIERS = MOD_PRIVATE | MOD_PROTECTED | MOD_INTERNAL | MOD_PUBLIC,
         MOD_SEALED = 0x80,
         MOD_STATIC = 0x100,
         MOD_VIRTUAL = 0x200,
@@ -55,13 +62,30 @@ namespace Elcs
         MOD_VOLATILE = 0x1000,
         MOD_UNSAFE = 0x2000,
         MOD_PARTIAL = 0x4000,
-        PARMMOD_REF = 0x10000,          // on a PARAMETERNODE
+        NAME_MISSING = MOD_ABSTRACT,        // NAME: inserted by the parser after an error
+        EVENT = 0x10000,                    // FIELD, PROPERTY: an event (PROPERTY: GetNode is add, SetNode is remove)
+        CTOR_BASE = 0x20000,                // CTOR: ": base(...)"
+        CTOR_THIS = 0x40000,                // CTOR: ": this(...)"
+        METHOD_VARARGS = 0x80000,           // METHOD, CTOR: __arglist parameter
+        PARMMOD_REF = 0x10000,              // PARAMETER, call arguments
         PARMMOD_OUT = 0x20000,
-        PARMMOD_PARAMS = 0x40000,
-        MEMBER_EVENT = 0x80000,         // on the FIELDNODE or PROPERTYNODE of an event
-        CONSTRAINT_REFTYPE = 0x100000,  // on a CONSTRAINTNODE: class, struct, new()
-        CONSTRAINT_VALTYPE = 0x200000,
-        CONSTRAINT_NEWABLE = 0x400000,
+        PARMMOD_PARAMS = 0x40000,           // PARAMETER
+        PARMMOD_THIS = 0x80000,             // PARAMETER of an extension method
+        CONSTRAINT_REFTYPE = 0x10000,       // CONSTRAINT: class, struct, new()
+        CONSTRAINT_VALTYPE = 0x20000,
+        CONSTRAINT_NEWABLE = 0x40000,
+        NEW_STACKALLOC = 0x100000,          // NEW (its other bits: see NEWNODE)
+        CONST_DECL = 0x10000,               // DECLSTMT: const locals
+        FIXED_DECL = 0x20000,               // FOR: fixed statement, InitialNode a DECLSTMT
+        USING_DECL = 0x40000,               // FOR: using statement, InitialNode a DECLSTMT or expression
+        FOR_FOREACH = 0x80000,              // FOR: foreach, InitialNode a DECLSTMT of one VARDECL, ExpressionNode the collection
+        GOTO_CASE = 0x10000,                // GOTO: goto case (ArgumentsNode the label) or goto default (null)
+        UNCHECKED = 0x10000,                // CHECKED statement: unchecked
+        TRY_CATCH = 0x10000,                // TRY: CatchNode a list of CATCH
+        TRY_FINALLY = 0x20000,              // TRY: CatchNode the finally BLOCK
+        VARDECL_ARRAY = 0x10000,            // VARDECL of a fixed size buffer: ArgumentsNode the size
+        ANON_NOPARAMS = 0x10000,            // ANONBLOCK: "delegate { }" without a parameter list
+        FIXED_BUFFER = 0x20000,             // FIELD: fixed size buffers
     }
 
     internal enum NODEGROUP

@@ -65,25 +65,16 @@ namespace Elcs
         }
 
         // Creates a symbol named name as the last child of parent; a named child goes into the lookup table.
-        internal SYM CreateGlobalSym(SYMKIND kind, string name, PARENTSYM parent)
+        internal SYM CreateGlobalSym(SYMKIND kind, string name, PARENTSYM parent) => AddGlobalSym(NewSym(kind), name, parent);
+
+        internal SYM AddGlobalSym(SYM sym, string name, PARENTSYM parent)
         {
-            SYM sym = NewSym(kind);
             sym.Name = name;
             if (parent != null)
             {
                 parent.AddToChildList(sym);
                 if (name != null) AddToGlobalTable(sym);
             }
-            return sym;
-        }
-
-        // As CreateGlobalSym, for a symbol class with no kind of its own (INDEXERSYM).
-        internal T CreateGlobalSym<T>(string name, PARENTSYM parent) where T : SYM, new()
-        {
-            T sym = new T();
-            sym.Name = name;
-            parent.AddToChildList(sym);
-            if (name != null) AddToGlobalTable(sym);
             return sym;
         }
 
@@ -209,7 +200,7 @@ namespace Elcs
             }
         }
 
-        // The shared error, void and constructed types; constructed types are children of what they are made of.
+        // The shared error and void types; constructed types are children of what they are made of.
         ERRORSYM errorSym;
         VOIDSYM voidSym;
         internal ERRORSYM GetErrorSym() => errorSym ?? (errorSym = NewSym(SYMKIND.ERRORSYM) as ERRORSYM);
@@ -227,9 +218,9 @@ namespace Elcs
             return n;
         }
 
-        internal ARRAYSYM GetArray(TYPESYM elementType, int rank)
+        internal ARRAYSYM GetArray(TYPESYM elem, int rank)
         {
-            ARRAYSYM a = GetDerived<ARRAYSYM>(SYMKIND.ARRAYSYM, elementType, t => t.Rank == rank);
+            ARRAYSYM a = GetDerived<ARRAYSYM>(SYMKIND.ARRAYSYM, elem, t => t.Rank == rank);
             a.Rank = rank;
             return a;
         }
@@ -243,6 +234,51 @@ namespace Elcs
             p.IsOut = isOut;
             p.IsRef = !isOut;
             return p;
+        }
+
+        // The namespace name in parent, created if need be.
+        internal NSSYM GetNamespace(string name, NSSYM parent) =>
+            LookupGlobalSymCore(name, parent, SYMBMASK.NSSYM) as NSSYM ?? CreateGlobalSym(SYMKIND.NSSYM, name, parent) as NSSYM;
+
+        // A declaration of ns in infile (in parentDecl); the namespace and its parents become visible through infile's aliases.
+        internal NSDECLSYM CreateNamespaceDecl(NSSYM ns, NSDECLSYM parentDecl, INFILESYM infile, BASENODE tree)
+        {
+            NSDECLSYM decl = CreateGlobalSym(SYMKIND.NSDECLSYM, null, parentDecl) as NSDECLSYM;
+            decl.Name = ns.Name;
+            decl.InputFile = infile;
+            decl.ParseTreeNode = tree;
+            ns.AddDecl(decl);
+            for (NSSYM n = ns; n != null; n = n.ParentSym as NSSYM) n.AliasBits.Union(infile.AliasBits);
+            return decl;
+        }
+
+        // A new aggregate in the namespace or aggregate of declPar, visible through the aliases of its file.
+        internal AGGSYM CreateAgg(string name, DECLSYM declPar)
+        {
+            PARENTSYM bag = declPar is NSDECLSYM ? (PARENTSYM)((NSDECLSYM)declPar).NamespaceSym : ((AGGDECLSYM)declPar).AggSym;
+            AGGSYM agg = CreateGlobalSym(SYMKIND.AGGSYM, name, bag) as AGGSYM;
+            agg.AliasBits = declPar.GetInputFile().AliasBits;
+            return agg;
+        }
+
+        internal AGGDECLSYM CreateAggDecl(AGGSYM agg, DECLSYM declPar)
+        {
+            AGGDECLSYM decl = CreateGlobalSym(SYMKIND.AGGDECLSYM, null, declPar) as AGGDECLSYM;
+            decl.Name = agg.Name;
+            agg.AddDecl(decl);
+            return decl;
+        }
+
+        // A member (field, method, property, indexer, event) or type variable of parent, declared in decl.
+        internal SYM CreateMember(SYMKIND kind, string name, PARENTSYM parent, AGGDECLSYM decl) => CreateMember(NewSym(kind), name, parent, decl);
+
+        internal SYM CreateMember(SYM sym, string name, PARENTSYM parent, AGGDECLSYM decl)
+        {
+            AddGlobalSym(sym, name, parent);
+            if (sym is METHPROPSYM) ((METHPROPSYM)sym).ContainingAggDeclSym = decl;
+            else if (sym is MEMBVARSYM) ((MEMBVARSYM)sym).ContainingAggDeclSym = decl;
+            else if (sym is EVENTSYM) ((EVENTSYM)sym).ContainingAggDeclSym = decl;
+            return sym;
         }
 
         internal bool InitPredefinedTypes() { throw new NotImplementedException(); }

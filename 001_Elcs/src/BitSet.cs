@@ -18,6 +18,12 @@ namespace Elcs
             bits[i >> 6] |= 1UL << (i & 63);
         }
 
+        internal void Union(BitSet other)
+        {
+            if (other.bits.Length > bits.Length) Array.Resize(ref bits, other.bits.Length);
+            for (int i = 0; i < other.bits.Length; i++) bits[i] |= other.bits[i];
+        }
+
         internal bool TestBit(int i) => i >= 0 && (i >> 6) < bits.Length && (bits[i >> 6] & (1UL << (i & 63))) != 0;
         internal bool IsEmpty => Array.TrueForAll(bits, b => b == 0);
 

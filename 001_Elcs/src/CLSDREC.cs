@@ -13,7 +13,6 @@ namespace Elcs
         protected COMPILER compiler;
         internal readonly TypeBind TypeBinder;
         readonly HashSet<AGGSYM> resolving = new HashSet<AGGSYM>(), preparing = new HashSet<AGGSYM>(), created = new HashSet<AGGSYM>();
-        readonly HashSet<MEMBVARSYM> evaluating = new HashSet<MEMBVARSYM>();
 
         internal CLSDREC(COMPILER compiler) { this.compiler = compiler; TypeBinder = new TypeBind(compiler); }
 
@@ -137,30 +136,15 @@ namespace Elcs
 
         internal void DeclareInputfile(NAMESPACENODE parseTree, INFILESYM infile)
         {
-            infile.RootNsDeclSym = NewNsDecl(SymMgr.RootNamespaceSym, null, infile, parseTree);
+            infile.RootNsDeclSym = SymMgr.CreateNamespaceDecl(SymMgr.RootNamespaceSym, null, infile, parseTree);
             DeclareNamespace(infile.RootNsDeclSym);
-        }
-
-        NSDECLSYM NewNsDecl(NSSYM ns, NSDECLSYM parent, INFILESYM infile, NAMESPACENODE node)
-        {
-            NSDECLSYM decl = SymMgr.CreateGlobalSym(SYMKIND.NSDECLSYM, null, parent) as NSDECLSYM;
-            decl.InputFile = infile;
-            decl.ParseTreeNode = node;
-            ns.AddDecl(decl);
-            for (NSSYM n = ns; n != null; n = n.ParentSym as NSSYM)
-            {
-                n.AddToAlias(BSYMMGR.kaidThisAssembly);
-                n.AddToAlias(BSYMMGR.kaidGlobal);
-            }
-            return decl;
         }
 
         NSSYM NamespaceOf(BASENODE name, NSSYM parent)
         {
             if (name == null) return parent;
             if (name.Kind == NODEKIND.DOT) return NamespaceOf(name.AsDOT.Operand2, NamespaceOf(name.AsDOT.Operand1, parent));
-            string id = (name as NAMENODE).Name;
-            return SymMgr.LookupGlobalSymCore(id, parent, Mask(SYMKIND.NSSYM)) as NSSYM ?? SymMgr.CreateGlobalSym(SYMKIND.NSSYM, id, parent) as NSSYM;
+            return SymMgr.GetNamespace((name as NAMENODE).Name, parent);
         }
 
         void DeclareNamespace(NSDECLSYM decl)
@@ -183,7 +167,7 @@ namespace Elcs
             foreach (BASENODE e in Nodes(node.ElementsNode))
             {
                 NAMESPACENODE ns = e as NAMESPACENODE;
-                if (ns != null) DeclareNamespace(NewNsDecl(NamespaceOf(ns.NameNode, decl.NamespaceSym), decl, decl.InputFile, ns));
+                if (ns != null) DeclareNamespace(SymMgr.CreateNamespaceDecl(NamespaceOf(ns.NameNode, decl.NamespaceSym), decl, decl.InputFile, ns));
                 else DeclareAggregate(e, decl);
             }
         }
@@ -257,13 +241,11 @@ namespace Elcs
             ACCESS access = AccessOf(flags, outerDecl != null ? ACCESS.PRIVATE : ACCESS.INTERNAL, nameNode);
             if (agg == null)
             {
-                agg = SymMgr.CreateGlobalSym(SYMKIND.AGGSYM, nameNode.Name, bag) as AGGSYM;
+                agg = SymMgr.CreateAgg(nameNode.Name, parentDecl);
                 agg.AggKind = kind;
                 agg.IsSource = agg.HasParseTree = true;
                 agg.AggState = AggStateEnum.Declared;
                 agg.Access = access;
-                agg.AddToAlias(BSYMMGR.kaidThisAssembly);
-                agg.AddToAlias(BSYMMGR.kaidGlobal);
                 DeclareTypeVars(agg, typeParams);
             }
             else
@@ -283,9 +265,8 @@ namespace Elcs
             else if ((flags & NODEFLAGS.MOD_ABSTRACT) != 0 && (flags & NODEFLAGS.MOD_SEALED) != 0)
                 compiler.Error(nameNode, CSCERRID.ERR_AbstractSealedStatic, new ErrArg(agg));
 
-            AGGDECLSYM decl = SymMgr.CreateGlobalSym(SYMKIND.AGGDECLSYM, null, parentDecl) as AGGDECLSYM;
+            AGGDECLSYM decl = SymMgr.CreateAggDecl(agg, parentDecl);
             decl.ParseTreeNode = node;
-            agg.AddDecl(decl);
             foreach (MEMBERNODE m in MemberNodes(node))
                 if (m is NESTEDTYPENODE) DeclareAggregate((m as NESTEDTYPENODE).TypeNode, decl);
         }

@@ -23,7 +23,6 @@ namespace Elcs
         {
             if (agg.AggState >= AggStateEnum.DefinedMembers || !agg.IsSource) return;
             agg.AggState = AggStateEnum.DefinedMembers;
-            EarlyAggAttrBind.Compile(compiler, agg);
             bool hasCtor = false, hasStaticCtor = false, hasStaticInit = false;
             MEMBVARSYM prevEnum = null;
             foreach (AGGDECLSYM decl in Decls(agg))
@@ -67,8 +66,7 @@ namespace Elcs
 
         METHSYM NewMethod(string name, AGGSYM agg, AGGDECLSYM decl, BASENODE node, MethodKindEnum kind)
         {
-            METHSYM meth = SymMgr.CreateGlobalSym(SYMKIND.METHSYM, name, agg) as METHSYM;
-            meth.ContainingAggDeclSym = decl;
+            METHSYM meth = SymMgr.CreateMember(SYMKIND.METHSYM, name, agg, decl) as METHSYM;
             meth.ParseTreeNode = node;
             meth.MethodKind = kind;
             meth.TypeVariables = BSYMMGR.EmptyTypeArray;
@@ -108,17 +106,16 @@ namespace Elcs
         MEMBVARSYM NewField(NAMENODE name, AGGSYM agg, AGGDECLSYM decl, BASENODE node, TYPESYM type)
         {
             if (!CheckDuplicate(name.Name, agg, SYMKIND.MEMBVARSYM, null, null, name)) return null;
-            MEMBVARSYM field = SymMgr.CreateGlobalSym(SYMKIND.MEMBVARSYM, name.Name, agg) as MEMBVARSYM;
+            MEMBVARSYM field = SymMgr.CreateMember(SYMKIND.MEMBVARSYM, name.Name, agg, decl) as MEMBVARSYM;
             field.TypeSym = type;
             field.ParseTreeNode = node;
-            field.ContainingAggDeclSym = decl;
             return field;
         }
 
         // Fields, constants and field-like events of one declaration; true if a static field has an initializer.
         bool DefineFields(FIELDNODE node, AGGSYM agg, AGGDECLSYM decl)
         {
-            bool isConst = node.Kind == NODEKIND.CONST, isEvent = (node.Flags & NODEFLAGS.MEMBER_EVENT) != 0, staticInit = false;
+            bool isConst = node.Kind == NODEKIND.CONST, isEvent = (node.Flags & NODEFLAGS.EVENT) != 0, staticInit = false;
             List<VARDECLNODE> vars = Nodes(node.DeclarationsNode).OfType<VARDECLNODE>().ToList();
             if (vars.Count == 0) return false;
             NODEFLAGS allowed = agg.IsInterface ? NODEFLAGS.MOD_NEW :
@@ -207,8 +204,8 @@ namespace Elcs
             meth.IsExternal = (flags & NODEFLAGS.MOD_EXTERN) != 0;
         }
 
-        // The interface of an explicit implementation name (I.M); its simple name goes to name.
-        AGGTYPESYM BindExplicitInterface(BASENODE nameNode, AGGDECLSYM decl, out NAMENODE name)
+        // The interface of an explicit implementation name (I.M, or I of an indexer); its simple name goes to name.
+        AGGTYPESYM BindExplicitInterface(BASENODE nameNode, AGGDECLSYM decl, bool isIndexer, out NAMENODE name)
         {
             name = nameNode as NAMENODE;
             BASENODE iface = nameNode;
@@ -217,7 +214,7 @@ namespace Elcs
                 name = nameNode.AsDOT.Operand2 as NAMENODE;
                 iface = nameNode.AsDOT.Operand1;
             }
-            else if (nameNode == null || nameNode is NAMENODE) return null;
+            else if (nameNode == null || !isIndexer) return null;
             TYPESYM t = TypeBinder.BindType(new NAMEDTYPENODE { NameNode = iface, TokenIndex = iface.TokenIndex, ParentNode = iface.ParentNode }, decl);
             if (!t.IsERRORSYM && !t.IsInterfaceType()) compiler.Error(iface, CSCERRID.ERR_ExplicitInterfaceImplementationNotInterface, new ErrArg(t));
             return t as AGGTYPESYM;
@@ -249,7 +246,7 @@ namespace Elcs
             METHODNODE mn = node as METHODNODE;
             OPERATORMETHODNODE on = node as OPERATORMETHODNODE;
             NAMENODE nameNode = null;
-            AGGTYPESYM iface = mn != null ? BindExplicitInterface(mn.NameNode, decl, out nameNode) : null;
+            AGGTYPESYM iface = mn != null ? BindExplicitInterface(mn.NameNode, decl, false, out nameNode) : null;
             BASENODE errNode = (BASENODE)nameNode ?? node;
             bool isStatic = (node.Flags & NODEFLAGS.MOD_STATIC) != 0;
             MethodKindEnum kind = MethodKindEnum.None;
@@ -306,7 +303,7 @@ namespace Elcs
             if (meth.IsOperator) CheckOperator(meth, op, errNode);
             if (mn != null) DefineBounds(meth.TypeVariables, mn.ConstraintsNode, meth, meth);
             ResolveBounds(meth.TypeVariables);
-            bool hasBody = HasBody(node, decl.GetInputFile());
+            bool hasBody = HasBody(node);
             if (hasBody && meth.IsAbstract && !agg.IsInterface) compiler.Error(errNode, CSCERRID.ERR_AbstractHasBody, new ErrArg(meth));
             else if (!hasBody && !meth.IsAbstract && !meth.IsExternal) compiler.Error(errNode, CSCERRID.ERR_ConcreteMissingBody, new ErrArg(meth));
             if (!CheckDuplicate(name, agg, SYMKIND.METHSYM, meth.ParameterTypes, meth.IsConversionOperator ? meth.ReturnTypeSym : null, errNode))
@@ -314,18 +311,8 @@ namespace Elcs
             return meth;
         }
 
-        // Whether a method or accessor node has a body: parsed already, or a '{' at its open index.
-        static bool HasBody(BASENODE node, INFILESYM infile)
-        {
-            METHODBASENODE m = node as METHODBASENODE;
-            ACCESSORNODE a = node as ACCESSORNODE;
-            if ((m != null && m.BodyNode != null) || (a != null && a.BodyNode != null)) return true;
-            int open = m != null ? m.OpenIndex : a != null ? a.OpenCurlyIndex : -1;
-            if (open < 0 || infile?.SourceData == null) return false;
-            CParser parser = infile.SourceData.Module.Parser;
-            parser.Rewind(open);
-            return parser.CurrentTokenID() == TOKENID.OPENCURLY;
-        }
+        // Bodies are parsed with their member.
+        static bool HasBody(BASENODE node) => (node as METHODBASENODE)?.BodyNode != null || (node as ACCESSORNODE)?.BodyNode != null;
 
         static readonly Dictionary<OPERATOR, string> opNames = new Dictionary<OPERATOR, string>
         {
@@ -350,7 +337,6 @@ namespace Elcs
 
         internal OPERATOR OperatorOfName(string name)
         {
-            if (name == PredefName(PREDEFNAME.OPEQUALS)) return OPERATOR.EQUALS;
             foreach (KeyValuePair<OPERATOR, string> p in opNames) if (p.Value == name) return p.Key;
             return OPERATOR.NONE;
         }
@@ -396,22 +382,21 @@ namespace Elcs
         void DefineProperty(PROPERTYNODE node, AGGSYM agg, AGGDECLSYM decl)
         {
             NAMENODE nameNode;
-            AGGTYPESYM iface = BindExplicitInterface(node.NameNode, decl, out nameNode);
             bool isIndexer = node.Kind == NODEKIND.INDEXER;
+            AGGTYPESYM iface = BindExplicitInterface(node.NameNode, decl, isIndexer, out nameNode);
             BASENODE errNode = (BASENODE)nameNode ?? node;
             TYPESYM type = TypeBinder.BindType(node.TypeNode, decl);
-            if ((node.Flags & NODEFLAGS.MEMBER_EVENT) != 0)
+            if ((node.Flags & NODEFLAGS.EVENT) != 0)
             {
                 if (nameNode != null) DefineEvent(nameNode, node, node.Flags, type, agg, decl, false, iface);
                 return;
             }
             if (!isIndexer && nameNode == null) return;
             string name = isIndexer ? PredefName(PREDEFNAME.INDEXERINTERNAL) : nameNode.Name;
-            PROPSYM prop = isIndexer ? SymMgr.CreateGlobalSym<INDEXERSYM>(iface != null ? null : name, agg) : SymMgr.CreateGlobalSym(SYMKIND.PROPSYM, iface != null ? null : name, agg) as PROPSYM;
+            PROPSYM prop = SymMgr.CreateMember(isIndexer ? new INDEXERSYM() : SymMgr.NewSym(SYMKIND.PROPSYM), iface != null ? null : name, agg, decl) as PROPSYM;
             if (isIndexer) (prop as INDEXERSYM).RealName = "Item";
             prop.IsOperator = isIndexer;
             prop.ParseTreeNode = node;
-            prop.ContainingAggDeclSym = decl;
             prop.ReturnTypeSym = type;
             bool isParams = false;
             prop.ParameterTypes = isIndexer ? DefineParams(node.ParametersNode, decl, out isParams) : BSYMMGR.EmptyTypeArray;
@@ -427,12 +412,11 @@ namespace Elcs
                     SymMgr.AllocParams(prop.ParameterTypes.List.Concat(new[] { type })), flags, agg, decl, errNode);
             if (((node.GetNode?.IsAutoImplemented ?? false) || (node.SetNode?.IsAutoImplemented ?? false)) && !agg.IsInterface && (flags & (NODEFLAGS.MOD_ABSTRACT | NODEFLAGS.MOD_EXTERN)) == 0)
             {
-                MEMBVARSYM back = SymMgr.CreateGlobalSym(SYMKIND.MEMBVARSYM, "<" + name + ">k__BackingField", agg) as MEMBVARSYM;
+                MEMBVARSYM back = SymMgr.CreateMember(SYMKIND.MEMBVARSYM, "<" + name + ">k__BackingField", agg, decl) as MEMBVARSYM;
                 back.TypeSym = type;
                 back.IsStatic = prop.IsStatic;
                 back.Access = ACCESS.PRIVATE;
                 back.IsReferenced = back.IsAssigned = true;
-                back.ContainingAggDeclSym = decl;
                 prop.BackFieldSym = back;
             }
         }
@@ -455,7 +439,7 @@ namespace Elcs
             ACCESSORNODE acc = node as ACCESSORNODE;
             if (acc != null && !acc.IsAutoImplemented)
             {
-                bool hasBody = HasBody(acc, decl.GetInputFile());
+                bool hasBody = HasBody(acc);
                 if (hasBody && meth.IsAbstract && !agg.IsInterface) compiler.Error(errNode, CSCERRID.ERR_AbstractHasBody, new ErrArg(meth));
                 else if (!hasBody && !meth.IsAbstract && !meth.IsExternal) compiler.Error(errNode, CSCERRID.ERR_ConcreteMissingBody, new ErrArg(meth));
             }
@@ -466,23 +450,21 @@ namespace Elcs
         // An event: field-like (with a backing field unless abstract) or with accessors (GetNode: add, SetNode: remove).
         void DefineEvent(NAMENODE nameNode, BASENODE node, NODEFLAGS nodeFlags, TYPESYM type, AGGSYM agg, AGGDECLSYM decl, bool fieldLike, AGGTYPESYM iface = null)
         {
-            EVENTSYM ev = SymMgr.CreateGlobalSym(SYMKIND.EVENTSYM, iface != null ? null : nameNode.Name, agg) as EVENTSYM;
+            EVENTSYM ev = SymMgr.CreateMember(SYMKIND.EVENTSYM, iface != null ? null : nameNode.Name, agg, decl) as EVENTSYM;
             ev.TypeSym = type;
             ev.ParseTreeNode = node;
-            ev.ContainingAggDeclSym = decl;
             ev.SlotEventWithType.AggTypeSym = iface;
             NODEFLAGS flags = SetMemberFlags(ev, nodeFlags, METHODMODS, agg, iface != null, nameNode);
             if (!CheckDuplicate(ev.Name, agg, SYMKIND.EVENTSYM, null, null, nameNode)) ev.Name = null;
             if (!type.IsERRORSYM && !(type.GetAggregate()?.IsDelegate ?? false)) compiler.Error(nameNode, CSCERRID.ERR_EventNotDelegate, new ErrArg(ev));
             if (fieldLike && !agg.IsInterface && (flags & (NODEFLAGS.MOD_ABSTRACT | NODEFLAGS.MOD_EXTERN)) == 0 && ev.Name != null)
             {
-                MEMBVARSYM field = SymMgr.CreateGlobalSym(SYMKIND.MEMBVARSYM, ev.Name, agg) as MEMBVARSYM;
+                MEMBVARSYM field = SymMgr.CreateMember(SYMKIND.MEMBVARSYM, ev.Name, agg, decl) as MEMBVARSYM;
                 field.TypeSym = type;
                 field.IsEvent = true;
                 field.IsStatic = ev.IsStatic;
                 field.Access = ACCESS.PRIVATE;
                 field.ParseTreeNode = node;
-                field.ContainingAggDeclSym = decl;
                 ev.EventImplementSym = field;
             }
             PROPERTYNODE p = node as PROPERTYNODE;
@@ -524,20 +506,13 @@ namespace Elcs
             foreach (MEMBVARSYM field in Members(agg).OfType<MEMBVARSYM>()) if (field.IsConst) EvaluateFieldConstant(field);
         }
 
-        // Evaluates a constant field (its initializer through FUNCBREC, or the previous enumerator plus one);
-        // false if it has no value. FUNCBREC calls it for the constants an initializer refers to.
-        internal bool EvaluateFieldConstant(MEMBVARSYM field)
+        // Evaluates a constant field: its initializer through FUNCBREC (which evaluates the constants it refers to
+        // and reports cycles), or the previous enumerator plus one; false if it has no value.
+        bool EvaluateFieldConstant(MEMBVARSYM field)
         {
             if (!field.IsUnevaled) return field.ConstVal != null;
             AGGSYM agg = field.ClassSym;
             Type clr = ClrTypeOf(agg.IsEnum ? agg.UnderlyingTypeSym : field.TypeSym);
-            if (!evaluating.Add(field))
-            {
-                compiler.Error(ErrNode(field), CSCERRID.ERR_CircConstValue, new ErrArg(field));
-                field.ConstVal = new CONSTVAL(clr != null ? Convert.ChangeType(0, clr) : null);
-                field.IsUnevaled = false;
-                return false;
-            }
             BASENODE tree = field.GetConstExprTree();
             if (agg.IsEnum && tree == null)
             {
@@ -557,7 +532,6 @@ namespace Elcs
                 if (expr is EXPRCONSTANT) field.ConstVal = (expr as EXPRCONSTANT).ConstVal;
                 else if (errors == compiler.ErrorCount()) compiler.Error(tree, CSCERRID.ERR_NotConstantExpression, new ErrArg(field));
             }
-            evaluating.Remove(field);
             field.IsUnevaled = false;
             return field.ConstVal != null;
         }

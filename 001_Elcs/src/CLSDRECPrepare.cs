@@ -26,6 +26,7 @@ namespace Elcs
             if (agg.GetBaseAgg() != null) Prepare(agg.GetBaseAgg());
             foreach (AGGTYPESYM iface in agg.AllInterfaces.List.OfType<AGGTYPESYM>()) Prepare(iface.GetAggregate());
             List<SYM> members = Members(agg);
+            EarlyAggAttrBind.Compile(compiler, agg);
             foreach (SYM m in members) DefaultAttrBind.CompileEarly(compiler, m);
             foreach (SYM m in members) CheckHiding(m, agg);
             CheckExplicitImpls(agg, members);
@@ -378,9 +379,6 @@ namespace Elcs
         {
             if (meth.IsAbstract || meth.IsExternal || meth.ClassSym.IsDelegate || meth.ClassSym.IsInterface) return;
             BASENODE node = meth.ParseTreeNode;
-            INFILESYM infile = meth.GetInputFile();
-            if (((node as METHODBASENODE)?.BodyNode == null && node is METHODBASENODE) || (node is ACCESSORNODE && (node as ACCESSORNODE).BodyNode == null && !(node as ACCESSORNODE).IsAutoImplemented))
-                if (HasBody(node, infile)) infile.SourceData.Module.ParseInteriorNode(node);
             BASENODE parameters = (node as METHODBASENODE)?.ParametersNode ?? (meth.PropertySym?.ParseTreeNode as PROPERTYNODE)?.ParametersNode;
             List<PARAMETERNODE> paramNodes = Nodes(parameters).OfType<PARAMETERNODE>().ToList();
             METHINFO info = new METHINFO { MethodSym = meth, ParametersNode = parameters, AttributesNode = meth.GetAttributesNode() };
@@ -394,8 +392,8 @@ namespace Elcs
                 });
             }
             int errors = compiler.ErrorCount();
-            EXPR body = compiler.FuncBRec.CompileMethod(meth, info, aggInfo);
-            if (body != null && !compiler.FAbortCodeGen(errors)) compiler.IlGenRec.Compile(meth, aggInfo, info, body);
+            EXPRBLOCK body = compiler.FuncBRec.CompileMethod(meth, node, info, aggInfo);
+            if (body != null && !compiler.FAbortCodeGen(errors)) compiler.IlGenRec.Compile(meth, info, body);
         }
 
         internal void CreateTypesInNamespace(NSDECLSYM nsDecl)

@@ -27,7 +27,7 @@ namespace Elcs
         internal EXPR BindFixedBufferArgs(MEMBVARSYM fieldSym) { throw new NotImplementedException(); }
         // Called by CLSDREC: the bound body of a method (null after an error), the value of a constant, the
         // constructor call and named arguments (a LIST of assignments) of an attribute.
-        internal EXPR CompileMethod(METHSYM meth, METHINFO info, AGGINFO aggInfo) { throw new NotImplementedException(); }
+        internal EXPRBLOCK CompileMethod(METHSYM meth, BASENODE tree, METHINFO info, AGGINFO aggInfo) { throw new NotImplementedException(); }
         internal EXPR BindConstInitializer(MEMBVARSYM field, BASENODE tree) { throw new NotImplementedException(); }
         internal EXPR BindAttribute(PARENTSYM context, AGGTYPESYM attrType, ATTRNODE attr, out EXPR namedArgs) { throw new NotImplementedException(); }
     }

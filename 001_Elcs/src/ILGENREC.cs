@@ -11,7 +11,7 @@ namespace Elcs
         internal ILGENREC(COMPILER compiler) { Compiler = compiler; }
 
         // Called by CLSDREC.CompileNamespace with the body bound by FUNCBREC.
-        internal void Compile(METHSYM meth, AGGINFO aggInfo, METHINFO info, EXPR body) { throw new NotImplementedException(); }
+        internal void Compile(METHSYM meth, METHINFO info, EXPRBLOCK body) { throw new NotImplementedException(); }
 
         // Marks a block reachable; false if it was already.
         internal static bool MarkAsVisited(BBLOCK block)

@@ -354,6 +354,7 @@ namespace Elcs
     [Flags]
     internal enum SYMBMASK : ulong
     {
+        NSSYM = 1UL << (int)SYMKIND.NSSYM,
         AGGSYM = 1UL << (int)SYMKIND.AGGSYM,
         INFILESYM = 1UL << (int)SYMKIND.INFILESYM,
         METHSYM = 1UL << (int)SYMKIND.METHSYM,

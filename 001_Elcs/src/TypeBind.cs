@@ -34,15 +34,16 @@ namespace Elcs
         internal static SYMBMASK Mask(SYMKIND k) => (SYMBMASK)(1UL << (int)k);
         static readonly SYMBMASK bagMask = Mask(SYMKIND.AGGSYM) | Mask(SYMKIND.NSSYM);
 
-        // The elements of a LIST chain (a single node is a list of one).
+        // The elements of a LIST (nested to the right) or of a NextNode chain.
         internal static IEnumerable<BASENODE> Nodes(BASENODE list)
         {
-            while (list != null)
+            if (list != null && list.Kind != NODEKIND.LIST)
             {
-                BINOPNODE b = list.Kind == NODEKIND.LIST ? list as BINOPNODE : null;
-                yield return b != null ? b.Operand1 : list;
-                list = b?.Operand2;
+                for (; list != null; list = list.NextNode) yield return list;
+                yield break;
             }
+            for (; list != null; list = list.Kind == NODEKIND.LIST ? (list as BINOPNODE).Operand2 : null)
+                yield return list.Kind == NODEKIND.LIST ? (list as BINOPNODE).Operand1 : list;
         }
 
         internal static int Arity(AGGSYM agg) => TypeArray.Size(agg.TypeVariables);
