@@ -74,6 +74,7 @@ namespace Elcs
             internal bool HasLeaveTarget;// Some leave IL Code can target this block.
             internal bool IsDestination; // Some of the IL target this block as distination
             internal int TryNestingCount;
+            internal object Region;         // the try or handler block it belongs to (null: none)
             internal int LeaveNestingCount;
             // exitIL is the IL code to terminate this block.
             //

@@ -21,15 +21,23 @@ namespace Elcs
         internal void SetPEKind(PortableExecutableKinds peKind, ImageFileMachine machine) { PEKind = peKind; Machine = machine; }
         internal bool AddImport(INFILESYM moduleSym) { throw new NotImplementedException(); }
         internal bool EmitInternalExportedTypes() { throw new NotImplementedException(); }
-        internal bool PreCloseAssembly(uint assemblyID) { throw new NotImplementedException(); }
-        internal bool CloseAssembly(uint assemblyID) { throw new NotImplementedException(); }
+        // OUTFILESYM.EndAssemblyOutputFile writes the assembly; nothing is left to do before or after.
+        internal bool PreCloseAssembly(uint assemblyID) => AssemblyBuilderEx != null;
+        internal bool CloseAssembly(uint assemblyID) => AssemblyBuilderEx != null;
     }
 
     internal class CAssemblyBuilderEx
     {
         internal AssemblyBuilder AssemblyBuilder;
         internal void SetCustomAttribute(CustomAttributeBuilder caBuilder) { AssemblyBuilder.SetCustomAttribute(caBuilder); }
-        internal void AddResource(RESFILESYM resfileSym) { throw new NotImplementedException(); }
+
+        // An embedded resource goes into the manifest module, a linked one is named in the manifest.
+        internal void AddResource(RESFILESYM resfileSym)
+        {
+            if (resfileSym.IsEmbedded)
+                ((ModuleBuilder)AssemblyBuilder.ManifestModule).DefineManifestResource(resfileSym.Name, resfileSym.FileInfo.OpenRead(), resfileSym.Attributes);
+            else AssemblyBuilder.AddResourceFile(resfileSym.Name, resfileSym.FileInfo.Name, resfileSym.Attributes);
+        }
     }
 
     [Flags]

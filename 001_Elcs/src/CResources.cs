@@ -29,9 +29,13 @@ namespace Elcs
             // error texts, by CSCERRID number
             { (ResNo)6, "Metadata file '{0}' was not found" },
             { (ResNo)12, "The type '{0}' is defined in an assembly that is not referenced; add a reference to assembly '{1}'" },
+            { (ResNo)16, "The output file '{0}' could not be written: '{1}'" },
+            { (ResNo)17, "Program '{0}' has more than one entry point: '{1}'; use /main to name the class that holds it" },
             { (ResNo)18, "The directory of the common language runtime could not be found: {0}" },
+            { (ResNo)28, "'{0}' does not have the signature of an entry point" },
             { (ResNo)67, "The event '{0}' is never used" },
             { (ResNo)169, "The private field '{0}' is never used" },
+            { (ResNo)402, "'{0}': an entry point may not be generic nor be in a generic type" },
             { (ResNo)414, "The private field '{0}' is assigned but its value is never read" },
             { (ResNo)454, "Type parameters '{0}' and '{1}' have a circular constraint" },
             { (ResNo)455, "Type parameter '{0}' inherits the conflicting constraints '{1}' and '{2}'" },
@@ -50,6 +54,9 @@ namespace Elcs
             { (ResNo)734, "/moduleassemblyname may be used only when building a module" },
             { (ResNo)1508, "The resource name '{0}' is used more than once" },
             { (ResNo)1509, "The resource '{0}' cannot be referenced when no assembly is built" },
+            { (ResNo)1555, "The class '{0}' given for the Main method was not found" },
+            { (ResNo)1556, "'{0}' given for the Main method must be a class or a struct" },
+            { (ResNo)1558, "'{0}' has no static Main method suitable for an entry point" },
             { (ResNo)1562, "No source files were given: with no sources the /out option must name the output" },
             { (ResNo)1565, "/win32res and /win32icon cannot be used together" },
             { (ResNo)1576, "Closing the assembly failed: {0}" },
@@ -70,6 +77,7 @@ namespace Elcs
             { (ResNo)2007, "Unknown option: '{0}'" },
             { (ResNo)2011, "The response file '{0}' could not be opened: {1}" },
             { (ResNo)2013, "'{0}' is not a valid image base address" },
+            { (ResNo)2017, "/main cannot be given when building a library or a module" },
             { (ResNo)2019, "The target type must be exe, winexe, library or module" },
             { (ResNo)2024, "'{0}' is not a valid file alignment" },
             { (ResNo)2030, "'{0}' is a directory, not a file" },
@@ -77,6 +85,7 @@ namespace Elcs
             { (ResNo)3012, "Put CLSCompliant on the assembly, not on the module" },
             { (ResNo)3013, "An added module must have CLSCompliant as the assembly has" },
             { (ResNo)3017, "A module's CLSCompliant must agree with the assembly's" },
+            { (ResNo)5001, "Program '{0}' has no static 'Main' method suitable for an entry point" },
         };
 
         internal static bool GetString(ResNo resNo, out string str, out Exception excp)

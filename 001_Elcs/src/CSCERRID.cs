@@ -10,9 +10,13 @@ namespace Elcs
         Invalid = 0,
         ERR_NoMetadataFile = 6,
         ERR_NoTypeDef = 12,
+        ERR_OutputWriteFailed = 16,
+        ERR_MultipleEntryPoints = 17,
         ERR_CantGetCORSystemDir = 18,
+        WRN_InvalidMainSig = 28,
         WRN_UnreferencedEvent = 67,
         WRN_UnreferencedField = 169,
+        WRN_MainCantBeGeneric = 402,
         WRN_UnreferencedFieldAssg = 414,
         ERR_CircularConstraint = 454,
         ERR_BaseConstraintConflict = 455,
@@ -31,6 +35,9 @@ namespace Elcs
         ERR_AssemblyNameOnNonModule = 734,
         ERR_ResourceNotUnique = 1508,
         ERR_CantRefResource = 1509,
+        ERR_MainClassNotFound = 1555,
+        ERR_MainClassNotClass = 1556,
+        ERR_NoMainInClass = 1558,
         ERR_OutputNeedsName = 1562,
         ERR_CantHaveWin32ResAndIcon = 1565,
         ERR_ALinkCloseFailed = 1576,
@@ -51,6 +58,7 @@ namespace Elcs
         ERR_BadSwitch = 2007,
         ERR_OpenResponseFile = 2011,
         ERR_BadBaseNumber = 2013,
+        ERR_NoMainOnDLL = 2017,
         ERR_BadTargetType = 2019,
         ERR_InvalidFileAlignment = 2024,
         ERR_CantIncludeDirectory = 2030,
@@ -58,6 +66,7 @@ namespace Elcs
         WRN_CLS_NotOnModules = 3012,
         WRN_CLS_ModuleMissingCLS = 3013,
         WRN_CLS_NotOnModules2 = 3017,
+        ERR_NoEntryPoint = 5001,
     }
 
     internal class CSCErrorInfoManager
@@ -66,6 +75,7 @@ namespace Elcs
         {
             { CSCERRID.WRN_UnreferencedEvent, 3 }, { CSCERRID.WRN_UnreferencedField, 3 },
             { CSCERRID.WRN_UnreferencedFieldAssg, 3 }, { CSCERRID.WRN_UnassignedInternalField, 4 },
+            { CSCERRID.WRN_InvalidMainSig, 4 }, { CSCERRID.WRN_MainCantBeGeneric, 4 },
         };
 
         internal int GetErrorNumber(CSCERRID id) { return id == CSCERRID.Invalid ? -1 : (int)id; }

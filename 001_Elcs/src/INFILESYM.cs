@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Reflection.Emit;
 using System.Runtime.InteropServices;
 using System.Security;
 
@@ -42,6 +43,10 @@ namespace Elcs
         internal AssemblyFlagsEnum AssemblyBuilderFlags;
         internal CAssemblyBuilderEx AssemblyBuilderEx;
         internal GLOBALATTRSYM AttributesSym;
+        internal ModuleBuilder ModuleBuilder;
+        internal METHSYM EntryMethodSym;    // found by EMITTER.FindEntryPoint
+        COMPILER compiler;
+        bool ownsAssembly;                  // this file saves AssemblyBuilderEx (the manifest, or a module built alone)
 
         internal bool IsUnnamed => string.IsNullOrEmpty(Name);
         internal void SetFileInfo(FileInfo fi) { FileInfo = fi; }
@@ -65,14 +70,75 @@ namespace Elcs
             return null;
         }
 
-        internal void BeginAssemblyOutputFile(COMPILER compiler) { throw new NotImplementedException(); }
-        internal void BeginModuleOutputFile(COMPILER compiler, OUTFILESYM manifestOutfileSym) { throw new NotImplementedException(); }
+        internal void BeginAssemblyOutputFile(COMPILER compiler) { this.compiler = compiler; }
+
+        // A module joins the manifest's assembly; built alone it gets an assembly of its own that saves only it.
+        internal void BeginModuleOutputFile(COMPILER compiler, OUTFILESYM manifestOutfileSym)
+        {
+            this.compiler = compiler;
+            if (manifestOutfileSym != this && manifestOutfileSym?.AssemblyBuilderEx != null)
+                AssemblyBuilderEx = manifestOutfileSym.AssemblyBuilderEx;
+            else
+            {
+                Exception excp;
+                if (!DefineAssembly(compiler.OptionManager, null, null, null, null, out excp)) { compiler.Error(ERRORKIND.ERROR, excp); return; }
+                typeof(AssemblyBuilder).GetProperty("IsModuleOnly", BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(AssemblyBuilderEx.AssemblyBuilder, true);
+            }
+            CreateManifestModuleBuilder();
+        }
+
         internal bool DefineAssembly(COptionManager options, CAssemblyInitialAttributes initialAttributes,
-            PermissionSet required, PermissionSet optional, PermissionSet refused, out Exception excp) { throw new NotImplementedException(); }
-        internal void CreateManifestModuleBuilder() { throw new NotImplementedException(); }
-        internal void SetEntryPoint() { throw new NotImplementedException(); }
-        internal void DefineUnmanagedEmbeddedResource() { throw new NotImplementedException(); }
-        internal void EndAssemblyOutputFile(bool save) { throw new NotImplementedException(); }
+            PermissionSet required, PermissionSet optional, PermissionSet refused, out Exception excp)
+        {
+            excp = null;
+            try
+            {
+                AssemblyName name = new AssemblyName(Target == TargetType.Module && options.ModuleAssemblyName != null
+                    ? options.ModuleAssemblyName : Path.GetFileNameWithoutExtension(FileInfo.Name));
+                if (initialAttributes != null)
+                {
+                    name.Version = initialAttributes.Version;
+                    name.CultureInfo = initialAttributes.Culture;
+                    string keyFile = initialAttributes.KeyFile ?? options.KeyFile, keyName = initialAttributes.KeyName ?? options.KeyContainer;
+                    StrongNameKeyPair key = keyFile != null ? new StrongNameKeyPair(File.ReadAllBytes(keyFile)) : keyName != null ? new StrongNameKeyPair(keyName) : null;
+                    if (key != null && (initialAttributes.DelaySign ?? options.DelaySign)) name.SetPublicKey(key.PublicKey);
+                    else name.KeyPair = key;
+                }
+#pragma warning disable 618
+                AssemblyBuilderEx = new CAssemblyBuilderEx { AssemblyBuilder = AppDomain.CurrentDomain.DefineDynamicAssembly(
+                    name, AssemblyBuilderAccess.Save, FileInfo.DirectoryName, required, optional, refused) };
+#pragma warning restore 618
+                return ownsAssembly = true;
+            }
+            catch (Exception e) { excp = e; return false; }
+        }
+
+        internal void CreateManifestModuleBuilder()
+        {
+            ModuleBuilder = AssemblyBuilderEx.AssemblyBuilder.DefineDynamicModule(FileInfo.Name, FileInfo.Name, compiler.OptionManager.GenerateDebugInfo);
+        }
+
+        internal void SetEntryPoint()
+        {
+            if (EntryMethodSym != null)
+                AssemblyBuilderEx.AssemblyBuilder.SetEntryPoint(EntryMethodSym.MethodInfo, Target == TargetType.WinExe ? PEFileKinds.WindowApplication : PEFileKinds.ConsoleApplication);
+        }
+
+        // The Win32 resource file, or a version resource made from the assembly attributes.
+        internal void DefineUnmanagedEmbeddedResource()
+        {
+            if (Win32ResourceFileInfo != null) AssemblyBuilderEx.AssemblyBuilder.DefineUnmanagedResource(Win32ResourceFileInfo.FullName);
+            else AssemblyBuilderEx.AssemblyBuilder.DefineVersionInfoResource();
+        }
+
+        // Writes the file (and the modules of its assembly) unless save is false.
+        internal void EndAssemblyOutputFile(bool save)
+        {
+            if (!save || !ownsAssembly) return;
+            int platform = (int)compiler.OptionManager.Platform;
+            try { AssemblyBuilderEx.AssemblyBuilder.Save(FileInfo.Name, COMPILER.PlatformPEKind[platform], COMPILER.PlatformMachine[platform]); }
+            catch (Exception e) { compiler.Error(CSCERRID.ERR_OutputWriteFailed, new ErrArg(FileInfo.FullName), new ErrArg(e.Message)); }
+        }
     }
 
     // A resource; Name is its logical name.

@@ -151,5 +151,6 @@ namespace Elcs {
         internal int ValStackCount;
         internal LOCSLOTINFO Slot;
         internal AddrInfo Addr = new AddrInfo();
+        internal List<LOCSLOTINFO> Temps;   // a property's receiver and arguments, pushed for the get and the set
     }
 }
