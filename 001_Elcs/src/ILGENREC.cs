@@ -321,8 +321,9 @@ namespace Elcs
                 if (l.KeyExpr == null) def = LabelBB(l);
                 else if (l.KeyExpr.IsNull()) nul = LabelBB(l);
                 else cases.Add(l);
-            GenExpr(arg);
-            LOCSLOTINFO v = Spill(T(arg.TypeSym));
+            // The value is read from its local, or from a temporary.
+            LOCSLOTINFO v = arg.Kind == EXPRKIND.LOCAL ? Slot(((EXPRLOCAL)arg).LocVarSym) : null;
+            if (v == null || v.IsReferenceParameter) { GenExpr(arg); v = Spill(T(arg.TypeSym)); }
             if (ft == FUNDTYPE.REF)
             {
                 if (nul != null) { LoadSlot(v); StartBB(null, ILCODE.BRFALSE, nul, ILCODE.BRTRUE); }
@@ -377,7 +378,7 @@ namespace Elcs
                     }
                 }
             }
-            FreeTemp(v);
+            if (v.IsTemporary) FreeTemp(v);
             StartBB(null, ILCODE.BR, def);
             for (EXPRSTMT b = s.BodiesExpr; b != null; b = b.NextStatement)
             {
