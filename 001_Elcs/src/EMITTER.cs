@@ -301,7 +301,8 @@ namespace Elcs
         internal void EmitEventDef(EVENTSYM evt)
         {
             AGGSYM agg = evt.ClassSym;
-            EventBuilder eb = agg.TypeBuilder.DefineEvent(evt.Name, EventAttributes.None, GetType(evt.TypeSym, agg, null));
+            string name = evt.IsExpImpl ? TypeName(evt.SlotEventWithType.AggTypeSym) + "." + evt.SlotEventWithType.Sym.Name : evt.Name;
+            EventBuilder eb = agg.TypeBuilder.DefineEvent(name, EventAttributes.None, GetType(evt.TypeSym, agg, null));
             if (evt.AddMethodSym != null) eb.SetAddOnMethod(evt.AddMethodSym.MethodBuilder);
             if (evt.RemoveMethodSym != null) eb.SetRemoveOnMethod(evt.RemoveMethodSym.MethodBuilder);
             evt.EventBuilder = eb;

@@ -1105,14 +1105,14 @@ namespace Elcs
 
         IEnumerable<BBLOCK> Blocks() { for (BBLOCK b = firstBB; b != null; b = b.Next) yield return b; }
 
-        // Where a jump to d ends up: past empty blocks and jumps to jumps.
+        // Where a jump to d ends up: past empty blocks and jumps to jumps, without entering or leaving a try or handler.
         static BBLOCK Target(BBLOCK d)
         {
             for (int n = 0; n < 64 && d.CurrentLength == 0 && !IsBoundary(d); n++)
             {
-                if (d.ExitIL == ILCODE.next && d.Next != null) d = d.Next;
-                else if (d.ExitIL == ILCODE.BR && d.JumpDestBBlock.Region == d.Region) d = d.JumpDestBBlock;
-                else break;
+                BBLOCK to = d.ExitIL == ILCODE.next ? d.Next : d.ExitIL == ILCODE.BR ? d.JumpDestBBlock : null;
+                if (to == null || to.Region != d.Region) break;
+                d = to;
             }
             return d;
         }
@@ -1203,6 +1203,20 @@ namespace Elcs
 
         void EmitBlocks()
         {
+            Dictionary<BBLOCK, Label> labels = new Dictionary<BBLOCK, Label>();
+            foreach (BBLOCK b in Blocks())
+            {
+                if (IsJump(b.ExitIL)) labels[b.JumpDestBBlock] = default(Label);
+                if (b.ExitIL == ILCODE.SWITCH) foreach (SWITCHDESTGOTO g in b.SwitchDest.BBlockList) labels[g.DestBBlock] = default(Label);
+            }
+            foreach (BBLOCK b in labels.Keys.ToList())
+            {
+                labels[b] = il.DefineLabel();
+                // A label right before a try would share its address with the try's first instruction.
+                BBLOCK n = b;
+                while (n != null && n.IsEmpty && !IsBoundary(n)) n = n.Next;
+                if (n != null && n != b && n.StartsException) { curBB = b; Op(ILCODE.NOP); }
+            }
             Dictionary<BBLOCK, int> pre = Prefixes();
             foreach (BBLOCK b in Blocks()) b.LargeJump = true;
             // Short forms where they reach for sure: blocks only shrink, so a jump found short stays short.
@@ -1223,13 +1237,6 @@ namespace Elcs
                         int dist = dest - (dest > b.StartOffset ? end : end - 3);
                         if (dist >= sbyte.MinValue && dist <= sbyte.MaxValue) changed = !(b.LargeJump = false);
                     }
-            }
-            Dictionary<BBLOCK, Label> labels = new Dictionary<BBLOCK, Label>();
-            Func<BBLOCK, Label> label = b => { Label l; if (!labels.TryGetValue(b, out l)) labels[b] = l = il.DefineLabel(); return l; };
-            foreach (BBLOCK b in Blocks())
-            {
-                if (IsJump(b.ExitIL)) label(b.JumpDestBBlock);
-                if (b.ExitIL == ILCODE.SWITCH) foreach (SWITCHDESTGOTO g in b.SwitchDest.BBlockList) label(g.DestBBlock);
             }
             List<HANDLERINFO> live = tries.Where(Reachable).ToList();
             bool atMark = false;    // a label or the end of a try is where the code ends
