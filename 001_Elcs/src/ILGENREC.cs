@@ -1146,6 +1146,22 @@ namespace Elcs
                 for (HANDLERINFO c = h; c != null; c = c.Next)
                     if (c.IsTryCatch) c.HandlerBeginBBlock.StartsCatch = true; else c.HandlerBeginBBlock.StartsFinally = true;
             }
+            if (Compiler.OptionManager.Optimize) Thread();
+            // A conditional jump out of a try or handler: the opposite jump around a leave.
+            foreach (BBLOCK b in Blocks().ToList())
+                if (IsCond(b.ExitIL) && b.JumpDestBBlock.Region != b.Region)
+                {
+                    BBLOCK n = new BBLOCK { CodeList = new List<ILInstruction>(), Region = b.Region, Reachable = true, ExitIL = ILCODE.LEAVE, JumpDestBBlock = b.JumpDestBBlock, Next = b.Next };
+                    b.Next = n;
+                    b.FlipJump();
+                    b.JumpDestBBlock = n.Next;
+                }
+        }
+
+        // /optimize: jumps go straight to where they end up, a jump to the next block goes, and a conditional jump
+        // over a jump is turned round.
+        void Thread()
+        {
             foreach (BBLOCK b in Blocks())
             {
                 if (IsJump(b.ExitIL)) b.JumpDestBBlock = Target(b.JumpDestBBlock);
@@ -1169,15 +1185,6 @@ namespace Elcs
                     n.MakeEmpty();
                 }
             }
-            // A conditional jump out of a try or handler: the opposite jump around a leave.
-            foreach (BBLOCK b in Blocks().ToList())
-                if (IsCond(b.ExitIL) && b.JumpDestBBlock.Region != b.Region)
-                {
-                    BBLOCK n = new BBLOCK { CodeList = new List<ILInstruction>(), Region = b.Region, Reachable = true, ExitIL = ILCODE.LEAVE, JumpDestBBlock = b.JumpDestBBlock, Next = b.Next };
-                    b.Next = n;
-                    b.FlipJump();
-                    b.JumpDestBBlock = n.Next;
-                }
         }
 
         // Bytes that ILGenerator adds before a block: the leave or endfinally closing the previous clause.
