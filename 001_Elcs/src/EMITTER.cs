@@ -311,8 +311,9 @@ namespace Elcs
         // A field of <PrivateImplementationDetails> holding data (RuntimeHelpers.InitializeArray copies it).
         internal FieldInfo GetGlobalFieldDef(byte[] data)
         {
+            ModuleBuilder mb = Compiler.CurrentOutfileSym.ModuleBuilder;
             if (globalType == null)
-                globalType = Compiler.CurrentOutfileSym.ModuleBuilder.DefineType("<PrivateImplementationDetails>", TypeAttributes.NotPublic | TypeAttributes.Sealed);
+                globalType = mb.DefineType("<PrivateImplementationDetails>{" + mb.ModuleVersionId.ToString().ToUpperInvariant() + "}", TypeAttributes.NotPublic | TypeAttributes.Sealed);
             return globalType.DefineInitializedData("$$" + globalFields++, data, FieldAttributes.Assembly | FieldAttributes.Static);
         }
 

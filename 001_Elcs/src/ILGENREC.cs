@@ -32,6 +32,9 @@ namespace Elcs
     // - Assignment: ASSG(left, value) with left LOCAL, FIELD, ARRINDEX, INDIR or PROP (setter called with value).
     //   Compound assignment and ++/--: MULTI(LeftExpr, OperandExpr) whose OperandExpr reads the old value through
     //   a MULTIGET of that MULTI (e.g. ADD(MULTIGET, 1)); ISPOSTOP when the value is the old one.
+    // - LOCAL of a ref/out parameter has the value's type (a PARAMMODSYM type only as a ref/out argument); FIELD
+    //   and PROP have ObjectExpr null when static; PROP uses Get/SetMethodWithType with ArgumentsExpr (indexers).
+    //   Members of generic types are found from the symbol's MemberInfo of the generic definition and AggTypeSym.
     // - Calls: CALL with MethodWithInst (TypeArguments for a generic method), ObjectExpr (null when static) and
     //   ArgumentsExpr; NEWOBJCALL for 'new C(...)', BASECALL for a non-virtual call. A value-type receiver is
     //   passed by address (a struct's own method: call; an inherited or interface one: constrained callvirt), so
