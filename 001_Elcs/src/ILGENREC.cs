@@ -259,6 +259,8 @@ namespace Elcs
                     StartBB(null, ILCODE.stop);
                     break;
                 case EXPRKIND.DEBUGNOOP: if (doc != null) Op(ILCODE.NOP); break;
+                case EXPRKIND.NOOP: case EXPRKIND.DELIM: break;
+                default: throw new LogicError("ILGENREC: unexpected statement " + s.Kind);
             }
             foreach (LOCSLOTINFO t in stmtTemps) FreeTemp(t);
             stmtTemps.Clear();
