@@ -11,7 +11,10 @@ namespace Elcs
         ERR_NoMetadataFile = 6,
         ERR_BadMetaDataFile = 9,
         ERR_NoTypeDef = 12,
+        ERR_OutputWriteFailed = 16,
+        ERR_MultipleEntryPoints = 17,
         ERR_CantGetCORSystemDir = 18,
+        WRN_InvalidMainSig = 28,
         ERR_BadVisReturnType = 50,
         ERR_BadVisParamType = 51,
         ERR_BadVisFieldType = 52,
@@ -62,6 +65,7 @@ namespace Elcs
         ERR_BadConstType = 283,
         ERR_BadArity = 305,
         ERR_HasNoTypeVars = 308,
+        WRN_MainCantBeGeneric = 402,
         ERR_DuplicateBound = 405,
         ERR_DuplicateConstraintClause = 409,
         WRN_UnreferencedFieldAssg = 414,
@@ -140,6 +144,9 @@ namespace Elcs
         ERR_ResourceNotUnique = 1508,
         ERR_CantRefResource = 1509,
         ERR_DuplicateAlias = 1537,
+        ERR_MainClassNotFound = 1555,
+        ERR_MainClassNotClass = 1556,
+        ERR_NoMainInClass = 1558,
         ERR_OutputNeedsName = 1562,
         ERR_CantHaveWin32ResAndIcon = 1565,
         ERR_ALinkCloseFailed = 1576,
@@ -162,6 +169,7 @@ namespace Elcs
         ERR_BadSwitch = 2007,
         ERR_OpenResponseFile = 2011,
         ERR_BadBaseNumber = 2013,
+        ERR_NoMainOnDLL = 2017,
         ERR_BadTargetType = 2019,
         ERR_InvalidFileAlignment = 2024,
         ERR_CantIncludeDirectory = 2030,
@@ -175,6 +183,7 @@ namespace Elcs
         WRN_CLS_NotOnModules = 3012,
         WRN_CLS_ModuleMissingCLS = 3013,
         WRN_CLS_NotOnModules2 = 3017,
+        ERR_NoEntryPoint = 5001,
     }
 
     internal class CSCErrorInfoManager
@@ -185,6 +194,7 @@ namespace Elcs
             { CSCERRID.WRN_UnreferencedFieldAssg, 3 }, { CSCERRID.WRN_UnassignedInternalField, 4 },
             { CSCERRID.WRN_DuplicateUsing, 3 }, { CSCERRID.WRN_NewRequired, 2 }, { CSCERRID.WRN_NewNotRequired, 4 },
             { CSCERRID.WRN_NewOrOverrideExpected, 2 },
+            { CSCERRID.WRN_InvalidMainSig, 4 }, { CSCERRID.WRN_MainCantBeGeneric, 4 },
         };
 
         internal int GetErrorNumber(CSCERRID id) { return id == CSCERRID.Invalid ? -1 : (int)id; }
