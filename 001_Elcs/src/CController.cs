@@ -52,9 +52,13 @@ namespace Elcs
             return ok && CountOfReportedErrors == 0 ? 0 : 1;
         }
 
+        // A module for the source file, with the /define symbols in its preprocessor table.
         internal CSourceModule GetSourceModule(FileInfo fileInfo, bool genDebugInfo)
         {
-            throw new NotImplementedException();
+            CSourceModule module = new CSourceModule(this);
+            module.SourceText = new CSourceText(fileInfo, File.ReadAllText(fileInfo.FullName));
+            foreach (string sym in OptionManager.DefineList) module.PreprocessorSymTable.Add(sym);
+            return module;
         }
 
         // False when the warning is not reported (/warn level, /nowarn).

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Elcs
 {
-    // The lazily parsed body of a method or accessor.
+    // The body of a method or accessor (CPrimaryInteriorNode in Secondary.cs).
     internal abstract class CInteriorNode
     {
         internal CSourceModuleBase Module;
@@ -11,9 +11,19 @@ namespace Elcs
         internal CInteriorNode(CSourceModuleBase module, BASENODE container) { Module = module; ContainerNode = container; }
     }
 
+    // The parsed body of a method or accessor node; CreateInstance parses it if it is not parsed yet.
     internal class CInteriorTree
     {
-        internal static CInteriorTree CreateInstance(CSourceData src, BASENODE node) { throw new NotImplementedException(); }
+        internal BASENODE Node;
+        internal BLOCKNODE BodyNode => Node.Kind == NODEKIND.ACCESSOR ? (Node as ACCESSORNODE).BodyNode : Node.AsANYMETHOD.BodyNode;
+
+        internal static CInteriorTree CreateInstance(CSourceData src, BASENODE node)
+        {
+            CInteriorTree tree = new CInteriorTree { Node = node };
+            if (tree.BodyNode == null)
+                lock (src.Module.StateLock) src.Module.ParseInteriorNode(node);
+            return tree;
+        }
     }
 
     internal class CNodeDictionary : Dictionary<string, NODECHAIN>
