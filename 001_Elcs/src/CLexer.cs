@@ -272,7 +272,7 @@ namespace Elcs
                 v = unchecked(v * b + dv);
             }
             if (overflow) { Error(hex && digits.Length == 2 ? CSCERRID.ERR_InvalidNumber : CSCERRID.ERR_IntOverflow, tok.LineIndex, tok.CharIndex); v = 0; }
-            if (tok.LowerEll) module.ErrorAt(ERRORCATEGORY.TOKENIZATION, CSCERRID.WRN_LowercaseEllSuffix, tok.LineIndex, pos - 1 - lineStart, line, Col);
+            if (tok.LowerEll) Error(CSCERRID.WRN_LowercaseEllSuffix, tok.LineIndex, tok.CharIndex);
             object val;
             if (!u && !l && v <= int.MaxValue) val = (int)v;
             else if (!l && v <= uint.MaxValue) val = (uint)v;

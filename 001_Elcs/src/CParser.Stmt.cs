@@ -128,7 +128,7 @@ namespace Elcs
                     {
                         EXPRSTMTNODE s = Alloc<EXPRSTMTNODE>(CurID == TOKENID.RETURN ? NODEKIND.RETURN : NODEKIND.THROW, parent);
                         Next();
-                        if (CurID != TOKENID.SEMICOLON) s.ArgumentsNode = ParseExpression(s);
+                        if (CurID != TOKENID.SEMICOLON && CurID != TOKENID.CLOSECURLY) s.ArgumentsNode = ParseExpression(s);
                         Eat(TOKENID.SEMICOLON);
                         return s;
                     }

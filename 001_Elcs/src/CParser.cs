@@ -83,7 +83,16 @@ namespace Elcs
         static bool IsKeyword(TOKENID id) { return id <= TOKENID.REFVALUE; }
         static bool IsPredefType(TOKENID id) { return GetTokenInfo(id).PredefType != PREDEFTYPE.UNDEFINED; }
         static string Text(TOKENID id) { return GetTokenInfo(id).Text; }
-        string CurText => CurID == TOKENID.IDENTIFIER ? CurTok.Name : Text(CurID);
+        // The source text of the current token.
+        string CurText
+        {
+            get
+            {
+                CSTOKEN t = CurTok;
+                if (t.TokenID == TOKENID.ENDFILE || t.StopPos.LineIndex != t.LineIndex) return Text(t.TokenID);
+                return module.SourceText.Text.Substring(module.LexDataBlock.LineOffsets[t.LineIndex] + t.CharIndex, t.StopPos.CharIndex - t.CharIndex);
+            }
+        }
 
         // ===== errors =====
         void ErrorAtTok(int i, CSCERRID id, params string[] args)
