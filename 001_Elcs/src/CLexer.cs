@@ -5,13 +5,12 @@ using System.Text;
 
 namespace Elcs
 {
-    // A token: its position (start), end, id, and the name or value it carries.
+    // A token: its start (the POSDATA), end, id, and the name or value it carries.
     internal class CSTOKEN : POSDATA
     {
         internal TOKENID TokenID;
         internal string Name;       // IDENTIFIER (without @)
         internal CONSTVAL Value;    // literals
-        internal bool LowerEll;     // a number with the 'l' suffix
         internal POSDATA StopPos = new POSDATA();
     }
 
@@ -22,19 +21,22 @@ namespace Elcs
 
         readonly CSourceModule module;
         readonly string text;
-        int pos, line, lineStart;
+        int pos, line, lineStart, regionDepth;
         bool atLineStart = true;
         readonly List<IfState> ifStack = new List<IfState>();
-        int regionDepth;
-        string dirText; int dirPos; // the directive being read
+        string dirText; int dirPos; // the rest of the directive line being read, and its column
 
         internal CLexer(CSourceModule module, string text) { this.module = module; this.text = text; }
 
         char Ch(int i) { return i < text.Length ? text[i] : '\0'; }
         char Cur => Ch(pos);
         bool AtEnd => pos >= text.Length;
-        static bool IsNewLine(char c) { return c == '\n' || c == '\r' || c == '\u2028' || c == '\u2029' || c == '\u0085'; }
+        bool AtEol => AtEnd || IsNewLine(Cur);
         int Col => pos - lineStart;
+        static bool IsNewLine(char c) { return c == '\n' || c == '\r' || c == '\u2028' || c == '\u2029' || c == '\u0085'; }
+        static bool Dig(char c) { return c >= '0' && c <= '9'; }
+        void SkipToEol() { while (!AtEol) pos++; }
+        void SkipSpace() { while (!AtEol && char.IsWhiteSpace(Cur)) pos++; }
 
         void NewLine()
         {
@@ -50,114 +52,85 @@ namespace Elcs
         {
             List<POSDATA> tokens = module.LexDataBlock.Tokens;
             module.LexDataBlock.LineOffsets.Add(0);
-            while (true)
+            while (!AtEnd)
             {
                 char c = Cur;
-                if (AtEnd)
-                {
-                    CSTOKEN eof = NewToken(TOKENID.ENDFILE, line, Col);
-                    eof.StopPos.LineIndex = line; eof.StopPos.CharIndex = Col;
-                    tokens.Add(eof);
-                    if (ifStack.Count > 0) Error(CSCERRID.ERR_EndifDirectiveExpected);
-                    else if (regionDepth > 0) Error(CSCERRID.ERR_EndRegionDirectiveExpected);
-                    return;
-                }
-                if (IsNewLine(c)) { NewLine(); continue; }
-                if (char.IsWhiteSpace(c)) { pos++; continue; }
-                if (c == '/' && Ch(pos + 1) == '/') { SkipToEol(); continue; }
-                if (c == '/' && Ch(pos + 1) == '*')
+                if (IsNewLine(c)) NewLine();
+                else if (char.IsWhiteSpace(c)) pos++;
+                else if (c == '/' && Ch(pos + 1) == '/') SkipToEol();
+                else if (c == '/' && Ch(pos + 1) == '*')
                 {
                     int l = line, col = Col;
-                    pos += 2;
-                    while (!AtEnd && !(Cur == '*' && Ch(pos + 1) == '/')) { if (IsNewLine(Cur)) { NewLine(); atLineStart = false; } else pos++; }
+                    for (pos += 2; !AtEnd && !(Cur == '*' && Ch(pos + 1) == '/');) if (IsNewLine(Cur)) NewLine(); else pos++;
                     if (AtEnd) Error(CSCERRID.ERR_OpenEndedComment, l, col); else pos += 2;
                     atLineStart = false;
-                    continue;
                 }
-                if (c == '#')
+                else if (c == '#' && atLineStart) Directive();
+                else if (c == '#') { Error(CSCERRID.ERR_BadDirectivePlacement); SkipToEol(); }
+                else
                 {
-                    if (atLineStart) { Directive(); continue; }
-                    Error(CSCERRID.ERR_BadDirectivePlacement);
-                    SkipToEol();
-                    continue;
+                    atLineStart = false;
+                    CSTOKEN t = ScanToken();
+                    if (t == null) continue;
+                    t.StopPos.LineIndex = line; t.StopPos.CharIndex = Col;
+                    tokens.Add(t);
                 }
-                atLineStart = false;
-                CSTOKEN tok = ScanToken();
-                tok.StopPos.LineIndex = line; tok.StopPos.CharIndex = Col;
-                tokens.Add(tok);
             }
+            tokens.Add(new CSTOKEN { TokenID = TOKENID.ENDFILE, LineIndex = line, CharIndex = Col, StopPos = new POSDATA { LineIndex = line, CharIndex = Col } });
+            if (ifStack.Count > 0) Error(CSCERRID.ERR_EndifDirectiveExpected);
+            else if (regionDepth > 0) Error(CSCERRID.ERR_EndRegionDirectiveExpected);
         }
 
-        static bool Dig(char c) { return c >= '0' && c <= '9'; }
-
-        void SkipToEol() { while (!AtEnd && !IsNewLine(Cur)) pos++; }
-
-        CSTOKEN NewToken(TOKENID id, int l, int c) { return new CSTOKEN { TokenID = id, LineIndex = l, CharIndex = c }; }
-
-        static readonly string[] punct3 = { "<<=" }, punct2 = { "+=", "-=", "*=", "/=", "%=", "&=", "^=", "|=", "<<", "??", "::", "||", "&&", "==",
+        static readonly string[] punct2 = { "<<=", "+=", "-=", "*=", "/=", "%=", "&=", "^=", "|=", "<<", "??", "::", "||", "&&", "==",
             "!=", "<=", ">=", "++", "--", "->", "=>" };
 
+        // The token at pos, or null after an error that drops it. '>>' is left as two '>' for the parser.
         CSTOKEN ScanToken()
         {
-            int l = line, col = Col;
+            CSTOKEN tok = new CSTOKEN { TokenID = TOKENID.IDENTIFIER, LineIndex = line, CharIndex = Col };
             char c = Cur;
-            CSTOKEN tok = NewToken(TOKENID.UNKNOWN, l, col);
-            if (c == '@' && Ch(pos + 1) == '"') { pos += 2; return StringLit(tok, true); }
-            if (c == '"') { pos++; return StringLit(tok, false); }
+            if (c == '"' || c == '@' && Ch(pos + 1) == '"') { pos += c == '@' ? 2 : 1; return StringLit(tok, c == '@'); }
             if (c == '\'') { pos++; return CharLit(tok); }
             if (Dig(c) || (c == '.' && Dig(Ch(pos + 1)))) return Number(tok);
             bool verbatim = c == '@';
             if (verbatim) pos++;
-            string name = Identifier();
-            if (name != null)
+            tok.Name = Identifier();
+            TOKENID kw;
+            if (tok.Name != null && !verbatim && TokenTables.Keywords.TryGetValue(tok.Name, out kw))
             {
-                TOKENID kw;
-                if (!verbatim && TokenTables.Keywords.TryGetValue(name, out kw))
-                {
-                    tok.TokenID = kw;
-                    if (kw == TOKENID.TRUE || kw == TOKENID.FALSE) tok.Value = new CONSTVAL(kw == TOKENID.TRUE);
-                }
-                else { tok.TokenID = TOKENID.IDENTIFIER; tok.Name = name; }
-                return tok;
+                tok.TokenID = kw;
+                if (kw == TOKENID.TRUE || kw == TOKENID.FALSE) tok.Value = new CONSTVAL(kw == TOKENID.TRUE);
             }
-            if (verbatim)
+            else if (tok.Name != null) return tok;
+            else if (verbatim) { Error(CSCERRID.ERR_ExpectedVerbatimLiteral, tok.LineIndex, tok.CharIndex); return null; }
+            else
             {
-                Error(CSCERRID.ERR_ExpectedVerbatimLiteral, l, col);
-                return ScanToken();
+                string p = Array.Find(punct2, s => string.CompareOrdinal(text, pos, s, 0, s.Length) == 0) ?? c.ToString();
+                int i = Array.IndexOf(TokenTables.Punctuation, p);
+                pos += p.Length;
+                if (i < 0) { Error(CSCERRID.ERR_UnexpectedCharacter, tok.LineIndex, tok.CharIndex, p); return null; }
+                tok.TokenID = TOKENID.SEMICOLON + i;
             }
-            foreach (string[] set in new[] { punct3, punct2 })
-                foreach (string p in set)
-                    if (string.CompareOrdinal(text, pos, p, 0, p.Length) == 0)
-                    {
-                        pos += p.Length;
-                        tok.TokenID = TOKENID.SEMICOLON + Array.IndexOf(TokenTables.Punctuation, p);
-                        return tok;
-                    }
-            int i = Array.IndexOf(TokenTables.Punctuation, c.ToString());
-            pos++;
-            if (i >= 0 && i < TOKENID.ENDFILE - TOKENID.SEMICOLON) { tok.TokenID = TOKENID.SEMICOLON + i; return tok; }
-            Error(CSCERRID.ERR_UnexpectedCharacter, l, col, c.ToString());
             return tok;
         }
 
         // An identifier at pos (with \u escapes), or null.
         string Identifier()
         {
-            StringBuilder sb = null;
+            StringBuilder sb = new StringBuilder();
             while (true)
             {
                 char c = Cur; int len = 1;
-                if (c == '\\' && (Ch(pos + 1) == 'u' || Ch(pos + 1) == 'U'))
+                if (c == '\\' && (Ch(pos + 1) | 0x20) == 'u')
                 {
                     int v = Hex(pos + 2, Ch(pos + 1) == 'u' ? 4 : 8, true);
                     if (v < 0 || v > 0xFFFF) break;
                     c = (char)v; len = Ch(pos + 1) == 'u' ? 6 : 10;
                 }
-                if (sb == null ? !CNameManager.IsIdentifierStart(c) : !CNameManager.IsIdentifierPart(c)) break;
-                (sb ?? (sb = new StringBuilder())).Append(c);
-                pos += len;
+                if (sb.Length == 0 ? !CNameManager.IsIdentifierStart(c) : !CNameManager.IsIdentifierPart(c)) break;
+                sb.Append(c); pos += len;
             }
-            return sb == null ? null : sb.ToString();
+            return sb.Length == 0 ? null : sb.ToString();
         }
 
         // The value of count (exactly, or 1..count when !exact) hex digits at i, or -1.
@@ -171,21 +144,14 @@ namespace Elcs
         // An escape sequence at pos (after the '\'); appends its chars.
         void Escape(StringBuilder sb)
         {
-            int l = line, col = Col - 1;
+            int col = Col - 1;
             char c = Cur; pos++;
             int i = "'\"\\0abfnrtv".IndexOf(c);
             if (i >= 0) { sb.Append("'\"\\\0\a\b\f\n\r\t\v"[i]); return; }
-            if (c == 'x' || c == 'u' || c == 'U')
-            {
-                int count = c == 'U' ? 8 : 4, v = Hex(pos, count, c != 'x');
-                if (v >= 0 && v <= 0x10FFFF)
-                {
-                    while (Uri.IsHexDigit(Cur) && count-- > 0) pos++;
-                    if (v <= 0xFFFF) sb.Append((char)v); else sb.Append(char.ConvertFromUtf32(v));
-                    return;
-                }
-            }
-            Error(CSCERRID.ERR_IllegalEscape, l, col);
+            int count = c == 'U' ? 8 : 4, v = c == 'x' || (c | 0x20) == 'u' ? Hex(pos, count, c != 'x') : -1;
+            if (v < 0 || v > 0x10FFFF) { Error(CSCERRID.ERR_IllegalEscape, line, col); return; }
+            while (Uri.IsHexDigit(Cur) && count-- > 0) pos++;
+            sb.Append(char.ConvertFromUtf32(v));
         }
 
         CSTOKEN StringLit(CSTOKEN tok, bool verbatim)
@@ -200,13 +166,8 @@ namespace Elcs
                     break;
                 }
                 char c = Cur;
-                if (c == '"')
-                {
-                    pos++;
-                    if (!verbatim || Cur != '"') break;
-                    pos++; sb.Append('"');
-                }
-                else if (c == '\\' && !verbatim) { pos++; Escape(sb); }
+                if (c == '"' && (!verbatim || Ch(++pos) != '"')) { if (!verbatim) pos++; break; }
+                if (c == '\\' && !verbatim) { pos++; Escape(sb); }
                 else if (IsNewLine(c)) { int p0 = pos; NewLine(); sb.Append(text, p0, pos - p0); }
                 else { sb.Append(c); pos++; }
             }
@@ -218,17 +179,11 @@ namespace Elcs
         {
             StringBuilder sb = new StringBuilder();
             tok.TokenID = TOKENID.CHARLIT;
-            while (!AtEnd && Cur != '\'' && !IsNewLine(Cur))
-            {
+            while (!AtEol && Cur != '\'')
                 if (Cur == '\\') { pos++; Escape(sb); } else sb.Append(text[pos++]);
-            }
-            if (Cur != '\'') Error(CSCERRID.ERR_NewlineInConst, tok.LineIndex, tok.CharIndex);
-            else
-            {
-                pos++;
-                if (sb.Length == 0) Error(CSCERRID.ERR_EmptyCharConst, tok.LineIndex, tok.CharIndex);
-                else if (sb.Length > 1) Error(CSCERRID.ERR_TooManyCharsInConst, tok.LineIndex, tok.CharIndex);
-            }
+            CSCERRID err = Cur != '\'' ? CSCERRID.ERR_NewlineInConst : sb.Length == 0 ? CSCERRID.ERR_EmptyCharConst : sb.Length > 1 ? CSCERRID.ERR_TooManyCharsInConst : 0;
+            if (Cur == '\'') pos++;
+            if (err != 0) Error(err, tok.LineIndex, tok.CharIndex);
             tok.Value = new CONSTVAL(sb.Length > 0 ? sb[0] : '\0');
             return tok;
         }
@@ -237,86 +192,73 @@ namespace Elcs
         {
             tok.TokenID = TOKENID.NUMBER;
             int start = pos;
-            bool hex = Cur == '0' && (Ch(pos + 1) == 'x' || Ch(pos + 1) == 'X'), real = false;
-            if (hex) { pos += 2; while (Uri.IsHexDigit(Cur)) pos++; }
+            bool hex = Cur == '0' && (Ch(pos + 1) | 0x20) == 'x', real = false;
+            if (hex) for (pos += 2; Uri.IsHexDigit(Cur);) pos++;
             else
             {
                 while (Dig(Cur)) pos++;
                 if (Cur == '.' && Dig(Ch(pos + 1))) { real = true; pos++; while (Dig(Cur)) pos++; }
-                if ((Cur == 'e' || Cur == 'E') && (Dig(Ch(pos + 1)) || ("+-".IndexOf(Ch(pos + 1)) >= 0 && Dig(Ch(pos + 2)))))
+                if ((Cur | 0x20) == 'e' && (Dig(Ch(pos + 1)) || ("+-".IndexOf(Ch(pos + 1)) >= 0 && Dig(Ch(pos + 2)))))
                 {
-                    real = true; pos += 2; while (Dig(Cur)) pos++;
+                    real = true; pos += 2;
+                    while (Dig(Cur)) pos++;
                 }
             }
             string digits = text.Substring(start, pos - start);
-            char s = char.ToUpperInvariant(Cur);
-            if (!hex && (s == 'F' || s == 'D' || s == 'M'))
-            {
-                pos++;
-                tok.Value = RealValue(tok, digits, s);
-                return tok;
-            }
-            if (real) { tok.Value = RealValue(tok, digits, 'D'); return tok; }
+            char s = hex ? '\0' : char.ToUpperInvariant(Cur);
+            if (s == 'F' || s == 'D' || s == 'M') pos++;
+            else s = real ? 'D' : '\0';
+            if (s != '\0') { tok.Value = RealValue(tok, digits, s); return tok; }
             bool u = false, l = false;
             for (int k = 0; k < 2; k++)
-            {
-                if (!u && (Cur == 'u' || Cur == 'U')) { u = true; pos++; }
-                else if (!l && (Cur == 'l' || Cur == 'L')) { l = true; tok.LowerEll = Cur == 'l'; pos++; }
-            }
+                if (!u && (Cur | 0x20) == 'u') { u = true; pos++; }
+                else if (!l && (Cur | 0x20) == 'l')
+                {
+                    if (Cur == 'l') Error(CSCERRID.WRN_LowercaseEllSuffix, tok.LineIndex, tok.CharIndex);
+                    l = true; pos++;
+                }
             ulong v = 0;
-            bool overflow = hex && digits.Length == 2;
+            bool overflow = false;
             foreach (char d in hex ? digits.Substring(2) : digits)
             {
                 ulong dv = (ulong)Convert.ToInt32(d.ToString(), 16), b = hex ? 16UL : 10UL;
-                if (v > (ulong.MaxValue - dv) / b) overflow = true;
+                overflow |= v > (ulong.MaxValue - dv) / b;
                 v = unchecked(v * b + dv);
             }
-            if (overflow) { Error(hex && digits.Length == 2 ? CSCERRID.ERR_InvalidNumber : CSCERRID.ERR_IntOverflow, tok.LineIndex, tok.CharIndex); v = 0; }
-            if (tok.LowerEll) Error(CSCERRID.WRN_LowercaseEllSuffix, tok.LineIndex, tok.CharIndex);
-            object val;
-            if (!u && !l && v <= int.MaxValue) val = (int)v;
-            else if (!l && v <= uint.MaxValue) val = (uint)v;
-            else if (!u && v <= long.MaxValue) val = (long)v;
-            else val = v;
-            tok.Value = new CONSTVAL(val);
+            if (hex && digits.Length == 2) Error(CSCERRID.ERR_InvalidNumber, tok.LineIndex, tok.CharIndex);
+            else if (overflow) Error(CSCERRID.ERR_IntOverflow, tok.LineIndex, tok.CharIndex);
+            tok.Value = new CONSTVAL(!u && !l && v <= int.MaxValue ? (object)(int)v : !l && v <= uint.MaxValue ? (object)(uint)v
+                : !u && v <= long.MaxValue ? (object)(long)v : v);
             return tok;
         }
 
         CONSTVAL RealValue(CSTOKEN tok, string digits, char suffix)
         {
-            if (suffix == 'M')
-            {
-                decimal m;
-                if (decimal.TryParse(digits, NumberStyles.Float, CultureInfo.InvariantCulture, out m)) return new CONSTVAL(m);
-                Error(CSCERRID.ERR_FloatOverflow, tok.LineIndex, tok.CharIndex, "decimal");
-                return new CONSTVAL(0m);
-            }
+            decimal m;
+            if (suffix == 'M' && decimal.TryParse(digits, NumberStyles.Float, CultureInfo.InvariantCulture, out m)) return new CONSTVAL(m);
             double d = double.Parse(digits, NumberStyles.Float, CultureInfo.InvariantCulture);
-            if (double.IsInfinity(d) || (suffix == 'F' && float.IsInfinity((float)d)))
-                Error(CSCERRID.ERR_FloatOverflow, tok.LineIndex, tok.CharIndex, suffix == 'F' ? "float" : "double");
-            return suffix == 'F' ? new CONSTVAL((float)d) : new CONSTVAL(d);
+            if (suffix == 'M' || double.IsInfinity(d) || (suffix == 'F' && float.IsInfinity((float)d)))
+                Error(CSCERRID.ERR_FloatOverflow, tok.LineIndex, tok.CharIndex, suffix == 'F' ? "float" : suffix == 'M' ? "decimal" : "double");
+            return suffix == 'F' ? new CONSTVAL((float)d) : suffix == 'M' ? new CONSTVAL(0m) : new CONSTVAL(d);
         }
 
         // ===== preprocessor =====
-
-        // Reads "#name rest" at pos; returns name, leaves the rest in dirText (dirPos: its column).
+        // Reads '#name rest' at pos: gives name; the rest of the line goes in dirText, its column in dirPos.
         string ReadDirective(out int hashCol)
         {
             hashCol = Col;
-            pos++;
-            while (!AtEnd && !IsNewLine(Cur) && char.IsWhiteSpace(Cur)) pos++;
+            pos++; SkipSpace();
             int s = pos;
             while (char.IsLetter(Cur)) pos++;
             string name = text.Substring(s, pos - s);
-            while (!AtEnd && !IsNewLine(Cur) && char.IsWhiteSpace(Cur)) pos++;
-            dirPos = Col;
-            s = pos;
+            SkipSpace();
+            dirPos = Col; s = pos;
             SkipToEol();
             dirText = text.Substring(s, pos - s);
             return name;
         }
 
-        // The directive text without a trailing // comment; CS1025 for other trailing text past what was read.
+        // The directive's arguments: its text without a trailing // comment.
         string Args()
         {
             int i = dirText.IndexOf("//", StringComparison.Ordinal);
@@ -325,35 +267,29 @@ namespace Elcs
 
         void Directive()
         {
-            int hashCol;
-            int l = line;
-            string name = ReadDirective(out hashCol);
-            string args = Args();
+            int hashCol, l = line;
+            string name = ReadDirective(out hashCol), args = Args();
+            IfState top = ifStack.Count > 0 ? ifStack[ifStack.Count - 1] : null;
             switch (name)
             {
-                case "define":
-                case "undef":
+                case "define": case "undef":
                     if (module.LexDataBlock.TokenCount > 0) { Error(CSCERRID.ERR_PPDefFollowsToken, l, hashCol); break; }
                     string sym = FirstWord(args);
-                    if (sym == null) break;
-                    if (name == "define") module.PreprocessorSymTable.Add(sym); else module.PreprocessorSymTable.Remove(sym);
+                    if (sym != null && name == "define") module.PreprocessorSymTable.Add(sym);
+                    else if (sym != null) module.PreprocessorSymTable.Remove(sym);
                     break;
                 case "if":
-                    {
-                        bool cond = Evaluate(args);
-                        ifStack.Add(new IfState { AnyTaken = cond });
-                        if (!cond) SkipRegion();
-                        break;
-                    }
-                case "elif":
-                case "else":
-                    if (ifStack.Count == 0 || ifStack[ifStack.Count - 1].ElseSeen) { Error(CSCERRID.ERR_UnexpectedDirective, l, hashCol); break; }
-                    if (name == "else") { ifStack[ifStack.Count - 1].ElseSeen = true; EndOfLine(args, 0); }
+                    ifStack.Add(new IfState { AnyTaken = Evaluate(args) });
+                    if (!ifStack[ifStack.Count - 1].AnyTaken) SkipRegion();
+                    break;
+                case "elif": case "else":
+                    if (top == null || top.ElseSeen) { Error(CSCERRID.ERR_UnexpectedDirective, l, hashCol); break; }
+                    if (name == "else") { top.ElseSeen = true; EndOfLine(args, 0); }
                     SkipRegion();
                     break;
                 case "endif":
-                    if (ifStack.Count == 0) { Error(CSCERRID.ERR_UnexpectedDirective, l, hashCol); break; }
-                    ifStack.RemoveAt(ifStack.Count - 1);
+                    if (top == null) { Error(CSCERRID.ERR_UnexpectedDirective, l, hashCol); break; }
+                    ifStack.Remove(top);
                     EndOfLine(args, 0);
                     break;
                 case "region":
@@ -365,15 +301,12 @@ namespace Elcs
                     regionDepth--;
                     module.LexDataBlock.RegionEnds.Add(l);
                     break;
-                case "error":
-                case "warning":
+                case "error": case "warning":
                     Error(name == "error" ? CSCERRID.ERR_ErrorDirective : CSCERRID.WRN_WarningDirective, l, dirPos, dirText.TrimEnd());
                     break;
                 case "line": LineDirective(l, args); break;
                 case "pragma": Pragma(l, args); break;
-                default:
-                    Error(CSCERRID.ERR_PPDirectiveExpected, l, hashCol);
-                    break;
+                default: Error(CSCERRID.ERR_PPDirectiveExpected, l, hashCol); break;
             }
         }
 
@@ -382,10 +315,9 @@ namespace Elcs
         {
             int i = 0;
             while (i < s.Length && CNameManager.IsIdentifierPart(s[i])) i++;
-            string w = s.Substring(0, i);
-            if (w.Length == 0 || !CNameManager.IsIdentifierStart(w[0])) { Error(CSCERRID.ERR_IdentifierExpected, line, dirPos); return null; }
+            if (i == 0 || !CNameManager.IsIdentifierStart(s[0])) { Error(CSCERRID.ERR_IdentifierExpected, line, dirPos); return null; }
             EndOfLine(s, i);
-            return w;
+            return s.Substring(0, i);
         }
 
         void EndOfLine(string s, int i)
@@ -393,16 +325,14 @@ namespace Elcs
             if (s.Substring(i).Trim().Length > 0) Error(CSCERRID.ERR_EndOfPPLineExpected, line, dirPos + i);
         }
 
+        // #line n ["file"] | default | hidden: maps the lines after it.
         void LineDirective(int l, string args)
         {
-            CLineMap.Entry e = new CLineMap.Entry { Line = l + 1 };
-            if (args == "default") e.Default = true;
-            else if (args == "hidden") e.Hidden = true;
-            else
+            CLineMap.Entry e = new CLineMap.Entry { Line = l + 1, Default = args == "default", Hidden = args == "hidden" };
+            if (!e.Default && !e.Hidden)
             {
-                int i = 0;
+                int i = 0, n;
                 while (i < args.Length && Dig(args[i])) i++;
-                int n;
                 if (!int.TryParse(args.Substring(0, i), out n) || n < 1) return;
                 e.MappedLine = n - 1;
                 string rest = args.Substring(i).Trim();
@@ -413,53 +343,49 @@ namespace Elcs
             module.LineMap.Entries.Add(e);
         }
 
+        // #pragma warning disable|restore [n, ...] fills the warning map; #pragma checksum is ignored.
         void Pragma(int l, string args)
         {
             string[] w = args.Split(new[] { ' ', '\t' }, 3, StringSplitOptions.RemoveEmptyEntries);
             if (w.Length > 0 && w[0] == "checksum") return;
-            if (w.Length == 0 || w[0] != "warning") { module.ErrorAt(ERRORCATEGORY.TOKENIZATION, CSCERRID.WRN_IllegalPragma, l, dirPos, l, dirPos + 1); return; }
-            if (w.Length < 2 || (w[1] != "disable" && w[1] != "restore"))
-            {
-                module.ErrorAt(ERRORCATEGORY.TOKENIZATION, CSCERRID.WRN_IllegalPPWarning, l, dirPos, l, dirPos + 1);
-                return;
-            }
+            if (w.Length == 0 || w[0] != "warning") { Error(CSCERRID.WRN_IllegalPragma, l, dirPos); return; }
+            if (w.Length < 2 || (w[1] != "disable" && w[1] != "restore")) { Error(CSCERRID.WRN_IllegalPPWarning, l, dirPos); return; }
             List<CWarningMap.Entry> map = module.LexDataBlock.WarningMap.Entries;
             bool disable = w[1] == "disable";
-            if (w.Length < 3) { map.Add(new CWarningMap.Entry { Line = l, Disable = disable }); return; }
-            foreach (string n in w[2].Split(','))
-            {
-                int num;
-                string t = n.Trim();
-                if (t.StartsWith("CS", StringComparison.OrdinalIgnoreCase)) t = t.Substring(2);
-                if (int.TryParse(t, NumberStyles.None, CultureInfo.InvariantCulture, out num) && num > 0)
-                    map.Add(new CWarningMap.Entry { Line = l, Number = num, Disable = disable });
-            }
+            if (w.Length < 3) map.Add(new CWarningMap.Entry { Line = l, Disable = disable });
+            else
+                foreach (string n in w[2].Split(','))
+                {
+                    int num;
+                    string t = n.Trim();
+                    if (t.StartsWith("CS", StringComparison.OrdinalIgnoreCase)) t = t.Substring(2);
+                    if (int.TryParse(t, NumberStyles.None, CultureInfo.InvariantCulture, out num) && num > 0)
+                        map.Add(new CWarningMap.Entry { Line = l, Number = num, Disable = disable });
+                }
         }
 
         // Skips lines up to the #elif/#else whose branch is taken, or the #endif that closes the innermost #if.
         void SkipRegion()
         {
             IfState st = ifStack[ifStack.Count - 1];
-            int depth = 0;
-            while (true)
+            for (int depth = 0; ;)
             {
                 SkipToEol();
                 if (AtEnd) return;
                 NewLine();
-                while (!AtEnd && !IsNewLine(Cur) && char.IsWhiteSpace(Cur)) pos++;
+                SkipSpace();
                 if (Cur != '#') continue;
                 int hashCol, l = line;
                 string name = ReadDirective(out hashCol);
                 if (name == "if") depth++;
                 else if (name == "endif" && depth > 0) depth--;
                 else if (depth > 0) continue;
-                else if (name == "endif") { ifStack.RemoveAt(ifStack.Count - 1); EndOfLine(Args(), 0); return; }
+                else if (name == "endif") { ifStack.Remove(st); EndOfLine(Args(), 0); return; }
                 else if (name == "elif" || name == "else")
                 {
                     if (st.ElseSeen) { Error(CSCERRID.ERR_UnexpectedDirective, l, hashCol); continue; }
                     st.ElseSeen = name == "else";
-                    bool take = !st.AnyTaken && (name == "else" || Evaluate(Args()));
-                    if (take) { st.AnyTaken = true; return; }
+                    if (!st.AnyTaken && (name == "else" || Evaluate(Args()))) { st.AnyTaken = true; return; }
                 }
             }
         }
@@ -493,11 +419,9 @@ namespace Elcs
         {
             bool v = PPUnary();
             while (true)
-            {
                 if (PPEat("==")) v = v == PPUnary();
                 else if (PPEat("!=")) v = v != PPUnary();
                 else return v;
-            }
         }
 
         bool PPUnary()
@@ -506,7 +430,7 @@ namespace Elcs
             if (PPEat("("))
             {
                 bool v = PPOr();
-                if (!PPEat(")")) exprBad = true;
+                exprBad |= !PPEat(")");
                 return v;
             }
             SkipExprSpace();
