@@ -427,12 +427,7 @@ namespace Elcs
         bool PPUnary()
         {
             if (PPEat("!")) return !PPUnary();
-            if (PPEat("("))
-            {
-                bool v = PPOr();
-                exprBad |= !PPEat(")");
-                return v;
-            }
+            if (PPEat("(")) { bool v = PPOr(); exprBad |= !PPEat(")"); return v; }
             SkipExprSpace();
             int s = ep;
             while (ep < expr.Length && CNameManager.IsIdentifierPart(expr[ep])) ep++;

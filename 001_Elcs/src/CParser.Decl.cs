@@ -63,11 +63,7 @@ namespace Elcs
                     Next();
                     n.NameNode = ParseDottedName(n, false);
                     n.OpenCurlyIndex = Eat(TOKENID.OPENCURLY);
-                    if (n.OpenCurlyIndex >= 0)
-                    {
-                        ParseNamespaceBody(n, false);
-                        n.CloseCurlyIndex = Eat(TOKENID.CLOSECURLY);
-                    }
+                    if (n.OpenCurlyIndex >= 0) { ParseNamespaceBody(n, false); n.CloseCurlyIndex = Eat(TOKENID.CLOSECURLY); }
                     if (CurID == TOKENID.SEMICOLON) Next();
                     n.Key = MakeKey(n);
                     elems.Add(n);

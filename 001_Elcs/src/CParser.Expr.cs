@@ -240,7 +240,7 @@ namespace Elcs
                             bool call = CurID == TOKENID.OPENPAREN;
                             CALLNODE c = Alloc<CALLNODE>(call ? NODEKIND.CALL : NODEKIND.DEREF, parent, e.TokenIndex);
                             c.Operator = call ? OPERATOR.CALL : OPERATOR.DEREF;
-                            c.Operand1 = e; e.ParentNode = c;
+                            c.Operand1 = Adopt(e, c);
                             c.Operand2 = ParseArguments(c, out c.CloseParenIndex);
                             e = c;
                             break;
@@ -248,7 +248,7 @@ namespace Elcs
                     case TOKENID.PLUSPLUS: case TOKENID.MINUSMINUS:
                         {
                             UNOPNODE u = NewUnop(NODEKIND.UNOP, CurID == TOKENID.PLUSPLUS ? OPERATOR.POSTINC : OPERATOR.POSTDEC, parent, e.TokenIndex);
-                            u.Operand = e; e.ParentNode = u;
+                            u.Operand = Adopt(e, u);
                             Next();
                             e = u;
                             break;

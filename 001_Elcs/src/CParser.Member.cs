@@ -90,8 +90,8 @@ namespace Elcs
             if (CurID == TOKENID.OPENPAREN || name.Kind == NODEKIND.GENERICNAME || (name.Kind == NODEKIND.DOT && name.AsDOT.Operand2.Kind == NODEKIND.GENERICNAME))
             {
                 METHODNODE m = Alloc<METHODNODE>(NODEKIND.METHOD, a, name.TokenIndex);
-                m.ReturnTypeNode = type; type.ParentNode = m;
-                m.NameNode = name; name.ParentNode = m;
+                m.ReturnTypeNode = Adopt(type, m);
+                m.NameNode = Adopt(name, m);
                 m.ParametersNode = ParseParameters(m, out m.OpenParenIndex, out m.CloseParenIndex);
                 PARAMETERNODE first = m.ParametersNode == null ? null : (m.ParametersNode.Kind == NODEKIND.LIST ? m.ParametersNode.AsANYBINOP.Operand1 : m.ParametersNode) as PARAMETERNODE;
                 m.IsExtensionMethod = first != null && (first.Flags & NODEFLAGS.PARMMOD_THIS) != 0;
@@ -101,8 +101,8 @@ namespace Elcs
             if (CurID == TOKENID.OPENCURLY)
             {
                 PROPERTYNODE p = Alloc<PROPERTYNODE>(NODEKIND.PROPERTY, a, name.TokenIndex);
-                p.TypeNode = type; type.ParentNode = p;
-                p.NameNode = name; name.ParentNode = p;
+                p.TypeNode = Adopt(type, p);
+                p.NameNode = Adopt(name, p);
                 ParseAccessors(p, false, mods);
                 return p;
             }
@@ -190,7 +190,7 @@ namespace Elcs
             }
             else
             {
-                o.ReturnTypeNode = type; type.ParentNode = o;
+                o.ReturnTypeNode = Adopt(type, o);
                 o.TokenIndex = Next();
                 int ntok = 1;
                 OPERATOR op;
@@ -222,7 +222,7 @@ namespace Elcs
         PROPERTYNODE ParseIndexer(AGGREGATENODE a, TYPEBASENODE type, BASENODE name, NODEFLAGS mods)
         {
             PROPERTYNODE p = Alloc<PROPERTYNODE>(NODEKIND.INDEXER, a);
-            p.TypeNode = type; type.ParentNode = p;
+            p.TypeNode = Adopt(type, p);
             p.NameNode = name;
             if (name != null) name.ParentNode = p;
             Next();
@@ -237,14 +237,11 @@ namespace Elcs
             Next();
             TYPEBASENODE type = ParseType(a);
             BASENODE name = ParseMemberName(a);
-            if (CurID != TOKENID.OPENCURLY)
-            {
-                return ParseField(a, NODEKIND.FIELD, type, name, NODEFLAGS.EVENT);
-            }
+            if (CurID != TOKENID.OPENCURLY) { return ParseField(a, NODEKIND.FIELD, type, name, NODEFLAGS.EVENT); }
             PROPERTYNODE p = Alloc<PROPERTYNODE>(NODEKIND.PROPERTY, a, name.TokenIndex);
             p.Flags |= NODEFLAGS.EVENT;
-            p.TypeNode = type; type.ParentNode = p;
-            p.NameNode = name; name.ParentNode = p;
+            p.TypeNode = Adopt(type, p);
+            p.NameNode = Adopt(name, p);
             ParseAccessors(p, true, mods);
             return p;
         }
@@ -298,16 +295,12 @@ namespace Elcs
         {
             FIELDNODE f = Alloc<FIELDNODE>(kind, a, type.TokenIndex);
             f.Flags = flags;
-            f.TypeNode = type; type.ParentNode = f;
+            f.TypeNode = Adopt(type, f);
             NAMENODE first = name as NAMENODE;
             if (name != null && (first == null || first.Kind != NODEKIND.NAME)) { ErrorAtTok(name.TokenIndex, CSCERRID.ERR_SemicolonExpected); first = NewName("", f, name.TokenIndex); }
             List<VARDECLNODE> vs = new List<VARDECLNODE>();
             vs.Add(ParseVarDecl(f, first, kind == NODEKIND.CONST, false));
-            while (CurID == TOKENID.COMMA)
-            {
-                Next();
-                vs.Add(ParseVarDecl(f, null, kind == NODEKIND.CONST, false));
-            }
+            while (CurID == TOKENID.COMMA) { Next(); vs.Add(ParseVarDecl(f, null, kind == NODEKIND.CONST, false)); }
             f.DeclarationsNode = MakeList(vs, f);
             f.CloseIndex = Eat(TOKENID.SEMICOLON);
             if (f.CloseIndex < 0) f.CloseIndex = cur - 1;

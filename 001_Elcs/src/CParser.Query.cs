@@ -10,12 +10,7 @@ namespace Elcs
         {
             NEWNODE n = Alloc<NEWNODE>(NODEKIND.NEW, parent);
             Next();
-            if (CurID == TOKENID.OPENCURLY)
-            {
-                n.Flags |= NODEFLAGS.MOD_INTERNAL;
-                ParseInitializer(n, true);
-                return n;
-            }
+            if (CurID == TOKENID.OPENCURLY) { n.Flags |= NODEFLAGS.MOD_INTERNAL; ParseInitializer(n, true); return n; }
             if (CurID == TOKENID.OPENSQUARE)
             {
                 Next();
@@ -55,11 +50,7 @@ namespace Elcs
                 if (CurID == TOKENID.OPENCURLY) n.InitialNode = ParseArrayInit(n); else ExpectedError(TOKENID.OPENCURLY);
                 return n;
             }
-            if (CurID == TOKENID.OPENPAREN)
-            {
-                n.OpenParenIndex = cur;
-                n.ArgumentsNode = ParseArguments(n, out n.CloseParenIndex);
-            }
+            if (CurID == TOKENID.OPENPAREN) { n.OpenParenIndex = cur; n.ArgumentsNode = ParseArguments(n, out n.CloseParenIndex); }
             else if (CurID != TOKENID.OPENCURLY) Error(CSCERRID.ERR_BadNewExpr);
             if (CurID == TOKENID.OPENCURLY) ParseInitializer(n, false);
             return n;

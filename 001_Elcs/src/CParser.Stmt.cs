@@ -179,12 +179,7 @@ namespace Elcs
                     }
                     break;
             }
-            if (IsLocalDecl())
-            {
-                DECLSTMTNODE d = ParseLocalDecl(parent, NODEFLAGS.NONE);
-                Eat(TOKENID.SEMICOLON);
-                return d;
-            }
+            if (IsLocalDecl()) { DECLSTMTNODE d = ParseLocalDecl(parent, NODEFLAGS.NONE); Eat(TOKENID.SEMICOLON); return d; }
             EXPRSTMTNODE e = Alloc<EXPRSTMTNODE>(NODEKIND.EXPRSTMT, parent);
             e.ArgumentsNode = ParseExpression(e);
             if (cur != start) Eat(TOKENID.SEMICOLON);
@@ -311,20 +306,20 @@ namespace Elcs
             if (catches.Count == 0 && fin == null) ErrorAfterPrev(CSCERRID.ERR_ExpectedEndTry);
             TRYSTMTNODE t = Alloc<TRYSTMTNODE>(NODEKIND.TRY, parent, tryTok);
             t.Flags = NODEFLAGS.TRY_CATCH;
-            t.BlockNode = block; block.ParentNode = t;
+            t.BlockNode = Adopt(block, t);
             t.CatchNode = MakeList(catches, t);
             if (fin == null) return t;
             if (catches.Count > 0)
             {
                 TRYSTMTNODE outer = Alloc<TRYSTMTNODE>(NODEKIND.TRY, parent, tryTok);
                 BLOCKNODE wrap = Alloc<BLOCKNODE>(NODEKIND.BLOCK, outer, tryTok);
-                wrap.StatementsNode = t; t.ParentNode = wrap;
+                wrap.StatementsNode = Adopt(t, wrap);
                 wrap.CloseCurlyIndex = catches[catches.Count - 1].BlockNode.CloseCurlyIndex;
                 outer.BlockNode = wrap;
                 t = outer;
             }
             t.Flags = NODEFLAGS.TRY_FINALLY;
-            t.CatchNode = fin; fin.ParentNode = t;
+            t.CatchNode = Adopt(fin, t);
             return t;
         }
     }

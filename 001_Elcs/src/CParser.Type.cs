@@ -92,11 +92,11 @@ namespace Elcs
             if (HasOpenName(name))
             {
                 OPENTYPENODE o = Alloc<OPENTYPENODE>(NODEKIND.OPENTYPE, parent, start);
-                o.NameNode = name; name.ParentNode = o;
+                o.NameNode = Adopt(name, o);
                 return o;
             }
             NAMEDTYPENODE t = Alloc<NAMEDTYPENODE>(NODEKIND.NAMEDTYPE, parent, start);
-            t.NameNode = name; name.ParentNode = t;
+            t.NameNode = Adopt(name, t);
             return t;
         }
 
@@ -114,13 +114,13 @@ namespace Elcs
                     !(noNullable && StartsExpression(PeekID(1))))
                 {
                     NULLABLETYPENODE n = Alloc<NULLABLETYPENODE>(NODEKIND.NULLABLETYPE, parent, start);
-                    n.ElementTypeNode = t; t.ParentNode = n; t = n;
+                    n.ElementTypeNode = Adopt(t, n); t = n;
                     Next();
                 }
                 else if (CurID == TOKENID.STAR && ranks.Count == 0)
                 {
                     POINTERTYPENODE p = Alloc<POINTERTYPENODE>(NODEKIND.POINTERTYPE, parent, start);
-                    p.ElementTypeNode = t; t.ParentNode = p; t = p;
+                    p.ElementTypeNode = Adopt(t, p); t = p;
                     Next();
                 }
                 else if (CurID == TOKENID.OPENSQUARE && (PeekID(1) == TOKENID.COMMA || PeekID(1) == TOKENID.CLOSESQUARE))
