@@ -52,7 +52,7 @@ namespace Elcs
                     Eat(TOKENID.SEMICOLON);
                     usings.Add(u);
                 }
-                else if (top && CurID == TOKENID.OPENSQUARE && (IsId(cur + 1, "assembly") || IsId(cur + 1, "module")) && PeekID(2) == TOKENID.COLON)
+                else if (top && AtGlobalAttribute)
                 {
                     if (elems.Count > 0) Error(CSCERRID.ERR_GlobalAttributesNotFirst);
                     globals.AddRange(ParseAttributeList(true));
@@ -95,11 +95,7 @@ namespace Elcs
                 case TOKENID.DELEGATE:
                     return ParseDelegate(parent, attrs, mods, start);
             }
-            if (CurID == TOKENID.IDENTIFIER || CurID == TOKENID.VOID || IsPredefType(CurID))
-            {
-                ErrorAtTok(start, CSCERRID.ERR_NamespaceUnexpected);
-                SkipMember();
-            }
+            if (CurID == TOKENID.IDENTIFIER || IsPredefType(CurID)) { ErrorAtTok(start, CSCERRID.ERR_NamespaceUnexpected); SkipMember(); }
             else if (cur != start) Error(CSCERRID.ERR_BadTokenInType);
             return null;
         }
@@ -142,11 +138,7 @@ namespace Elcs
             }
             a.ConstraintsNode = ParseConstraints(a);
             a.OpenCurlyIndex = Eat(TOKENID.OPENCURLY);
-            if (a.OpenCurlyIndex >= 0)
-            {
-                a.MembersNode = kw == TOKENID.ENUM ? ParseEnumMembers(a) : ParseMembers(a);
-                a.CloseCurlyIndex = Eat(TOKENID.CLOSECURLY);
-            }
+            if (a.OpenCurlyIndex >= 0) { a.MembersNode = kw == TOKENID.ENUM ? ParseEnumMembers(a) : ParseMembers(a); a.CloseCurlyIndex = Eat(TOKENID.CLOSECURLY); }
             if (a.CloseCurlyIndex < 0) a.CloseCurlyIndex = cur - 1;
             if (CurID == TOKENID.SEMICOLON) Next();
             a.Key = MakeKey(a);
@@ -223,11 +215,13 @@ namespace Elcs
 
         static readonly string[] attrTargets = { "assembly", "module", "type", "method", "field", "property", "event", "param", "return", "typevar" };
 
-        // The attribute sections at the current token (none if there is no '[').
+        bool AtGlobalAttribute => CurID == TOKENID.OPENSQUARE && (IsId(cur + 1, "assembly") || IsId(cur + 1, "module")) && PeekID(2) == TOKENID.COLON;
+
+        // The attribute sections at the current token: the assembly/module ones when global, else the others.
         List<ATTRDECLNODE> ParseAttributeList(bool global)
         {
             List<ATTRDECLNODE> list = new List<ATTRDECLNODE>();
-            while (CurID == TOKENID.OPENSQUARE && (global || !((IsId(cur + 1, "assembly") || IsId(cur + 1, "module")) && PeekID(2) == TOKENID.COLON)))
+            while (CurID == TOKENID.OPENSQUARE && AtGlobalAttribute == global)
             {
                 ATTRDECLNODE d = Alloc<ATTRDECLNODE>(NODEKIND.ATTRDECL, null);
                 Next();
@@ -249,7 +243,6 @@ namespace Elcs
                 d.AttributesNode = MakeList(attrs, d);
                 d.CloseSquareIndex = Eat(TOKENID.CLOSESQUARE);
                 list.Add(d);
-                if (global && !((IsId(cur + 1, "assembly") || IsId(cur + 1, "module")) && PeekID(2) == TOKENID.COLON)) break;
             }
             return list;
         }

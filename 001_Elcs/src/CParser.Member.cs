@@ -61,7 +61,7 @@ namespace Elcs
                         if (CurTok.Name != a.NameNode.Name) Error(CSCERRID.ERR_MemberNeedsType);
                         m = ParseCtor(a);
                     }
-                    else if (CurID == TOKENID.IDENTIFIER || CurID == TOKENID.VOID || IsPredefType(CurID))
+                    else if (CurID == TOKENID.IDENTIFIER || IsPredefType(CurID))
                         m = ParseTypedMember(a, mods);
                     else if (cur == start) return null;
                     else { Error(CSCERRID.ERR_InvalidMemberDecl, CurText); return null; }
@@ -135,18 +135,22 @@ namespace Elcs
             return left;
         }
 
+        // The body at the current token: a block, or none with ';'. Gives the index of its last token.
+        int ParseBody(BASENODE owner, out BLOCKNODE body)
+        {
+            body = null;
+            if (CurID == TOKENID.OPENCURLY) { body = (BLOCKNODE)ParseBlock(owner, -1); return body.CloseCurlyIndex; }
+            if (CurID == TOKENID.SEMICOLON) return Next();
+            ErrorAfterPrev(CSCERRID.ERR_SemiOrLBraceExpected);
+            return cur - 1;
+        }
+
         MEMBERNODE ParseMethodBody(METHODBASENODE m)
         {
             m.InteriorNode = CPrimaryInteriorNode.CreateInstance(module, m);
             m.OpenIndex = cur;
-            if (CurID == TOKENID.OPENCURLY)
-            {
-                m.BodyNode = ParseBlock(m, -1) as BLOCKNODE;
-                m.CloseIndex = m.BodyNode.CloseCurlyIndex;
-                if (CurID == TOKENID.SEMICOLON) { Error(CSCERRID.ERR_UnexpectedSemicolon); Next(); }
-            }
-            else if (CurID == TOKENID.SEMICOLON) m.CloseIndex = Next();
-            else { ErrorAfterPrev(CSCERRID.ERR_SemiOrLBraceExpected); m.CloseIndex = cur - 1; }
+            m.CloseIndex = ParseBody(m, out m.BodyNode);
+            if (m.BodyNode != null && CurID == TOKENID.SEMICOLON) { Error(CSCERRID.ERR_UnexpectedSemicolon); Next(); }
             return m;
         }
 
@@ -158,19 +162,17 @@ namespace Elcs
             if (CurID == TOKENID.COLON)
             {
                 Next();
-                if (CurID == TOKENID.BASE || CurID == TOKENID.THIS)
+                if (CurID != TOKENID.BASE && CurID != TOKENID.THIS) Error(CSCERRID.ERR_ThisOrBaseExpected);
+                else
                 {
                     c.Flags |= CurID == TOKENID.BASE ? NODEFLAGS.CTOR_BASE : NODEFLAGS.CTOR_THIS;
-                    CALLNODE call = Alloc<CALLNODE>(NODEKIND.CALL, c);
+                    CALLNODE call = c.ThisOrBaseCallNode = Alloc<CALLNODE>(NODEKIND.CALL, c);
                     call.Operator = OPERATOR.CALL;
-                    call.Operand1 = Alloc<BASENODE>(NODEKIND.OP, call);
-                    call.Operand1.Operator = CurID == TOKENID.BASE ? OPERATOR.BASE : OPERATOR.THIS;
-                    Next();
+                    call.Operand1 = Keyword<BASENODE>(NODEKIND.OP, call);
+                    call.Operand1.Operator = TokID(cur - 1) == TOKENID.BASE ? OPERATOR.BASE : OPERATOR.THIS;
                     if (CurID == TOKENID.OPENPAREN) call.Operand2 = ParseArguments(call, out call.CloseParenIndex);
                     else { ExpectedError(TOKENID.OPENPAREN); call.CloseParenIndex = cur - 1; }
-                    c.ThisOrBaseCallNode = call;
                 }
-                else Error(CSCERRID.ERR_ThisOrBaseExpected);
             }
             ParseMethodBody(c);
             return c;
@@ -251,7 +253,7 @@ namespace Elcs
         {
             p.OpenCurlyIndex = Eat(TOKENID.OPENCURLY);
             if (p.OpenCurlyIndex < 0) { p.CloseIndex = cur - 1; return; }
-            bool auto = p.ParentNode.Kind != NODEKIND.INTERFACE && (mods & (NODEFLAGS.MOD_ABSTRACT | NODEFLAGS.MOD_EXTERN)) == 0;
+            bool auto = !isEvent && p.ParentNode.Kind != NODEKIND.INTERFACE && (mods & (NODEFLAGS.MOD_ABSTRACT | NODEFLAGS.MOD_EXTERN)) == 0;
             while (CurID != TOKENID.CLOSECURLY && CurID != TOKENID.ENDFILE)
             {
                 int start = cur;
@@ -262,8 +264,7 @@ namespace Elcs
                 if (!first && !second)
                 {
                     Error(isEvent ? CSCERRID.ERR_AddOrRemoveExpected : CSCERRID.ERR_GetOrSetExpected);
-                    if (CurID == TOKENID.OPENCURLY || CurID == TOKENID.SEMICOLON || cur == start) SkipMember();
-                    if (CurID == TOKENID.OPENCURLY || CurID == TOKENID.SEMICOLON) SkipMember();
+                    SkipMember();
                     continue;
                 }
                 ACCESSORNODE acc = Alloc<ACCESSORNODE>(NODEKIND.ACCESSOR, p);
@@ -272,17 +273,8 @@ namespace Elcs
                 Next();
                 acc.InteriorNode = CPrimaryInteriorNode.CreateInstance(module, acc);
                 acc.OpenCurlyIndex = cur;
-                if (CurID == TOKENID.OPENCURLY)
-                {
-                    acc.BodyNode = ParseBlock(acc, -1) as BLOCKNODE;
-                    acc.CloseCurlyIndex = acc.BodyNode.CloseCurlyIndex;
-                }
-                else
-                {
-                    if (CurID == TOKENID.SEMICOLON) acc.CloseCurlyIndex = Next();
-                    else { ErrorAfterPrev(CSCERRID.ERR_SemiOrLBraceExpected); acc.CloseCurlyIndex = cur - 1; }
-                    acc.IsAutoImplemented = auto && !isEvent;
-                }
+                acc.CloseCurlyIndex = ParseBody(acc, out acc.BodyNode);
+                acc.IsAutoImplemented = auto && acc.BodyNode == null;
                 if ((first ? p.GetNode : p.SetNode) != null) ErrorAtTok(start, CSCERRID.ERR_DuplicateAccessor);
                 if (first) p.GetNode = acc; else p.SetNode = acc;
             }

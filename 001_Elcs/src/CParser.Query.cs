@@ -11,41 +11,23 @@ namespace Elcs
             NEWNODE n = Alloc<NEWNODE>(NODEKIND.NEW, parent);
             Next();
             if (CurID == TOKENID.OPENCURLY) { n.Flags |= NODEFLAGS.MOD_INTERNAL; ParseInitializer(n, true); return n; }
+            int tstart = cur;
             if (CurID == TOKENID.OPENSQUARE)
             {
-                Next();
-                ARRAYTYPENODE a = Alloc<ARRAYTYPENODE>(NODEKIND.ARRAYTYPE, n);
-                a.Dimensions = 1;
-                while (CurID == TOKENID.COMMA) { Next(); a.Dimensions++; }
-                Eat(TOKENID.CLOSESQUARE);
-                a.ElementTypeNode = Alloc<IMPLICITTYPENODE>(NODEKIND.IMPLICITTYPE, a, a.TokenIndex);
                 n.Flags |= NODEFLAGS.MOD_PUBLIC;
-                n.TypeNode = a;
-                if (CurID == TOKENID.OPENCURLY) n.InitialNode = ParseArrayInit(n); else ExpectedError(TOKENID.OPENCURLY);
-                return n;
+                n.TypeNode = MakeArrayType(Alloc<IMPLICITTYPENODE>(NODEKIND.IMPLICITTYPE, n), ParseRanks(new List<int>()), n, tstart);
             }
-            int tstart = cur;
-            TYPEBASENODE t = ParseType(n);
+            else n.TypeNode = ParseType(n);
             if (CurID == TOKENID.OPENSQUARE)
             {
                 Next();
                 n.ArgumentsNode = ParseExpressionList(n);
                 Eat(TOKENID.CLOSESQUARE);
-                List<int> ranks = new List<int> { NodeUtil.CountBinOpListNode(n.ArgumentsNode) };
-                while (CurID == TOKENID.OPENSQUARE && (PeekID(1) == TOKENID.COMMA || PeekID(1) == TOKENID.CLOSESQUARE))
-                {
-                    Next();
-                    int rank = 1;
-                    while (CurID == TOKENID.COMMA) { Next(); rank++; }
-                    Eat(TOKENID.CLOSESQUARE);
-                    ranks.Add(rank);
-                }
-                n.TypeNode = MakeArrayType(t, ranks, n, tstart);
+                n.TypeNode = MakeArrayType(n.TypeNode, ParseRanks(new List<int> { NodeUtil.CountBinOpListNode(n.ArgumentsNode) }), n, tstart);
                 if (CurID == TOKENID.OPENCURLY) n.InitialNode = ParseArrayInit(n);
                 return n;
             }
-            n.TypeNode = t;
-            if (t.Kind == NODEKIND.ARRAYTYPE)
+            if (n.TypeNode.Kind == NODEKIND.ARRAYTYPE)
             {
                 if (CurID == TOKENID.OPENCURLY) n.InitialNode = ParseArrayInit(n); else ExpectedError(TOKENID.OPENCURLY);
                 return n;

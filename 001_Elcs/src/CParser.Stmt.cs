@@ -10,9 +10,7 @@ namespace Elcs
         internal BASENODE ParseBlock(BASENODE parent, int closeIndex)
         {
             BLOCKNODE b = Alloc<BLOCKNODE>(NODEKIND.BLOCK, parent);
-            if (Eat(TOKENID.OPENCURLY) < 0) { b.CloseCurlyIndex = cur - 1; return b; }
-            b.StatementsNode = ParseStatements(b, false);
-            b.CloseCurlyIndex = Eat(TOKENID.CLOSECURLY);
+            if (Eat(TOKENID.OPENCURLY) >= 0) { b.StatementsNode = ParseStatements(b, false); b.CloseCurlyIndex = Eat(TOKENID.CLOSECURLY); }
             if (b.CloseCurlyIndex < 0) b.CloseCurlyIndex = cur - 1;
             return b;
         }
@@ -31,8 +29,7 @@ namespace Elcs
                         return Chain(ss, parent);
                 }
                 int start = cur;
-                STATEMENTNODE s = ParseStatement(parent);
-                if (s != null) ss.Add(s);
+                ss.Add(ParseStatement(parent));
                 if (cur == start) Next();
             }
             return Chain(ss, parent);
@@ -55,111 +52,68 @@ namespace Elcs
             return e;
         }
 
+        // A node at the current keyword, which is consumed.
+        T Keyword<T>(NODEKIND kind, BASENODE parent, NODEFLAGS flags = NODEFLAGS.NONE) where T : BASENODE, new()
+        {
+            T n = Alloc<T>(kind, parent);
+            n.Flags = flags;
+            Next();
+            return n;
+        }
+
+        T EndStatement<T>(T s) where T : STATEMENTNODE { Eat(TOKENID.SEMICOLON); return s; }
+
         STATEMENTNODE ParseStatement(BASENODE parent)
         {
             int start = cur;
-            switch (CurID)
+            TOKENID id = CurID;
+            switch (id)
             {
                 case TOKENID.OPENCURLY: return (STATEMENTNODE)ParseBlock(parent, -1);
-                case TOKENID.SEMICOLON: Next(); return Alloc<STATEMENTNODE>(NODEKIND.EMPTYSTMT, parent, start);
+                case TOKENID.SEMICOLON: return Keyword<STATEMENTNODE>(NODEKIND.EMPTYSTMT, parent);
                 case TOKENID.IF:
-                    {
-                        IFSTMTNODE s = Alloc<IFSTMTNODE>(NODEKIND.IF, parent);
-                        Next();
-                        s.ConditionNode = ParseParenExpr(s);
-                        s.StatementNode = ParseEmbedded(s);
-                        if (CurID == TOKENID.ELSE) { Next(); s.ElseNode = ParseEmbedded(s); }
-                        return s;
-                    }
-                case TOKENID.WHILE: case TOKENID.LOCK:
-                    {
-                        LOOPSTMTNODE s = Alloc<LOOPSTMTNODE>(CurID == TOKENID.WHILE ? NODEKIND.WHILE : NODEKIND.LOCK, parent);
-                        Next();
-                        s.ExpressionNode = ParseParenExpr(s);
-                        s.StatementNode = ParseEmbedded(s);
-                        return s;
-                    }
-                case TOKENID.DO:
-                    {
-                        LOOPSTMTNODE s = Alloc<LOOPSTMTNODE>(NODEKIND.DO, parent);
-                        Next();
-                        s.StatementNode = ParseEmbedded(s);
-                        Eat(TOKENID.WHILE);
-                        s.ExpressionNode = ParseParenExpr(s);
-                        Eat(TOKENID.SEMICOLON);
-                        return s;
-                    }
-                case TOKENID.FOR: return ParseFor(parent);
-                case TOKENID.FOREACH:
-                    {
-                        FORSTMTNODE f = Alloc<FORSTMTNODE>(NODEKIND.FOR, parent);
-                        f.Flags |= NODEFLAGS.FOR_FOREACH;
-                        Next();
-                        Eat(TOKENID.OPENPAREN);
-                        DECLSTMTNODE d = Alloc<DECLSTMTNODE>(NODEKIND.DECLSTMT, f);
-                        d.TypeNode = ParseLocalType(d);
-                        VARDECLNODE v = Alloc<VARDECLNODE>(NODEKIND.VARDECL, d);
-                        v.DeclarationsNode = d;
-                        v.NameNode = ParseIdentifier(v);
-                        d.VariablesNode = v;
-                        f.InitialNode = d;
-                        f.InKeyword = cur;
-                        Eat(TOKENID.IN);
-                        f.ExpressionNode = ParseExpression(f);
-                        f.CloseParenIndex = Eat(TOKENID.CLOSEPAREN);
-                        f.StatementNode = ParseEmbedded(f);
-                        return f;
-                    }
-                case TOKENID.FIXED:
-                    return ParseResourceStatement(parent, NODEFLAGS.FIXED_DECL);
+                    IFSTMTNODE i = Keyword<IFSTMTNODE>(NODEKIND.IF, parent);
+                    i.ConditionNode = ParseParenExpr(i);
+                    i.StatementNode = ParseEmbedded(i);
+                    if (CurID == TOKENID.ELSE) { Next(); i.ElseNode = ParseEmbedded(i); }
+                    return i;
+                case TOKENID.WHILE: case TOKENID.LOCK: case TOKENID.DO:
+                    LOOPSTMTNODE l = Keyword<LOOPSTMTNODE>(id == TOKENID.WHILE ? NODEKIND.WHILE : id == TOKENID.DO ? NODEKIND.DO : NODEKIND.LOCK, parent);
+                    if (id == TOKENID.DO) { l.StatementNode = ParseEmbedded(l); Eat(TOKENID.WHILE); }
+                    l.ExpressionNode = ParseParenExpr(l);
+                    if (id == TOKENID.DO) return EndStatement(l);
+                    l.StatementNode = ParseEmbedded(l);
+                    return l;
+                case TOKENID.FOR: case TOKENID.FOREACH: case TOKENID.FIXED:
+                    return ParseFor(parent, id == TOKENID.FOR ? NODEFLAGS.NONE : id == TOKENID.FIXED ? NODEFLAGS.FIXED_DECL : NODEFLAGS.FOR_FOREACH);
                 case TOKENID.USING:
-                    if (PeekID(1) == TOKENID.OPENPAREN) return ParseResourceStatement(parent, NODEFLAGS.USING_DECL);
+                    if (PeekID(1) == TOKENID.OPENPAREN) return ParseFor(parent, NODEFLAGS.USING_DECL);
                     break;
                 case TOKENID.SWITCH: return ParseSwitch(parent);
                 case TOKENID.TRY: return ParseTry(parent);
-                case TOKENID.BREAK: case TOKENID.CONTINUE:
-                    {
-                        EXPRSTMTNODE s = Alloc<EXPRSTMTNODE>(CurID == TOKENID.BREAK ? NODEKIND.BREAK : NODEKIND.CONTINUE, parent);
-                        Next();
-                        Eat(TOKENID.SEMICOLON);
-                        return s;
-                    }
+                case TOKENID.BREAK: return EndStatement(Keyword<EXPRSTMTNODE>(NODEKIND.BREAK, parent));
+                case TOKENID.CONTINUE: return EndStatement(Keyword<EXPRSTMTNODE>(NODEKIND.CONTINUE, parent));
                 case TOKENID.RETURN: case TOKENID.THROW:
-                    {
-                        EXPRSTMTNODE s = Alloc<EXPRSTMTNODE>(CurID == TOKENID.RETURN ? NODEKIND.RETURN : NODEKIND.THROW, parent);
-                        Next();
-                        if (CurID != TOKENID.SEMICOLON && CurID != TOKENID.CLOSECURLY) s.ArgumentsNode = ParseExpression(s);
-                        Eat(TOKENID.SEMICOLON);
-                        return s;
-                    }
+                    EXPRSTMTNODE r = Keyword<EXPRSTMTNODE>(id == TOKENID.RETURN ? NODEKIND.RETURN : NODEKIND.THROW, parent);
+                    if (CurID != TOKENID.SEMICOLON && CurID != TOKENID.CLOSECURLY) r.ArgumentsNode = ParseExpression(r);
+                    return EndStatement(r);
                 case TOKENID.GOTO:
-                    {
-                        EXPRSTMTNODE s = Alloc<EXPRSTMTNODE>(NODEKIND.GOTO, parent);
-                        Next();
-                        if (CurID == TOKENID.CASE) { Next(); s.Flags |= NODEFLAGS.GOTO_CASE; s.ArgumentsNode = ParseExpression(s); }
-                        else if (CurID == TOKENID.DEFAULT) { Next(); s.Flags |= NODEFLAGS.GOTO_CASE; }
-                        else s.ArgumentsNode = ParseIdentifier(s);
-                        Eat(TOKENID.SEMICOLON);
-                        return s;
-                    }
+                    EXPRSTMTNODE g = Keyword<EXPRSTMTNODE>(NODEKIND.GOTO, parent);
+                    if (CurID == TOKENID.CASE || CurID == TOKENID.DEFAULT) g.Flags |= NODEFLAGS.GOTO_CASE;
+                    if (CurID == TOKENID.DEFAULT) Next();
+                    else g.ArgumentsNode = CurID == TOKENID.CASE && Next() >= 0 ? ParseExpression(g) : ParseIdentifier(g);
+                    return EndStatement(g);
                 case TOKENID.CHECKED: case TOKENID.UNCHECKED: case TOKENID.UNSAFE:
-                    if (PeekID(1) == TOKENID.OPENCURLY)
-                    {
-                        LABELSTMTNODE s = Alloc<LABELSTMTNODE>(CurID == TOKENID.UNSAFE ? NODEKIND.UNSAFE : NODEKIND.CHECKED, parent);
-                        if (CurID == TOKENID.UNCHECKED) s.Flags |= NODEFLAGS.UNCHECKED;
-                        Next();
-                        s.StatementNode = (STATEMENTNODE)ParseBlock(s, -1);
-                        return s;
-                    }
-                    break;
+                    if (PeekID(1) != TOKENID.OPENCURLY) break;
+                    LABELSTMTNODE c = Keyword<LABELSTMTNODE>(id == TOKENID.UNSAFE ? NODEKIND.UNSAFE : NODEKIND.CHECKED, parent,
+                        id == TOKENID.UNCHECKED ? NODEFLAGS.UNCHECKED : NODEFLAGS.NONE);
+                    c.StatementNode = (STATEMENTNODE)ParseBlock(c, -1);
+                    return c;
                 case TOKENID.CONST:
-                    {
-                        Next();
-                        DECLSTMTNODE d = ParseLocalDecl(parent, NODEFLAGS.CONST_DECL);
-                        d.TokenIndex = start;
-                        Eat(TOKENID.SEMICOLON);
-                        return d;
-                    }
+                    Next();
+                    DECLSTMTNODE d = ParseLocalDecl(parent, NODEFLAGS.CONST_DECL);
+                    d.TokenIndex = start;
+                    return EndStatement(d);
                 case TOKENID.IDENTIFIER:
                     if (PeekID(1) == TOKENID.COLON)
                     {
@@ -171,19 +125,16 @@ namespace Elcs
                     }
                     if (CurIs("yield") && (PeekID(1) == TOKENID.RETURN || PeekID(1) == TOKENID.BREAK))
                     {
-                        EXPRSTMTNODE s = Alloc<EXPRSTMTNODE>(NODEKIND.YIELD, parent);
-                        Next();
-                        if (Next() >= 0 && TokID(cur - 1) == TOKENID.RETURN) s.ArgumentsNode = ParseExpression(s);
-                        Eat(TOKENID.SEMICOLON);
-                        return s;
+                        EXPRSTMTNODE y = Keyword<EXPRSTMTNODE>(NODEKIND.YIELD, parent);
+                        if (TokID(Next()) == TOKENID.RETURN) y.ArgumentsNode = ParseExpression(y);
+                        return EndStatement(y);
                     }
                     break;
             }
-            if (IsLocalDecl()) { DECLSTMTNODE d = ParseLocalDecl(parent, NODEFLAGS.NONE); Eat(TOKENID.SEMICOLON); return d; }
+            if (IsLocalDecl()) return EndStatement(ParseLocalDecl(parent, NODEFLAGS.NONE));
             EXPRSTMTNODE e = Alloc<EXPRSTMTNODE>(NODEKIND.EXPRSTMT, parent);
             e.ArgumentsNode = ParseExpression(e);
-            if (cur != start) Eat(TOKENID.SEMICOLON);
-            return e;
+            return cur != start ? EndStatement(e) : e;
         }
 
         bool IsLocalDecl()
@@ -208,37 +159,41 @@ namespace Elcs
             List<VARDECLNODE> vs = new List<VARDECLNODE>();
             do
             {
-                VARDECLNODE v = ParseVarDecl(d, null, flags == NODEFLAGS.CONST_DECL, true);
-                d.NewFlags |= v.NewFlags;
-                vs.Add(v);
+                vs.Add(ParseVarDecl(d, null, flags == NODEFLAGS.CONST_DECL, true));
+                d.NewFlags |= vs[vs.Count - 1].NewFlags;
             } while (CurID == TOKENID.COMMA && Next() >= 0);
             d.VariablesNode = MakeList(vs, d);
             return d;
         }
 
-        FORSTMTNODE ParseFor(BASENODE parent)
+        // for, foreach (FOR_FOREACH), using (USING_DECL) and fixed (FIXED_DECL) statements: FOR nodes.
+        FORSTMTNODE ParseFor(BASENODE parent, NODEFLAGS flag)
         {
-            FORSTMTNODE f = Alloc<FORSTMTNODE>(NODEKIND.FOR, parent);
-            Next();
+            FORSTMTNODE f = Keyword<FORSTMTNODE>(NODEKIND.FOR, parent, flag);
             Eat(TOKENID.OPENPAREN);
-            if (CurID != TOKENID.SEMICOLON) f.InitialNode = IsLocalDecl() ? ParseLocalDecl(f, NODEFLAGS.NONE) : ParseExpressionList(f);
-            Eat(TOKENID.SEMICOLON);
-            if (CurID != TOKENID.SEMICOLON) f.ExpressionNode = ParseExpression(f);
-            Eat(TOKENID.SEMICOLON);
-            if (CurID != TOKENID.CLOSEPAREN) f.IncrementNode = ParseExpressionList(f);
-            f.CloseParenIndex = Eat(TOKENID.CLOSEPAREN);
-            f.StatementNode = ParseEmbedded(f);
-            return f;
-        }
-
-        // using (...) / fixed (...) statement: a FOR node with USING_DECL / FIXED_DECL.
-        FORSTMTNODE ParseResourceStatement(BASENODE parent, NODEFLAGS flag)
-        {
-            FORSTMTNODE f = Alloc<FORSTMTNODE>(NODEKIND.FOR, parent);
-            f.Flags |= flag;
-            Next();
-            Eat(TOKENID.OPENPAREN);
-            f.InitialNode = flag == NODEFLAGS.FIXED_DECL || IsLocalDecl() ? (BASENODE)ParseLocalDecl(f, NODEFLAGS.NONE) : ParseExpression(f);
+            if (flag == NODEFLAGS.FOR_FOREACH)
+            {
+                DECLSTMTNODE d = Alloc<DECLSTMTNODE>(NODEKIND.DECLSTMT, f);
+                d.TypeNode = ParseLocalType(d);
+                VARDECLNODE v = Alloc<VARDECLNODE>(NODEKIND.VARDECL, d);
+                v.DeclarationsNode = d;
+                v.NameNode = ParseIdentifier(v);
+                d.VariablesNode = v;
+                f.InitialNode = d;
+                f.InKeyword = cur;
+                Eat(TOKENID.IN);
+                f.ExpressionNode = ParseExpression(f);
+            }
+            else if (flag != NODEFLAGS.NONE)
+                f.InitialNode = flag == NODEFLAGS.FIXED_DECL || IsLocalDecl() ? (BASENODE)ParseLocalDecl(f, NODEFLAGS.NONE) : ParseExpression(f);
+            else
+            {
+                if (CurID != TOKENID.SEMICOLON) f.InitialNode = IsLocalDecl() ? ParseLocalDecl(f, NODEFLAGS.NONE) : ParseExpressionList(f);
+                Eat(TOKENID.SEMICOLON);
+                if (CurID != TOKENID.SEMICOLON) f.ExpressionNode = ParseExpression(f);
+                Eat(TOKENID.SEMICOLON);
+                if (CurID != TOKENID.CLOSEPAREN) f.IncrementNode = ParseExpressionList(f);
+            }
             f.CloseParenIndex = Eat(TOKENID.CLOSEPAREN);
             f.StatementNode = ParseEmbedded(f);
             return f;
@@ -253,8 +208,7 @@ namespace Elcs
 
         SWITCHSTMTNODE ParseSwitch(BASENODE parent)
         {
-            SWITCHSTMTNODE s = Alloc<SWITCHSTMTNODE>(NODEKIND.SWITCH, parent);
-            Next();
+            SWITCHSTMTNODE s = Keyword<SWITCHSTMTNODE>(NODEKIND.SWITCH, parent);
             s.ExpressionNode = ParseParenExpr(s);
             s.OpenCurlyIndex = Eat(TOKENID.OPENCURLY);
             List<CASENODE> cases = new List<CASENODE>();
@@ -281,45 +235,43 @@ namespace Elcs
 
         TRYSTMTNODE ParseTry(BASENODE parent)
         {
-            int tryTok = Next();
-            BLOCKNODE block = (BLOCKNODE)ParseBlock(null, -1);
+            TRYSTMTNODE t = Keyword<TRYSTMTNODE>(NODEKIND.TRY, parent, NODEFLAGS.TRY_CATCH);
+            t.BlockNode = (BLOCKNODE)ParseBlock(t, -1);
             List<CATCHNODE> catches = new List<CATCHNODE>();
             bool general = false;
             while (CurID == TOKENID.CATCH)
             {
-                CATCHNODE c = Alloc<CATCHNODE>(NODEKIND.CATCH, null);
                 if (general) Error(CSCERRID.ERR_TooManyCatches);
-                Next();
-                if (CurID == TOKENID.OPENPAREN)
+                CATCHNODE c = Keyword<CATCHNODE>(NODEKIND.CATCH, null);
+                general = CurID != TOKENID.OPENPAREN;
+                if (!general)
                 {
                     Next();
                     c.TypeNode = ParseType(c);
                     if (CurID == TOKENID.IDENTIFIER) c.NameNode = ParseIdentifier(c);
                     Eat(TOKENID.CLOSEPAREN);
                 }
-                else general = true;
                 c.BlockNode = (BLOCKNODE)ParseBlock(c, -1);
                 catches.Add(c);
             }
-            BLOCKNODE fin = null;
-            if (CurID == TOKENID.FINALLY) { Next(); fin = (BLOCKNODE)ParseBlock(null, -1); }
-            if (catches.Count == 0 && fin == null) ErrorAfterPrev(CSCERRID.ERR_ExpectedEndTry);
-            TRYSTMTNODE t = Alloc<TRYSTMTNODE>(NODEKIND.TRY, parent, tryTok);
-            t.Flags = NODEFLAGS.TRY_CATCH;
-            t.BlockNode = Adopt(block, t);
             t.CatchNode = MakeList(catches, t);
-            if (fin == null) return t;
+            if (CurID != TOKENID.FINALLY)
+            {
+                if (catches.Count == 0) ErrorAfterPrev(CSCERRID.ERR_ExpectedEndTry);
+                return t;
+            }
             if (catches.Count > 0)
             {
-                TRYSTMTNODE outer = Alloc<TRYSTMTNODE>(NODEKIND.TRY, parent, tryTok);
-                BLOCKNODE wrap = Alloc<BLOCKNODE>(NODEKIND.BLOCK, outer, tryTok);
+                TRYSTMTNODE outer = Alloc<TRYSTMTNODE>(NODEKIND.TRY, parent, t.TokenIndex);
+                BLOCKNODE wrap = Alloc<BLOCKNODE>(NODEKIND.BLOCK, outer, t.TokenIndex);
                 wrap.StatementsNode = Adopt(t, wrap);
                 wrap.CloseCurlyIndex = catches[catches.Count - 1].BlockNode.CloseCurlyIndex;
                 outer.BlockNode = wrap;
                 t = outer;
             }
+            Next();
             t.Flags = NODEFLAGS.TRY_FINALLY;
-            t.CatchNode = Adopt(fin, t);
+            t.CatchNode = ParseBlock(t, -1);
             return t;
         }
     }

@@ -107,33 +107,31 @@ namespace Elcs
             TYPEBASENODE t = ParseNonArrayType(parent, open);
             if (t.Kind == NODEKIND.PREDEFINEDTYPE && (t as PREDEFINEDTYPENODE).Type == PREDEFTYPE.VOID && !allowVoid && CurID != TOKENID.STAR)
                 ErrorAtTok(start, CSCERRID.ERR_NoVoidHere);
-            List<int> ranks = new List<int>();
             while (true)
+                if (CurID == TOKENID.QUESTION && t.Kind != NODEKIND.NULLABLETYPE && !(noNullable && StartsExpression(PeekID(1))))
+                {
+                    NULLABLETYPENODE n = Keyword<NULLABLETYPENODE>(NODEKIND.NULLABLETYPE, parent);
+                    n.ElementTypeNode = Adopt(t, n); n.TokenIndex = start; t = n;
+                }
+                else if (CurID == TOKENID.STAR)
+                {
+                    POINTERTYPENODE p = Keyword<POINTERTYPENODE>(NODEKIND.POINTERTYPE, parent);
+                    p.ElementTypeNode = Adopt(t, p); p.TokenIndex = start; t = p;
+                }
+                else return MakeArrayType(t, ParseRanks(new List<int>()), parent, start);
+        }
+
+        // The rank specifiers [] [,] ... at the current token, added to ranks.
+        List<int> ParseRanks(List<int> ranks)
+        {
+            while (CurID == TOKENID.OPENSQUARE && (PeekID(1) == TOKENID.COMMA || PeekID(1) == TOKENID.CLOSESQUARE))
             {
-                if (CurID == TOKENID.QUESTION && ranks.Count == 0 && t.Kind != NODEKIND.NULLABLETYPE &&
-                    !(noNullable && StartsExpression(PeekID(1))))
-                {
-                    NULLABLETYPENODE n = Alloc<NULLABLETYPENODE>(NODEKIND.NULLABLETYPE, parent, start);
-                    n.ElementTypeNode = Adopt(t, n); t = n;
-                    Next();
-                }
-                else if (CurID == TOKENID.STAR && ranks.Count == 0)
-                {
-                    POINTERTYPENODE p = Alloc<POINTERTYPENODE>(NODEKIND.POINTERTYPE, parent, start);
-                    p.ElementTypeNode = Adopt(t, p); t = p;
-                    Next();
-                }
-                else if (CurID == TOKENID.OPENSQUARE && (PeekID(1) == TOKENID.COMMA || PeekID(1) == TOKENID.CLOSESQUARE))
-                {
-                    Next();
-                    int rank = 1;
-                    while (CurID == TOKENID.COMMA) { Next(); rank++; }
-                    Eat(TOKENID.CLOSESQUARE);
-                    ranks.Add(rank);
-                }
-                else break;
+                int rank = 1;
+                for (Next(); CurID == TOKENID.COMMA; Next()) rank++;
+                Eat(TOKENID.CLOSESQUARE);
+                ranks.Add(rank);
             }
-            return MakeArrayType(t, ranks, parent, start);
+            return ranks;
         }
 
         // T with the rank specifiers in source order: T[r0][r1] is an array (rank r0) of T[r1].
