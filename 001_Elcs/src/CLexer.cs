@@ -151,7 +151,7 @@ namespace Elcs
             int count = c == 'U' ? 8 : 4, v = c == 'x' || (c | 0x20) == 'u' ? Hex(pos, count, c != 'x') : -1;
             if (v < 0 || v > 0x10FFFF) { Error(CSCERRID.ERR_IllegalEscape, line, col); return; }
             while (Uri.IsHexDigit(Cur) && count-- > 0) pos++;
-            sb.Append(char.ConvertFromUtf32(v));
+            if (v <= 0xFFFF) sb.Append((char)v); else sb.Append(char.ConvertFromUtf32(v));
         }
 
         CSTOKEN StringLit(CSTOKEN tok, bool verbatim)
@@ -236,8 +236,9 @@ namespace Elcs
         {
             decimal m;
             if (suffix == 'M' && decimal.TryParse(digits, NumberStyles.Float, CultureInfo.InvariantCulture, out m)) return new CONSTVAL(m);
-            double d = double.Parse(digits, NumberStyles.Float, CultureInfo.InvariantCulture);
-            if (suffix == 'M' || double.IsInfinity(d) || (suffix == 'F' && float.IsInfinity((float)d)))
+            double d;
+            if (!double.TryParse(digits, NumberStyles.Float, CultureInfo.InvariantCulture, out d) || suffix == 'M' || double.IsInfinity(d) ||
+                (suffix == 'F' && float.IsInfinity((float)d)))
                 Error(CSCERRID.ERR_FloatOverflow, tok.LineIndex, tok.CharIndex, suffix == 'F' ? "float" : suffix == 'M' ? "decimal" : "double");
             return suffix == 'F' ? new CONSTVAL((float)d) : suffix == 'M' ? new CONSTVAL(0m) : new CONSTVAL(d);
         }
