@@ -112,6 +112,7 @@ namespace N.M {
         [InlineData("class C { char c = 'ab'; }", "a.cs(1,20): error CS1012:")]
         [InlineData("class C { int i = 99999999999999999999; }", "a.cs(1,19): error CS1021:")]
         [InlineData("class C { long l = 1l; }", "a.cs(1,20): warning CS0078:")]
+        [InlineData("class C { double d = 1e400; }", "a.cs(1,22): error CS0594:")]
         [InlineData("class C { } /* open", "a.cs(1,13): error CS1035:")]
         [InlineData("class C { }\n#endif", "a.cs(2,1): error CS1028:")]
         [InlineData("#if X\nclass C { }", "a.cs(2,12): error CS1027:")]
