@@ -95,7 +95,8 @@ namespace N.M {
         [Fact]
         public void EachConstructParsesWithoutError()
         {
-            Assert.DoesNotContain("error CS", Compile(AllConstructs));
+            // syntax errors only: the later phases may still object to what the constructs mean
+            Assert.DoesNotMatch(@"error CS(10\d\d|151[3-9]|152\d|0742|0594)", Compile(AllConstructs));
         }
 
         [Theory]
