@@ -76,7 +76,7 @@ namespace Elcs
         }
 
         // Reports a clash of a new member with one of agg (CS0102, CS0111, CS0542); true if it may be added.
-        bool CheckDuplicate(string name, AGGSYM agg, SYMKIND kind, TypeArray parameters, TYPESYM conversionType, BASENODE errNode)
+        bool CheckDuplicate(string name, AGGSYM agg, SYMKIND kind, TypeArray parameters, TYPESYM conversionType, BASENODE errNode, SYM self = null)
         {
             if (name == null) return true;
             if (name == agg.Name)
@@ -87,7 +87,7 @@ namespace Elcs
             bool overloadable = kind == SYMKIND.METHSYM || name == PredefName(PREDEFNAME.INDEXERINTERNAL);
             for (SYM s = SymMgr.LookupGlobalSymCore(name, agg, (SYMBMASK)ulong.MaxValue); s != null; s = s.NextSameNameSym)
             {
-                if (!(s is AGGSYM || s is MEMBVARSYM || s is METHPROPSYM || s is EVENTSYM) || s.ParentSym != agg) continue;
+                if (!IsMember(s) || s.ParentSym != agg || s == self) continue;
                 METHPROPSYM mp = s as METHPROPSYM;
                 if (overloadable && mp != null && s.Kind == kind)
                 {
@@ -306,7 +306,7 @@ namespace Elcs
             bool hasBody = HasBody(node);
             if (hasBody && meth.IsAbstract && !agg.IsInterface) compiler.Error(errNode, CSCERRID.ERR_AbstractHasBody, new ErrArg(meth));
             else if (!hasBody && !meth.IsAbstract && !meth.IsExternal) compiler.Error(errNode, CSCERRID.ERR_ConcreteMissingBody, new ErrArg(meth));
-            if (!CheckDuplicate(name, agg, SYMKIND.METHSYM, meth.ParameterTypes, meth.IsConversionOperator ? meth.ReturnTypeSym : null, errNode))
+            if (!CheckDuplicate(name, agg, SYMKIND.METHSYM, meth.ParameterTypes, meth.IsConversionOperator ? meth.ReturnTypeSym : null, errNode, meth))
                 meth.Name = null;   // keeps it out of lookups and checks, but still compiles its body
             return meth;
         }
@@ -403,7 +403,7 @@ namespace Elcs
             prop.IsParameterArray = isParams;
             prop.SlotSymWithType.AggTypeSym = iface;
             NODEFLAGS flags = SetMemberFlags(prop, node.Flags, METHODMODS, agg, iface != null, errNode);
-            if (!CheckDuplicate(prop.Name, agg, prop.Kind, prop.ParameterTypes, null, errNode)) prop.Name = null;
+            if (!CheckDuplicate(prop.Name, agg, prop.Kind, prop.ParameterTypes, null, errNode, prop)) prop.Name = null;
             string realName = isIndexer ? "Item" : name;
             if (node.GetNode != null)
                 prop.GetMethodSym = DefineAccessor(prop, node.GetNode, "get_" + realName, type, prop.ParameterTypes, flags, agg, decl, errNode);
@@ -443,7 +443,7 @@ namespace Elcs
                 if (hasBody && meth.IsAbstract && !agg.IsInterface) compiler.Error(errNode, CSCERRID.ERR_AbstractHasBody, new ErrArg(meth));
                 else if (!hasBody && !meth.IsAbstract && !meth.IsExternal) compiler.Error(errNode, CSCERRID.ERR_ConcreteMissingBody, new ErrArg(meth));
             }
-            CheckDuplicate(meth.Name, agg, SYMKIND.METHSYM, parameters, null, errNode);
+            CheckDuplicate(meth.Name, agg, SYMKIND.METHSYM, parameters, null, errNode, meth);
             return meth;
         }
 
@@ -455,7 +455,7 @@ namespace Elcs
             ev.ParseTreeNode = node;
             ev.SlotEventWithType.AggTypeSym = iface;
             NODEFLAGS flags = SetMemberFlags(ev, nodeFlags, METHODMODS, agg, iface != null, nameNode);
-            if (!CheckDuplicate(ev.Name, agg, SYMKIND.EVENTSYM, null, null, nameNode)) ev.Name = null;
+            if (!CheckDuplicate(ev.Name, agg, SYMKIND.EVENTSYM, null, null, nameNode, ev)) ev.Name = null;
             if (!type.IsERRORSYM && !(type.GetAggregate()?.IsDelegate ?? false)) compiler.Error(nameNode, CSCERRID.ERR_EventNotDelegate, new ErrArg(ev));
             if (fieldLike && !agg.IsInterface && (flags & (NODEFLAGS.MOD_ABSTRACT | NODEFLAGS.MOD_EXTERN)) == 0 && ev.Name != null)
             {

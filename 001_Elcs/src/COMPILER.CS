@@ -1551,7 +1551,7 @@ namespace Elcs
         {
             SYM errorSym = null;
 
-            if (methSym.IsExplicitImplementation && methSym.SlotSymWithType != null)
+            if (methSym.IsExplicitImplementation && methSym.SlotSymWithType.Sym != null)
             {
                 ErrAppendParentSym(methSym, context);
                 errorSym = MainSymbolManager.SubstType(

@@ -6,7 +6,7 @@ namespace Elcs.Tests
     // whose declarations (partial, nested, override, interfaces, enums, constants) run.
     public class DeclarationTests
     {
-        const string Skip = "needs the parser";
+        const string Skip = "needs binding";
 
         static string Compile(string source, out int exit)
         {
@@ -18,7 +18,7 @@ namespace Elcs.Tests
             }
         }
 
-        [Theory(Skip = Skip)]
+        [Theory]
         [InlineData("namespace N {\n    class A {}\n    class A {}\n}\n", "a.cs(3,11): error CS0101:")]
         [InlineData("class C {\n    void M(int x) {}\n    void M(int y) {}\n}\n", "a.cs(3,10): error CS0111:")]
         [InlineData("class C {\n    public override void M() {}\n}\n", "a.cs(2,26): error CS0115:")]
@@ -44,7 +44,7 @@ namespace Elcs.Tests
         }
 
         // Rules the phases rest on: names, bases, members, modifiers, constants.
-        [Theory(Skip = Skip)]
+        [Theory]
         [InlineData("class C : Missing {}\n", "a.cs(1,11): error CS0246:")]
         [InlineData("namespace N {}\nclass C : N.Missing {}\n", "a.cs(2,13): error CS0234:")]
         [InlineData("extern alias X;\nclass C {}\n", "a.cs(1,14): error CS0430:")]
@@ -54,7 +54,7 @@ namespace Elcs.Tests
         [InlineData("interface I : J {}\ninterface J : I {}\n", "a.cs(2,11): error CS0529:")]
         [InlineData("static class S { void M() {} }\n", "a.cs(1,23): error CS0708:")]
         [InlineData("class C { public void M(params int x) {} }\n", "a.cs(1,25): error CS0225:")]
-        [InlineData("class C { const int A = B; const int B = A; }\n", "error CS0110:")]
+        [InlineData("class C { const int A = B; const int B = A; }\n", "error CS0110:", Skip = Skip)]
         [InlineData("struct S { S s; }\n", "a.cs(1,14): error CS0523:")]
         [InlineData("public class C { public static C operator +(int a, int b) { return null; } }\n", "error CS0563:")]
         [InlineData("class C { public static bool operator ==(C a, C b) { return true; } }\n", "error CS0216:")]
