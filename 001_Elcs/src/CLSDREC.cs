@@ -264,6 +264,7 @@ namespace Elcs
                 compiler.Error(nameNode, CSCERRID.ERR_SealedStaticClass, new ErrArg(agg));
             else if ((flags & NODEFLAGS.MOD_ABSTRACT) != 0 && (flags & NODEFLAGS.MOD_SEALED) != 0)
                 compiler.Error(nameNode, CSCERRID.ERR_AbstractSealedStatic, new ErrArg(agg));
+            if (outerDecl?.AggSym.IsInterface == true) compiler.Error(nameNode, CSCERRID.ERR_InterfacesCannotContainTypes, new ErrArg(agg));
 
             AGGDECLSYM decl = SymMgr.CreateAggDecl(agg, parentDecl);
             decl.ParseTreeNode = node;

@@ -118,6 +118,11 @@ namespace Elcs
             bool isConst = node.Kind == NODEKIND.CONST, isEvent = (node.Flags & NODEFLAGS.EVENT) != 0, staticInit = false;
             List<VARDECLNODE> vars = Nodes(node.DeclarationsNode).OfType<VARDECLNODE>().ToList();
             if (vars.Count == 0) return false;
+            if (agg.IsInterface && !isEvent)
+            {
+                compiler.Error(vars[0].NameNode, CSCERRID.ERR_InterfacesCantContainFields);
+                return false;
+            }
             NODEFLAGS allowed = agg.IsInterface ? NODEFLAGS.MOD_NEW :
                 NODEFLAGS.MOD_NEW | ACCESSMODS | (isConst ? 0 : NODEFLAGS.MOD_STATIC | NODEFLAGS.MOD_UNSAFE) |
                 (isEvent ? VIRTUALMODS | NODEFLAGS.MOD_EXTERN : isConst ? 0 : NODEFLAGS.MOD_READONLY | NODEFLAGS.MOD_VOLATILE);
@@ -253,6 +258,11 @@ namespace Elcs
             NODEFLAGS allowed = METHODMODS;
             string name;
             OPERATOR op = OPERATOR.NONE;
+            if (agg.IsInterface && (node.Kind == NODEKIND.CTOR || node.Kind == NODEKIND.OPERATOR))
+            {
+                compiler.Error(node, node.Kind == NODEKIND.CTOR ? CSCERRID.ERR_InterfacesCantContainConstructors : CSCERRID.ERR_InterfacesCantContainOperators);
+                return null;
+            }
             switch (node.Kind)
             {
                 case NODEKIND.CTOR:
@@ -260,14 +270,14 @@ namespace Elcs
                     kind = MethodKindEnum.Ctor;
                     allowed = isStatic ? NODEFLAGS.MOD_STATIC | NODEFLAGS.MOD_EXTERN | NODEFLAGS.MOD_UNSAFE : ACCESSMODS | NODEFLAGS.MOD_EXTERN | NODEFLAGS.MOD_UNSAFE;
                     if (isStatic && (node.Flags & ACCESSMODS) != 0) compiler.Error(node, CSCERRID.ERR_StaticConstructorWithAccessModifiers, new ErrArg(agg));
-                    else if (!isStatic && agg.IsStatic) compiler.Error(node, CSCERRID.ERR_ConstructorInStaticClass);
+                    else if (!isStatic && agg.IsStatic) { compiler.Error(node, CSCERRID.ERR_ConstructorInStaticClass); return null; }
                     else if (!isStatic && agg.IsStruct && node.ParametersNode == null) compiler.Error(node, CSCERRID.ERR_StructsCantContainDefaultContructor);
                     break;
                 case NODEKIND.DTOR:
                     name = "Finalize";
                     kind = MethodKindEnum.Dtor;
                     allowed = NODEFLAGS.MOD_EXTERN | NODEFLAGS.MOD_UNSAFE;
-                    if (!agg.IsClass) { compiler.Error(node, CSCERRID.ERR_OnlyClassesCanContainDestructors); return null; }
+                    if (!agg.IsClass || agg.IsStatic) { compiler.Error(node, agg.IsStatic ? CSCERRID.ERR_DestructorInStaticClass : CSCERRID.ERR_OnlyClassesCanContainDestructors); return null; }
                     break;
                 case NODEKIND.OPERATOR:
                     op = on.Operator;
@@ -350,7 +360,8 @@ namespace Elcs
             if (ps.List.Any(t => t.IsERRORSYM) || meth.ReturnTypeSym.IsERRORSYM) return;
             if (meth.IsConversionOperator)
             {
-                if (ps.Count == 1 && isSelf(ps[0]) == isSelf(meth.ReturnTypeSym)) compiler.Error(errNode, CSCERRID.ERR_ConversionNotInvolvingContainedType);
+                if (ps.Count == 1 && isSelf(ps[0]) == isSelf(meth.ReturnTypeSym))
+                    compiler.Error(errNode, isSelf(ps[0]) ? CSCERRID.ERR_IdentityConversion : CSCERRID.ERR_ConversionNotInvolvingContainedType);
             }
             else if (op == OPERATOR.PREINC || op == OPERATOR.PREDEC)
             {

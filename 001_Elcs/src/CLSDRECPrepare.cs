@@ -168,7 +168,19 @@ namespace Elcs
                 SYM target = name == null ? null : Named(name, iface.GetAggregate()).FirstOrDefault(s => s.Kind == m.Kind && SameSignature(m, s, iface) && SameReturn(m, s, iface));
                 if (target == null) compiler.Error(errNode, CSCERRID.ERR_InterfaceMemberNotFound, new ErrArg(m));
                 else SetSlot(m, target, iface);
+                if (target is PROPSYM tp)
+                {
+                    CheckAccessor(m as PROPSYM, (m as PROPSYM).GetMethodSym, tp.GetMethodSym, tp, errNode);
+                    CheckAccessor(m as PROPSYM, (m as PROPSYM).SetMethodSym, tp.SetMethodSym, tp, errNode);
+                }
             }
+        }
+
+        // An explicit property implementation has the accessors of the interface property: CS0550, CS0551.
+        void CheckAccessor(PROPSYM p, METHSYM mine, METHSYM theirs, PROPSYM target, BASENODE errNode)
+        {
+            if (mine != null && theirs == null) compiler.Error(errNode, CSCERRID.ERR_ExplicitPropertyAddingAccessor, new ErrArg(mine), new ErrArg(target));
+            else if (mine == null && theirs != null) compiler.Error(errNode, CSCERRID.ERR_ExplicitPropertyMissingAccessor, new ErrArg(p), new ErrArg(theirs));
         }
 
         // A non-abstract class must override each inherited abstract member: CS0534.
