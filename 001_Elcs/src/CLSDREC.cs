@@ -219,7 +219,9 @@ namespace Elcs
             NODEFLAGS allowed = NODEFLAGS.MOD_PUBLIC | NODEFLAGS.MOD_INTERNAL | (outerDecl != null ? NODEFLAGS.MOD_PRIVATE | NODEFLAGS.MOD_PROTECTED | NODEFLAGS.MOD_NEW : 0) |
                 (kind == AggKindEnum.Enum ? 0 : NODEFLAGS.MOD_UNSAFE) | (kind == AggKindEnum.Class ? NODEFLAGS.MOD_ABSTRACT | NODEFLAGS.MOD_SEALED | NODEFLAGS.MOD_STATIC : 0) |
                 (kind == AggKindEnum.Class || kind == AggKindEnum.Struct || kind == AggKindEnum.Interface ? NODEFLAGS.MOD_PARTIAL : 0);
-            NODEFLAGS flags = CheckFlags(node.Flags, allowed, nameNode);
+            NODEFLAGS nsPrivate = outerDecl == null ? node.Flags & (NODEFLAGS.MOD_PRIVATE | NODEFLAGS.MOD_PROTECTED) : 0;
+            if (nsPrivate != 0) compiler.Error(nameNode, CSCERRID.ERR_NoNamespacePrivate);
+            NODEFLAGS flags = CheckFlags(node.Flags & ~nsPrivate, allowed, nameNode);
             bool partial = (flags & NODEFLAGS.MOD_PARTIAL) != 0;
             List<NAMENODE> typeParams = Nodes(aggNode != null ? aggNode.TypeParametersNode : delNode.TypeParametersNode).Select(TypeParamName).Where(n => n != null).ToList();
 
@@ -339,7 +341,7 @@ namespace Elcs
                     first = false;
                     if (ats == null)
                     {
-                        if (!t.IsERRORSYM) compiler.Error(bn, CSCERRID.ERR_NonInterfaceInInterfaceList, new ErrArg(t));
+                        if (!t.IsERRORSYM) compiler.Error(bn, t.IsTYVARSYM ? CSCERRID.ERR_DerivingFromATyVar : CSCERRID.ERR_NonInterfaceInInterfaceList, new ErrArg(t));
                         continue;
                     }
                     AGGSYM b = ats.GetAggregate();

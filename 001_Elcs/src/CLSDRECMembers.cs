@@ -75,8 +75,8 @@ namespace Elcs
             return meth;
         }
 
-        // Reports a clash of a new member with one of agg (CS0102, CS0111, CS0542); true if it may be added.
-        bool CheckDuplicate(string name, AGGSYM agg, SYMKIND kind, TypeArray parameters, TYPESYM conversionType, BASENODE errNode, SYM self = null)
+        // Reports a clash of a new member with one of agg (CS0102, CS0111, CS0542, CS0557, CS0663); true if it may be added.
+        bool CheckDuplicate(string name, AGGSYM agg, SYMKIND kind, TYPESYM conversionType, BASENODE errNode, SYM self = null)
         {
             if (name == null) return true;
             if (name == agg.Name)
@@ -91,9 +91,10 @@ namespace Elcs
                 METHPROPSYM mp = s as METHPROPSYM;
                 if (overloadable && mp != null && s.Kind == kind)
                 {
-                    if (!SameTypes(mp.ParameterTypes, parameters) || (conversionType != null && mp.ReturnTypeSym != conversionType)) continue;
-                    if (conversionType != null) compiler.Error(errNode, CSCERRID.ERR_DuplicateConversionInClass, new ErrArg(agg));
-                    else compiler.Error(errNode, CSCERRID.ERR_MemberAlreadyExists, new ErrArg(name), new ErrArg(agg));
+                    if (!SameSignature(self, s, agg.GetThisType(), true) || (conversionType != null && mp.ReturnTypeSym != conversionType)) continue;
+                    if (!SameSignature(self, s, agg.GetThisType())) compiler.Error(errNode, CSCERRID.ERR_OverloadRefOut, new ErrArg(self));
+                    else if (conversionType != null) compiler.Error(errNode, CSCERRID.ERR_DuplicateConversionInClass, new ErrArg(agg));
+                    else compiler.Error(errNode, CSCERRID.ERR_MemberAlreadyExists, new ErrArg(name[0] == '.' ? agg.Name : name), new ErrArg(agg));
                 }
                 else compiler.Error(errNode, CSCERRID.ERR_DuplicateNameInClass, new ErrArg(agg), new ErrArg(name));
                 return false;
@@ -105,7 +106,7 @@ namespace Elcs
 
         MEMBVARSYM NewField(NAMENODE name, AGGSYM agg, AGGDECLSYM decl, BASENODE node, TYPESYM type)
         {
-            if (!CheckDuplicate(name.Name, agg, SYMKIND.MEMBVARSYM, null, null, name)) return null;
+            if (!CheckDuplicate(name.Name, agg, SYMKIND.MEMBVARSYM, null, name)) return null;
             MEMBVARSYM field = SymMgr.CreateMember(SYMKIND.MEMBVARSYM, name.Name, agg, decl) as MEMBVARSYM;
             field.TypeSym = type;
             field.ParseTreeNode = node;
@@ -232,6 +233,7 @@ namespace Elcs
             HashSet<string> names = new HashSet<string>();
             foreach (PARAMETERNODE p in Nodes(parameters).OfType<PARAMETERNODE>())
             {
+                if (isParams) compiler.Error(p, CSCERRID.ERR_ParamsLast);
                 TYPESYM t = TypeBinder.BindType(p.TypeNode, context);
                 if (p.NameNode != null && !names.Add(p.NameNode.Name)) compiler.Error(p.NameNode, CSCERRID.ERR_DuplicateParamName, new ErrArg(p.NameNode.Name));
                 if ((p.Flags & (NODEFLAGS.PARMMOD_REF | NODEFLAGS.PARMMOD_OUT)) != 0 && !t.IsERRORSYM)
@@ -313,12 +315,18 @@ namespace Elcs
             if (meth.IsOperator) CheckOperator(meth, op, errNode);
             if (mn != null) DefineBounds(meth.TypeVariables, mn.ConstraintsNode, meth, meth);
             ResolveBounds(meth.TypeVariables);
-            bool hasBody = HasBody(node);
-            if (hasBody && meth.IsAbstract && !agg.IsInterface) compiler.Error(errNode, CSCERRID.ERR_AbstractHasBody, new ErrArg(meth));
-            else if (!hasBody && !meth.IsAbstract && !meth.IsExternal) compiler.Error(errNode, CSCERRID.ERR_ConcreteMissingBody, new ErrArg(meth));
-            if (!CheckDuplicate(name, agg, SYMKIND.METHSYM, meth.ParameterTypes, meth.IsConversionOperator ? meth.ReturnTypeSym : null, errNode, meth))
+            CheckBody(meth, HasBody(node), errNode);
+            TYPESYM conv = meth.IsConversionOperator ? meth.ReturnTypeSym : null;
+            if (!CheckDuplicate(name, agg, SYMKIND.METHSYM, conv, errNode, meth) || (conv != null && !CheckDuplicate(name == "op_Implicit" ? "op_Explicit" : "op_Implicit", agg, SYMKIND.METHSYM, conv, errNode, meth)))
                 meth.Name = null;   // keeps it out of lookups and checks, but still compiles its body
             return meth;
+        }
+
+        void CheckBody(METHSYM meth, bool hasBody, BASENODE errNode)
+        {
+            if (hasBody && (meth.IsAbstract || meth.IsExternal))
+                compiler.Error(errNode, meth.ClassSym.IsInterface ? CSCERRID.ERR_InterfaceMemberHasBody : meth.IsExternal ? CSCERRID.ERR_ExternHasBody : CSCERRID.ERR_AbstractHasBody, new ErrArg(meth));
+            else if (!hasBody && !meth.IsAbstract && !meth.IsExternal) compiler.Error(errNode, CSCERRID.ERR_ConcreteMissingBody, new ErrArg(meth));
         }
 
         // Bodies are parsed with their member.
@@ -414,14 +422,18 @@ namespace Elcs
             prop.IsParameterArray = isParams;
             prop.SlotSymWithType.AggTypeSym = iface;
             NODEFLAGS flags = SetMemberFlags(prop, node.Flags, METHODMODS, agg, iface != null, errNode);
-            if (!CheckDuplicate(prop.Name, agg, prop.Kind, prop.ParameterTypes, null, errNode, prop)) prop.Name = null;
+            if (!CheckDuplicate(prop.Name, agg, prop.Kind, null, errNode, prop)) prop.Name = null;
             string realName = isIndexer ? "Item" : name;
             if (node.GetNode != null)
-                prop.GetMethodSym = DefineAccessor(prop, node.GetNode, "get_" + realName, type, prop.ParameterTypes, flags, agg, decl, errNode);
+                DefineAccessor(prop, node.GetNode, "get_" + realName, type, prop.ParameterTypes, flags, agg, decl, errNode);
             if (node.SetNode != null)
-                prop.SetMethodSym = DefineAccessor(prop, node.SetNode, "set_" + realName, SymMgr.GetVoid(),
+                DefineAccessor(prop, node.SetNode, "set_" + realName, SymMgr.GetVoid(),
                     SymMgr.AllocParams(prop.ParameterTypes.List.Concat(new[] { type })), flags, agg, decl, errNode);
-            if (((node.GetNode?.IsAutoImplemented ?? false) || (node.SetNode?.IsAutoImplemented ?? false)) && !agg.IsInterface && (flags & (NODEFLAGS.MOD_ABSTRACT | NODEFLAGS.MOD_EXTERN)) == 0)
+            bool getAuto = node.GetNode?.IsAutoImplemented == true, setAuto = node.SetNode?.IsAutoImplemented == true;
+            if (getAuto != setAuto)
+                compiler.Error(errNode, node.GetNode == null || node.SetNode == null ? CSCERRID.ERR_AutoPropertiesMustHaveBothAccessors : CSCERRID.ERR_ConcreteMissingBody,
+                    new ErrArg(getAuto ? prop.GetMethodSym : prop.SetMethodSym));
+            else if (getAuto)
             {
                 MEMBVARSYM back = SymMgr.CreateMember(SYMKIND.MEMBVARSYM, "<" + name + ">k__BackingField", agg, decl) as MEMBVARSYM;
                 back.TypeSym = type;
@@ -432,7 +444,8 @@ namespace Elcs
             }
         }
 
-        METHSYM DefineAccessor(SYM owner, BASENODE node, string name, TYPESYM ret, TypeArray parameters, NODEFLAGS flags, AGGSYM agg, AGGDECLSYM decl, BASENODE errNode)
+        // Sets itself as the get/set (add/remove) accessor of owner by the prefix of name.
+        void DefineAccessor(SYM owner, BASENODE node, string name, TYPESYM ret, TypeArray parameters, NODEFLAGS flags, AGGSYM agg, AGGDECLSYM decl, BASENODE errNode)
         {
             METHPROPSYM mp = owner as METHPROPSYM;
             bool isEvent = owner is EVENTSYM;
@@ -445,17 +458,14 @@ namespace Elcs
             meth.IsStatic = mp != null ? mp.IsStatic : (owner as EVENTSYM).IsStatic;
             meth.IsUnsafe = mp != null ? mp.IsUnsafe : (owner as EVENTSYM).IsUnsafe;
             SetVirtual(meth, flags);
-            if (isEvent) meth.EventSym = owner as EVENTSYM; else meth.PropertySym = owner as PROPSYM;
+            if (isEvent && name[0] == 'a') (meth.EventSym = owner as EVENTSYM).AddMethodSym = meth;
+            else if (isEvent) (meth.EventSym = owner as EVENTSYM).RemoveMethodSym = meth;
+            else if (name[0] == 'g') (meth.PropertySym = owner as PROPSYM).GetMethodSym = meth;
+            else (meth.PropertySym = owner as PROPSYM).SetMethodSym = meth;
             if (mp != null) meth.SlotSymWithType.AggTypeSym = mp.SlotSymWithType.AggTypeSym;
             ACCESSORNODE acc = node as ACCESSORNODE;
-            if (acc != null && !acc.IsAutoImplemented)
-            {
-                bool hasBody = HasBody(acc);
-                if (hasBody && meth.IsAbstract && !agg.IsInterface) compiler.Error(errNode, CSCERRID.ERR_AbstractHasBody, new ErrArg(meth));
-                else if (!hasBody && !meth.IsAbstract && !meth.IsExternal) compiler.Error(errNode, CSCERRID.ERR_ConcreteMissingBody, new ErrArg(meth));
-            }
-            CheckDuplicate(meth.Name, agg, SYMKIND.METHSYM, parameters, null, errNode, meth);
-            return meth;
+            if (acc != null && !acc.IsAutoImplemented) CheckBody(meth, HasBody(acc), errNode);
+            CheckDuplicate(meth.Name, agg, SYMKIND.METHSYM, null, errNode, meth);
         }
 
         // An event: field-like (with a backing field unless abstract) or with accessors (GetNode: add, SetNode: remove).
@@ -466,7 +476,7 @@ namespace Elcs
             ev.ParseTreeNode = node;
             ev.SlotEventWithType.AggTypeSym = iface;
             NODEFLAGS flags = SetMemberFlags(ev, nodeFlags, METHODMODS, agg, iface != null, nameNode);
-            if (!CheckDuplicate(ev.Name, agg, SYMKIND.EVENTSYM, null, null, nameNode, ev)) ev.Name = null;
+            if (!CheckDuplicate(ev.Name, agg, SYMKIND.EVENTSYM, null, nameNode, ev)) ev.Name = null;
             if (!type.IsERRORSYM && !(type.GetAggregate()?.IsDelegate ?? false)) compiler.Error(nameNode, CSCERRID.ERR_EventNotDelegate, new ErrArg(ev));
             if (fieldLike && !agg.IsInterface && (flags & (NODEFLAGS.MOD_ABSTRACT | NODEFLAGS.MOD_EXTERN)) == 0 && ev.Name != null)
             {
@@ -480,8 +490,8 @@ namespace Elcs
             }
             PROPERTYNODE p = node as PROPERTYNODE;
             TypeArray ps = SymMgr.AllocParams(new[] { type });
-            ev.AddMethodSym = DefineAccessor(ev, p?.GetNode, "add_" + nameNode.Name, SymMgr.GetVoid(), ps, flags, agg, decl, nameNode);
-            ev.RemoveMethodSym = DefineAccessor(ev, p?.SetNode, "remove_" + nameNode.Name, SymMgr.GetVoid(), ps, flags, agg, decl, nameNode);
+            DefineAccessor(ev, p?.GetNode, "add_" + nameNode.Name, SymMgr.GetVoid(), ps, flags, agg, decl, nameNode);
+            DefineAccessor(ev, p?.SetNode, "remove_" + nameNode.Name, SymMgr.GetVoid(), ps, flags, agg, decl, nameNode);
         }
 
         // The constructor and Invoke, BeginInvoke and EndInvoke of a delegate.

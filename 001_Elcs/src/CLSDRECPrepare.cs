@@ -18,8 +18,8 @@ namespace Elcs
             if (agg.AggState >= AggStateEnum.Prepared) return;
             if (!agg.IsSource)
             {
-                if (agg.AggState < AggStateEnum.DefinedMembers) compiler.Importer.DefineImportedType(agg);
-                if (agg.AggState < AggStateEnum.Prepared) agg.AggState = AggStateEnum.Prepared;
+                compiler.Importer.DefineImportedType(agg);
+                agg.AggState = AggStateEnum.Prepared;
                 return;
             }
             if (agg.AggState < AggStateEnum.DefinedMembers || !preparing.Add(agg)) return;
@@ -55,14 +55,16 @@ namespace Elcs
         TYPESYM Subst(TYPESYM type, AGGTYPESYM ats, TypeArray methodArgs) =>
             TypeArray.Size(ats?.AllTypeArguments) == 0 && TypeArray.Size(methodArgs) == 0 ? type : SymMgr.SubstType(type, ats.AllTypeArguments, methodArgs, SubstTypeFlagsEnum.NormNone);
 
-        // Whether member a has the signature of member b of the type bIn.
-        bool SameSignature(SYM a, SYM b, AGGTYPESYM bIn)
+        // Whether member a has the signature of member b of the type bIn (refOut: ref and out alike).
+        bool SameSignature(SYM a, SYM b, AGGTYPESYM bIn, bool refOut = false)
         {
             METHPROPSYM x = a as METHPROPSYM, y = b as METHPROPSYM;
             if (x == null || y == null) return true;
             TypeArray tv = (x as METHSYM)?.TypeVariables;
             if (TypeArray.Size(tv) != TypeArray.Size((y as METHSYM)?.TypeVariables)) return false;
-            return SameTypes(x.ParameterTypes, Subst(y.ParameterTypes, bIn, tv));
+            TypeArray ys = Subst(y.ParameterTypes, bIn, tv);
+            return x.ParameterTypes.Count == ys.Count && x.ParameterTypes.List.Zip(ys.List, (p, q) => p == q ||
+                refOut && p is PARAMMODSYM && q is PARAMMODSYM && (p as PARAMMODSYM).ParamTypeSym == (q as PARAMMODSYM).ParamTypeSym).All(same => same);
         }
 
         bool SameReturn(SYM a, SYM b, AGGTYPESYM bIn)

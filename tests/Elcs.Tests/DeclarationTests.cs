@@ -63,6 +63,12 @@ namespace Elcs.Tests
         [InlineData("class B { public virtual int M() { return 0; } }\nclass C : B { public override void M() {} }\n", "a.cs(2,36): error CS0508:")]
         [InlineData("namespace N { using X = System; using X = System; }\n", "error CS1537:")]
         [InlineData("class C {\n    public abstract void M();\n}\n", "a.cs(2,26): error CS0513:")]
+        [InlineData("interface I { int f; }\n", "a.cs(1,19): error CS0525:")]
+        [InlineData("class C { void M(ref int x) {} void M(out int x) { x = 0; } }\n", "a.cs(1,37): error CS0663:")]
+        [InlineData("class C { public static explicit operator int(C c) { return 0; } public static implicit operator int(C c) { return 0; } }\n", "error CS0557:")]
+        [InlineData("interface I { int P { get; } }\nclass C : I { int I.P { get { return 0; } set {} } }\n", "a.cs(2,21): error CS0550:")]
+        [InlineData("class C<T> : T {}\n", "a.cs(1,14): error CS0689:")]
+        [InlineData("class C { public int P { get; } }\n", "a.cs(1,22): error CS0840:")]
         public void RuleErrors(string source, string expected)
         {
             int exit;
