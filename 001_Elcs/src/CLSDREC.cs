@@ -346,6 +346,7 @@ namespace Elcs
                     }
                     AGGSYM b = ats.GetAggregate();
                     bool cycle = b == agg || !ResolveInheritanceRec(b);
+                    for (AGGSYM o = b.ParentSym as AGGSYM; o != null && !cycle; o = o.ParentSym as AGGSYM) cycle = resolving.Contains(o);   // nested in itself
                     if (b.IsInterface)
                     {
                         if (cycle && agg.IsInterface) compiler.Error(nameNode, CSCERRID.ERR_CycleInInterfaceInheritance, new ErrArg(agg), new ErrArg(b));

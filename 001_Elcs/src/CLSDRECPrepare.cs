@@ -388,12 +388,13 @@ namespace Elcs
             }
         }
 
-        // Binds the body (FUNCBREC) and generates its IL (ILGENREC); delegates and bodiless methods have none.
+        // Emits the parameters and the explicit implementation, binds the body (FUNCBREC) and generates its IL
+        // (ILGENREC); delegates and bodiless methods have none.
         void CompileMethod(METHSYM meth, AGGINFO aggInfo)
         {
-            if (meth.IsAbstract || meth.IsExternal || meth.ClassSym.IsDelegate || meth.ClassSym.IsInterface) return;
             BASENODE node = meth.ParseTreeNode;
-            BASENODE parameters = (node as METHODBASENODE)?.ParametersNode ?? (meth.PropertySym?.ParseTreeNode as PROPERTYNODE)?.ParametersNode;
+            BASENODE parameters = (node as METHODBASENODE)?.ParametersNode ?? (meth.PropertySym?.ParseTreeNode as PROPERTYNODE)?.ParametersNode ??
+                (meth.IsInvoke ? (node as DELEGATENODE)?.ParametersNode : null);
             List<PARAMETERNODE> paramNodes = Nodes(parameters).OfType<PARAMETERNODE>().ToList();
             METHINFO info = new METHINFO { MethodSym = meth, ParametersNode = parameters, AttributesNode = meth.GetAttributesNode() };
             for (int i = 0; i < meth.ParameterTypes.Count; i++)
@@ -405,6 +406,9 @@ namespace Elcs
                     IsOut = (meth.ParameterTypes[i] as PARAMMODSYM)?.IsOut == true, IsParametersArray = p != null && (p.Flags & NODEFLAGS.PARMMOD_PARAMS) != 0,
                 });
             }
+            compiler.Emitter.EmitMethodInfo(meth, info);
+            if (meth.IsExplicitImplementation && meth.SlotSymWithType.Sym != null) compiler.Emitter.EmitMethodImpl(meth);
+            if (meth.IsAbstract || meth.IsExternal || meth.ClassSym.IsDelegate || meth.ClassSym.IsInterface) return;
             int errors = compiler.ErrorCount();
             EXPRBLOCK body = compiler.FuncBRec.CompileMethod(meth, node, info, aggInfo);
             if (body != null && !compiler.FAbortCodeGen(errors)) compiler.IlGenRec.Compile(meth, info, body);
