@@ -28,7 +28,7 @@ namespace Elcs
             List<SYM> members = Members(agg);
             EarlyAggAttrBind.Compile(compiler, agg);
             foreach (SYM m in members) DefaultAttrBind.CompileEarly(compiler, m);
-            foreach (SYM m in members) CheckHiding(m, agg);
+            foreach (SYM m in SymIterator<SYM>.Children<SYM>(agg).Where(IsMember).ToList()) CheckHiding(m, agg);
             CheckExplicitImpls(agg, members);
             if (agg.IsClass && !agg.IsAbstract) CheckAbstracts(agg);
             if (!agg.IsInterface) CheckInterfaces(agg);
@@ -113,6 +113,7 @@ namespace Elcs
                 SYM hidden = exact ?? other;
                 bool isNew = (ModsOf(member) & NODEFLAGS.MOD_NEW) != 0;
                 METHSYM hiddenMeth = MethodOf(exact);
+                if (hiddenMeth?.IsAbstract == true && !agg.IsInterface) compiler.Error(errNode, CSCERRID.ERR_HidingAbstractMethod, new ErrArg(member), new ErrArg(exact));
                 if (hidden != null && !isNew)
                     compiler.Error(errNode, hiddenMeth != null && !agg.IsInterface && !(member is MEMBVARSYM) && (hiddenMeth.IsVirtual || hiddenMeth.IsAbstract) ?
                         CSCERRID.WRN_NewOrOverrideExpected : CSCERRID.WRN_NewRequired, new ErrArg(member), new ErrArg(hidden));
@@ -132,7 +133,11 @@ namespace Elcs
             else if (!SameReturn(member, exact, exactIn))
                 compiler.Error(errNode, CSCERRID.ERR_CantChangeReturnTypeOnOverride, new ErrArg(member), new ErrArg(exact),
                     new ErrArg(Subst((exact as METHPROPSYM)?.ReturnTypeSym ?? (exact as EVENTSYM).TypeSym, exactIn, null)));
-            else SetSlot(member, exact, exactIn);
+            else
+            {
+                SetSlot(member, exact, exactIn);
+                if (member is PROPSYM p) CheckAccessors(p, exact as PROPSYM, errNode, true);
+            }
         }
 
         // Records what member overrides or implements, for it and its accessors.
@@ -170,19 +175,21 @@ namespace Elcs
                 SYM target = name == null ? null : Named(name, iface.GetAggregate()).FirstOrDefault(s => s.Kind == m.Kind && SameSignature(m, s, iface) && SameReturn(m, s, iface));
                 if (target == null) compiler.Error(errNode, CSCERRID.ERR_InterfaceMemberNotFound, new ErrArg(m));
                 else SetSlot(m, target, iface);
-                if (target is PROPSYM tp)
-                {
-                    CheckAccessor(m as PROPSYM, (m as PROPSYM).GetMethodSym, tp.GetMethodSym, tp, errNode);
-                    CheckAccessor(m as PROPSYM, (m as PROPSYM).SetMethodSym, tp.SetMethodSym, tp, errNode);
-                }
+                if (target is PROPSYM tp) CheckAccessors(m as PROPSYM, tp, errNode, false);
             }
         }
 
-        // An explicit property implementation has the accessors of the interface property: CS0550, CS0551.
-        void CheckAccessor(PROPSYM p, METHSYM mine, METHSYM theirs, PROPSYM target, BASENODE errNode)
+        // An override or explicit implementation of a property has no accessor that target lacks (CS0545, CS0546,
+        // CS0550); an explicit implementation has all of target's (CS0551).
+        void CheckAccessors(PROPSYM p, PROPSYM target, BASENODE errNode, bool isOverride)
         {
-            if (mine != null && theirs == null) compiler.Error(errNode, CSCERRID.ERR_ExplicitPropertyAddingAccessor, new ErrArg(mine), new ErrArg(target));
-            else if (mine == null && theirs != null) compiler.Error(errNode, CSCERRID.ERR_ExplicitPropertyMissingAccessor, new ErrArg(p), new ErrArg(theirs));
+            foreach (bool get in new[] { true, false })
+            {
+                METHSYM mine = get ? p.GetMethodSym : p.SetMethodSym, theirs = get ? target.GetMethodSym : target.SetMethodSym;
+                if (mine != null && theirs == null)
+                    compiler.Error(errNode, !isOverride ? CSCERRID.ERR_ExplicitPropertyAddingAccessor : get ? CSCERRID.ERR_NoGetToOverride : CSCERRID.ERR_NoSetToOverride, new ErrArg(mine), new ErrArg(target));
+                else if (mine == null && theirs != null && !isOverride) compiler.Error(errNode, CSCERRID.ERR_ExplicitPropertyMissingAccessor, new ErrArg(p), new ErrArg(theirs));
+            }
         }
 
         // A non-abstract class must override each inherited abstract member: CS0534.
