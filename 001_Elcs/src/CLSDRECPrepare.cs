@@ -395,13 +395,12 @@ namespace Elcs
             }
         }
 
-        // Emits the parameters and the explicit implementation, binds the body (FUNCBREC) and generates its IL
-        // (ILGENREC); delegates and bodiless methods have none.
+        // Emits the parameters, binds the body (FUNCBREC) and generates its IL (ILGENREC); delegates have none.
         void CompileMethod(METHSYM meth, AGGINFO aggInfo)
         {
+            if (meth.ClassSym.IsDelegate) return;
             BASENODE node = meth.ParseTreeNode;
-            BASENODE parameters = (node as METHODBASENODE)?.ParametersNode ?? (meth.PropertySym?.ParseTreeNode as PROPERTYNODE)?.ParametersNode ??
-                (meth.IsInvoke ? (node as DELEGATENODE)?.ParametersNode : null);
+            BASENODE parameters = (node as METHODBASENODE)?.ParametersNode ?? (meth.PropertySym?.ParseTreeNode as PROPERTYNODE)?.ParametersNode;
             List<PARAMETERNODE> paramNodes = Nodes(parameters).OfType<PARAMETERNODE>().ToList();
             METHINFO info = new METHINFO { MethodSym = meth, ParametersNode = parameters, AttributesNode = meth.GetAttributesNode() };
             for (int i = 0; i < meth.ParameterTypes.Count; i++)
@@ -414,8 +413,7 @@ namespace Elcs
                 });
             }
             compiler.Emitter.EmitMethodInfo(meth, info);
-            if (meth.IsExplicitImplementation && meth.SlotSymWithType.Sym != null) compiler.Emitter.EmitMethodImpl(meth);
-            if (meth.IsAbstract || meth.IsExternal || meth.ClassSym.IsDelegate || meth.ClassSym.IsInterface) return;
+            if (meth.IsAbstract || meth.IsExternal || meth.ClassSym.IsInterface) return;
             int errors = compiler.ErrorCount();
             EXPRBLOCK body = compiler.FuncBRec.CompileMethod(meth, node, info, aggInfo);
             if (body != null && !compiler.FAbortCodeGen(errors)) compiler.IlGenRec.Compile(meth, info, body);
@@ -429,10 +427,11 @@ namespace Elcs
         // Creates the runtime type of agg after its enclosing type, base class and interfaces.
         void CreateType(AGGSYM agg)
         {
-            if (agg == null || !agg.IsSource || agg.TypeBuilder == null || !created.Add(agg)) return;
+            if (agg == null || !agg.IsSource || agg.TypeBuilder == null || compiler.FAbortOutFile() || !created.Add(agg)) return;
             CreateType(agg.ParentSym as AGGSYM);
             CreateType(agg.GetBaseAgg());
             foreach (AGGTYPESYM iface in agg.Interfaces.List.OfType<AGGTYPESYM>()) CreateType(iface.GetAggregate());
+            foreach (METHSYM m in Members(agg).OfType<METHSYM>()) if (m.IsExplicitImplementation) compiler.Emitter.EmitMethodImpl(m);
             try { agg.TypeBuilder.CreateType(); }
             catch (Exception e) { compiler.Error(ERRORKIND.ERROR, e); }
         }
