@@ -332,7 +332,7 @@ namespace Elcs
         // Bodies are parsed with their member.
         static bool HasBody(BASENODE node) => (node as METHODBASENODE)?.BodyNode != null || (node as ACCESSORNODE)?.BodyNode != null;
 
-        static readonly Dictionary<OPERATOR, string> opNames = new Dictionary<OPERATOR, string>
+        internal static readonly Dictionary<OPERATOR, string> opNames = new Dictionary<OPERATOR, string>
         {
             { OPERATOR.UPLUS, "op_UnaryPlus" }, { OPERATOR.NEG, "op_UnaryNegation" }, { OPERATOR.BITNOT, "op_OnesComplement" },
             { OPERATOR.LOGNOT, "op_LogicalNot" }, { OPERATOR.PREINC, "op_Increment" }, { OPERATOR.PREDEC, "op_Decrement" },
@@ -529,7 +529,7 @@ namespace Elcs
 
         // Evaluates a constant field: its initializer through FUNCBREC (which evaluates the constants it refers to
         // and reports cycles), or the previous enumerator plus one; false if it has no value.
-        bool EvaluateFieldConstant(MEMBVARSYM field)
+        internal bool EvaluateFieldConstant(MEMBVARSYM field)
         {
             if (!field.IsUnevaled) return field.ConstVal != null;
             AGGSYM agg = field.ClassSym;
