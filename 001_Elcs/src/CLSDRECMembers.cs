@@ -344,14 +344,8 @@ namespace Elcs
             { OPERATOR.GE, "op_GreaterThanOrEqual" }, { OPERATOR.IMPLICIT, "op_Implicit" }, { OPERATOR.EXPLICIT, "op_Explicit" },
         };
 
-        // Operators that must be declared in pairs, with the token of the partner.
-        static readonly Dictionary<OPERATOR, KeyValuePair<OPERATOR, string>> opPairs = new Dictionary<OPERATOR, KeyValuePair<OPERATOR, string>>
-        {
-            { OPERATOR.EQ, new KeyValuePair<OPERATOR, string>(OPERATOR.NEQ, "!=") }, { OPERATOR.NEQ, new KeyValuePair<OPERATOR, string>(OPERATOR.EQ, "==") },
-            { OPERATOR.LT, new KeyValuePair<OPERATOR, string>(OPERATOR.GT, ">") }, { OPERATOR.GT, new KeyValuePair<OPERATOR, string>(OPERATOR.LT, "<") },
-            { OPERATOR.LE, new KeyValuePair<OPERATOR, string>(OPERATOR.GE, ">=") }, { OPERATOR.GE, new KeyValuePair<OPERATOR, string>(OPERATOR.LE, "<=") },
-            { OPERATOR.TRUE, new KeyValuePair<OPERATOR, string>(OPERATOR.FALSE, "false") }, { OPERATOR.FALSE, new KeyValuePair<OPERATOR, string>(OPERATOR.TRUE, "true") },
-        };
+        // Operators that must be declared in pairs (each with the other of its pair).
+        static readonly OPERATOR[] opPairs = { OPERATOR.EQ, OPERATOR.NEQ, OPERATOR.LT, OPERATOR.GT, OPERATOR.LE, OPERATOR.GE, OPERATOR.TRUE, OPERATOR.FALSE };
 
         internal OPERATOR OperatorOfName(string name)
         {
@@ -390,11 +384,11 @@ namespace Elcs
         {
             foreach (METHSYM meth in Members(agg).OfType<METHSYM>().Where(m => m.IsOperator && m.Name != null))
             {
-                KeyValuePair<OPERATOR, string> partner;
-                if (!opPairs.TryGetValue(OperatorOfName(meth.Name), out partner)) continue;
-                string other = opNames[partner.Key];
-                if (!Members(agg).OfType<METHSYM>().Any(m => m.Name == other && SameTypes(m.ParameterTypes, meth.ParameterTypes)))
-                    compiler.Error(ErrNode(meth), CSCERRID.ERR_OperatorNeedsMatch, new ErrArg(meth), new ErrArg(partner.Value));
+                int i = Array.IndexOf(opPairs, OperatorOfName(meth.Name));
+                if (i < 0) continue;
+                OPERATOR partner = opPairs[i ^ 1];
+                if (!Members(agg).OfType<METHSYM>().Any(m => m.Name == opNames[partner] && SameTypes(m.ParameterTypes, meth.ParameterTypes)))
+                    compiler.Error(ErrNode(meth), CSCERRID.ERR_OperatorNeedsMatch, new ErrArg(meth), new ErrArg(CParser.GetTokenInfo(CParser.GetOperatorInfo(partner).TokenID).Text));
             }
         }
 
@@ -533,10 +527,10 @@ namespace Elcs
         {
             if (!field.IsUnevaled) return field.ConstVal != null;
             AGGSYM agg = field.ClassSym;
-            Type clr = ClrTypeOf(agg.IsEnum ? agg.UnderlyingTypeSym : field.TypeSym);
             BASENODE tree = field.GetConstExprTree();
             if (agg.IsEnum && tree == null)
             {
+                Type clr = Type.GetType(PredefType.FullName(agg.UnderlyingTypeSym.GetPredefType()));
                 MEMBVARSYM prev = field.GetPreviousEnumerator();
                 decimal value = prev != null && EvaluateFieldConstant(prev) ? prev.ConstVal.GetDecimal() + 1 : 0;
                 try { field.ConstVal = new CONSTVAL(Convert.ChangeType(value, clr)); }
@@ -555,22 +549,6 @@ namespace Elcs
             }
             field.IsUnevaled = false;
             return field.ConstVal != null;
-        }
-
-        static Type ClrTypeOf(TYPESYM type)
-        {
-            switch (type?.GetPredefType() ?? PREDEFTYPE.UNDEFINED)
-            {
-                case PREDEFTYPE.BYTE: return typeof(byte);
-                case PREDEFTYPE.SBYTE: return typeof(sbyte);
-                case PREDEFTYPE.SHORT: return typeof(short);
-                case PREDEFTYPE.USHORT: return typeof(ushort);
-                case PREDEFTYPE.INT: return typeof(int);
-                case PREDEFTYPE.UINT: return typeof(uint);
-                case PREDEFTYPE.LONG: return typeof(long);
-                case PREDEFTYPE.ULONG: return typeof(ulong);
-                default: return null;
-            }
         }
 
         #endregion
