@@ -89,20 +89,34 @@ namespace Elcs
         // BindAttr and VerifyAndEmitPredef for each attribute, then ValidateAttrs.
         protected void ProcessAll(BASENODE attributes, Dictionary<SecurityAction, PermissionSet> permissionSets)
         {
-            ProcessSections(attributes);
-            ValidateAttrs();
+            if (sym is AGGSYM) ProcessAll(sym as AGGSYM, permissionSets);
+            else
+            {
+                ProcessSections(attributes);
+                ValidateAttrs();
+            }
         }
 
+        // The attributes of each declaration of agg, in its context.
         protected void ProcessAll(AGGSYM agg, Dictionary<SecurityAction, PermissionSet> permissionSets)
         {
             PARENTSYM context = contextSym;
             for (AGGDECLSYM decl = agg.FirstDeclSym; decl != null; decl = decl.NextDeclSym)
             {
                 contextSym = decl;
-                ProcessSections((decl.ParseTreeNode as AGGREGATENODE)?.AttributesNode ?? (decl.ParseTreeNode as DELEGATENODE)?.AttributesNode);
+                ProcessSections(AttributesOf(decl));
             }
             contextSym = context;
             ValidateAttrs();
+        }
+
+        static BASENODE AttributesOf(AGGDECLSYM decl) => (decl.ParseTreeNode as AGGREGATENODE)?.AttributesNode ?? (decl.ParseTreeNode as DELEGATENODE)?.AttributesNode;
+
+        // The attributes of the first declaration of agg that has any.
+        internal static BASENODE AttributesOf(AGGSYM agg)
+        {
+            for (AGGDECLSYM decl = agg.FirstDeclSym; decl != null; decl = decl.NextDeclSym) if (AttributesOf(decl) != null) return AttributesOf(decl);
+            return null;
         }
 
         void ProcessSections(BASENODE attributes)

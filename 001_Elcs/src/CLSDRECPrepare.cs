@@ -385,7 +385,8 @@ namespace Elcs
         {
             foreach (AGGSYM agg in Aggs(nsDecl))
             {
-                AGGINFO info = new AGGINFO();
+                DefaultAttrBind.CompileAndEmit(compiler, agg);
+                AGGINFO info = new AGGINFO { HasExplicitLayout = (agg.TypeBuilder.Attributes & System.Reflection.TypeAttributes.ExplicitLayout) != 0 };
                 foreach (SYM m in Members(agg))
                 {
                     if (m is MEMBVARSYM) { if (!(m as MEMBVARSYM).IsEvent) FieldAttrBind.Compile(compiler, m as MEMBVARSYM, new MEMBVARINFO(), info); }

@@ -119,6 +119,7 @@ namespace Elcs
                 case PROPSYM p: return p.GetAttributesNode();
                 case MEMBVARSYM f: return f.GetAttributesNode();
                 case EVENTSYM e: return e.GetAttributesNode();
+                case AGGSYM a: return AttrBind.AttributesOf(a);
                 default: return null;
             }
         }
