@@ -106,12 +106,12 @@ namespace N.M {
     partial class D : Base {
         public override string Name { get { return ""D""; } }
     }
-    partial class D {
+    [Serializable] partial class D {
         public override string Say() { return ""d:"" + Inner.V; }
         class Inner { public static int V = K; }
         static void Main() {
             Base b = new D();
-            Con.WriteLine(b.Name + "" "" + ((I)b).Name + "" "" + b.Say() + "" "" + (int)E.C);
+            Con.WriteLine(b.Name + "" "" + ((I)b).Name + "" "" + b.Say() + "" "" + (int)E.C + "" "" + typeof(D).IsSerializable);
         }
     }
 }
@@ -119,7 +119,7 @@ namespace N.M {
                 string output;
                 Assert.Equal(0, elcs.Compile("/nologo a.cs", out output));
                 Assert.Equal(0, elcs.Run("a.exe", "", out output));
-                Assert.Equal("D explicit d:7 6", output.Trim());
+                Assert.Equal("D explicit d:7 6 True", output.Trim());
             }
         }
     }
