@@ -281,7 +281,8 @@ namespace Elcs
                 TYPESYM type = (m as VARSYM)?.TypeSym ?? (m as EVENTSYM)?.TypeSym ?? (m as PROPSYM)?.ReturnTypeSym;
                 if (type != null && !compiler.IsCLS_Type(agg, type)) compiler.Error(errNode, CSCERRID.WRN_CLS_BadFieldPropType, new ErrArg(m));
                 if (m is METHSYM && !compiler.IsCLS_Type(agg, (m as METHSYM).ReturnTypeSym)) compiler.Error(errNode, CSCERRID.WRN_CLS_BadReturnType, new ErrArg(m));
-                if (m is METHPROPSYM && (m as METHPROPSYM).ParameterTypes.List.Any(t => !compiler.IsCLS_Type(agg, t))) compiler.Error(errNode, CSCERRID.WRN_CLS_BadArgType, new ErrArg(m));
+                foreach (TYPESYM t in (m as METHPROPSYM)?.ParameterTypes.List ?? Enumerable.Empty<TYPESYM>())
+                    if (!compiler.IsCLS_Type(agg, t)) compiler.Error(errNode, CSCERRID.WRN_CLS_BadArgType, new ErrArg(t));
             }
         }
 
