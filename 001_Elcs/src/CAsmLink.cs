@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 
@@ -19,24 +21,50 @@ namespace Elcs
         internal void Init() { AssemblyBuilderEx = null; Imports.Clear(); }
         internal bool SetAssemblyFile(CAssemblyBuilderEx asm) { AssemblyBuilderEx = asm; return asm != null; }
         internal void SetPEKind(PortableExecutableKinds peKind, ImageFileMachine machine) { PEKind = peKind; Machine = machine; }
-        internal bool AddImport(INFILESYM moduleSym) { throw new NotImplementedException(); }
-        internal bool EmitInternalExportedTypes() { throw new NotImplementedException(); }
-        // OUTFILESYM.EndAssemblyOutputFile writes the assembly; nothing is left to do before or after.
-        internal bool PreCloseAssembly(uint assemblyID) => AssemblyBuilderEx != null;
-        internal bool CloseAssembly(uint assemblyID) => AssemblyBuilderEx != null;
+        // A module to link into the assembly (false if it is there already).
+        internal bool AddImport(INFILESYM moduleSym)
+        {
+            if (Imports.Contains(moduleSym)) return false;
+            Imports.Add(moduleSym);
+            return true;
+        }
+
+        // Mono's writer exports only the public types of a linked module, and has no way to add the internal ones
+        // for friend assemblies; its runtime finds those anyway through the File rows, so there is nothing to add.
+        internal bool EmitInternalExportedTypes() => true;
+
+        // Mono's AssemblyBuilder turns its loaded modules into File and ExportedType rows when it saves.
+        internal bool PreCloseAssembly(uint assemblyID)
+        {
+            List<Module> modules = Imports.Where(m => m.ModuleEx?.LinkedModule != null).Select(m => m.ModuleEx.LinkedModule).ToList();
+            if (modules.Count > 0)
+                typeof(AssemblyBuilder).GetField("loaded_modules", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(AssemblyBuilderEx.AssemblyBuilder, modules.ToArray());
+            return AssemblyBuilderEx != null;
+        }
+
+        // OUTFILESYM.EndAssemblyOutputFile has written the assembly (signed if it has a key pair).
+        internal bool CloseAssembly(uint assemblyID) => true;
     }
 
     internal class CAssemblyBuilderEx
     {
         internal AssemblyBuilder AssemblyBuilder;
+        internal ModuleBuilder ManifestModule;  // (Mono's AssemblyBuilder.ManifestModule is a transient module of its own)
+        internal Assembly LinkStub;             // the added modules, in a stub of this identity (CModuleEx)
         internal void SetCustomAttribute(CustomAttributeBuilder caBuilder) { AssemblyBuilder.SetCustomAttribute(caBuilder); }
 
-        // An embedded resource goes into the manifest module, a linked one is named in the manifest.
+        // An embedded resource goes into the manifest module, a linked one is named in the manifest. Mono hashes
+        // a linked file in the output folder, where the program also looks for it: it is copied there.
         internal void AddResource(RESFILESYM resfileSym)
         {
             if (resfileSym.IsEmbedded)
-                ((ModuleBuilder)AssemblyBuilder.ManifestModule).DefineManifestResource(resfileSym.Name, resfileSym.FileInfo.OpenRead(), resfileSym.Attributes);
-            else AssemblyBuilder.AddResourceFile(resfileSym.Name, resfileSym.FileInfo.Name, resfileSym.Attributes);
+            {
+                ManifestModule.DefineManifestResource(resfileSym.Name, resfileSym.FileInfo.OpenRead(), resfileSym.Attributes);
+                return;
+            }
+            string dir = Path.GetDirectoryName(ManifestModule.FullyQualifiedName), target = Path.Combine(dir, resfileSym.FileInfo.Name);
+            if (!string.Equals(Path.GetFullPath(target), resfileSym.FileInfo.FullName)) resfileSym.FileInfo.CopyTo(target, true);
+            AssemblyBuilder.AddResourceFile(resfileSym.Name, resfileSym.FileInfo.Name, resfileSym.Attributes);
         }
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 
@@ -41,12 +42,14 @@ namespace Elcs
     }
 
     // An added module (/addmodule); its types are merged into the output assembly. Mono loads no module by
-    // itself, so it is read as the second module of a stub assembly saved beside a copy of it in a temp folder.
+    // itself, so it is read as a module of a stub assembly saved beside a copy of it in a temp folder.
     internal class CModuleEx : CMetadataFile
     {
+        const BindingFlags AllDeclared = BindingFlags.DeclaredOnly | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
         static readonly List<string> stubDirs = new List<string>();
         internal List<AGGSYM> AggSymList = new List<AGGSYM>();
         internal Module Module;
+        internal Module LinkedModule;   // the same file as a module of a stub named like the output assembly
 
         internal CModuleEx(CController cntr) : base(cntr) { }
 
@@ -55,20 +58,26 @@ namespace Elcs
             excp = null;
             try
             {
-                string dir = Path.Combine(Path.GetTempPath(), "elcs" + Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(dir);
-                stubDirs.Add(dir);
-                AssemblyBuilder stub = AppDomain.CurrentDomain.DefineDynamicAssembly(
-                    new AssemblyName(Path.GetFileName(dir)), AssemblyBuilderAccess.Save, dir);
-                stub.DefineDynamicModule("stub.dll", "stub.dll");
-                stub.DefineDynamicModule(fi.Name, fi.Name);
-                stub.Save("stub.dll");
-                File.Copy(fi.FullName, Path.Combine(dir, fi.Name), true);
-                Module = Assembly.LoadFrom(Path.Combine(dir, "stub.dll")).GetModule(fi.Name);
+                Module = Stub(null, new[] { fi }).GetModule(fi.Name);
                 name = fi.Name;
                 return Module != null;
             }
             catch (Exception e) { excp = e; return false; }
+        }
+
+        // Saves a stub assembly (a random name if name is null) whose other modules are copies of files, and loads it.
+        static Assembly Stub(AssemblyName name, IEnumerable<FileInfo> files)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "elcs" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            stubDirs.Add(dir);
+            AssemblyBuilder stub = AppDomain.CurrentDomain.DefineDynamicAssembly(
+                name ?? new AssemblyName(Path.GetFileName(dir)), AssemblyBuilderAccess.Save, dir);
+            stub.DefineDynamicModule("stub.dll", "stub.dll");
+            foreach (FileInfo fi in files) stub.DefineDynamicModule(fi.Name, fi.Name);
+            stub.Save("stub.dll");
+            foreach (FileInfo fi in files) File.Copy(fi.FullName, Path.Combine(dir, fi.Name), true);
+            return Assembly.LoadFrom(Path.Combine(dir, "stub.dll"));
         }
 
         internal static void DeleteStubs()
@@ -80,8 +89,50 @@ namespace Elcs
         internal override Module[] GetModules() => new[] { Module };
         internal override Type[] GetAllTypes() => CAssemblyEx.TypesOf(Module.GetTypes);
 
-        internal bool SetImageToAssemblyBuilder(CAssemblyBuilderEx assemblyBuilder, bool replace) { throw new NotImplementedException(); }
-        internal void ReplaceReflectionInfo(AGGSYM agg) { throw new NotImplementedException(); }
+        // Code of the output refers to the types of a module through the assembly that holds it. Mono's emitter
+        // names the assembly of the module's image there, so the added modules are loaded again, all in one stub
+        // that bears the identity of the output assembly (those references then resolve to the output itself,
+        // whose File rows lead the runtime to the module). The members are imported first, from the old image.
+        internal bool SetImageToAssemblyBuilder(CAssemblyBuilderEx assemblyBuilder, bool replace)
+        {
+            if (LinkedModule != null && !replace) return true;
+            COMPILER compiler = Controller.Compiler;
+            foreach (AGGSYM agg in AggSymList) compiler.EnsureState(agg, AggStateEnum.DefinedMembers);
+            try
+            {
+                if (assemblyBuilder.LinkStub == null)
+                {
+                    AssemblyName name = assemblyBuilder.AssemblyBuilder.GetName();
+                    name.KeyPair = null;
+                    assemblyBuilder.LinkStub = Stub(name, SymIterator<SYM>.Children<INFILESYM>(compiler.MainSymbolManager.MetadataFileRootSym)
+                        .Where(f => f.ModuleEx != null).Select(f => f.FileInfo).ToList());
+                }
+                LinkedModule = assemblyBuilder.LinkStub.GetModule(Name);
+            }
+            catch (Exception e) { compiler.Error(CSCERRID.ERR_ALinkFailed, new ErrArg(e.Message)); }
+            return LinkedModule != null;
+        }
+
+        // Points agg and its members at the image loaded by SetImageToAssemblyBuilder (the tokens are the same).
+        internal void ReplaceReflectionInfo(AGGSYM agg)
+        {
+            Type t = agg.Type = LinkedModule.ResolveType(agg.Type.MetadataToken);
+            if (t.IsGenericTypeDefinition) agg.GenericParameterTypes = t.GetGenericArguments();
+            else if (TypeArray.Size(agg.AllTypeVariables) == 0) agg.GetThisType().SetSystemType(t, true);
+            for (SYM s = agg.FirstChildSym; s != null; s = s.NextSym)
+            {
+                if (s is METHSYM meth)
+                {
+                    MethodBase m = LinkedModule.ResolveMethod(meth.ImportedMethPropToken);
+                    meth.ImportedMemberInfo = m;
+                    if (m is ConstructorInfo) meth.ConstructorInfo = (ConstructorInfo)m; else meth.MethodInfo = (MethodInfo)m;
+                    if (m.IsGenericMethodDefinition) meth.GenericParameterTypes = m.GetGenericArguments();
+                }
+                else if (s is MEMBVARSYM field) field.FieldInfo = LinkedModule.ResolveField(field.ImportedFieldToken);
+                else if (s is PROPSYM prop) prop.ImportedMemberInfo = prop.PropertyInfo = t.GetProperties(AllDeclared).First(p => p.MetadataToken == prop.ImportedMethPropToken);
+                else if (s is EVENTSYM ev) ev.EventInfo = t.GetEvents(AllDeclared).First(e => e.MetadataToken == ev.ImportedEventToken);
+            }
+        }
     }
 
     internal class CNameToTypeDictionary : Dictionary<string, Type>

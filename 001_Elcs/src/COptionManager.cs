@@ -26,11 +26,23 @@ namespace Elcs
         internal List<string> ModuleList = new List<string>(), LibPathList = new List<string>(), DefineList = new List<string>();
         internal HashSet<int> NoWarnList = new HashSet<int>(), WarnAsErrorList = new HashSet<int>();
 
-        // /keyfile, /keycontainer and /delaysign become assembly attributes (issue 8).
+        // /keyfile, /keycontainer and /delaysign become assembly attributes, emitted by name (GlobalAttrBind); the key
+        // itself reaches OUTFILESYM.DefineAssembly from these options.
         internal void AddAssemblyAttributes(COMPILER compiler)
         {
-            if (KeyFile != null || KeyContainer != null || DelaySign)
-                throw new NotImplementedException("/keyfile, /keycontainer and /delaysign");
+            OUTFILESYM outfile = compiler.GetManifestOutFile();
+            Action<string, object> add = (name, arg) =>
+            {
+                GLOBALATTRSYM attr = compiler.MainSymbolManager.CreateGlobalSym(SYMKIND.GLOBALATTRSYM, null, outfile) as GLOBALATTRSYM;
+                attr.ElementKind = AttributeTargets.Assembly;
+                attr.AttributeName = "System.Reflection." + name;
+                attr.PositionalArguments = new object[] { arg };
+                compiler.AddAssemblyAttribute(attr);
+            };
+            if (outfile == null) return;
+            if (KeyFile != null) add("AssemblyKeyFileAttribute", KeyFile);
+            if (KeyContainer != null) add("AssemblyKeyNameAttribute", KeyContainer);
+            if (DelaySign) add("AssemblyDelaySignAttribute", true);
         }
 
         // Reads @response files: one or more arguments a line, "quoted" ones may hold blanks; # starts a comment line.

@@ -24,6 +24,10 @@ namespace Elcs
 
         BSYMMGR Mgr => Compiler.MainSymbolManager;
 
+        // Internal types are imported from friends, modules and libraries other than the runtime's own (whose internals
+        // would only get in the way of lookups): using one then reports CS0122.
+        static readonly string runtimeDir = Path.GetDirectoryName(Path.GetDirectoryName(typeof(object).Assembly.Location));
+
         internal IMPORTER(COMPILER compiler) { Compiler = compiler; }
 
         internal void Init()
@@ -54,7 +58,7 @@ namespace Elcs
                 INFILESYM infile = infiles[f];
                 Type[] types = allTypes[f];
                 if (types == null) continue;
-                bool all = infile.IsModule || infile.InternalsVisible;
+                bool all = infile.IsModule || infile.InternalsVisible || !(infile.FileInfo?.FullName ?? infile.Name).StartsWith(runtimeDir);
                 foreach (Type t in types)
                 {
                     if (t == null || t.IsNested || !(all || t.IsPublic)) continue;
@@ -125,6 +129,7 @@ namespace Elcs
             int comma = friend.IndexOf(',');
             if (!string.Equals((comma < 0 ? friend : friend.Substring(0, comma)).Trim(), outName, StringComparison.OrdinalIgnoreCase)) return;
             infile.InternalsVisible = true;
+            infile.AddToAlias(BSYMMGR.kaidThisAssembly);  // its internals are accessible as if in this assembly
             Compiler.RecordAssemblyRefToOutput(friend, infile, true);
         }
 

@@ -100,10 +100,16 @@ namespace Elcs
                 {
                     name.Version = initialAttributes.Version;
                     name.CultureInfo = initialAttributes.Culture;
-                    string keyFile = initialAttributes.KeyFile ?? options.KeyFile, keyName = initialAttributes.KeyName ?? options.KeyContainer;
-                    StrongNameKeyPair key = keyFile != null ? new StrongNameKeyPair(File.ReadAllBytes(keyFile)) : keyName != null ? new StrongNameKeyPair(keyName) : null;
-                    if (key != null && (initialAttributes.DelaySign ?? options.DelaySign)) name.SetPublicKey(key.PublicKey);
-                    else name.KeyPair = key;
+                    // The options win over the attributes (as in csc); the key pair signs the assembly when it is saved.
+                    string keyFile = options.KeyFile ?? initialAttributes.KeyFile, keyName = options.KeyContainer ?? initialAttributes.KeyName;
+                    try
+                    {
+                        StrongNameKeyPair key = keyFile != null ? new StrongNameKeyPair(File.ReadAllBytes(keyFile)) : keyName != null ? new StrongNameKeyPair(keyName) : null;
+                        byte[] publicKey = key?.PublicKey;      // a bad key throws here
+                        if (key != null && (options.DelaySign || initialAttributes.DelaySign == true)) name.SetPublicKey(publicKey);
+                        else name.KeyPair = key;
+                    }
+                    catch (Exception e) { compiler.Error(CSCERRID.ERR_CryptoFailed, new ErrArg(name.Name), new ErrArg(e.Message)); }
                 }
 #pragma warning disable 618
                 AssemblyBuilderEx = new CAssemblyBuilderEx { AssemblyBuilder = AppDomain.CurrentDomain.DefineDynamicAssembly(
@@ -117,6 +123,7 @@ namespace Elcs
         internal void CreateManifestModuleBuilder()
         {
             ModuleBuilder = AssemblyBuilderEx.AssemblyBuilder.DefineDynamicModule(FileInfo.Name, FileInfo.Name, compiler.OptionManager.GenerateDebugInfo);
+            if (ownsAssembly) AssemblyBuilderEx.ManifestModule = ModuleBuilder;
         }
 
         internal void SetEntryPoint()
@@ -125,11 +132,38 @@ namespace Elcs
                 AssemblyBuilderEx.AssemblyBuilder.SetEntryPoint(EntryMethodSym.MethodInfo, Target == TargetType.WinExe ? PEFileKinds.WindowApplication : PEFileKinds.ConsoleApplication);
         }
 
-        // The Win32 resource file, or a version resource made from the assembly attributes.
+        // The Win32 resource file, or a version resource made from the assembly attributes (and the icon).
         internal void DefineUnmanagedEmbeddedResource()
         {
-            if (Win32ResourceFileInfo != null) AssemblyBuilderEx.AssemblyBuilder.DefineUnmanagedResource(Win32ResourceFileInfo.FullName);
-            else AssemblyBuilderEx.AssemblyBuilder.DefineVersionInfoResource();
+            AssemblyBuilder ab = AssemblyBuilderEx.AssemblyBuilder;
+            FileInfo file = Win32ResourceFileInfo ?? Win32IconFileInfo;
+            try
+            {
+                if (Win32ResourceFileInfo != null) ab.DefineUnmanagedResource(Win32ResourceFileInfo.FullName);
+                else ab.DefineVersionInfoResource();
+                if (Win32IconFileInfo != null) DefineIcon(ab, Win32IconFileInfo.FullName);
+            }
+            catch (Exception e) { compiler.Error(CSCERRID.ERR_BadWin32Res, new ErrArg(file.FullName), new ErrArg(e.InnerException?.Message ?? e.Message)); }
+        }
+
+        // Mono's AssemblyBuilder reads no icon file: its own (internal) icon resources are built from it.
+        static void DefineIcon(AssemblyBuilder ab, string file)
+        {
+            const BindingFlags any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+            Func<string, object[], object> make = (name, args) => Activator.CreateInstance(typeof(object).Assembly.GetType("System.Resources." + name, true), any, null, args, null);
+            MethodInfo add = typeof(AssemblyBuilder).GetMethod("AddUnmanagedResource", any);
+            using (FileStream fs = File.OpenRead(file))
+            {
+                object reader = make("Win32IconFileReader", new object[] { fs });
+                Array entries = (Array)reader.GetType().GetMethod("ReadIcons", any).Invoke(reader, null);
+                Array icons = Array.CreateInstance(typeof(object).Assembly.GetType("System.Resources.Win32IconResource"), entries.Length);
+                for (int i = 0; i < entries.Length; i++)
+                {
+                    icons.SetValue(make("Win32IconResource", new object[] { i + 1, 0, entries.GetValue(i) }), i);
+                    add.Invoke(ab, new[] { icons.GetValue(i) });
+                }
+                add.Invoke(ab, new[] { make("Win32GroupIconResource", new object[] { 1, 0, icons }) });
+            }
         }
 
         // Writes the file (and the modules of its assembly) unless save is false.
