@@ -24,9 +24,11 @@ namespace Elcs
 
         BSYMMGR Mgr => Compiler.MainSymbolManager;
 
-        // Internal types are imported from friends, modules and libraries other than the runtime's own (whose internals
-        // would only get in the way of lookups): using one then reports CS0122.
+        // Internals are imported from friends, modules and libraries other than the runtime's own (whose internals
+        // would only get in the way of lookups): using one from a library then reports CS0122.
         static readonly string runtimeDir = Path.GetDirectoryName(Path.GetDirectoryName(typeof(object).Assembly.Location));
+        static bool Internals(INFILESYM infile) =>
+            infile.IsModule || infile.InternalsVisible || !(infile.FileInfo?.FullName ?? infile.Name).StartsWith(runtimeDir);
 
         internal IMPORTER(COMPILER compiler) { Compiler = compiler; }
 
@@ -58,7 +60,7 @@ namespace Elcs
                 INFILESYM infile = infiles[f];
                 Type[] types = allTypes[f];
                 if (types == null) continue;
-                bool all = infile.IsModule || infile.InternalsVisible || !(infile.FileInfo?.FullName ?? infile.Name).StartsWith(runtimeDir);
+                bool all = Internals(infile);
                 foreach (Type t in types)
                 {
                     if (t == null || t.IsNested || !(all || t.IsPublic)) continue;
@@ -200,9 +202,8 @@ namespace Elcs
             }
         }
 
-        // Whether a member of this access is imported from infile (private ones never; internal ones from friends and modules).
-        static bool Visible(ACCESS access, INFILESYM infile) =>
-            access >= ACCESS.PROTECTED || (access == ACCESS.INTERNAL && (infile.IsModule || infile.InternalsVisible));
+        // Whether a member of this access is imported from infile (private ones never).
+        static bool Visible(ACCESS access, INFILESYM infile) => access >= ACCESS.PROTECTED || (access == ACCESS.INTERNAL && Internals(infile));
 
         // Declares the aggregate of t (and its nested types) in declPar.
         void ImportAgg(Type t, DECLSYM declPar, INFILESYM infile, List<AGGSYM> created)

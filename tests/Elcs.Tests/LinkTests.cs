@@ -1,0 +1,135 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
+using System.Security.Cryptography;
+using System.Text;
+using Xunit;
+
+namespace Elcs.Tests
+{
+    // Modules, libraries, resources, identity; output read back with System.Reflection.Metadata.
+    public class LinkTests
+    {
+        const string Skip = "needs parser and binding";
+
+        static string Build(Elcs e, string args, int exit = 0)
+        {
+            string o;
+            Assert.Equal(exit, e.Compile("/nologo " + args, out o));
+            return o;
+        }
+
+        static string Run(Elcs e, string exe)
+        {
+            string o;
+            Assert.Equal(0, e.Run(e.Dir + "/" + exe, "", out o));
+            return o;
+        }
+
+        static PEReader Pe(Elcs e, string file) => new PEReader(File.OpenRead(e.Dir + "/" + file));
+
+        static string Sample(string file)
+        {
+            for (DirectoryInfo d = new DirectoryInfo(AppContext.BaseDirectory); ; d = d.Parent)
+                if (File.Exists(d.FullName + "/" + file)) return d.FullName + "/" + file;
+        }
+
+        static string Key(Elcs e, RSACryptoServiceProvider rsa)
+        {
+            File.WriteAllBytes(e.Dir + "/k.snk", rsa.ExportCspBlob(true));
+            return " /keyfile:k.snk ";
+        }
+
+        [Fact]
+        public void AddedModuleIsAFileOfTheAssembly()
+        {
+            using (Elcs e = new Elcs())
+            {
+                Build(e, "/target:module /out:e.netmodule");
+                Build(e, "/target:library /out:l.dll /addmodule:e.netmodule");
+                MetadataReader md = Pe(e, "l.dll").GetMetadataReader();
+                Assert.Equal("e.netmodule", md.GetString(md.GetAssemblyFile(md.AssemblyFiles.Single()).Name));
+            }
+        }
+
+        [Fact]
+        public void ResourcesAreEmbeddedAndLinked()
+        {
+            using (Elcs e = new Elcs())
+            {
+                File.WriteAllBytes(e.Dir + "/a.ico", Convert.FromBase64String("AAABAAEAAQEAAAEAIAAEAAAAFgAAAEVMQ1M="));   // image "ELCS"
+                Directory.CreateDirectory(e.Dir + "/res");
+                e.Write("res/a.txt", "embedded");
+                e.Write("res/b.txt", "linked");
+                Build(e, "/target:library /out:r.dll /resource:res/a.txt,A /linkresource:res/b.txt,B,private /win32icon:a.ico");
+                Assert.Equal("linked", File.ReadAllText(e.Dir + "/b.txt"));     // copied beside r.dll
+                MetadataReader md = Pe(e, "r.dll").GetMetadataReader();
+                Assert.Equal("AB", string.Concat(md.ManifestResources.Select(h => md.GetString(md.GetManifestResource(h).Name)).OrderBy(n => n)));
+                string dll = File.ReadAllText(e.Dir + "/r.dll", Encoding.Latin1);
+                Assert.True(dll.Contains("embedded") && dll.Contains("ELCS"));
+            }
+        }
+
+        [Theory]
+        [InlineData("", true)]
+        [InlineData("/delaysign+", false)]
+        public void KeyFileGivesThePublicKey(string delay, bool signed)
+        {
+            using (Elcs e = new Elcs())
+            {
+                RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(1024);
+                Build(e, "/target:library /out:s.dll" + Key(e, rsa) + delay);
+                PEReader pe = Pe(e, "s.dll");
+                MetadataReader md = pe.GetMetadataReader();
+                Assert.Equal(rsa.ExportCspBlob(false).Skip(8), md.GetBlobBytes(md.GetAssemblyDefinition().PublicKey).Skip(20));
+                DirectoryEntry sig = pe.PEHeaders.CorHeader.StrongNameSignatureDirectory;
+                Assert.Equal(signed, pe.GetSectionData(sig.RelativeVirtualAddress).GetContent(0, sig.Size).Any(b => b != 0));
+            }
+        }
+
+        [Theory]
+        [InlineData("/keyfile:none.snk", "error CS1548:")]
+        [InlineData("/moduleassemblyname:m", "error CS0734:")]
+        [InlineData("/win32icon:x.ico", "error CS1583:")]
+        public void IdentityAndResourceErrors(string args, string expected)
+        {
+            using (Elcs e = new Elcs())
+            {
+                e.Write("x.ico", "");
+                Assert.Contains(expected, Build(e, "/target:library /out:x.dll " + args, 1));
+            }
+        }
+
+        [Fact(Skip = Skip)]
+        public void SampleModuleIsLinkedAndRuns()
+        {
+            using (Elcs e = new Elcs())
+            {
+                string program = Sample("003_part/src/Program.cs");
+                Build(e, "/target:module /out:Sub.netmodule " + Sample("002_Sub/src/Sub.Prog1.cs"));
+                Build(e, "/addmodule:Sub.netmodule /out:part.exe " + program);
+                Assert.Equal("Sub Program: Called from Main\n", Run(e, "part.exe"));
+                Build(e, "/target:library /out:SubLib.dll /addmodule:Sub.netmodule");
+                Assert.Contains("Program.cs(9,13): error CS0122:", Build(e, "/r:SubLib.dll " + program, 1));
+            }
+        }
+
+        [Fact(Skip = Skip)]
+        public void SignedLibraryIsUsedDirectlyAndThroughAnAlias()
+        {
+            using (Elcs e = new Elcs())
+            {
+                Directory.CreateDirectory(e.Dir + "/lib");
+                Build(e, "/target:library /out:lib/l.dll" + Key(e, new RSACryptoServiceProvider(1024)) + e.Write("l.cs", @"[assembly: System.Reflection.AssemblyVersion(""1.2.3.4"")]
+namespace N { public class C { public static string Hi() { return ""hi""; } } }"));
+                e.Write("t.txt", "text of t");
+                Build(e, "/lib:lib /r:l.dll /r:A=lib/l.dll /resource:t.txt,T /out:lib/p.exe " + e.Write("p.cs", @"extern alias A; using System;
+class P { static void Main() { Console.WriteLine(N.C.Hi() + A::N.C.Hi()); var n = typeof(N.C).Assembly.GetName();
+Console.WriteLine(new System.IO.StreamReader(typeof(P).Assembly.GetManifestResourceStream(""T"")).ReadToEnd() + n.Version + n.GetPublicKeyToken().Length); } }"));
+                Assert.Equal("hihi\ntext of t1.2.3.48\n", Run(e, "lib/p.exe"));
+            }
+        }
+    }
+}
