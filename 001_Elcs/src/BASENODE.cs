@@ -7,13 +7,23 @@ namespace Elcs
     {
         internal NODEKIND Kind;
         internal NODEFLAGS Flags;
+        internal OPERATOR Operator;     // of OP, UNOP, BINOP (and CASELABEL-free) nodes
         internal BASENODE ParentNode, NextNode, PrevNode;
         internal int TokenIndex = -1;
 
         internal virtual BASENODE GetParent() { return ParentNode; }
 
         internal bool IsStatement => this is STATEMENTNODE;
-        internal bool InGroup(NODEGROUP group) { return group == NODEGROUP.MEMBER && this is MEMBERNODE; }
+        internal bool InGroup(NODEGROUP group)
+        {
+            switch (group)
+            {
+                case NODEGROUP.MEMBER: return this is MEMBERNODE;
+                case NODEGROUP.AGGREGATE: return this is AGGREGATENODE || this is DELEGATENODE;
+                case NODEGROUP.TYPE: return this is TYPEBASENODE;
+                default: return IsStatement;
+            }
+        }
         // alias::name is a DOT whose left side is an ALIASNAME.
         internal bool IsDoubleColon => Kind == NODEKIND.DOT && AsDOT.Operand1 != null && AsDOT.Operand1.Kind == NODEKIND.ALIASNAME;
 
@@ -23,11 +33,55 @@ namespace Elcs
         internal NAMENODE AsSingleName => (Kind == NODEKIND.NAME || Kind == NODEKIND.ALIASNAME) ? this as NAMENODE : null;
         internal METHODBASENODE AsANYMETHOD => this as METHODBASENODE;
         internal PROPERTYNODE AsANYPROPERTY => this as PROPERTYNODE;
+        internal AGGREGATENODE AsAGGREGATE => this as AGGREGATENODE;
         internal TYPEBASENODE AsTYPEBASE => this as TYPEBASENODE;
         internal FIELDNODE asANYFIELD() { return this as FIELDNODE; }
 
-        // The key that identifies a declaration node (XML doc comments, partial types).
-        internal bool BuildKey(CNameManager nameManager, bool includeParent, bool includeGenerics, out string key) { throw new NotImplementedException(); }
+        // "A.B.C" of a NAME, GENERICNAME, ALIASNAME or DOT (alias::X gives "alias::X").
+        internal static string NameText(BASENODE n)
+        {
+            if (n == null) return "";
+            if (n.Kind == NODEKIND.DOT)
+                return NameText(n.AsDOT.Operand1) + (n.IsDoubleColon ? "::" : ".") + NameText(n.AsDOT.Operand2);
+            return n.AsANYNAME != null ? n.AsANYNAME.Name : "";
+        }
+
+        // The key of a declaration: its dotted name within its parents ("N.C`1.M"), generic arity as `n.
+        // False for nodes that declare nothing.
+        internal bool BuildKey(CNameManager nameManager, bool includeParent, bool includeGenerics, out string key)
+        {
+            key = null;
+            BASENODE name = null, typeParams = null;
+            switch (Kind)
+            {
+                case NODEKIND.NAMESPACE: name = ((NAMESPACENODE)this).NameNode; break;
+                case NODEKIND.CLASS: case NODEKIND.STRUCT: case NODEKIND.INTERFACE: case NODEKIND.ENUM:
+                    name = AsAGGREGATE.NameNode; typeParams = AsAGGREGATE.TypeParametersNode; break;
+                case NODEKIND.DELEGATE: name = ((DELEGATENODE)this).NameNode; typeParams = ((DELEGATENODE)this).TypeParametersNode; break;
+                case NODEKIND.METHOD: name = ((METHODNODE)this).NameNode;
+                    if (name.Kind == NODEKIND.GENERICNAME) typeParams = ((GENERICNAMENODE)name).ParametersNode; break;
+                case NODEKIND.CTOR: key = nameManager.GetPredefinedName(PREDEFNAME.CTOR); break;
+                case NODEKIND.DTOR: key = "Finalize"; break;
+                case NODEKIND.OPERATOR: key = ((OPERATORMETHODNODE)this).Operator.ToString(); break;
+                case NODEKIND.PROPERTY: name = AsANYPROPERTY.NameNode; break;
+                case NODEKIND.INDEXER: key = nameManager.GetPredefinedName(PREDEFNAME.INDEXERINTERNAL); break;
+                case NODEKIND.ENUMMBR: name = ((ENUMMBRNODE)this).NameNode; break;
+                case NODEKIND.VARDECL: name = ((VARDECLNODE)this).NameNode; break;
+                default: return false;
+            }
+            if (key == null) key = NameText(name);
+            int arity = NodeUtil.CountBinOpListNode(typeParams);
+            if (includeGenerics && arity > 0) key += "`" + arity;
+            if (includeParent)
+            {
+                BASENODE p = GetParent();
+                while (p != null && !p.InGroup(NODEGROUP.AGGREGATE) && p.Kind != NODEKIND.NAMESPACE) p = p.GetParent();
+                string parentKey;
+                if (p != null && p.BuildKey(nameManager, true, includeGenerics, out parentKey) && parentKey.Length > 0)
+                    key = parentKey + "." + key;
+            }
+            return true;
+        }
     }
 
     internal enum NODEKIND
@@ -90,7 +144,7 @@ namespace Elcs
 
     internal enum NODEGROUP
     {
-        MEMBER,
+        MEMBER, AGGREGATE, TYPE, STATEMENT,
     }
 
     internal class OPENTYPENODE : TYPEBASENODE
