@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Elcs.Tests
 {
-    // Modules, libraries, resources, identity; output read back with System.Reflection.Metadata.
+    // Modules, libraries, resources, identity; output read with System.Reflection.Metadata.
     public class LinkTests
     {
         const string Skip = "needs parser and binding";
@@ -43,14 +43,15 @@ namespace Elcs.Tests
         }
 
         [Fact]
-        public void AddedModuleIsAFileOfTheAssembly()
+        public void ModuleInternalsStayInItsAssembly()
         {
             using (Elcs e = new Elcs())
             {
-                Build(e, "/target:module /out:e.netmodule");
-                Build(e, "/target:library /out:l.dll /addmodule:e.netmodule");
+                Build(e, "/target:module /out:m.netmodule " + e.Write("m.cs", "namespace M { interface S { } }"));
+                Build(e, "/target:library /out:l.dll /addmodule:m.netmodule " + e.Write("l.cs", "interface Z : M.S {}"));
                 MetadataReader md = Pe(e, "l.dll").GetMetadataReader();
-                Assert.Equal("e.netmodule", md.GetString(md.GetAssemblyFile(md.AssemblyFiles.Single()).Name));
+                Assert.Equal("m.netmodule", md.GetString(md.GetAssemblyFile(md.AssemblyFiles.Single()).Name));
+                Assert.Contains("w.cs(1,17): error CS0122:", Build(e, "/target:library /r:l.dll " + e.Write("w.cs", "interface W : M.S {}"), 1));
             }
         }
 
@@ -107,12 +108,9 @@ namespace Elcs.Tests
         {
             using (Elcs e = new Elcs())
             {
-                string program = Sample("003_part/src/Program.cs");
                 Build(e, "/target:module /out:Sub.netmodule " + Sample("002_Sub/src/Sub.Prog1.cs"));
-                Build(e, "/addmodule:Sub.netmodule /out:part.exe " + program);
+                Build(e, "/addmodule:Sub.netmodule /out:part.exe " + Sample("003_part/src/Program.cs"));
                 Assert.Equal("Sub Program: Called from Main\n", Run(e, "part.exe"));
-                Build(e, "/target:library /out:SubLib.dll /addmodule:Sub.netmodule");
-                Assert.Contains("Program.cs(9,13): error CS0122:", Build(e, "/r:SubLib.dll " + program, 1));
             }
         }
 
