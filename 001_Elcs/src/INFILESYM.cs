@@ -143,7 +143,7 @@ namespace Elcs
                 else ab.DefineVersionInfoResource();
                 if (Win32IconFileInfo != null) DefineIcon(ab, Win32IconFileInfo.FullName);
             }
-            catch (Exception e) { compiler.Error(CSCERRID.ERR_BadWin32Res, new ErrArg(file.FullName), new ErrArg(e.InnerException?.Message ?? e.Message)); }
+            catch (Exception e) { compiler.Error(CSCERRID.ERR_BadWin32Res, new ErrArg(file?.FullName), new ErrArg(e.InnerException?.Message ?? e.Message)); }
         }
 
         // Mono's AssemblyBuilder reads no icon file: its own (internal) icon resources are built from it.
