@@ -9,6 +9,7 @@ namespace Elcs
         internal NODEFLAGS Flags;
         internal BASENODE ParentNode, NextNode, PrevNode;
         internal int TokenIndex = -1;
+        internal OPERATOR Op;   // UNOP, BINOP and OP nodes: the operator (SSCLI BASENODE::Op())
 
         internal virtual BASENODE GetParent() { return ParentNode; }
 
@@ -32,8 +33,11 @@ namespace Elcs
 
     internal enum NODEKIND
     {
-        ACCESSOR, ALIASNAME, ARRAYTYPE, CLASS, CTOR, DOT, DTOR, ENUMMBR, GENERICNAME, INDEXER, LIST, METHOD, NAME,
-        NAMEDTYPE, NULLABLETYPE, OPENNAME, OPENTYPE, OPERATOR, POINTERTYPE, PREDEFINEDTYPE, PROPERTY, STRUCT, VARDECL,
+        ACCESSOR, ALIASNAME, ARRAYINIT, ARRAYTYPE, ARROW, ATTR, ATTRARG, BINOP, BLOCK, BREAK, CALL, CASE, CASELABEL,
+        CATCH, CHECKED, CLASS, CONSTVAL, CONTINUE, CTOR, DECLSTMT, DEREF, DO, DOT, DTOR, EMPTYSTMT, ENUMMBR, EXPRSTMT,
+        FOR, GENERICNAME, GOTO, IF, IMPLICITTYPE, INDEXER, LABEL, LIST, LOCK, METHOD, NAME, NAMEDTYPE, NEW, NULLABLETYPE, OP,
+        OPENNAME, OPENTYPE, OPERATOR, POINTERTYPE, PREDEFINEDTYPE, PROPERTY, RETURN, STRUCT, SWITCH, THROW, TRY, UNOP,
+        UNSAFE, VARDECL, WHILE,
     }
 
     [Flags]
@@ -46,6 +50,14 @@ namespace Elcs
         MOD_PROTECTED = 0x10,
         MOD_INTERNAL = 0x20,
         MOD_PUBLIC = 0x40,
+        // Statement flags share the low bits (each on its own node kind).
+        CONST_DECL = 0x01,                      // DECLSTMT: const locals
+        GOTO_CASE = 0x01,                       // GOTO: goto case (Arguments the label) / goto default (none)
+        UNCHECKED = 0x01,                       // CHECKED: unchecked
+        FOR_FOREACH = 0x01, USING_DECL = 0x02,  // FOR: foreach, using statement (Initial a DECLSTMT or an expression)
+        TRY_CATCH = 0x01, TRY_FINALLY = 0x02,   // TRY: CatchNode a LIST of CATCH / the finally BLOCK
+        // On any argument expression and on PARAMETERNODE.
+        PARMMOD_REF = 0x10000, PARMMOD_OUT = 0x20000, PARMMOD_PARAMS = 0x40000,
     }
 
     internal enum NODEGROUP

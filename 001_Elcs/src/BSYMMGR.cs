@@ -199,6 +199,34 @@ namespace Elcs
             }
         }
 
+        // Derived types, each made once: children of their base type in the global table.
+        TYPESYM GetDerived(SYMKIND kind, string name, TYPESYM baseType, Action<TYPESYM> init)
+        {
+            SYM sym = LookupGlobalSymCore(name, baseType, (SYMBMASK)(1UL << (int)kind));
+            if (sym != null) return sym as TYPESYM;
+            TYPESYM t = CreateGlobalSym(kind, name, baseType) as TYPESYM;
+            init?.Invoke(t);
+            Compiler?.ComputeAggState(t);
+            return t;
+        }
+
+        internal ARRAYSYM GetArray(TYPESYM elem, int rank) => GetDerived(SYMKIND.ARRAYSYM, "[" + new string(',', rank - 1) + "]", elem, t => (t as ARRAYSYM).Rank = rank) as ARRAYSYM;
+        internal PARAMMODSYM GetParamModifier(TYPESYM type, bool isOut) => GetDerived(SYMKIND.PARAMMODSYM, isOut ? "out" : "ref", type, t => { (t as PARAMMODSYM).IsOut = isOut; (t as PARAMMODSYM).IsRef = !isOut; }) as PARAMMODSYM;
+        internal NUBSYM GetNubType(TYPESYM type) => GetDerived(SYMKIND.NUBSYM, "?", type, null) as NUBSYM;
+        internal PTRSYM GetPtrType(TYPESYM type) => GetDerived(SYMKIND.PTRSYM, "*", type, null) as PTRSYM;
+
+        TYPESYM voidSym, nullSym, errorSym, methGrpSym;
+        TYPESYM Single(ref TYPESYM sym, SYMKIND kind)
+        {
+            if (sym == null) { sym = CreateGlobalSym(kind, null, null) as TYPESYM; sym.AggState = AggStateEnum.Compiled; }
+            return sym;
+        }
+        internal VOIDSYM GetVoid() => Single(ref voidSym, SYMKIND.VOIDSYM) as VOIDSYM;
+        internal NULLSYM GetNullType() => Single(ref nullSym, SYMKIND.NULLSYM) as NULLSYM;
+        // The type of an expression that could not be bound (errors on it are not reported again).
+        internal ERRORSYM GetErrorSym() => Single(ref errorSym, SYMKIND.ERRORSYM) as ERRORSYM;
+        internal METHGRPSYM GetMethGrpType() => Single(ref methGrpSym, SYMKIND.METHGRPSYM) as METHGRPSYM;
+
         internal bool InitPredefinedTypes() { throw new NotImplementedException(); }
         internal void InitAuxiliaryTypes() { throw new NotImplementedException(); }
         internal void ReportMissingPredefTypeError(PREDEFTYPE pt) { throw new NotImplementedException(); }
@@ -288,9 +316,39 @@ namespace Elcs
         }
     }
 
-    // Symbols local to a method body.
+    // Symbols local to a method body (locals, scopes, labels), with their own (name, parent) table.
     internal class LSYMMGR
     {
-        internal void DestroyLocalSymbols() { }
+        Dictionary<KeyValuePair<string, PARENTSYM>, SYM> table = new Dictionary<KeyValuePair<string, PARENTSYM>, SYM>();
+
+        internal SYM CreateLocalSym(SYMKIND kind, string name, PARENTSYM parent)
+        {
+            SYM sym = kind == SYMKIND.LOCVARSYM ? new LOCVARSYM() : kind == SYMKIND.SCOPESYM ? new SCOPESYM() :
+                kind == SYMKIND.LABELSYM ? new LABELSYM() : kind == SYMKIND.ANONSCOPESYM ? (SYM)new ANONSCOPESYM() : new SYM();
+            sym.Kind = kind;
+            sym.Name = name;
+            if (parent != null)
+            {
+                parent.AddToChildList(sym);
+                if (name != null)
+                {
+                    var key = new KeyValuePair<string, PARENTSYM>(name, parent);
+                    SYM first;
+                    if (!table.TryGetValue(key, out first)) table.Add(key, sym);
+                    else { while (first.NextSameNameSym != null) first = first.NextSameNameSym; first.NextSameNameSym = sym; }
+                }
+            }
+            return sym;
+        }
+
+        internal SYM LookupLocalSym(string name, PARENTSYM parent, SYMBMASK mask)
+        {
+            SYM sym;
+            if (name == null || !table.TryGetValue(new KeyValuePair<string, PARENTSYM>(name, parent), out sym)) return null;
+            for (; sym != null; sym = sym.NextSameNameSym) if ((sym.Mask & mask) != 0) return sym;
+            return null;
+        }
+
+        internal void DestroyLocalSymbols() { table.Clear(); }
     }
 }

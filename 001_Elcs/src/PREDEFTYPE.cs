@@ -7,19 +7,21 @@ namespace Elcs
     internal enum PREDEFTYPE
     {
         BYTE, SHORT, INT, LONG, FLOAT, DOUBLE, DECIMAL, CHAR, BOOL, SBYTE, USHORT, UINT, ULONG,
-        INTPTR, UINTPTR, OBJECT, STRING, ARRAY, TYPE, VALUE, ENUM, REFANY,
+        INTPTR, UINTPTR, OBJECT, STRING, DELEGATE, MULTIDEL, ARRAY, EXCEPTION, TYPE, MONITOR, VALUE, ENUM, REFANY,
+        IENUMERABLE, IENUMERATOR, IDISPOSABLE,
         SECURITYACTION, SECURITYATTRIBUTE, SECURITYPERMATTRIBUTE, UNVERIFCODEATTRIBUTE, DEBUGGABLEATTRIBUTE,
         ATTRIBUTEUSAGE, OBSOLETE, CONDITIONAL, CLSCOMPLIANT, DECIMALCONSTANT, FIXEDBUFFER,
         RUNTIMECOMPATIBILITY, COMPILATIONRELAXATIONS, COMPILERGENERATED, UNSAFEVALUETYPE,
-        G_ILIST, G_OPTIONAL, LINQ_ENUMERABLE,
+        G_ILIST, G_IENUMERABLE, G_IENUMERATOR, G_OPTIONAL, LINQ_ENUMERABLE,
         UNDEFINED,
+        VOID,   // PREDEFINEDTYPENODE only: the keyword void
     }
 
     internal static class PredefType
     {
         // Custom attribute blob type codes (CorSerializationType) by PREDEFTYPE, in the enum's order; 0: none.
         internal static readonly byte[] SerializationTypeTable =
-            Table(0x05, 0x06, 0x08, 0x0a, 0x0c, 0x0d, 0, 0x03, 0x02, 0x04, 0x07, 0x09, 0x0b, 0, 0, 0x51, 0x0e, 0, 0x50);
+            Table(0x05, 0x06, 0x08, 0x0a, 0x0c, 0x0d, 0, 0x03, 0x02, 0x04, 0x07, 0x09, 0x0b, 0, 0, 0x51, 0x0e, 0, 0, 0, 0, 0x50);
 
         static byte[] Table(params byte[] first)
         {

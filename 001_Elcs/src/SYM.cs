@@ -188,6 +188,8 @@ namespace Elcs
 
     internal class NSDECLSYM : DECLSYM
     {
+        internal List<NSAIDSYM> UsingNamespaces;        // using directives, bound on first use (TypeBind)
+        internal Dictionary<string, BASENODE> UsingAliasNodes;
         internal NSSYM NamespaceSym;
         internal NSDECLSYM NextDeclSym;
         internal INFILESYM InputFile;
@@ -345,11 +347,19 @@ namespace Elcs
     [Flags]
     internal enum SYMBMASK : ulong
     {
+        NSSYM = 1UL << (int)SYMKIND.NSSYM,
         AGGSYM = 1UL << (int)SYMKIND.AGGSYM,
+        TYVARSYM = 1UL << (int)SYMKIND.TYVARSYM,
+        MEMBVARSYM = 1UL << (int)SYMKIND.MEMBVARSYM,
+        LOCVARSYM = 1UL << (int)SYMKIND.LOCVARSYM,
         INFILESYM = 1UL << (int)SYMKIND.INFILESYM,
         METHSYM = 1UL << (int)SYMKIND.METHSYM,
+        PROPSYM = 1UL << (int)SYMKIND.PROPSYM,
         EVENTSYM = 1UL << (int)SYMKIND.EVENTSYM,
         EXTERNALIASSYM = 1UL << (int)SYMKIND.EXTERNALIASSYM,
+        SCOPESYM = 1UL << (int)SYMKIND.SCOPESYM,
+        LABELSYM = 1UL << (int)SYMKIND.LABELSYM,
+        ALL = ~0UL,
     }
 
     internal enum ACCESS
@@ -376,5 +386,9 @@ namespace Elcs
     internal enum SCOPEFLAGS
     {
         TRYSCOPE = 1,
+        CATCHSCOPE = 2,     // a catch block (left with leave, like a try)
+        FINALLYSCOPE = 4,   // a finally block: no jump may leave it
+        SWITCHSCOPE = 8,    // the body of a switch (goto case looks here)
+        ARGSCOPE = 0x10,    // the outermost scope of a method: this and the parameters
     }
 }
