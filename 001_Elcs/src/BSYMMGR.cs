@@ -230,14 +230,53 @@ namespace Elcs
         internal bool InitPredefinedTypes() { throw new NotImplementedException(); }
         internal void InitAuxiliaryTypes() { throw new NotImplementedException(); }
         internal void ReportMissingPredefTypeError(PREDEFTYPE pt) { throw new NotImplementedException(); }
-        internal AGGTYPESYM GetInstAgg(AGGSYM agg, TypeArray typeArgs) { throw new NotImplementedException(); }
+        // The type agg instantiated with typeArgs (the outer types' arguments first); one AGGTYPESYM per list.
+        internal AGGTYPESYM GetInstAgg(AGGSYM agg, TypeArray typeArgs)
+        {
+            typeArgs = AllocParams(typeArgs);
+            foreach (AGGTYPESYM ats in SymIterator<SYM>.Children<AGGTYPESYM>(agg)) if (ats.AllTypeArguments == typeArgs) return ats;
+            AGGTYPESYM t = CreateGlobalSym(SYMKIND.AGGTYPESYM, null, agg) as AGGTYPESYM;
+            int own = TypeArray.Size(agg.TypeVariables), outer = typeArgs.Count - own;
+            t.AllTypeArguments = typeArgs;
+            t.TypeArguments = AllocParams(typeArgs.List.GetRange(outer, own));
+            if (agg.ParentSym is AGGSYM) t.OuterTypeSym = GetInstAgg(agg.ParentSym as AGGSYM, AllocParams(typeArgs.List.GetRange(0, outer)));
+            t.AggState = agg.AggState;
+            return t;
+        }
         internal TypeArray BuildIfacesAll(AGGSYM agg, List<AGGTYPESYM> ifaces, UnifyContext unifyContext) { throw new NotImplementedException(); }
-        internal TYPESYM SubstType(TYPESYM type, SubstContext context) { throw new NotImplementedException(); }
-        internal TYPESYM SubstType(TYPESYM type, AGGTYPESYM ats, TypeArray methodTypeArgs) { throw new NotImplementedException(); }
-        internal TYPESYM SubstType(TYPESYM type, TypeArray classTypeArgs, TypeArray methodTypeArgs, SubstTypeFlagsEnum flags) { throw new NotImplementedException(); }
-        internal TypeArray SubstTypeArray(TypeArray types, SubstContext context) { throw new NotImplementedException(); }
-        internal TypeArray SubstTypeArray(TypeArray types, AGGTYPESYM ats, TypeArray methodTypeArgs) { throw new NotImplementedException(); }
-        internal TypeArray SubstTypeArray(TypeArray types, TypeArray classTypeArgs, TypeArray methodTypeArgs, SubstTypeFlagsEnum flags) { throw new NotImplementedException(); }
+        internal TYPESYM SubstType(TYPESYM type, SubstContext context) => SubstType(type, context?.ClassTypes, context?.MethodTypes, SubstTypeFlagsEnum.NormNone);
+        internal TYPESYM SubstType(TYPESYM type, AGGTYPESYM ats, TypeArray methodTypeArgs) => SubstType(type, ats?.AllTypeArguments, methodTypeArgs, SubstTypeFlagsEnum.NormNone);
+
+        // Replaces the class type variables (by TotalIndex) and method type variables (by Index) with the arguments.
+        internal TYPESYM SubstType(TYPESYM type, TypeArray classTypeArgs, TypeArray methodTypeArgs, SubstTypeFlagsEnum flags)
+        {
+            if (type == null || TypeArray.Size(classTypeArgs) == 0 && TypeArray.Size(methodTypeArgs) == 0) return type;
+            switch (type)
+            {
+                case TYVARSYM tv:
+                    TypeArray args = tv.IsMethodTypeVariable ? methodTypeArgs : classTypeArgs;
+                    int i = tv.IsMethodTypeVariable ? tv.Index : tv.TotalIndex;
+                    return i >= 0 && i < TypeArray.Size(args) ? args[i] : type;
+                case ARRAYSYM a: return GetArray(SubstType(a.ElementTypeSym, classTypeArgs, methodTypeArgs, flags), a.Rank);
+                case PARAMMODSYM pm: return GetParamModifier(SubstType(pm.ParamTypeSym, classTypeArgs, methodTypeArgs, flags), pm.IsOut);
+                case PTRSYM p: return GetPtrType(SubstType(p.BaseTypeSym, classTypeArgs, methodTypeArgs, flags));
+                case NUBSYM n: return GetNubType(SubstType(n.BaseTypeSym, classTypeArgs, methodTypeArgs, flags));
+                case AGGTYPESYM ats:
+                    return TypeArray.Size(ats.AllTypeArguments) == 0 ? ats : GetInstAgg(ats.GetAggregate(), SubstTypeArray(ats.AllTypeArguments, classTypeArgs, methodTypeArgs, flags));
+                default: return type;
+            }
+        }
+
+        internal TypeArray SubstTypeArray(TypeArray types, SubstContext context) => SubstTypeArray(types, context?.ClassTypes, context?.MethodTypes, SubstTypeFlagsEnum.NormNone);
+        internal TypeArray SubstTypeArray(TypeArray types, AGGTYPESYM ats, TypeArray methodTypeArgs) => SubstTypeArray(types, ats?.AllTypeArguments, methodTypeArgs, SubstTypeFlagsEnum.NormNone);
+
+        internal TypeArray SubstTypeArray(TypeArray types, TypeArray classTypeArgs, TypeArray methodTypeArgs, SubstTypeFlagsEnum flags)
+        {
+            if (TypeArray.Size(types) == 0 || TypeArray.Size(classTypeArgs) == 0 && TypeArray.Size(methodTypeArgs) == 0) return types;
+            List<TYPESYM> list = new List<TYPESYM>();
+            foreach (TYPESYM t in types.List) list.Add(SubstType(t, classTypeArgs, methodTypeArgs, flags));
+            return AllocParams(list);
+        }
         internal bool SubstEqualTypeArrays(TypeArray dst, TypeArray src, SubstContext context) { throw new NotImplementedException(); }
     }
 

@@ -116,8 +116,8 @@ namespace Elcs
             }
         }
 
-        // The best predefined operator type for the operands: each converts to it, and it converts to every
-        // other applicable one. ambiguous: several applicable, none best (CS0034).
+        // The best predefined operator type for the operands (overload resolution among the predefined
+        // operators). ambiguous: several applicable, none best (CS0034).
         TYPESYM BestOperatorType(PREDEFTYPE[] candidates, out bool ambiguous, params EXPR[] operands)
         {
             List<TYPESYM> ok = new List<TYPESYM>();
@@ -127,9 +127,21 @@ namespace Elcs
                 if (Array.TrueForAll(operands, o => NumKind(o.TypeSym) != PREDEFTYPE.UNDEFINED && CanConvert(o, t, ConvKind.Implicit))) ok.Add(t);
             }
             ambiguous = false;
-            foreach (TYPESYM t in ok) if (ok.TrueForAll(o => o == t || CanConvertType(t, o))) return t;
+            foreach (TYPESYM t in ok) if (ok.TrueForAll(o => o == t || BetterOperatorType(operands, t, o))) return t;
             ambiguous = ok.Count > 0;
             return null;
+        }
+
+        bool BetterOperatorType(EXPR[] operands, TYPESYM t1, TYPESYM t2)
+        {
+            bool better = false;
+            foreach (EXPR o in operands)
+            {
+                int r = BetterConversion(o, t1, t2);
+                if (r < 0) return false;
+                better |= r > 0;
+            }
+            return better;
         }
 
         EXPR BindUnaryOp(BASENODE tree, EXPRKIND ek, EXPR a)

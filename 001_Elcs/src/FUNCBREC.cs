@@ -395,6 +395,7 @@ namespace Elcs
             EXPRCALL ctor = BindCallToCandidates(errNode, ml, null, args, argNodes, null, CtorErrorName(target)) as EXPRCALL;
             if (ctor == null) return;
             ctor.ObjectExpr = NewThis(errNode, target);
+            ctor.TypeSym = symmgr.GetVoid();
             list.Add(NewStmtAs(errNode, ctor));
         }
 
