@@ -1,0 +1,113 @@
+using Xunit;
+
+namespace Elcs.Tests
+{
+    // Method bodies: statements and expressions bound (and then compiled) as C# says.
+    public class BindTests
+    {
+        const string Skip = "needs parser, declarations and IL";
+
+        static string CompileAndRun(string source, out string compilerOutput)
+        {
+            using (Elcs elcs = new Elcs())
+            {
+                elcs.Write("a.cs", source);
+                int rc = elcs.Compile("/nologo a.cs", out compilerOutput);
+                Assert.True(rc == 0, compilerOutput);
+                string output;
+                Assert.Equal(0, elcs.Run("a.exe", "", out output));
+                return output.Replace("\r", "");
+            }
+        }
+
+        const string Features = @"using System;
+using System.Collections;
+enum Color { Red, Green = 5, Blue }
+struct Money {
+    public int Cents;
+    public Money(int c) { Cents = c; }
+    public static Money operator +(Money a, Money b) { return new Money(a.Cents + b.Cents); }
+    public static implicit operator Money(int d) { return new Money(d * 100); }
+    public override string ToString() { return ""$"" + Cents / 100; }
+}
+class Bag {
+    int[] items = new int[4];
+    public int this[int i] { get { return items[i]; } set { items[i] = value; } }
+    public int Total { get { return items[0] + items[1]; } }
+    public event EventHandler Changed;
+    public void Fire() { if (Changed != null) Changed(this, EventArgs.Empty); }
+}
+class P {
+    static int Sum(params int[] xs) { int s = 0; foreach (int x in xs) s += x; return s; }
+    static void Swap(ref int a, ref int b) { int t = a; a = b; b = t; }
+    static bool Get(out string v) { v = ""out""; return true; }
+    static string Ov(int x) { return ""int""; }
+    static string Ov(object x) { return ""object""; }
+    static int fired;
+    static void OnChanged(object s, EventArgs e) { fired++; }
+    static void Main() {
+        int a = 7, b = 3; long big = int.MaxValue; big++;
+        Console.WriteLine(a / b + "" "" + a % b + "" "" + (a << 2) + "" "" + big + "" "" + 7 / 2.0 + "" "" + (char)('a' + 2));
+        Swap(ref a, ref b); string s; Get(out s);
+        Console.WriteLine(a + "","" + b + "" "" + s + "" "" + Sum() + Sum(1, 2, 3) + "" "" + Ov(1) + Ov(""x""));
+        Money m = 5; m = m + new Money(50); Console.WriteLine(m);
+        Bag bag = new Bag(); bag[0] = 40; bag[1] += 2; bag.Changed += OnChanged; bag.Fire();
+        Console.WriteLine(bag.Total + "" "" + fired);
+        int[] arr = { 3, 1, 2 }; int[,] grid = new int[2, 3]; grid[1, 2] = arr[arr.Length - 1]++;
+        Console.WriteLine(grid[1, 2] + "" "" + arr[2] + "" "" + (Color.Green | Color.Red) + "" "" + (int)Color.Blue);
+        foreach (string w in new string[] { ""go"", ""stop"", ""x"" })
+            switch (w) { case ""go"": Console.Write(1); break; case ""stop"": Console.Write(2); goto default; default: Console.Write(3); break; }
+        for (int i = 0; i < 10; i++) { try { if (i % 2 == 0) continue; if (i > 5) break; Console.Write(i); } finally { Console.Write('.'); } }
+        Console.WriteLine();
+        ArrayList list = new ArrayList(); list.Add(""x""); foreach (string x in list) Console.Write(x);
+        object o = ""str""; try { int bad = (int)o; Console.Write(bad); } catch (InvalidCastException) { Console.Write(""!""); }
+        lock (list) { Console.Write(o is string ? ""s"" : ""n""); }
+        string n = null; Console.WriteLine((n ?? ""dflt"") + (o as string) + typeof(int).Name + sizeof(long));
+        int k = 0; again: k++; if (k < 3) goto again;
+        try { checked { a = int.MaxValue; a++; } } catch (OverflowException) { Console.WriteLine(""overflow "" + k); }
+    }
+}";
+
+        [Fact(Skip = Skip)]
+        public void FeaturesPrintWhatCSharpPrints()
+        {
+            string compilerOutput;
+            string output = CompileAndRun(Features, out compilerOutput);
+            Assert.Equal("2 1 28 2147483648 3.5 c\n3,7 out 06 intobject\n$5\n42 1\n2 3 Green 6\n1233.1..3..5...\nx!sdfltstrInt328\noverflow 3\n", output);
+        }
+
+        [Theory(Skip = Skip)]
+        [InlineData("int i = \"a\";", "a.cs(3,34): error CS0029:")]
+        [InlineData("int i = j;", "a.cs(3,34): error CS0103:")]
+        [InlineData("M(1, 2);", "a.cs(3,26): error CS1501:")]
+        [InlineData("int i; int j = i;", "a.cs(3,41): error CS0165:")]
+        [InlineData("bool b = \"a\" - 1;", "a.cs(3,35): error CS0019:")]
+        [InlineData("return; M(1);", "a.cs(3,34): warning CS0162:")]
+        [InlineData("byte b = 300;", "a.cs(3,35): error CS0031:")]
+        [InlineData("int i = checked(int.MaxValue + 1);", "a.cs(3,42): error CS0220:")]
+        [InlineData("string s = null; s.Nope();", "a.cs(3,45): error CS1061:")]
+        [InlineData("M(\"x\");", "a.cs(3,28): error CS1503:")]
+        public void ErrorsAtTheirLine(string body, string expected)
+        {
+            using (Elcs elcs = new Elcs())
+            {
+                elcs.Write("a.cs", "class P {\n    static void M(int a) { }\n    static void Main() { " + body + " }\n}\n");
+                string output;
+                elcs.Compile("/nologo a.cs", out output);
+                Assert.Contains(expected, output);
+            }
+        }
+
+        [Fact(Skip = Skip)]
+        public void MissingReturnIsReported()
+        {
+            using (Elcs elcs = new Elcs())
+            {
+                elcs.Write("a.cs", "class P {\n    static int F(int x) {\n        if (x > 0) return 1;\n    }\n    static void Main() { }\n}\n");
+                string output;
+                Assert.Equal(1, elcs.Compile("/nologo a.cs", out output));
+                Assert.Contains("a.cs(2,16): error CS0161:", output);
+            }
+        }
+    }
+}
