@@ -1,1263 +1,1262 @@
 using System;
 using System.Collections.Generic;
 
-namespace Elcs
+namespace Elcs {
+// Binds method bodies, constant initializers and attribute arguments into EXPR trees (SSCLI FUNCBREC).
+//
+// Entry points (CLSDREC, the attribute binders):
+//   EXPRBLOCK CompileMethod(METHSYM meth, BASENODE tree, METHINFO info, AGGINFO aggInfo)
+//       tree: meth.ParseTreeNode (METHODBASENODE, ACCESSORNODE; CLASS/STRUCT node for a compiler-made
+//       constructor; the event's VARDECL for field-like event accessors). The body must be parsed (BodyNode).
+//       Returns the body: an EXPRBLOCK whose ScopeSym (ARGSCOPE) holds this and the parameters; every local
+//       is in a SCOPESYM below it. NEEDSRET is set when the end is reachable (void method: emit ret).
+//       Reports binding errors and CS0161/CS0162/CS0163/CS0165/CS0177. Null for a method without body.
+//   EXPR BindConstInitializer(MEMBVARSYM field, BASENODE tree)    const field / enum member value (tree: the
+//       value expression); an EXPRCONSTANT of the field's type, or null after an error (reported).
+//   EXPR BindAttribute(PARENTSYM context, AGGTYPESYM attrType, ATTRNODE attr, out EXPR namedArgs)
+//       the constructor call (EXPRCALL NEWOBJCALL, constant/typeof args); namedArgs: LIST of ASSG(field or
+//       property, value). Null after an error.
+//   BindSimplePredefinedAttribute, BindSkipVerifyArgs ... : the synthesized assembly/field attributes.
+//
+// Shapes produced (statements are EXPRSTMT lists linked by NextStatement):
+//   block        EXPRBLOCK{ScopeSym, StatementsExpr}; catch/try/finally blocks' scopes carry CATCHSCOPE,
+//                TRYSCOPE (FinallyScopeSym set for try-finally), FINALLYSCOPE.
+//   expression   EXPRSTMTAS{Expr}
+//   local decl   EXPRDECL{LocVarSym, InitialExpr = ASSG(local, value) or null}; const locals produce nothing.
+//   if           GOTOIF(cond, HasSense false) -> Lelse; then; GOTO Lend; LABEL Lelse; else; LABEL Lend
+//   while        GOTO Lcont; LABEL Lbody; body; LABEL Lcont; GOTOIF(cond, true) -> Lbody; LABEL Lbreak
+//   do           LABEL Lbody; body; LABEL Lcont; GOTOIF(cond, true) -> Lbody; LABEL Lbreak
+//   for          BLOCK{ init; GOTO Lcond; LABEL Lbody; body; LABEL Lcont; incr; LABEL Lcond;
+//                GOTOIF(cond, true) -> Lbody (GOTO when no cond); LABEL Lbreak }
+//   foreach      array: BLOCK{ DECL arr=e; DECL i=0; GOTO Lcond; LABEL Lbody; BLOCK{ DECL x = arr[i]; body };
+//                LABEL Lcont; i = i + 1; LABEL Lcond; GOTOIF(i < ARRLEN(arr)) Lbody; LABEL Lbreak }
+//                pattern: BLOCK{ DECL en = e.GetEnumerator(); TRY(ISFINALLY){ GOTO Lcont; LABEL Lbody;
+//                BLOCK{ DECL x = (T)en.Current; body }; LABEL Lcont; GOTOIF(en.MoveNext()) Lbody; LABEL Lbreak }
+//                finally{ dispose } }  (no try when the enumerator cannot be disposable)
+//   using        BLOCK{ DECL r = e; TRY(ISFINALLY){ body } finally { GOTOIF(r == null) L; ((IDisposable)r).Dispose(); LABEL L } }
+//   lock         BLOCK{ DECL t = e; Monitor.Enter(t); TRY(ISFINALLY){ body } finally { Monitor.Exit(t) } }
+//   try-catch    TRY{TryBlockExpr, HandlersExpr = EXPRHANDLER list{TypeSym caught, ParameterSym or null,
+//                HandlerBlock}}; try-finally: TRY{Flags ISFINALLY, HandlersExpr = the finally EXPRBLOCK}
+//   switch       BLOCK{ SWITCH{ArgumentExpr (governing type: integral, char, bool, enum or string), LabelArray
+//                (every EXPRSWITCHLABEL, KeyExpr a constant or null for default), BodiesExpr (the same labels
+//                linked by NextStatement, in source order; StatementsExpr the statements after a label, null
+//                when another label follows), BreakLabelExpr (no default: the target when nothing matches),
+//                NullLabelExpr (string switch: the case null label)}; LABEL break }. The break label is the
+//                statement after the SWITCH and is not emitted by it.
+//   break/continue/goto  GOTO{LabelExpr}; goto case/default: GOTO{GOTOCASE, LabelExpr the switch label}
+//   return       RETURN{ObjectExpr converted to the return type or null}; throw: THROW{ObjectExpr or null (rethrow)}
+//   GOTO/GOTOIF/RETURN leaving a try or catch block carry ASLEAVE (METHINFO.HasReturnAsLeave set for returns).
+//   labels       EXPRLABEL; user labels come from LABELSYMs of the block scopes.
+// Expressions:
+//   locals/params EXPRLOCAL (this: LocVarSym.IsThis; parameters LocSlotInfo.IsParameter, Index = IL arg index;
+//                ref/out parameters and the this of a struct have IsReferenceParameter, TypeSym the value type)
+//   constants    EXPRCONSTANT (ConstVal.Value a boxed CLR value of the type's fundamental type; enums: the
+//                underlying value; decimal: System.Decimal; null: null with a reference type)
+//   fields       EXPRFIELD{ObjectExpr null when static}; properties/indexers EXPRPROP{ObjectExpr,
+//                ArgumentsExpr, SlotPropWithType, Get/SetMethodWithType}; reads are the node, writes ASSG(PROP, v)
+//   calls        EXPRCALL{MethodWithInst, ObjectExpr (null: static), ArgumentsExpr (null, one EXPR, or a LIST
+//                chain)}; NEWOBJCALL: object creation; a constructor without NEWOBJCALL: this(...)/base(...) call
+//                on ObjectExpr; BASECALL: non-virtual. A value-type ObjectExpr is used by address, except when the
+//                method is declared in a class (object/ValueType/Enum): then it is boxed. params arrays are
+//                passed as an EXPRARRINIT; ref/out arguments are the variable with TypeSym the PARAMMODSYM.
+//   delegates    creation: EXPRCALL(NEWOBJCALL, delegate ctor, args LIST(object or null constant, EXPRFUNCPTR))
+//   operators    EXPRBINOP{Kind ADD..., Operand1, Operand2 (null for unary)}, operands already converted to the
+//                operator's type; CHECKOVERFLOW in a checked context; LOGAND/LOGOR short-circuit; user-defined
+//                operators are static EXPRCALLs; string + is EXPRCONCAT{List, Count} (operands string or boxed)
+//   assignment   ASSG(lvalue, value); compound ops and ++/-- on a side-effect-free variable: ASSG(v, op(v, x));
+//                otherwise EXPRMULTI{LeftExpr, OperandExpr using EXPRMULTIGET{MultiExpr} for the old value},
+//                ISPOSTOP for postfix. TypeSym the variable type.
+//   conversions  EXPRCAST{Operand} TypeSym the target: BOX, UNBOX, REFCHECK (castclass), no flag: numeric
+//                (conv.* from the fundamental types; CHECKOVERFLOW in checked context) or a reference/enum
+//                retype. User-defined and decimal conversions are calls of op_Implicit/op_Explicit.
+//   arrays       NEWARRAY(dims LIST, null) TypeSym the array; EXPRARRINIT{ArgumentsExpr elements in row
+//                order, DimSizes}; ARRINDEX(array, index or LIST); ARRLEN(array, null) for SZ arrays' Length.
+//   other        IS/AS(value (value types boxed), EXPRCLASS{TypeSym}); QMARK(cond, BINOP(then, else));
+//                EXPRDBLQMARK{TestExpr, ConvertExpr = EXPRWRAP{Expr = TestExpr} (maybe under a cast): the
+//                tested value, ElseExpr}; EXPRTYPEOF{SourceTypeSym, MethodSym GetTypeFromHandle}; EXPRSIZEOF;
+//                EXPRZEROINIT{Operand null} for default(struct) / new struct(); SEQUENCE(side effect, value).
+internal partial class FUNCBREC
 {
-    // Binds method bodies, constant initializers and attribute arguments into EXPR trees (SSCLI FUNCBREC).
-    //
-    // Entry points (CLSDREC, the attribute binders):
-    //   EXPRBLOCK CompileMethod(METHSYM meth, BASENODE tree, METHINFO info, AGGINFO aggInfo)
-    //       tree: meth.ParseTreeNode (METHODBASENODE, ACCESSORNODE; CLASS/STRUCT node for a compiler-made
-    //       constructor; the event's VARDECL for field-like event accessors). The body must be parsed (BodyNode).
-    //       Returns the body: an EXPRBLOCK whose ScopeSym (ARGSCOPE) holds this and the parameters; every local
-    //       is in a SCOPESYM below it. NEEDSRET is set when the end is reachable (void method: emit ret).
-    //       Reports binding errors and CS0161/CS0162/CS0163/CS0165/CS0177. Null for a method without body.
-    //   EXPR BindConstInitializer(MEMBVARSYM field, BASENODE tree)    const field / enum member value (tree: the
-    //       value expression); an EXPRCONSTANT of the field's type, or null after an error (reported).
-    //   EXPR BindAttribute(PARENTSYM context, AGGTYPESYM attrType, ATTRNODE attr, out EXPR namedArgs)
-    //       the constructor call (EXPRCALL NEWOBJCALL, constant/typeof args); namedArgs: LIST of ASSG(field or
-    //       property, value). Null after an error.
-    //   BindSimplePredefinedAttribute, BindSkipVerifyArgs ... : the synthesized assembly/field attributes.
-    //
-    // Shapes produced (statements are EXPRSTMT lists linked by NextStatement):
-    //   block        EXPRBLOCK{ScopeSym, StatementsExpr}; catch/try/finally blocks' scopes carry CATCHSCOPE,
-    //                TRYSCOPE (FinallyScopeSym set for try-finally), FINALLYSCOPE.
-    //   expression   EXPRSTMTAS{Expr}
-    //   local decl   EXPRDECL{LocVarSym, InitialExpr = ASSG(local, value) or null}; const locals produce nothing.
-    //   if           GOTOIF(cond, HasSense false) -> Lelse; then; GOTO Lend; LABEL Lelse; else; LABEL Lend
-    //   while        GOTO Lcont; LABEL Lbody; body; LABEL Lcont; GOTOIF(cond, true) -> Lbody; LABEL Lbreak
-    //   do           LABEL Lbody; body; LABEL Lcont; GOTOIF(cond, true) -> Lbody; LABEL Lbreak
-    //   for          BLOCK{ init; GOTO Lcond; LABEL Lbody; body; LABEL Lcont; incr; LABEL Lcond;
-    //                GOTOIF(cond, true) -> Lbody (GOTO when no cond); LABEL Lbreak }
-    //   foreach      array: BLOCK{ DECL arr=e; DECL i=0; GOTO Lcond; LABEL Lbody; BLOCK{ DECL x = arr[i]; body };
-    //                LABEL Lcont; i = i + 1; LABEL Lcond; GOTOIF(i < ARRLEN(arr)) Lbody; LABEL Lbreak }
-    //                pattern: BLOCK{ DECL en = e.GetEnumerator(); TRY(ISFINALLY){ GOTO Lcont; LABEL Lbody;
-    //                BLOCK{ DECL x = (T)en.Current; body }; LABEL Lcont; GOTOIF(en.MoveNext()) Lbody; LABEL Lbreak }
-    //                finally{ dispose } }  (no try when the enumerator cannot be disposable)
-    //   using        BLOCK{ DECL r = e; TRY(ISFINALLY){ body } finally { GOTOIF(r == null) L; ((IDisposable)r).Dispose(); LABEL L } }
-    //   lock         BLOCK{ DECL t = e; Monitor.Enter(t); TRY(ISFINALLY){ body } finally { Monitor.Exit(t) } }
-    //   try-catch    TRY{TryBlockExpr, HandlersExpr = EXPRHANDLER list{TypeSym caught, ParameterSym or null,
-    //                HandlerBlock}}; try-finally: TRY{Flags ISFINALLY, HandlersExpr = the finally EXPRBLOCK}
-    //   switch       BLOCK{ SWITCH{ArgumentExpr (governing type: integral, char, bool, enum or string), LabelArray
-    //                (every EXPRSWITCHLABEL, KeyExpr a constant or null for default), BodiesExpr (the same labels
-    //                linked by NextStatement, in source order; StatementsExpr the statements after a label, null
-    //                when another label follows), BreakLabelExpr (no default: the target when nothing matches),
-    //                NullLabelExpr (string switch: the case null label)}; LABEL break }. The break label is the
-    //                statement after the SWITCH and is not emitted by it.
-    //   break/continue/goto  GOTO{LabelExpr}; goto case/default: GOTO{GOTOCASE, LabelExpr the switch label}
-    //   return       RETURN{ObjectExpr converted to the return type or null}; throw: THROW{ObjectExpr or null (rethrow)}
-    //   GOTO/GOTOIF/RETURN leaving a try or catch block carry ASLEAVE (METHINFO.HasReturnAsLeave set for returns).
-    //   labels       EXPRLABEL; user labels come from LABELSYMs of the block scopes.
-    // Expressions:
-    //   locals/params EXPRLOCAL (this: LocVarSym.IsThis; parameters LocSlotInfo.IsParameter, Index = IL arg index;
-    //                ref/out parameters and the this of a struct have IsReferenceParameter, TypeSym the value type)
-    //   constants    EXPRCONSTANT (ConstVal.Value a boxed CLR value of the type's fundamental type; enums: the
-    //                underlying value; decimal: System.Decimal; null: null with a reference type)
-    //   fields       EXPRFIELD{ObjectExpr null when static}; properties/indexers EXPRPROP{ObjectExpr,
-    //                ArgumentsExpr, SlotPropWithType, Get/SetMethodWithType}; reads are the node, writes ASSG(PROP, v)
-    //   calls        EXPRCALL{MethodWithInst, ObjectExpr (null: static), ArgumentsExpr (null, one EXPR, or a LIST
-    //                chain)}; NEWOBJCALL: object creation; a constructor without NEWOBJCALL: this(...)/base(...) call
-    //                on ObjectExpr; BASECALL: non-virtual. A value-type ObjectExpr is used by address, except when the
-    //                method is declared in a class (object/ValueType/Enum): then it is boxed. params arrays are
-    //                passed as an EXPRARRINIT; ref/out arguments are the variable with TypeSym the PARAMMODSYM.
-    //   delegates    creation: EXPRCALL(NEWOBJCALL, delegate ctor, args LIST(object or null constant, EXPRFUNCPTR))
-    //   operators    EXPRBINOP{Kind ADD..., Operand1, Operand2 (null for unary)}, operands already converted to the
-    //                operator's type; CHECKOVERFLOW in a checked context; LOGAND/LOGOR short-circuit; user-defined
-    //                operators are static EXPRCALLs; string + is EXPRCONCAT{List, Count} (operands string or boxed)
-    //   assignment   ASSG(lvalue, value); compound ops and ++/-- on a side-effect-free variable: ASSG(v, op(v, x));
-    //                otherwise EXPRMULTI{LeftExpr, OperandExpr using EXPRMULTIGET{MultiExpr} for the old value},
-    //                ISPOSTOP for postfix. TypeSym the variable type.
-    //   conversions  EXPRCAST{Operand} TypeSym the target: BOX, UNBOX, REFCHECK (castclass), no flag: numeric
-    //                (conv.* from the fundamental types; CHECKOVERFLOW in checked context) or a reference/enum
-    //                retype. User-defined and decimal conversions are calls of op_Implicit/op_Explicit.
-    //   arrays       NEWARRAY(dims LIST, null) TypeSym the array; EXPRARRINIT{ArgumentsExpr elements in row
-    //                order, DimSizes}; ARRINDEX(array, index or LIST); ARRLEN(array, null) for SZ arrays' Length.
-    //   other        IS/AS(value (value types boxed), EXPRCLASS{TypeSym}); QMARK(cond, BINOP(then, else));
-    //                EXPRDBLQMARK{TestExpr, ConvertExpr = EXPRWRAP{Expr = TestExpr} (maybe under a cast): the
-    //                tested value, ElseExpr}; EXPRTYPEOF{SourceTypeSym, MethodSym GetTypeFromHandle}; EXPRSIZEOF;
-    //                EXPRZEROINIT{Operand null} for default(struct) / new struct(); SEQUENCE(side effect, value).
-    internal partial class FUNCBREC
+    internal COMPILER Compiler;
+    internal bool? UnsafeState;  // null: unknown (taken from the context)
+
+    BSYMMGR symmgr => Compiler.MainSymbolManager;
+    LSYMMGR lsymmgr => Compiler.LocalSymbolManager;
+
+    // The member being bound.
+    METHSYM methSym;
+    METHINFO methInfo;
+    AGGSYM parentAgg;
+    PARENTSYM declContext;      // TypeBind context: the method, or the declaration of the field/attribute
+    AGGTYPESYM thisType;
+    LOCVARSYM thisPointer;
+    bool isStatic, inFieldInit, checkedMode, constChecked;   // constChecked: constants overflow unless in unchecked
+
+    // Scopes, blocks and jumps.
+    SCOPESYM outerScope, curScope;
+    EXPRBLOCK curBlock;
+    EXPRLABEL breakLabel, contLabel;
+    SCOPESYM breakScope;
+    SwitchInfo curSwitch;
+    List<EXPRGOTO> userGotos = new List<EXPRGOTO>();
+    Dictionary<LABELSYM, EXPRLABEL> userLabels = new Dictionary<LABELSYM, EXPRLABEL>();
+    List<LOCVARSYM> userLocals = new List<LOCVARSYM>();
+
+    class SwitchInfo
     {
-        internal COMPILER Compiler;
-        internal bool? UnsafeState;  // null: unknown (taken from the context)
+        internal EXPRSWITCH Switch;
+        internal SCOPESYM Scope;
+        internal List<KeyValuePair<EXPRGOTO, EXPR>> GotoCases = new List<KeyValuePair<EXPRGOTO, EXPR>>();   // with the key (null: default)
+        internal SwitchInfo Prev;
+    }
 
-        BSYMMGR symmgr => Compiler.MainSymbolManager;
-        LSYMMGR lsymmgr => Compiler.LocalSymbolManager;
+    internal FUNCBREC(COMPILER compiler) { Compiler = compiler; }
 
-        // The member being bound.
-        METHSYM methSym;
-        METHINFO methInfo;
-        AGGSYM parentAgg;
-        PARENTSYM declContext;      // TypeBind context: the method, or the declaration of the field/attribute
-        AGGTYPESYM thisType;
-        LOCVARSYM thisPointer;
-        bool isStatic, inFieldInit, checkedMode, constChecked;   // constChecked: constants overflow unless in unchecked
+    internal void SetUnsafe(bool isUnsafe) { UnsafeState = isUnsafe; }
+    internal void ResetUnsafe() { UnsafeState = null; }
 
-        // Scopes, blocks and jumps.
-        SCOPESYM outerScope, curScope;
-        EXPRBLOCK curBlock;
-        EXPRLABEL breakLabel, contLabel;
-        SCOPESYM breakScope;
-        SwitchInfo curSwitch;
-        List<EXPRGOTO> userGotos = new List<EXPRGOTO>();
-        Dictionary<LABELSYM, EXPRLABEL> userLabels = new Dictionary<LABELSYM, EXPRLABEL>();
-        List<LOCVARSYM> userLocals = new List<LOCVARSYM>();
+    internal void DiscardLocalState()
+    {
+        methSym = null; methInfo = null; parentAgg = null; declContext = null; thisType = null; thisPointer = null;
+        outerScope = curScope = null; curBlock = null; breakLabel = contLabel = null; breakScope = null; curSwitch = null;
+        userGotos.Clear(); userLabels.Clear(); userLocals.Clear(); stmtStarts.Clear(); implicitObjects.Clear(); groupLookups.Clear();
+    }
 
-        class SwitchInfo
+    internal bool IsThisPointer(EXPR expr) => expr.Kind == EXPRKIND.LOCAL && ((EXPRLOCAL)expr).LocVarSym.IsThis;
+
+    //------------------------------------------------------------------------------------------------------
+    // Entry points
+
+    internal EXPRBLOCK CompileMethod(METHSYM meth, BASENODE tree, METHINFO info, AGGINFO aggInfo)
+    {
+        DiscardLocalState();
+        methSym = meth;
+        methInfo = info;
+        InitContext(meth.ClassSym, meth, meth.IsStatic);
+        outerScope = curScope = NewScope(SCOPEFLAGS.ARGSCOPE);
+        DeclareParameters(meth, tree);
+
+        BLOCKNODE bodyNode = (tree as METHODBASENODE)?.BodyNode ?? (tree as ACCESSORNODE)?.BodyNode;
+        bool synthesized = meth.IsCtor || meth.IsAutoImplementedAccessor || (meth.IsEventAccessor && tree?.Kind == NODEKIND.VARDECL);
+        if (bodyNode == null && !synthesized) return null;
+
+        EXPRBLOCK body = NewExpr<EXPRBLOCK>(tree, EXPRKIND.BLOCK, null);
+        body.ScopeSym = outerScope;
+        outerScope.BlockExpr = body;
+        curBlock = body;
+        List<EXPRSTMT> list = new List<EXPRSTMT>();
+        if (meth.IsCtor) BindCtorPreamble(tree as CTORMETHODNODE, list);
+        if (bodyNode != null) list.Add(BindBlock(bodyNode, 0));
+        else if (meth.IsAutoImplementedAccessor) BindAutoAccessor(meth, tree, list);
+        else if (meth.IsEventAccessor && !meth.IsCtor) BindEventAccessor(meth, tree, list);
+        body.StatementsExpr = Link(list);
+        ResolveGotos();
+
+        bool endReachable = CheckFlow(body);
+        if (endReachable)
         {
-            internal EXPRSWITCH Switch;
-            internal SCOPESYM Scope;
-            internal List<KeyValuePair<EXPRGOTO, EXPR>> GotoCases = new List<KeyValuePair<EXPRGOTO, EXPR>>();   // with the key (null: default)
-            internal SwitchInfo Prev;
+            if (meth.ReturnTypeSym == null || meth.ReturnTypeSym.IsVOIDSYM) body.Flags |= EXPRFLAG.NEEDSRET;
+            else Compiler.Error(MethodNameNode(tree), CSCERRID.ERR_ReturnExpected, new ErrArg(meth));
         }
+        ReportUnusedLocals();
+        return body;
+    }
 
-        internal FUNCBREC(COMPILER compiler) { Compiler = compiler; }
-
-        internal void SetUnsafe(bool isUnsafe) { UnsafeState = isUnsafe; }
-        internal void ResetUnsafe() { UnsafeState = null; }
-
-        internal void DiscardLocalState()
+    // The value of a const field or enum member; null after an error.
+    internal EXPR BindConstInitializer(MEMBVARSYM field, BASENODE tree)
+    {
+        if (tree == null) return null;
+        DiscardLocalState();
+        InitContext(field.ClassSym, field.ContainingAggDeclSym, true);
+        outerScope = curScope = NewScope(SCOPEFLAGS.ARGSCOPE);
+        field.IsUnevaled = false;
+        evaluating.Add(field);
+        try
         {
-            methSym = null; methInfo = null; parentAgg = null; declContext = null; thisType = null; thisPointer = null;
-            outerScope = curScope = null; curBlock = null; breakLabel = contLabel = null; breakScope = null; curSwitch = null;
-            userGotos.Clear(); userLabels.Clear(); userLocals.Clear(); stmtStarts.Clear(); implicitObjects.Clear(); groupLookups.Clear();
-        }
-
-        internal bool IsThisPointer(EXPR expr) => expr.Kind == EXPRKIND.LOCAL && ((EXPRLOCAL)expr).LocVarSym.IsThis;
-
-        //------------------------------------------------------------------------------------------------------
-        // Entry points
-
-        internal EXPRBLOCK CompileMethod(METHSYM meth, BASENODE tree, METHINFO info, AGGINFO aggInfo)
-        {
-            DiscardLocalState();
-            methSym = meth;
-            methInfo = info;
-            InitContext(meth.ClassSym, meth, meth.IsStatic);
-            outerScope = curScope = NewScope(SCOPEFLAGS.ARGSCOPE);
-            DeclareParameters(meth, tree);
-
-            BLOCKNODE bodyNode = (tree as METHODBASENODE)?.BodyNode ?? (tree as ACCESSORNODE)?.BodyNode;
-            bool synthesized = meth.IsCtor || meth.IsAutoImplementedAccessor || (meth.IsEventAccessor && tree?.Kind == NODEKIND.VARDECL);
-            if (bodyNode == null && !synthesized) return null;
-
-            EXPRBLOCK body = NewExpr<EXPRBLOCK>(tree, EXPRKIND.BLOCK, null);
-            body.ScopeSym = outerScope;
-            outerScope.BlockExpr = body;
-            curBlock = body;
-            List<EXPRSTMT> list = new List<EXPRSTMT>();
-            if (meth.IsCtor) BindCtorPreamble(tree as CTORMETHODNODE, list);
-            if (bodyNode != null) list.Add(BindBlock(bodyNode, 0));
-            else if (meth.IsAutoImplementedAccessor) BindAutoAccessor(meth, tree, list);
-            else if (meth.IsEventAccessor && !meth.IsCtor) BindEventAccessor(meth, tree, list);
-            body.StatementsExpr = Link(list);
-            ResolveGotos();
-
-            bool endReachable = CheckFlow(body);
-            if (endReachable)
+            TYPESYM type = field.TypeSym;
+            bool isEnum = field.ClassSym.IsEnum;
+            if (isEnum) type = field.ClassSym.UnderlyingTypeSym ?? Compiler.GetReqPredefType(PREDEFTYPE.INT, false);
+            EXPR expr = BindRValue(tree);
+            if (!expr.IsOK) return null;
+            expr = MustConvert(expr, type, tree);
+            if (!expr.IsOK) return null;
+            if (expr.Kind != EXPRKIND.CONSTANT)
             {
-                if (meth.ReturnTypeSym == null || meth.ReturnTypeSym.IsVOIDSYM) body.Flags |= EXPRFLAG.NEEDSRET;
-                else Compiler.Error(MethodNameNode(tree), CSCERRID.ERR_ReturnExpected, new ErrArg(meth));
+                Compiler.Error(tree, CSCERRID.ERR_NotConstantExpression, new ErrArg(field));
+                return null;
             }
-            ReportUnusedLocals();
-            return body;
+            if (isEnum) expr.TypeSym = field.TypeSym;
+            return expr;
         }
+        finally { evaluating.Remove(field); }
+    }
 
-        // The value of a const field or enum member; null after an error.
-        internal EXPR BindConstInitializer(MEMBVARSYM field, BASENODE tree)
+    static HashSet<MEMBVARSYM> evaluating = new HashSet<MEMBVARSYM>();
+
+    // The value of a constant field met while binding (evaluated on demand, CS0110 on a cycle).
+    CONSTVAL GetFieldConstant(MEMBVARSYM field, BASENODE tree)
+    {
+        if (field.IsUnevaled || (field.ConstVal == null && !evaluating.Contains(field)))
         {
-            if (tree == null) return null;
-            DiscardLocalState();
-            InitContext(field.ClassSym, field.ContainingAggDeclSym, true);
-            outerScope = curScope = NewScope(SCOPEFLAGS.ARGSCOPE);
+            EXPR value = new FUNCBREC(Compiler).BindConstInitializer(field, field.GetConstExprTree());
+            field.ConstVal = (value as EXPRCONSTANT)?.ConstVal ?? new CONSTVAL(null);
             field.IsUnevaled = false;
-            evaluating.Add(field);
-            try
-            {
-                TYPESYM type = field.TypeSym;
-                bool isEnum = field.ClassSym.IsEnum;
-                if (isEnum) type = field.ClassSym.UnderlyingTypeSym ?? Compiler.GetReqPredefType(PREDEFTYPE.INT, false);
-                EXPR expr = BindRValue(tree);
-                if (!expr.IsOK) return null;
-                expr = MustConvert(expr, type, tree);
-                if (!expr.IsOK) return null;
-                if (expr.Kind != EXPRKIND.CONSTANT)
-                {
-                    Compiler.Error(tree, CSCERRID.ERR_NotConstantExpression, new ErrArg(field));
-                    return null;
-                }
-                if (isEnum) expr.TypeSym = field.TypeSym;
-                return expr;
-            }
-            finally { evaluating.Remove(field); }
         }
-
-        static HashSet<MEMBVARSYM> evaluating = new HashSet<MEMBVARSYM>();
-
-        // The value of a constant field met while binding (evaluated on demand, CS0110 on a cycle).
-        CONSTVAL GetFieldConstant(MEMBVARSYM field, BASENODE tree)
+        else if (evaluating.Contains(field))
         {
-            if (field.IsUnevaled || (field.ConstVal == null && !evaluating.Contains(field)))
-            {
-                EXPR value = new FUNCBREC(Compiler).BindConstInitializer(field, field.GetConstExprTree());
-                field.ConstVal = (value as EXPRCONSTANT)?.ConstVal ?? new CONSTVAL(null);
-                field.IsUnevaled = false;
-            }
-            else if (evaluating.Contains(field))
-            {
-                Compiler.Error(tree, CSCERRID.ERR_CircConstValue, new ErrArg(field));
-                return null;
-            }
-            return field.ConstVal;
-        }
-
-        // The constructor call of an attribute; namedArgs gets the named arguments.
-        internal EXPR BindAttribute(PARENTSYM context, AGGTYPESYM attrType, ATTRNODE attr, out EXPR namedArgs)
-        {
-            namedArgs = null;
-            DiscardLocalState();
-            InitContext((context as AGGSYM) ?? (context as AGGDECLSYM)?.AggSym, context, true);
-            outerScope = curScope = NewScope(SCOPEFLAGS.ARGSCOPE);
-            List<EXPR> args = new List<EXPR>();
-            List<BASENODE> argNodes = new List<BASENODE>();
-            List<EXPR> named = new List<EXPR>();
-            bool ok = true;
-            foreach (BASENODE n in ListItems(attr.ArgumentsNode))
-            {
-                ATTRNODE arg = n as ATTRNODE;
-                BASENODE valueNode = arg != null ? arg.ArgumentsNode : n;
-                EXPR value = BindRValue(valueNode);
-                ok &= value.IsOK;
-                if (arg?.NameNode == null) { args.Add(value); argNodes.Add(valueNode); continue; }
-                string name = (arg.NameNode as NAMENODE)?.Name;
-                MemberLookup ml = new MemberLookup();
-                if (!ml.Lookup(Compiler, attrType, name, parentAgg, SYMBMASK.MEMBVARSYM | SYMBMASK.PROPSYM, MemLookFlags.None) || ml.IsMethodGroup)
-                {
-                    Compiler.Error(arg.NameNode, CSCERRID.ERR_InvalidNamedArgument, new ErrArg(name));
-                    ok = false;
-                    continue;
-                }
-                EXPR lhs = BindMember(arg.NameNode, ml.Results[0], NewClassExpr(arg.NameNode, attrType), true);
-                if (!lhs.IsOK) { ok = false; continue; }
-                named.Add(NewBinop(arg, EXPRKIND.ASSG, lhs.TypeSym, lhs, MustConvert(value, lhs.TypeSym, valueNode), EXPRFLAG.ASSGOP));
-            }
-            if (!ok) return null;
-            EXPR ctor = BindNew(attr, attrType, args, argNodes);
-            namedArgs = NewList(named);
-            return ctor.IsOK ? ctor : null;
-        }
-
-        // The constructor call of a predefined attribute; the form with arguments wraps it in an EXPRBLOCK
-        // (one EXPRSTMTAS), as its callers declare.
-        internal EXPR BindSimplePredefinedAttribute(PREDEFTYPE pt)
-        {
-            AGGTYPESYM type = Compiler.GetOptPredefType(pt, true);
-            if (type == null) return null;
-            DiscardLocalState();
-            InitContext(null, null, true);
-            return BindNew(null, type, new List<EXPR>(), null) as EXPRCALL;
-        }
-
-        internal EXPRBLOCK BindSimplePredefinedAttribute(PREDEFTYPE pt, EXPR args)
-        {
-            AGGTYPESYM type = Compiler.GetOptPredefType(pt, true);
-            if (type == null) return null;
-            DiscardLocalState();
-            InitContext(null, null, true);
-            EXPRCALL ctor = BindNew(null, type, new List<EXPR>(ListItems(args)), null) as EXPRCALL;
-            if (ctor == null) return null;
-            EXPRBLOCK block = NewExpr<EXPRBLOCK>(null, EXPRKIND.BLOCK, ctor.TypeSym);
-            block.StatementsExpr = NewStmtAs(null, ctor);
-            return block;
-        }
-
-        // SecurityPermissionAttribute(SecurityAction.RequestMinimum), SkipVerification = true.
-        internal EXPR BindSkipVerifyArgs() => NewConst(Compiler.GetOptPredefType(PREDEFTYPE.SECURITYACTION, true), 8, null);
-        internal EXPR BindSkipVerifyNamedArgs() => BindNamedConst(PREDEFTYPE.SECURITYPERMATTRIBUTE, "SkipVerification", true);
-        internal EXPR BindRuntimeCompatibilityAttributeNamedArgs() => BindNamedConst(PREDEFTYPE.RUNTIMECOMPATIBILITY, "WrapNonExceptionThrows", true);
-        internal EXPR BindCompilationRelaxationsAttributeArgs() => NewConst(Compiler.GetReqPredefType(PREDEFTYPE.INT, false), 8, null);
-
-        // DebuggableAttribute(DebuggingModes): IgnoreSymbolStoreSequencePoints, Default with /debug,
-        // DisableOptimizations (and EnableEditAndContinue with /debug) without /optimize.
-        internal EXPR BindDebuggableArgs()
-        {
-            AGGTYPESYM attr = Compiler.GetOptPredefType(PREDEFTYPE.DEBUGGABLEATTRIBUTE, true);
-            TYPESYM modes = attr == null ? null : TypeBind.SearchInSym(Compiler, attr, "DebuggingModes", 0) is AGGSYM m ? m.GetThisType() : null;
-            if (modes == null) return null;
-            COptionManager o = Compiler.OptionManager;
-            int value = 2 | (o.GenerateDebugInfo ? 1 : 0) | (o.Optimize ? 0 : 0x100 | (o.GenerateDebugInfo ? 4 : 0));
-            return NewConst(modes, value, null);
-        }
-
-        // FixedBufferAttribute(typeof(element), length).
-        internal EXPR BindFixedBufferArgs(MEMBVARSYM fieldSym)
-        {
-            TYPESYM elem = (fieldSym.TypeSym as PTRSYM)?.BaseTypeSym ?? fieldSym.TypeSym;
-            EXPRTYPEOF t = NewTypeOf(null, elem);
-            return NewBinop(null, EXPRKIND.LIST, null, t, NewConst(Compiler.GetReqPredefType(PREDEFTYPE.INT, false), fieldSym.ConstVal.GetInt(), null));
-        }
-
-        EXPR BindNamedConst(PREDEFTYPE pt, string name, bool value)
-        {
-            AGGTYPESYM type = Compiler.GetOptPredefType(pt, true);
-            MemberLookup ml = new MemberLookup();
-            if (type == null || !ml.Lookup(Compiler, type, name, null, SYMBMASK.PROPSYM | SYMBMASK.MEMBVARSYM, MemLookFlags.None)) return null;
-            EXPR lhs = BindMember(null, ml.Results[0], NewClassExpr(null, type), true);
-            return NewBinop(null, EXPRKIND.ASSG, lhs.TypeSym, lhs, NewConst(Compiler.GetReqPredefType(PREDEFTYPE.BOOL, false), value, null), EXPRFLAG.ASSGOP);
-        }
-
-        //------------------------------------------------------------------------------------------------------
-        // Context
-
-        void InitContext(AGGSYM agg, PARENTSYM context, bool isStatic)
-        {
-            parentAgg = agg;
-            declContext = context ?? agg?.FirstDeclSym;
-            thisType = agg?.GetThisType();
-            this.isStatic = isStatic;
-            checkedMode = Compiler.GetCheckedMode();
-            constChecked = true;
-            inFieldInit = false;
-        }
-
-        SCOPESYM NewScope(SCOPEFLAGS flags)
-        {
-            SCOPESYM scope = lsymmgr.CreateLocalSym(SYMKIND.SCOPESYM, null, curScope) as SCOPESYM;
-            scope.ScopeFlags = flags;
-            scope.NestingOrder = curScope == null ? 0 : curScope.NestingOrder + 1;
-            return scope;
-        }
-
-        void DeclareParameters(METHSYM meth, BASENODE tree)
-        {
-            int slot = 0;
-            if (!meth.IsStatic && thisType != null)
-            {
-                thisPointer = lsymmgr.CreateLocalSym(SYMKIND.LOCVARSYM, "<this>", outerScope) as LOCVARSYM;
-                thisPointer.TypeSym = thisType;
-                thisPointer.IsThis = true;
-                thisPointer.LocSlotInfo.IsParameter = true;
-                thisPointer.LocSlotInfo.IsReferenceParameter = thisType.IsValueType();
-                thisPointer.LocSlotInfo.Index = slot++;
-            }
-            List<string> names = ParameterNames(meth, tree);
-            for (int i = 0; i < TypeArray.Size(meth.ParameterTypes); i++)
-            {
-                TYPESYM type = meth.ParameterTypes[i];
-                LOCVARSYM p = lsymmgr.CreateLocalSym(SYMKIND.LOCVARSYM, i < names.Count ? names[i] : "<p" + i + ">", outerScope) as LOCVARSYM;
-                PARAMMODSYM mod = type as PARAMMODSYM;
-                p.TypeSym = mod != null ? mod.ParamTypeSym : type;
-                p.LocSlotInfo.IsParameter = true;
-                p.LocSlotInfo.IsReferenceParameter = mod != null;
-                p.LocSlotInfo.Index = slot++;
-                if (mod != null && mod.IsOut) outParams.Add(p);
-            }
-        }
-
-        List<LOCVARSYM> outParams = new List<LOCVARSYM>();
-
-        // Parameter names: METHINFO, else the parse tree (with value for setters and event accessors).
-        List<string> ParameterNames(METHSYM meth, BASENODE tree)
-        {
-            List<string> names = new List<string>();
-            outParams.Clear();
-            if (methInfo != null && methInfo.ParameterInfoCount == TypeArray.Size(meth.ParameterTypes))
-            {
-                foreach (PARAMINFO pi in methInfo.ParameterInfos) names.Add(pi.Name);
-                return names;
-            }
-            BASENODE pars = (tree as METHODBASENODE)?.ParametersNode;
-            if (tree is ACCESSORNODE) pars = (meth.PropertySym?.ParseTreeNode as PROPERTYNODE)?.ParametersNode;
-            foreach (BASENODE n in ListItems(pars)) names.Add((n as PARAMETERNODE)?.NameNode?.Name);
-            if (names.Count < TypeArray.Size(meth.ParameterTypes)) names.Add("value");
-            return names;
-        }
-
-        BASENODE MethodNameNode(BASENODE tree) => (tree as METHODNODE)?.NameNode ?? tree;
-
-        //------------------------------------------------------------------------------------------------------
-        // Constructors and synthesized bodies
-
-        void BindCtorPreamble(CTORMETHODNODE tree, List<EXPRSTMT> list)
-        {
-            CALLNODE call = tree?.ThisOrBaseCallNode;
-            bool thisCall = call != null && call.Operand1?.Op == OPERATOR.THIS;
-            if (!thisCall) BindFieldInitializers(list);
-            if (isStatic || thisType.IsValueType() && call == null) return;
-            AGGTYPESYM target = thisCall ? thisType : thisType.GetBaseClass();
-            if (target == null) return;     // System.Object
-            List<EXPR> args = new List<EXPR>();
-            List<BASENODE> argNodes = new List<BASENODE>();
-            if (call != null) BindArgs(call.Operand2, args, argNodes);
-            MemberLookup ml = new MemberLookup();
-            ml.Lookup(Compiler, target, Compiler.NameManager.GetPredefinedName(PREDEFNAME.CTOR), parentAgg, SYMBMASK.METHSYM, MemLookFlags.NoBases);
-            BASENODE errNode = (BASENODE)call ?? tree ?? (BASENODE)parentAgg.GetParseTree();
-            EXPRCALL ctor = BindCallToCandidates(errNode, ml, null, args, argNodes, null, CtorErrorName(target)) as EXPRCALL;
-            if (ctor == null) return;
-            ctor.ObjectExpr = NewThis(errNode, target);
-            ctor.TypeSym = symmgr.GetVoid();
-            list.Add(NewStmtAs(errNode, ctor));
-        }
-
-        // Field initializers of the class being compiled, static or instance as the constructor.
-        void BindFieldInitializers(List<EXPRSTMT> list)
-        {
-            for (SYM s = parentAgg.FirstChildSym; s != null; s = s.NextSym)
-            {
-                MEMBVARSYM field = s as MEMBVARSYM;
-                if (field == null || field.IsConst || field.IsStatic != isStatic || field.FixedAggSym != null) continue;
-                VARDECLNODE decl = field.ParseTreeNode as VARDECLNODE;
-                BASENODE init = InitializerNode(decl);
-                if (init == null) continue;
-                PARENTSYM saved = declContext;
-                declContext = field.ContainingAggDeclSym ?? declContext;
-                inFieldInit = true;
-                EXPR lhs = NewField(decl.NameNode, field, thisType, isStatic ? null : NewThis(decl, thisType));
-                EXPR value = BindInitializerValue(init, field.TypeSym);
-                list.Add(NewStmtAs(decl, NewBinop(decl, EXPRKIND.ASSG, field.TypeSym, lhs, value, EXPRFLAG.ASSGOP)));
-                inFieldInit = false;
-                declContext = saved;
-            }
-        }
-
-        // The initializer of a declarator: ArgumentsNode, or its right side when the parser made it an assignment.
-        internal static BASENODE InitializerNode(VARDECLNODE decl)
-        {
-            BASENODE init = decl?.ArgumentsNode;
-            BINOPNODE assg = init as BINOPNODE;
-            return assg != null && init.Kind == NODEKIND.BINOP && init.Op == OPERATOR.ASSIGN ? assg.Operand2 : init;
-        }
-
-        void BindAutoAccessor(METHSYM meth, BASENODE tree, List<EXPRSTMT> list)
-        {
-            MEMBVARSYM field = meth.PropertySym.BackFieldSym;
-            EXPR f = NewField(tree, field, thisType, field.IsStatic ? null : NewThis(tree, thisType));
-            if (meth.IsGetAccessor)
-            {
-                EXPRRETURN ret = NewExpr<EXPRRETURN>(tree, EXPRKIND.RETURN, null);
-                ret.ObjectExpr = f;
-                ret.CurrentScopeSym = curScope;
-                list.Add(ret);
-            }
-            else list.Add(NewStmtAs(tree, NewBinop(tree, EXPRKIND.ASSG, f.TypeSym, f, NewLocal(tree, LookupLocal("value")), EXPRFLAG.ASSGOP)));
-        }
-
-        // Field-like event: field = (D)Delegate.Combine/Remove(field, value).
-        void BindEventAccessor(METHSYM meth, BASENODE tree, List<EXPRSTMT> list)
-        {
-            EVENTSYM ev = meth.EventSym;
-            MEMBVARSYM field = ev?.EventImplementSym as MEMBVARSYM;
-            if (field == null) return;
-            EXPR f = NewField(tree, field, thisType, field.IsStatic ? null : NewThis(tree, thisType));
-            EXPR value = NewLocal(tree, LookupLocal("value"));
-            EXPR op = BindDelegateCombine(tree, meth == ev.AddMethodSym, f, value, field.TypeSym);
-            list.Add(NewStmtAs(tree, NewBinop(tree, EXPRKIND.ASSG, f.TypeSym, f, op, EXPRFLAG.ASSGOP)));
-        }
-
-        //------------------------------------------------------------------------------------------------------
-        // Statements
-
-        static EXPRSTMT Link(List<EXPRSTMT> list)
-        {
-            for (int i = 0; i + 1 < list.Count; i++) list[i].NextStatement = list[i + 1];
-            if (list.Count > 0) list[list.Count - 1].NextStatement = null;
-            return list.Count > 0 ? list[0] : null;
-        }
-
-        EXPRBLOCK BindBlock(BLOCKNODE tree, SCOPEFLAGS flags)
-        {
-            EXPRBLOCK block = PushBlock(tree, flags);
-            List<EXPRSTMT> list = new List<EXPRSTMT>();
-            for (STATEMENTNODE s = tree.StatementsNode; s != null; s = s.NextStatementNode) BindStatement(s, list);
-            return PopBlock(block, list);
-        }
-
-        EXPRBLOCK PushBlock(BASENODE tree, SCOPEFLAGS flags)
-        {
-            EXPRBLOCK block = NewExpr<EXPRBLOCK>(tree, EXPRKIND.BLOCK, null);
-            block.OwingBlockExpr = curBlock;
-            block.ScopeSym = curScope = NewScope(flags);
-            if ((flags & SCOPEFLAGS.TRYSCOPE) == 0) block.ScopeSym.BlockExpr = block;
-            block.ScopeSym.TreeNode = tree;
-            curBlock = block;
-            return block;
-        }
-
-        EXPRBLOCK PopBlock(EXPRBLOCK block, List<EXPRSTMT> list)
-        {
-            block.StatementsExpr = Link(list);
-            curScope = block.ScopeSym.ParentSym as SCOPESYM;
-            curBlock = block.OwingBlockExpr;
-            return block;
-        }
-
-        void BindStatement(STATEMENTNODE tree, List<EXPRSTMT> list)
-        {
-            int first = list.Count;
-            BindStatementCore(tree, list);
-            if (list.Count > first && tree.Kind != NODEKIND.LABEL && tree.Kind != NODEKIND.BLOCK && !stmtStarts.ContainsKey(list[first])) stmtStarts[list[first]] = tree;
-        }
-
-        void BindStatementCore(STATEMENTNODE tree, List<EXPRSTMT> list)
-        {
-            switch (tree.Kind)
-            {
-                case NODEKIND.BLOCK: list.Add(BindBlock(tree as BLOCKNODE, 0)); break;
-                case NODEKIND.EMPTYSTMT: break;
-                case NODEKIND.EXPRSTMT: BindExprStatement(tree as EXPRSTMTNODE, list); break;
-                case NODEKIND.DECLSTMT: BindDeclStatement(tree as DECLSTMTNODE, list); break;
-                case NODEKIND.IF: BindIf(tree as IFSTMTNODE, list); break;
-                case NODEKIND.WHILE: BindWhile(tree as LOOPSTMTNODE, list, false); break;
-                case NODEKIND.DO: BindWhile(tree as LOOPSTMTNODE, list, true); break;
-                case NODEKIND.FOR:
-                    if ((tree.Flags & NODEFLAGS.FOR_FOREACH) != 0) BindForeach(tree as FORSTMTNODE, list);
-                    else if ((tree.Flags & NODEFLAGS.USING_DECL) != 0) BindUsing(tree as FORSTMTNODE, list);
-                    else BindFor(tree as FORSTMTNODE, list);
-                    break;
-                case NODEKIND.BREAK:
-                case NODEKIND.CONTINUE:
-                    EXPRLABEL target = tree.Kind == NODEKIND.BREAK ? breakLabel : contLabel;
-                    if (target == null) Compiler.Error(tree, CSCERRID.ERR_NoBreakOrCont);
-                    else list.Add(NewGoto(tree, target, breakScope));
-                    break;
-                case NODEKIND.GOTO: BindGoto(tree as EXPRSTMTNODE, list); break;
-                case NODEKIND.LABEL: BindLabel(tree as LABELSTMTNODE, list); break;
-                case NODEKIND.RETURN: BindReturn(tree as EXPRSTMTNODE, list); break;
-                case NODEKIND.THROW: BindThrow(tree as EXPRSTMTNODE, list); break;
-                case NODEKIND.TRY: list.Add(BindTry(tree as TRYSTMTNODE)); break;
-                case NODEKIND.SWITCH: BindSwitch(tree as SWITCHSTMTNODE, list); break;
-                case NODEKIND.LOCK: BindLock(tree as LOOPSTMTNODE, list); break;
-                case NODEKIND.CHECKED:
-                case NODEKIND.UNSAFE:
-                    bool saved = checkedMode, savedConst = constChecked;
-                    if (tree.Kind == NODEKIND.CHECKED) checkedMode = constChecked = (tree.Flags & NODEFLAGS.UNCHECKED) == 0;
-                    BindStatement((tree as LABELSTMTNODE).StatementNode, list);
-                    checkedMode = saved;
-                    constChecked = savedConst;
-                    break;
-                default:
-                    Compiler.Error(tree, CSCERRID.ERR_IllegalStatement);
-                    break;
-            }
-        }
-
-        // The body of an if, loop or the like: declarations and labels are not allowed alone.
-        void BindEmbedded(STATEMENTNODE tree, List<EXPRSTMT> list)
-        {
-            if (tree == null) return;
-            if (tree.Kind == NODEKIND.DECLSTMT || tree.Kind == NODEKIND.LABEL) Compiler.Error(tree, CSCERRID.ERR_BadEmbeddedStmt);
-            BindStatement(tree, list);
-        }
-
-        void BindExprStatement(EXPRSTMTNODE tree, List<EXPRSTMT> list)
-        {
-            EXPR expr = BindExprCore(tree.ArgumentsNode, BindFlags.Statement);
-            if (expr.IsOK && !IsStatementExpr(expr))
-            {
-                Compiler.Error(tree.ArgumentsNode, CSCERRID.ERR_IllegalStatement);
-                expr = NewError(tree.ArgumentsNode);
-            }
-            else expr = CheckRValue(expr, true);
-            list.Add(NewStmtAs(tree, expr));
-        }
-
-        static bool IsStatementExpr(EXPR expr)
-        {
-            switch (expr.Kind)
-            {
-                case EXPRKIND.CALL: case EXPRKIND.ASSG: case EXPRKIND.MULTI: case EXPRKIND.CONCAT: return true;
-                case EXPRKIND.CAST: return (expr.Flags & EXPRFLAG.USERDEFINEDCONVERSION) != 0 || IsStatementExpr((expr as EXPRCAST).Operand);
-                case EXPRKIND.ZEROINIT: return expr.TreeNode?.Kind == NODEKIND.NEW;
-                case EXPRKIND.SEQUENCE: return IsStatementExpr((expr as EXPRBINOP).Operand2);
-                default: return (expr.Flags & EXPRFLAG.ASSGOP) != 0;
-            }
-        }
-
-        void BindDeclStatement(DECLSTMTNODE tree, List<EXPRSTMT> list)
-        {
-            bool isConst = (tree.Flags & NODEFLAGS.CONST_DECL) != 0;
-            TYPESYM type = BindLocalType(tree.TypeNode);
-            foreach (BASENODE n in ListItems(tree.VariablesNode))
-            {
-                VARDECLNODE decl = n as VARDECLNODE;
-                BASENODE init = InitializerNode(decl);
-                TYPESYM t = type;
-                EXPR value = null;
-                if (t == null && init != null)      // var
-                {
-                    value = BindRValue(init);
-                    t = value.TypeSym;
-                    if (value.IsOK && (t is NULLSYM || t.IsVOIDSYM))
-                    {
-                        Compiler.Error(decl, CSCERRID.ERR_NoImplicitConv, new ErrArg(t), new ErrArg(ResNo.CSCSTR_SK_VARIABLE));
-                        t = null;
-                    }
-                }
-                LOCVARSYM local = DeclareLocal(decl.NameNode, t ?? symmgr.GetErrorSym(), decl);
-                if (local == null) continue;
-                if (init != null) value = value ?? BindInitializerValue(init, local.TypeSym);
-                else if (isConst) Compiler.Error(decl, CSCERRID.ERR_ConstantExpected);
-                if (isConst)
-                {
-                    local.IsConst = true;
-                    if (value != null && value.IsOK)
-                    {
-                        if (value.Kind == EXPRKIND.CONSTANT) local.ConstVal = (value as EXPRCONSTANT).ConstVal;
-                        else Compiler.Error(init, CSCERRID.ERR_NotConstantExpression, new ErrArg(local));
-                    }
-                    local.LocSlotInfo.IsReferenced = true;
-                    continue;
-                }
-                EXPRDECL d = NewExpr<EXPRDECL>(decl, EXPRKIND.DECL, null);
-                d.LocVarSym = local;
-                if (value != null)
-                {
-                    local.LocSlotInfo.HasInit = true;
-                    d.InitialExpr = NewBinop(decl, EXPRKIND.ASSG, local.TypeSym, NewLocal(decl.NameNode, local), value, EXPRFLAG.ASSGOP);
-                    if (value.Kind != EXPRKIND.CONSTANT && !value.IsNull()) local.LocSlotInfo.IsReferencedAssignement = true;
-                }
-                list.Add(d);
-            }
-        }
-
-        // The type of a local declaration; null for var.
-        TYPESYM BindLocalType(TYPEBASENODE node)
-        {
-            if (node == null || node.Kind == NODEKIND.IMPLICITTYPE) return null;
-            NAMENODE name = (node as NAMEDTYPENODE)?.NameNode as NAMENODE;
-            if (name != null && name.Name == "var" && name.Kind == NODEKIND.NAME && TypeBind.SearchSingleName(Compiler, "var", 0, declContext, null) == null) return null;
-            return TypeBind.BindType(Compiler, node, declContext) ?? symmgr.GetErrorSym();
-        }
-
-        // An initializer: an array initializer needs the array type it initializes.
-        EXPR BindInitializerValue(BASENODE init, TYPESYM type)
-        {
-            if (init.Kind == NODEKIND.ARRAYINIT)
-            {
-                if (type is ARRAYSYM) return BindArrayInit(init as UNOPNODE, type as ARRAYSYM, null);
-                Compiler.Error(init, CSCERRID.ERR_ArrayInitInBadPlace);
-                return NewError(init);
-            }
-            return MustConvert(BindRValue(init), type, init);
-        }
-
-        LOCVARSYM DeclareLocal(NAMENODE name, TYPESYM type, BASENODE tree)
-        {
-            if (name == null) return null;
-            if (lsymmgr.LookupLocalSym(name.Name, curScope, SYMBMASK.LOCVARSYM) != null)
-            {
-                Compiler.Error(name, CSCERRID.ERR_LocalDuplicate, new ErrArg(name.Name));
-                return null;
-            }
-            for (SCOPESYM s = curScope.ParentSym as SCOPESYM; s != null; s = s.ParentSym as SCOPESYM)
-                if (lsymmgr.LookupLocalSym(name.Name, s, SYMBMASK.LOCVARSYM) != null)
-                {
-                    Compiler.Error(name, CSCERRID.ERR_LocalIllegallyOverrides, new ErrArg(name.Name), new ErrArg("parent or current"));
-                    return null;
-                }
-            LOCVARSYM local = lsymmgr.CreateLocalSym(SYMKIND.LOCVARSYM, name.Name, curScope) as LOCVARSYM;
-            local.TypeSym = type;
-            local.DeclTreeNode = tree;
-            userLocals.Add(local);
-            return local;
-        }
-
-        // A local made by the compiler (foreach, using, lock).
-        LOCVARSYM NewTemp(TYPESYM type, string name)
-        {
-            LOCVARSYM local = lsymmgr.CreateLocalSym(SYMKIND.LOCVARSYM, "<" + name + ">" + CObjectID.GenerateID(), curScope) as LOCVARSYM;
-            local.TypeSym = type;
-            local.IsCompilerGenerated = true;
-            return local;
-        }
-
-        EXPRDECL NewDecl(BASENODE tree, LOCVARSYM local, EXPR value)
-        {
-            EXPRDECL d = NewExpr<EXPRDECL>(tree, EXPRKIND.DECL, null);
-            d.LocVarSym = local;
-            if (value != null) d.InitialExpr = NewBinop(tree, EXPRKIND.ASSG, local.TypeSym, NewLocal(tree, local), value, EXPRFLAG.ASSGOP);
-            return d;
-        }
-
-        // A condition: converted to bool (or operator true).
-        EXPR BindCondition(BASENODE tree) => tree == null ? NewConst(GetPredef(PREDEFTYPE.BOOL), true, null) : MustConvert(BindRValue(tree), GetPredef(PREDEFTYPE.BOOL), tree);
-
-        void BindIf(IFSTMTNODE tree, List<EXPRSTMT> list)
-        {
-            EXPR cond = BindCondition(tree.ConditionNode);
-            EXPRLABEL lElse = NewLabel(), lEnd = tree.ElseNode != null ? NewLabel() : lElse;
-            list.Add(NewGotoIf(tree, cond, lElse, false));
-            BindEmbedded(tree.StatementNode, list);
-            if (tree.ElseNode != null)
-            {
-                list.Add(NewGoto(null, lEnd, curScope));
-                list.Add(lElse);
-                BindEmbedded(tree.ElseNode, list);
-            }
-            list.Add(lEnd);
-        }
-
-        void BindWhile(LOOPSTMTNODE tree, List<EXPRSTMT> list, bool isDo)
-        {
-            EXPRLABEL lBody = NewLabel(), lCont = NewLabel(), lBreak = NewLabel();
-            if (!isDo) list.Add(NewGoto(null, lCont, curScope));
-            list.Add(lBody);
-            BindLoopBody(tree.StatementNode, list, lBreak, lCont);
-            list.Add(lCont);
-            list.Add(NewGotoIf(tree.ExpressionNode ?? tree, BindCondition(tree.ExpressionNode), lBody, true));
-            list.Add(lBreak);
-        }
-
-        void BindLoopBody(STATEMENTNODE body, List<EXPRSTMT> list, EXPRLABEL lBreak, EXPRLABEL lCont)
-        {
-            EXPRLABEL sb = breakLabel, sc = contLabel;
-            SCOPESYM ss = breakScope;
-            breakLabel = lBreak; contLabel = lCont; breakScope = curScope;
-            BindEmbedded(body, list);
-            breakLabel = sb; contLabel = sc; breakScope = ss;
-        }
-
-        void BindFor(FORSTMTNODE tree, List<EXPRSTMT> list)
-        {
-            EXPRBLOCK block = PushBlock(tree, 0);
-            List<EXPRSTMT> inner = new List<EXPRSTMT>();
-            if (tree.InitialNode?.Kind == NODEKIND.DECLSTMT) BindDeclStatement(tree.InitialNode as DECLSTMTNODE, inner);
-            else foreach (BASENODE e in ListItems(tree.InitialNode)) BindExprStatement(ExprStmt(e), inner);
-            EXPRLABEL lBody = NewLabel(), lCont = NewLabel(), lCond = NewLabel(), lBreak = NewLabel();
-            inner.Add(NewGoto(null, lCond, curScope));
-            inner.Add(lBody);
-            BindLoopBody(tree.StatementNode, inner, lBreak, lCont);
-            inner.Add(lCont);
-            foreach (BASENODE e in ListItems(tree.IncrementNode)) BindExprStatement(ExprStmt(e), inner);
-            inner.Add(lCond);
-            inner.Add(tree.ExpressionNode == null ? (EXPRSTMT)NewGoto(null, lBody, curScope) : NewGotoIf(tree.ExpressionNode, BindCondition(tree.ExpressionNode), lBody, true));
-            inner.Add(lBreak);
-            list.Add(PopBlock(block, inner));
-        }
-
-        static EXPRSTMTNODE ExprStmt(BASENODE e) => new EXPRSTMTNODE { Kind = NODEKIND.EXPRSTMT, ArgumentsNode = e, TokenIndex = e.TokenIndex, ParentNode = e.ParentNode };
-
-        void BindForeach(FORSTMTNODE tree, List<EXPRSTMT> list)
-        {
-            DECLSTMTNODE declNode = tree.InitialNode as DECLSTMTNODE;
-            VARDECLNODE varNode = FirstItem(declNode?.VariablesNode) as VARDECLNODE;
-            EXPR coll = BindRValue(tree.ExpressionNode);
-            EXPRBLOCK block = PushBlock(tree, 0);
-            List<EXPRSTMT> inner = new List<EXPRSTMT>();
-            EXPRLABEL lBody = NewLabel(), lCont = NewLabel(), lCond = NewLabel(), lBreak = NewLabel();
-            TYPESYM declType = declNode == null ? null : BindLocalType(declNode.TypeNode);
-            ARRAYSYM arr = coll.TypeSym as ARRAYSYM;
-            if (!coll.IsOK || varNode == null) { list.Add(PopBlock(block, inner)); return; }
-            if (coll.TypeSym is NULLSYM) { Compiler.Error(tree.ExpressionNode, CSCERRID.ERR_NoImplicitConv, new ErrArg(coll.TypeSym), new ErrArg(GetPredef(PREDEFTYPE.IENUMERABLE))); list.Add(PopBlock(block, inner)); return; }
-            if (arr != null && arr.Rank == 1)
-            {
-                AGGTYPESYM intType = GetPredef(PREDEFTYPE.INT);
-                LOCVARSYM a = NewTemp(arr, "arr"), i = NewTemp(intType, "i");
-                inner.Add(NewDecl(tree, a, coll));
-                inner.Add(NewDecl(tree, i, NewConst(intType, 0, null)));
-                inner.Add(NewGoto(null, lCond, curScope));
-                inner.Add(lBody);
-                EXPR elem = NewBinop(tree, EXPRKIND.ARRINDEX, arr.ElementTypeSym, NewLocal(tree, a), NewLocal(tree, i));
-                inner.Add(BindForeachBody(tree, declType, varNode, elem, lBreak, lCont));
-                inner.Add(lCont);
-                EXPR iv = NewLocal(tree, i);
-                inner.Add(NewStmtAs(tree, NewBinop(tree, EXPRKIND.ASSG, intType, iv, NewBinop(tree, EXPRKIND.ADD, intType, NewLocal(tree, i), NewConst(intType, 1, null)), EXPRFLAG.ASSGOP)));
-                inner.Add(lCond);
-                EXPR len = NewBinop(tree, EXPRKIND.ARRLEN, intType, NewLocal(tree, a), null);
-                inner.Add(NewGotoIf(tree, NewBinop(tree, EXPRKIND.LT, GetPredef(PREDEFTYPE.BOOL), NewLocal(tree, i), len), lBody, true));
-                inner.Add(lBreak);
-                list.Add(PopBlock(block, inner));
-                return;
-            }
-            if (arr != null) coll = MustConvert(coll, GetPredef(PREDEFTYPE.IENUMERABLE), tree.ExpressionNode);
-            // The GetEnumerator pattern, else IEnumerable<T> / IEnumerable.
-            EXPR getEnum = BindPatternCall(tree.ExpressionNode, coll, "GetEnumerator");
-            TYPESYM enumType = getEnum?.TypeSym;
-            EXPR probe = enumType == null ? null : NewLocal(tree, NewTemp(enumType, "probe"));
-            EXPR current = probe == null ? null : BindPatternProperty(tree.ExpressionNode, probe, "Current");
-            EXPR moveNext = probe == null ? null : BindPatternCall(tree.ExpressionNode, probe, "MoveNext");
-            if (current == null || moveNext == null || !moveNext.TypeSym.IsPredefType(PREDEFTYPE.BOOL))
-            {
-                Compiler.Error(tree.ExpressionNode, CSCERRID.ERR_ForEachMissingMember, new ErrArg(coll.TypeSym), new ErrArg(getEnum == null ? "GetEnumerator" : current == null ? "Current" : "MoveNext"));
-                list.Add(PopBlock(block, inner));
-                return;
-            }
-            LOCVARSYM en = (probe as EXPRLOCAL).LocVarSym;
-            en.Name = "<enumerator>";
-            inner.Add(NewDecl(tree, en, getEnum));
-            List<EXPRSTMT> tryList = new List<EXPRSTMT>();
-            AGGTYPESYM disp = GetPredef(PREDEFTYPE.IDISPOSABLE);
-            bool mayDispose = disp != null && (CanConvert(probe, disp, ConvKind.Implicit) || !(enumType.IsValueType() || (enumType.GetAggregate()?.IsSealed ?? false)));
-            EXPRBLOCK tryBlock = mayDispose ? PushBlock(tree, SCOPEFLAGS.TRYSCOPE) : null;
-            tryList.Add(NewGoto(null, lCont, curScope));
-            tryList.Add(lBody);
-            tryList.Add(BindForeachBody(tree, declType, varNode, current, lBreak, lCont));
-            tryList.Add(lCont);
-            tryList.Add(NewGotoIf(tree, moveNext, lBody, true));
-            tryList.Add(lBreak);
-            if (!mayDispose) { inner.AddRange(tryList); list.Add(PopBlock(block, inner)); return; }
-            PopBlock(tryBlock, tryList);
-            inner.Add(NewTryFinally(tree, tryBlock, BindDisposeBlock(tree, probe, disp)));
-            list.Add(PopBlock(block, inner));
-        }
-
-        // BLOCK{ DECL x = (T)value; body } of a foreach.
-        EXPRBLOCK BindForeachBody(FORSTMTNODE tree, TYPESYM declType, VARDECLNODE varNode, EXPR value, EXPRLABEL lBreak, EXPRLABEL lCont)
-        {
-            EXPRBLOCK block = PushBlock(tree.StatementNode ?? tree, 0);
-            List<EXPRSTMT> list = new List<EXPRSTMT>();
-            TYPESYM type = declType ?? value.TypeSym;
-            LOCVARSYM x = DeclareLocal(varNode.NameNode, type, varNode);
-            if (x != null)
-            {
-                x.IsNonWriteable = true;
-                x.IsForeach = true;
-                x.LocSlotInfo.IsReferenced = true;
-                list.Add(NewDecl(varNode, x, MustCastImplicitOrExplicit(value, type, tree.ExpressionNode)));
-            }
-            BindLoopBody(tree.StatementNode, list, lBreak, lCont);
-            return PopBlock(block, list);
-        }
-
-        // finally { if (r != null) ((IDisposable)r).Dispose(); } (no null test for a value type)
-        EXPRBLOCK BindDisposeBlock(BASENODE tree, EXPR res, AGGTYPESYM disp)
-        {
-            EXPRBLOCK fin = PushBlock(tree, SCOPEFLAGS.FINALLYSCOPE);
-            List<EXPRSTMT> list = new List<EXPRSTMT>();
-            EXPR r = res;
-            EXPRLABEL lEnd = NewLabel();
-            if (!CanConvert(res, disp, ConvKind.Implicit))
-            {
-                LOCVARSYM d = NewTemp(disp, "disposable");
-                list.Add(NewDecl(tree, d, NewBinop(tree, EXPRKIND.AS, disp, res, NewClassExpr(tree, disp))));
-                r = NewLocal(tree, d);
-            }
-            else r = MustConvert(res, disp, tree);
-            if (!res.TypeSym.IsValueType())
-                list.Add(NewGotoIf(tree, NewBinop(tree, EXPRKIND.EQ, GetPredef(PREDEFTYPE.BOOL), CopyVar(r), NewConst(GetPredef(PREDEFTYPE.OBJECT), null, null)), lEnd, true));
-            EXPR call = BindPatternCall(tree, r, "Dispose");
-            if (call != null) list.Add(NewStmtAs(tree, call));
-            list.Add(lEnd);
-            return PopBlock(fin, list);
-        }
-
-        EXPR CopyVar(EXPR e)
-        {
-            EXPR v = e;
-            while (v.Kind == EXPRKIND.CAST) v = (v as EXPRCAST).Operand;
-            if (v != e || v.Kind != EXPRKIND.LOCAL) return e.Kind == EXPRKIND.CAST ? NewLocal(e.TreeNode, ((e as EXPRCAST).Operand as EXPRLOCAL)?.LocVarSym) ?? e : e;
-            return NewLocal(e.TreeNode, (v as EXPRLOCAL).LocVarSym);
-        }
-
-        EXPRTRY NewTryFinally(BASENODE tree, EXPRBLOCK tryBlock, EXPRBLOCK fin)
-        {
-            EXPRTRY t = NewExpr<EXPRTRY>(tree, EXPRKIND.TRY, null);
-            t.Flags |= EXPRFLAG.ISFINALLY;
-            t.TryBlockExpr = tryBlock;
-            t.HandlersExpr = fin;
-            tryBlock.ScopeSym.ScopeFlags |= SCOPEFLAGS.TRYSCOPE;
-            tryBlock.ScopeSym.FinallyScopeSym = fin.ScopeSym;
-            return t;
-        }
-
-        void BindUsing(FORSTMTNODE tree, List<EXPRSTMT> list)
-        {
-            EXPRBLOCK block = PushBlock(tree, 0);
-            List<EXPRSTMT> inner = new List<EXPRSTMT>();
-            AGGTYPESYM disp = GetPredef(PREDEFTYPE.IDISPOSABLE);
-            List<LOCVARSYM> resources = new List<LOCVARSYM>();
-            if (tree.InitialNode?.Kind == NODEKIND.DECLSTMT)
-            {
-                int first = inner.Count;
-                BindDeclStatement(tree.InitialNode as DECLSTMTNODE, inner);
-                for (int i = first; i < inner.Count; i++)
-                {
-                    LOCVARSYM r = (inner[i] as EXPRDECL)?.LocVarSym;
-                    if (r == null) continue;
-                    r.IsUsing = r.IsNonWriteable = true;
-                    resources.Add(r);
-                }
-            }
-            else if (tree.InitialNode != null)
-            {
-                EXPR e = BindRValue(tree.InitialNode);
-                LOCVARSYM r = NewTemp(e.TypeSym, "using");
-                inner.Add(NewDecl(tree, r, e));
-                resources.Add(r);
-            }
-            foreach (LOCVARSYM r in resources)
-                if (TypeOK(r.TypeSym) && !CanConvert(NewLocal(tree, r), disp, ConvKind.Implicit))
-                    Compiler.Error(tree.InitialNode, CSCERRID.ERR_NoConvToIDisp, new ErrArg(r.TypeSym));
-            BindTryFinallyNest(tree, inner, resources, 0, disp);
-            list.Add(PopBlock(block, inner));
-        }
-
-        // try { (next resource) body } finally { dispose resource i }
-        void BindTryFinallyNest(FORSTMTNODE tree, List<EXPRSTMT> list, List<LOCVARSYM> resources, int i, AGGTYPESYM disp)
-        {
-            if (i == resources.Count) { BindEmbedded(tree.StatementNode, list); return; }
-            EXPRBLOCK tryBlock = PushBlock(tree.StatementNode ?? tree, SCOPEFLAGS.TRYSCOPE);
-            List<EXPRSTMT> tryList = new List<EXPRSTMT>();
-            BindTryFinallyNest(tree, tryList, resources, i + 1, disp);
-            PopBlock(tryBlock, tryList);
-            EXPR r = NewLocal(tree, resources[i]);
-            list.Add(NewTryFinally(tree, tryBlock, TypeOK(r.TypeSym) ? BindDisposeBlock(tree, r, disp) : PopBlock(PushBlock(tree, SCOPEFLAGS.FINALLYSCOPE), new List<EXPRSTMT>())));
-        }
-
-        void BindLock(LOOPSTMTNODE tree, List<EXPRSTMT> list)
-        {
-            EXPR e = BindRValue(tree.ExpressionNode);
-            if (e.IsOK && !e.TypeSym.IsReferenceType())
-                Compiler.Error(tree.ExpressionNode, CSCERRID.ERR_LockNeedsReference, new ErrArg(e.TypeSym));
-            EXPRBLOCK block = PushBlock(tree, 0);
-            List<EXPRSTMT> inner = new List<EXPRSTMT>();
-            LOCVARSYM t = NewTemp(e.TypeSym, "lock");
-            inner.Add(NewDecl(tree, t, e));
-            AGGTYPESYM monitor = GetPredef(PREDEFTYPE.MONITOR);
-            inner.Add(NewStmtAs(tree, BindStaticCall(tree, monitor, "Enter", NewLocal(tree, t))));
-            EXPRBLOCK tryBlock = PushBlock(tree.StatementNode ?? tree, SCOPEFLAGS.TRYSCOPE);
-            List<EXPRSTMT> tryList = new List<EXPRSTMT>();
-            BindEmbedded(tree.StatementNode, tryList);
-            PopBlock(tryBlock, tryList);
-            EXPRBLOCK fin = PushBlock(tree, SCOPEFLAGS.FINALLYSCOPE);
-            PopBlock(fin, new List<EXPRSTMT> { NewStmtAs(tree, BindStaticCall(tree, monitor, "Exit", NewLocal(tree, t))) });
-            inner.Add(NewTryFinally(tree, tryBlock, fin));
-            list.Add(PopBlock(block, inner));
-        }
-
-        void BindReturn(EXPRSTMTNODE tree, List<EXPRSTMT> list)
-        {
-            EXPRRETURN ret = NewExpr<EXPRRETURN>(tree, EXPRKIND.RETURN, null);
-            ret.CurrentScopeSym = curScope;
-            TYPESYM retType = methSym?.ReturnTypeSym;
-            bool isVoid = retType == null || retType.IsVOIDSYM;
-            if (tree.ArgumentsNode != null)
-            {
-                EXPR value = BindRValue(tree.ArgumentsNode);
-                if (isVoid) { if (value.IsOK) Compiler.Error(tree, CSCERRID.ERR_RetNoObjectRequired, new ErrArg(methSym)); }
-                else ret.ObjectExpr = MustConvert(value, retType, tree.ArgumentsNode);
-            }
-            else if (!isVoid) Compiler.Error(tree, CSCERRID.ERR_RetObjectRequired, new ErrArg(retType));
-            if (LeavesTry(outerScope, tree))
-            {
-                ret.Flags |= EXPRFLAG.ASLEAVE;
-                if (methInfo != null) methInfo.HasReturnAsLeave = true;
-            }
-            list.Add(ret);
-        }
-
-        void BindThrow(EXPRSTMTNODE tree, List<EXPRSTMT> list)
-        {
-            EXPRTHROW t = NewExpr<EXPRTHROW>(tree, EXPRKIND.THROW, null);
-            if (tree.ArgumentsNode != null)
-            {
-                EXPR e = BindRValue(tree.ArgumentsNode);
-                AGGTYPESYM exc = GetPredef(PREDEFTYPE.EXCEPTION);
-                if (e.IsOK && !(e.TypeSym is NULLSYM) && !Compiler.IsBaseType(e.TypeSym, exc))
-                    Compiler.Error(tree.ArgumentsNode, CSCERRID.ERR_BadExceptionType);
-                t.ObjectExpr = e;
-            }
-            else
-            {
-                bool inCatch = false;
-                for (SCOPESYM s = curScope; s != null && !inCatch; s = s.ParentSym as SCOPESYM)
-                {
-                    if ((s.ScopeFlags & SCOPEFLAGS.FINALLYSCOPE) != 0) break;
-                    inCatch = (s.ScopeFlags & SCOPEFLAGS.CATCHSCOPE) != 0;
-                }
-                if (!inCatch) Compiler.Error(tree, CSCERRID.ERR_BadEmptyThrow);
-            }
-            list.Add(t);
-        }
-
-        EXPRTRY BindTry(TRYSTMTNODE tree)
-        {
-            EXPRTRY t = NewExpr<EXPRTRY>(tree, EXPRKIND.TRY, null);
-            t.TryBlockExpr = BindBlock(tree.BlockNode, SCOPEFLAGS.TRYSCOPE);
-            if ((tree.Flags & NODEFLAGS.TRY_FINALLY) != 0 && (tree.Flags & NODEFLAGS.TRY_CATCH) == 0)
-            {
-                EXPRBLOCK fin = BindBlock(tree.CatchNode as BLOCKNODE, SCOPEFLAGS.FINALLYSCOPE);
-                EXPRTRY tf = NewTryFinally(tree, t.TryBlockExpr, fin);
-                return tf;
-            }
-            List<EXPRSTMT> handlers = new List<EXPRSTMT>();
-            List<TYPESYM> caught = new List<TYPESYM>();
-            AGGTYPESYM exc = GetPredef(PREDEFTYPE.EXCEPTION), obj = GetPredef(PREDEFTYPE.OBJECT);
-            foreach (BASENODE n in ListOrChain(tree.CatchNode))
-            {
-                CATCHNODE c = n as CATCHNODE;
-                if (c == null) continue;
-                EXPRHANDLER h = NewExpr<EXPRHANDLER>(c, EXPRKIND.HANDLER, null);
-                TYPESYM type = c.TypeNode == null ? obj : TypeBind.BindType(Compiler, c.TypeNode as TYPEBASENODE, declContext) ?? symmgr.GetErrorSym();
-                if (TypeOK(type) && c.TypeNode != null && !Compiler.IsBaseType(type, exc))
-                {
-                    Compiler.Error(c.TypeNode, CSCERRID.ERR_BadExceptionType);
-                    type = symmgr.GetErrorSym();
-                }
-                foreach (TYPESYM prev in caught)
-                    if (TypeOK(type) && Compiler.IsBaseType(type, prev))
-                    {
-                        Compiler.Error(c.TypeNode ?? c, CSCERRID.ERR_UnreachableCatch, new ErrArg(prev));
-                        break;
-                    }
-                caught.Add(type);
-                h.TypeSym = type;
-                EXPRBLOCK block = PushBlock(c.BlockNode, SCOPEFLAGS.CATCHSCOPE);
-                if (c.NameNode != null)
-                {
-                    h.ParameterSym = DeclareLocal(c.NameNode, type, c);
-                    if (h.ParameterSym != null) h.ParameterSym.IsCatch = true;
-                }
-                List<EXPRSTMT> stmts = new List<EXPRSTMT>();
-                if (c.BlockNode != null) stmts.Add(BindBlock(c.BlockNode, 0));
-                h.HandlerBlock = PopBlock(block, stmts);
-                handlers.Add(h);
-            }
-            t.HandlersExpr = Link(handlers);
-            return t;
-        }
-
-        // Does a jump from the current scope to target leave a try or catch block? (CS0157 out of a finally)
-        bool LeavesTry(SCOPESYM target, BASENODE tree)
-        {
-            bool leave = false;
-            for (SCOPESYM s = curScope; s != null && s != target; s = s.ParentSym as SCOPESYM)
-            {
-                if ((s.ScopeFlags & SCOPEFLAGS.FINALLYSCOPE) != 0)
-                {
-                    Compiler.Error(tree, CSCERRID.ERR_BadFinallyLeave);
-                    return leave;
-                }
-                leave |= (s.ScopeFlags & (SCOPEFLAGS.TRYSCOPE | SCOPEFLAGS.CATCHSCOPE)) != 0;
-            }
-            return leave;
-        }
-
-        EXPRLABEL NewLabel() => NewExpr<EXPRLABEL>(null, EXPRKIND.LABEL, null);
-
-        EXPRGOTO NewGoto(BASENODE tree, EXPRLABEL target, SCOPESYM targetScope)
-        {
-            EXPRGOTO g = NewExpr<EXPRGOTO>(tree, EXPRKIND.GOTO, null);
-            g.LabelExpr = target;
-            g.CurrentScopeSym = curScope;
-            g.TargetScopeSym = targetScope;
-            if (tree != null && LeavesTry(targetScope, tree)) g.Flags |= EXPRFLAG.ASLEAVE;
-            return g;
-        }
-
-        EXPRGOTOIF NewGotoIf(BASENODE tree, EXPR cond, EXPRLABEL target, bool sense)
-        {
-            EXPRGOTOIF g = NewExpr<EXPRGOTOIF>(tree, EXPRKIND.GOTOIF, null);
-            g.ConditionExpr = cond;
-            g.LabelExpr = target;
-            g.HasSense = sense;
-            g.CurrentScopeSym = g.TargetScopeSym = curScope;
-            return g;
-        }
-
-        void BindLabel(LABELSTMTNODE tree, List<EXPRSTMT> list)
-        {
-            string name = (tree.LabelNode as NAMENODE)?.Name;
-            EXPRLABEL label = NewExpr<EXPRLABEL>(tree, EXPRKIND.LABEL, null);
-            for (SCOPESYM s = curScope; s != null; s = s.ParentSym as SCOPESYM)
-                if (lsymmgr.LookupLocalSym(name, s, SYMBMASK.LABELSYM) != null)
-                {
-                    Compiler.Error(tree.LabelNode, s == curScope ? CSCERRID.ERR_DuplicateLabel : CSCERRID.ERR_LabelShadow, new ErrArg(name));
-                    name = null;
-                    break;
-                }
-            if (name != null)
-            {
-                label.LabelSym = lsymmgr.CreateLocalSym(SYMKIND.LABELSYM, name, curScope) as LABELSYM;
-                label.ScopeSym = curScope;
-                userLabels[label.LabelSym] = label;
-            }
-            list.Add(label);
-            if (tree.StatementNode != null) BindStatement(tree.StatementNode, list);
-        }
-
-        void BindGoto(EXPRSTMTNODE tree, List<EXPRSTMT> list)
-        {
-            EXPRGOTO g = NewExpr<EXPRGOTO>(tree, EXPRKIND.GOTO, null);
-            g.CurrentScopeSym = curScope;
-            if ((tree.Flags & NODEFLAGS.GOTO_CASE) != 0)
-            {
-                g.Flags |= EXPRFLAG.GOTOCASE;
-                if (curSwitch == null) { Compiler.Error(tree, CSCERRID.ERR_InvalidGotoCase); return; }
-                g.TargetScopeSym = curSwitch.Scope;
-                EXPR key = null;
-                if (tree.ArgumentsNode != null)
-                {
-                    key = MustConvert(BindRValue(tree.ArgumentsNode), curSwitch.Switch.ArgumentExpr.TypeSym, tree.ArgumentsNode);
-                    if (!key.IsOK) return;
-                    if (key.Kind != EXPRKIND.CONSTANT) { Compiler.Error(tree.ArgumentsNode, CSCERRID.ERR_ConstantExpected); return; }
-                }
-                if (LeavesTry(curSwitch.Scope, tree)) g.Flags |= EXPRFLAG.ASLEAVE;
-                curSwitch.GotoCases.Add(new KeyValuePair<EXPRGOTO, EXPR>(g, key));
-            }
-            else
-            {
-                g.LabelName = (tree.ArgumentsNode as NAMENODE)?.Name;
-                userGotos.Add(g);
-            }
-            list.Add(g);
-        }
-
-        // User gotos find their label in an enclosing scope.
-        void ResolveGotos()
-        {
-            foreach (EXPRGOTO g in userGotos)
-            {
-                string name = g.LabelName;
-                for (SCOPESYM s = g.CurrentScopeSym; s != null && g.LabelExpr == null; s = s.ParentSym as SCOPESYM)
-                {
-                    LABELSYM sym = lsymmgr.LookupLocalSym(name, s, SYMBMASK.LABELSYM) as LABELSYM;
-                    if (sym == null) continue;
-                    g.LabelExpr = userLabels[sym];
-                    g.TargetScopeSym = s;
-                    userLabels[sym].Flags |= EXPRFLAG.LITERALCONST;   // referenced
-                    SCOPESYM saved = curScope;
-                    curScope = g.CurrentScopeSym;
-                    if (LeavesTry(s, g.TreeNode)) g.Flags |= EXPRFLAG.ASLEAVE;
-                    curScope = saved;
-                }
-                if (g.LabelExpr == null) Compiler.Error((g.TreeNode as EXPRSTMTNODE)?.ArgumentsNode ?? g.TreeNode, CSCERRID.ERR_LabelNotFound, new ErrArg(name));
-            }
-            foreach (EXPRLABEL l in userLabels.Values)
-                if ((l.Flags & EXPRFLAG.LITERALCONST) == 0) Compiler.Error((l.TreeNode as LABELSTMTNODE)?.LabelNode ?? l.TreeNode, CSCERRID.WRN_UnreferencedLabel);
-        }
-
-        void BindSwitch(SWITCHSTMTNODE tree, List<EXPRSTMT> list)
-        {
-            EXPR arg = BindRValue(tree.ExpressionNode);
-            arg = ConvertSwitchArg(arg, tree.ExpressionNode);
-            EXPRBLOCK block = PushBlock(tree, SCOPEFLAGS.SWITCHSCOPE);
-            EXPRSWITCH sw = NewExpr<EXPRSWITCH>(tree, EXPRKIND.SWITCH, null);
-            sw.ArgumentExpr = arg;
-            EXPRLABEL lBreak = NewLabel();
-            sw.BreakLabelExpr = lBreak;
-            SwitchInfo info = new SwitchInfo { Switch = sw, Scope = curScope, Prev = curSwitch };
-            curSwitch = info;
-            EXPRLABEL sb = breakLabel;
-            SCOPESYM ss = breakScope;
-            breakLabel = lBreak; breakScope = curScope;
-            List<EXPRSTMT> bodies = new List<EXPRSTMT>();
-            bool hasDefault = false;
-            foreach (BASENODE n in ListOrChain(tree.CasesNode))
-            {
-                CASENODE c = n as CASENODE;
-                if (c == null) continue;
-                EXPRSWITCHLABEL last = null;
-                foreach (BASENODE ln in ListItems(c.LabelsNode))
-                {
-                    EXPRSWITCHLABEL label = NewExpr<EXPRSWITCHLABEL>(ln, EXPRKIND.SWITCHLABEL, null);
-                    label.ScopeSym = curScope;
-                    BASENODE keyNode = (ln as UNOPNODE)?.Operand;
-                    if (keyNode != null)
-                    {
-                        EXPR key = arg.IsOK ? MustConvert(BindRValue(keyNode), arg.TypeSym, keyNode) : BindRValue(keyNode);
-                        if (key.IsOK && key.Kind != EXPRKIND.CONSTANT) { Compiler.Error(keyNode, CSCERRID.ERR_ConstantExpected); key = NewError(keyNode); }
-                        label.KeyExpr = key;
-                        if (key.IsOK && FindCase(sw, key as EXPRCONSTANT) != null)
-                            Compiler.Error(ln, CSCERRID.ERR_DuplicateCaseLabel, new ErrArg(CaseText(key)));
-                        if (key.IsOK && key.TypeSym.IsPredefType(PREDEFTYPE.STRING) && (key as EXPRCONSTANT).ConstVal.IsNull) sw.NullLabelExpr = label;
-                    }
-                    else if (hasDefault) Compiler.Error(ln, CSCERRID.ERR_DuplicateCaseLabel, new ErrArg("default"));
-                    else hasDefault = true;
-                    sw.LabelArray.Add(label);
-                    bodies.Add(label);
-                    last = label;
-                }
-                if (last == null) continue;
-                List<EXPRSTMT> stmts = new List<EXPRSTMT>();
-                for (STATEMENTNODE s = c.StatementsNode; s != null; s = s.NextStatementNode) BindStatement(s, stmts);
-                last.StatementsExpr = Link(stmts);
-            }
-            sw.LabelCount = sw.LabelArray.Count;
-            sw.BodiesExpr = Link(bodies) as EXPRSWITCHLABEL;
-            foreach (KeyValuePair<EXPRGOTO, EXPR> gc in info.GotoCases)
-            {
-                EXPRGOTO g = gc.Key;
-                EXPRCONSTANT key = gc.Value as EXPRCONSTANT;
-                g.LabelExpr = key == null ? sw.LabelArray.Find(l => l.KeyExpr == null) : FindCase(sw, key);
-                if (g.LabelExpr == null) Compiler.Error(g.TreeNode, CSCERRID.ERR_LabelNotFound, new ErrArg(key == null ? "default:" : "case " + CaseText(key) + ":"));
-            }
-            breakLabel = sb; breakScope = ss;
-            curSwitch = info.Prev;
-            list.Add(PopBlock(block, new List<EXPRSTMT> { sw, lBreak }));
-        }
-
-        EXPRSWITCHLABEL FindCase(EXPRSWITCH sw, EXPRCONSTANT key)
-        {
-            foreach (EXPRSWITCHLABEL l in sw.LabelArray)
-            {
-                EXPRCONSTANT k = l.KeyExpr as EXPRCONSTANT;
-                if (k != null && key != null && (k.TypeSym.IsPredefType(PREDEFTYPE.STRING) ? k.GetStringValue() == key.GetStringValue() : Equals(k.ConstVal.Value, key.ConstVal.Value))) return l;
-            }
+            Compiler.Error(tree, CSCERRID.ERR_CircConstValue, new ErrArg(field));
             return null;
         }
-
-        static string CaseText(EXPR key)
-        {
-            object v = (key as EXPRCONSTANT)?.ConstVal.Value;
-            return v == null ? "null" : v is string ? "\"" + v + "\"" : v is bool ? ((bool)v ? "true" : "false") : System.Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
-        }
-
-        // The governing type: integral, char, bool, enum or string, or the one such type the value converts to.
-        EXPR ConvertSwitchArg(EXPR arg, BASENODE tree)
-        {
-            if (!arg.IsOK) return arg;
-            TYPESYM t = arg.TypeSym;
-            if (t.IsEnumType() || t.IsPredefType(PREDEFTYPE.STRING) || (t.IsSimpleType() && !t.IsPredefType(PREDEFTYPE.FLOAT) && !t.IsPredefType(PREDEFTYPE.DOUBLE) && !t.IsPredefType(PREDEFTYPE.DECIMAL)))
-                return arg;
-            foreach (PREDEFTYPE pt in new[] { PREDEFTYPE.SBYTE, PREDEFTYPE.BYTE, PREDEFTYPE.SHORT, PREDEFTYPE.USHORT, PREDEFTYPE.INT, PREDEFTYPE.UINT, PREDEFTYPE.LONG, PREDEFTYPE.ULONG, PREDEFTYPE.CHAR, PREDEFTYPE.STRING })
-            {
-                AGGTYPESYM target = GetPredef(pt);
-                if (CanConvert(arg, target, ConvKind.Implicit)) return MustConvert(arg, target, tree);
-            }
-            Compiler.Error(tree, CSCERRID.ERR_IntegralTypeValueExpected);
-            return NewError(tree);
-        }
-
-        //------------------------------------------------------------------------------------------------------
-        // Node lists
-
-        // The items of a right-nested LIST chain (a single node is a list of one).
-        internal static IEnumerable<BASENODE> ListItems(BASENODE n)
-        {
-            while (n != null)
-            {
-                if (n.Kind != NODEKIND.LIST) { yield return n; yield break; }
-                BINOPNODE b = n as BINOPNODE;
-                foreach (BASENODE x in ListItems(b.Operand1)) yield return x;
-                n = b.Operand2;
-            }
-        }
-
-        // A LIST chain, or nodes linked by NextNode.
-        internal static IEnumerable<BASENODE> ListOrChain(BASENODE n)
-        {
-            if (n != null && n.Kind == NODEKIND.LIST) { foreach (BASENODE x in ListItems(n)) yield return x; yield break; }
-            for (; n != null; n = n.NextNode) yield return n;
-        }
-
-        static BASENODE FirstItem(BASENODE n) { foreach (BASENODE x in ListItems(n)) return x; return null; }
-
-        static IEnumerable<EXPR> ListItems(EXPR e)
-        {
-            for (; e != null; e = e.Kind == EXPRKIND.LIST ? (e as EXPRBINOP).Operand2 : null)
-                yield return e.Kind == EXPRKIND.LIST ? (e as EXPRBINOP).Operand1 : e;
-        }
+        return field.ConstVal;
     }
 
-    internal class AnonMethInfo
+    // The constructor call of an attribute; namedArgs gets the named arguments.
+    internal EXPR BindAttribute(PARENTSYM context, AGGTYPESYM attrType, ATTRNODE attr, out EXPR namedArgs)
     {
-        internal bool Compiled;
+        namedArgs = null;
+        DiscardLocalState();
+        InitContext((context as AGGSYM) ?? (context as AGGDECLSYM)?.AggSym, context, true);
+        outerScope = curScope = NewScope(SCOPEFLAGS.ARGSCOPE);
+        List<EXPR> args = new List<EXPR>();
+        List<BASENODE> argNodes = new List<BASENODE>();
+        List<EXPR> named = new List<EXPR>();
+        bool ok = true;
+        foreach (BASENODE n in ListItems(attr.ArgumentsNode))
+        {
+            ATTRNODE arg = n as ATTRNODE;
+            BASENODE valueNode = arg != null ? arg.ArgumentsNode : n;
+            EXPR value = BindRValue(valueNode);
+            ok &= value.IsOK;
+            if (arg?.NameNode == null) { args.Add(value); argNodes.Add(valueNode); continue; }
+            string name = (arg.NameNode as NAMENODE)?.Name;
+            MemberLookup ml = new MemberLookup();
+            if (!ml.Lookup(Compiler, attrType, name, parentAgg, SYMBMASK.MEMBVARSYM | SYMBMASK.PROPSYM, MemLookFlags.None) || ml.IsMethodGroup)
+            {
+                Compiler.Error(arg.NameNode, CSCERRID.ERR_InvalidNamedArgument, new ErrArg(name));
+                ok = false;
+                continue;
+            }
+            EXPR lhs = BindMember(arg.NameNode, ml.Results[0], NewClassExpr(arg.NameNode, attrType), true);
+            if (!lhs.IsOK) { ok = false; continue; }
+            named.Add(NewBinop(arg, EXPRKIND.ASSG, lhs.TypeSym, lhs, MustConvert(value, lhs.TypeSym, valueNode), EXPRFLAG.ASSGOP));
+        }
+        if (!ok) return null;
+        EXPR ctor = BindNew(attr, attrType, args, argNodes);
+        namedArgs = NewList(named);
+        return ctor.IsOK ? ctor : null;
     }
 
-    internal static class CObjectID
+    // The constructor call of a predefined attribute; the form with arguments wraps it in an EXPRBLOCK
+    // (one EXPRSTMTAS), as its callers declare.
+    internal EXPR BindSimplePredefinedAttribute(PREDEFTYPE pt)
     {
-        static int lastID;
-        internal static int GenerateID() => System.Threading.Interlocked.Increment(ref lastID);
+        AGGTYPESYM type = Compiler.GetOptPredefType(pt, true);
+        if (type == null) return null;
+        DiscardLocalState();
+        InitContext(null, null, true);
+        return BindNew(null, type, new List<EXPR>(), null) as EXPRCALL;
     }
+
+    internal EXPRBLOCK BindSimplePredefinedAttribute(PREDEFTYPE pt, EXPR args)
+    {
+        AGGTYPESYM type = Compiler.GetOptPredefType(pt, true);
+        if (type == null) return null;
+        DiscardLocalState();
+        InitContext(null, null, true);
+        EXPRCALL ctor = BindNew(null, type, new List<EXPR>(ListItems(args)), null) as EXPRCALL;
+        if (ctor == null) return null;
+        EXPRBLOCK block = NewExpr<EXPRBLOCK>(null, EXPRKIND.BLOCK, ctor.TypeSym);
+        block.StatementsExpr = NewStmtAs(null, ctor);
+        return block;
+    }
+
+    // SecurityPermissionAttribute(SecurityAction.RequestMinimum), SkipVerification = true.
+    internal EXPR BindSkipVerifyArgs() => NewConst(Compiler.GetOptPredefType(PREDEFTYPE.SECURITYACTION, true), 8, null);
+    internal EXPR BindSkipVerifyNamedArgs() => BindNamedConst(PREDEFTYPE.SECURITYPERMATTRIBUTE, "SkipVerification", true);
+    internal EXPR BindRuntimeCompatibilityAttributeNamedArgs() => BindNamedConst(PREDEFTYPE.RUNTIMECOMPATIBILITY, "WrapNonExceptionThrows", true);
+    internal EXPR BindCompilationRelaxationsAttributeArgs() => NewConst(Compiler.GetReqPredefType(PREDEFTYPE.INT, false), 8, null);
+
+    // DebuggableAttribute(DebuggingModes): IgnoreSymbolStoreSequencePoints, Default with /debug,
+    // DisableOptimizations (and EnableEditAndContinue with /debug) without /optimize.
+    internal EXPR BindDebuggableArgs()
+    {
+        AGGTYPESYM attr = Compiler.GetOptPredefType(PREDEFTYPE.DEBUGGABLEATTRIBUTE, true);
+        TYPESYM modes = attr == null ? null : TypeBind.SearchInSym(Compiler, attr, "DebuggingModes", 0) is AGGSYM m ? m.GetThisType() : null;
+        if (modes == null) return null;
+        COptionManager o = Compiler.OptionManager;
+        int value = 2 | (o.GenerateDebugInfo ? 1 : 0) | (o.Optimize ? 0 : 0x100 | (o.GenerateDebugInfo ? 4 : 0));
+        return NewConst(modes, value, null);
+    }
+
+    // FixedBufferAttribute(typeof(element), length).
+    internal EXPR BindFixedBufferArgs(MEMBVARSYM fieldSym)
+    {
+        TYPESYM elem = (fieldSym.TypeSym as PTRSYM)?.BaseTypeSym ?? fieldSym.TypeSym;
+        EXPRTYPEOF t = NewTypeOf(null, elem);
+        return NewBinop(null, EXPRKIND.LIST, null, t, NewConst(Compiler.GetReqPredefType(PREDEFTYPE.INT, false), fieldSym.ConstVal.GetInt(), null));
+    }
+
+    EXPR BindNamedConst(PREDEFTYPE pt, string name, bool value)
+    {
+        AGGTYPESYM type = Compiler.GetOptPredefType(pt, true);
+        MemberLookup ml = new MemberLookup();
+        if (type == null || !ml.Lookup(Compiler, type, name, null, SYMBMASK.PROPSYM | SYMBMASK.MEMBVARSYM, MemLookFlags.None)) return null;
+        EXPR lhs = BindMember(null, ml.Results[0], NewClassExpr(null, type), true);
+        return NewBinop(null, EXPRKIND.ASSG, lhs.TypeSym, lhs, NewConst(Compiler.GetReqPredefType(PREDEFTYPE.BOOL, false), value, null), EXPRFLAG.ASSGOP);
+    }
+
+    //------------------------------------------------------------------------------------------------------
+    // Context
+
+    void InitContext(AGGSYM agg, PARENTSYM context, bool isStatic)
+    {
+        parentAgg = agg;
+        declContext = context ?? agg?.FirstDeclSym;
+        thisType = agg?.GetThisType();
+        this.isStatic = isStatic;
+        checkedMode = Compiler.GetCheckedMode();
+        constChecked = true;
+        inFieldInit = false;
+    }
+
+    SCOPESYM NewScope(SCOPEFLAGS flags)
+    {
+        SCOPESYM scope = lsymmgr.CreateLocalSym(SYMKIND.SCOPESYM, null, curScope) as SCOPESYM;
+        scope.ScopeFlags = flags;
+        scope.NestingOrder = curScope == null ? 0 : curScope.NestingOrder + 1;
+        return scope;
+    }
+
+    void DeclareParameters(METHSYM meth, BASENODE tree)
+    {
+        int slot = 0;
+        if (!meth.IsStatic && thisType != null)
+        {
+            thisPointer = lsymmgr.CreateLocalSym(SYMKIND.LOCVARSYM, "<this>", outerScope) as LOCVARSYM;
+            thisPointer.TypeSym = thisType;
+            thisPointer.IsThis = true;
+            thisPointer.LocSlotInfo.IsParameter = true;
+            thisPointer.LocSlotInfo.IsReferenceParameter = thisType.IsValueType();
+            thisPointer.LocSlotInfo.Index = slot++;
+        }
+        List<string> names = ParameterNames(meth, tree);
+        for (int i = 0; i < TypeArray.Size(meth.ParameterTypes); i++)
+        {
+            TYPESYM type = meth.ParameterTypes[i];
+            LOCVARSYM p = lsymmgr.CreateLocalSym(SYMKIND.LOCVARSYM, i < names.Count ? names[i] : "<p" + i + ">", outerScope) as LOCVARSYM;
+            PARAMMODSYM mod = type as PARAMMODSYM;
+            p.TypeSym = mod != null ? mod.ParamTypeSym : type;
+            p.LocSlotInfo.IsParameter = true;
+            p.LocSlotInfo.IsReferenceParameter = mod != null;
+            p.LocSlotInfo.Index = slot++;
+            if (mod != null && mod.IsOut) outParams.Add(p);
+        }
+    }
+
+    List<LOCVARSYM> outParams = new List<LOCVARSYM>();
+
+    // Parameter names: METHINFO, else the parse tree (with value for setters and event accessors).
+    List<string> ParameterNames(METHSYM meth, BASENODE tree)
+    {
+        List<string> names = new List<string>();
+        outParams.Clear();
+        if (methInfo != null && methInfo.ParameterInfoCount == TypeArray.Size(meth.ParameterTypes))
+        {
+            foreach (PARAMINFO pi in methInfo.ParameterInfos) names.Add(pi.Name);
+            return names;
+        }
+        BASENODE pars = (tree as METHODBASENODE)?.ParametersNode;
+        if (tree is ACCESSORNODE) pars = (meth.PropertySym?.ParseTreeNode as PROPERTYNODE)?.ParametersNode;
+        foreach (BASENODE n in ListItems(pars)) names.Add((n as PARAMETERNODE)?.NameNode?.Name);
+        if (names.Count < TypeArray.Size(meth.ParameterTypes)) names.Add("value");
+        return names;
+    }
+
+    BASENODE MethodNameNode(BASENODE tree) => (tree as METHODNODE)?.NameNode ?? tree;
+
+    //------------------------------------------------------------------------------------------------------
+    // Constructors and synthesized bodies
+
+    void BindCtorPreamble(CTORMETHODNODE tree, List<EXPRSTMT> list)
+    {
+        CALLNODE call = tree?.ThisOrBaseCallNode;
+        bool thisCall = call != null && call.Operand1?.Op == OPERATOR.THIS;
+        if (!thisCall) BindFieldInitializers(list);
+        if (isStatic || thisType.IsValueType() && call == null) return;
+        AGGTYPESYM target = thisCall ? thisType : thisType.GetBaseClass();
+        if (target == null) return;     // System.Object
+        List<EXPR> args = new List<EXPR>();
+        List<BASENODE> argNodes = new List<BASENODE>();
+        if (call != null) BindArgs(call.Operand2, args, argNodes);
+        MemberLookup ml = new MemberLookup();
+        ml.Lookup(Compiler, target, Compiler.NameManager.GetPredefinedName(PREDEFNAME.CTOR), parentAgg, SYMBMASK.METHSYM, MemLookFlags.NoBases);
+        BASENODE errNode = (BASENODE)call ?? tree ?? (BASENODE)parentAgg.GetParseTree();
+        EXPRCALL ctor = BindCallToCandidates(errNode, ml, null, args, argNodes, null, CtorErrorName(target)) as EXPRCALL;
+        if (ctor == null) return;
+        ctor.ObjectExpr = NewThis(errNode, target);
+        ctor.TypeSym = symmgr.GetVoid();
+        list.Add(NewStmtAs(errNode, ctor));
+    }
+
+    // Field initializers of the class being compiled, static or instance as the constructor.
+    void BindFieldInitializers(List<EXPRSTMT> list)
+    {
+        for (SYM s = parentAgg.FirstChildSym; s != null; s = s.NextSym)
+        {
+            MEMBVARSYM field = s as MEMBVARSYM;
+            if (field == null || field.IsConst || field.IsStatic != isStatic || field.FixedAggSym != null) continue;
+            VARDECLNODE decl = field.ParseTreeNode as VARDECLNODE;
+            BASENODE init = InitializerNode(decl);
+            if (init == null) continue;
+            PARENTSYM saved = declContext;
+            declContext = field.ContainingAggDeclSym ?? declContext;
+            inFieldInit = true;
+            EXPR lhs = NewField(decl.NameNode, field, thisType, isStatic ? null : NewThis(decl, thisType));
+            EXPR value = BindInitializerValue(init, field.TypeSym);
+            list.Add(NewStmtAs(decl, NewBinop(decl, EXPRKIND.ASSG, field.TypeSym, lhs, value, EXPRFLAG.ASSGOP)));
+            inFieldInit = false;
+            declContext = saved;
+        }
+    }
+
+    // The initializer of a declarator: ArgumentsNode, or its right side when the parser made it an assignment.
+    internal static BASENODE InitializerNode(VARDECLNODE decl)
+    {
+        BASENODE init = decl?.ArgumentsNode;
+        BINOPNODE assg = init as BINOPNODE;
+        return assg != null && init.Kind == NODEKIND.BINOP && init.Op == OPERATOR.ASSIGN ? assg.Operand2 : init;
+    }
+
+    void BindAutoAccessor(METHSYM meth, BASENODE tree, List<EXPRSTMT> list)
+    {
+        MEMBVARSYM field = meth.PropertySym.BackFieldSym;
+        EXPR f = NewField(tree, field, thisType, field.IsStatic ? null : NewThis(tree, thisType));
+        if (meth.IsGetAccessor)
+        {
+            EXPRRETURN ret = NewExpr<EXPRRETURN>(tree, EXPRKIND.RETURN, null);
+            ret.ObjectExpr = f;
+            ret.CurrentScopeSym = curScope;
+            list.Add(ret);
+        }
+        else list.Add(NewStmtAs(tree, NewBinop(tree, EXPRKIND.ASSG, f.TypeSym, f, NewLocal(tree, LookupLocal("value")), EXPRFLAG.ASSGOP)));
+    }
+
+    // Field-like event: field = (D)Delegate.Combine/Remove(field, value).
+    void BindEventAccessor(METHSYM meth, BASENODE tree, List<EXPRSTMT> list)
+    {
+        EVENTSYM ev = meth.EventSym;
+        MEMBVARSYM field = ev?.EventImplementSym as MEMBVARSYM;
+        if (field == null) return;
+        EXPR f = NewField(tree, field, thisType, field.IsStatic ? null : NewThis(tree, thisType));
+        EXPR value = NewLocal(tree, LookupLocal("value"));
+        EXPR op = BindDelegateCombine(tree, meth == ev.AddMethodSym, f, value, field.TypeSym);
+        list.Add(NewStmtAs(tree, NewBinop(tree, EXPRKIND.ASSG, f.TypeSym, f, op, EXPRFLAG.ASSGOP)));
+    }
+
+    //------------------------------------------------------------------------------------------------------
+    // Statements
+
+    static EXPRSTMT Link(List<EXPRSTMT> list)
+    {
+        for (int i = 0; i + 1 < list.Count; i++) list[i].NextStatement = list[i + 1];
+        if (list.Count > 0) list[list.Count - 1].NextStatement = null;
+        return list.Count > 0 ? list[0] : null;
+    }
+
+    EXPRBLOCK BindBlock(BLOCKNODE tree, SCOPEFLAGS flags)
+    {
+        EXPRBLOCK block = PushBlock(tree, flags);
+        List<EXPRSTMT> list = new List<EXPRSTMT>();
+        for (STATEMENTNODE s = tree.StatementsNode; s != null; s = s.NextStatementNode) BindStatement(s, list);
+        return PopBlock(block, list);
+    }
+
+    EXPRBLOCK PushBlock(BASENODE tree, SCOPEFLAGS flags)
+    {
+        EXPRBLOCK block = NewExpr<EXPRBLOCK>(tree, EXPRKIND.BLOCK, null);
+        block.OwingBlockExpr = curBlock;
+        block.ScopeSym = curScope = NewScope(flags);
+        if ((flags & SCOPEFLAGS.TRYSCOPE) == 0) block.ScopeSym.BlockExpr = block;
+        block.ScopeSym.TreeNode = tree;
+        curBlock = block;
+        return block;
+    }
+
+    EXPRBLOCK PopBlock(EXPRBLOCK block, List<EXPRSTMT> list)
+    {
+        block.StatementsExpr = Link(list);
+        curScope = block.ScopeSym.ParentSym as SCOPESYM;
+        curBlock = block.OwingBlockExpr;
+        return block;
+    }
+
+    void BindStatement(STATEMENTNODE tree, List<EXPRSTMT> list)
+    {
+        int first = list.Count;
+        BindStatementCore(tree, list);
+        if (list.Count > first && tree.Kind != NODEKIND.LABEL && tree.Kind != NODEKIND.BLOCK && !stmtStarts.ContainsKey(list[first])) stmtStarts[list[first]] = tree;
+    }
+
+    void BindStatementCore(STATEMENTNODE tree, List<EXPRSTMT> list)
+    {
+        switch (tree.Kind)
+        {
+            case NODEKIND.BLOCK: list.Add(BindBlock(tree as BLOCKNODE, 0)); break;
+            case NODEKIND.EMPTYSTMT: break;
+            case NODEKIND.EXPRSTMT: BindExprStatement(tree as EXPRSTMTNODE, list); break;
+            case NODEKIND.DECLSTMT: BindDeclStatement(tree as DECLSTMTNODE, list); break;
+            case NODEKIND.IF: BindIf(tree as IFSTMTNODE, list); break;
+            case NODEKIND.WHILE: BindWhile(tree as LOOPSTMTNODE, list, false); break;
+            case NODEKIND.DO: BindWhile(tree as LOOPSTMTNODE, list, true); break;
+            case NODEKIND.FOR:
+                if ((tree.Flags & NODEFLAGS.FOR_FOREACH) != 0) BindForeach(tree as FORSTMTNODE, list);
+                else if ((tree.Flags & NODEFLAGS.USING_DECL) != 0) BindUsing(tree as FORSTMTNODE, list);
+                else BindFor(tree as FORSTMTNODE, list);
+                break;
+            case NODEKIND.BREAK:
+            case NODEKIND.CONTINUE:
+                EXPRLABEL target = tree.Kind == NODEKIND.BREAK ? breakLabel : contLabel;
+                if (target == null) Compiler.Error(tree, CSCERRID.ERR_NoBreakOrCont);
+                else list.Add(NewGoto(tree, target, breakScope));
+                break;
+            case NODEKIND.GOTO: BindGoto(tree as EXPRSTMTNODE, list); break;
+            case NODEKIND.LABEL: BindLabel(tree as LABELSTMTNODE, list); break;
+            case NODEKIND.RETURN: BindReturn(tree as EXPRSTMTNODE, list); break;
+            case NODEKIND.THROW: BindThrow(tree as EXPRSTMTNODE, list); break;
+            case NODEKIND.TRY: list.Add(BindTry(tree as TRYSTMTNODE)); break;
+            case NODEKIND.SWITCH: BindSwitch(tree as SWITCHSTMTNODE, list); break;
+            case NODEKIND.LOCK: BindLock(tree as LOOPSTMTNODE, list); break;
+            case NODEKIND.CHECKED:
+            case NODEKIND.UNSAFE:
+                bool saved = checkedMode, savedConst = constChecked;
+                if (tree.Kind == NODEKIND.CHECKED) checkedMode = constChecked = (tree.Flags & NODEFLAGS.UNCHECKED) == 0;
+                BindStatement((tree as LABELSTMTNODE).StatementNode, list);
+                checkedMode = saved;
+                constChecked = savedConst;
+                break;
+            default:
+                Compiler.Error(tree, CSCERRID.ERR_IllegalStatement);
+                break;
+        }
+    }
+
+    // The body of an if, loop or the like: declarations and labels are not allowed alone.
+    void BindEmbedded(STATEMENTNODE tree, List<EXPRSTMT> list)
+    {
+        if (tree == null) return;
+        if (tree.Kind == NODEKIND.DECLSTMT || tree.Kind == NODEKIND.LABEL) Compiler.Error(tree, CSCERRID.ERR_BadEmbeddedStmt);
+        BindStatement(tree, list);
+    }
+
+    void BindExprStatement(EXPRSTMTNODE tree, List<EXPRSTMT> list)
+    {
+        EXPR expr = BindExprCore(tree.ArgumentsNode, BindFlags.Statement);
+        if (expr.IsOK && !IsStatementExpr(expr))
+        {
+            Compiler.Error(tree.ArgumentsNode, CSCERRID.ERR_IllegalStatement);
+            expr = NewError(tree.ArgumentsNode);
+        }
+        else expr = CheckRValue(expr, true);
+        list.Add(NewStmtAs(tree, expr));
+    }
+
+    static bool IsStatementExpr(EXPR expr)
+    {
+        switch (expr.Kind)
+        {
+            case EXPRKIND.CALL: case EXPRKIND.ASSG: case EXPRKIND.MULTI: case EXPRKIND.CONCAT: return true;
+            case EXPRKIND.CAST: return (expr.Flags & EXPRFLAG.USERDEFINEDCONVERSION) != 0 || IsStatementExpr((expr as EXPRCAST).Operand);
+            case EXPRKIND.ZEROINIT: return expr.TreeNode?.Kind == NODEKIND.NEW;
+            case EXPRKIND.SEQUENCE: return IsStatementExpr((expr as EXPRBINOP).Operand2);
+            default: return (expr.Flags & EXPRFLAG.ASSGOP) != 0;
+        }
+    }
+
+    void BindDeclStatement(DECLSTMTNODE tree, List<EXPRSTMT> list)
+    {
+        bool isConst = (tree.Flags & NODEFLAGS.CONST_DECL) != 0;
+        TYPESYM type = BindLocalType(tree.TypeNode);
+        foreach (BASENODE n in ListItems(tree.VariablesNode))
+        {
+            VARDECLNODE decl = n as VARDECLNODE;
+            BASENODE init = InitializerNode(decl);
+            TYPESYM t = type;
+            EXPR value = null;
+            if (t == null && init != null)      // var
+            {
+                value = BindRValue(init);
+                t = value.TypeSym;
+                if (value.IsOK && (t is NULLSYM || t.IsVOIDSYM))
+                {
+                    Compiler.Error(decl, CSCERRID.ERR_NoImplicitConv, new ErrArg(t), new ErrArg(ResNo.CSCSTR_SK_VARIABLE));
+                    t = null;
+                }
+            }
+            LOCVARSYM local = DeclareLocal(decl.NameNode, t ?? symmgr.GetErrorSym(), decl);
+            if (local == null) continue;
+            if (init != null) value = value ?? BindInitializerValue(init, local.TypeSym);
+            else if (isConst) Compiler.Error(decl, CSCERRID.ERR_ConstantExpected);
+            if (isConst)
+            {
+                local.IsConst = true;
+                if (value != null && value.IsOK)
+                {
+                    if (value.Kind == EXPRKIND.CONSTANT) local.ConstVal = (value as EXPRCONSTANT).ConstVal;
+                    else Compiler.Error(init, CSCERRID.ERR_NotConstantExpression, new ErrArg(local));
+                }
+                local.LocSlotInfo.IsReferenced = true;
+                continue;
+            }
+            EXPRDECL d = NewExpr<EXPRDECL>(decl, EXPRKIND.DECL, null);
+            d.LocVarSym = local;
+            if (value != null)
+            {
+                local.LocSlotInfo.HasInit = true;
+                d.InitialExpr = NewBinop(decl, EXPRKIND.ASSG, local.TypeSym, NewLocal(decl.NameNode, local), value, EXPRFLAG.ASSGOP);
+                if (value.Kind != EXPRKIND.CONSTANT && !value.IsNull()) local.LocSlotInfo.IsReferencedAssignement = true;
+            }
+            list.Add(d);
+        }
+    }
+
+    // The type of a local declaration; null for var.
+    TYPESYM BindLocalType(TYPEBASENODE node)
+    {
+        if (node == null || node.Kind == NODEKIND.IMPLICITTYPE) return null;
+        NAMENODE name = (node as NAMEDTYPENODE)?.NameNode as NAMENODE;
+        if (name != null && name.Name == "var" && name.Kind == NODEKIND.NAME && TypeBind.SearchSingleName(Compiler, "var", 0, declContext, null) == null) return null;
+        return TypeBind.BindType(Compiler, node, declContext) ?? symmgr.GetErrorSym();
+    }
+
+    // An initializer: an array initializer needs the array type it initializes.
+    EXPR BindInitializerValue(BASENODE init, TYPESYM type)
+    {
+        if (init.Kind == NODEKIND.ARRAYINIT)
+        {
+            if (type is ARRAYSYM) return BindArrayInit(init as UNOPNODE, type as ARRAYSYM, null);
+            Compiler.Error(init, CSCERRID.ERR_ArrayInitInBadPlace);
+            return NewError(init);
+        }
+        return MustConvert(BindRValue(init), type, init);
+    }
+
+    LOCVARSYM DeclareLocal(NAMENODE name, TYPESYM type, BASENODE tree)
+    {
+        if (name == null) return null;
+        if (lsymmgr.LookupLocalSym(name.Name, curScope, SYMBMASK.LOCVARSYM) != null)
+        {
+            Compiler.Error(name, CSCERRID.ERR_LocalDuplicate, new ErrArg(name.Name));
+            return null;
+        }
+        for (SCOPESYM s = curScope.ParentSym as SCOPESYM; s != null; s = s.ParentSym as SCOPESYM)
+            if (lsymmgr.LookupLocalSym(name.Name, s, SYMBMASK.LOCVARSYM) != null)
+            {
+                Compiler.Error(name, CSCERRID.ERR_LocalIllegallyOverrides, new ErrArg(name.Name), new ErrArg("parent or current"));
+                return null;
+            }
+        LOCVARSYM local = lsymmgr.CreateLocalSym(SYMKIND.LOCVARSYM, name.Name, curScope) as LOCVARSYM;
+        local.TypeSym = type;
+        local.DeclTreeNode = tree;
+        userLocals.Add(local);
+        return local;
+    }
+
+    // A local made by the compiler (foreach, using, lock).
+    LOCVARSYM NewTemp(TYPESYM type, string name)
+    {
+        LOCVARSYM local = lsymmgr.CreateLocalSym(SYMKIND.LOCVARSYM, "<" + name + ">" + CObjectID.GenerateID(), curScope) as LOCVARSYM;
+        local.TypeSym = type;
+        local.IsCompilerGenerated = true;
+        return local;
+    }
+
+    EXPRDECL NewDecl(BASENODE tree, LOCVARSYM local, EXPR value)
+    {
+        EXPRDECL d = NewExpr<EXPRDECL>(tree, EXPRKIND.DECL, null);
+        d.LocVarSym = local;
+        if (value != null) d.InitialExpr = NewBinop(tree, EXPRKIND.ASSG, local.TypeSym, NewLocal(tree, local), value, EXPRFLAG.ASSGOP);
+        return d;
+    }
+
+    // A condition: converted to bool (or operator true).
+    EXPR BindCondition(BASENODE tree) => tree == null ? NewConst(GetPredef(PREDEFTYPE.BOOL), true, null) : MustConvert(BindRValue(tree), GetPredef(PREDEFTYPE.BOOL), tree);
+
+    void BindIf(IFSTMTNODE tree, List<EXPRSTMT> list)
+    {
+        EXPR cond = BindCondition(tree.ConditionNode);
+        EXPRLABEL lElse = NewLabel(), lEnd = tree.ElseNode != null ? NewLabel() : lElse;
+        list.Add(NewGotoIf(tree, cond, lElse, false));
+        BindEmbedded(tree.StatementNode, list);
+        if (tree.ElseNode != null)
+        {
+            list.Add(NewGoto(null, lEnd, curScope));
+            list.Add(lElse);
+            BindEmbedded(tree.ElseNode, list);
+        }
+        list.Add(lEnd);
+    }
+
+    void BindWhile(LOOPSTMTNODE tree, List<EXPRSTMT> list, bool isDo)
+    {
+        EXPRLABEL lBody = NewLabel(), lCont = NewLabel(), lBreak = NewLabel();
+        if (!isDo) list.Add(NewGoto(null, lCont, curScope));
+        list.Add(lBody);
+        BindLoopBody(tree.StatementNode, list, lBreak, lCont);
+        list.Add(lCont);
+        list.Add(NewGotoIf(tree.ExpressionNode ?? tree, BindCondition(tree.ExpressionNode), lBody, true));
+        list.Add(lBreak);
+    }
+
+    void BindLoopBody(STATEMENTNODE body, List<EXPRSTMT> list, EXPRLABEL lBreak, EXPRLABEL lCont)
+    {
+        EXPRLABEL sb = breakLabel, sc = contLabel;
+        SCOPESYM ss = breakScope;
+        breakLabel = lBreak; contLabel = lCont; breakScope = curScope;
+        BindEmbedded(body, list);
+        breakLabel = sb; contLabel = sc; breakScope = ss;
+    }
+
+    void BindFor(FORSTMTNODE tree, List<EXPRSTMT> list)
+    {
+        EXPRBLOCK block = PushBlock(tree, 0);
+        List<EXPRSTMT> inner = new List<EXPRSTMT>();
+        if (tree.InitialNode?.Kind == NODEKIND.DECLSTMT) BindDeclStatement(tree.InitialNode as DECLSTMTNODE, inner);
+        else foreach (BASENODE e in ListItems(tree.InitialNode)) BindExprStatement(ExprStmt(e), inner);
+        EXPRLABEL lBody = NewLabel(), lCont = NewLabel(), lCond = NewLabel(), lBreak = NewLabel();
+        inner.Add(NewGoto(null, lCond, curScope));
+        inner.Add(lBody);
+        BindLoopBody(tree.StatementNode, inner, lBreak, lCont);
+        inner.Add(lCont);
+        foreach (BASENODE e in ListItems(tree.IncrementNode)) BindExprStatement(ExprStmt(e), inner);
+        inner.Add(lCond);
+        inner.Add(tree.ExpressionNode == null ? (EXPRSTMT)NewGoto(null, lBody, curScope) : NewGotoIf(tree.ExpressionNode, BindCondition(tree.ExpressionNode), lBody, true));
+        inner.Add(lBreak);
+        list.Add(PopBlock(block, inner));
+    }
+
+    static EXPRSTMTNODE ExprStmt(BASENODE e) => new EXPRSTMTNODE { Kind = NODEKIND.EXPRSTMT, ArgumentsNode = e, TokenIndex = e.TokenIndex, ParentNode = e.ParentNode };
+
+    void BindForeach(FORSTMTNODE tree, List<EXPRSTMT> list)
+    {
+        DECLSTMTNODE declNode = tree.InitialNode as DECLSTMTNODE;
+        VARDECLNODE varNode = FirstItem(declNode?.VariablesNode) as VARDECLNODE;
+        EXPR coll = BindRValue(tree.ExpressionNode);
+        EXPRBLOCK block = PushBlock(tree, 0);
+        List<EXPRSTMT> inner = new List<EXPRSTMT>();
+        EXPRLABEL lBody = NewLabel(), lCont = NewLabel(), lCond = NewLabel(), lBreak = NewLabel();
+        TYPESYM declType = declNode == null ? null : BindLocalType(declNode.TypeNode);
+        ARRAYSYM arr = coll.TypeSym as ARRAYSYM;
+        if (!coll.IsOK || varNode == null) { list.Add(PopBlock(block, inner)); return; }
+        if (coll.TypeSym is NULLSYM) { Compiler.Error(tree.ExpressionNode, CSCERRID.ERR_NoImplicitConv, new ErrArg(coll.TypeSym), new ErrArg(GetPredef(PREDEFTYPE.IENUMERABLE))); list.Add(PopBlock(block, inner)); return; }
+        if (arr != null && arr.Rank == 1)
+        {
+            AGGTYPESYM intType = GetPredef(PREDEFTYPE.INT);
+            LOCVARSYM a = NewTemp(arr, "arr"), i = NewTemp(intType, "i");
+            inner.Add(NewDecl(tree, a, coll));
+            inner.Add(NewDecl(tree, i, NewConst(intType, 0, null)));
+            inner.Add(NewGoto(null, lCond, curScope));
+            inner.Add(lBody);
+            EXPR elem = NewBinop(tree, EXPRKIND.ARRINDEX, arr.ElementTypeSym, NewLocal(tree, a), NewLocal(tree, i));
+            inner.Add(BindForeachBody(tree, declType, varNode, elem, lBreak, lCont));
+            inner.Add(lCont);
+            EXPR iv = NewLocal(tree, i);
+            inner.Add(NewStmtAs(tree, NewBinop(tree, EXPRKIND.ASSG, intType, iv, NewBinop(tree, EXPRKIND.ADD, intType, NewLocal(tree, i), NewConst(intType, 1, null)), EXPRFLAG.ASSGOP)));
+            inner.Add(lCond);
+            EXPR len = NewBinop(tree, EXPRKIND.ARRLEN, intType, NewLocal(tree, a), null);
+            inner.Add(NewGotoIf(tree, NewBinop(tree, EXPRKIND.LT, GetPredef(PREDEFTYPE.BOOL), NewLocal(tree, i), len), lBody, true));
+            inner.Add(lBreak);
+            list.Add(PopBlock(block, inner));
+            return;
+        }
+        if (arr != null) coll = MustConvert(coll, GetPredef(PREDEFTYPE.IENUMERABLE), tree.ExpressionNode);
+        // The GetEnumerator pattern, else IEnumerable<T> / IEnumerable.
+        EXPR getEnum = BindPatternCall(tree.ExpressionNode, coll, "GetEnumerator");
+        TYPESYM enumType = getEnum?.TypeSym;
+        EXPR probe = enumType == null ? null : NewLocal(tree, NewTemp(enumType, "probe"));
+        EXPR current = probe == null ? null : BindPatternProperty(tree.ExpressionNode, probe, "Current");
+        EXPR moveNext = probe == null ? null : BindPatternCall(tree.ExpressionNode, probe, "MoveNext");
+        if (current == null || moveNext == null || !moveNext.TypeSym.IsPredefType(PREDEFTYPE.BOOL))
+        {
+            Compiler.Error(tree.ExpressionNode, CSCERRID.ERR_ForEachMissingMember, new ErrArg(coll.TypeSym), new ErrArg(getEnum == null ? "GetEnumerator" : current == null ? "Current" : "MoveNext"));
+            list.Add(PopBlock(block, inner));
+            return;
+        }
+        LOCVARSYM en = (probe as EXPRLOCAL).LocVarSym;
+        en.Name = "<enumerator>";
+        inner.Add(NewDecl(tree, en, getEnum));
+        List<EXPRSTMT> tryList = new List<EXPRSTMT>();
+        AGGTYPESYM disp = GetPredef(PREDEFTYPE.IDISPOSABLE);
+        bool mayDispose = disp != null && (CanConvert(probe, disp, ConvKind.Implicit) || !(enumType.IsValueType() || (enumType.GetAggregate()?.IsSealed ?? false)));
+        EXPRBLOCK tryBlock = mayDispose ? PushBlock(tree, SCOPEFLAGS.TRYSCOPE) : null;
+        tryList.Add(NewGoto(null, lCont, curScope));
+        tryList.Add(lBody);
+        tryList.Add(BindForeachBody(tree, declType, varNode, current, lBreak, lCont));
+        tryList.Add(lCont);
+        tryList.Add(NewGotoIf(tree, moveNext, lBody, true));
+        tryList.Add(lBreak);
+        if (!mayDispose) { inner.AddRange(tryList); list.Add(PopBlock(block, inner)); return; }
+        PopBlock(tryBlock, tryList);
+        inner.Add(NewTryFinally(tree, tryBlock, BindDisposeBlock(tree, probe, disp)));
+        list.Add(PopBlock(block, inner));
+    }
+
+    // BLOCK{ DECL x = (T)value; body } of a foreach.
+    EXPRBLOCK BindForeachBody(FORSTMTNODE tree, TYPESYM declType, VARDECLNODE varNode, EXPR value, EXPRLABEL lBreak, EXPRLABEL lCont)
+    {
+        EXPRBLOCK block = PushBlock(tree.StatementNode ?? tree, 0);
+        List<EXPRSTMT> list = new List<EXPRSTMT>();
+        TYPESYM type = declType ?? value.TypeSym;
+        LOCVARSYM x = DeclareLocal(varNode.NameNode, type, varNode);
+        if (x != null)
+        {
+            x.IsNonWriteable = true;
+            x.IsForeach = true;
+            x.LocSlotInfo.IsReferenced = true;
+            list.Add(NewDecl(varNode, x, MustCastImplicitOrExplicit(value, type, tree.ExpressionNode)));
+        }
+        BindLoopBody(tree.StatementNode, list, lBreak, lCont);
+        return PopBlock(block, list);
+    }
+
+    // finally { if (r != null) ((IDisposable)r).Dispose(); } (no null test for a value type)
+    EXPRBLOCK BindDisposeBlock(BASENODE tree, EXPR res, AGGTYPESYM disp)
+    {
+        EXPRBLOCK fin = PushBlock(tree, SCOPEFLAGS.FINALLYSCOPE);
+        List<EXPRSTMT> list = new List<EXPRSTMT>();
+        EXPR r = res;
+        EXPRLABEL lEnd = NewLabel();
+        if (!CanConvert(res, disp, ConvKind.Implicit))
+        {
+            LOCVARSYM d = NewTemp(disp, "disposable");
+            list.Add(NewDecl(tree, d, NewBinop(tree, EXPRKIND.AS, disp, res, NewClassExpr(tree, disp))));
+            r = NewLocal(tree, d);
+        }
+        else r = MustConvert(res, disp, tree);
+        if (!res.TypeSym.IsValueType())
+            list.Add(NewGotoIf(tree, NewBinop(tree, EXPRKIND.EQ, GetPredef(PREDEFTYPE.BOOL), CopyVar(r), NewConst(GetPredef(PREDEFTYPE.OBJECT), null, null)), lEnd, true));
+        EXPR call = BindPatternCall(tree, r, "Dispose");
+        if (call != null) list.Add(NewStmtAs(tree, call));
+        list.Add(lEnd);
+        return PopBlock(fin, list);
+    }
+
+    EXPR CopyVar(EXPR e)
+    {
+        EXPR v = e;
+        while (v.Kind == EXPRKIND.CAST) v = (v as EXPRCAST).Operand;
+        if (v != e || v.Kind != EXPRKIND.LOCAL) return e.Kind == EXPRKIND.CAST ? NewLocal(e.TreeNode, ((e as EXPRCAST).Operand as EXPRLOCAL)?.LocVarSym) ?? e : e;
+        return NewLocal(e.TreeNode, (v as EXPRLOCAL).LocVarSym);
+    }
+
+    EXPRTRY NewTryFinally(BASENODE tree, EXPRBLOCK tryBlock, EXPRBLOCK fin)
+    {
+        EXPRTRY t = NewExpr<EXPRTRY>(tree, EXPRKIND.TRY, null);
+        t.Flags |= EXPRFLAG.ISFINALLY;
+        t.TryBlockExpr = tryBlock;
+        t.HandlersExpr = fin;
+        tryBlock.ScopeSym.ScopeFlags |= SCOPEFLAGS.TRYSCOPE;
+        tryBlock.ScopeSym.FinallyScopeSym = fin.ScopeSym;
+        return t;
+    }
+
+    void BindUsing(FORSTMTNODE tree, List<EXPRSTMT> list)
+    {
+        EXPRBLOCK block = PushBlock(tree, 0);
+        List<EXPRSTMT> inner = new List<EXPRSTMT>();
+        AGGTYPESYM disp = GetPredef(PREDEFTYPE.IDISPOSABLE);
+        List<LOCVARSYM> resources = new List<LOCVARSYM>();
+        if (tree.InitialNode?.Kind == NODEKIND.DECLSTMT)
+        {
+            int first = inner.Count;
+            BindDeclStatement(tree.InitialNode as DECLSTMTNODE, inner);
+            for (int i = first; i < inner.Count; i++)
+            {
+                LOCVARSYM r = (inner[i] as EXPRDECL)?.LocVarSym;
+                if (r == null) continue;
+                r.IsUsing = r.IsNonWriteable = true;
+                resources.Add(r);
+            }
+        }
+        else if (tree.InitialNode != null)
+        {
+            EXPR e = BindRValue(tree.InitialNode);
+            LOCVARSYM r = NewTemp(e.TypeSym, "using");
+            inner.Add(NewDecl(tree, r, e));
+            resources.Add(r);
+        }
+        foreach (LOCVARSYM r in resources)
+            if (TypeOK(r.TypeSym) && !CanConvert(NewLocal(tree, r), disp, ConvKind.Implicit))
+                Compiler.Error(tree.InitialNode, CSCERRID.ERR_NoConvToIDisp, new ErrArg(r.TypeSym));
+        BindTryFinallyNest(tree, inner, resources, 0, disp);
+        list.Add(PopBlock(block, inner));
+    }
+
+    // try { (next resource) body } finally { dispose resource i }
+    void BindTryFinallyNest(FORSTMTNODE tree, List<EXPRSTMT> list, List<LOCVARSYM> resources, int i, AGGTYPESYM disp)
+    {
+        if (i == resources.Count) { BindEmbedded(tree.StatementNode, list); return; }
+        EXPRBLOCK tryBlock = PushBlock(tree.StatementNode ?? tree, SCOPEFLAGS.TRYSCOPE);
+        List<EXPRSTMT> tryList = new List<EXPRSTMT>();
+        BindTryFinallyNest(tree, tryList, resources, i + 1, disp);
+        PopBlock(tryBlock, tryList);
+        EXPR r = NewLocal(tree, resources[i]);
+        list.Add(NewTryFinally(tree, tryBlock, TypeOK(r.TypeSym) ? BindDisposeBlock(tree, r, disp) : PopBlock(PushBlock(tree, SCOPEFLAGS.FINALLYSCOPE), new List<EXPRSTMT>())));
+    }
+
+    void BindLock(LOOPSTMTNODE tree, List<EXPRSTMT> list)
+    {
+        EXPR e = BindRValue(tree.ExpressionNode);
+        if (e.IsOK && !e.TypeSym.IsReferenceType())
+            Compiler.Error(tree.ExpressionNode, CSCERRID.ERR_LockNeedsReference, new ErrArg(e.TypeSym));
+        EXPRBLOCK block = PushBlock(tree, 0);
+        List<EXPRSTMT> inner = new List<EXPRSTMT>();
+        LOCVARSYM t = NewTemp(e.TypeSym, "lock");
+        inner.Add(NewDecl(tree, t, e));
+        AGGTYPESYM monitor = GetPredef(PREDEFTYPE.MONITOR);
+        inner.Add(NewStmtAs(tree, BindStaticCall(tree, monitor, "Enter", NewLocal(tree, t))));
+        EXPRBLOCK tryBlock = PushBlock(tree.StatementNode ?? tree, SCOPEFLAGS.TRYSCOPE);
+        List<EXPRSTMT> tryList = new List<EXPRSTMT>();
+        BindEmbedded(tree.StatementNode, tryList);
+        PopBlock(tryBlock, tryList);
+        EXPRBLOCK fin = PushBlock(tree, SCOPEFLAGS.FINALLYSCOPE);
+        PopBlock(fin, new List<EXPRSTMT> { NewStmtAs(tree, BindStaticCall(tree, monitor, "Exit", NewLocal(tree, t))) });
+        inner.Add(NewTryFinally(tree, tryBlock, fin));
+        list.Add(PopBlock(block, inner));
+    }
+
+    void BindReturn(EXPRSTMTNODE tree, List<EXPRSTMT> list)
+    {
+        EXPRRETURN ret = NewExpr<EXPRRETURN>(tree, EXPRKIND.RETURN, null);
+        ret.CurrentScopeSym = curScope;
+        TYPESYM retType = methSym?.ReturnTypeSym;
+        bool isVoid = retType == null || retType.IsVOIDSYM;
+        if (tree.ArgumentsNode != null)
+        {
+            EXPR value = BindRValue(tree.ArgumentsNode);
+            if (isVoid) { if (value.IsOK) Compiler.Error(tree, CSCERRID.ERR_RetNoObjectRequired, new ErrArg(methSym)); }
+            else ret.ObjectExpr = MustConvert(value, retType, tree.ArgumentsNode);
+        }
+        else if (!isVoid) Compiler.Error(tree, CSCERRID.ERR_RetObjectRequired, new ErrArg(retType));
+        if (LeavesTry(outerScope, tree))
+        {
+            ret.Flags |= EXPRFLAG.ASLEAVE;
+            if (methInfo != null) methInfo.HasReturnAsLeave = true;
+        }
+        list.Add(ret);
+    }
+
+    void BindThrow(EXPRSTMTNODE tree, List<EXPRSTMT> list)
+    {
+        EXPRTHROW t = NewExpr<EXPRTHROW>(tree, EXPRKIND.THROW, null);
+        if (tree.ArgumentsNode != null)
+        {
+            EXPR e = BindRValue(tree.ArgumentsNode);
+            AGGTYPESYM exc = GetPredef(PREDEFTYPE.EXCEPTION);
+            if (e.IsOK && !(e.TypeSym is NULLSYM) && !Compiler.IsBaseType(e.TypeSym, exc))
+                Compiler.Error(tree.ArgumentsNode, CSCERRID.ERR_BadExceptionType);
+            t.ObjectExpr = e;
+        }
+        else
+        {
+            bool inCatch = false;
+            for (SCOPESYM s = curScope; s != null && !inCatch; s = s.ParentSym as SCOPESYM)
+            {
+                if ((s.ScopeFlags & SCOPEFLAGS.FINALLYSCOPE) != 0) break;
+                inCatch = (s.ScopeFlags & SCOPEFLAGS.CATCHSCOPE) != 0;
+            }
+            if (!inCatch) Compiler.Error(tree, CSCERRID.ERR_BadEmptyThrow);
+        }
+        list.Add(t);
+    }
+
+    EXPRTRY BindTry(TRYSTMTNODE tree)
+    {
+        EXPRTRY t = NewExpr<EXPRTRY>(tree, EXPRKIND.TRY, null);
+        t.TryBlockExpr = BindBlock(tree.BlockNode, SCOPEFLAGS.TRYSCOPE);
+        if ((tree.Flags & NODEFLAGS.TRY_FINALLY) != 0 && (tree.Flags & NODEFLAGS.TRY_CATCH) == 0)
+        {
+            EXPRBLOCK fin = BindBlock(tree.CatchNode as BLOCKNODE, SCOPEFLAGS.FINALLYSCOPE);
+            EXPRTRY tf = NewTryFinally(tree, t.TryBlockExpr, fin);
+            return tf;
+        }
+        List<EXPRSTMT> handlers = new List<EXPRSTMT>();
+        List<TYPESYM> caught = new List<TYPESYM>();
+        AGGTYPESYM exc = GetPredef(PREDEFTYPE.EXCEPTION), obj = GetPredef(PREDEFTYPE.OBJECT);
+        foreach (BASENODE n in ListOrChain(tree.CatchNode))
+        {
+            CATCHNODE c = n as CATCHNODE;
+            if (c == null) continue;
+            EXPRHANDLER h = NewExpr<EXPRHANDLER>(c, EXPRKIND.HANDLER, null);
+            TYPESYM type = c.TypeNode == null ? obj : TypeBind.BindType(Compiler, c.TypeNode as TYPEBASENODE, declContext) ?? symmgr.GetErrorSym();
+            if (TypeOK(type) && c.TypeNode != null && !Compiler.IsBaseType(type, exc))
+            {
+                Compiler.Error(c.TypeNode, CSCERRID.ERR_BadExceptionType);
+                type = symmgr.GetErrorSym();
+            }
+            foreach (TYPESYM prev in caught)
+                if (TypeOK(type) && Compiler.IsBaseType(type, prev))
+                {
+                    Compiler.Error(c.TypeNode ?? c, CSCERRID.ERR_UnreachableCatch, new ErrArg(prev));
+                    break;
+                }
+            caught.Add(type);
+            h.TypeSym = type;
+            EXPRBLOCK block = PushBlock(c.BlockNode, SCOPEFLAGS.CATCHSCOPE);
+            if (c.NameNode != null)
+            {
+                h.ParameterSym = DeclareLocal(c.NameNode, type, c);
+                if (h.ParameterSym != null) h.ParameterSym.IsCatch = true;
+            }
+            List<EXPRSTMT> stmts = new List<EXPRSTMT>();
+            if (c.BlockNode != null) stmts.Add(BindBlock(c.BlockNode, 0));
+            h.HandlerBlock = PopBlock(block, stmts);
+            handlers.Add(h);
+        }
+        t.HandlersExpr = Link(handlers);
+        return t;
+    }
+
+    // Does a jump from the current scope to target leave a try or catch block? (CS0157 out of a finally)
+    bool LeavesTry(SCOPESYM target, BASENODE tree)
+    {
+        bool leave = false;
+        for (SCOPESYM s = curScope; s != null && s != target; s = s.ParentSym as SCOPESYM)
+        {
+            if ((s.ScopeFlags & SCOPEFLAGS.FINALLYSCOPE) != 0)
+            {
+                Compiler.Error(tree, CSCERRID.ERR_BadFinallyLeave);
+                return leave;
+            }
+            leave |= (s.ScopeFlags & (SCOPEFLAGS.TRYSCOPE | SCOPEFLAGS.CATCHSCOPE)) != 0;
+        }
+        return leave;
+    }
+
+    EXPRLABEL NewLabel() => NewExpr<EXPRLABEL>(null, EXPRKIND.LABEL, null);
+
+    EXPRGOTO NewGoto(BASENODE tree, EXPRLABEL target, SCOPESYM targetScope)
+    {
+        EXPRGOTO g = NewExpr<EXPRGOTO>(tree, EXPRKIND.GOTO, null);
+        g.LabelExpr = target;
+        g.CurrentScopeSym = curScope;
+        g.TargetScopeSym = targetScope;
+        if (tree != null && LeavesTry(targetScope, tree)) g.Flags |= EXPRFLAG.ASLEAVE;
+        return g;
+    }
+
+    EXPRGOTOIF NewGotoIf(BASENODE tree, EXPR cond, EXPRLABEL target, bool sense)
+    {
+        EXPRGOTOIF g = NewExpr<EXPRGOTOIF>(tree, EXPRKIND.GOTOIF, null);
+        g.ConditionExpr = cond;
+        g.LabelExpr = target;
+        g.HasSense = sense;
+        g.CurrentScopeSym = g.TargetScopeSym = curScope;
+        return g;
+    }
+
+    void BindLabel(LABELSTMTNODE tree, List<EXPRSTMT> list)
+    {
+        string name = (tree.LabelNode as NAMENODE)?.Name;
+        EXPRLABEL label = NewExpr<EXPRLABEL>(tree, EXPRKIND.LABEL, null);
+        for (SCOPESYM s = curScope; s != null; s = s.ParentSym as SCOPESYM)
+            if (lsymmgr.LookupLocalSym(name, s, SYMBMASK.LABELSYM) != null)
+            {
+                Compiler.Error(tree.LabelNode, s == curScope ? CSCERRID.ERR_DuplicateLabel : CSCERRID.ERR_LabelShadow, new ErrArg(name));
+                name = null;
+                break;
+            }
+        if (name != null)
+        {
+            label.LabelSym = lsymmgr.CreateLocalSym(SYMKIND.LABELSYM, name, curScope) as LABELSYM;
+            label.ScopeSym = curScope;
+            userLabels[label.LabelSym] = label;
+        }
+        list.Add(label);
+        if (tree.StatementNode != null) BindStatement(tree.StatementNode, list);
+    }
+
+    void BindGoto(EXPRSTMTNODE tree, List<EXPRSTMT> list)
+    {
+        EXPRGOTO g = NewExpr<EXPRGOTO>(tree, EXPRKIND.GOTO, null);
+        g.CurrentScopeSym = curScope;
+        if ((tree.Flags & NODEFLAGS.GOTO_CASE) != 0)
+        {
+            g.Flags |= EXPRFLAG.GOTOCASE;
+            if (curSwitch == null) { Compiler.Error(tree, CSCERRID.ERR_InvalidGotoCase); return; }
+            g.TargetScopeSym = curSwitch.Scope;
+            EXPR key = null;
+            if (tree.ArgumentsNode != null)
+            {
+                key = MustConvert(BindRValue(tree.ArgumentsNode), curSwitch.Switch.ArgumentExpr.TypeSym, tree.ArgumentsNode);
+                if (!key.IsOK) return;
+                if (key.Kind != EXPRKIND.CONSTANT) { Compiler.Error(tree.ArgumentsNode, CSCERRID.ERR_ConstantExpected); return; }
+            }
+            if (LeavesTry(curSwitch.Scope, tree)) g.Flags |= EXPRFLAG.ASLEAVE;
+            curSwitch.GotoCases.Add(new KeyValuePair<EXPRGOTO, EXPR>(g, key));
+        }
+        else
+        {
+            g.LabelName = (tree.ArgumentsNode as NAMENODE)?.Name;
+            userGotos.Add(g);
+        }
+        list.Add(g);
+    }
+
+    // User gotos find their label in an enclosing scope.
+    void ResolveGotos()
+    {
+        foreach (EXPRGOTO g in userGotos)
+        {
+            string name = g.LabelName;
+            for (SCOPESYM s = g.CurrentScopeSym; s != null && g.LabelExpr == null; s = s.ParentSym as SCOPESYM)
+            {
+                LABELSYM sym = lsymmgr.LookupLocalSym(name, s, SYMBMASK.LABELSYM) as LABELSYM;
+                if (sym == null) continue;
+                g.LabelExpr = userLabels[sym];
+                g.TargetScopeSym = s;
+                userLabels[sym].Flags |= EXPRFLAG.LITERALCONST;   // referenced
+                SCOPESYM saved = curScope;
+                curScope = g.CurrentScopeSym;
+                if (LeavesTry(s, g.TreeNode)) g.Flags |= EXPRFLAG.ASLEAVE;
+                curScope = saved;
+            }
+            if (g.LabelExpr == null) Compiler.Error((g.TreeNode as EXPRSTMTNODE)?.ArgumentsNode ?? g.TreeNode, CSCERRID.ERR_LabelNotFound, new ErrArg(name));
+        }
+        foreach (EXPRLABEL l in userLabels.Values)
+            if ((l.Flags & EXPRFLAG.LITERALCONST) == 0) Compiler.Error((l.TreeNode as LABELSTMTNODE)?.LabelNode ?? l.TreeNode, CSCERRID.WRN_UnreferencedLabel);
+    }
+
+    void BindSwitch(SWITCHSTMTNODE tree, List<EXPRSTMT> list)
+    {
+        EXPR arg = BindRValue(tree.ExpressionNode);
+        arg = ConvertSwitchArg(arg, tree.ExpressionNode);
+        EXPRBLOCK block = PushBlock(tree, SCOPEFLAGS.SWITCHSCOPE);
+        EXPRSWITCH sw = NewExpr<EXPRSWITCH>(tree, EXPRKIND.SWITCH, null);
+        sw.ArgumentExpr = arg;
+        EXPRLABEL lBreak = NewLabel();
+        sw.BreakLabelExpr = lBreak;
+        SwitchInfo info = new SwitchInfo { Switch = sw, Scope = curScope, Prev = curSwitch };
+        curSwitch = info;
+        EXPRLABEL sb = breakLabel;
+        SCOPESYM ss = breakScope;
+        breakLabel = lBreak; breakScope = curScope;
+        List<EXPRSTMT> bodies = new List<EXPRSTMT>();
+        bool hasDefault = false;
+        foreach (BASENODE n in ListOrChain(tree.CasesNode))
+        {
+            CASENODE c = n as CASENODE;
+            if (c == null) continue;
+            EXPRSWITCHLABEL last = null;
+            foreach (BASENODE ln in ListItems(c.LabelsNode))
+            {
+                EXPRSWITCHLABEL label = NewExpr<EXPRSWITCHLABEL>(ln, EXPRKIND.SWITCHLABEL, null);
+                label.ScopeSym = curScope;
+                BASENODE keyNode = (ln as UNOPNODE)?.Operand;
+                if (keyNode != null)
+                {
+                    EXPR key = arg.IsOK ? MustConvert(BindRValue(keyNode), arg.TypeSym, keyNode) : BindRValue(keyNode);
+                    if (key.IsOK && key.Kind != EXPRKIND.CONSTANT) { Compiler.Error(keyNode, CSCERRID.ERR_ConstantExpected); key = NewError(keyNode); }
+                    label.KeyExpr = key;
+                    if (key.IsOK && FindCase(sw, key as EXPRCONSTANT) != null)
+                        Compiler.Error(ln, CSCERRID.ERR_DuplicateCaseLabel, new ErrArg(CaseText(key)));
+                    if (key.IsOK && key.TypeSym.IsPredefType(PREDEFTYPE.STRING) && (key as EXPRCONSTANT).ConstVal.IsNull) sw.NullLabelExpr = label;
+                }
+                else if (hasDefault) Compiler.Error(ln, CSCERRID.ERR_DuplicateCaseLabel, new ErrArg("default"));
+                else hasDefault = true;
+                sw.LabelArray.Add(label);
+                bodies.Add(label);
+                last = label;
+            }
+            if (last == null) continue;
+            List<EXPRSTMT> stmts = new List<EXPRSTMT>();
+            for (STATEMENTNODE s = c.StatementsNode; s != null; s = s.NextStatementNode) BindStatement(s, stmts);
+            last.StatementsExpr = Link(stmts);
+        }
+        sw.LabelCount = sw.LabelArray.Count;
+        sw.BodiesExpr = Link(bodies) as EXPRSWITCHLABEL;
+        foreach (KeyValuePair<EXPRGOTO, EXPR> gc in info.GotoCases)
+        {
+            EXPRGOTO g = gc.Key;
+            EXPRCONSTANT key = gc.Value as EXPRCONSTANT;
+            g.LabelExpr = key == null ? sw.LabelArray.Find(l => l.KeyExpr == null) : FindCase(sw, key);
+            if (g.LabelExpr == null) Compiler.Error(g.TreeNode, CSCERRID.ERR_LabelNotFound, new ErrArg(key == null ? "default:" : "case " + CaseText(key) + ":"));
+        }
+        breakLabel = sb; breakScope = ss;
+        curSwitch = info.Prev;
+        list.Add(PopBlock(block, new List<EXPRSTMT> { sw, lBreak }));
+    }
+
+    EXPRSWITCHLABEL FindCase(EXPRSWITCH sw, EXPRCONSTANT key)
+    {
+        foreach (EXPRSWITCHLABEL l in sw.LabelArray)
+        {
+            EXPRCONSTANT k = l.KeyExpr as EXPRCONSTANT;
+            if (k != null && key != null && (k.TypeSym.IsPredefType(PREDEFTYPE.STRING) ? k.GetStringValue() == key.GetStringValue() : Equals(k.ConstVal.Value, key.ConstVal.Value))) return l;
+        }
+        return null;
+    }
+
+    static string CaseText(EXPR key)
+    {
+        object v = (key as EXPRCONSTANT)?.ConstVal.Value;
+        return v == null ? "null" : v is string ? "\"" + v + "\"" : v is bool ? ((bool)v ? "true" : "false") : System.Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
+    }
+
+    // The governing type: integral, char, bool, enum or string, or the one such type the value converts to.
+    EXPR ConvertSwitchArg(EXPR arg, BASENODE tree)
+    {
+        if (!arg.IsOK) return arg;
+        TYPESYM t = arg.TypeSym;
+        if (t.IsEnumType() || t.IsPredefType(PREDEFTYPE.STRING) || (t.IsSimpleType() && !t.IsPredefType(PREDEFTYPE.FLOAT) && !t.IsPredefType(PREDEFTYPE.DOUBLE) && !t.IsPredefType(PREDEFTYPE.DECIMAL)))
+            return arg;
+        foreach (PREDEFTYPE pt in new[] { PREDEFTYPE.SBYTE, PREDEFTYPE.BYTE, PREDEFTYPE.SHORT, PREDEFTYPE.USHORT, PREDEFTYPE.INT, PREDEFTYPE.UINT, PREDEFTYPE.LONG, PREDEFTYPE.ULONG, PREDEFTYPE.CHAR, PREDEFTYPE.STRING })
+        {
+            AGGTYPESYM target = GetPredef(pt);
+            if (CanConvert(arg, target, ConvKind.Implicit)) return MustConvert(arg, target, tree);
+        }
+        Compiler.Error(tree, CSCERRID.ERR_IntegralTypeValueExpected);
+        return NewError(tree);
+    }
+
+    //------------------------------------------------------------------------------------------------------
+    // Node lists
+
+    // The items of a right-nested LIST chain (a single node is a list of one).
+    internal static IEnumerable<BASENODE> ListItems(BASENODE n)
+    {
+        while (n != null)
+        {
+            if (n.Kind != NODEKIND.LIST) { yield return n; yield break; }
+            BINOPNODE b = n as BINOPNODE;
+            foreach (BASENODE x in ListItems(b.Operand1)) yield return x;
+            n = b.Operand2;
+        }
+    }
+
+    // A LIST chain, or nodes linked by NextNode.
+    internal static IEnumerable<BASENODE> ListOrChain(BASENODE n)
+    {
+        if (n != null && n.Kind == NODEKIND.LIST) { foreach (BASENODE x in ListItems(n)) yield return x; yield break; }
+        for (; n != null; n = n.NextNode) yield return n;
+    }
+
+    static BASENODE FirstItem(BASENODE n) { foreach (BASENODE x in ListItems(n)) return x; return null; }
+
+    static IEnumerable<EXPR> ListItems(EXPR e)
+    {
+        for (; e != null; e = e.Kind == EXPRKIND.LIST ? (e as EXPRBINOP).Operand2 : null)
+            yield return e.Kind == EXPRKIND.LIST ? (e as EXPRBINOP).Operand1 : e;
+    }
+}
+
+internal class AnonMethInfo
+{
+    internal bool Compiled;
+}
+
+internal static class CObjectID
+{
+    static int lastID;
+    internal static int GenerateID() => System.Threading.Interlocked.Increment(ref lastID);
+}
 }
