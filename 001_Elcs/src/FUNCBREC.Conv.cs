@@ -77,8 +77,6 @@ internal partial class FUNCBREC
         return NewError(tree);
     }
 
-    EXPR MustCastImplicitOrExplicit(EXPR expr, TYPESYM dest, BASENODE tree) => MustCast(expr, dest, tree);
-
     static string ConstText(EXPRCONSTANT c) => System.Convert.ToString(c.ConstVal.Value, CultureInfo.InvariantCulture);
 
     static EXPRCAST NewCast(EXPR expr, TYPESYM dest, EXPRFLAG flags)

@@ -236,7 +236,7 @@ internal partial class FUNCBREC
                 ok = false;
                 continue;
             }
-            EXPR lhs = BindMember(arg.NameNode, ml.Results[0], NewClassExpr(arg.NameNode, attrType), true);
+            EXPR lhs = BindMember(arg.NameNode, ml.Results[0], null, true);   // no object: a named argument
             if (!lhs.IsOK) { ok = false; continue; }
             named.Add(NewBinop(arg, EXPRKIND.ASSG, lhs.TypeSym, lhs, MustConvert(value, lhs.TypeSym, valueNode), EXPRFLAG.ASSGOP));
         }
@@ -301,7 +301,7 @@ internal partial class FUNCBREC
         AGGTYPESYM type = Compiler.GetOptPredefType(pt, true);
         MemberLookup ml = new MemberLookup();
         if (type == null || !ml.Lookup(Compiler, type, name, null, SYMBMASK.PROPSYM | SYMBMASK.MEMBVARSYM, MemLookFlags.None)) return null;
-        EXPR lhs = BindMember(null, ml.Results[0], NewClassExpr(null, type), true);
+        EXPR lhs = BindMember(null, ml.Results[0], null, true);
         return NewBinop(null, EXPRKIND.ASSG, lhs.TypeSym, lhs, NewConst(Compiler.GetReqPredefType(PREDEFTYPE.BOOL, false), value, null), EXPRFLAG.ASSGOP);
     }
 
@@ -746,57 +746,48 @@ internal partial class FUNCBREC
         EXPRLABEL lBody = NewLabel(), lCont = NewLabel(), lCond = NewLabel(), lBreak = NewLabel();
         TYPESYM declType = declNode == null ? null : BindLocalType(declNode.TypeNode);
         ARRAYSYM arr = coll.TypeSym as ARRAYSYM;
-        if (!coll.IsOK || varNode == null) { list.Add(PopBlock(block, inner)); return; }
-        if (coll.TypeSym is NULLSYM) { Compiler.Error(tree.ExpressionNode, CSCERRID.ERR_NoImplicitConv, new ErrArg(coll.TypeSym), new ErrArg(GetPredef(PREDEFTYPE.IENUMERABLE))); list.Add(PopBlock(block, inner)); return; }
+        AGGTYPESYM intType = GetPredef(PREDEFTYPE.INT), bt = GetPredef(PREDEFTYPE.BOOL), disp = GetPredef(PREDEFTYPE.IDISPOSABLE);
+        if (coll.TypeSym is NULLSYM) Compiler.Error(tree.ExpressionNode, CSCERRID.ERR_NoImplicitConv, new ErrArg(coll.TypeSym), new ErrArg(GetPredef(PREDEFTYPE.IENUMERABLE)));
+        if (!coll.IsOK || varNode == null || coll.TypeSym is NULLSYM) { list.Add(PopBlock(block, inner)); return; }
         if (arr != null && arr.Rank == 1)
         {
-            AGGTYPESYM intType = GetPredef(PREDEFTYPE.INT);
             LOCVARSYM a = NewTemp(arr, "arr"), i = NewTemp(intType, "i");
             inner.Add(NewDecl(tree, a, coll));
             inner.Add(NewDecl(tree, i, NewConst(intType, 0, null)));
             inner.Add(NewGoto(null, lCond, curScope));
             inner.Add(lBody);
-            EXPR elem = NewBinop(tree, EXPRKIND.ARRINDEX, arr.ElementTypeSym, NewLocal(tree, a), NewLocal(tree, i));
-            inner.Add(BindForeachBody(tree, declType, varNode, elem, lBreak, lCont));
+            inner.Add(BindForeachBody(tree, declType, varNode, NewBinop(tree, EXPRKIND.ARRINDEX, arr.ElementTypeSym, NewLocal(tree, a), NewLocal(tree, i)), lBreak, lCont));
             inner.Add(lCont);
-            EXPR iv = NewLocal(tree, i);
-            inner.Add(NewStmtAs(tree, NewBinop(tree, EXPRKIND.ASSG, intType, iv, NewBinop(tree, EXPRKIND.ADD, intType, NewLocal(tree, i), NewConst(intType, 1, null)), EXPRFLAG.ASSGOP)));
+            inner.Add(NewStmtAs(tree, NewBinop(tree, EXPRKIND.ASSG, intType, NewLocal(tree, i), NewBinop(tree, EXPRKIND.ADD, intType, NewLocal(tree, i), NewConst(intType, 1, null)), EXPRFLAG.ASSGOP)));
             inner.Add(lCond);
-            EXPR len = NewBinop(tree, EXPRKIND.ARRLEN, intType, NewLocal(tree, a), null);
-            inner.Add(NewGotoIf(tree, NewBinop(tree, EXPRKIND.LT, GetPredef(PREDEFTYPE.BOOL), NewLocal(tree, i), len), lBody, true));
+            inner.Add(NewGotoIf(tree, NewBinop(tree, EXPRKIND.LT, bt, NewLocal(tree, i), NewBinop(tree, EXPRKIND.ARRLEN, intType, NewLocal(tree, a), null)), lBody, true));
             inner.Add(lBreak);
             list.Add(PopBlock(block, inner));
             return;
         }
         if (arr != null) coll = MustConvert(coll, GetPredef(PREDEFTYPE.IENUMERABLE), tree.ExpressionNode);
-        // The GetEnumerator pattern, else IEnumerable<T> / IEnumerable.
+        // The GetEnumerator pattern (IEnumerable's GetEnumerator is found the same way).
         EXPR getEnum = BindPatternCall(tree.ExpressionNode, coll, "GetEnumerator");
-        TYPESYM enumType = getEnum?.TypeSym;
-        EXPR probe = enumType == null ? null : NewLocal(tree, NewTemp(enumType, "probe"));
-        EXPR current = probe == null ? null : BindPatternProperty(tree.ExpressionNode, probe, "Current");
-        EXPR moveNext = probe == null ? null : BindPatternCall(tree.ExpressionNode, probe, "MoveNext");
+        LOCVARSYM en = getEnum == null ? null : NewTemp(getEnum.TypeSym, "enumerator");
+        EXPR current = en == null ? null : BindPatternProperty(tree.ExpressionNode, NewLocal(tree, en), "Current");
+        EXPR moveNext = en == null ? null : BindPatternCall(tree.ExpressionNode, NewLocal(tree, en), "MoveNext");
         if (current == null || moveNext == null || !moveNext.TypeSym.IsPredefType(PREDEFTYPE.BOOL))
         {
             Compiler.Error(tree.ExpressionNode, CSCERRID.ERR_ForEachMissingMember, new ErrArg(coll.TypeSym), new ErrArg(getEnum == null ? "GetEnumerator" : current == null ? "Current" : "MoveNext"));
             list.Add(PopBlock(block, inner));
             return;
         }
-        LOCVARSYM en = (probe as EXPRLOCAL).LocVarSym;
-        en.Name = "<enumerator>";
         inner.Add(NewDecl(tree, en, getEnum));
-        List<EXPRSTMT> tryList = new List<EXPRSTMT>();
-        AGGTYPESYM disp = GetPredef(PREDEFTYPE.IDISPOSABLE);
-        bool mayDispose = disp != null && (CanConvert(probe, disp, ConvKind.Implicit) || !(enumType.IsValueType() || (enumType.GetAggregate()?.IsSealed ?? false)));
+        bool mayDispose = CanConvert(NewLocal(tree, en), disp, ConvKind.Implicit) || !(en.TypeSym.IsValueType() || (en.TypeSym.GetAggregate()?.IsSealed ?? false));
         EXPRBLOCK tryBlock = mayDispose ? PushBlock(tree, SCOPEFLAGS.TRYSCOPE) : null;
+        List<EXPRSTMT> tryList = mayDispose ? new List<EXPRSTMT>() : inner;
         tryList.Add(NewGoto(null, lCont, curScope));
         tryList.Add(lBody);
         tryList.Add(BindForeachBody(tree, declType, varNode, current, lBreak, lCont));
         tryList.Add(lCont);
         tryList.Add(NewGotoIf(tree, moveNext, lBody, true));
         tryList.Add(lBreak);
-        if (!mayDispose) { inner.AddRange(tryList); list.Add(PopBlock(block, inner)); return; }
-        PopBlock(tryBlock, tryList);
-        inner.Add(NewTryFinally(tree, tryBlock, BindDisposeBlock(tree, probe, disp)));
+        if (mayDispose) inner.Add(NewTryFinally(tree, PopBlock(tryBlock, tryList), BindDisposeBlock(tree, en, disp)));
         list.Add(PopBlock(block, inner));
     }
 
@@ -805,47 +796,35 @@ internal partial class FUNCBREC
     {
         EXPRBLOCK block = PushBlock(tree.StatementNode ?? tree, 0);
         List<EXPRSTMT> list = new List<EXPRSTMT>();
-        TYPESYM type = declType ?? value.TypeSym;
-        LOCVARSYM x = DeclareLocal(varNode.NameNode, type, varNode);
+        LOCVARSYM x = DeclareLocal(varNode.NameNode, declType ?? value.TypeSym, varNode);
         if (x != null)
         {
-            x.IsNonWriteable = true;
-            x.IsForeach = true;
-            x.LocSlotInfo.IsReferenced = true;
-            list.Add(NewDecl(varNode, x, MustCastImplicitOrExplicit(value, type, tree.ExpressionNode)));
+            x.IsNonWriteable = x.IsForeach = x.LocSlotInfo.IsReferenced = true;
+            list.Add(NewDecl(varNode, x, MustCast(value, x.TypeSym, tree.ExpressionNode)));
         }
         BindLoopBody(tree.StatementNode, list, lBreak, lCont);
         return PopBlock(block, list);
     }
 
-    // finally { if (r != null) ((IDisposable)r).Dispose(); } (no null test for a value type)
-    EXPRBLOCK BindDisposeBlock(BASENODE tree, EXPR res, AGGTYPESYM disp)
+    // finally { if (r != null) ((IDisposable)r).Dispose(); } (r as IDisposable when r may not be disposable;
+    // no null test for a value type)
+    EXPRBLOCK BindDisposeBlock(BASENODE tree, LOCVARSYM res, AGGTYPESYM disp)
     {
         EXPRBLOCK fin = PushBlock(tree, SCOPEFLAGS.FINALLYSCOPE);
         List<EXPRSTMT> list = new List<EXPRSTMT>();
-        EXPR r = res;
-        EXPRLABEL lEnd = NewLabel();
-        if (!CanConvert(res, disp, ConvKind.Implicit))
+        LOCVARSYM r = res;
+        if (!CanConvert(NewLocal(tree, res), disp, ConvKind.Implicit))
         {
-            LOCVARSYM d = NewTemp(disp, "disposable");
-            list.Add(NewDecl(tree, d, NewBinop(tree, EXPRKIND.AS, disp, res, NewClassExpr(tree, disp))));
-            r = NewLocal(tree, d);
+            r = NewTemp(disp, "disposable");
+            list.Add(NewDecl(tree, r, NewBinop(tree, EXPRKIND.AS, disp, NewLocal(tree, res), NewClassExpr(tree, disp))));
         }
-        else r = MustConvert(res, disp, tree);
-        if (!res.TypeSym.IsValueType())
-            list.Add(NewGotoIf(tree, NewBinop(tree, EXPRKIND.EQ, GetPredef(PREDEFTYPE.BOOL), CopyVar(r), NewConst(GetPredef(PREDEFTYPE.OBJECT), null, null)), lEnd, true));
-        EXPR call = BindPatternCall(tree, r, "Dispose");
+        EXPRLABEL lEnd = NewLabel();
+        if (!r.TypeSym.IsValueType())
+            list.Add(NewGotoIf(tree, NewBinop(tree, EXPRKIND.EQ, GetPredef(PREDEFTYPE.BOOL), NewLocal(tree, r), NewConst(GetPredef(PREDEFTYPE.OBJECT), null, null)), lEnd, true));
+        EXPR call = BindPatternCall(tree, MustConvert(NewLocal(tree, r), disp, tree), "Dispose");
         if (call != null) list.Add(NewStmtAs(tree, call));
         list.Add(lEnd);
         return PopBlock(fin, list);
-    }
-
-    EXPR CopyVar(EXPR e)
-    {
-        EXPR v = e;
-        while (v.Kind == EXPRKIND.CAST) v = (v as EXPRCAST).Operand;
-        if (v != e || v.Kind != EXPRKIND.LOCAL) return e.Kind == EXPRKIND.CAST ? NewLocal(e.TreeNode, ((e as EXPRCAST).Operand as EXPRLOCAL)?.LocVarSym) ?? e : e;
-        return NewLocal(e.TreeNode, (v as EXPRLOCAL).LocVarSym);
     }
 
     EXPRTRY NewTryFinally(BASENODE tree, EXPRBLOCK tryBlock, EXPRBLOCK fin)
@@ -899,8 +878,7 @@ internal partial class FUNCBREC
         List<EXPRSTMT> tryList = new List<EXPRSTMT>();
         BindTryFinallyNest(tree, tryList, resources, i + 1, disp);
         PopBlock(tryBlock, tryList);
-        EXPR r = NewLocal(tree, resources[i]);
-        list.Add(NewTryFinally(tree, tryBlock, TypeOK(r.TypeSym) ? BindDisposeBlock(tree, r, disp) : PopBlock(PushBlock(tree, SCOPEFLAGS.FINALLYSCOPE), new List<EXPRSTMT>())));
+        list.Add(NewTryFinally(tree, tryBlock, TypeOK(resources[i].TypeSym) ? BindDisposeBlock(tree, resources[i], disp) : PopBlock(PushBlock(tree, SCOPEFLAGS.FINALLYSCOPE), new List<EXPRSTMT>())));
     }
 
     void BindLock(LOOPSTMTNODE tree, List<EXPRSTMT> list)
