@@ -320,6 +320,7 @@ internal partial class FUNCBREC
         if (left.Kind != EXPRKIND.CLASS) left = CheckRValue(left, false);
         if (!left.IsOK) return left;
         TYPESYM type = left.TypeSym;
+        if (!TypeOK(type)) return NewError(right);
         if (left.Kind != EXPRKIND.CLASS && type is ARRAYSYM && (type as ARRAYSYM).Rank == 1 && right.Name == "Length")
             return NewBinop(right, EXPRKIND.ARRLEN, GetPredef(PREDEFTYPE.INT), left, null);
         if (type is NULLSYM || type.IsVOIDSYM || type is METHGRPSYM)
