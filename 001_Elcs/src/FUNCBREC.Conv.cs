@@ -217,8 +217,7 @@ internal partial class FUNCBREC
             try { return NewConst(dest, ConvertConst(c.ConstVal.Value, d, constChecked && isExplicit || s == PREDEFTYPE.DECIMAL), expr.TreeNode); }
             catch (OverflowException)
             {
-                if (tree != null)
-                    Compiler.Error(tree, s == PREDEFTYPE.DECIMAL || d == PREDEFTYPE.DECIMAL ? CSCERRID.ERR_ConstOutOfRange : CSCERRID.ERR_ConstOutOfRangeChecked, new ErrArg(ConstText(c)), new ErrArg(dest));
+                if (tree != null) Compiler.Error(tree, s == PREDEFTYPE.DECIMAL || d == PREDEFTYPE.DECIMAL ? CSCERRID.ERR_ConstOutOfRange : CSCERRID.ERR_ConstOutOfRangeChecked, new ErrArg(ConstText(c)), new ErrArg(dest));
                 return NewError(tree);
             }
         }
@@ -411,7 +410,7 @@ internal partial class FUNCBREC
     // new D(expr): a method group, or another delegate (its Invoke).
     EXPR BindNewDelegate(NEWNODE tree, AGGTYPESYM delType, List<EXPR> args)
     {
-        if (args.Count != 1) { Compiler.Error(tree, CSCERRID.ERR_BadCtorArgCount, new ErrArg(delType), new ErrArg(args.Count)); return NewError(tree); }
+        if (args.Count != 1) return Err(tree, CSCERRID.ERR_BadCtorArgCount, new ErrArg(delType), new ErrArg(args.Count));
         EXPR arg = args[0];
         if (!arg.IsOK) return arg;
         if (arg.Kind == EXPRKIND.MEMGRP) return BindGrpToDelegate(tree, arg as EXPRMEMGRP, delType, true);
@@ -421,8 +420,7 @@ internal partial class FUNCBREC
             inv.Lookup(Compiler, arg.TypeSym, "Invoke", null, SYMBMASK.METHSYM, MemLookFlags.None);
             return NewDelegate(tree, delType, inv.First as METHSYM, inv.Results[0].AggTypeSym, null, arg, false);
         }
-        Compiler.Error(tree, CSCERRID.ERR_MethodNameExpected);
-        return NewError(tree);
+        return Err(tree, CSCERRID.ERR_MethodNameExpected);
     }
 
     // (D)Delegate.Combine(a, b) or Remove.

@@ -97,6 +97,12 @@ internal partial class FUNCBREC
 
     EXPR NewError(BASENODE tree) => NewExpr<EXPRERROR>(tree, EXPRKIND.ERROR, symmgr.GetErrorSym());
 
+    EXPR Err(BASENODE tree, CSCERRID id, params ErrArg[] args)
+    {
+        Compiler.Error(tree, id, args);
+        return NewError(tree);
+    }
+
     AGGTYPESYM GetPredef(PREDEFTYPE pt) => Compiler.GetReqPredefType(pt, true);
 
     static bool TypeOK(TYPESYM t) => t != null && !t.IsERRORSYM;
@@ -114,20 +120,14 @@ internal partial class FUNCBREC
             case EXPRKIND.CLASS:
             case EXPRKIND.NSPACE:
                 SYM sym = e.Kind == EXPRKIND.CLASS ? (SYM)e.TypeSym : (e as EXPRNSPACE).NsAidSym;
-                Compiler.Error(e.TreeNode, CSCERRID.ERR_BadSKunknown, new ErrArg(sym), new ErrArg(e.Kind == EXPRKIND.CLASS ? ResNo.CSCSTR_SK_CLASS : ResNo.CSCSTR_SK_NAMESPACE));
-                return NewError(e.TreeNode);
+                return Err(e.TreeNode, CSCERRID.ERR_BadSKunknown, new ErrArg(sym), new ErrArg(e.Kind == EXPRKIND.CLASS ? ResNo.CSCSTR_SK_CLASS : ResNo.CSCSTR_SK_NAMESPACE));
             case EXPRKIND.PROP:
                 EXPRPROP p = e as EXPRPROP;
-                if (!statement && p.GetMethodWithType.Sym == null)
-                {
-                    Compiler.Error(e.TreeNode, CSCERRID.ERR_PropertyLacksGet, new ErrArg(p.SlotPropWithType.Sym));
-                    return NewError(e.TreeNode);
-                }
+                if (!statement && p.GetMethodWithType.Sym == null) return Err(e.TreeNode, CSCERRID.ERR_PropertyLacksGet, new ErrArg(p.SlotPropWithType.Sym));
                 return e;
             case EXPRKIND.EVENT:
                 EXPREVENT ev = e as EXPREVENT;
-                Compiler.Error(e.TreeNode, CSCERRID.ERR_BadEventUsage, new ErrArg(ev.EventWithType.Sym), new ErrArg(ev.EventWithType.EventSym.ClassSym));
-                return NewError(e.TreeNode);
+                return Err(e.TreeNode, CSCERRID.ERR_BadEventUsage, new ErrArg(ev.EventWithType.Sym), new ErrArg(ev.EventWithType.EventSym.ClassSym));
             default:
                 return e;
         }
@@ -158,8 +158,7 @@ internal partial class FUNCBREC
             case NODEKIND.NEW:
                 return BindNewNode(tree as NEWNODE);
             case NODEKIND.ARRAYINIT:
-                Compiler.Error(tree, CSCERRID.ERR_ArrayInitInBadPlace);
-                return NewError(tree);
+                return Err(tree, CSCERRID.ERR_ArrayInitInBadPlace);
             case NODEKIND.PREDEFINEDTYPE:
             case NODEKIND.NAMEDTYPE:
             case NODEKIND.ARRAYTYPE:
@@ -168,8 +167,7 @@ internal partial class FUNCBREC
                 TYPESYM t = TypeBind.BindType(Compiler, tree as TYPEBASENODE, declContext);
                 return t == null ? NewError(tree) : NewClassExpr(tree, t);
             default:
-                Compiler.Error(tree, CSCERRID.ERR_InvalidExprTerm, new ErrArg(tree.Kind.ToString().ToLowerInvariant()));
-                return NewError(tree);
+                return Err(tree, CSCERRID.ERR_InvalidExprTerm, new ErrArg(tree.Kind.ToString().ToLowerInvariant()));
         }
     }
 
@@ -214,17 +212,12 @@ internal partial class FUNCBREC
             case OPERATOR.THIS:
             case OPERATOR.BASE:
                 bool isBase = tree.Op == OPERATOR.BASE;
-                if (thisPointer == null || inFieldInit)
-                {
-                    Compiler.Error(tree, isBase ? CSCERRID.ERR_BaseInStaticMeth : CSCERRID.ERR_ThisInStaticMeth);
-                    return NewError(tree);
-                }
+                if (thisPointer == null || inFieldInit) return Err(tree, isBase ? CSCERRID.ERR_BaseInStaticMeth : CSCERRID.ERR_ThisInStaticMeth);
                 AGGTYPESYM type = isBase ? thisType.GetBaseClass() : thisType;
-                if (type == null) { Compiler.Error(tree, CSCERRID.ERR_BaseInStaticMeth); return NewError(tree); }
+                if (type == null) return Err(tree, CSCERRID.ERR_BaseInStaticMeth);
                 return NewThis(tree, type);
             default:
-                Compiler.Error(tree, CSCERRID.ERR_InvalidExprTerm, new ErrArg(tree.Op.ToString().ToLowerInvariant()));
-                return NewError(tree);
+                return Err(tree, CSCERRID.ERR_InvalidExprTerm, new ErrArg(tree.Op.ToString().ToLowerInvariant()));
         }
     }
 
@@ -268,11 +261,7 @@ internal partial class FUNCBREC
                 implicitObjects.Add(obj);
                 return BindMemberResult(name, ml, ats, obj, typeArgs, flags);
             }
-            if (ml.Inaccessible != null)
-            {
-                Compiler.Error(name, CSCERRID.ERR_BadAccess, new ErrArg(ml.Inaccessible));
-                return NewError(name);
-            }
+            if (ml.Inaccessible != null) return Err(name, CSCERRID.ERR_BadAccess, new ErrArg(ml.Inaccessible));
         }
         SYM sym = TypeBind.SearchSingleName(Compiler, name.Name, typeArgs.Count, declContext, null);
         if (sym != null)
@@ -282,8 +271,7 @@ internal partial class FUNCBREC
             if (sym is TYPESYM) return NewClassExpr(name, sym as TYPESYM);
             return NewError(name);
         }
-        Compiler.Error(name, CSCERRID.ERR_NameNotInContext, new ErrArg(name.Name));
-        return NewError(name);
+        return Err(name, CSCERRID.ERR_NameNotInContext, new ErrArg(name.Name));
     }
 
     TypeArray BindTypeArgs(NAMENODE name)
@@ -323,11 +311,7 @@ internal partial class FUNCBREC
         if (!TypeOK(type)) return NewError(right);
         if (left.Kind != EXPRKIND.CLASS && type is ARRAYSYM && (type as ARRAYSYM).Rank == 1 && right.Name == "Length")
             return NewBinop(right, EXPRKIND.ARRLEN, GetPredef(PREDEFTYPE.INT), left, null);
-        if (type is NULLSYM || type.IsVOIDSYM || type is METHGRPSYM)
-        {
-            Compiler.Error(tree, CSCERRID.ERR_BadUnaryOp, new ErrArg("."), new ErrArg(type));
-            return NewError(tree);
-        }
+        if (type is NULLSYM || type.IsVOIDSYM || type is METHGRPSYM) return Err(tree, CSCERRID.ERR_BadUnaryOp, new ErrArg("."), new ErrArg(type));
         MemberLookup ml = new MemberLookup();
         if (!ml.Lookup(Compiler, type, right.Name, parentAgg, MemberMask, MemLookFlags.None))
         {
@@ -364,11 +348,7 @@ internal partial class FUNCBREC
             groupLookups[grp] = ml;
             return grp;
         }
-        if (typeArgs.Count > 0 && !(first is AGGSYM))
-        {
-            Compiler.Error(name, CSCERRID.ERR_BadSKunknown, new ErrArg(first), new ErrArg(ResNo.CSCSTR_SK_METHOD));
-            return NewError(name);
-        }
+        if (typeArgs.Count > 0 && !(first is AGGSYM)) return Err(name, CSCERRID.ERR_BadSKunknown, new ErrArg(first), new ErrArg(ResNo.CSCSTR_SK_METHOD));
         if (first is AGGSYM)
         {
             SYM t = TypeBind.BindRightName(Compiler, ml.Results[0].AggTypeSym, name, declContext, true);
@@ -427,18 +407,10 @@ internal partial class FUNCBREC
         bool implicitObj = implicitObjects.Contains(obj);
         if (isStaticMember)
         {
-            if (obj.Kind != EXPRKIND.CLASS && !implicitObj)
-            {
-                Compiler.Error(tree, CSCERRID.ERR_ObjectProhibited, new ErrArg(sym));
-                return NewError(tree);
-            }
+            if (obj.Kind != EXPRKIND.CLASS && !implicitObj) return Err(tree, CSCERRID.ERR_ObjectProhibited, new ErrArg(sym));
             return null;
         }
-        if (obj.Kind == EXPRKIND.CLASS)
-        {
-            Compiler.Error(tree, inFieldInit && implicitObj ? CSCERRID.ERR_FieldInitRefNonstatic : CSCERRID.ERR_ObjectRequired, new ErrArg(sym));
-            return NewError(tree);
-        }
+        if (obj.Kind == EXPRKIND.CLASS) return Err(tree, inFieldInit && implicitObj ? CSCERRID.ERR_FieldInitRefNonstatic : CSCERRID.ERR_ObjectRequired, new ErrArg(sym));
         return obj;
     }
 
@@ -745,11 +717,7 @@ internal partial class FUNCBREC
     EXPR BindStaticCall(BASENODE tree, AGGTYPESYM type, string name, params EXPR[] args)
     {
         MemberLookup ml = new MemberLookup();
-        if (type == null || !ml.Lookup(Compiler, type, name, parentAgg, SYMBMASK.METHSYM, MemLookFlags.None))
-        {
-            Compiler.Error(tree, CSCERRID.ERR_NoSuchMember, new ErrArg(type), new ErrArg(name));
-            return NewError(tree);
-        }
+        if (type == null || !ml.Lookup(Compiler, type, name, parentAgg, SYMBMASK.METHSYM, MemLookFlags.None)) return Err(tree, CSCERRID.ERR_NoSuchMember, new ErrArg(type), new ErrArg(name));
         return BindCallToCandidates(tree, ml, NewClassExpr(tree, type), new List<EXPR>(args), null, null, name);
     }
 
@@ -766,11 +734,7 @@ internal partial class FUNCBREC
         List<BASENODE> nodes = new List<BASENODE>();
         BindArgs(tree.ArgumentsNode, args, nodes);
         AGGTYPESYM ats = type as AGGTYPESYM;
-        if (ats == null)
-        {
-            Compiler.Error(tree.TypeNode, CSCERRID.ERR_NoNewAbstract, new ErrArg(type));
-            return NewError(tree);
-        }
+        if (ats == null) return Err(tree.TypeNode, CSCERRID.ERR_NoNewAbstract, new ErrArg(type));
         if (ats.GetAggregate().IsDelegate) return BindNewDelegate(tree, ats, args);
         return BindNew(tree, ats, args, nodes);
     }
@@ -778,11 +742,7 @@ internal partial class FUNCBREC
     EXPR BindNew(BASENODE tree, AGGTYPESYM type, List<EXPR> args, List<BASENODE> nodes)
     {
         AGGSYM agg = type.GetAggregate();
-        if (agg.IsAbstract || agg.IsInterface)
-        {
-            Compiler.Error(tree, CSCERRID.ERR_NoNewAbstract, new ErrArg(type));
-            return NewError(tree);
-        }
+        if (agg.IsAbstract || agg.IsInterface) return Err(tree, CSCERRID.ERR_NoNewAbstract, new ErrArg(type));
         if ((agg.IsStruct || agg.IsEnum) && args.Count == 0)
         {
             EXPRZEROINIT z = NewExpr<EXPRZEROINIT>(tree, EXPRKIND.ZEROINIT, type);
@@ -790,11 +750,7 @@ internal partial class FUNCBREC
         }
         MemberLookup ml = new MemberLookup();
         ml.Lookup(Compiler, type, Compiler.NameManager.GetPredefinedName(PREDEFNAME.CTOR), parentAgg, SYMBMASK.METHSYM, MemLookFlags.NoBases);
-        if (ml.Results.Count == 0 && ml.Inaccessible != null)
-        {
-            Compiler.Error(tree, CSCERRID.ERR_BadAccess, new ErrArg(ml.Inaccessible));
-            return NewError(tree);
-        }
+        if (ml.Results.Count == 0 && ml.Inaccessible != null) return Err(tree, CSCERRID.ERR_BadAccess, new ErrArg(ml.Inaccessible));
         if (ml.Results.Count == 0) ml.Results.Add(new SymWithType { AggTypeSym = type });   // for CS1729
         EXPR call = BindCallToCandidates(tree, ml, null, args, nodes, null, CtorErrorName(type));
         if (call.Kind == EXPRKIND.CALL) call.Flags |= EXPRFLAG.NEWOBJCALL;
@@ -824,14 +780,10 @@ internal partial class FUNCBREC
                 Compiler.Error(d, CSCERRID.ERR_NegativeArraySize);
             dims.Add(dim);
         }
-        if (type != null && dims.Count > 0 && dims.Count != type.Rank)
-        {
-            Compiler.Error(tree, CSCERRID.ERR_BadIndexCount, new ErrArg(type.Rank));
-            return NewError(tree);
-        }
+        if (type != null && dims.Count > 0 && dims.Count != type.Rank) return Err(tree, CSCERRID.ERR_BadIndexCount, new ErrArg(type.Rank));
         if (tree.InitialNode == null)
         {
-            if (dims.Count == 0) { Compiler.Error(tree, CSCERRID.ERR_BadIndexCount, new ErrArg(type.Rank)); return NewError(tree); }
+            if (dims.Count == 0) return Err(tree, CSCERRID.ERR_BadIndexCount, new ErrArg(type.Rank));
             return NewBinop(tree, EXPRKIND.NEWARRAY, type, NewList(dims), null);
         }
         if (type == null)
@@ -846,7 +798,7 @@ internal partial class FUNCBREC
             sizes = new List<int>();
             foreach (EXPR d in dims)
             {
-                if (d.Kind != EXPRKIND.CONSTANT) { Compiler.Error(d.TreeNode, CSCERRID.ERR_ConstantExpected); return NewError(tree); }
+                if (d.Kind != EXPRKIND.CONSTANT) return Err(d.TreeNode, CSCERRID.ERR_ConstantExpected);
                 sizes.Add((d as EXPRCONSTANT).ConstVal.GetInt());
             }
         }
@@ -914,11 +866,7 @@ internal partial class FUNCBREC
         ARRAYSYM arr = obj.TypeSym as ARRAYSYM;
         if (arr != null && obj.Kind != EXPRKIND.CLASS)
         {
-            if (args.Count != arr.Rank)
-            {
-                Compiler.Error(tree, CSCERRID.ERR_BadIndexCount, new ErrArg(arr.Rank));
-                return NewError(tree);
-            }
+            if (args.Count != arr.Rank) return Err(tree, CSCERRID.ERR_BadIndexCount, new ErrArg(arr.Rank));
             List<EXPR> indices = new List<EXPR>();
             for (int i = 0; i < args.Count; i++)
             {
@@ -930,11 +878,7 @@ internal partial class FUNCBREC
             return NewBinop(tree, EXPRKIND.ARRINDEX, arr.ElementTypeSym, obj, NewList(indices));
         }
         MemberLookup ml = new MemberLookup();
-        if (obj.Kind == EXPRKIND.CLASS || !ml.Lookup(Compiler, obj.TypeSym, Compiler.NameManager.GetPredefinedName(PREDEFNAME.INDEXERINTERNAL), parentAgg, SYMBMASK.PROPSYM, MemLookFlags.None))
-        {
-            Compiler.Error(tree, CSCERRID.ERR_BadIndexLHS, new ErrArg(obj.TypeSym));
-            return NewError(tree);
-        }
+        if (obj.Kind == EXPRKIND.CLASS || !ml.Lookup(Compiler, obj.TypeSym, Compiler.NameManager.GetPredefinedName(PREDEFNAME.INDEXERINTERNAL), parentAgg, SYMBMASK.PROPSYM, MemLookFlags.None)) return Err(tree, CSCERRID.ERR_BadIndexLHS, new ErrArg(obj.TypeSym));
         Cand best = ResolveOverload(tree, ml, null, args, nodes, "this", true);
         if (best == null) return NewError(tree);
         EXPRPROP p = BindMember(tree, new SymWithType { Sym = best.Sym, AggTypeSym = best.Ats }, obj, false) as EXPRPROP;

@@ -316,7 +316,7 @@ internal partial class FUNCBREC
         foreach (LOCVARSYM l in userLocals)
         {
             LOCSLOTINFO s = l.LocSlotInfo;
-            if (l.IsConst || l.IsForeach || l.IsUsing || s.IsReferenced) continue;
+            if (l.IsConst || l.IsForeach || l.IsUsing || s.IsReferenced || !TypeOK(l.TypeSym)) continue;
             BASENODE at = (l.DeclTreeNode as VARDECLNODE)?.NameNode ?? (l.DeclTreeNode as CATCHNODE)?.NameNode ?? l.DeclTreeNode;
             if (!s.IsUsed && !s.HasInit) Compiler.Error(at, CSCERRID.WRN_UnreferencedVar, new ErrArg(l.Name));
             else if (!s.IsReferencedAssignement) Compiler.Error(at, CSCERRID.WRN_UnreferencedVarAssg, new ErrArg(l.Name));

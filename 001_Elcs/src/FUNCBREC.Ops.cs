@@ -54,7 +54,7 @@ internal partial class FUNCBREC
                     return type.IsValueType() && !type.IsSimpleType() && !type.IsEnumType() ? NewExpr<EXPRZEROINIT>(tree, EXPRKIND.ZEROINIT, type) : (EXPR)NewConst(type, ZeroOf(type), tree);
                 int size = SizeOf(type);
                 if (size > 0) return NewConst(GetPredef(PREDEFTYPE.INT), size, tree);
-                if (UnsafeState != true && !(methSym?.IsUnsafe ?? false)) { Compiler.Error(tree, CSCERRID.ERR_SizeofUnsafe, new ErrArg(type)); return NewError(tree); }
+                if (UnsafeState != true && !(methSym?.IsUnsafe ?? false)) return Err(tree, CSCERRID.ERR_SizeofUnsafe, new ErrArg(type));
                 EXPRSIZEOF so = NewExpr<EXPRSIZEOF>(tree, EXPRKIND.SIZEOF, GetPredef(PREDEFTYPE.INT));
                 so.SourceTypeSym = type;
                 return so;
@@ -76,8 +76,7 @@ internal partial class FUNCBREC
                 if (ek == EXPRKIND.ERROR) break;
                 return BindUnaryOp(tree, ek, BindRValue(tree.Operand));
         }
-        Compiler.Error(tree, CSCERRID.ERR_InvalidExprTerm, new ErrArg(tree.Op.ToString().ToLowerInvariant()));
-        return NewError(tree);
+        return Err(tree, CSCERRID.ERR_InvalidExprTerm, new ErrArg(tree.Op.ToString().ToLowerInvariant()));
     }
 
     static int SizeOf(TYPESYM t)
@@ -185,11 +184,7 @@ internal partial class FUNCBREC
                 return BindLogical(tree, tree.Op == OPERATOR.LOGAND ? EXPRKIND.LOGAND : EXPRKIND.LOGOR);
         }
         EXPRKIND ek = KindOfOp(tree.Op);
-        if (ek == EXPRKIND.ERROR)
-        {
-            Compiler.Error(tree, CSCERRID.ERR_InvalidExprTerm, new ErrArg(tree.Op.ToString().ToLowerInvariant()));
-            return NewError(tree);
-        }
+        if (ek == EXPRKIND.ERROR) return Err(tree, CSCERRID.ERR_InvalidExprTerm, new ErrArg(tree.Op.ToString().ToLowerInvariant()));
         return BindBinaryOp(tree, ek, BindRValue(tree.Operand1), BindRValue(tree.Operand2));
     }
 
@@ -334,8 +329,7 @@ internal partial class FUNCBREC
         }
         catch (OverflowException)
         {
-            Compiler.Error(tree, CSCERRID.ERR_CheckedOverflow);
-            return NewError(tree);
+            return Err(tree, CSCERRID.ERR_CheckedOverflow);
         }
     }
 
@@ -363,14 +357,14 @@ internal partial class FUNCBREC
             {
                 decimal x = (decimal)va, y = (decimal)vb;
                 if (IsRelational(ek)) return NewConst(bt, Compare(ek, x.CompareTo(y), false), tree);
-                if ((ek == EXPRKIND.DIV || ek == EXPRKIND.MOD) && y == 0) { Compiler.Error(tree, CSCERRID.ERR_IntDivByZero); return NewError(tree); }
+                if ((ek == EXPRKIND.DIV || ek == EXPRKIND.MOD) && y == 0) return Err(tree, CSCERRID.ERR_IntDivByZero);
                 return NewConst(t, ek == EXPRKIND.ADD ? x + y : ek == EXPRKIND.SUB ? x - y : ek == EXPRKIND.MUL ? x * y : ek == EXPRKIND.DIV ? x / y : x % y, tree);
             }
             bool unsigned = pt == PREDEFTYPE.UINT || pt == PREDEFTYPE.ULONG;
             ulong ux = a.ConstVal.GetULong(), uy = b.ConstVal.GetULong();
             long sx = a.ConstVal.GetLong(), sy = b.ConstVal.GetLong();
             if (IsRelational(ek)) return NewConst(bt, Compare(ek, unsigned ? ux.CompareTo(uy) : sx.CompareTo(sy), false), tree);
-            if ((ek == EXPRKIND.DIV || ek == EXPRKIND.MOD) && uy == 0) { Compiler.Error(tree, CSCERRID.ERR_IntDivByZero); return NewError(tree); }
+            if ((ek == EXPRKIND.DIV || ek == EXPRKIND.MOD) && uy == 0) return Err(tree, CSCERRID.ERR_IntDivByZero);
             int shift = (int)(sy & (pt == PREDEFTYPE.INT || pt == PREDEFTYPE.UINT ? 31 : 63));
             // Low bits as the CLR computes them; overflow from the exact value.
             ulong bits = unchecked(ek == EXPRKIND.ADD ? ux + uy : ek == EXPRKIND.SUB ? ux - uy : ek == EXPRKIND.MUL ? ux * uy : ek == EXPRKIND.BITAND ? ux & uy :
@@ -384,13 +378,12 @@ internal partial class FUNCBREC
                 try { decimal ex = ek == EXPRKIND.ADD ? dx + dy : ek == EXPRKIND.SUB ? dx - dy : ek == EXPRKIND.MUL ? dx * dy : decimal.Truncate(dx / dy); overflow = ex < MinOf(pt) || ex > MaxOf(pt); }
                 catch (OverflowException) { overflow = true; }
             }
-            if (overflow && constChecked) { Compiler.Error(tree, CSCERRID.ERR_CheckedOverflow); return NewError(tree); }
+            if (overflow && constChecked) return Err(tree, CSCERRID.ERR_CheckedOverflow);
             return NewConst(t, FromBits(pt, bits), tree);
         }
         catch (OverflowException)
         {
-            Compiler.Error(tree, CSCERRID.ERR_CheckedOverflow);
-            return NewError(tree);
+            return Err(tree, CSCERRID.ERR_CheckedOverflow);
         }
     }
 
@@ -436,8 +429,7 @@ internal partial class FUNCBREC
         else if (ba && !ab) t = a.TypeSym;
         else
         {
-            Compiler.Error(tree, CSCERRID.ERR_InvalidQM, new ErrArg(a.TypeSym), new ErrArg(b.TypeSym));
-            return NewError(tree);
+            return Err(tree, CSCERRID.ERR_InvalidQM, new ErrArg(a.TypeSym), new ErrArg(b.TypeSym));
         }
         a = MustConvert(a, t, colon.Operand1);
         b = MustConvert(b, t, colon.Operand2);
@@ -471,11 +463,7 @@ internal partial class FUNCBREC
         TYPESYM t = TypeBind.BindType(Compiler, tree.Operand2 as TYPEBASENODE, declContext);
         if (!a.IsOK || t == null) return NewError(tree);
         bool isAs = tree.Op == OPERATOR.AS;
-        if (isAs && !t.IsReferenceType() && !(t is NUBSYM))
-        {
-            Compiler.Error(tree, CSCERRID.ERR_AsMustHaveReferenceType, new ErrArg(t));
-            return NewError(tree);
-        }
+        if (isAs && !t.IsReferenceType() && !(t is NUBSYM)) return Err(tree, CSCERRID.ERR_AsMustHaveReferenceType, new ErrArg(t));
         if (a.TypeSym.IsValueType()) a = NewCast(a, GetPredef(PREDEFTYPE.OBJECT), EXPRFLAG.BOX);
         return NewBinop(tree, isAs ? EXPRKIND.AS : EXPRKIND.IS, isAs ? t : GetPredef(PREDEFTYPE.BOOL), a, NewClassExpr(tree.Operand2, t));
     }

@@ -634,8 +634,7 @@ internal partial class FUNCBREC
         if (init.Kind == NODEKIND.ARRAYINIT)
         {
             if (type is ARRAYSYM) return BindArrayInit(init as UNOPNODE, type as ARRAYSYM, null);
-            Compiler.Error(init, CSCERRID.ERR_ArrayInitInBadPlace);
-            return NewError(init);
+            return Err(init, CSCERRID.ERR_ArrayInitInBadPlace);
         }
         return MustConvert(BindRValue(init), type, init);
     }
@@ -1192,8 +1191,7 @@ internal partial class FUNCBREC
             AGGTYPESYM target = GetPredef(pt);
             if (CanConvert(arg, target, ConvKind.Implicit)) return MustConvert(arg, target, tree);
         }
-        Compiler.Error(tree, CSCERRID.ERR_IntegralTypeValueExpected);
-        return NewError(tree);
+        return Err(tree, CSCERRID.ERR_IntegralTypeValueExpected);
     }
 
     //------------------------------------------------------------------------------------------------------
