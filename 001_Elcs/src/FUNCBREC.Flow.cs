@@ -101,10 +101,7 @@ internal partial class FUNCBREC
             }
         }
         if (cur != null) warned = false;
-        if (report)
-        {
-            if (cur == null) s.ClearReachable(); else s.SetReachableEnd();
-        }
+        if (report) { if (cur == null) s.ClearReachable(); else s.SetReachableEnd(); }
         BitArray after = StmtCore(s, cur);
         if (report && after == null && cur != null) s.ClearReachableEnd();
         return after;

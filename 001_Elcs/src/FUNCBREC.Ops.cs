@@ -223,10 +223,7 @@ internal partial class FUNCBREC
         {
             bool ambiguous;
             TYPESYM t = BestOperatorType(ek == EXPRKIND.BITAND || ek == EXPRKIND.BITOR || ek == EXPRKIND.BITXOR ? intTypes : arithTypes, out ambiguous, a, b);
-            if (t == null)
-            {
-                return OpError(tree, ambiguous ? CSCERRID.ERR_AmbigBinaryOps : CSCERRID.ERR_BadBinaryOps, opNames[ek][0], a, b);
-            }
+            if (t == null) return OpError(tree, ambiguous ? CSCERRID.ERR_AmbigBinaryOps : CSCERRID.ERR_BadBinaryOps, opNames[ek][0], a, b);
             a = MustConvert(a, t, tree);
             b = MustConvert(b, t, tree);
             if (a.Kind == EXPRKIND.CONSTANT && b.Kind == EXPRKIND.CONSTANT) return FoldBinary(tree, ek, t, a as EXPRCONSTANT, b as EXPRCONSTANT);
@@ -427,10 +424,7 @@ internal partial class FUNCBREC
         if (a.TypeSym == b.TypeSym) t = a.TypeSym;
         else if (ab && !ba) t = b.TypeSym;
         else if (ba && !ab) t = a.TypeSym;
-        else
-        {
-            return Err(tree, CSCERRID.ERR_InvalidQM, new ErrArg(a.TypeSym), new ErrArg(b.TypeSym));
-        }
+        else return Err(tree, CSCERRID.ERR_InvalidQM, new ErrArg(a.TypeSym), new ErrArg(b.TypeSym));
         a = MustConvert(a, t, colon.Operand1);
         b = MustConvert(b, t, colon.Operand2);
         if (cond.Kind == EXPRKIND.CONSTANT && a.Kind == EXPRKIND.CONSTANT && b.Kind == EXPRKIND.CONSTANT)

@@ -3,78 +3,53 @@ using System.Collections.Generic;
 
 namespace Elcs {
 // Binds method bodies, constant initializers and attribute arguments into EXPR trees (SSCLI FUNCBREC).
-//
-// Entry points (CLSDREC, the attribute binders):
-//   EXPRBLOCK CompileMethod(METHSYM meth, BASENODE tree, METHINFO info, AGGINFO aggInfo)
-//       tree: meth.ParseTreeNode (METHODBASENODE, ACCESSORNODE; CLASS/STRUCT node for a compiler-made
-//       constructor; the event's VARDECL for field-like event accessors). The body must be parsed (BodyNode).
-//       Returns the body: an EXPRBLOCK whose ScopeSym (ARGSCOPE) holds this and the parameters; every local
-//       is in a SCOPESYM below it. NEEDSRET is set when the end is reachable (void method: emit ret).
-//       Reports binding errors and CS0161/CS0162/CS0163/CS0165/CS0177. Null for a method without body.
-//   EXPR BindConstInitializer(MEMBVARSYM field, BASENODE tree)    const field / enum member value (tree: the
-//       value expression); an EXPRCONSTANT of the field's type, or null after an error (reported).
-//   EXPR BindAttribute(PARENTSYM context, AGGTYPESYM attrType, ATTRNODE attr, out EXPR namedArgs)
-//       the constructor call (EXPRCALL NEWOBJCALL, constant/typeof args); namedArgs: LIST of ASSG(field or
-//       property, value). Null after an error.
-//   BindSimplePredefinedAttribute, BindSkipVerifyArgs ... : the synthesized assembly/field attributes.
-//
-// Shapes produced (statements are EXPRSTMT lists linked by NextStatement):
-//   block        EXPRBLOCK{ScopeSym, StatementsExpr}; catch/try/finally blocks' scopes carry CATCHSCOPE,
-//                TRYSCOPE (FinallyScopeSym set for try-finally), FINALLYSCOPE.
-//   expression   EXPRSTMTAS{Expr}
-//   local decl   EXPRDECL{LocVarSym, InitialExpr = ASSG(local, value) or null}; const locals produce nothing.
-//   if           GOTOIF(cond, HasSense false) -> Lelse; then; GOTO Lend; LABEL Lelse; else; LABEL Lend
-//   while        GOTO Lcont; LABEL Lbody; body; LABEL Lcont; GOTOIF(cond, true) -> Lbody; LABEL Lbreak
-//   do           LABEL Lbody; body; LABEL Lcont; GOTOIF(cond, true) -> Lbody; LABEL Lbreak
-//   for          BLOCK{ init; GOTO Lcond; LABEL Lbody; body; LABEL Lcont; incr; LABEL Lcond;
-//                GOTOIF(cond, true) -> Lbody (GOTO when no cond); LABEL Lbreak }
-//   foreach      array: BLOCK{ DECL arr=e; DECL i=0; GOTO Lcond; LABEL Lbody; BLOCK{ DECL x = arr[i]; body };
-//                LABEL Lcont; i = i + 1; LABEL Lcond; GOTOIF(i < ARRLEN(arr)) Lbody; LABEL Lbreak }
-//                pattern: BLOCK{ DECL en = e.GetEnumerator(); TRY(ISFINALLY){ GOTO Lcont; LABEL Lbody;
-//                BLOCK{ DECL x = (T)en.Current; body }; LABEL Lcont; GOTOIF(en.MoveNext()) Lbody; LABEL Lbreak }
-//                finally{ dispose } }  (no try when the enumerator cannot be disposable)
-//   using        BLOCK{ DECL r = e; TRY(ISFINALLY){ body } finally { GOTOIF(r == null) L; ((IDisposable)r).Dispose(); LABEL L } }
-//   lock         BLOCK{ DECL t = e; Monitor.Enter(t); TRY(ISFINALLY){ body } finally { Monitor.Exit(t) } }
-//   try-catch    TRY{TryBlockExpr, HandlersExpr = EXPRHANDLER list{TypeSym caught, ParameterSym or null,
-//                HandlerBlock}}; try-finally: TRY{Flags ISFINALLY, HandlersExpr = the finally EXPRBLOCK}
-//   switch       BLOCK{ SWITCH{ArgumentExpr (governing type: integral, char, bool, enum or string), LabelArray
-//                (every EXPRSWITCHLABEL, KeyExpr a constant or null for default), BodiesExpr (the same labels
-//                linked by NextStatement, in source order; StatementsExpr the statements after a label, null
-//                when another label follows), BreakLabelExpr (no default: the target when nothing matches),
-//                NullLabelExpr (string switch: the case null label)}; LABEL break }. The break label is the
-//                statement after the SWITCH and is not emitted by it.
-//   break/continue/goto  GOTO{LabelExpr}; goto case/default: GOTO{GOTOCASE, LabelExpr the switch label}
-//   return       RETURN{ObjectExpr converted to the return type or null}; throw: THROW{ObjectExpr or null (rethrow)}
-//   GOTO/GOTOIF/RETURN leaving a try or catch block carry ASLEAVE (METHINFO.HasReturnAsLeave set for returns).
-//   labels       EXPRLABEL; user labels come from LABELSYMs of the block scopes.
-// Expressions:
-//   locals/params EXPRLOCAL (this: LocVarSym.IsThis; parameters LocSlotInfo.IsParameter, Index = IL arg index;
-//                ref/out parameters and the this of a struct have IsReferenceParameter, TypeSym the value type)
-//   constants    EXPRCONSTANT (ConstVal.Value a boxed CLR value of the type's fundamental type; enums: the
-//                underlying value; decimal: System.Decimal; null: null with a reference type)
-//   fields       EXPRFIELD{ObjectExpr null when static}; properties/indexers EXPRPROP{ObjectExpr,
-//                ArgumentsExpr, SlotPropWithType, Get/SetMethodWithType}; reads are the node, writes ASSG(PROP, v)
-//   calls        EXPRCALL{MethodWithInst, ObjectExpr (null: static), ArgumentsExpr (null, one EXPR, or a LIST
-//                chain)}; NEWOBJCALL: object creation; a constructor without NEWOBJCALL: this(...)/base(...) call
-//                on ObjectExpr; BASECALL: non-virtual. A value-type ObjectExpr is used by address, except when the
-//                method is declared in a class (object/ValueType/Enum): then it is boxed. params arrays are
-//                passed as an EXPRARRINIT; ref/out arguments are the variable with TypeSym the PARAMMODSYM.
-//   delegates    creation: EXPRCALL(NEWOBJCALL, delegate ctor, args LIST(object or null constant, EXPRFUNCPTR))
-//   operators    EXPRBINOP{Kind ADD..., Operand1, Operand2 (null for unary)}, operands already converted to the
-//                operator's type; CHECKOVERFLOW in a checked context; LOGAND/LOGOR short-circuit; user-defined
-//                operators are static EXPRCALLs; string + is EXPRCONCAT{List, Count} (operands string or boxed)
-//   assignment   ASSG(lvalue, value); compound ops and ++/-- on a side-effect-free variable: ASSG(v, op(v, x));
-//                otherwise EXPRMULTI{LeftExpr, OperandExpr using EXPRMULTIGET{MultiExpr} for the old value},
-//                ISPOSTOP for postfix. TypeSym the variable type.
-//   conversions  EXPRCAST{Operand} TypeSym the target: BOX, UNBOX, REFCHECK (castclass), no flag: numeric
-//                (conv.* from the fundamental types; CHECKOVERFLOW in checked context) or a reference/enum
-//                retype. User-defined and decimal conversions are calls of op_Implicit/op_Explicit.
-//   arrays       NEWARRAY(dims LIST, null) TypeSym the array; EXPRARRINIT{ArgumentsExpr elements in row
-//                order, DimSizes}; ARRINDEX(array, index or LIST); ARRLEN(array, null) for SZ arrays' Length.
-//   other        IS/AS(value (value types boxed), EXPRCLASS{TypeSym}); QMARK(cond, BINOP(then, else));
-//                EXPRDBLQMARK{TestExpr, ConvertExpr = EXPRWRAP{Expr = TestExpr} (maybe under a cast): the
-//                tested value, ElseExpr}; EXPRTYPEOF{SourceTypeSym, MethodSym GetTypeFromHandle}; EXPRSIZEOF;
-//                EXPRZEROINIT{Operand null} for default(struct) / new struct(); SEQUENCE(side effect, value).
+// Entry points (CLSDREC, attribute binders):
+//   EXPRBLOCK CompileMethod(METHSYM meth, BASENODE tree, METHINFO info, AGGINFO aggInfo): tree is
+//     meth.ParseTreeNode (METHODBASENODE or ACCESSORNODE with BodyNode parsed; the CLASS/STRUCT node of a
+//     compiler-made constructor; the VARDECL of a field-like event's accessors). The result's ScopeSym (ARGSCOPE)
+//     holds this and the parameters, every local is in a SCOPESYM below; NEEDSRET: end reachable (emit ret).
+//     Null when there is no body. Flow errors (CS0161/0162/0163/0165/0177) are reported here.
+//   EXPR BindConstInitializer(MEMBVARSYM field, BASENODE valueTree): an EXPRCONSTANT of the field's type or null.
+//   EXPR BindAttribute(PARENTSYM context, AGGTYPESYM attrType, ATTRNODE attr, out EXPR namedArgs): the ctor
+//     EXPRCALL (NEWOBJCALL); namedArgs a LIST of ASSG(field or property without object, value).
+// Parse trees read: NODEKIND per statement; BINOP/UNOP/OP nodes carry BASENODE.Op; a CAST is BINOP(type, expr),
+//   ?: is QUESTION(cond, COLON(a, b)); foreach/using are FOR nodes with FOR_FOREACH/USING_DECL; checked blocks are
+//   LABELSTMTNODE CHECKED (UNCHECKED flag); try-catch-finally nests a TRY_CATCH in a TRY_FINALLY; ref/out
+//   arguments carry PARMMOD_REF/OUT; literals are CONSTVALNODEs typed by their CLR value.
+// Statements (EXPRSTMT lists linked by NextStatement):
+//   block EXPRBLOCK{ScopeSym, StatementsExpr}; expression EXPRSTMTAS; local EXPRDECL{LocVarSym, InitialExpr =
+//     ASSG(local, value) or null} (const locals: nothing)
+//   if: GOTOIF(cond, HasSense false)->Lelse; then; GOTO Lend; Lelse: else; Lend:
+//   while: GOTO Lcont; Lbody: body; Lcont: GOTOIF(cond)->Lbody; Lbreak:    do: the same without the first GOTO
+//   for: BLOCK{init; GOTO Lcond; Lbody: body; Lcont: incr; Lcond: GOTOIF(cond)->Lbody; Lbreak:}
+//   foreach: arrays BLOCK{arr = e; i = 0; GOTO Lcond; Lbody: BLOCK{x = arr[i]; body}; Lcont: i = i + 1;
+//     Lcond: GOTOIF(i < ARRLEN(arr))->Lbody; Lbreak:}; else BLOCK{en = e.GetEnumerator(); TRY(ISFINALLY){GOTO
+//     Lcont; Lbody: BLOCK{x = (T)en.Current; body}; Lcont: GOTOIF(en.MoveNext())->Lbody; Lbreak:} finally{dispose}}
+//   using: BLOCK{r = e; TRY(ISFINALLY){body} finally{GOTOIF(r == null)->L; ((IDisposable)r).Dispose(); L:}}
+//   lock: BLOCK{t = e; Monitor.Enter(t); TRY(ISFINALLY){body} finally{Monitor.Exit(t)}}
+//   try: TRY{TryBlockExpr, HandlersExpr = EXPRHANDLER list (TypeSym caught, ParameterSym, HandlerBlock)}, or
+//     TRY{ISFINALLY, HandlersExpr = the finally block}. Scopes: TRYSCOPE (FinallyScopeSym), CATCHSCOPE, FINALLYSCOPE.
+//   switch: BLOCK{SWITCH{ArgumentExpr, LabelArray (EXPRSWITCHLABELs, KeyExpr constant or null = default),
+//     BodiesExpr (the labels by NextStatement, each StatementsExpr or null when a label follows), BreakLabelExpr
+//     (target when nothing matches and no default), NullLabelExpr (string case null)}; Lbreak:} (the break
+//     label is the statement after the SWITCH, not emitted by it)
+//   break/continue/goto: GOTO{LabelExpr}, GOTOCASE for goto case/default; return RETURN{ObjectExpr or null};
+//   throw THROW{ObjectExpr, null: rethrow}. Jumps and returns out of try/catch carry ASLEAVE.
+// Expressions: EXPRLOCAL (this: LocVarSym.IsThis; parameters LocSlotInfo.IsParameter, Index = IL arg; ref/out
+//   params and a struct's this IsReferenceParameter with the value type); EXPRCONSTANT (Value boxed as the
+//   fundamental type; enum: underlying; decimal; null); EXPRFIELD{ObjectExpr null if static}; EXPRPROP (reads;
+//   writes are ASSG(PROP, v)); EXPRCALL{MethodWithInst, ObjectExpr, ArgumentsExpr null/one/LIST} with NEWOBJCALL
+//   (creation), BASECALL (non-virtual), a ctor without NEWOBJCALL is this(...)/base(...) on ObjectExpr; a value
+//   type receiver is used by address (boxed when the method is a class's); params as EXPRARRINIT; ref/out
+//   arguments are the variable typed PARAMMODSYM; delegates: EXPRCALL(NEWOBJCALL, ctor, LIST(obj or null,
+//   EXPRFUNCPTR)); operators EXPRBINOP{Kind ADD.., operands converted, Operand2 null if unary, CHECKOVERFLOW};
+//   user operators and decimal arithmetic are static EXPRCALLs; string + is EXPRCONCAT{List, Count} of strings
+//   and boxed values; ASSG(lvalue, v); compound/++/--: ASSG(v, op(v, x)) for locals and fields of locals/statics,
+//   else EXPRMULTI{LeftExpr, OperandExpr reading EXPRMULTIGET}, ISPOSTOP for a used postfix; EXPRCAST{Operand}
+//   BOX, UNBOX, REFCHECK, else numeric conv by fundamental types or a retype; NEWARRAY(dims LIST); EXPRARRINIT
+//   {ArgumentsExpr row order, DimSizes}; ARRINDEX(array, index or LIST); ARRLEN; IS/AS(value boxed, EXPRCLASS);
+//   QMARK(cond, BINOP(a, b)); EXPRDBLQMARK{TestExpr, ConvertExpr over EXPRWRAP{Expr = TestExpr}: the tested
+//   value, ElseExpr}; EXPRTYPEOF{SourceTypeSym, MethodSym}; EXPRZEROINIT for default(struct) and new struct().
 internal partial class FUNCBREC
 {
     internal COMPILER Compiler;
@@ -198,8 +173,17 @@ internal partial class FUNCBREC
     {
         if (field.IsUnevaled || (field.ConstVal == null && !evaluating.Contains(field)))
         {
-            EXPR value = new FUNCBREC(Compiler).BindConstInitializer(field, field.GetConstExprTree());
-            field.ConstVal = (value as EXPRCONSTANT)?.ConstVal ?? new CONSTVAL(null);
+            BASENODE tree0 = field.GetConstExprTree();
+            EXPR value = tree0 != null ? new FUNCBREC(Compiler).BindConstInitializer(field, tree0) : null;
+            if (tree0 == null && field.ClassSym.IsEnum)   // an enum member without value: the previous one's + 1
+            {
+                MEMBVARSYM prev = null;
+                for (SYM s = field.ClassSym.FirstChildSym; s != field; s = s.NextSym) prev = (s as MEMBVARSYM) ?? prev;
+                CONSTVAL pv = prev == null ? null : GetFieldConstant(prev, tree);
+                PREDEFTYPE ut = NumKind(field.ClassSym.UnderlyingTypeSym ?? GetPredef(PREDEFTYPE.INT));
+                field.ConstVal = new CONSTVAL(ConvertConst(pv == null ? 0 : pv.GetLong() + 1, ut, false));
+            }
+            else field.ConstVal = (value as EXPRCONSTANT)?.ConstVal ?? new CONSTVAL(null);
             field.IsUnevaled = false;
         }
         else if (evaluating.Contains(field))
