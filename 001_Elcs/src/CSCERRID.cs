@@ -62,7 +62,6 @@ namespace Elcs
         ERR_SwitchFallThrough = 163,
         WRN_UnreferencedLabel = 164,
         ERR_UseDefViolation = 165,
-        WRN_UnreferencedVar = 168,
         WRN_UnreferencedField = 169,
         ERR_InvalidQM = 173,
         ERR_ObjectProhibited = 176,
@@ -72,7 +71,6 @@ namespace Elcs
         ERR_AssgReadonlyProp = 200,
         ERR_IllegalStatement = 201,
         ERR_AbstractBaseCall = 205,
-        WRN_UnreferencedVarAssg = 219,
         ERR_CheckedOverflow = 220,
         ERR_ConstOutOfRangeChecked = 221,
         ERR_SizeofUnsafe = 233,
@@ -161,8 +159,7 @@ namespace Elcs
         {
             { CSCERRID.WRN_UnreferencedEvent, 3 }, { CSCERRID.WRN_UnreferencedField, 3 },
             { CSCERRID.WRN_UnreferencedFieldAssg, 3 }, { CSCERRID.WRN_UnassignedInternalField, 4 },
-            { CSCERRID.WRN_UnreachableCode, 2 }, { CSCERRID.WRN_UnreferencedLabel, 2 }, { CSCERRID.WRN_UnreferencedVar, 3 },
-            { CSCERRID.WRN_UnreferencedVarAssg, 3 },
+            { CSCERRID.WRN_UnreachableCode, 2 }, { CSCERRID.WRN_UnreferencedLabel, 2 },
         };
 
         internal int GetErrorNumber(CSCERRID id) { return id == CSCERRID.Invalid ? -1 : (int)id; }

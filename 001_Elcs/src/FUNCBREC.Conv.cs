@@ -407,19 +407,13 @@ internal partial class FUNCBREC
         return call;
     }
 
-    // new D(expr): a method group, or another delegate (its Invoke).
+    // new D(M): a method group.
     EXPR BindNewDelegate(NEWNODE tree, AGGTYPESYM delType, List<EXPR> args)
     {
         if (args.Count != 1) return Err(tree, CSCERRID.ERR_BadCtorArgCount, new ErrArg(delType), new ErrArg(args.Count));
         EXPR arg = args[0];
         if (!arg.IsOK) return arg;
         if (arg.Kind == EXPRKIND.MEMGRP) return BindGrpToDelegate(tree, arg as EXPRMEMGRP, delType, true);
-        if (arg.TypeSym.GetAggregate()?.IsDelegate == true)
-        {
-            MemberLookup inv = new MemberLookup();
-            inv.Lookup(Compiler, arg.TypeSym, "Invoke", null, SYMBMASK.METHSYM, MemLookFlags.None);
-            return NewDelegate(tree, delType, inv.First as METHSYM, inv.Results[0].AggTypeSym, null, arg, false);
-        }
         return Err(tree, CSCERRID.ERR_MethodNameExpected);
     }
 

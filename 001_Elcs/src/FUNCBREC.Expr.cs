@@ -246,8 +246,6 @@ internal partial class FUNCBREC
             if (local != null)
             {
                 if (local.IsConst) return NewConst(local.TypeSym, local.ConstVal.Value, name);
-                if ((flags & BindFlags.LValue) == 0) local.LocSlotInfo.IsReferenced = true;
-                local.LocSlotInfo.IsUsed = true;
                 return NewLocal(name, local);
             }
         }
@@ -427,7 +425,6 @@ internal partial class FUNCBREC
             {
                 if (e.IsOK && !IsVariable(e)) { Compiler.Error(n, CSCERRID.ERR_RefLvalueExpected); e = NewError(n); }
                 else if (e.IsOK) CheckAssignable(e, n);
-                if ((n.Flags & NODEFLAGS.PARMMOD_REF) != 0 && e is EXPRLOCAL) (e as EXPRLOCAL).LocVarSym.LocSlotInfo.IsReferenced = true;
             }
             else if (e.Kind != EXPRKIND.MEMGRP) e = CheckRValue(e, false);
             args.Add(e);
@@ -486,7 +483,7 @@ internal partial class FUNCBREC
             TypeArray methArgs = null;
             if (TypeArray.Size(tyVars) > 0)
             {
-                methArgs = TypeArray.Size(typeArgs) > 0 ? typeArgs : InferTypeArgs(mps as METHSYM, ats, args);
+                methArgs = typeArgs;   // no inference yet
                 if (methArgs == null || methArgs.Count != tyVars.Count) continue;
             }
             else if (TypeArray.Size(typeArgs) > 0) continue;
@@ -655,47 +652,6 @@ internal partial class FUNCBREC
         }
     }
 
-    // Method type arguments inferred from the argument types (exact, array and constructed-type matches).
-    TypeArray InferTypeArgs(METHSYM meth, AGGTYPESYM ats, List<EXPR> args)
-    {
-        TypeArray vars = meth.TypeVariables;
-        TYPESYM[] inferred = new TYPESYM[vars.Count];
-        TypeArray pars = MemberLookup.Subst(Compiler, meth.ParameterTypes, ats);
-        for (int i = 0; i < args.Count && i < pars.Count; i++)
-        {
-            TYPESYM p = pars[i], a = args[i].TypeSym;
-            if (meth.IsParameterArray && i >= pars.Count - 1 && p is ARRAYSYM && !(a is ARRAYSYM)) p = (p as ARRAYSYM).ElementTypeSym;
-            if (!Infer(p is PARAMMODSYM ? (p as PARAMMODSYM).ParamTypeSym : p, a, vars, inferred)) return null;
-        }
-        foreach (TYPESYM t in inferred) if (t == null) return null;
-        return symmgr.AllocParams(inferred);
-    }
-
-    bool Infer(TYPESYM p, TYPESYM a, TypeArray vars, TYPESYM[] inferred)
-    {
-        if (a == null || a is NULLSYM || a is METHGRPSYM || !TypeOK(a)) return true;
-        TYVARSYM tv = p as TYVARSYM;
-        if (tv != null && tv.IsMethodTypeVariable)
-        {
-            int i = vars.List.IndexOf(tv);
-            if (i < 0) return true;
-            if (inferred[i] != null && inferred[i] != a) return false;
-            inferred[i] = a;
-            return true;
-        }
-        if (p is ARRAYSYM) return !(a is ARRAYSYM) || Infer((p as ARRAYSYM).ElementTypeSym, (a as ARRAYSYM).ElementTypeSym, vars, inferred);
-        AGGTYPESYM pa = p as AGGTYPESYM;
-        if (pa == null || TypeArray.Size(pa.AllTypeArguments) == 0) return true;
-        foreach (AGGTYPESYM cand in MemberLookup.SearchTypes(Compiler, a, false))
-        {
-            if (cand?.GetAggregate() != pa.GetAggregate()) continue;
-            for (int i = 0; i < pa.AllTypeArguments.Count; i++)
-                if (!Infer(pa.AllTypeArguments[i], cand.AllTypeArguments[i], vars, inferred)) return false;
-            return true;
-        }
-        return true;
-    }
-
     // A call of a method without arguments found by name on obj (foreach and using patterns); null if none.
     EXPR BindPatternCall(BASENODE tree, EXPR obj, string name, params EXPR[] args)
     {
@@ -786,12 +742,7 @@ internal partial class FUNCBREC
             if (dims.Count == 0) return Err(tree, CSCERRID.ERR_BadIndexCount, new ErrArg(type.Rank));
             return NewBinop(tree, EXPRKIND.NEWARRAY, type, NewList(dims), null);
         }
-        if (type == null)
-        {
-            TYPESYM elem = InferArrayElementType(tree.InitialNode as UNOPNODE);
-            if (elem == null) return NewError(tree);
-            type = symmgr.GetArray(elem, 1);
-        }
+        if (type == null) return Err(tree, CSCERRID.ERR_InvalidExprTerm, new ErrArg("new[]"));   // implicitly typed arrays: later
         List<int> sizes = null;
         if (dims.Count > 0)
         {
@@ -803,18 +754,6 @@ internal partial class FUNCBREC
             }
         }
         return BindArrayInit(tree.InitialNode as UNOPNODE, type, sizes);
-    }
-
-    // new[] { ... }: the element type every element converts to.
-    TYPESYM InferArrayElementType(UNOPNODE init)
-    {
-        List<EXPR> elems = new List<EXPR>();
-        foreach (BASENODE n in ListItems(init?.Operand)) elems.Add(BindRValue(n));
-        TYPESYM best = null;
-        foreach (EXPR e in elems)
-            if (TypeOK(e.TypeSym) && !(e.TypeSym is NULLSYM) && elems.TrueForAll(o => CanConvert(o, e.TypeSym, ConvKind.Implicit))) { best = e.TypeSym; break; }
-        if (best == null) Compiler.Error(init ?? (BASENODE)null, CSCERRID.ERR_NoImplicitConv, new ErrArg(elems.Count > 0 ? elems[0].TypeSym : (TYPESYM)symmgr.GetNullType()), new ErrArg(elems.Count > 1 ? elems[1].TypeSym : (TYPESYM)symmgr.GetNullType()));
-        return best;
     }
 
     // { a, b, ... } of an array type: elements in row order, with the size of each dimension.

@@ -306,18 +306,5 @@ internal partial class FUNCBREC
             if (slots.TryGetValue(p, out slot) && !cur[slot]) Compiler.Error(tree, CSCERRID.ERR_ParamUnassigned, new ErrArg(p.Name));
         }
     }
-
-    // CS0168 (never used) and CS0219 (only constants assigned, never read).
-    void ReportUnusedLocals()
-    {
-        foreach (LOCVARSYM l in userLocals)
-        {
-            LOCSLOTINFO s = l.LocSlotInfo;
-            if (l.IsConst || l.IsForeach || l.IsUsing || s.IsReferenced || !TypeOK(l.TypeSym)) continue;
-            BASENODE at = (l.DeclTreeNode as VARDECLNODE)?.NameNode ?? (l.DeclTreeNode as CATCHNODE)?.NameNode ?? l.DeclTreeNode;
-            if (!s.IsUsed && !s.HasInit) Compiler.Error(at, CSCERRID.WRN_UnreferencedVar, new ErrArg(l.Name));
-            else if (!s.IsReferencedAssignement) Compiler.Error(at, CSCERRID.WRN_UnreferencedVarAssg, new ErrArg(l.Name));
-        }
-    }
 }
 }

@@ -472,14 +472,7 @@ internal partial class FUNCBREC
         if (right.Kind != EXPRKIND.MEMGRP) right = CheckRValue(right, false);
         if (!left.IsOK || !right.IsOK || !CheckLvalue(left, tree.Operand1, false)) return NewError(tree);
         right = MustConvert(right, left.TypeSym, tree.Operand2);
-        NoteLocalAssignment(left, right);
         return NewBinop(tree, EXPRKIND.ASSG, left.TypeSym, left, right, EXPRFLAG.ASSGOP);
-    }
-
-    static void NoteLocalAssignment(EXPR left, EXPR right)
-    {
-        EXPRLOCAL l = left as EXPRLOCAL;
-        if (l != null && right.Kind != EXPRKIND.CONSTANT && !right.IsNull()) l.LocVarSym.LocSlotInfo.IsReferencedAssignement = true;
     }
 
     // A variable (local, field, array element) for ref/out.
@@ -577,7 +570,6 @@ internal partial class FUNCBREC
             value = CanConvert(op, left.TypeSym, ConvKind.Implicit) || !predefined || !CanConvert(right, left.TypeSym, ConvKind.Implicit)
                 ? MustConvert(op, left.TypeSym, tree) : MustCast(op, left.TypeSym, tree);
         }
-        NoteLocalAssignment(left, value);
         if (simple) return NewBinop(tree, EXPRKIND.ASSG, left.TypeSym, left, value, EXPRFLAG.ASSGOP);
         multi.OperandExpr = value;
         return multi;
@@ -588,7 +580,6 @@ internal partial class FUNCBREC
         EXPR left = BindExprCore(tree.Operand, BindFlags.LValue);
         if (!left.IsOK) return left;
         if (!CheckLvalue(left, tree.Operand, true) || left.Kind == EXPRKIND.PROP && !CheckRValue(left, false).IsOK) return NewError(tree);
-        if (left is EXPRLOCAL) (left as EXPRLOCAL).LocVarSym.LocSlotInfo.IsReferenced = true;
         TYPESYM t = left.TypeSym;
         bool simple = IsSimpleLvalue(left) && (!post || (flags & BindFlags.Statement) != 0);
         EXPR get = left;

@@ -75,7 +75,6 @@ internal partial class FUNCBREC
     SwitchInfo curSwitch;
     List<EXPRGOTO> userGotos = new List<EXPRGOTO>();
     Dictionary<LABELSYM, EXPRLABEL> userLabels = new Dictionary<LABELSYM, EXPRLABEL>();
-    List<LOCVARSYM> userLocals = new List<LOCVARSYM>();
 
     class SwitchInfo
     {
@@ -94,7 +93,7 @@ internal partial class FUNCBREC
     {
         methSym = null; methInfo = null; parentAgg = null; declContext = null; thisType = null; thisPointer = null;
         outerScope = curScope = null; curBlock = null; breakLabel = contLabel = null; breakScope = null; curSwitch = null;
-        userGotos.Clear(); userLabels.Clear(); userLocals.Clear(); stmtStarts.Clear(); implicitObjects.Clear(); groupLookups.Clear();
+        userGotos.Clear(); userLabels.Clear(); stmtStarts.Clear(); implicitObjects.Clear(); groupLookups.Clear();
     }
 
     internal bool IsThisPointer(EXPR expr) => expr.Kind == EXPRKIND.LOCAL && ((EXPRLOCAL)expr).LocVarSym.IsThis;
@@ -133,7 +132,6 @@ internal partial class FUNCBREC
             if (meth.ReturnTypeSym == null || meth.ReturnTypeSym.IsVOIDSYM) body.Flags |= EXPRFLAG.NEEDSRET;
             else Compiler.Error(MethodNameNode(tree), CSCERRID.ERR_ReturnExpected, new ErrArg(meth));
         }
-        ReportUnusedLocals();
         return body;
     }
 
@@ -588,17 +586,11 @@ internal partial class FUNCBREC
                     if (value.Kind == EXPRKIND.CONSTANT) local.ConstVal = (value as EXPRCONSTANT).ConstVal;
                     else Compiler.Error(init, CSCERRID.ERR_NotConstantExpression, new ErrArg(local));
                 }
-                local.LocSlotInfo.IsReferenced = true;
                 continue;
             }
             EXPRDECL d = NewExpr<EXPRDECL>(decl, EXPRKIND.DECL, null);
             d.LocVarSym = local;
-            if (value != null)
-            {
-                local.LocSlotInfo.HasInit = true;
-                d.InitialExpr = NewBinop(decl, EXPRKIND.ASSG, local.TypeSym, NewLocal(decl.NameNode, local), value, EXPRFLAG.ASSGOP);
-                if (value.Kind != EXPRKIND.CONSTANT && !value.IsNull()) local.LocSlotInfo.IsReferencedAssignement = true;
-            }
+            if (value != null) d.InitialExpr = NewBinop(decl, EXPRKIND.ASSG, local.TypeSym, NewLocal(decl.NameNode, local), value, EXPRFLAG.ASSGOP);
             list.Add(d);
         }
     }
@@ -640,7 +632,6 @@ internal partial class FUNCBREC
         LOCVARSYM local = lsymmgr.CreateLocalSym(SYMKIND.LOCVARSYM, name.Name, curScope) as LOCVARSYM;
         local.TypeSym = type;
         local.DeclTreeNode = tree;
-        userLocals.Add(local);
         return local;
     }
 
@@ -782,7 +773,7 @@ internal partial class FUNCBREC
         LOCVARSYM x = DeclareLocal(varNode.NameNode, declType ?? value.TypeSym, varNode);
         if (x != null)
         {
-            x.IsNonWriteable = x.IsForeach = x.LocSlotInfo.IsReferenced = true;
+            x.IsNonWriteable = x.IsForeach = true;
             list.Add(NewDecl(varNode, x, MustCast(value, x.TypeSym, tree.ExpressionNode)));
         }
         BindLoopBody(tree.StatementNode, list, lBreak, lCont);
