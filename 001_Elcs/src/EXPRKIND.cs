@@ -45,7 +45,6 @@ namespace Elcs
         ASLEAVE = 0x20000,              // EXPRGOTO, EXPRGOTOIF, EXPRRETURN: leaves a try or catch (leave)
         ISPOSTOP = 0x40000,             // EXPRMULTI: postfix ++/--, the value is the old one
         GOTOCASE = 0x80000,             // EXPRGOTO: goto case / goto default
-        IMPLICITRET = 0x100000,         // EXPRRETURN: made for the end of a method body, not in source
     }
 
     internal enum DELIMKIND

@@ -349,7 +349,6 @@ namespace Elcs
     {
         NSSYM = 1UL << (int)SYMKIND.NSSYM,
         AGGSYM = 1UL << (int)SYMKIND.AGGSYM,
-        TYVARSYM = 1UL << (int)SYMKIND.TYVARSYM,
         MEMBVARSYM = 1UL << (int)SYMKIND.MEMBVARSYM,
         LOCVARSYM = 1UL << (int)SYMKIND.LOCVARSYM,
         INFILESYM = 1UL << (int)SYMKIND.INFILESYM,
@@ -357,9 +356,7 @@ namespace Elcs
         PROPSYM = 1UL << (int)SYMKIND.PROPSYM,
         EVENTSYM = 1UL << (int)SYMKIND.EVENTSYM,
         EXTERNALIASSYM = 1UL << (int)SYMKIND.EXTERNALIASSYM,
-        SCOPESYM = 1UL << (int)SYMKIND.SCOPESYM,
         LABELSYM = 1UL << (int)SYMKIND.LABELSYM,
-        ALL = ~0UL,
     }
 
     internal enum ACCESS
