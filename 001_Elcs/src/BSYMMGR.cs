@@ -303,6 +303,8 @@ namespace Elcs
         internal ERRORSYM GetErrorSym() => GetErrorSym(null, null, null);
 
         internal VOIDSYM GetVoid() => GetTypeSym(SYMKIND.VOIDSYM, null, null, null) as VOIDSYM;
+        internal NULLSYM GetNullType() => GetTypeSym(SYMKIND.NULLSYM, null, null, null) as NULLSYM;
+        internal METHGRPSYM GetMethGrpType() => GetTypeSym(SYMKIND.METHGRPSYM, null, null, null) as METHGRPSYM;
 
         // Interfaces and, for each, its own interfaces after it (substituted), each once.
         internal TypeArray BuildIfacesAll(AGGSYM agg, List<AGGTYPESYM> ifaces, UnifyContext unifyContext)

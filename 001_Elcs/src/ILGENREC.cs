@@ -18,8 +18,8 @@ namespace Elcs
     //   or null), RETURN (ObjectExpr or null; inside try/catch it becomes a leave), LABEL, GOTO and GOTOIF
     //   (LabelExpr; GOTOIF jumps when ConditionExpr == HasSense; a jump out of a try becomes a leave), THROW
     //   (ObjectExpr null: rethrow), SWITCH (ArgumentExpr; LabelArray holds every case label, KeyExpr a constant
-    //   or null for default; BodiesExpr chains the labels in order, each with its StatementsExpr; BreakLabelExpr
-    //   is placed after the bodies; NullLabelExpr: a string switch's 'case null'), TRY (TryBlockExpr; HandlersExpr
+    //   or null for default; BodiesExpr chains the labels in order, each with its StatementsExpr; BreakLabelExpr,
+    //   if any, is placed by the LABEL statement that follows the SWITCH; NullLabelExpr: a string switch's 'case null'), TRY (TryBlockExpr; HandlersExpr
     //   is a BLOCK for finally (fault with ISFAULT) or a chain of HANDLERs whose TypeSym is the caught type and
     //   ParameterSym the catch variable or null), NOOP, DEBUGNOOP, DELIM. UNREACHABLE flags are not needed.
     // - Expressions: CONSTANT, LOCAL, FIELD, PROP, CALL, FUNCPTR, CAST, TYPEOF, SIZEOF, ZEROINIT, ARRINIT, CONCAT,
@@ -390,7 +390,7 @@ namespace Elcs
                 StartBB(LabelBB((EXPRLABEL)b));
                 GenStmts(((EXPRSWITCHLABEL)b).StatementsExpr);
             }
-            StartBB(brk);
+            if (s.BreakLabelExpr == null) StartBB(brk);
         }
 
         ////////////////////////////////////////////////////////////////////////////////

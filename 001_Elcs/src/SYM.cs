@@ -378,6 +378,7 @@ namespace Elcs
         EVENTSYM = 1UL << (int)SYMKIND.EVENTSYM,
         ALIASSYM = 1UL << (int)SYMKIND.ALIASSYM,
         EXTERNALIASSYM = 1UL << (int)SYMKIND.EXTERNALIASSYM,
+        LABELSYM = 1UL << (int)SYMKIND.LABELSYM,
         ALL = ~0UL,
     }
 
@@ -405,5 +406,9 @@ namespace Elcs
     internal enum SCOPEFLAGS
     {
         TRYSCOPE = 1,
+        CATCHSCOPE = 2,     // a catch block (left with leave, like a try)
+        FINALLYSCOPE = 4,   // a finally block: no jump may leave it
+        SWITCHSCOPE = 8,    // the body of a switch (goto case looks here)
+        ARGSCOPE = 0x10,    // the outermost scope of a method: this and the parameters
     }
 }

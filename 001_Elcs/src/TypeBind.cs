@@ -102,7 +102,7 @@ namespace Elcs
             return null;
         }
 
-        SYM BindRight(SYM left, NAMENODE name, PARENTSYM context)
+        internal SYM BindRight(SYM left, NAMENODE name, PARENTSYM context)
         {
             AGGTYPESYM outer = null;
             for (int arity = Arity(name); ; arity = -1)
