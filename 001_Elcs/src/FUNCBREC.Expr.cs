@@ -386,7 +386,11 @@ internal partial class FUNCBREC
                 return p;
             case EVENTSYM ev:
                 MEMBVARSYM impl = ev.EventImplementSym as MEMBVARSYM;
-                if (impl != null && ev.ClassSym == parentAgg) return NewField(tree, impl, swt.AggTypeSym, obj);
+                if (impl != null && ev.ClassSym == parentAgg)
+                {
+                    if (lvalue) impl.IsAssigned = true; else impl.IsReferenced = true;
+                    return NewField(tree, impl, swt.AggTypeSym, obj);
+                }
                 EXPREVENT e = NewExpr<EXPREVENT>(tree, EXPRKIND.EVENT, MemberLookup.Subst(Compiler, ev.TypeSym, swt.AggTypeSym));
                 e.ObjectExpr = obj;
                 e.EventWithType.Sym = ev;

@@ -387,6 +387,7 @@ internal partial class FUNCBREC
             VARDECLNODE decl = field.ParseTreeNode as VARDECLNODE;
             BASENODE init = InitializerNode(decl);
             if (init == null) continue;
+            field.IsAssigned = true;
             PARENTSYM saved = declContext;
             declContext = field.ContainingAggDeclSym ?? declContext;
             inFieldInit = true;

@@ -566,7 +566,7 @@ namespace Elcs
         bool GenBinop(EXPRBINOP e, bool used)
         {
             EXPR a = e.Operand1, b = e.Operand2;
-            FUNDTYPE ft = a?.TypeSym.FundamentalType() ?? FUNDTYPE.NONE;
+            FUNDTYPE ft = a?.TypeSym?.FundamentalType() ?? FUNDTYPE.NONE;
             bool chk = (e.Flags & EXPRFLAG.CHECKOVERFLOW) != 0 && !IsFloat(ft), un = IsUnsigned(ft);
             switch (e.Kind)
             {

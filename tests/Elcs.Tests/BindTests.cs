@@ -5,7 +5,6 @@ namespace Elcs.Tests
     // Method bodies: statements and expressions bound (and then compiled) as C# says.
     public class BindTests
     {
-        const string Skip = "needs parser, declarations and IL";
 
         static string CompileAndRun(string source, out string compilerOutput)
         {
@@ -68,7 +67,7 @@ class P {
     }
 }";
 
-        [Fact(Skip = Skip)]
+        [Fact]
         public void FeaturesPrintWhatCSharpPrints()
         {
             string compilerOutput;
@@ -76,7 +75,7 @@ class P {
             Assert.Equal("2 1 28 2147483648 3.5 c\n3,7 out 06 intobject\n$5\n42 1\n2 3 Green 6\n1233.1..3..5...\nx!sdfltstrInt328\noverflow 3\n", output);
         }
 
-        [Theory(Skip = Skip)]
+        [Theory]
         [InlineData("int i = \"a\";", "a.cs(3,34): error CS0029:")]
         [InlineData("int i = j;", "a.cs(3,34): error CS0103:")]
         [InlineData("M(1, 2);", "a.cs(3,26): error CS1501:")]
@@ -98,7 +97,7 @@ class P {
             }
         }
 
-        [Fact(Skip = Skip)]
+        [Fact]
         public void MissingReturnIsReported()
         {
             using (Elcs elcs = new Elcs())

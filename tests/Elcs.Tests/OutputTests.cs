@@ -6,7 +6,6 @@ namespace Elcs.Tests
 {
     public class OutputTests
     {
-        const string Skip = "needs parser, declarations and binding";
 
         static string Build(Elcs elcs, string args, int exit = 0)
         {
@@ -22,7 +21,7 @@ namespace Elcs.Tests
             return output.Replace("\r", "");
         }
 
-        [Fact(Skip = Skip)]
+        [Fact]
         public void HelloWritesAnExeThatRuns()
         {
             using (Elcs elcs = new Elcs())
@@ -32,7 +31,7 @@ namespace Elcs.Tests
             }
         }
 
-        [Fact(Skip = Skip)]
+        [Fact]
         public void ProgramOfTwoFilesRuns()
         {
             using (Elcs elcs = new Elcs())
@@ -81,7 +80,7 @@ class Square : Shape {
             }
         }
 
-        [Fact(Skip = Skip)]
+        [Fact]
         public void LibraryIsLoadedByReflection()
         {
             using (Elcs elcs = new Elcs())
@@ -94,7 +93,7 @@ class Square : Shape {
 
         const string TwoMains = "class A { static void Main() { System.Console.WriteLine(\"A\"); } }\nclass B { static void Main() { System.Console.WriteLine(\"B\"); } }\n";
 
-        [Fact(Skip = Skip)]
+        [Fact]
         public void MainOptionPicksTheEntryPoint()
         {
             using (Elcs elcs = new Elcs())
@@ -104,7 +103,7 @@ class Square : Shape {
             }
         }
 
-        [Theory(Skip = Skip)]
+        [Theory]
         [InlineData("class A { static void Run() {} }", "", "error CS5001:")]
         [InlineData(TwoMains, "", "a.cs(2,")]
         [InlineData(TwoMains, "/main:C", "error CS1555:")]
@@ -119,7 +118,7 @@ class Square : Shape {
             }
         }
 
-        [Fact(Skip = Skip)]
+        [Fact]
         public void StatementsAndExpressionsRunRight()
         {
             using (Elcs elcs = new Elcs())
@@ -143,7 +142,7 @@ class P {
         int n = 0; for (;;) { try { if (++n == 3) break; } finally { Console.Write(n); } } Console.WriteLine();
     }
 }"));
-                Assert.Equal("ff2,-1\nADN\n19\n12\noverflow\npositive\n123\n", Run(elcs, "p.exe"));
+                Assert.Equal("ff2,-1\nAND\n19\n12\noverflow\npositive\n123\n", Run(elcs, "p.exe"));
                 Assert.True(File.Exists(Path.Combine(elcs.Dir, "p.exe.mdb")));
             }
         }
