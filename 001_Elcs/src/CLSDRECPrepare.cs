@@ -374,10 +374,10 @@ namespace Elcs
             }
         }
 
-        // Binds the body (FUNCBREC) and generates its IL (ILGENREC); delegates and bodiless methods have none.
+        // Emits the parameters, binds the body (FUNCBREC) and generates its IL (ILGENREC); delegates have none.
         void CompileMethod(METHSYM meth, AGGINFO aggInfo)
         {
-            if (meth.IsAbstract || meth.IsExternal || meth.ClassSym.IsDelegate || meth.ClassSym.IsInterface) return;
+            if (meth.ClassSym.IsDelegate) return;
             BASENODE node = meth.ParseTreeNode;
             BASENODE parameters = (node as METHODBASENODE)?.ParametersNode ?? (meth.PropertySym?.ParseTreeNode as PROPERTYNODE)?.ParametersNode;
             List<PARAMETERNODE> paramNodes = Nodes(parameters).OfType<PARAMETERNODE>().ToList();
@@ -391,6 +391,8 @@ namespace Elcs
                     IsOut = (meth.ParameterTypes[i] as PARAMMODSYM)?.IsOut == true, IsParametersArray = p != null && (p.Flags & NODEFLAGS.PARMMOD_PARAMS) != 0,
                 });
             }
+            compiler.Emitter.EmitMethodInfo(meth, info);
+            if (meth.IsAbstract || meth.IsExternal || meth.ClassSym.IsInterface) return;
             int errors = compiler.ErrorCount();
             EXPRBLOCK body = compiler.FuncBRec.CompileMethod(meth, node, info, aggInfo);
             if (body != null && !compiler.FAbortCodeGen(errors)) compiler.IlGenRec.Compile(meth, info, body);
@@ -404,10 +406,11 @@ namespace Elcs
         // Creates the runtime type of agg after its enclosing type, base class and interfaces.
         void CreateType(AGGSYM agg)
         {
-            if (agg == null || !agg.IsSource || agg.TypeBuilder == null || !created.Add(agg)) return;
+            if (agg == null || !agg.IsSource || agg.TypeBuilder == null || compiler.FAbortOutFile() || !created.Add(agg)) return;
             CreateType(agg.ParentSym as AGGSYM);
             CreateType(agg.GetBaseAgg());
             foreach (AGGTYPESYM iface in agg.Interfaces.List.OfType<AGGTYPESYM>()) CreateType(iface.GetAggregate());
+            foreach (METHSYM m in Members(agg).OfType<METHSYM>()) if (m.IsExplicitImplementation) compiler.Emitter.EmitMethodImpl(m);
             try { agg.TypeBuilder.CreateType(); }
             catch (Exception e) { compiler.Error(ERRORKIND.ERROR, e); }
         }

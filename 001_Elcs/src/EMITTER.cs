@@ -10,8 +10,8 @@ namespace Elcs
     // Defines the types and members of the output through Reflection.Emit and resolves the symbols that IL refers
     // to into their reflection objects (SSCLI EMITTER). CLSDREC calls, per output file after BeginOutputFile:
     // EmitAggregateDef (outer types before nested), then EmitAggregateBases, then EmitMembVarDef, EmitMethodDef,
-    // EmitPropertyDef and EmitEventDef (accessors before their property or event) and EmitMethodImpl; when it
-    // compiles a method, EmitMethodInfo (parameters) and ILGENREC.Compile; at last CreateType on each TypeBuilder.
+    // EmitPropertyDef and EmitEventDef (accessors before their property or event); when it compiles a method,
+    // EmitMethodInfo (parameters) and ILGENREC.Compile; at last EmitMethodImpl and CreateType on each TypeBuilder.
     internal class EMITTER
     {
         internal COMPILER Compiler;
@@ -281,11 +281,17 @@ namespace Elcs
             }
         }
 
-        // An explicit interface implementation overrides the interface method.
+        // An explicit interface implementation overrides the interface method (once that interface is created:
+        // Mono takes no MethodBuilder there, but the created type's method).
         internal void EmitMethodImpl(METHSYM meth)
         {
             SymWithType slot = meth.SlotSymWithType;
-            meth.ClassSym.TypeBuilder.DefineMethodOverride(meth.MethodBuilder, GetMethodInfo((METHSYM)slot.Sym, slot.AggTypeSym, null, meth.ClassSym, meth));
+            MethodInfo decl = GetMethodInfo((METHSYM)slot.Sym, slot.AggTypeSym, null, meth.ClassSym, meth);
+            MethodBuilder mb = decl as MethodBuilder;
+            if (mb != null)
+                decl = ((TypeBuilder)mb.DeclaringType).CreateType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly)
+                    .First(m => m.MetadataToken == mb.GetToken().Token);
+            meth.ClassSym.TypeBuilder.DefineMethodOverride(meth.MethodBuilder, decl);
         }
 
         internal void EmitPropertyDef(PROPSYM prop)
