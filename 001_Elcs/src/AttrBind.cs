@@ -235,12 +235,6 @@ namespace Elcs
             return args != null && args.Kind == EXPRKIND.LIST ? args.AsBIN.Operand1 : args;
         }
 
-        static IEnumerable<EXPR> Exprs(EXPR list)
-        {
-            for (; list != null; list = list.Kind == EXPRKIND.LIST ? list.AsBIN.Operand2 : null)
-                yield return list.Kind == EXPRKIND.LIST ? list.AsBIN.Operand1 : list;
-        }
-
         // Builds the CustomAttributeBuilder from the bound constructor and named arguments and emits it.
         protected virtual void VerifyAndEmitCore(ATTRNODE attrNode)
         {
@@ -250,7 +244,7 @@ namespace Elcs
             List<PropertyInfo> props = new List<PropertyInfo>();
             List<FieldInfo> fields = new List<FieldInfo>();
             List<object> propValues = new List<object>(), fieldValues = new List<object>();
-            foreach (EXPR named in Exprs(namedArgumentsExpr))
+            foreach (EXPR named in ILGENREC.Items(namedArgumentsExpr))
             {
                 EXPR lhs = named.AsBIN.Operand1;
                 object value = ValueOf(GetNamedArgumentValue(named));
@@ -259,7 +253,7 @@ namespace Elcs
             }
             try
             {
-                EmitCustomAttribute(ReflectionUtil.CreateCustomAttributeBuilder(ctor, Exprs(call.ArgumentsExpr).Select(ValueOf).ToArray(),
+                EmitCustomAttribute(ReflectionUtil.CreateCustomAttributeBuilder(ctor, ILGENREC.Items(call.ArgumentsExpr).Select(ValueOf).ToArray(),
                     props.ToArray(), propValues.ToArray(), fields.ToArray(), fieldValues.ToArray()));
                 if (attrNode != null) attrNode.Emitted = true;
             }

@@ -508,7 +508,7 @@ namespace Elcs
 
         // Evaluates a constant field: its initializer through FUNCBREC (which evaluates the constants it refers to
         // and reports cycles), or the previous enumerator plus one; false if it has no value.
-        bool EvaluateFieldConstant(MEMBVARSYM field)
+        internal bool EvaluateFieldConstant(MEMBVARSYM field)
         {
             if (!field.IsUnevaled) return field.ConstVal != null;
             AGGSYM agg = field.ClassSym;

@@ -277,7 +277,7 @@ internal partial class FUNCBREC
         GENERICNAMENODE g = name as GENERICNAMENODE;
         if (g == null || g.ParametersNode == null) return BSYMMGR.EmptyTypeArray;
         List<TYPESYM> types = new List<TYPESYM>();
-        foreach (BASENODE p in ListItems(g.ParametersNode))
+        foreach (BASENODE p in TypeBind.Nodes(g.ParametersNode))
         {
             TYPESYM t = BindType(p as TYPEBASENODE);
             if (t == null) return null;
@@ -371,7 +371,8 @@ internal partial class FUNCBREC
                 {
                     CONSTVAL cv = field.ClassSym.IsSource ? GetFieldConstant(field, tree) : field.ConstVal;
                     if (cv == null) return NewError(tree);
-                    return NewConst(MemberLookup.Subst(Compiler, field.TypeSym, swt.AggTypeSym), cv.Value, tree);
+                    // in an enum's initializers its members have the underlying type
+                    return NewConst(parentAgg == field.ClassSym && parentAgg.IsEnum ? parentAgg.UnderlyingTypeSym : MemberLookup.Subst(Compiler, field.TypeSym, swt.AggTypeSym), cv.Value, tree);
                 }
                 if (lvalue) field.IsAssigned = true; else field.IsReferenced = true;
                 return NewField(tree, field, swt.AggTypeSym, obj);
@@ -421,7 +422,7 @@ internal partial class FUNCBREC
 
     void BindArgs(BASENODE argsNode, List<EXPR> args, List<BASENODE> nodes)
     {
-        foreach (BASENODE n in ListItems(argsNode))
+        foreach (BASENODE n in TypeBind.Nodes(argsNode))
         {
             bool byRef = (n.Flags & (NODEFLAGS.PARMMOD_REF | NODEFLAGS.PARMMOD_OUT)) != 0;
             EXPR e = BindExprCore(n, byRef ? BindFlags.LValue : 0);
@@ -729,7 +730,7 @@ internal partial class FUNCBREC
         }
         List<EXPR> dims = new List<EXPR>();
         AGGTYPESYM intType = GetPredef(PREDEFTYPE.INT);
-        foreach (BASENODE d in ListItems(tree.ArgumentsNode))
+        foreach (BASENODE d in TypeBind.Nodes(tree.ArgumentsNode))
         {
             EXPR e = BindRValue(d);
             EXPR dim = null;
@@ -780,7 +781,7 @@ internal partial class FUNCBREC
     {
         int count = 0;
         bool ok = true;
-        foreach (BASENODE n in ListItems(init?.Operand))
+        foreach (BASENODE n in TypeBind.Nodes(init?.Operand))
         {
             count++;
             if (dim + 1 < type.Rank)

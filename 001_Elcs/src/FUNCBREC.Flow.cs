@@ -243,7 +243,7 @@ internal partial class FUNCBREC
                 EXPRCALL call = e as EXPRCALL;
                 cur = Expr(call.ObjectExpr, cur);
                 cur = Expr(call.ArgumentsExpr, cur);
-                foreach (EXPR arg in ListItems(call.ArgumentsExpr))
+                foreach (EXPR arg in ILGENREC.Items(call.ArgumentsExpr))
                     if ((arg.TypeSym as PARAMMODSYM)?.IsOut == true) cur = Assign(arg as EXPRLOCAL ?? StructLocalOfField(arg), cur);
                 return cur;
             case EXPRKIND.QMARK:

@@ -270,7 +270,7 @@ internal partial class FUNCBREC
         List<EXPR> items = new List<EXPR>();
         foreach (EXPR e in new[] { a, b })
         {
-            if (e.Kind == EXPRKIND.CONCAT) items.AddRange(ListItems((e as EXPRCONCAT).List));
+            if (e.Kind == EXPRKIND.CONCAT) items.AddRange(ILGENREC.Items((e as EXPRCONCAT).List));
             else items.Add(e.TypeSym == str ? e : e.TypeSym is NULLSYM ? NewConst(str, null, e.TreeNode) : MustConvert(e, obj, e.TreeNode));
         }
         EXPRCONCAT concat = NewExpr<EXPRCONCAT>(tree, EXPRKIND.CONCAT, str);

@@ -1,24 +1,17 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Elcs {
 // Binds method bodies, constant initializers and attribute arguments into EXPR trees (SSCLI FUNCBREC).
 // Entry points (CLSDREC, attribute binders):
-//   EXPRBLOCK CompileMethod(METHSYM meth, BASENODE tree, METHINFO info, AGGINFO aggInfo): tree is
-//     meth.ParseTreeNode (METHODBASENODE or ACCESSORNODE with BodyNode parsed; the CLASS/STRUCT node of a
-//     compiler-made constructor; the VARDECL of a field-like event's accessors). The result's ScopeSym (ARGSCOPE)
-//     holds this and the parameters, every local is in a SCOPESYM below;
-//     Null when there is no body. Flow errors (CS0161/0162/0163/0165/0177) are reported here.
-//   EXPR BindConstInitializer(MEMBVARSYM field, BASENODE valueTree): an EXPRCONSTANT of the field's type or null.
-//   EXPR BindAttribute(PARENTSYM context, AGGTYPESYM attrType, ATTRNODE attr, out EXPR namedArgs): the ctor
-//     EXPRCALL (NEWOBJCALL); namedArgs a LIST of ASSG(field or property without object, value).
-// Parse trees read: NODEKIND per statement; BINOP/UNOP/OP nodes carry BASENODE.Operator; a CAST is BINOP(type, expr),
-//   ?: is QUESTION(cond, COLON(a, b)); foreach/using are FOR nodes with FOR_FOREACH/USING_DECL; checked blocks are
-//   LABELSTMTNODE CHECKED (UNCHECKED flag); try-catch-finally nests a TRY_CATCH in a TRY_FINALLY; ref/out
-//   arguments carry PARMMOD_REF/OUT; literals are CONSTVALNODEs typed by their CLR value.
-// Statements (EXPRSTMT lists linked by NextStatement):
-//   block EXPRBLOCK{ScopeSym, StatementsExpr}; expression EXPRSTMTAS; local EXPRDECL{LocVarSym, InitialExpr =
-//     ASSG(local, value) or null} (const locals: nothing)
+//   CompileMethod(meth, tree, info, aggInfo): tree is meth.ParseTreeNode (METHODBASENODE or ACCESSORNODE; the
+//     CLASS/STRUCT node of a compiler-made constructor; the VARDECL of a field-like event's accessors); null when
+//     there is no body. info.OuterScopeSym (ARGSCOPE) holds this and the parameters. Flow errors are reported here.
+//   BindConstInitializer(field, tree): an EXPRCONSTANT of the field's type or null.
+//   BindAttribute(context, attrType, attr, out namedArgs): the ctor EXPRCALL; namedArgs a LIST of ASSG(member
+//     without object, value).
+// Parse trees as CParser's top comment states. The EXPR trees are those ILGENREC's top comment states; statements:
 //   if: GOTOIF(cond, HasSense false)->Lelse; then; GOTO Lend; Lelse: else; Lend:
 //   while: GOTO Lcont; Lbody: body; Lcont: GOTOIF(cond)->Lbody; Lbreak:    do: the same without the first GOTO
 //   for: BLOCK{init; GOTO Lcond; Lbody: body; Lcont: incr; Lcond: GOTOIF(cond)->Lbody; Lbreak:}
@@ -27,29 +20,10 @@ namespace Elcs {
 //     Lcont; Lbody: BLOCK{x = (T)en.Current; body}; Lcont: GOTOIF(en.MoveNext())->Lbody; Lbreak:} finally{dispose}}
 //   using: BLOCK{r = e; TRY{body} finally{GOTOIF(r == null)->L; ((IDisposable)r).Dispose(); L:}}
 //   lock: BLOCK{t = e; Monitor.Enter(t); TRY{body} finally{Monitor.Exit(t)}}
-//   try: TRY{TryBlockExpr, HandlersExpr = EXPRHANDLER list (TypeSym caught, ParameterSym, HandlerBlock)}, or
-//     TRY{HandlersExpr = the finally BLOCK}. Scopes: TRYSCOPE (FinallyScopeSym), CATCHSCOPE, FINALLYSCOPE.
-//   switch: BLOCK{SWITCH{ArgumentExpr, LabelArray (EXPRSWITCHLABELs, KeyExpr constant or null = default),
-//     BodiesExpr (the labels by NextStatement, each StatementsExpr or null when a label follows), BreakLabelExpr
-//     (target when nothing matches and no default), NullLabelExpr (string case null)}; Lbreak:} (the break
-//     label is the statement after the SWITCH, not emitted by it)
-//   break/continue/goto: GOTO{LabelExpr}; return RETURN{ObjectExpr or null};
-//   throw THROW{ObjectExpr, null: rethrow}.
-// Expressions: EXPRLOCAL (this: LocVarSym.IsThis; parameters LocSlotInfo.IsParameter, Index = IL arg; ref/out
-//   params and a struct's this IsReferenceParameter with the value type); EXPRCONSTANT (Value boxed as the
-//   fundamental type; enum: underlying; decimal; null); EXPRFIELD{ObjectExpr null if static}; EXPRPROP (reads;
-//   writes are ASSG(PROP, v)); EXPRCALL{MethodWithInst, ObjectExpr, ArgumentsExpr null/one/LIST} with NEWOBJCALL
-//   (creation), BASECALL (non-virtual), a ctor without NEWOBJCALL is this(...)/base(...) on ObjectExpr; a value
-//   type receiver is used by address (boxed when the method is a class's); params as EXPRARRINIT; ref/out
-//   arguments are the variable typed PARAMMODSYM; delegates: EXPRCALL(NEWOBJCALL, ctor, LIST(obj or null,
-//   EXPRFUNCPTR)); operators EXPRBINOP{Kind ADD.., operands converted, Operand2 null if unary, CHECKOVERFLOW};
-//   user operators and decimal arithmetic are static EXPRCALLs; string + is EXPRCONCAT{List, Count} of strings
-//   and boxed values; ASSG(lvalue, v); compound/++/--: ASSG(v, op(v, x)) for locals and fields of locals/statics,
-//   else EXPRMULTI{LeftExpr, OperandExpr reading EXPRMULTIGET}, ISPOSTOP for a used postfix; EXPRCAST{Operand}
-//   boxing/unboxing by the types, REFCHECK, else numeric conv by fundamental types or a retype; NEWARRAY(dims LIST); EXPRARRINIT
-//   {ArgumentsExpr row order, DimSizes}; ARRINDEX(array, index or LIST); ARRLEN; IS/AS(value boxed, EXPRCLASS);
-//   QMARK(cond, BINOP(a, b)); EXPRDBLQMARK{TestExpr = EXPRWRAP{Expr = the tested value}, ConvertExpr over that
-//   WRAP, ElseExpr}; EXPRTYPEOF{SourceTypeSym, MethodSym}; EXPRZEROINIT for default(struct) and new struct().
+//   switch: BLOCK{SWITCH; Lbreak:}, BreakLabelExpr that Lbreak. Scopes: TRYSCOPE, CATCHSCOPE, FINALLYSCOPE.
+// Expressions beside: compound assignment and ++/-- on a local or a field of a local or static are
+//   ASSG(v, op(v, x)); user operators and decimal arithmetic are static CALLs; string + is a CONCAT of strings
+//   and boxed values; params arguments an ARRINIT; a struct's ctor on this is a CALL without NEWOBJCALL.
 internal partial class FUNCBREC
 {
     internal COMPILER Compiler;
@@ -163,30 +137,14 @@ internal partial class FUNCBREC
 
     static HashSet<MEMBVARSYM> evaluating = new HashSet<MEMBVARSYM>();
 
-    // The value of a constant field met while binding (evaluated on demand, CS0110 on a cycle).
+    // The value of a constant field met while binding (CS0110 on a cycle); CLSDREC evaluates it on a binder of its own.
     CONSTVAL GetFieldConstant(MEMBVARSYM field, BASENODE tree)
     {
-        if (field.IsUnevaled || (field.ConstVal == null && !evaluating.Contains(field)))
-        {
-            BASENODE tree0 = field.GetConstExprTree();
-            EXPR value = tree0 != null ? new FUNCBREC(Compiler).BindConstInitializer(field, tree0) : null;
-            if (tree0 == null && field.ClassSym.IsEnum)   // an enum member without value: the previous one's + 1
-            {
-                MEMBVARSYM prev = null;
-                for (SYM s = field.ClassSym.FirstChildSym; s != field; s = s.NextSym) prev = (s as MEMBVARSYM) ?? prev;
-                CONSTVAL pv = prev == null ? null : GetFieldConstant(prev, tree);
-                PREDEFTYPE ut = NumKind(field.ClassSym.UnderlyingTypeSym ?? GetPredef(PREDEFTYPE.INT));
-                field.ConstVal = new CONSTVAL(ConvertConst(pv == null ? 0 : pv.GetLong() + 1, ut, false));
-            }
-            else field.ConstVal = (value as EXPRCONSTANT)?.ConstVal ?? new CONSTVAL(null);
-            field.IsUnevaled = false;
-        }
-        else if (evaluating.Contains(field))
-        {
-            Compiler.Error(tree, CSCERRID.ERR_CircConstValue, new ErrArg(field));
-            return null;
-        }
-        return field.ConstVal;
+        if (evaluating.Contains(field)) { Compiler.Error(tree, CSCERRID.ERR_CircConstValue, new ErrArg(field)); return null; }
+        FUNCBREC saved = Compiler.FuncBRec;
+        Compiler.FuncBRec = new FUNCBREC(Compiler);
+        try { return Compiler.ClsDeclRec.EvaluateFieldConstant(field) ? field.ConstVal : null; }
+        finally { Compiler.FuncBRec = saved; }
     }
 
     // The constructor call of an attribute; namedArgs gets the named arguments.
@@ -200,7 +158,7 @@ internal partial class FUNCBREC
         List<BASENODE> argNodes = new List<BASENODE>();
         List<EXPR> named = new List<EXPR>();
         bool ok = true;
-        foreach (BASENODE n in ListItems(attr.ArgumentsNode))
+        foreach (BASENODE n in TypeBind.Nodes(attr.ArgumentsNode))
         {
             ATTRNODE arg = n as ATTRNODE;
             BASENODE valueNode = arg != null ? arg.ArgumentsNode : n;
@@ -242,7 +200,7 @@ internal partial class FUNCBREC
         if (type == null) return null;
         DiscardLocalState();
         InitContext(null, null, true);
-        EXPRCALL ctor = BindNew(null, type, new List<EXPR>(ListItems(args)), null) as EXPRCALL;
+        EXPRCALL ctor = BindNew(null, type, new List<EXPR>(ILGENREC.Items(args)), null) as EXPRCALL;
         if (ctor == null) return null;
         EXPRBLOCK block = NewExpr<EXPRBLOCK>(null, EXPRKIND.BLOCK, ctor.TypeSym);
         block.StatementsExpr = NewStmtAs(null, ctor);
@@ -346,7 +304,7 @@ internal partial class FUNCBREC
         }
         BASENODE pars = (tree as METHODBASENODE)?.ParametersNode;
         if (tree is ACCESSORNODE) pars = (meth.PropertySym?.ParseTreeNode as PROPERTYNODE)?.ParametersNode;
-        foreach (BASENODE n in ListItems(pars)) names.Add((n as PARAMETERNODE)?.NameNode?.Name);
+        foreach (BASENODE n in TypeBind.Nodes(pars)) names.Add((n as PARAMETERNODE)?.NameNode?.Name);
         if (names.Count < TypeArray.Size(meth.ParameterTypes)) names.Add("value");
         return names;
     }
@@ -556,7 +514,7 @@ internal partial class FUNCBREC
     {
         bool isConst = (tree.Flags & NODEFLAGS.CONST_DECL) != 0;
         TYPESYM type = BindLocalType(tree.TypeNode);
-        foreach (BASENODE n in ListItems(tree.VariablesNode))
+        foreach (BASENODE n in TypeBind.Nodes(tree.VariablesNode))
         {
             VARDECLNODE decl = n as VARDECLNODE;
             BASENODE init = InitializerNode(decl);
@@ -701,13 +659,13 @@ internal partial class FUNCBREC
         EXPRBLOCK block = PushBlock(tree, 0);
         List<EXPRSTMT> inner = new List<EXPRSTMT>();
         if (tree.InitialNode?.Kind == NODEKIND.DECLSTMT) BindDeclStatement(tree.InitialNode as DECLSTMTNODE, inner);
-        else foreach (BASENODE e in ListItems(tree.InitialNode)) BindExprStatement(ExprStmt(e), inner);
+        else foreach (BASENODE e in TypeBind.Nodes(tree.InitialNode)) BindExprStatement(ExprStmt(e), inner);
         EXPRLABEL lBody = NewLabel(), lCont = NewLabel(), lCond = NewLabel(), lBreak = NewLabel();
         inner.Add(NewGoto(null, lCond, curScope));
         inner.Add(lBody);
         BindLoopBody(tree.StatementNode, inner, lBreak, lCont);
         inner.Add(lCont);
-        foreach (BASENODE e in ListItems(tree.IncrementNode)) BindExprStatement(ExprStmt(e), inner);
+        foreach (BASENODE e in TypeBind.Nodes(tree.IncrementNode)) BindExprStatement(ExprStmt(e), inner);
         inner.Add(lCond);
         inner.Add(tree.ExpressionNode == null ? (EXPRSTMT)NewGoto(null, lBody, curScope) : NewGotoIf(tree.ExpressionNode, BindCondition(tree.ExpressionNode), lBody, true));
         inner.Add(lBreak);
@@ -719,7 +677,7 @@ internal partial class FUNCBREC
     void BindForeach(FORSTMTNODE tree, List<EXPRSTMT> list)
     {
         DECLSTMTNODE declNode = tree.InitialNode as DECLSTMTNODE;
-        VARDECLNODE varNode = FirstItem(declNode?.VariablesNode) as VARDECLNODE;
+        VARDECLNODE varNode = TypeBind.Nodes(declNode?.VariablesNode).FirstOrDefault() as VARDECLNODE;
         EXPR coll = BindRValue(tree.ExpressionNode);
         EXPRBLOCK block = PushBlock(tree, 0);
         List<EXPRSTMT> inner = new List<EXPRSTMT>();
@@ -935,7 +893,7 @@ internal partial class FUNCBREC
         List<EXPRSTMT> handlers = new List<EXPRSTMT>();
         List<TYPESYM> caught = new List<TYPESYM>();
         AGGTYPESYM exc = GetPredef(PREDEFTYPE.EXCEPTION), obj = GetPredef(PREDEFTYPE.OBJECT);
-        foreach (BASENODE n in ListOrChain(tree.CatchNode))
+        foreach (BASENODE n in TypeBind.Nodes(tree.CatchNode))
         {
             CATCHNODE c = n as CATCHNODE;
             if (c == null) continue;
@@ -1094,12 +1052,12 @@ internal partial class FUNCBREC
         breakLabel = lBreak; breakScope = curScope;
         List<EXPRSTMT> bodies = new List<EXPRSTMT>();
         bool hasDefault = false;
-        foreach (BASENODE n in ListOrChain(tree.CasesNode))
+        foreach (BASENODE n in TypeBind.Nodes(tree.CasesNode))
         {
             CASENODE c = n as CASENODE;
             if (c == null) continue;
             EXPRSWITCHLABEL last = null;
-            foreach (BASENODE ln in ListItems(c.LabelsNode))
+            foreach (BASENODE ln in TypeBind.Nodes(c.LabelsNode))
             {
                 EXPRSWITCHLABEL label = NewExpr<EXPRSWITCHLABEL>(ln, EXPRKIND.SWITCHLABEL, null);
                 label.ScopeSym = curScope;
@@ -1167,36 +1125,6 @@ internal partial class FUNCBREC
             if (CanConvert(arg, target, ConvKind.Implicit)) return MustConvert(arg, target, tree);
         }
         return Err(tree, CSCERRID.ERR_IntegralTypeValueExpected);
-    }
-
-    //------------------------------------------------------------------------------------------------------
-    // Node lists
-
-    // The items of a right-nested LIST chain (a single node is a list of one).
-    internal static IEnumerable<BASENODE> ListItems(BASENODE n)
-    {
-        while (n != null)
-        {
-            if (n.Kind != NODEKIND.LIST) { yield return n; yield break; }
-            BINOPNODE b = n as BINOPNODE;
-            foreach (BASENODE x in ListItems(b.Operand1)) yield return x;
-            n = b.Operand2;
-        }
-    }
-
-    // A LIST chain, or nodes linked by NextNode.
-    internal static IEnumerable<BASENODE> ListOrChain(BASENODE n)
-    {
-        if (n != null && n.Kind == NODEKIND.LIST) { foreach (BASENODE x in ListItems(n)) yield return x; yield break; }
-        for (; n != null; n = n.NextNode) yield return n;
-    }
-
-    static BASENODE FirstItem(BASENODE n) { foreach (BASENODE x in ListItems(n)) return x; return null; }
-
-    static IEnumerable<EXPR> ListItems(EXPR e)
-    {
-        for (; e != null; e = e.Kind == EXPRKIND.LIST ? (e as EXPRBINOP).Operand2 : null)
-            yield return e.Kind == EXPRKIND.LIST ? (e as EXPRBINOP).Operand1 : e;
     }
 }
 

@@ -462,7 +462,7 @@ namespace Elcs
         static int Bytes(FUNDTYPE f) => f <= FUNDTYPE.PTR ? bytes[(int)f] : 0;
         static bool ByAddr(TYPESYM t) => t.IsValueType() || t.IsTYVARSYM;
 
-        static IEnumerable<EXPR> Items(EXPR list)
+        internal static IEnumerable<EXPR> Items(EXPR list)
         {
             for (EXPR e = list; e != null; e = e.Kind == EXPRKIND.LIST ? ((EXPRBINOP)e).Operand2 : null)
                 yield return e.Kind == EXPRKIND.LIST ? ((EXPRBINOP)e).Operand1 : e;

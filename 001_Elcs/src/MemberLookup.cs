@@ -36,7 +36,7 @@ internal class MemberLookup
                 if ((sym.Mask & mask) == 0 || sym.ParentSym != agg) continue;
                 METHSYM meth = sym as METHSYM;
                 if (meth != null && (flags & MemLookFlags.Special) == 0 && !meth.IsUserCallable()) continue;
-                if (!CheckAccess(c, sym, agg, context)) { Inaccessible = Inaccessible ?? sym; continue; }
+                if (!c.ClsDeclRec.TypeBinder.CheckAccess(sym, context)) { Inaccessible = Inaccessible ?? sym; continue; }
                 bool group = meth != null || (sym as PROPSYM)?.IsIndexer == true;
                 if (!group)
                 {
@@ -115,33 +115,6 @@ internal class MemberLookup
                 for (int i = 0; i < TypeArray.Size(tv.AllInterfaces); i++) yield return tv.AllInterfaces[i] as AGGTYPESYM;
                 yield break;
         }
-    }
-
-    // Accessibility of a member of agg from code in context (null: outside any type).
-    internal static bool CheckAccess(COMPILER c, SYM sym, AGGSYM agg, AGGSYM context)
-    {
-        switch (sym.Access)
-        {
-            case ACCESS.PRIVATE:
-                for (AGGSYM a = context; a != null; a = a.ParentSym as AGGSYM) if (a == agg) return true;
-                return false;
-            case ACCESS.INTERNAL:
-                return SameAssembly(agg);
-            case ACCESS.PROTECTED:
-                return IsDerivedContext(c, agg, context);
-            case ACCESS.INTERNALPROTECTED:
-                return SameAssembly(agg) || IsDerivedContext(c, agg, context);
-            default:
-                return true;
-        }
-    }
-
-    static bool SameAssembly(AGGSYM agg) => agg.IsSource || agg.GetInputFile()?.InAlias(BSYMMGR.kaidThisAssembly) == true;
-
-    static bool IsDerivedContext(COMPILER c, AGGSYM agg, AGGSYM context)
-    {
-        for (AGGSYM a = context; a != null; a = a.ParentSym as AGGSYM) if (c.IsBaseAggregate(a, agg)) return true;
-        return false;
     }
 }
 }
