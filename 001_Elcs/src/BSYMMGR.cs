@@ -323,7 +323,7 @@ namespace Elcs
         internal TYPESYM SubstType(TYPESYM type, SubstContext context) =>
             context == null || context.FNop() ? type : SubstType(type, context.ClassTypes, context.MethodTypes, context.Flags);
 
-        internal TYPESYM SubstType(TYPESYM type, AGGTYPESYM ats, TypeArray methodTypeArgs) =>
+        internal TYPESYM SubstType(TYPESYM type, AGGTYPESYM ats, TypeArray methodTypeArgs = null) =>
             SubstType(type, ats?.AllTypeArguments, methodTypeArgs, SubstTypeFlagsEnum.NormNone);
 
         // Replaces the class type variables (by TotalIndex) and method type variables (by Index).
@@ -363,7 +363,7 @@ namespace Elcs
         internal TypeArray SubstTypeArray(TypeArray types, SubstContext context) =>
             context == null || context.FNop() ? types : SubstTypeArray(types, context.ClassTypes, context.MethodTypes, context.Flags);
 
-        internal TypeArray SubstTypeArray(TypeArray types, AGGTYPESYM ats, TypeArray methodTypeArgs) =>
+        internal TypeArray SubstTypeArray(TypeArray types, AGGTYPESYM ats, TypeArray methodTypeArgs = null) =>
             SubstTypeArray(types, ats?.AllTypeArguments, methodTypeArgs, SubstTypeFlagsEnum.NormNone);
 
         internal TypeArray SubstTypeArray(TypeArray types, TypeArray classTypeArgs, TypeArray methodTypeArgs, SubstTypeFlagsEnum flags)

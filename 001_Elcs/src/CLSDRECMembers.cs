@@ -314,7 +314,7 @@ namespace Elcs
         // Bodies are parsed with their member.
         static bool HasBody(BASENODE node) => (node as METHODBASENODE)?.BodyNode != null || (node as ACCESSORNODE)?.BodyNode != null;
 
-        static readonly Dictionary<OPERATOR, string> opNames = new Dictionary<OPERATOR, string>
+        internal static readonly Dictionary<OPERATOR, string> opNames = new Dictionary<OPERATOR, string>
         {
             { OPERATOR.UPLUS, "op_UnaryPlus" }, { OPERATOR.NEG, "op_UnaryNegation" }, { OPERATOR.BITNOT, "op_OnesComplement" },
             { OPERATOR.LOGNOT, "op_LogicalNot" }, { OPERATOR.PREINC, "op_Increment" }, { OPERATOR.PREDEC, "op_Decrement" },

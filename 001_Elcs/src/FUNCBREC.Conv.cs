@@ -329,7 +329,7 @@ internal partial class FUNCBREC
         {
             METHSYM m = r.Sym as METHSYM;
             if (!m.IsStatic || TypeArray.Size(m.ParameterTypes) != 1) continue;
-            TYPESYM p = MemberLookup.Subst(Compiler, m.ParameterTypes[0], r.AggTypeSym), ret = MemberLookup.Subst(Compiler, m.ReturnTypeSym, r.AggTypeSym);
+            TYPESYM p = symmgr.SubstType(m.ParameterTypes[0], r.AggTypeSym), ret = symmgr.SubstType(m.ReturnTypeSym, r.AggTypeSym);
             bool inOk = Convert(expr, p, kind, null, false, false) != null;
             bool outOk = Convert(TypeOnly(ret), dest, kind, null, false, false) != null;
             if (!inOk || !outOk) continue;
@@ -339,8 +339,8 @@ internal partial class FUNCBREC
         if (best == null) return null;
         if (!build) return expr;
         METHSYM op = best.Sym as METHSYM;
-        TYPESYM pt = MemberLookup.Subst(Compiler, op.ParameterTypes[0], best.AggTypeSym);
-        EXPRCALL call = NewExpr<EXPRCALL>(expr.TreeNode, EXPRKIND.CALL, MemberLookup.Subst(Compiler, op.ReturnTypeSym, best.AggTypeSym));
+        TYPESYM pt = symmgr.SubstType(op.ParameterTypes[0], best.AggTypeSym);
+        EXPRCALL call = NewExpr<EXPRCALL>(expr.TreeNode, EXPRKIND.CALL, symmgr.SubstType(op.ReturnTypeSym, best.AggTypeSym));
         call.MethodWithInst.Sym = op;
         call.MethodWithInst.AggTypeSym = best.AggTypeSym;
         call.ArgumentsExpr = Convert(expr, pt, kind, tree, true, false);
@@ -357,8 +357,8 @@ internal partial class FUNCBREC
         MemberLookup inv = new MemberLookup();
         if (!inv.Lookup(Compiler, delType, "Invoke", null, SYMBMASK.METHSYM, MemLookFlags.None)) return null;
         METHSYM invoke = inv.First as METHSYM;
-        TypeArray pars = MemberLookup.Subst(Compiler, invoke.ParameterTypes, inv.Results[0].AggTypeSym);
-        TYPESYM ret = MemberLookup.Subst(Compiler, invoke.ReturnTypeSym, inv.Results[0].AggTypeSym);
+        TypeArray pars = symmgr.SubstTypeArray(invoke.ParameterTypes, inv.Results[0].AggTypeSym);
+        TYPESYM ret = symmgr.SubstType(invoke.ReturnTypeSym, inv.Results[0].AggTypeSym);
         List<EXPR> args = new List<EXPR>();
         List<BASENODE> nodes = new List<BASENODE>();
         foreach (TYPESYM p in pars.List)
@@ -375,7 +375,7 @@ internal partial class FUNCBREC
             if (build) Compiler.Error(tree, CSCERRID.ERR_MethDelegateMismatch, new ErrArg(grp.Name), new ErrArg(delType));
             return build ? NewError(tree) : null;
         }
-        TYPESYM mret = MemberLookup.Subst(Compiler, meth.ReturnTypeSym, best.Ats, best.MethArgs);
+        TYPESYM mret = symmgr.SubstType(meth.ReturnTypeSym, best.Ats, best.MethArgs);
         if (mret != ret && !(mret.IsReferenceType() && IsImplicitReferenceOrBoxing(mret, ret)))
         {
             if (build) Compiler.Error(tree, CSCERRID.ERR_MethDelegateMismatch, new ErrArg(grp.Name), new ErrArg(delType));

@@ -76,7 +76,7 @@ internal partial class FUNCBREC
 
     EXPR NewField(BASENODE tree, MEMBVARSYM field, AGGTYPESYM ats, EXPR obj)
     {
-        EXPRFIELD f = NewExpr<EXPRFIELD>(tree, EXPRKIND.FIELD, MemberLookup.Subst(Compiler, field.TypeSym, ats));
+        EXPRFIELD f = NewExpr<EXPRFIELD>(tree, EXPRKIND.FIELD, symmgr.SubstType(field.TypeSym, ats));
         f.FieldWithType.Sym = field;
         f.FieldWithType.AggTypeSym = ats;
         f.ObjectExpr = field.IsStatic ? null : obj;
@@ -372,12 +372,12 @@ internal partial class FUNCBREC
                     CONSTVAL cv = field.ClassSym.IsSource ? GetFieldConstant(field, tree) : field.ConstVal;
                     if (cv == null) return NewError(tree);
                     // in an enum's initializers its members have the underlying type
-                    return NewConst(parentAgg == field.ClassSym && parentAgg.IsEnum ? parentAgg.UnderlyingTypeSym : MemberLookup.Subst(Compiler, field.TypeSym, swt.AggTypeSym), cv.Value, tree);
+                    return NewConst(parentAgg == field.ClassSym && parentAgg.IsEnum ? parentAgg.UnderlyingTypeSym : symmgr.SubstType(field.TypeSym, swt.AggTypeSym), cv.Value, tree);
                 }
                 if (lvalue) field.IsAssigned = true; else field.IsReferenced = true;
                 return NewField(tree, field, swt.AggTypeSym, obj);
             case PROPSYM prop:
-                EXPRPROP p = NewExpr<EXPRPROP>(tree, EXPRKIND.PROP, MemberLookup.Subst(Compiler, prop.ReturnTypeSym, swt.AggTypeSym));
+                EXPRPROP p = NewExpr<EXPRPROP>(tree, EXPRKIND.PROP, symmgr.SubstType(prop.ReturnTypeSym, swt.AggTypeSym));
                 p.ObjectExpr = obj;
                 p.SlotPropWithType.Sym = prop;
                 p.SlotPropWithType.AggTypeSym = swt.AggTypeSym;
@@ -392,7 +392,7 @@ internal partial class FUNCBREC
                     if (lvalue) impl.IsAssigned = true; else impl.IsReferenced = true;
                     return NewField(tree, impl, swt.AggTypeSym, obj);
                 }
-                EXPREVENT e = NewExpr<EXPREVENT>(tree, EXPRKIND.EVENT, MemberLookup.Subst(Compiler, ev.TypeSym, swt.AggTypeSym));
+                EXPREVENT e = NewExpr<EXPREVENT>(tree, EXPRKIND.EVENT, symmgr.SubstType(ev.TypeSym, swt.AggTypeSym));
                 e.ObjectExpr = obj;
                 e.EventWithType.Sym = ev;
                 e.EventWithType.AggTypeSym = swt.AggTypeSym;
@@ -492,7 +492,7 @@ internal partial class FUNCBREC
                 if (methArgs == null || methArgs.Count != tyVars.Count) continue;
             }
             else if (TypeArray.Size(typeArgs) > 0) continue;
-            TypeArray pars = MemberLookup.Subst(Compiler, mps.ParameterTypes, ats, methArgs);
+            TypeArray pars = symmgr.SubstTypeArray(mps.ParameterTypes, ats, methArgs);
             Cand c = new Cand { Sym = mps, Ats = ats, DeclType = ml.DeclTypes[i], Params = pars, MethArgs = methArgs };
             list.Add(c);
             if (mps.IsParameterArray && pars.Count > 0 && pars[pars.Count - 1] is ARRAYSYM)
@@ -533,7 +533,7 @@ internal partial class FUNCBREC
         bool isCtor = meth?.IsCtor == true;
         EXPR o = isCtor ? null : CheckStaticness(tree, meth, meth.IsStatic, obj);
         if (o != null && !o.IsOK) return o;
-        EXPRCALL call = NewExpr<EXPRCALL>(tree, EXPRKIND.CALL, isCtor ? (TYPESYM)best.Ats : MemberLookup.Subst(Compiler, meth.ReturnTypeSym, best.Ats, best.MethArgs));
+        EXPRCALL call = NewExpr<EXPRCALL>(tree, EXPRKIND.CALL, isCtor ? (TYPESYM)best.Ats : symmgr.SubstType(meth.ReturnTypeSym, best.Ats, best.MethArgs));
         call.MethodWithInst.Sym = meth;
         call.MethodWithInst.AggTypeSym = best.Ats;
         call.MethodWithInst.TypeArguments = best.MethArgs;

@@ -10,25 +10,25 @@ internal partial class FUNCBREC
     static readonly PREDEFTYPE[] intTypes = { PREDEFTYPE.INT, PREDEFTYPE.UINT, PREDEFTYPE.LONG, PREDEFTYPE.ULONG };
     static readonly PREDEFTYPE[] negTypes = { PREDEFTYPE.INT, PREDEFTYPE.LONG, PREDEFTYPE.FLOAT, PREDEFTYPE.DOUBLE, PREDEFTYPE.DECIMAL };
 
-    // Operators: EXPRKIND, OPERATOR, compound OPERATOR, source text, metadata name.
-    static readonly Dictionary<EXPRKIND, string[]> opNames = new Dictionary<EXPRKIND, string[]>();
+    // The binary and unary operators: OPERATOR[:compound OPERATOR], each with the EXPRKIND of its name (NE for NEQ).
+    static readonly Dictionary<EXPRKIND, OPERATOR> opOfKind = new Dictionary<EXPRKIND, OPERATOR>();
     static readonly Dictionary<OPERATOR, EXPRKIND> opKinds = new Dictionary<OPERATOR, EXPRKIND>();
     static FUNCBREC()
     {
-        foreach (string row in new[] {
-            "ADD ADD ADDEQ + op_Addition", "SUB SUB SUBEQ - op_Subtraction", "MUL MUL MULEQ * op_Multiply", "DIV DIV DIVEQ / op_Division",
-            "MOD MOD MODEQ % op_Modulus", "BITAND BITAND ANDEQ & op_BitwiseAnd", "BITOR BITOR OREQ | op_BitwiseOr",
-            "BITXOR BITXOR XOREQ ^ op_ExclusiveOr", "LSHIFT LSHIFT LSHIFTEQ << op_LeftShift", "RSHIFT RSHIFT RSHIFTEQ >> op_RightShift",
-            "EQ EQ EQ == op_Equality", "NE NEQ NEQ != op_Inequality", "LT LT LT < op_LessThan", "LE LE LE <= op_LessThanOrEqual",
-            "GT GT GT > op_GreaterThan", "GE GE GE >= op_GreaterThanOrEqual", "NEG NEG NEG - op_UnaryNegation", "UPLUS UPLUS UPLUS + op_UnaryPlus",
-            "BITNOT BITNOT BITNOT ~ op_OnesComplement", "LOGNOT LOGNOT LOGNOT ! op_LogicalNot", "LOGAND LOGAND LOGAND && -", "LOGOR LOGOR LOGOR || -" })
+        foreach (string row in ("ADD:ADDEQ SUB:SUBEQ MUL:MULEQ DIV:DIVEQ MOD:MODEQ BITAND:ANDEQ BITOR:OREQ BITXOR:XOREQ LSHIFT:LSHIFTEQ " +
+            "RSHIFT:RSHIFTEQ EQ NEQ LT LE GT GE NEG UPLUS BITNOT LOGNOT LOGAND LOGOR").Split(' '))
         {
-            string[] f = row.Split(' ');
-            EXPRKIND ek = (EXPRKIND)Enum.Parse(typeof(EXPRKIND), f[0]);
-            opNames[ek] = new[] { f[3], f[4] == "-" ? null : f[4] };
-            opKinds[(OPERATOR)Enum.Parse(typeof(OPERATOR), f[1])] = opKinds[(OPERATOR)Enum.Parse(typeof(OPERATOR), f[2])] = ek;
+            string[] f = row.Split(':');
+            OPERATOR op = (OPERATOR)Enum.Parse(typeof(OPERATOR), f[0]);
+            EXPRKIND ek = (EXPRKIND)Enum.Parse(typeof(EXPRKIND), f[0] == "NEQ" ? "NE" : f[0]);
+            opOfKind[ek] = op;
+            opKinds[op] = ek;
+            if (f.Length > 1) opKinds[(OPERATOR)Enum.Parse(typeof(OPERATOR), f[1])] = ek;
         }
     }
+
+    static string OpText(EXPRKIND ek) => CParser.GetTokenInfo(CParser.GetOperatorInfo(opOfKind[ek]).TokenID).Text;
+    static string OpName(EXPRKIND ek) { string n; return CLSDREC.opNames.TryGetValue(opOfKind[ek], out n) ? n : null; }
 
     static EXPRKIND KindOfOp(OPERATOR op) { EXPRKIND ek; return opKinds.TryGetValue(op, out ek) && ek != EXPRKIND.LOGAND && ek != EXPRKIND.LOGOR ? ek : EXPRKIND.ERROR; }
 
@@ -130,13 +130,13 @@ internal partial class FUNCBREC
         }
         if (IsUserOperand(a.TypeSym) && c == null)
         {
-            EXPR user = BindUserOp(tree, opNames[ek][1], a);
+            EXPR user = BindUserOp(tree, OpName(ek), a);
             if (user != null) return user;
         }
         TYPESYM bt = GetPredef(PREDEFTYPE.BOOL);
         if (ek == EXPRKIND.LOGNOT)
         {
-            if (!CanConvert(a, bt, ConvKind.Implicit)) return OpError(tree, CSCERRID.ERR_BadUnaryOp, opNames[ek][0], a);
+            if (!CanConvert(a, bt, ConvKind.Implicit)) return OpError(tree, CSCERRID.ERR_BadUnaryOp, OpText(ek), a);
             a = MustConvert(a, bt, tree);
             return a.Kind == EXPRKIND.CONSTANT ? (EXPR)NewConst(bt, !(a as EXPRCONSTANT).ConstVal.GetBool(), tree) : NewBinop(tree, EXPRKIND.LOGNOT, bt, a, null);
         }
@@ -148,10 +148,10 @@ internal partial class FUNCBREC
         }
         bool ambiguous;
         TYPESYM t = BestOperatorType(ek == EXPRKIND.NEG ? negTypes : ek == EXPRKIND.BITNOT ? intTypes : arithTypes, out ambiguous, a);
-        if (t == null) return ambiguous ? OpError(tree, CSCERRID.ERR_AmbigUnaryOp, opNames[ek][0], a) : OpError(tree, CSCERRID.ERR_BadUnaryOp, opNames[ek][0], a);
+        if (t == null) return ambiguous ? OpError(tree, CSCERRID.ERR_AmbigUnaryOp, OpText(ek), a) : OpError(tree, CSCERRID.ERR_BadUnaryOp, OpText(ek), a);
         a = MustConvert(a, t, tree);
         if (a.Kind == EXPRKIND.CONSTANT) return FoldUnary(tree, ek, t, a as EXPRCONSTANT);
-        if (t.IsPredefType(PREDEFTYPE.DECIMAL)) return BindUserOp(tree, opNames[ek][1], a) ?? OpError(tree, CSCERRID.ERR_BadUnaryOp, opNames[ek][0], a);
+        if (t.IsPredefType(PREDEFTYPE.DECIMAL)) return BindUserOp(tree, OpName(ek), a) ?? OpError(tree, CSCERRID.ERR_BadUnaryOp, OpText(ek), a);
         return NewBinop(tree, ek, t, a, null, checkedMode && ek == EXPRKIND.NEG && IsIntegral(NumKind(t)) ? EXPRFLAG.CHECKOVERFLOW : 0);
     }
 
@@ -193,7 +193,7 @@ internal partial class FUNCBREC
         bool constants = a.Kind == EXPRKIND.CONSTANT && b.Kind == EXPRKIND.CONSTANT;
         if (!constants && (IsUserOperand(ta) || IsUserOperand(tb)) && ek != EXPRKIND.LOGAND && ek != EXPRKIND.LOGOR)
         {
-            EXPR user = BindUserOp(tree, opNames[ek][1], a, b);
+            EXPR user = BindUserOp(tree, OpName(ek), a, b);
             if (user != null) return user;
         }
         AGGTYPESYM str = GetPredef(PREDEFTYPE.STRING), bt = GetPredef(PREDEFTYPE.BOOL);
@@ -212,7 +212,7 @@ internal partial class FUNCBREC
             bool amb;
             TYPESYM lt = BestOperatorType(intTypes, out amb, a);
             AGGTYPESYM it = GetPredef(PREDEFTYPE.INT);
-            if (lt == null || !CanConvert(b, it, ConvKind.Implicit)) return OpError(tree, CSCERRID.ERR_BadBinaryOps, opNames[ek][0], a, b);
+            if (lt == null || !CanConvert(b, it, ConvKind.Implicit)) return OpError(tree, CSCERRID.ERR_BadBinaryOps, OpText(ek), a, b);
             a = MustConvert(a, lt, tree);
             b = MustConvert(b, it, tree);
             return a.Kind == EXPRKIND.CONSTANT && b.Kind == EXPRKIND.CONSTANT ? FoldBinary(tree, ek, lt, a as EXPRCONSTANT, b as EXPRCONSTANT) : NewBinop(tree, ek, lt, a, b);
@@ -221,11 +221,11 @@ internal partial class FUNCBREC
         {
             bool ambiguous;
             TYPESYM t = BestOperatorType(ek == EXPRKIND.BITAND || ek == EXPRKIND.BITOR || ek == EXPRKIND.BITXOR ? intTypes : arithTypes, out ambiguous, a, b);
-            if (t == null) return OpError(tree, ambiguous ? CSCERRID.ERR_AmbigBinaryOps : CSCERRID.ERR_BadBinaryOps, opNames[ek][0], a, b);
+            if (t == null) return OpError(tree, ambiguous ? CSCERRID.ERR_AmbigBinaryOps : CSCERRID.ERR_BadBinaryOps, OpText(ek), a, b);
             a = MustConvert(a, t, tree);
             b = MustConvert(b, t, tree);
             if (a.Kind == EXPRKIND.CONSTANT && b.Kind == EXPRKIND.CONSTANT) return FoldBinary(tree, ek, t, a as EXPRCONSTANT, b as EXPRCONSTANT);
-            if (t.IsPredefType(PREDEFTYPE.DECIMAL)) return BindUserOp(tree, opNames[ek][1], a, b) ?? OpError(tree, CSCERRID.ERR_BadBinaryOps, opNames[ek][0], a, b);
+            if (t.IsPredefType(PREDEFTYPE.DECIMAL)) return BindUserOp(tree, OpName(ek), a, b) ?? OpError(tree, CSCERRID.ERR_BadBinaryOps, OpText(ek), a, b);
             bool overflow = checkedMode && IsIntegral(NumKind(t)) && (ek == EXPRKIND.ADD || ek == EXPRKIND.SUB || ek == EXPRKIND.MUL);
             return NewBinop(tree, ek, IsRelational(ek) ? bt : t, a, b, overflow ? EXPRFLAG.CHECKOVERFLOW : 0);
         }
@@ -235,7 +235,7 @@ internal partial class FUNCBREC
             if (constants) return NewConst(bt, (ek == EXPRKIND.EQ) == Equals((a as EXPRCONSTANT).ConstVal.Value, (b as EXPRCONSTANT).ConstVal.Value), tree);
             return NewBinop(tree, ek, bt, a, b);
         }
-        return OpError(tree, CSCERRID.ERR_BadBinaryOps, opNames[ek][0], a, b);
+        return OpError(tree, CSCERRID.ERR_BadBinaryOps, OpText(ek), a, b);
     }
 
     static bool IsReferenceOrNull(TYPESYM t) => t is NULLSYM || t.IsReferenceType();
@@ -404,7 +404,7 @@ internal partial class FUNCBREC
         EXPR a = BindRValue(tree.Operand1), b = BindRValue(tree.Operand2);
         if (!a.IsOK || !b.IsOK) return NewError(tree);
         AGGTYPESYM bt = GetPredef(PREDEFTYPE.BOOL);
-        if (!CanConvert(a, bt, ConvKind.Implicit) || !CanConvert(b, bt, ConvKind.Implicit)) return OpError(tree, CSCERRID.ERR_BadBinaryOps, opNames[ek][0], a, b);
+        if (!CanConvert(a, bt, ConvKind.Implicit) || !CanConvert(b, bt, ConvKind.Implicit)) return OpError(tree, CSCERRID.ERR_BadBinaryOps, OpText(ek), a, b);
         a = MustConvert(a, bt, tree.Operand1);
         b = MustConvert(b, bt, tree.Operand2);
         if (a.Kind == EXPRKIND.CONSTANT && b.Kind == EXPRKIND.CONSTANT) return FoldBinary(tree, ek, bt, a as EXPRCONSTANT, b as EXPRCONSTANT);

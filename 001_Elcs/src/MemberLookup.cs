@@ -61,12 +61,12 @@ internal class MemberLookup
 
     int FindSameSignature(COMPILER c, METHPROPSYM mps, AGGTYPESYM ats)
     {
-        TypeArray pars = Subst(c, mps.ParameterTypes, ats);
+        TypeArray pars = c.MainSymbolManager.SubstTypeArray(mps.ParameterTypes, ats);
         for (int i = 0; i < Results.Count; i++)
         {
             METHPROPSYM r = Results[i].Sym as METHPROPSYM;
             if (r == null || r.Kind != mps.Kind || TypeArray.Size((r as METHSYM)?.TypeVariables) != TypeArray.Size((mps as METHSYM)?.TypeVariables)) continue;
-            if (SameTypes(Subst(c, r.ParameterTypes, Results[i].AggTypeSym), pars)) return i;
+            if (SameTypes(c.MainSymbolManager.SubstTypeArray(r.ParameterTypes, Results[i].AggTypeSym), pars)) return i;
         }
         return -1;
     }
@@ -77,13 +77,6 @@ internal class MemberLookup
         for (int i = 0; i < TypeArray.Size(a); i++) if (a[i] != b[i]) return false;
         return true;
     }
-
-    // A member's type seen in the instantiated type ats (unchanged when ats has no type arguments).
-    internal static TYPESYM Subst(COMPILER c, TYPESYM type, AGGTYPESYM ats, TypeArray methArgs = null)
-        => type == null || (TypeArray.Size(ats?.AllTypeArguments) == 0 && TypeArray.Size(methArgs) == 0) ? type : c.MainSymbolManager.SubstType(type, ats, methArgs);
-
-    internal static TypeArray Subst(COMPILER c, TypeArray types, AGGTYPESYM ats, TypeArray methArgs = null)
-        => types == null ? BSYMMGR.EmptyTypeArray : (TypeArray.Size(ats?.AllTypeArguments) == 0 && TypeArray.Size(methArgs) == 0) ? types : c.MainSymbolManager.SubstTypeArray(types, ats, methArgs);
 
     // The types searched, most derived first.
     internal static IEnumerable<AGGTYPESYM> SearchTypes(COMPILER c, TYPESYM type, bool noBases)

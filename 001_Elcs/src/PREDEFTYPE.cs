@@ -64,31 +64,6 @@ namespace Elcs
 
         internal static string FullName(PREDEFTYPE pt) => names[(int)pt].TrimStart('!');
         internal static bool IsRequired(PREDEFTYPE pt) => names[(int)pt][0] == '!';
-
-        // The predefined attribute a PREDEFTYPE stands for (NONE if it is no such attribute).
-        internal static PREDEFATTR Attr(PREDEFTYPE pt)
-        {
-            switch (pt)
-            {
-                case PREDEFTYPE.ATTRIBUTEUSAGE: return PREDEFATTR.ATTRIBUTEUSAGE;
-                case PREDEFTYPE.OBSOLETE: return PREDEFATTR.OBSOLETE;
-                case PREDEFTYPE.CLSCOMPLIANT: return PREDEFATTR.CLSCOMPLIANT;
-                case PREDEFTYPE.CONDITIONAL: return PREDEFATTR.CONDITIONAL;
-                case PREDEFTYPE.COMIMPORT: return PREDEFATTR.COMIMPORT;
-                case PREDEFTYPE.COCLASS: return PREDEFATTR.COCLASS;
-                case PREDEFTYPE.STRUCTOFFSET: return PREDEFATTR.STRUCTOFFSET;
-                case PREDEFTYPE.FIXEDBUFFER: return PREDEFATTR.FIXED;
-                case PREDEFTYPE.DEFAULTCHARSET: return PREDEFATTR.DEFAULTCHARSET;
-                case PREDEFTYPE.COMPILATIONRELAXATIONS: return PREDEFATTR.COMPILATIONRELAXATIONS;
-                case PREDEFTYPE.RUNTIMECOMPATIBILITY: return PREDEFATTR.RUNTIMECOMPATIBILITY;
-                case PREDEFTYPE.FRIENDASSEMBLY: return PREDEFATTR.FRIENDASSEMBLY;
-                case PREDEFTYPE.DEBUGGABLEATTRIBUTE: return PREDEFATTR.DEBUGGABLE;
-                case PREDEFTYPE.KEYFILE: return PREDEFATTR.KEYFILE;
-                case PREDEFTYPE.KEYNAME: return PREDEFATTR.KEYNAME;
-                case PREDEFTYPE.DELAYSIGN: return PREDEFATTR.DELAYSIGN;
-                default: return PREDEFATTR.NONE;
-            }
-        }
     }
 
     // How a type is represented at run time.
