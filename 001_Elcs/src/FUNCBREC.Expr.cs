@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Elcs {
 [Flags]
@@ -697,7 +698,44 @@ internal partial class FUNCBREC
         AGGTYPESYM ats = type as AGGTYPESYM;
         if (ats == null) return Err(tree.TypeNode, CSCERRID.ERR_NoNewAbstract, new ErrArg(type));
         if (ats.GetAggregate().IsDelegate) return BindNewDelegate(tree, ats, args);
-        return BindNew(tree, ats, args, nodes);
+        EXPR obj = BindNew(tree, ats, args, nodes);
+        if (tree.InitialNode == null || !obj.IsOK) return obj;
+        // an initializer: SEQUENCE(tmp = new T(..), SEQUENCE(each member set or Add, .. tmp))
+        LOCVARSYM tmp = NewTemp(type, "init");
+        List<EXPR> steps = new List<EXPR> { NewBinop(tree, EXPRKIND.ASSG, type, NewLocal(tree, tmp), obj) };
+        BindInitializer(tree, NewLocal(tree, tmp), steps);
+        EXPR result = NewLocal(tree, tmp);
+        for (int i = steps.Count - 1; i >= 0; i--) result = NewBinop(tree, EXPRKIND.SEQUENCE, type, steps[i], result);
+        return result;
+    }
+
+    // Object initializer (MOD_PRIVATE): members set, a nested '{..}' on the member's value; collection
+    // initializer: Add called with each element (the items of a '{a, b}').
+    void BindInitializer(NEWNODE tree, EXPR target, List<EXPR> steps)
+    {
+        bool members = (tree.Flags & NODEFLAGS.MOD_PRIVATE) != 0;
+        foreach (BASENODE n in TypeBind.Nodes(tree.InitialNode))
+        {
+            BINOPNODE assg = n as BINOPNODE;
+            NAMENODE name = assg?.Operand1 as NAMENODE;
+            MemberLookup ml = new MemberLookup();
+            if (!members)
+            {
+                List<EXPR> args = (n.Kind == NODEKIND.ARRAYINIT ? TypeBind.Nodes((n as UNOPNODE).Operand) : new[] { n }).Select(BindRValue).ToList();
+                ml.Lookup(Compiler, target.TypeSym, "Add", parentAgg, SYMBMASK.METHSYM, MemLookFlags.None);
+                steps.Add(ml.Results.Count == 0 ? Err(n, CSCERRID.ERR_NoSuchMember, new ErrArg(target.TypeSym), new ErrArg("Add"))
+                    : BindCallToCandidates(n, ml, target, args, null, null, "Add"));
+            }
+            else if (name == null || !ml.Lookup(Compiler, target.TypeSym, name.Name, parentAgg, SYMBMASK.MEMBVARSYM | SYMBMASK.PROPSYM, MemLookFlags.None))
+                steps.Add(Err(n, CSCERRID.ERR_NoSuchMember, new ErrArg(target.TypeSym), new ErrArg(name?.Name)));
+            else if (assg.Operand2 is NEWNODE && (assg.Operand2 as NEWNODE).TypeNode == null)
+                BindInitializer(assg.Operand2 as NEWNODE, BindMember(name, ml.Results[0], target, false), steps);
+            else
+            {
+                EXPR member = BindMember(name, ml.Results[0], target, true);
+                steps.Add(member.IsOK ? NewBinop(n, EXPRKIND.ASSG, member.TypeSym, member, MustConvert(BindRValue(assg.Operand2), member.TypeSym, assg.Operand2)) : member);
+            }
+        }
     }
 
     EXPR BindNew(BASENODE tree, AGGTYPESYM type, List<EXPR> args, List<BASENODE> nodes)
