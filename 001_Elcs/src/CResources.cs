@@ -154,6 +154,7 @@ namespace Elcs
             { (ResNo)402, "'{0}': an entry point may not be generic nor be in a generic type" },
             { (ResNo)405, "Duplicate constraint '{0}' for type parameter '{1}'" },
             { (ResNo)409, "A constraint clause has already been given for type parameter '{0}'" },
+            { (ResNo)411, "The type arguments of method '{0}' cannot be inferred from its arguments; give them explicitly" },
             { (ResNo)414, "The private field '{0}' is assigned but its value is never read" },
             { (ResNo)418, "'{0}': an abstract class cannot be sealed or static" },
             { (ResNo)426, "The type name '{0}' does not exist in the type '{1}'" },

@@ -135,6 +135,7 @@ namespace Elcs
         WRN_MainCantBeGeneric = 402,
         ERR_DuplicateBound = 405,
         ERR_DuplicateConstraintClause = 409,
+        ERR_CantInferMethTypeArgs = 411,
         WRN_UnreferencedFieldAssg = 414,
         ERR_AbstractSealedStatic = 418,
         ERR_DottedTypeNameNotFoundInAgg = 426,

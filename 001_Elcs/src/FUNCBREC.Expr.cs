@@ -477,9 +477,12 @@ internal partial class FUNCBREC
         internal bool Expanded;
     }
 
+    METHPROPSYM uninferred;     // a generic method whose type arguments could not be inferred (CS0411)
+
     List<Cand> MakeCandidates(MemberLookup ml, TypeArray typeArgs, List<EXPR> args)
     {
         List<Cand> list = new List<Cand>();
+        uninferred = null;
         for (int i = 0; i < ml.Results.Count; i++)
         {
             METHPROPSYM mps = ml.Results[i].Sym as METHPROPSYM;
@@ -489,7 +492,8 @@ internal partial class FUNCBREC
             TypeArray methArgs = null;
             if (TypeArray.Size(tyVars) > 0)
             {
-                methArgs = typeArgs;   // no inference yet
+                methArgs = TypeArray.Size(typeArgs) == 0 ? InferTypeArgs(mps, ats, tyVars, args) : typeArgs;
+                if (methArgs == null && (args.Count == mps.ParameterTypes.Count || mps.IsParameterArray)) uninferred = mps;
                 if (methArgs == null || methArgs.Count != tyVars.Count) continue;
             }
             else if (TypeArray.Size(typeArgs) > 0) continue;
@@ -500,6 +504,46 @@ internal partial class FUNCBREC
                 list.Add(new Cand { Sym = mps, Ats = ats, DeclType = c.DeclType, Params = pars, MethArgs = methArgs, Expanded = true });
         }
         return list;
+    }
+
+    // C# 2 inference: each argument's type is matched with its parameter's (through ref/out, arrays, and the type
+    // arguments of a generic type met among the argument type's bases and interfaces); null when a type
+    // variable stays unbound or is bound to two types.
+    TypeArray InferTypeArgs(METHPROPSYM mps, AGGTYPESYM ats, TypeArray tyVars, List<EXPR> args)
+    {
+        TYPESYM[] found = new TYPESYM[tyVars.Count];
+        TypeArray pars = symmgr.SubstTypeArray(mps.ParameterTypes, ats);
+        for (int i = 0; i < args.Count; i++)
+        {
+            int n = pars.Count;
+            bool expand = mps.IsParameterArray && i >= n - 1 && !(args.Count == n && args[i].TypeSym is ARRAYSYM);
+            if (n == 0 || i >= n && !expand) return null;
+            if (!Infer(expand ? (pars[n - 1] as ARRAYSYM).ElementTypeSym : pars[i], args[i].TypeSym, found)) return null;
+        }
+        return Array.IndexOf(found, null) >= 0 ? null : symmgr.AllocParams(found);
+    }
+
+    bool Infer(TYPESYM p, TYPESYM a, TYPESYM[] found)
+    {
+        p = (p as PARAMMODSYM)?.ParamTypeSym ?? p;
+        TYVARSYM tv = p as TYVARSYM;
+        if (a == null || a is NULLSYM || a is METHGRPSYM || a.IsERRORSYM) return true;
+        if (tv != null && tv.IsMethodTypeVariable)
+        {
+            if (found[tv.Index] != null && found[tv.Index] != a) return false;
+            found[tv.Index] = a;
+            return true;
+        }
+        if (p is ARRAYSYM)
+            return !(a is ARRAYSYM) || (a as ARRAYSYM).Rank != (p as ARRAYSYM).Rank || Infer((p as ARRAYSYM).ElementTypeSym, (a as ARRAYSYM).ElementTypeSym, found);
+        AGGTYPESYM pa = p as AGGTYPESYM;
+        if (pa == null || pa.AllTypeArguments.Count == 0) return true;
+        IEnumerable<AGGTYPESYM> bases = MemberLookup.SearchTypes(Compiler, a, false);
+        if (a is AGGTYPESYM) bases = bases.Concat((a as AGGTYPESYM).GetIfacesAll().List.OfType<AGGTYPESYM>());
+        AGGTYPESYM match = bases.FirstOrDefault(t => t?.GetAggregate() == pa.GetAggregate());
+        for (int k = 0; match != null && k < pa.AllTypeArguments.Count; k++)
+            if (!Infer(pa.AllTypeArguments[k], match.AllTypeArguments[k], found)) return false;
+        return true;
     }
 
     static TYPESYM ParamAt(Cand c, int i)
@@ -584,7 +628,8 @@ internal partial class FUNCBREC
             Cand near = cands.Find(c => CountFits(c, args.Count) && !c.Expanded) ?? cands.Find(c => CountFits(c, args.Count));
             if (near == null)
             {
-                if (isCtor) Compiler.Error(tree, CSCERRID.ERR_BadCtorArgCount, new ErrArg(ml.Results.Count > 0 ? ml.Results[0].AggTypeSym : null), new ErrArg(args.Count));
+                if (uninferred != null) Compiler.Error(tree, CSCERRID.ERR_CantInferMethTypeArgs, new ErrArg(uninferred));
+                else if (isCtor) Compiler.Error(tree, CSCERRID.ERR_BadCtorArgCount, new ErrArg(ml.Results.Count > 0 ? ml.Results[0].AggTypeSym : null), new ErrArg(args.Count));
                 else if (ml.First == null) Compiler.Error(tree, CSCERRID.ERR_NoConstructors, new ErrArg(name));
                 else Compiler.Error(tree, CSCERRID.ERR_BadArgCount, new ErrArg(name), new ErrArg(args.Count));
                 return null;

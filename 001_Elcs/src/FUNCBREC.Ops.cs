@@ -49,7 +49,7 @@ internal partial class FUNCBREC
                 TYPESYM type = BindType(tree.Operand as TYPEBASENODE);
                 if (type == null) return NewError(tree);
                 if (tree.Operator == OPERATOR.DEFAULT)
-                    return type.IsValueType() && !type.IsSimpleType() && !type.IsEnumType() ? NewExpr<EXPRZEROINIT>(tree, EXPRKIND.ZEROINIT, type) : (EXPR)NewConst(type, ZeroOf(type), tree);
+                    return type.IsValueType() && !type.IsSimpleType() && !type.IsEnumType() || type is TYVARSYM ? NewExpr<EXPRZEROINIT>(tree, EXPRKIND.ZEROINIT, type) : (EXPR)NewConst(type, ZeroOf(type), tree);
                 int size = SizeOf(type);
                 if (size > 0) return NewConst(GetPredef(PREDEFTYPE.INT), size, tree);
                 if (UnsafeState != true && !(methSym?.IsUnsafe ?? false)) return Err(tree, CSCERRID.ERR_SizeofUnsafe, new ErrArg(type));

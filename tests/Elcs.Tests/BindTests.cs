@@ -43,6 +43,7 @@ class P {
     static string Ov(int x) { return ""int""; }
     static string Ov(object x) { return ""object""; }
     static int fired;
+    static T Pick<T>(T a, T b) { return b; }
     static void OnChanged(object s, EventArgs e) { fired++; }
     static void Main() {
         int a = 7, b = 3; long big = int.MaxValue; big++;
@@ -51,14 +52,14 @@ class P {
         Console.WriteLine(a + "","" + b + "" "" + s + "" "" + Sum() + Sum(1, 2, 3) + "" "" + Ov(1) + Ov(""x""));
         Money m = 5; m = m + new Money(50); Console.WriteLine(m);
         Bag bag = new Bag(); bag[0] = 40; bag[1] += 2; bag.Changed += OnChanged; bag.Fire();
-        Console.WriteLine(bag.Total + "" "" + fired);
+        Console.WriteLine(bag.Total + "" "" + Pick(0, fired));
         int[] arr = { 3, 1, 2 }; int[,] grid = new int[2, 3]; grid[1, 2] = arr[arr.Length - 1]++;
         Console.WriteLine(grid[1, 2] + "" "" + arr[2] + "" "" + (Color.Green | Color.Red) + "" "" + (int)Color.Blue);
         foreach (string w in new string[] { ""go"", ""stop"", ""x"" })
             switch (w) { case ""go"": Console.Write(1); break; case ""stop"": Console.Write(2); goto default; default: Console.Write(3); break; }
         for (int i = 0; i < 10; i++) { try { if (i % 2 == 0) continue; if (i > 5) break; Console.Write(i); } finally { Console.Write('.'); } }
         Console.WriteLine();
-        ArrayList list = new ArrayList(); list.Add(""x""); foreach (string x in list) Console.Write(x);
+        ArrayList list = new ArrayList { ""x"" }; foreach (string x in list) Console.Write(x);
         object o = ""str""; try { int bad = (int)o; Console.Write(bad); } catch (InvalidCastException) { Console.Write(""!""); }
         lock (list) { Console.Write(o is string ? ""s"" : ""n""); }
         string n = null; Console.WriteLine((n ?? ""dflt"") + (o as string) + typeof(int).Name + sizeof(long));
@@ -86,6 +87,7 @@ class P {
         [InlineData("int i = checked(int.MaxValue + 1);", "a.cs(3,42): error CS0220:")]
         [InlineData("string s = null; s.Nope();", "a.cs(3,45): error CS1061:")]
         [InlineData("M(\"x\");", "a.cs(3,28): error CS1503:")]
+        [InlineData("System.Array.AsReadOnly(null);", "error CS0411:")]
         public void ErrorsAtTheirLine(string body, string expected)
         {
             using (Elcs elcs = new Elcs())
