@@ -18,7 +18,7 @@ namespace Elcs.Tests
             }
         }
 
-        [Theory(Skip = Skip)]
+        [Theory]
         [InlineData("namespace N {\n    class A {}\n    class A {}\n}\n", "a.cs(3,11): error CS0101:")]
         [InlineData("class C {\n    void M(int x) {}\n    void M(int y) {}\n}\n", "a.cs(3,10): error CS0111:")]
         [InlineData("class C {\n    public override void M() {}\n}\n", "a.cs(2,26): error CS0115:")]
@@ -34,7 +34,7 @@ namespace Elcs.Tests
             Assert.Equal(1, exit);
         }
 
-        [Fact(Skip = Skip)]
+        [Fact]
         public void UnusedPrivateFieldWarns()
         {
             int exit;
@@ -44,7 +44,7 @@ namespace Elcs.Tests
         }
 
         // Rules the phases rest on: names, bases, members, modifiers, constants.
-        [Theory(Skip = Skip)]
+        [Theory]
         [InlineData("class C : Missing {}\n", "a.cs(1,11): error CS0246:")]
         [InlineData("namespace N {}\nclass C : N.Missing {}\n", "a.cs(2,13): error CS0234:")]
         [InlineData("extern alias X;\nclass C {}\n", "a.cs(1,14): error CS0430:")]
@@ -70,7 +70,7 @@ namespace Elcs.Tests
             Assert.Equal(1, exit);
         }
 
-        [Theory(Skip = Skip)]
+        [Theory]
         [InlineData("class B { public void M() {} }\nclass C : B { public void M() {} static void Main() {} }\n", "a.cs(2,27): warning CS0108:")]
         [InlineData("class B { public virtual void M() {} }\nclass C : B { public void M() {} static void Main() {} }\n", "a.cs(2,27): warning CS0114:")]
         [InlineData("class C { public new void M() {} static void Main() {} }\n", "a.cs(1,27): warning CS0109:")]
@@ -81,7 +81,7 @@ namespace Elcs.Tests
             Assert.Equal(0, exit);
         }
 
-        [Fact(Skip = Skip)]
+        [Fact]
         public void DeclarationsRun()
         {
             using (Elcs elcs = new Elcs())
