@@ -36,8 +36,6 @@ namespace Elcs
         ISPOSTOP = 0x800,       // MULTI: x++ / x--, the value is the old one
         NEWOBJCALL = 0x1000,    // CALL of a constructor: newobj
         BASECALL = 0x2000,      // CALL: non-virtual (base.M(), or a struct's own method)
-        BOX = 0x4000,           // CAST: box the operand
-        UNBOX = 0x8000,         // CAST: unbox.any to the type
         REFCHECK = 0x10000,     // CAST: castclass (unbox.any for a type variable)
         ISFAULT = 0x20000,      // TRY: the handler block is a fault block, not a finally
         OPENTYPE = 0x40000,     // TYPEOF: the generic type definition of the type
