@@ -303,6 +303,8 @@ namespace Elcs
         internal ERRORSYM GetErrorSym() => GetErrorSym(null, null, null);
 
         internal VOIDSYM GetVoid() => GetTypeSym(SYMKIND.VOIDSYM, null, null, null) as VOIDSYM;
+        internal NULLSYM GetNullType() => GetTypeSym(SYMKIND.NULLSYM, null, null, null) as NULLSYM;
+        internal METHGRPSYM GetMethGrpType() => GetTypeSym(SYMKIND.METHGRPSYM, null, null, null) as METHGRPSYM;
 
         // Interfaces and, for each, its own interfaces after it (substituted), each once.
         internal TypeArray BuildIfacesAll(AGGSYM agg, List<AGGTYPESYM> ifaces, UnifyContext unifyContext)
@@ -321,7 +323,7 @@ namespace Elcs
         internal TYPESYM SubstType(TYPESYM type, SubstContext context) =>
             context == null || context.FNop() ? type : SubstType(type, context.ClassTypes, context.MethodTypes, context.Flags);
 
-        internal TYPESYM SubstType(TYPESYM type, AGGTYPESYM ats, TypeArray methodTypeArgs) =>
+        internal TYPESYM SubstType(TYPESYM type, AGGTYPESYM ats, TypeArray methodTypeArgs = null) =>
             SubstType(type, ats?.AllTypeArguments, methodTypeArgs, SubstTypeFlagsEnum.NormNone);
 
         // Replaces the class type variables (by TotalIndex) and method type variables (by Index).
@@ -361,7 +363,7 @@ namespace Elcs
         internal TypeArray SubstTypeArray(TypeArray types, SubstContext context) =>
             context == null || context.FNop() ? types : SubstTypeArray(types, context.ClassTypes, context.MethodTypes, context.Flags);
 
-        internal TypeArray SubstTypeArray(TypeArray types, AGGTYPESYM ats, TypeArray methodTypeArgs) =>
+        internal TypeArray SubstTypeArray(TypeArray types, AGGTYPESYM ats, TypeArray methodTypeArgs = null) =>
             SubstTypeArray(types, ats?.AllTypeArguments, methodTypeArgs, SubstTypeFlagsEnum.NormNone);
 
         internal TypeArray SubstTypeArray(TypeArray types, TypeArray classTypeArgs, TypeArray methodTypeArgs, SubstTypeFlagsEnum flags)

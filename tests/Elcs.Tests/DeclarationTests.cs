@@ -6,8 +6,6 @@ namespace Elcs.Tests
     // whose declarations (partial, nested, override, interfaces, enums, constants) run.
     public class DeclarationTests
     {
-        const string Skip = "needs binding";
-
         static string Compile(string source, out int exit)
         {
             using (Elcs elcs = new Elcs())
@@ -34,7 +32,7 @@ namespace Elcs.Tests
             Assert.Equal(1, exit);
         }
 
-        [Fact(Skip = Skip)]
+        [Fact]
         public void UnusedPrivateFieldWarns()
         {
             int exit;
@@ -54,7 +52,7 @@ namespace Elcs.Tests
         [InlineData("interface I : J {}\ninterface J : I {}\n", "a.cs(2,11): error CS0529:")]
         [InlineData("static class S { void M() {} }\n", "a.cs(1,23): error CS0708:")]
         [InlineData("class C { public void M(params int x) {} }\n", "a.cs(1,25): error CS0225:")]
-        [InlineData("class C { const int A = B; const int B = A; }\n", "error CS0110:", Skip = Skip)]
+        [InlineData("class C { const int A = B; const int B = A; }\n", "error CS0110:")]
         [InlineData("struct S { S s; }\n", "a.cs(1,14): error CS0523:")]
         [InlineData("public class C { public static C operator +(int a, int b) { return null; } }\n", "error CS0563:")]
         [InlineData("class C { public static bool operator ==(C a, C b) { return true; } }\n", "error CS0216:")]
@@ -76,7 +74,7 @@ namespace Elcs.Tests
             Assert.Equal(1, exit);
         }
 
-        [Theory(Skip = Skip)]
+        [Theory]
         [InlineData("class B { public void M() {} }\nclass C : B { public void M() {} static void Main() {} }\n", "a.cs(2,27): warning CS0108:")]
         [InlineData("class B { public virtual void M() {} }\nclass C : B { public void M() {} static void Main() {} }\n", "a.cs(2,27): warning CS0114:")]
         [InlineData("class C { public new void M() {} static void Main() {} }\n", "a.cs(1,27): warning CS0109:")]
@@ -87,7 +85,7 @@ namespace Elcs.Tests
             Assert.Equal(0, exit);
         }
 
-        [Fact(Skip = Skip)]
+        [Fact]
         public void DeclarationsRun()
         {
             using (Elcs elcs = new Elcs())
