@@ -313,6 +313,7 @@ namespace Elcs
             }
             SetVirtual(meth, flags);
             if (meth.IsOperator) CheckOperator(meth, op, errNode);
+            if (mn?.ConstraintsNode != null && (meth.IsOverride || iface != null)) compiler.Error(errNode, CSCERRID.ERR_OverrideWithConstraints);
             if (mn != null) DefineBounds(meth.TypeVariables, mn.ConstraintsNode, meth, meth);
             ResolveBounds(meth.TypeVariables);
             CheckBody(meth, HasBody(node), errNode);

@@ -140,10 +140,21 @@ namespace Elcs
             }
         }
 
-        // Records what member overrides or implements, for it and its accessors.
-        static void SetSlot(SYM member, SYM slot, AGGTYPESYM slotIn)
+        // Records what member overrides or implements, for it and its accessors; a generic method takes the
+        // constraints of its slot.
+        void SetSlot(SYM member, SYM slot, AGGTYPESYM slotIn)
         {
             if (member is METHPROPSYM mp) { mp.SlotSymWithType.Sym = slot; mp.SlotSymWithType.AggTypeSym = slotIn; }
+            if (member is METHSYM m && TypeArray.Size(m.TypeVariables) > 0)
+            {
+                for (int i = 0; i < m.TypeVariables.Count; i++)
+                {
+                    TYVARSYM tv = m.TypeVariables[i] as TYVARSYM, bv = (slot as METHSYM).TypeVariables[i] as TYVARSYM;
+                    tv.Constraints = bv.Constraints;
+                    compiler.SetBounds(tv, Subst(bv.BoundArray ?? BSYMMGR.EmptyTypeArray, slotIn, m.TypeVariables), false);
+                }
+                ResolveBounds(m.TypeVariables);
+            }
             if (member is EVENTSYM ev)
             {
                 ev.SlotEventWithType.Sym = slot;

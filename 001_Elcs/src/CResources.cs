@@ -169,6 +169,7 @@ namespace Elcs
             { (ResNo)454, "Type parameters '{0}' and '{1}' have a circular constraint" },
             { (ResNo)455, "Type parameter '{0}' inherits the conflicting constraints '{1}' and '{2}'" },
             { (ResNo)456, "Type parameter '{1}' has the 'struct' constraint, so it cannot be a constraint of '{0}'" },
+            { (ResNo)460, "Constraints of override and explicit interface implementation methods are inherited from the base method, so they cannot be given" },
             { (ResNo)500, "'{0}' cannot declare a body because it is marked abstract" },
             { (ResNo)501, "'{0}' must declare a body because it is not marked abstract, extern or partial" },
             { (ResNo)503, "The abstract method '{0}' cannot be marked virtual" },

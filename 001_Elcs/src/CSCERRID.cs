@@ -150,6 +150,7 @@ namespace Elcs
         ERR_CircularConstraint = 454,
         ERR_BaseConstraintConflict = 455,
         ERR_ConWithValCon = 456,
+        ERR_OverrideWithConstraints = 460,
         ERR_AbstractHasBody = 500,
         ERR_ConcreteMissingBody = 501,
         ERR_AbstractNotVirtual = 503,

@@ -67,6 +67,7 @@ namespace Elcs.Tests
         [InlineData("interface I { int P { get; } }\nclass C : I { int I.P { get { return 0; } set {} } }\n", "a.cs(2,21): error CS0550:")]
         [InlineData("class C<T> : T {}\n", "a.cs(1,14): error CS0689:")]
         [InlineData("class C { public int P { get; } }\n", "a.cs(1,22): error CS0840:")]
+        [InlineData("class B { public virtual void M<T>() {} }\nclass D : B { public override void M<T>() where T : class {} }\n", "a.cs(2,36): error CS0460:")]
         public void RuleErrors(string source, string expected)
         {
             int exit;
@@ -100,16 +101,18 @@ namespace N.M {
         public abstract string Name { get; }
         string I.Name { get { return ""explicit""; } }
         public virtual string Say() { return ""base""; }
+        public virtual U As<U>(object o) where U : class { return null; }
     }
     partial class D : Base {
         public override string Name { get { return ""D""; } }
+        public override U As<U>(object o) { return o as U; }
     }
     [Serializable] partial class D {
         public override string Say() { return ""d:"" + Inner.V; }
         class Inner { public static int V = K; }
         static void Main() {
             Base b = new D();
-            Con.WriteLine(b.Name + "" "" + ((I)b).Name + "" "" + b.Say() + "" "" + (int)E.C + "" "" + typeof(D).IsSerializable);
+            Con.WriteLine(b.Name + "" "" + ((I)b).Name + "" "" + b.Say() + "" "" + (int)E.C + "" "" + typeof(D).IsSerializable + "" "" + b.As<string>(""s""));
         }
     }
 }
@@ -117,7 +120,7 @@ namespace N.M {
                 string output;
                 Assert.Equal(0, elcs.Compile("/nologo a.cs", out output));
                 Assert.Equal(0, elcs.Run("a.exe", "", out output));
-                Assert.Equal("D explicit d:7 6 True", output.Trim());
+                Assert.Equal("D explicit d:7 6 True s", output.Trim());
             }
         }
     }
