@@ -215,7 +215,7 @@ namespace Elcs
                     METHSYM m = MethodOf(s);
                     if (m == null || !m.IsAbstract || (s as METHSYM)?.IsAnyAccessor == true || s.Name == null) continue;
                     bool done = BaseClasses(self, t).Any(c => Named(s.Name, c.GetAggregate()).Any(o => o.Kind == s.Kind && (MethodOf(o)?.IsOverride ?? false) && SameSignature(o, s, t)));
-                    if (!done) compiler.Error(ErrNode(agg), CSCERRID.ERR_UnimplementedAbstractMethod, new ErrArg(agg), new ErrArg(s));
+                    if (!done) compiler.Error(ErrNode(agg), CSCERRID.ERR_UnimplementedAbstractMethod, new ErrArg(agg), new ErrArg(new SymWithType { Sym = s, AggTypeSym = t }));
                 }
             }
         }
@@ -246,8 +246,9 @@ namespace Elcs
                     }
                     if (impl == null)
                     {
-                        if (close != null) compiler.Error(ErrNode(agg), CSCERRID.ERR_CloseUnimplementedInterfaceMember, new ErrArg(agg), new ErrArg(s), new ErrArg(close));
-                        else compiler.Error(ErrNode(agg), CSCERRID.ERR_UnimplementedInterfaceMember, new ErrArg(agg), new ErrArg(s));
+                        ErrArg member = new ErrArg(new SymWithType { Sym = s, AggTypeSym = iface });
+                        if (close != null) compiler.Error(ErrNode(agg), CSCERRID.ERR_CloseUnimplementedInterfaceMember, new ErrArg(agg), member, new ErrArg(close));
+                        else compiler.Error(ErrNode(agg), CSCERRID.ERR_UnimplementedInterfaceMember, new ErrArg(agg), member);
                         continue;
                     }
                     foreach (METHSYM m in new[] { impl as METHSYM, (impl as PROPSYM)?.GetMethodSym, (impl as PROPSYM)?.SetMethodSym, (impl as EVENTSYM)?.AddMethodSym, (impl as EVENTSYM)?.RemoveMethodSym })
