@@ -449,9 +449,9 @@ namespace Elcs
             foreach (TYVARSYM tv in typeVars.List) if (tv.BoundArray == null) compiler.SetBounds(tv, BSYMMGR.EmptyTypeArray, false);
         }
 
-        void ResolveBounds(TypeArray typeVars)
+        void ResolveBounds(TypeArray typeVars, bool inherited = false)
         {
-            foreach (TYVARSYM tv in typeVars.List) compiler.ResolveBounds(tv, true);
+            foreach (TYVARSYM tv in typeVars.List) compiler.ResolveBounds(tv, inherited);
         }
 
         internal void CheckForTypeErrors(NSDECLSYM nsDecl)

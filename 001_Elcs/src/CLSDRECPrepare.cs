@@ -153,7 +153,7 @@ namespace Elcs
                     tv.Constraints = bv.Constraints;
                     compiler.SetBounds(tv, Subst(bv.BoundArray ?? BSYMMGR.EmptyTypeArray, slotIn, m.TypeVariables), false);
                 }
-                ResolveBounds(m.TypeVariables);
+                ResolveBounds(m.TypeVariables, true);
             }
             if (member is EVENTSYM ev)
             {
@@ -267,7 +267,7 @@ namespace Elcs
 
         static AGGSYM StructFieldAgg(MEMBVARSYM f)
         {
-            AGGSYM a = f.IsStatic ? null : f.TypeSym?.GetAggregate();
+            AGGSYM a = f.IsStatic ? null : ((f.TypeSym as NUBSYM)?.BaseTypeSym ?? f.TypeSym)?.GetAggregate();   // S? holds an S
             return a != null && a.IsStruct && a.IsSource ? a : null;
         }
 
