@@ -4045,7 +4045,7 @@ namespace Elcs
                 }
             } while (outfileSym != null);
 
-            if (AssemblyOutfileSym == outfileSym)
+            if (AssemblyOutfileSym != null)
             {
                 GlobalAttrBind.Compile(this, AssemblyOutfileSym, AssemblyAttributes, false, null);
                 UnknownAttrBind.Compile(this, UnknownGlobalAttributes);

@@ -12,7 +12,6 @@ namespace Elcs.Tests
     // Modules, libraries, resources, identity; output read with System.Reflection.Metadata.
     public class LinkTests
     {
-        const string Skip = "needs parser and binding";
 
         static string Build(Elcs e, string args, int exit = 0)
         {
@@ -103,7 +102,7 @@ namespace Elcs.Tests
             }
         }
 
-        [Fact(Skip = Skip)]
+        [Fact]
         public void SampleModuleIsLinkedAndRuns()
         {
             using (Elcs e = new Elcs())
@@ -114,7 +113,7 @@ namespace Elcs.Tests
             }
         }
 
-        [Fact(Skip = Skip)]
+        [Fact]
         public void SignedLibraryIsUsedDirectlyAndThroughAnAlias()
         {
             using (Elcs e = new Elcs())
