@@ -30,8 +30,8 @@ namespace Elcs.Tests
             using (Elcs elcs = new Elcs())
             {
                 string output = Compile(elcs, "/nostdlib");
-                Assert.Contains("error CS0518: Predefined type 'System.Object' is not defined or imported", output);
-                Assert.Contains("error CS0518: Predefined type 'System.Int32' is not defined or imported", output);
+                Assert.Contains("error CS0518: The predefined type 'System.Object' cannot be found", output);
+                Assert.Contains("error CS0518: The predefined type 'System.Int32' cannot be found", output);
                 Assert.DoesNotContain("System.Linq.Enumerable", output);   // optional
             }
         }
@@ -48,8 +48,8 @@ namespace Elcs.Tests
         }
 
         [Theory]
-        [InlineData("/r:bad.dll", "error CS0009: Metadata file '")]
-        [InlineData("/r:copy.dll", "error CS0006: Metadata file 'copy.dll' was not found")]
+        [InlineData("/r:bad.dll", "error CS0009: Cannot read the referenced file '")]
+        [InlineData("/r:copy.dll", "error CS0006: Cannot find the referenced file 'copy.dll'")]
         public void BadReferencesAreReported(string args, string expected)
         {
             using (Elcs elcs = new Elcs())

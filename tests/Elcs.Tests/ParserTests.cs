@@ -19,25 +19,25 @@ namespace Elcs.Tests
         [Fact]
         public void MissingSemicolonIsCS1002AfterTheToken()
         {
-            Assert.Contains("a.cs(4,36): error CS1002: ; expected", Compile("class C\n{\n    static void Main() {\n        System.Console.WriteLine(1)\n    }\n}\n"));
+            Assert.Contains("a.cs(4,36): error CS1002: Missing ';'", Compile("class C\n{\n    static void Main() {\n        System.Console.WriteLine(1)\n    }\n}\n"));
         }
 
         [Fact]
         public void MissingCloseBraceIsCS1513()
         {
-            Assert.Contains("a.cs(3,17): error CS1513: } expected", Compile("class C\n{\n    void M() { }\n"));
+            Assert.Contains("a.cs(3,17): error CS1513: Missing '}'", Compile("class C\n{\n    void M() { }\n"));
         }
 
         [Fact]
         public void ErrorDirectiveCarriesItsText()
         {
-            Assert.Contains("a.cs(1,8): error CS1029: #error: 'stop here'", Compile("#error stop here\nclass C { }\n"));
+            Assert.Contains("a.cs(1,8): error CS1029: #error directive: 'stop here'", Compile("#error stop here\nclass C { }\n"));
         }
 
         [Theory]
-        [InlineData("", "error CS1029: #error: 'none'")]
-        [InlineData("/define:A", "error CS1029: #error: 'a'")]
-        [InlineData("/define:B;X", "error CS1029: #error: 'b'")]
+        [InlineData("", "error CS1029: #error directive: 'none'")]
+        [InlineData("/define:A", "error CS1029: #error directive: 'a'")]
+        [InlineData("/define:B;X", "error CS1029: #error directive: 'b'")]
         public void FalseIfIsSkippedAndDefineTurnsItOn(string args, string expected)
         {
             string output = Compile("#if A\n#error a\n#elif B && !(A || false)\n#error b\n#else\n#error none\n#if A\nthis is skipped\n#endif\n#endif\nclass C { }\n", args);
@@ -101,9 +101,9 @@ namespace N.M {
 
         [Theory]
         [InlineData("class C { void M() { M(1; } }", "a.cs(1,25): error CS1026:")]
-        [InlineData("class C { int x = ; }", "a.cs(1,19): error CS1525: Invalid expression term ';'")]
-        [InlineData("class C { void M() { int[] a = null; a[0 = 1; } }", "a.cs(1,45): error CS1003: Syntax error, ']' expected")]
-        [InlineData("class C { 5 }", "a.cs(1,11): error CS1519: Invalid token '5'")]
+        [InlineData("class C { int x = ; }", "a.cs(1,19): error CS1525: ';' is not valid in an expression")]
+        [InlineData("class C { void M() { int[] a = null; a[0 = 1; } }", "a.cs(1,45): error CS1003: Syntax error: missing ']'")]
+        [InlineData("class C { 5 }", "a.cs(1,11): error CS1519: Token '5' does not belong")]
         [InlineData("class C { } }", "a.cs(1,13): error CS1022:")]
         [InlineData("class C", "a.cs(1,8): error CS1514:")]
         [InlineData("class C { void M() { if (true) int x = 1; } }", "a.cs(1,32): error CS1023:")]
@@ -130,7 +130,7 @@ namespace N.M {
         {
             string output = Compile("#pragma warning disable 1030\n#warning quiet\n#pragma warning restore 1030\n#warning loud\nclass C { }\n");
             Assert.DoesNotContain("quiet", output);
-            Assert.Contains("a.cs(4,10): warning CS1030: #warning: 'loud'", output);
+            Assert.Contains("a.cs(4,10): warning CS1030: #warning directive: 'loud'", output);
         }
     }
 }

@@ -29,10 +29,10 @@ namespace Elcs.Tests
         }
 
         [Theory]
-        [InlineData("-nologo nothere.cs", "error CS2001: The source file 'nothere.cs' was not found")]
-        [InlineData("/nologo /nosuchoption", "error CS2007: Unknown option: '/nosuchoption'")]
+        [InlineData("-nologo nothere.cs", "error CS2001: Cannot find the source file 'nothere.cs'")]
+        [InlineData("/nologo /nosuchoption", "error CS2007: '/nosuchoption' is not a known option")]
         [InlineData("/nologo /target:dll", "error CS2019:")]
-        [InlineData("/nologo /reference:nothere.dll", "error CS0006: Metadata file 'nothere.dll' was not found")]
+        [InlineData("/nologo /reference:nothere.dll", "error CS0006: Cannot find the referenced file 'nothere.dll'")]
         [InlineData("/nologo /warn:7", "error CS1900:")]
         [InlineData("/nologo /out:", "error CS2005:")]
         public void BadUsageIsReported(string args, string expected)
@@ -53,7 +53,7 @@ namespace Elcs.Tests
                 elcs.Write("args.rsp", "# options\n/nologo \"nothere 2.cs\"\n");
                 string output;
                 Assert.Equal(1, elcs.Compile("@args.rsp", out output));
-                Assert.Equal("error CS2001: The source file 'nothere 2.cs' was not found", output.Trim());
+                Assert.Equal("error CS2001: Cannot find the source file 'nothere 2.cs'", output.Trim());
             }
         }
     }
