@@ -42,6 +42,7 @@ namespace Elcs
             flags &= MODMASK;
             for (int i = 0; i < modFlags.Length; i++)
                 if ((flags & modFlags[i] & ~allowed) != 0) compiler.Error(errNode, CSCERRID.ERR_BadMemberFlag, new ErrArg(modNames[i]));
+            if ((flags & allowed & NODEFLAGS.MOD_UNSAFE) != 0 && !compiler.OptionManager.Unsafe) compiler.Error(errNode, CSCERRID.ERR_IllegalUnsafe);
             return flags & allowed;
         }
 

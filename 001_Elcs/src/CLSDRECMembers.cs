@@ -142,8 +142,9 @@ namespace Elcs
                 field.IsReadOnly = (flags & NODEFLAGS.MOD_READONLY) != 0;
                 field.IsVolatile = (flags & NODEFLAGS.MOD_VOLATILE) != 0;
                 field.IsUnsafe = (flags & NODEFLAGS.MOD_UNSAFE) != 0;
+                if ((node.Flags & NODEFLAGS.FIXED_BUFFER) != 0) DeclareFixedBuffer(field, decl);
                 if (agg.IsStatic && !field.IsStatic) compiler.Error(v.NameNode, CSCERRID.ERR_InstanceMemberInStaticClass, new ErrArg(field));
-                if (v.ArgumentsNode == null || isConst) continue;
+                if (v.ArgumentsNode == null || isConst || field.FixedAggSym != null) continue;
                 if (field.IsStatic) staticInit = true;
                 else if (agg.IsStruct) compiler.Error(v.NameNode, CSCERRID.ERR_FieldInitializerInStruct, new ErrArg(field));
             }
@@ -503,7 +504,7 @@ namespace Elcs
         internal void EvaluateConstants(AGGSYM agg)
         {
             if (!agg.IsSource) return;
-            foreach (MEMBVARSYM field in Members(agg).OfType<MEMBVARSYM>()) if (field.IsConst) EvaluateFieldConstant(field);
+            foreach (MEMBVARSYM field in Members(agg).OfType<MEMBVARSYM>()) if (field.IsConst || field.FixedAggSym != null) EvaluateFieldConstant(field);
         }
 
         // Evaluates a constant field: its initializer through FUNCBREC (which evaluates the constants it refers to

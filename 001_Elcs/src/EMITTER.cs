@@ -167,10 +167,12 @@ namespace Elcs
                 default: attrs |= TypeAttributes.Sealed; break;
             }
             string name = agg.Name + (TypeArray.Size(agg.TypeVariables) > 0 ? "`" + agg.TypeVariables.Count : "");
-            agg.TypeBuilder = outer != null ? outer.TypeBuilder.DefineNestedType(name, attrs)
+            MEMBVARSYM buf = outer == null ? null : SymIterator<SYM>.Children<MEMBVARSYM>(outer).FirstOrDefault(f => f.FixedAggSym == agg);
+            agg.TypeBuilder = outer != null ? outer.TypeBuilder.DefineNestedType(name, attrs, null, buf == null ? 0 : buf.ConstVal.GetInt() * FUNCBREC.SizeOf(((VARSYM)agg.FirstChildSym).TypeSym))
                 : outfile.ModuleBuilder.DefineType(string.IsNullOrEmpty(agg.ParentSym.Name) ? name : FullName(agg.ParentSym) + "." + name, attrs);
             if (TypeArray.Size(agg.AllTypeVariables) > 0)
                 agg.GenericParameterTypes = agg.TypeBuilder.DefineGenericParameters(agg.AllTypeVariables.List.Select(t => t.Name).ToArray());
+            if (buf != null) { CompilerGeneratedAttrBind.EmitAttribute(Compiler, agg.TypeBuilder); UnsafeValueTypeAttrBind.EmitAttribute(Compiler, agg.TypeBuilder); }
             if (agg.IsEnum)
                 agg.TypeBuilder.DefineField("value__", GetType(agg.UnderlyingTypeSym, agg, null),
                     FieldAttributes.Public | FieldAttributes.SpecialName | FieldAttributes.RTSpecialName);
@@ -211,7 +213,7 @@ namespace Elcs
             bool dec = field.IsConst && field.TypeSym.IsPredefType(PREDEFTYPE.DECIMAL);
             if (dec) attrs |= FieldAttributes.Static | FieldAttributes.InitOnly;
             else if (field.IsConst) attrs |= FieldAttributes.Static | FieldAttributes.Literal | FieldAttributes.HasDefault;
-            field.FieldBuilder = agg.TypeBuilder.DefineField(field.Name, GetType(field.TypeSym, agg, null),
+            field.FieldBuilder = agg.TypeBuilder.DefineField(field.Name, GetType(field.FixedAggSym?.GetThisType() ?? field.TypeSym, agg, null),
                 field.IsVolatile ? new Type[] { typeof(System.Runtime.CompilerServices.IsVolatile) } : null, null, attrs);
             if (dec)
             {

@@ -104,6 +104,7 @@ internal partial class FUNCBREC
             if (dest is NUBSYM) return build ? NewExpr<EXPRZEROINIT>(expr.TreeNode, EXPRKIND.ZEROINIT, dest) : expr;
             return null;
         }
+        if (src is PTRSYM || dest is PTRSYM) return ConvertPtr(expr, dest, isExplicit, build);
         PREDEFTYPE s = NumKind(src), d = NumKind(dest);
         EXPRCONSTANT c = expr as EXPRCONSTANT;
         // Numeric conversions.

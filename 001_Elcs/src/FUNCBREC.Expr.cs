@@ -134,7 +134,7 @@ internal partial class FUNCBREC
         }
     }
 
-    EXPR BindExprCore(BASENODE tree, BindFlags flags)
+    EXPR BindExprKind(BASENODE tree, BindFlags flags)
     {
         if (tree == null) return NewError(null);
         switch (tree.Kind)
@@ -143,6 +143,7 @@ internal partial class FUNCBREC
             case NODEKIND.GENERICNAME:
                 return BindName(tree as NAMENODE, flags);
             case NODEKIND.DOT:
+            case NODEKIND.ARROW:
                 return BindDot(tree as BINOPNODE, flags);
             case NODEKIND.CONSTVAL:
                 return BindConstVal(tree as CONSTVALNODE);
@@ -295,7 +296,7 @@ internal partial class FUNCBREC
             SYM s = Compiler.ClsDeclRec.TypeBinder.BindName(tree, declContext);
             return s is TYPESYM ? (EXPR)NewClassExpr(tree, s as TYPESYM) : s is NSAIDSYM ? NewNspace(tree, s as NSAIDSYM) : NewError(tree);
         }
-        EXPR left = BindExprCore(tree.Operand1, 0);
+        EXPR left = tree.Kind == NODEKIND.ARROW ? BindIndir(tree, BindRValue(tree.Operand1)) : BindExprCore(tree.Operand1, 0);
         if (!left.IsOK) return left;
         if (left.Kind == EXPRKIND.NSPACE)
         {
@@ -376,7 +377,7 @@ internal partial class FUNCBREC
                     return NewConst(parentAgg == field.ClassSym && parentAgg.IsEnum ? parentAgg.UnderlyingTypeSym : symmgr.SubstType(field.TypeSym, swt.AggTypeSym), cv.Value, tree);
                 }
                 if (lvalue) field.IsAssigned = true; else field.IsReferenced = true;
-                return NewField(tree, field, swt.AggTypeSym, obj);
+                return field.FixedAggSym != null ? BindFixedBuffer(tree, field, swt.AggTypeSym, obj) : NewField(tree, field, swt.AggTypeSym, obj);
             case PROPSYM prop:
                 EXPRPROP p = NewExpr<EXPRPROP>(tree, EXPRKIND.PROP, symmgr.SubstType(prop.ReturnTypeSym, swt.AggTypeSym));
                 p.ObjectExpr = obj;
@@ -735,6 +736,7 @@ internal partial class FUNCBREC
     {
         if (tree.IsImplicitlyTypedArray || tree.TypeNode?.Kind == NODEKIND.ARRAYTYPE || (tree.TypeNode == null && tree.InitialNode != null))
             return BindNewArray(tree);
+        if ((tree.Flags & NODEFLAGS.NEW_STACKALLOC) != 0) return BindStackAlloc(tree);
         TYPESYM type = BindType(tree.TypeNode);
         if (type == null) return NewError(tree);
         List<EXPR> args = new List<EXPR>();
@@ -890,6 +892,7 @@ internal partial class FUNCBREC
         List<BASENODE> nodes = new List<BASENODE>();
         BindArgs(tree.Operand2, args, nodes);
         if (!obj.IsOK || args.Exists(a => !a.IsOK)) return NewError(tree);
+        if (obj.TypeSym is PTRSYM && args.Count == 1) return BindIndir(tree, BindPtrOp(tree, EXPRKIND.ADD, obj, args[0]));
         ARRAYSYM arr = obj.TypeSym as ARRAYSYM;
         if (arr != null && obj.Kind != EXPRKIND.CLASS)
         {

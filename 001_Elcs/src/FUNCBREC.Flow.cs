@@ -258,6 +258,7 @@ internal partial class FUNCBREC
                 cur = Expr((e as EXPRDBLQMARK).TestExpr, cur);
                 return Join(cur, Expr((e as EXPRDBLQMARK).ElseExpr, cur));
             case EXPRKIND.FIELD: return Expr((e as EXPRFIELD).ObjectExpr, cur);
+            case EXPRKIND.ADDR: return (e as EXPRBINOP).Operand1 is EXPRLOCAL ? Assign((e as EXPRBINOP).Operand1 as EXPRLOCAL, cur) : Expr((e as EXPRBINOP).Operand1, cur);
             case EXPRKIND.PROP: return Expr((e as EXPRPROP).ArgumentsExpr, Expr((e as EXPRPROP).ObjectExpr, cur));
             case EXPRKIND.EVENT: return Expr((e as EXPREVENT).ObjectExpr, cur);
             case EXPRKIND.FUNCPTR: return Expr((e as EXPRFUNCPTR).ObjectExpr, cur);

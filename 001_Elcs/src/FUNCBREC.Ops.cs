@@ -50,12 +50,8 @@ internal partial class FUNCBREC
                 if (type == null) return NewError(tree);
                 if (tree.Operator == OPERATOR.DEFAULT)
                     return type.IsValueType() && !type.IsSimpleType() && !type.IsEnumType() || type is TYVARSYM ? NewExpr<EXPRZEROINIT>(tree, EXPRKIND.ZEROINIT, type) : (EXPR)NewConst(type, ZeroOf(type), tree);
-                int size = SizeOf(type);
-                if (size > 0) return NewConst(GetPredef(PREDEFTYPE.INT), size, tree);
-                if (UnsafeState != true && !(methSym?.IsUnsafe ?? false)) return Err(tree, CSCERRID.ERR_SizeofUnsafe, new ErrArg(type));
-                EXPRSIZEOF so = NewExpr<EXPRSIZEOF>(tree, EXPRKIND.SIZEOF, GetPredef(PREDEFTYPE.INT));
-                so.SourceTypeSym = type;
-                return so;
+                if (SizeOf(type) == 0 && !InUnsafe(tree)) return Err(tree, CSCERRID.ERR_SizeofUnsafe, new ErrArg(type));
+                return CheckUnmanaged(tree, type) ? ElemSize(tree, type) : NewError(tree);
             case OPERATOR.CHECKED:
             case OPERATOR.UNCHECKED:
                 bool saved = checkedMode, savedConst = constChecked;
@@ -69,6 +65,8 @@ internal partial class FUNCBREC
             case OPERATOR.POSTINC:
             case OPERATOR.POSTDEC:
                 return BindIncDec(tree, tree.Operator == OPERATOR.PREINC || tree.Operator == OPERATOR.POSTINC, tree.Operator == OPERATOR.POSTINC || tree.Operator == OPERATOR.POSTDEC, flags);
+            case OPERATOR.ADDR: return BindAddr(tree, tree.Operand, false);
+            case OPERATOR.INDIR: return BindIndir(tree, BindRValue(tree.Operand));
             default:
                 EXPRKIND ek = KindOfOp(tree.Operator);
                 if (ek == EXPRKIND.ERROR) break;
@@ -77,7 +75,7 @@ internal partial class FUNCBREC
         return Err(tree, CSCERRID.ERR_InvalidExprTerm, new ErrArg(tree.Operator.ToString().ToLowerInvariant()));
     }
 
-    static int SizeOf(TYPESYM t)
+    internal static int SizeOf(TYPESYM t)
     {
         switch (NumKind(t, true))
         {
@@ -190,6 +188,7 @@ internal partial class FUNCBREC
     {
         if (!a.IsOK || !b.IsOK) return NewError(tree);
         TYPESYM ta = a.TypeSym, tb = b.TypeSym;
+        if (ta is PTRSYM || tb is PTRSYM) return BindPtrOp(tree, ek, a, b);
         bool constants = a.Kind == EXPRKIND.CONSTANT && b.Kind == EXPRKIND.CONSTANT;
         if (!constants && (IsUserOperand(ta) || IsUserOperand(tb)) && ek != EXPRKIND.LOGAND && ek != EXPRKIND.LOGOR)
         {
@@ -484,9 +483,10 @@ internal partial class FUNCBREC
             case EXPRKIND.LOCAL:
                 LOCVARSYM local = (e as EXPRLOCAL).LocVarSym;
                 if (!local.IsNonWriteable) return true;
-                Compiler.Error(tree, CSCERRID.ERR_AssgReadonlyLocalCause, new ErrArg(local), new ErrArg(local.IsForeach ? "foreach iteration variable" : "using variable"));
+                Compiler.Error(tree, CSCERRID.ERR_AssgReadonlyLocalCause, new ErrArg(local), new ErrArg(local.IsForeach ? "foreach iteration variable" : local.IsFixed ? "fixed variable" : "using variable"));
                 return false;
             case EXPRKIND.ARRINDEX:
+            case EXPRKIND.INDIR:
                 return true;
             case EXPRKIND.FIELD:
             case EXPRKIND.PROP:
@@ -509,7 +509,7 @@ internal partial class FUNCBREC
         if (f == null) return true;
         MEMBVARSYM field = f.FieldWithType.FieldSym;
         EXPR obj = f.ObjectExpr;
-        if (obj != null && obj.TypeSym.IsValueType() && obj.Kind != EXPRKIND.LOCAL && obj.Kind != EXPRKIND.ARRINDEX && !(obj.Kind == EXPRKIND.FIELD && CheckAssignable(obj, null)))
+        if (obj != null && obj.TypeSym.IsValueType() && obj.Kind != EXPRKIND.LOCAL && obj.Kind != EXPRKIND.ARRINDEX && obj.Kind != EXPRKIND.INDIR && !(obj.Kind == EXPRKIND.FIELD && CheckAssignable(obj, null)))
         {
             if (tree != null) Compiler.Error(tree, CSCERRID.ERR_ReturnNotLValue, new ErrArg(obj.GetSymWithType()?.Sym ?? (SYM)obj.TypeSym));
             return false;
@@ -584,7 +584,7 @@ internal partial class FUNCBREC
         EXPRMULTI multi = simple ? null : NewMulti(tree, left, out get);
         EXPR value;
         PREDEFTYPE pt = NumKind(t, true);
-        if (pt != PREDEFTYPE.UNDEFINED && pt != PREDEFTYPE.DECIMAL)
+        if (pt != PREDEFTYPE.UNDEFINED && pt != PREDEFTYPE.DECIMAL || t is PTRSYM)
         {
             EXPR op = BindBinaryOp(tree, inc ? EXPRKIND.ADD : EXPRKIND.SUB, get, NewConst(GetPredef(PREDEFTYPE.INT), 1, null));
             if (!op.IsOK) return op;

@@ -120,6 +120,7 @@ internal partial class FUNCBREC
             TYPESYM type = field.TypeSym;
             bool isEnum = field.ClassSym.IsEnum;
             if (isEnum) type = field.ClassSym.UnderlyingTypeSym ?? Compiler.GetReqPredefType(PREDEFTYPE.INT, false);
+            if (field.FixedAggSym != null) type = GetPredef(PREDEFTYPE.INT);
             EXPR expr = BindRValue(tree);
             if (!expr.IsOK) return null;
             expr = MustConvert(expr, type, tree);
@@ -449,6 +450,7 @@ internal partial class FUNCBREC
             case NODEKIND.FOR:
                 if ((tree.Flags & NODEFLAGS.FOR_FOREACH) != 0) BindForeach(tree as FORSTMTNODE, list);
                 else if ((tree.Flags & NODEFLAGS.USING_DECL) != 0) BindUsing(tree as FORSTMTNODE, list);
+                else if ((tree.Flags & NODEFLAGS.FIXED_DECL) != 0) BindFixed(tree as FORSTMTNODE, list);
                 else BindFor(tree as FORSTMTNODE, list);
                 break;
             case NODEKIND.BREAK:
@@ -468,6 +470,7 @@ internal partial class FUNCBREC
             case NODEKIND.UNSAFE:
                 bool saved = checkedMode, savedConst = constChecked;
                 if (tree.Kind == NODEKIND.CHECKED) checkedMode = constChecked = (tree.Flags & NODEFLAGS.UNCHECKED) == 0;
+                else if (!Compiler.OptionManager.Unsafe) Compiler.Error(tree, CSCERRID.ERR_IllegalUnsafe);
                 BindStatement((tree as LABELSTMTNODE).StatementNode, list);
                 checkedMode = saved;
                 constChecked = savedConst;

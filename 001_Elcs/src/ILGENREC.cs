@@ -482,6 +482,7 @@ namespace Elcs
                     LOCSLOTINFO s = Slot(((EXPRLOCAL)e).LocVarSym);
                     LoadSlot(s);
                     if (s.IsReferenceParameter) LdInd(e.TypeSym);
+                    else if (s.TypeSym is PINNEDSYM) Op(ILCODE.CONV_I);    // a pinned T&
                     return false;
                 case EXPRKIND.FIELD:
                     EXPRFIELD f = (EXPRFIELD)e;
@@ -577,7 +578,7 @@ namespace Elcs
                     Op(chk ? (un ? new[] { ILCODE.ADD_OVF_UN, ILCODE.SUB_OVF_UN, ILCODE.MUL_OVF_UN } : new[] { ILCODE.ADD_OVF, ILCODE.SUB_OVF, ILCODE.MUL_OVF })[i]
                         : new[] { ILCODE.ADD, ILCODE.SUB, ILCODE.MUL }[i]);
                     return true;
-                case EXPRKIND.DIV: GenExpr(a); GenExpr(b); Op(un ? ILCODE.DIV_UN : ILCODE.DIV); return true;
+                case EXPRKIND.DIV: GenExpr(a); GenExpr(b); Op(un && ft != FUNDTYPE.PTR ? ILCODE.DIV_UN : ILCODE.DIV); return true;
                 case EXPRKIND.MOD: GenExpr(a); GenExpr(b); Op(un ? ILCODE.REM_UN : ILCODE.REM); return true;
                 case EXPRKIND.BITAND: GenExpr(a); GenExpr(b); Op(ILCODE.AND); return true;
                 case EXPRKIND.BITOR: GenExpr(a); GenExpr(b); Op(ILCODE.OR); return true;
@@ -972,6 +973,7 @@ namespace Elcs
                 if (ff != FUNDTYPE.REF) Op(ILCODE.BOX, T(from));
                 if (ft != FUNDTYPE.REF) { Op(ILCODE.UNBOX_ANY, T(to)); return; }
             }
+            else if (ff == FUNDTYPE.REF && ft == FUNDTYPE.PTR) { Op(ILCODE.CONV_I); return; }
             else if (ff != FUNDTYPE.REF)
             {
                 GenNumConv(ff, ft, (c.Flags & EXPRFLAG.CHECKOVERFLOW) != 0);
@@ -986,6 +988,7 @@ namespace Elcs
             bool un = IsUnsigned(ff);
             if (IsFloat(ft)) { if (un) Op(ILCODE.CONV_R_UN); Op(ft == FUNDTYPE.R4 ? ILCODE.CONV_R4 : ILCODE.CONV_R8); return; }
             if (ft == FUNDTYPE.PTR) { Op(chk ? (un ? ILCODE.CONV_OVF_U_UN : ILCODE.CONV_OVF_U) : un ? ILCODE.CONV_U : ILCODE.CONV_I); return; }
+            if (ff == FUNDTYPE.PTR && Bytes(ft) == 8 && !chk) { Op(ft == FUNDTYPE.I8 ? ILCODE.CONV_I8 : ILCODE.CONV_U8); return; }
             if (ff == FUNDTYPE.PTR) ff = FUNDTYPE.U8;
             bool fits = !IsFloat(ff) && (un ? (IsUnsigned(ft) ? Bytes(ff) <= Bytes(ft) : Bytes(ff) < Bytes(ft)) : !IsUnsigned(ft) && Bytes(ff) <= Bytes(ft));
             if (chk && !fits) Op((un ? convOvfUn : convOvf)[(int)ft]);

@@ -65,7 +65,12 @@ namespace Elcs
                 case NAMEDTYPENODE n: return AsType(BindName(n.NameNode, context, noMembersOf), n.NameNode);
                 case OPENTYPENODE o: return AsType(BindName(o.NameNode, context, noMembersOf), o.NameNode);
                 case ARRAYTYPENODE a: return Derive(BindType(a.ElementTypeNode, context, noMembersOf), t => SymMgr.GetArray(t, Math.Max(1, a.Dimensions)));
-                case POINTERTYPENODE p: return Derive(BindType(p.ElementTypeNode, context, noMembersOf), t => SymMgr.GetPtrType(t));
+                case POINTERTYPENODE p: return Derive(BindType(p.ElementTypeNode, context, noMembersOf), t =>
+                {
+                    if (!IsUnsafeContext(p)) Err(p, CSCERRID.ERR_UnsafeNeeded);
+                    if (IsManaged(t)) Err(p, CSCERRID.ERR_ManagedAddr, new ErrArg(t));
+                    return SymMgr.GetPtrType(t);
+                });
                 case NULLABLETYPENODE n: return Derive(BindType(n.ElementTypeNode, context, noMembersOf), t => SymMgr.GetNubType(t));
                 case TYPEWITHATTRNODE t: return BindType(t.TypeBaseNode, context, noMembersOf);
                 default: return SymMgr.GetErrorSym();
@@ -73,6 +78,24 @@ namespace Elcs
         }
 
         static TYPESYM Derive(TYPESYM t, Func<TYPESYM, TYPESYM> make) => t.IsERRORSYM ? t : make(t);
+
+        // Inside an unsafe block, or a member or type declared unsafe.
+        internal static bool IsUnsafeContext(BASENODE n)
+        {
+            for (; n != null; n = n.ParentNode)
+                if (n.Kind == NODEKIND.UNSAFE || (n is MEMBERNODE || n is AGGREGATENODE || n is DELEGATENODE) && (n.Flags & NODEFLAGS.MOD_UNSAFE) != 0) return true;
+            return false;
+        }
+
+        // Reference types, type variables, generic structs and structs with such instance fields.
+        internal static bool IsManaged(TYPESYM t, HashSet<AGGSYM> seen = null)
+        {
+            AGGTYPESYM ats = t as AGGTYPESYM;
+            if (t is PTRSYM || t.IsVOIDSYM || t.IsEnumType() || t.IsSimpleType()) return false;
+            if (ats == null || !ats.IsValueType() || TypeArray.Size(ats.AllTypeArguments) > 0) return true;
+            if (!(seen = seen ?? new HashSet<AGGSYM>()).Add(ats.GetAggregate())) return false;
+            return SymIterator<SYM>.Children<MEMBVARSYM>(ats.GetAggregate()).Any(f => !f.IsStatic && !f.IsConst && IsManaged(f.TypeSym, seen));
+        }
 
         TYPESYM AsType(SYM sym, BASENODE node)
         {

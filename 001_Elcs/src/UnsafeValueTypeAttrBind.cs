@@ -12,14 +12,13 @@ namespace Elcs
         {
         }
 
-        internal static void EmitAttribute(COMPILER compiler)
+        internal static void EmitAttribute(COMPILER compiler, System.Reflection.Emit.TypeBuilder builder)
         {
             EXPR predefAttr = compiler.FuncBRec.BindSimplePredefinedAttribute(PREDEFTYPE.UNSAFEVALUETYPE);
-            // Returns silently when binding yields null; any successfully bound attribute throws
-            // NotImplementedException instead of being emitted.
+            // Returns silently when binding yields null.
             if( predefAttr != null)
             {
-                throw new NotImplementedException("UnsafeValueTypeAttrBind.EmitAttribute");
+                builder.SetCustomAttribute(new System.Reflection.Emit.CustomAttributeBuilder((predefAttr as EXPRCALL).MethodWithInst.MethSym.ConstructorInfo, new object[0]));
             }
         }
     }
