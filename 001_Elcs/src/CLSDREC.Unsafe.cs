@@ -18,7 +18,7 @@ internal partial class CLSDREC
         MEMBVARSYM elem = SymMgr.CreateMember(SYMKIND.MEMBVARSYM, "FixedElementField", fb, SymMgr.CreateAggDecl(fb, decl)) as MEMBVARSYM;
         elem.TypeSym = field.TypeSym;
         elem.Access = ACCESS.PUBLIC;
-        elem.IsAssigned = field.IsAssigned = true;  // written through pointers: no CS0649
+        elem.IsAssigned = field.IsAssigned = true;  // no CS0649
         field.TypeSym = SymMgr.GetPtrType(field.TypeSym);
         field.FixedAggSym = fb;
         field.IsUnevaled = true;

@@ -104,8 +104,10 @@ internal partial class FUNCBREC
             if (dest is NUBSYM) return build ? NewExpr<EXPRZEROINIT>(expr.TreeNode, EXPRKIND.ZEROINIT, dest) : expr;
             return null;
         }
-        if (src is PTRSYM || dest is PTRSYM) return ConvertPtr(expr, dest, isExplicit, build);
         PREDEFTYPE s = NumKind(src), d = NumKind(dest);
+        // Pointers: implicitly to void*, explicitly to pointers and integral types and back.
+        if (src is PTRSYM || dest is PTRSYM)
+            return src is PTRSYM && (dest as PTRSYM)?.BaseTypeSym.IsVOIDSYM == true || isExplicit && (src is PTRSYM || IsIntegral(s)) && (dest is PTRSYM || IsIntegral(d)) ? (build ? NewCast(expr, dest, 0) : expr) : null;
         EXPRCONSTANT c = expr as EXPRCONSTANT;
         // Numeric conversions.
         if (s != PREDEFTYPE.UNDEFINED && d != PREDEFTYPE.UNDEFINED)

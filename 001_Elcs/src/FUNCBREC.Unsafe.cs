@@ -2,10 +2,10 @@ using System.Collections.Generic;
 
 namespace Elcs {
 // Unsafe code: &x (ADDR), *p, p->f, p[i] (INDIR), pointer arithmetic and conversions, stackalloc (LOCALLOC), fixed
-// size buffers (ADDR of FixedElementField), fixed (BindFixed). The unsafe context is that of the parse tree.
+// size buffers (ADDR of FixedElementField), fixed. The unsafe context is the parse tree's.
 internal partial class FUNCBREC
 {
-    bool InUnsafe(BASENODE tree) => UnsafeState ?? (tree == null || TypeBind.IsUnsafeContext(tree));
+    bool InUnsafe(BASENODE tree) => UnsafeState ?? TypeBind.IsUnsafeContext(tree);
 
     EXPR BindExprCore(BASENODE tree, BindFlags flags)
     {
@@ -13,11 +13,7 @@ internal partial class FUNCBREC
         return e.TypeSym is PTRSYM && e.Kind != EXPRKIND.CLASS && !InUnsafe(tree) ? Err(tree, CSCERRID.ERR_UnsafeNeeded) : e;
     }
 
-    bool CheckUnmanaged(BASENODE tree, TYPESYM t)
-    {
-        if (TypeBind.IsManaged(t)) Compiler.Error(tree, CSCERRID.ERR_ManagedAddr, new ErrArg(t));
-        return !TypeBind.IsManaged(t);
-    }
+    bool CheckUnmanaged(BASENODE tree, TYPESYM t) => !TypeBind.IsManaged(t) || Err(tree, CSCERRID.ERR_ManagedAddr, new ErrArg(t)) == null;
 
     // Locals, value parameters, *p and their struct fields do not move.
     static bool IsFixedVariable(EXPR e)
@@ -61,25 +57,14 @@ internal partial class FUNCBREC
         if (IsRelational(ek) && CanConvert(a, vp, ConvKind.Implicit) && CanConvert(b, vp, ConvKind.Implicit))
             return NewBinop(tree, ek, GetPredef(PREDEFTYPE.BOOL), MustConvert(a, vp, tree), MustConvert(b, vp, tree));
         if (ek == EXPRKIND.ADD && pa == null) { EXPR t = a; a = b; b = t; pa = pb; pb = null; }
-        bool amb, one = SizeOf(pa?.BaseTypeSym ?? vp) == 1;
+        bool amb;
         TYPESYM it = pb == null ? BestOperatorType(intTypes, out amb, b) : null;
         if (pa == null || ek != EXPRKIND.ADD && ek != EXPRKIND.SUB || (pb != null ? ek != EXPRKIND.SUB || pa != pb : it == null))
             return OpError(tree, CSCERRID.ERR_BadBinaryOps, OpText(ek), a, b);
         if (pa == vp) return Err(tree, CSCERRID.ERR_VoidError);
         EXPR size = ElemSize(tree, pa.BaseTypeSym), diff = NewBinop(tree, EXPRKIND.SUB, pa, a, b);
-        if (pb != null) return NewCast(one ? diff : NewBinop(tree, EXPRKIND.DIV, pa, diff, size), GetPredef(PREDEFTYPE.LONG), 0);
-        b = MustConvert(b, it, tree);
-        EXPR off = one ? b : b.Kind == EXPRKIND.CONSTANT || SizeOf(it) == 8 ? BindBinaryOp(tree, EXPRKIND.MUL, b, size) : NewBinop(tree, EXPRKIND.MUL, pa, NewCast(b, pa, 0), size);
-        return NewBinop(tree, ek, pa, a, off.TypeSym == pa ? off : NewCast(off, pa, 0));
-    }
-
-    // Implicit: to void*; explicit: between pointers, between pointers and integral types.
-    EXPR ConvertPtr(EXPR expr, TYPESYM dest, bool isExplicit, bool build)
-    {
-        TYPESYM src = expr.TypeSym;
-        bool ok = src is PTRSYM && (dest as PTRSYM)?.BaseTypeSym.IsVOIDSYM == true ||
-            isExplicit && (src is PTRSYM || IsIntegral(NumKind(src))) && (dest is PTRSYM || IsIntegral(NumKind(dest)));
-        return !ok ? null : build ? NewCast(expr, dest, 0) : expr;
+        if (pb != null) return NewCast(NewBinop(tree, EXPRKIND.DIV, pa, diff, size), GetPredef(PREDEFTYPE.LONG), 0);
+        return NewBinop(tree, ek, pa, a, NewBinop(tree, EXPRKIND.MUL, pa, NewCast(MustConvert(b, it, tree), pa, 0), size));
     }
 
     EXPR BindStackAlloc(NEWNODE tree)
@@ -90,8 +75,8 @@ internal partial class FUNCBREC
         return n.IsOK ? NewBinop(tree, EXPRKIND.LOCALLOC, symmgr.GetPtrType(t), BindBinaryOp(tree, EXPRKIND.MUL, n, ElemSize(tree, t)), null) : n;
     }
 
-    // BLOCK{p = arr == null || arr.Length == 0 ? null : &arr[0]; body; p = null}, p a pinned T& (so for &x and buffers);
-    // a string: a pinned string s, p = s == null ? null : (char*)s + OffsetToStringData, then s = null.
+    // BLOCK{t = a; p = t == null || t.Length == 0 ? null : &t[0]; body; t = null}, or p = t == null ? null : (char*)t +
+    // OffsetToStringData for a string, with t pinned; for &x (and buffers) p itself is a pinned T&.
     void BindFixed(FORSTMTNODE tree, List<EXPRSTMT> list)
     {
         EXPRBLOCK block = PushBlock(tree, 0);
@@ -102,25 +87,23 @@ internal partial class FUNCBREC
         foreach (VARDECLNODE v in TypeBind.Nodes(decl.VariablesNode))
         {
             BASENODE init = InitializerNode(v);
-            LOCVARSYM p = DeclareLocal(v.NameNode, type, v), pinned = null;
+            LOCVARSYM p = DeclareLocal(v.NameNode, type, v), pinned = p;
             if (p == null || init == null) continue;
             p.IsFixed = p.IsNonWriteable = true;
             EXPR e = init.Kind == NODEKIND.UNOP && init.Operator == OPERATOR.ADDR ? BindAddr(init, (init as UNOPNODE).Operand, true) : BindRValue(init);
             ARRAYSYM arr = e.TypeSym as ARRAYSYM;
-            if (e.Kind == EXPRKIND.ADDR) pinned = p;
+            if (e.Kind == EXPRKIND.ADDR) p.LocSlotInfo.TypeSym = symmgr.GetPinnedType((e.TypeSym as PTRSYM).BaseTypeSym);
             else if (arr != null || e.TypeSym.IsPredefType(PREDEFTYPE.STRING))
             {
-                LOCVARSYM tmp = NewTemp(e.TypeSym, "fixed");
-                stmts.Add(NewDecl(v, tmp, e));
-                EXPR t = NewLocal(v, tmp), isNull = NewBinop(v, EXPRKIND.EQ, bt, t, NewConst(e.TypeSym, null, v));
+                stmts.Add(NewDecl(v, pinned = NewTemp(e.TypeSym, "fixed"), e));
+                EXPR t = NewLocal(v, pinned), isNull = NewBinop(v, EXPRKIND.EQ, bt, t, NewConst(e.TypeSym, null, v));
                 PTRSYM pt = symmgr.GetPtrType(arr?.ElementTypeSym ?? GetPredef(PREDEFTYPE.CHAR));
-                e = arr == null ? NewBinop(v, EXPRKIND.ADD, pt, NewCast(t, pt, 0), NewCast(BindPatternProperty(v, NewClassExpr(v, GetPredef(PREDEFTYPE.RUNTIMEHELPERS)), "OffsetToStringData"), pt, 0))
-                    : NewBinop(v, EXPRKIND.ADDR, pt, NewBinop(v, EXPRKIND.ARRINDEX, pt.BaseTypeSym, t, NewConst(it, 0, v)), null);
                 if (arr != null) isNull = NewBinop(v, EXPRKIND.LOGOR, bt, isNull, NewBinop(v, EXPRKIND.EQ, bt, NewBinop(v, EXPRKIND.ARRLEN, it, t, null), NewConst(it, 0, v)));
-                pinned = arr != null ? p : tmp;
-                e = NewBinop(v, EXPRKIND.QMARK, pt, isNull, NewBinop(v, EXPRKIND.BINOP, pt, NewConst(pt, null, v), e));
+                e = NewBinop(v, EXPRKIND.QMARK, pt, isNull, NewBinop(v, EXPRKIND.BINOP, pt, NewConst(pt, null, v), arr != null
+                    ? NewBinop(v, EXPRKIND.ADDR, pt, NewBinop(v, EXPRKIND.ARRINDEX, pt.BaseTypeSym, t, NewConst(it, 0, v)), null)
+                    : NewBinop(v, EXPRKIND.ADD, pt, NewCast(t, pt, 0), NewCast(BindPatternProperty(v, NewClassExpr(v, GetPredef(PREDEFTYPE.RUNTIMEHELPERS)), "OffsetToStringData"), pt, 0))));
             }
-            if (pinned == p) p.LocSlotInfo.TypeSym = symmgr.GetPinnedType((e.TypeSym as PTRSYM).BaseTypeSym);
+            else pinned = null;
             stmts.Add(NewDecl(v, p, MustConvert(e, type, init)));
             if (pinned == null) continue;
             pinned.LocSlotInfo.IsPinned = true;
