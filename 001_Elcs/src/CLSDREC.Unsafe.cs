@@ -1,6 +1,5 @@
 namespace Elcs {
-// 'fixed T b[n];': a field of type T* kept in a nested struct <b>e__FixedBuffer of one T, FixedElementField (EMITTER
-// gives it n * sizeof(T) bytes).
+// 'fixed T b[n];': a T* field stored in a struct <b>e__FixedBuffer of one T (EMITTER makes it n * sizeof(T) bytes).
 internal partial class CLSDREC
 {
     void DeclareFixedBuffer(MEMBVARSYM field, AGGDECLSYM decl)

@@ -1,8 +1,7 @@
 using System.Collections.Generic;
 
 namespace Elcs {
-// Unsafe code: &x (ADDR), *p, p->f, p[i] (INDIR), pointer arithmetic and conversions, stackalloc (LOCALLOC), fixed
-// size buffers (ADDR of FixedElementField), fixed. The unsafe context is the parse tree's.
+// Unsafe code: &x (ADDR), *p, p->f, p[i] (INDIR), pointer arithmetic, stackalloc (LOCALLOC), fixed size buffers, fixed.
 internal partial class FUNCBREC
 {
     bool InUnsafe(BASENODE tree) => UnsafeState ?? TypeBind.IsUnsafeContext(tree);
@@ -75,8 +74,8 @@ internal partial class FUNCBREC
         return n.IsOK ? NewBinop(tree, EXPRKIND.LOCALLOC, symmgr.GetPtrType(t), BindBinaryOp(tree, EXPRKIND.MUL, n, ElemSize(tree, t)), null) : n;
     }
 
-    // BLOCK{t = a; p = t == null || t.Length == 0 ? null : &t[0]; body; t = null}, or p = t == null ? null : (char*)t +
-    // OffsetToStringData for a string, with t pinned; for &x (and buffers) p itself is a pinned T&.
+    // BLOCK{t = a; p = t == null || t.Length == 0 ? null : &t[0] (string: (char*)t + OffsetToStringData); body; t = null}
+    // with t pinned; for &x (and buffers) p itself is a pinned T&.
     void BindFixed(FORSTMTNODE tree, List<EXPRSTMT> list)
     {
         EXPRBLOCK block = PushBlock(tree, 0);
