@@ -129,10 +129,15 @@ internal partial class FUNCBREC
         }
         if (isExplicit)
         {
-            if (dest.IsValueType() && !(dest is NUBSYM) && Compiler.IsBaseType(dest, src) && src.IsReferenceType())
+            if (dest.IsValueType() && Compiler.IsBaseType(StripNub(dest), src) && src.IsReferenceType())
                 return build ? NewCast(expr, dest, 0) : expr;
             if (IsExplicitReference(src, dest))
                 return build ? NewCast(expr, dest, EXPRFLAG.REFCHECK) : expr;
+        }
+        if (src is NUBSYM || dest is NUBSYM)
+        {
+            EXPR nub = ConvertNub(expr, dest, kind, tree, build, userDefined);
+            if (nub != null) return nub;
         }
         if (userDefined && (src.IsAGGTYPESYM || dest.IsAGGTYPESYM))
             return BindUserDefinedConversion(expr, dest, kind, tree, build);
@@ -142,8 +147,7 @@ internal partial class FUNCBREC
     bool IsImplicitReferenceOrBoxing(TYPESYM src, TYPESYM dest)
     {
         if (dest.IsValueType() || src is PTRSYM || dest is PTRSYM) return false;
-        if (src is NUBSYM) return false;
-        return Compiler.IsBaseType(src, dest);
+        return Compiler.IsBaseType(StripNub(src), dest);
     }
 
     bool IsExplicitReference(TYPESYM src, TYPESYM dest)

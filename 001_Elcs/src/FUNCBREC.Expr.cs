@@ -740,10 +740,11 @@ internal partial class FUNCBREC
         List<EXPR> args = new List<EXPR>();
         List<BASENODE> nodes = new List<BASENODE>();
         BindArgs(tree.ArgumentsNode, args, nodes);
-        AGGTYPESYM ats = type as AGGTYPESYM;
+        AGGTYPESYM ats = type as AGGTYPESYM ?? (type as NUBSYM)?.GetAggTypeSym();
         if (ats == null) return Err(tree.TypeNode, CSCERRID.ERR_NoNewAbstract, new ErrArg(type));
         if (ats.GetAggregate().IsDelegate) return BindNewDelegate(tree, ats, args);
         EXPR obj = BindNew(tree, ats, args, nodes);
+        if (obj.IsOK) obj.TypeSym = type;
         if (tree.InitialNode == null || !obj.IsOK) return obj;
         // an initializer: SEQUENCE(tmp = new T(..), SEQUENCE(each member set or Add, .. tmp))
         LOCVARSYM tmp = NewTemp(type, "init");

@@ -121,6 +121,7 @@ internal partial class FUNCBREC
     EXPR BindUnaryOp(BASENODE tree, EXPRKIND ek, EXPR a)
     {
         if (!a.IsOK) return a;
+        if (a.TypeSym is NUBSYM) return BindLiftedOp(tree, ek, a, null);
         EXPRCONSTANT c = a as EXPRCONSTANT;
         // -2147483648 and -9223372036854775808 are literals of int and long.
         if (ek == EXPRKIND.NEG && c != null && (c.Flags & EXPRFLAG.LITERALCONST) != 0)
@@ -198,6 +199,7 @@ internal partial class FUNCBREC
         }
         AGGTYPESYM str = GetPredef(PREDEFTYPE.STRING), bt = GetPredef(PREDEFTYPE.BOOL);
         if (ek == EXPRKIND.ADD && (ta == str || tb == str)) return BindConcat(tree, a, b);
+        if (ta is NUBSYM || tb is NUBSYM) return BindLiftedOp(tree, ek, a, b);
         if ((ek == EXPRKIND.ADD || ek == EXPRKIND.SUB) && ta.GetAggregate()?.IsDelegate == true && (ta == tb || tb is NULLSYM))
             return BindDelegateCombine(tree, ek == EXPRKIND.ADD, a, b, ta);
         if (ta.IsEnumType() || tb.IsEnumType())
@@ -440,11 +442,11 @@ internal partial class FUNCBREC
         else if (CanConvert(b, a.TypeSym, ConvKind.Implicit)) t = a.TypeSym;
         else if (CanConvert(TypeOnly(ta), b.TypeSym, ConvKind.Implicit)) t = b.TypeSym;
         else return OpError(tree, CSCERRID.ERR_BadBinaryOps, "??", a, b);
-        EXPRWRAP wrap = NewExpr<EXPRWRAP>(tree.Operand1, EXPRKIND.WRAP, ta);
-        wrap.Expr = a;
+        EXPRWRAP wrap = Wrap(a);
+        bool nub = a.TypeSym is NUBSYM;
         EXPRDBLQMARK q = NewExpr<EXPRDBLQMARK>(tree, EXPRKIND.DBLQMARK, t);
-        q.TestExpr = wrap;   // stores a on first use
-        q.ConvertExpr = MustConvert(wrap, t, tree.Operand1);
+        q.TestExpr = nub ? NubHas(wrap) : wrap;   // stores a on first use
+        q.ConvertExpr = MustConvert(nub && t != a.TypeSym ? NubValue(wrap) : wrap, t, tree.Operand1);
         q.ElseExpr = MustConvert(b, t, tree.Operand2);
         return q;
     }
@@ -583,12 +585,12 @@ internal partial class FUNCBREC
         EXPR get = left;
         EXPRMULTI multi = simple ? null : NewMulti(tree, left, out get);
         EXPR value;
-        PREDEFTYPE pt = NumKind(t, true);
+        PREDEFTYPE pt = NumKind(StripNub(t), true);
         if (pt != PREDEFTYPE.UNDEFINED && pt != PREDEFTYPE.DECIMAL)
         {
             EXPR op = BindBinaryOp(tree, inc ? EXPRKIND.ADD : EXPRKIND.SUB, get, NewConst(GetPredef(PREDEFTYPE.INT), 1, null));
             if (!op.IsOK) return op;
-            value = op.TypeSym == t ? op : BuildNumericConversion(op, t, true, tree);
+            value = op.TypeSym == t ? op : t is NUBSYM ? MustCast(op, t, tree) : BuildNumericConversion(op, t, true, tree);
             if (value.Kind == EXPRKIND.CAST && checkedMode) value.Flags |= EXPRFLAG.CHECKOVERFLOW;
         }
         else
