@@ -135,7 +135,7 @@ internal partial class FUNCBREC
             case EXPRKIND.RETURN:
                 cur = Expr((s as EXPRRETURN).ObjectExpr, cur);
                 CheckOutParams(cur, s.TreeNode);
-                return null;
+                return yieldRets.Contains(s) ? cur : null;
             case EXPRKIND.THROW:
                 Expr((s as EXPRTHROW).ObjectExpr, cur);
                 return null;

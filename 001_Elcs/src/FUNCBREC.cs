@@ -68,6 +68,7 @@ internal partial class FUNCBREC
         methSym = null; methInfo = null; parentAgg = null; declContext = null; thisType = null; thisPointer = null;
         outerScope = curScope = null; curBlock = null; breakLabel = contLabel = null; breakScope = null; curSwitch = null;
         userGotos.Clear(); userLabels.Clear(); stmtStarts.Clear(); implicitObjects.Clear(); groupLookups.Clear();
+        iter = null;
     }
 
     internal bool IsThisPointer(EXPR expr) => expr.Kind == EXPRKIND.LOCAL && ((EXPRLOCAL)expr).LocVarSym.IsThis;
@@ -84,6 +85,7 @@ internal partial class FUNCBREC
         outerScope = curScope = NewScope(SCOPEFLAGS.ARGSCOPE);
         if (info != null) info.OuterScopeSym = outerScope;
         DeclareParameters(meth, tree);
+        if (iterClasses.ContainsKey(meth.ClassSym)) return BindIterMember(meth);
 
         BLOCKNODE bodyNode = (tree as METHODBASENODE)?.BodyNode ?? (tree as ACCESSORNODE)?.BodyNode;
         bool synthesized = meth.IsCtor || meth.IsAutoImplementedAccessor || (meth.IsEventAccessor && tree?.Kind == NODEKIND.VARDECL);
@@ -101,9 +103,9 @@ internal partial class FUNCBREC
         body.StatementsExpr = Link(list);
         ResolveGotos();
 
-        if (CheckFlow(body) && meth.ReturnTypeSym != null && !meth.ReturnTypeSym.IsVOIDSYM)
+        if (CheckFlow(body) && iter == null && meth.ReturnTypeSym != null && !meth.ReturnTypeSym.IsVOIDSYM)
             Compiler.Error(MethodNameNode(tree), CSCERRID.ERR_ReturnExpected, new ErrArg(meth));
-        return body;
+        return iter != null ? FinishIterator(body) : body;
     }
 
     // The value of a const field or enum member; null after an error.
@@ -460,6 +462,7 @@ internal partial class FUNCBREC
             case NODEKIND.GOTO: BindGoto(tree as EXPRSTMTNODE, list); break;
             case NODEKIND.LABEL: BindLabel(tree as LABELSTMTNODE, list); break;
             case NODEKIND.RETURN: BindReturn(tree as EXPRSTMTNODE, list); break;
+            case NODEKIND.YIELD: BindYield(tree as EXPRSTMTNODE, list); break;
             case NODEKIND.THROW: BindThrow(tree as EXPRSTMTNODE, list); break;
             case NODEKIND.TRY: list.Add(BindTry(tree as TRYSTMTNODE)); break;
             case NODEKIND.SWITCH: BindSwitch(tree as SWITCHSTMTNODE, list); break;
@@ -841,6 +844,7 @@ internal partial class FUNCBREC
 
     void BindReturn(EXPRSTMTNODE tree, List<EXPRSTMT> list)
     {
+        if (IterReturn(tree)) return;
         EXPRRETURN ret = NewExpr<EXPRRETURN>(tree, EXPRKIND.RETURN, null);
         ret.CurrentScopeSym = curScope;
         TYPESYM retType = methSym?.ReturnTypeSym;
