@@ -84,18 +84,19 @@ internal partial class FUNCBREC
     // The iterator of the method, made at its first yield; null when the method cannot be one (CS1624).
     Iter StartIterator(BASENODE tree)
     {
-        if (iter != null) return iter;
-        TYPESYM ret = methSym?.ReturnTypeSym;
-        PREDEFTYPE pt = ret?.GetPredefType() ?? PREDEFTYPE.UNDEFINED;
+        if (iter != null || methInfo.IsIterator) return iter;
+        TYPESYM ret = methSym.ReturnTypeSym;
+        PREDEFTYPE pt = ret.GetPredefType();
         if (pt != PREDEFTYPE.IENUMERABLE && pt != PREDEFTYPE.IENUMERATOR && pt != PREDEFTYPE.G_IENUMERABLE && pt != PREDEFTYPE.G_IENUMERATOR)
         {
-            Compiler.Error(tree, CSCERRID.ERR_BadIteratorReturn, new ErrArg(methSym), new ErrArg(ret));
+            Compiler.Error(MethodNameNode(methSym.ParseTreeNode), CSCERRID.ERR_BadIteratorReturn, new ErrArg(methSym), new ErrArg(ret));
+            methInfo.YieldTypeSym = symmgr.GetErrorSym();
             return null;
         }
-        if (methInfo?.FirstReturnNode != null) Compiler.Error(methInfo.FirstReturnNode, CSCERRID.ERR_ReturnInIterator);
+        if (methInfo.FirstReturnNode != null) Compiler.Error(methInfo.FirstReturnNode, CSCERRID.ERR_ReturnInIterator);
         Iter it = iter = new Iter { Meth = methSym, End = NewLabel(), Enumerable = pt == PREDEFTYPE.IENUMERABLE || pt == PREDEFTYPE.G_IENUMERABLE };
         bool generic = pt >= PREDEFTYPE.G_IENUMERABLE;
-        it.Yield = generic ? (ret as AGGTYPESYM).AllTypeArguments[0] : GetPredef(PREDEFTYPE.OBJECT);
+        it.Yield = methInfo.YieldTypeSym = generic ? (ret as AGGTYPESYM).AllTypeArguments[0] : GetPredef(PREDEFTYPE.OBJECT);
         AGGDECLSYM outerDecl = methSym.ContainingAggDeclSym;
         AGGSYM agg = it.Agg = symmgr.CreateAgg("<" + (methSym.Name ?? "Iterator") + ">d__" + iterClasses.Count, outerDecl);
         agg.AggKind = AggKindEnum.Class;
@@ -138,7 +139,7 @@ internal partial class FUNCBREC
     bool IterReturn(EXPRSTMTNODE tree)
     {
         if (iter != null) Compiler.Error(tree, CSCERRID.ERR_ReturnInIterator);
-        else if (methInfo != null && methInfo.FirstReturnNode == null) methInfo.FirstReturnNode = tree;
+        else if (methInfo.FirstReturnNode == null) methInfo.FirstReturnNode = tree;
         return iter != null;
     }
 
@@ -304,7 +305,7 @@ internal partial class FUNCBREC
                 call.MethodWithInst.AggTypeSym = thisType;
                 call.ObjectExpr = self;
                 list.AddRange(new EXPRSTMT[] { NewGotoIf(null, StateIs(state, EXPRKIND.GT, 0), done, false),
-                    Set(NewField(null, it.Disposing, thisType, self), NewConst(BoolType, true, null)), NewStmtAs(null, call), done });
+                    Set(NewField(null, it.Disposing, thisType, self), NewConst(BoolType, true, null)), NewStmtAs(null, call), done, Set(state, IntConst(-1)) });
                 break;
             default:    // GetEnumerator
                 if (m != it.GetEnum)

@@ -63,10 +63,19 @@ internal partial class FUNCBREC
             has[i] = o.TypeSym is NUBSYM ? NubHas(w) : NewBinop(tree, EXPRKIND.SEQUENCE, bt, w, NewConst(bt, true, null));
             ops[i] = o.TypeSym is NUBSYM ? NubValue(w) : w;
         }
+        EXPR all = b == null ? has[0] : NewBinop(tree, EXPRKIND.BITAND, bt, has[0], has[1]);
+        NUBSYM nb = symmgr.GetNubType(bt);
+        if ((ek == EXPRKIND.BITAND || ek == EXPRKIND.BITOR) && StripNub(a.TypeSym) == bt && StripNub(b.TypeSym) == bt)
+        {
+            // bool? & and |: false & null is false, true | null true
+            bool or = ek == EXPRKIND.BITOR;
+            System.Func<int, EXPR> decides = i => NewBinop(tree, EXPRKIND.BITAND, bt, has[i], or ? ops[i] : NewBinop(tree, EXPRKIND.LOGNOT, bt, ops[i], null));
+            return NewBinop(tree, EXPRKIND.QMARK, nb, NewBinop(tree, EXPRKIND.BITOR, bt, decides(0), decides(1)),
+                NewBinop(tree, EXPRKIND.BINOP, nb, NubNew(NewConst(bt, or, tree), nb), NubCond(tree, all, NubNew(NewConst(bt, !or, tree), nb), nb)));
+        }
         EXPR r = b == null ? BindUnaryOp(tree, ek, ops[0]) : BindBinaryOp(tree, ek, ops[0], ops[1]);
         if (!r.IsOK) return r;
         if (eq) return NewBinop(tree, ek == EXPRKIND.EQ ? EXPRKIND.LOGAND : EXPRKIND.LOGOR, bt, NewBinop(tree, ek, bt, has[0], has[1]), r);
-        EXPR all = b == null ? has[0] : NewBinop(tree, EXPRKIND.BITAND, bt, has[0], has[1]);
         if (IsRelational(ek)) return NewBinop(tree, EXPRKIND.LOGAND, bt, all, r);
         NUBSYM nub = symmgr.GetNubType(r.TypeSym);
         return NubCond(tree, all, NubNew(r, nub), nub);

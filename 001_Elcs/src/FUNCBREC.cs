@@ -103,7 +103,7 @@ internal partial class FUNCBREC
         body.StatementsExpr = Link(list);
         ResolveGotos();
 
-        if (CheckFlow(body) && iter == null && meth.ReturnTypeSym != null && !meth.ReturnTypeSym.IsVOIDSYM)
+        if (CheckFlow(body) && !info.IsIterator && meth.ReturnTypeSym != null && !meth.ReturnTypeSym.IsVOIDSYM)
             Compiler.Error(MethodNameNode(tree), CSCERRID.ERR_ReturnExpected, new ErrArg(meth));
         return iter != null ? FinishIterator(body) : body;
     }

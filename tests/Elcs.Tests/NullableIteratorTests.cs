@@ -1,0 +1,55 @@
+using Xunit;
+
+namespace Elcs.Tests
+{
+    // C# 2: nullable types (lifted operators, ??, boxing) and iterators (state machine, finally on Dispose).
+    public class NullableIteratorTests
+    {
+        const string Program = @"using System; using System.Collections.Generic;
+class P {
+    static IEnumerable<T> Take<T>(IEnumerable<T> src, int n) {
+        try { foreach (T x in src) { if (n-- <= 0) yield break; yield return x; } }
+        finally { Console.Write(""F""); }
+    }
+    static IEnumerable<int> Nums() { for (int i = 1; ; i++) try { yield return i; } finally { Console.Write(""f"" + i); } }
+    static void Main() {
+        int? a = 5, b = null; bool? t = true, n = null;
+        Console.WriteLine((a + 1) + "" "" + (a + b == null) + (a > b) + (b == null) + (a != 5) + (b ?? 7) + (int)a);
+        object o = b; Console.WriteLine((o == null) + "" "" + (t & n) + (false & n) + (long?)a * 2 + (o is int?));
+        foreach (int i in Take(Nums(), 2)) foreach (string s in Take(new List<string>(new string[] { ""x"", ""y"" }), i)) Console.Write(s);
+        Console.WriteLine();
+        foreach (int i in Nums()) { if (i == 2) break; Console.Write(i); }
+    }
+}";
+
+        [Fact]
+        public void NullableAndIteratorProgramRuns()
+        {
+            using (Elcs elcs = new Elcs())
+            {
+                elcs.Write("a.cs", Program);
+                string output;
+                Assert.True(elcs.Compile("/nologo a.cs", out output) == 0, output);
+                Assert.Equal(0, elcs.Run("a.exe", "", out output));
+                Assert.Equal("6 TrueFalseTrueFalse75\nTrue False10False\nxFf1xyFf2f3F\n1f1f2", output.Replace("\r", ""));
+            }
+        }
+
+        [Theory]
+        [InlineData("IEnumerable<int> F() { return null; yield break; }", "a.cs(3,28): error CS1622:")]
+        [InlineData("int F() { yield return 1; }", "a.cs(3,9): error CS1624:")]
+        [InlineData("IEnumerator<int> F() { try { } finally { yield break; } }", "a.cs(3,46): error CS1625:")]
+        [InlineData("IEnumerable<int> F() { try { yield return 1; } catch { } }", "a.cs(3,34): error CS1626:")]
+        [InlineData("IEnumerable<int> F() { int? x = null; int y = x; yield break; }", "a.cs(3,51): error CS0266:")]
+        public void IteratorAndNullableErrors(string member, string expected)
+        {
+            using (Elcs elcs = new Elcs())
+            {
+                elcs.Write("a.cs", "using System.Collections.Generic;\nclass P {\n    " + member + "\n    static void Main() { }\n}\n");
+                string output;
+                Assert.Equal(1, elcs.Compile("/nologo a.cs", out output));
+                Assert.Contains(expected, output);
+            }
+        }
+    }
+}
