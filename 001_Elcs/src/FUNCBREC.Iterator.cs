@@ -246,6 +246,7 @@ internal partial class FUNCBREC
     {
         if (e == null || !seen.Add(e)) return;
         it.Failed |= (e as EXPR)?.Kind == EXPRKIND.ERROR;
+        if ((e as EXPRDECL)?.LocVarSym.MovedToFieldSym != null) (e as EXPRDECL).LocVarSym = it.It;     // no local for it
         foreach (FieldInfo f in e.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
         {
             object v = f.GetValue(e), sub = v is TYPESYM ? (object)symmgr.SubstType(v as TYPESYM, null, it.Agg.TypeVariables)
