@@ -23,7 +23,7 @@ internal partial class FUNCBREC
         internal AGGTYPESYM Type, GEnumerable, GEnumerator;     // Type: the class seen from the method
         internal LOCVARSYM It;
         internal MEMBVARSYM Current, State, Disposing;
-        internal METHSYM Meth, Ctor, MoveNext, GetEnum;
+        internal METHSYM Ctor, MoveNext, GetEnum;
         internal TYPESYM Yield;
         internal bool Enumerable, Failed;
         internal int Count;
@@ -94,7 +94,7 @@ internal partial class FUNCBREC
             return null;
         }
         if (methInfo.FirstReturnNode != null) Compiler.Error(methInfo.FirstReturnNode, CSCERRID.ERR_ReturnInIterator);
-        Iter it = iter = new Iter { Meth = methSym, End = NewLabel(), Enumerable = pt == PREDEFTYPE.IENUMERABLE || pt == PREDEFTYPE.G_IENUMERABLE };
+        Iter it = iter = new Iter { End = NewLabel(), Enumerable = pt == PREDEFTYPE.IENUMERABLE || pt == PREDEFTYPE.G_IENUMERABLE };
         bool generic = pt >= PREDEFTYPE.G_IENUMERABLE;
         it.Yield = methInfo.YieldTypeSym = generic ? (ret as AGGTYPESYM).AllTypeArguments[0] : GetPredef(PREDEFTYPE.OBJECT);
         AGGDECLSYM outerDecl = methSym.ContainingAggDeclSym;
@@ -292,12 +292,11 @@ internal partial class FUNCBREC
                 EXPR cur = NewField(null, it.Current, thisType, self);
                 list.Add(NewReturn(cur.TypeSym == m.ReturnTypeSym ? cur : NewCast(cur, m.ReturnTypeSym, 0)));
                 break;
-            case "Reset":
-                SYM sys = symmgr.LookupGlobalSymCore("System", symmgr.RootNamespaceSym, SYMBMASK.NSSYM);
-                AGGSYM nse = symmgr.LookupGlobalSymCore("NotSupportedException", sys as PARENTSYM, SYMBMASK.AGGSYM) as AGGSYM;
+            case "Reset":   // throw new System.NotSupportedException()
+                PARENTSYM sys = symmgr.LookupGlobalSymCore("System", symmgr.RootNamespaceSym, SYMBMASK.NSSYM) as PARENTSYM;
                 EXPRTHROW th = NewExpr<EXPRTHROW>(null, EXPRKIND.THROW, null);
-                th.ObjectExpr = nse == null ? null : BindNew(null, nse.GetThisType(), new List<EXPR>(), null);
-                if (nse != null) list.Add(th);
+                th.ObjectExpr = BindNew(null, (symmgr.LookupGlobalSymCore("NotSupportedException", sys, SYMBMASK.AGGSYM) as AGGSYM).GetThisType(), new List<EXPR>(), null);
+                list.Add(th);
                 break;
             case "Dispose":
                 EXPRLABEL done = NewLabel();
