@@ -300,6 +300,7 @@ namespace Elcs
                 meth.Access = ACCESS.PROTECTED;
             }
             SetVirtual(meth, flags);
+            if (mn?.IsExtensionMethod == true) DefineExtension(meth, agg, errNode);
             if (meth.IsOperator) CheckOperator(meth, op, errNode);
             if (mn != null) DefineBounds(meth.TypeVariables, mn.ConstraintsNode, meth, meth);
             ResolveBounds(meth.TypeVariables);

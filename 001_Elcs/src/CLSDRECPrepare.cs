@@ -392,10 +392,13 @@ namespace Elcs
                 });
             }
             compiler.Emitter.EmitMethodInfo(meth, info);
+            if (meth.IsExtension) EmitExtension(meth);
             if (meth.IsAbstract || meth.IsExternal || meth.ClassSym.IsInterface) return;
             int errors = compiler.ErrorCount();
             EXPRBLOCK body = compiler.FuncBRec.CompileMethod(meth, node, info, aggInfo);
-            if (body != null && !compiler.FAbortCodeGen(errors)) compiler.IlGenRec.Compile(meth, info, body);
+            if (body == null || compiler.FAbortCodeGen(errors)) return;
+            compiler.FuncBRec.GenAnons(body);
+            compiler.IlGenRec.Compile(meth, info, body);
         }
 
         internal void CreateTypesInNamespace(NSDECLSYM nsDecl)
@@ -413,6 +416,7 @@ namespace Elcs
             foreach (METHSYM m in Members(agg).OfType<METHSYM>()) if (m.IsExplicitImplementation) compiler.Emitter.EmitMethodImpl(m);
             try { agg.TypeBuilder.CreateType(); }
             catch (Exception e) { compiler.Error(ERRORKIND.ERROR, e); }
+            foreach (AGGSYM g in SymIterator<SYM>.Children<AGGSYM>(agg).Where(a => a.FirstDeclSym == null).ToList()) CreateType(g);   // compiler-made
         }
 
         #endregion

@@ -158,6 +158,7 @@ namespace Elcs
         internal string DefaultOutputDirectory;
 
         internal CAsmLink Linker;
+        internal int Suppress, Suppressed;  // errors held back while Suppress > 0 (FUNCBREC trying a lambda), and their count
 
         internal LOCATION Location;
         internal CAsmLink ALinkErro;
@@ -587,6 +588,7 @@ namespace Elcs
         {
             if (error == null)
                 return;
+            if (Suppress > 0) { if (!error.WasWarning) Suppressed++; return; }
 
             //stack overflows need to be reported from the right place
             bool fFatalError = error.Kind == ERRORKIND.FATAL && error.ErrorID != CSCERRID.FTL_StackOverflow; //don't need to throw if called from stack overflow recovery

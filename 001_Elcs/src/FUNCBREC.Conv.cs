@@ -97,6 +97,7 @@ internal partial class FUNCBREC
         bool isExplicit = kind == ConvKind.Explicit;
         if (expr.Kind == EXPRKIND.MEMGRP)
             return dest.GetAggregate()?.IsDelegate == true ? BindGrpToDelegate(tree ?? expr.TreeNode, expr as EXPRMEMGRP, dest as AGGTYPESYM, build) : null;
+        if (src is ANONMETHSYM) return ConvertAnon(expr as EXPRANONMETH, dest, build);
         if (src.IsVOIDSYM || dest.IsVOIDSYM || src is METHGRPSYM) return null;
         if (src is NULLSYM)
         {
@@ -398,7 +399,7 @@ internal partial class FUNCBREC
         fp.ObjectExpr = obj;
         if (isBase) fp.Flags |= EXPRFLAG.BASECALL;
         MemberLookup ctors = new MemberLookup();
-        ctors.Lookup(Compiler, delType, Compiler.NameManager.GetPredefinedName(PREDEFNAME.CTOR), null, SYMBMASK.METHSYM, MemLookFlags.NoBases);
+        ctors.Lookup(Compiler, delType, Compiler.NameManager.GetPredefinedName(PREDEFNAME.CTOR), parentAgg, SYMBMASK.METHSYM, MemLookFlags.NoBases);
         EXPRCALL call = NewExpr<EXPRCALL>(tree, EXPRKIND.CALL, delType);
         call.Flags |= EXPRFLAG.NEWOBJCALL;
         call.MethodWithInst.Sym = ctors.First;
@@ -414,6 +415,7 @@ internal partial class FUNCBREC
         EXPR arg = args[0];
         if (!arg.IsOK) return arg;
         if (arg.Kind == EXPRKIND.MEMGRP) return BindGrpToDelegate(tree, arg as EXPRMEMGRP, delType, true);
+        if (arg.TypeSym is ANONMETHSYM) return MustConvert(arg, delType, tree);
         return Err(tree, CSCERRID.ERR_MethodNameExpected);
     }
 

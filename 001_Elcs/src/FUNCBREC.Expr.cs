@@ -160,6 +160,11 @@ internal partial class FUNCBREC
                 return BindNewNode(tree as NEWNODE);
             case NODEKIND.ARRAYINIT:
                 return Err(tree, CSCERRID.ERR_ArrayInitInBadPlace);
+            case NODEKIND.LAMBDAEXPR:
+            case NODEKIND.ANONBLOCK:
+                return BindAnonNode(tree as ANONBLOCKNODE);
+            case NODEKIND.QUERYEXPR:
+                return BindQuery(tree as QUERYEXPRNODE);
             case NODEKIND.PREDEFINEDTYPE:
             case NODEKIND.NAMEDTYPE:
             case NODEKIND.ARRAYTYPE:
@@ -247,7 +252,7 @@ internal partial class FUNCBREC
             if (local != null)
             {
                 if (local.IsConst) return NewConst(local.TypeSym, local.ConstVal.Value, name);
-                return NewLocal(name, local);
+                return BindRangeVar(name, local);
             }
         }
         for (AGGSYM agg = parentAgg; agg != null; agg = agg.ParentSym as AGGSYM)
@@ -314,6 +319,7 @@ internal partial class FUNCBREC
         MemberLookup ml = new MemberLookup();
         if (!ml.Lookup(Compiler, type, right.Name, parentAgg, MemberMask, MemLookFlags.None))
         {
+            if (left.Kind != EXPRKIND.CLASS && ExtensionLevels(right.Name).Any()) return BindMemberResult(right, ml, type, left, typeArgs, flags);
             if (ml.Inaccessible != null) Compiler.Error(right, CSCERRID.ERR_BadAccess, new ErrArg(ml.Inaccessible));
             else if (left.Kind == EXPRKIND.CLASS) Compiler.Error(right, CSCERRID.ERR_NoSuchMember, new ErrArg(type), new ErrArg(right.Name));
             else Compiler.Error(right, CSCERRID.ERR_NoSuchMemberOrExtension, new ErrArg(type), new ErrArg(right.Name));
@@ -333,7 +339,7 @@ internal partial class FUNCBREC
     EXPR BindMemberResult(NAMENODE name, MemberLookup ml, TYPESYM typeSrc, EXPR obj, TypeArray typeArgs, BindFlags flags)
     {
         SYM first = ml.First;
-        if (first is METHSYM)
+        if (first is METHSYM || first == null)
         {
             EXPRMEMGRP grp = NewExpr<EXPRMEMGRP>(name, EXPRKIND.MEMGRP, symmgr.GetMethGrpType());
             grp.Name = name.Name;
@@ -450,7 +456,7 @@ internal partial class FUNCBREC
         if (fn.Kind == EXPRKIND.MEMGRP)
         {
             EXPRMEMGRP grp = fn as EXPRMEMGRP;
-            return BindCallToCandidates(grp.NameNode, groupLookups[grp], grp.ObjectExpr, args, nodes, grp.TypeArguments, grp.Name);
+            return BindExtensionCall(grp, args, nodes) ?? BindCallToCandidates(grp.NameNode, groupLookups[grp], grp.ObjectExpr, args, nodes, grp.TypeArguments, grp.Name);
         }
         fn = CheckRValue(fn, false);
         if (fn.IsOK && fn.TypeSym.GetAggregate()?.IsDelegate == true)
@@ -520,7 +526,7 @@ internal partial class FUNCBREC
             if (n == 0 || i >= n && !expand) return null;
             if (!Infer(expand ? (pars[n - 1] as ARRAYSYM).ElementTypeSym : pars[i], args[i].TypeSym, found)) return null;
         }
-        return Array.IndexOf(found, null) >= 0 ? null : symmgr.AllocParams(found);
+        return !InferFromAnons(pars, tyVars, args, found) || Array.IndexOf(found, null) >= 0 ? null : symmgr.AllocParams(found);
     }
 
     bool Infer(TYPESYM p, TYPESYM a, TYPESYM[] found)
@@ -538,6 +544,8 @@ internal partial class FUNCBREC
             return !(a is ARRAYSYM) || (a as ARRAYSYM).Rank != (p as ARRAYSYM).Rank || Infer((p as ARRAYSYM).ElementTypeSym, (a as ARRAYSYM).ElementTypeSym, found);
         AGGTYPESYM pa = p as AGGTYPESYM;
         if (pa == null || pa.AllTypeArguments.Count == 0) return true;
+        if (a is ARRAYSYM && (a as ARRAYSYM).Rank == 1 && pa.IsInterfaceType() && pa.AllTypeArguments.Count == 1)   // T[] is an IList<T>
+            return Infer(pa.AllTypeArguments[0], (a as ARRAYSYM).ElementTypeSym, found);
         IEnumerable<AGGTYPESYM> bases = MemberLookup.SearchTypes(Compiler, a, false);
         if (a is AGGTYPESYM) bases = bases.Concat((a as AGGTYPESYM).GetIfacesAll().List.OfType<AGGTYPESYM>());
         AGGTYPESYM match = bases.FirstOrDefault(t => t?.GetAggregate() == pa.GetAggregate());
@@ -733,6 +741,7 @@ internal partial class FUNCBREC
 
     EXPR BindNewNode(NEWNODE tree)
     {
+        if (tree.IsAnonymousObjectCreation) return BindAnonObject(tree);
         if (tree.IsImplicitlyTypedArray || tree.TypeNode?.Kind == NODEKIND.ARRAYTYPE || (tree.TypeNode == null && tree.InitialNode != null))
             return BindNewArray(tree);
         TYPESYM type = BindType(tree.TypeNode);
@@ -830,7 +839,7 @@ internal partial class FUNCBREC
             if (dims.Count == 0) return Err(tree, CSCERRID.ERR_BadIndexCount, new ErrArg(type.Rank));
             return NewBinop(tree, EXPRKIND.NEWARRAY, type, NewList(dims), null);
         }
-        if (type == null) return Err(tree, CSCERRID.ERR_InvalidExprTerm, new ErrArg("new[]"));   // implicitly typed arrays: later
+        if (type == null) return BindImplicitArray(tree);
         List<int> sizes = null;
         if (dims.Count > 0)
         {

@@ -524,12 +524,13 @@ internal partial class FUNCBREC
             {
                 value = BindRValue(init);
                 t = value.TypeSym;
-                if (value.IsOK && (t is NULLSYM || t.IsVOIDSYM))
+                if (value.IsOK && (t is NULLSYM || t.IsVOIDSYM || t is ANONMETHSYM || t is METHGRPSYM))
                 {
-                    Compiler.Error(decl, CSCERRID.ERR_NoImplicitConv, new ErrArg(t), new ErrArg(ResNo.CSCSTR_SK_VARIABLE));
+                    Compiler.Error(decl, CSCERRID.ERR_ImplicitlyTypedVariableAssignedBadValue, new ErrArg(t));
                     t = null;
                 }
             }
+            if (type == null && init == null) Compiler.Error(decl, CSCERRID.ERR_ImplicitlyTypedVariableWithNoInitializer);
             LOCVARSYM local = DeclareLocal(decl.NameNode, t ?? symmgr.GetErrorSym(), decl);
             if (local == null) continue;
             if (init != null) value = value ?? BindInitializerValue(init, local.TypeSym);
@@ -576,7 +577,7 @@ internal partial class FUNCBREC
             if (type is ARRAYSYM) return BindArrayInit(init as UNOPNODE, type as ARRAYSYM, null);
             return Err(init, CSCERRID.ERR_ArrayInitInBadPlace);
         }
-        return MustConvert(BindRValue(init), type, init);
+        return MustConvert(Prebound(init), type, init);
     }
 
     LOCVARSYM DeclareLocal(NAMENODE name, TYPESYM type, BASENODE tree)
@@ -848,7 +849,7 @@ internal partial class FUNCBREC
         if (tree.ArgumentsNode != null)
         {
             EXPR value = BindRValue(tree.ArgumentsNode);
-            if (isVoid) { if (value.IsOK) Compiler.Error(tree, CSCERRID.ERR_RetNoObjectRequired, new ErrArg(methSym)); }
+            if (isVoid) { if (value.IsOK && !NoteAnonReturn(value)) Compiler.Error(tree, CSCERRID.ERR_RetNoObjectRequired, new ErrArg(methSym)); }
             else ret.ObjectExpr = MustConvert(value, retType, tree.ArgumentsNode);
         }
         else if (!isVoid) Compiler.Error(tree, CSCERRID.ERR_RetObjectRequired, new ErrArg(retType));
@@ -1128,7 +1129,7 @@ internal partial class FUNCBREC
     }
 }
 
-internal class AnonMethInfo
+internal partial class AnonMethInfo
 {
     internal bool Compiled;
 }

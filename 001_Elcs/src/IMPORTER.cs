@@ -570,6 +570,7 @@ namespace Elcs
                         break;
                     case "System.Runtime.CompilerServices.ExtensionAttribute":
                         if (sym is METHSYM) { ((METHSYM)sym).IsExtension = true; ((METHSYM)sym).ClassSym.HasExtensionMethods = true; }
+                        else if (sym is AGGSYM) ((AGGSYM)sym).HasExtensionMethods = true;
                         break;
                     case "System.AttributeUsageAttribute":
                         AGGSYM agg = (AGGSYM)sym;

@@ -1,0 +1,440 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
+
+namespace Elcs {
+// An anonymous method or lambda. Unbound (the EXPRANONMETH of type ANONMETHSYM that binding the expression gives):
+// Tree, Creation scope, Pars (one name per parameter; several for a transparent identifier of a query) with ParNodes
+// when written, and the body (ExprBody, BlockBody or BodyFn). Bound (a clone made on a conversion to a delegate):
+// Scope (ARGSCOPE of the parameters), Meth/Info/Body, Returns (expressions returned, when the return type is inferred).
+internal partial class AnonMethInfo
+{
+    internal BASENODE Tree, ExprBody;
+    internal BLOCKNODE BlockBody;
+    internal Func<EXPR> BodyFn;
+    internal List<string[]> Pars;
+    internal List<PARAMETERNODE> ParNodes;
+    internal SCOPESYM Creation, Scope, HomeScope;
+    internal METHSYM Meth, Owner;
+    internal METHINFO Info;
+    internal EXPRBLOCK Body;
+    internal List<EXPR> Returns;
+    internal LOCVARSYM This;
+    internal bool Captures;
+    internal AnonMethInfo Clone() => (AnonMethInfo)MemberwiseClone();
+}
+
+// Anonymous methods and lambdas: binding against a delegate type, inference of their return types, and (once the
+// method is bound without errors) closures: the locals a lambda uses from outside are hoisted into fields of a
+// display class made for their scope (<>c__DisplayClassN, an instance in the local CS$<>8__localsN made when
+// the scope is entered, linked to the enclosing one); a lambda becomes a method <M>b__N of the display class of
+// its nearest such scope, or a static method of the class when it uses nothing from outside.
+internal partial class FUNCBREC
+{
+    List<AnonMethInfo> anons = new List<AnonMethInfo>();
+    AnonMethInfo curAnon;
+    Dictionary<LOCVARSYM, LOCVARSYM> rangeVars = new Dictionary<LOCVARSYM, LOCVARSYM>();   // range variable -> its transparent parameter
+    int genCount;
+    internal static readonly CustomAttributeBuilder CompilerGenerated = new CustomAttributeBuilder(typeof(System.Runtime.CompilerServices.CompilerGeneratedAttribute).GetConstructor(Type.EmptyTypes), new object[0]);
+
+    EXPRANONMETH NewAnon(BASENODE tree, AnonMethInfo u)
+    {
+        u.Tree = tree;
+        u.Creation = curScope;
+        bool lambda = tree.Kind != NODEKIND.ANONBLOCK;
+        EXPRANONMETH e = NewExpr<EXPRANONMETH>(tree, lambda ? EXPRKIND.LAMBDAEXPR : EXPRKIND.ANONMETH, symmgr.NewSym(lambda ? SYMKIND.LAMBDAEXPRSYM : SYMKIND.ANONMETHSYM) as TYPESYM);
+        e.AnonymousMethodInfo = u;
+        return e;
+    }
+
+    EXPR BindAnonNode(ANONBLOCKNODE tree)
+    {
+        AnonMethInfo u = new AnonMethInfo { BlockBody = tree.BodyNode, ExprBody = (tree as LAMBDAEXPRNODE)?.ExpressionNode };
+        if ((tree.Flags & NODEFLAGS.ANON_NOPARAMS) == 0)
+        {
+            u.ParNodes = TypeBind.Nodes(tree.ArgumentsNode).OfType<PARAMETERNODE>().ToList();
+            u.Pars = u.ParNodes.Select(p => new[] { p.NameNode?.Name }).ToList();
+        }
+        return NewAnon(tree, u);
+    }
+
+    static ErrArg AnonKind(EXPR e) => new ErrArg(e.Kind == EXPRKIND.LAMBDAEXPR ? ResNo.CSCSTR_LambdaExpression : ResNo.CSCSTR_AnonMethod);
+
+    METHSYM DelegateInvoke(TYPESYM t)
+    {
+        MemberLookup ml = new MemberLookup();
+        return t?.GetAggregate()?.IsDelegate == true && ml.Lookup(Compiler, t, "Invoke", parentAgg, SYMBMASK.METHSYM, MemLookFlags.None) ? ml.First as METHSYM : null;
+    }
+
+    // The conversion of an unbound anonymous method to dest; without build only whether it exists (its body bound
+    // with errors held back).
+    EXPR ConvertAnon(EXPRANONMETH e, TYPESYM dest, bool build)
+    {
+        AGGTYPESYM del = dest as AGGTYPESYM;
+        METHSYM inv = DelegateInvoke(del);
+        if (inv == null)
+        {
+            if (build) Compiler.Error(e.TreeNode, CSCERRID.ERR_AnonMethToNonDel, AnonKind(e), new ErrArg(dest));
+            return build ? NewError(e.TreeNode) : null;
+        }
+        AnonMethInfo a = BindAnon(e, del, symmgr.SubstTypeArray(inv.ParameterTypes, del), symmgr.SubstType(inv.ReturnTypeSym, del), build);
+        if (a == null || !build) return a == null ? (build ? NewError(e.TreeNode) : null) : e;
+        EXPRANONMETH r = NewExpr<EXPRANONMETH>(e.TreeNode, e.Kind, del);
+        r.AnonymousMethodInfo = a;
+        return r;
+    }
+
+    // Binds the body for the parameter types pars and return type ret (null: inferred, into Returns); null when the
+    // parameters do not fit (or, without build, when the body has errors).
+    AnonMethInfo BindAnon(EXPRANONMETH e, AGGTYPESYM del, TypeArray pars, TYPESYM ret, bool build)
+    {
+        AnonMethInfo u = e.AnonymousMethodInfo, a = u.Clone();
+        BASENODE tree = e.TreeNode;
+        if (!build) Compiler.Suppress++;
+        int errors = Compiler.Suppressed;
+        var saved = (methSym, methInfo, outerScope, curScope, curBlock, breakLabel, contLabel, breakScope, curSwitch, curAnon, stmtStarts);
+        try
+        {
+            if (u.Pars != null && u.Pars.Count != pars.Count)
+            {
+                Compiler.Error(tree, CSCERRID.ERR_BadDelArgCount, new ErrArg(del), new ErrArg(u.Pars.Count));
+                return null;
+            }
+            for (int i = 0; u.ParNodes != null && i < pars.Count; i++)
+            {
+                PARAMETERNODE p = u.ParNodes[i];
+                if (p.TypeNode == null) continue;
+                TYPESYM t = BindType(p.TypeNode) ?? symmgr.GetErrorSym();
+                if ((p.Flags & (NODEFLAGS.PARMMOD_REF | NODEFLAGS.PARMMOD_OUT)) != 0) t = symmgr.GetParamModifier(t, (p.Flags & NODEFLAGS.PARMMOD_OUT) != 0);
+                if (t == pars[i]) continue;
+                Compiler.Error(p, CSCERRID.ERR_BadParamType, new ErrArg(i + 1), new ErrArg(t), new ErrArg(pars[i]));
+                Compiler.Error(tree, CSCERRID.ERR_CantConvAnonMethParams, AnonKind(e), new ErrArg(del));
+                return null;
+            }
+            a.Owner = curAnon?.Owner ?? methSym;
+            curAnon = a;
+            curScope = u.Creation;
+            a.Scope = outerScope = curScope = NewScope(SCOPEFLAGS.ARGSCOPE);
+            methSym = a.Meth = symmgr.NewSym(SYMKIND.METHSYM) as METHSYM;
+            a.Meth.ReturnTypeSym = ret;
+            a.Meth.ParameterTypes = pars;
+            a.Meth.TypeVariables = BSYMMGR.EmptyTypeArray;
+            methInfo = a.Info = new METHINFO { MethodSym = a.Meth, OuterScopeSym = a.Scope };
+            breakLabel = contLabel = null;
+            breakScope = null;
+            curSwitch = null;
+            stmtStarts = new Dictionary<EXPRSTMT, BASENODE>();
+            a.Returns = ret == null ? new List<EXPR>() : null;
+            for (int i = 0; i < pars.Count; i++)
+            {
+                PARAMMODSYM mod = pars[i] as PARAMMODSYM;
+                TYPESYM t = mod?.ParamTypeSym ?? pars[i];
+                string[] names = u.Pars?[i] ?? new[] { "<p" + i + ">" };
+                LOCVARSYM p = u.ParNodes != null ? DeclareLocal(u.ParNodes[i].NameNode, t, u.ParNodes[i]) : null;
+                p = p ?? lsymmgr.CreateLocalSym(SYMKIND.LOCVARSYM, names.Length == 1 ? names[0] : "<>h__TransparentIdentifier" + i, curScope) as LOCVARSYM;
+                p.TypeSym = t;
+                p.LocSlotInfo.IsParameter = true;
+                p.LocSlotInfo.IsReferenceParameter = mod != null;
+                if (names.Length > 1)
+                    foreach (string n in names)
+                    {
+                        LOCVARSYM r = lsymmgr.CreateLocalSym(SYMKIND.LOCVARSYM, n, curScope) as LOCVARSYM;
+                        r.TypeSym = t;
+                        rangeVars[r] = p;
+                    }
+            }
+            EXPRBLOCK body = a.Body = NewExpr<EXPRBLOCK>(tree, EXPRKIND.BLOCK, null);
+            body.ScopeSym = a.Scope;
+            a.Scope.BlockExpr = curBlock = body;
+            List<EXPRSTMT> list = new List<EXPRSTMT>();
+            if (u.BlockBody != null) list.Add(BindBlock(u.BlockBody, 0));
+            else if (ret != null && ret.IsVOIDSYM) BindExprStatement(ExprStmt(u.ExprBody), list);
+            else
+            {
+                EXPR v = u.BodyFn?.Invoke() ?? BindRValue(u.ExprBody);
+                if (a.Returns != null) a.Returns.Add(v);
+                EXPRRETURN r = NewExpr<EXPRRETURN>(tree, EXPRKIND.RETURN, null);
+                r.ObjectExpr = ret == null ? v : MustConvert(v, ret, u.ExprBody ?? tree);
+                r.CurrentScopeSym = curScope;
+                list.Add(r);
+            }
+            body.StatementsExpr = Link(list);
+            if (ret != null && CheckFlow(body) && !ret.IsVOIDSYM) Compiler.Error(tree, CSCERRID.ERR_AnonymousReturnExpected, AnonKind(e), new ErrArg(del));
+            if (!build) return Compiler.Suppressed == errors ? a : null;
+            if (Compiler.Suppress == 0) anons.Add(a);
+            return a;
+        }
+        finally
+        {
+            (methSym, methInfo, outerScope, curScope, curBlock, breakLabel, contLabel, breakScope, curSwitch, curAnon, stmtStarts) = saved;
+            if (!build) Compiler.Suppress--;
+        }
+    }
+
+    // A return in a body whose return type is inferred: the value is only noted.
+    bool NoteAnonReturn(EXPR value)
+    {
+        curAnon?.Returns?.Add(value);
+        return curAnon?.Returns != null;
+    }
+
+    // The one type of the expressions that all of them convert to (implicitly typed arrays, inferred returns).
+    TYPESYM BestType(List<EXPR> es)
+    {
+        List<TYPESYM> c = es.Select(e => e.TypeSym).Where(t => TypeOK(t) && !(t is NULLSYM || t is ANONMETHSYM || t is METHGRPSYM || t.IsVOIDSYM)).Distinct()
+            .Where(t => es.All(e => CanConvert(e, t, ConvKind.Implicit))).ToList();
+        return c.Count == 1 ? c[0] : null;
+    }
+
+    static bool HasMethVar(TYPESYM t) => t is TYVARSYM ? (t as TYVARSYM).IsMethodTypeVariable
+        : t is AGGTYPESYM ? (t as AGGTYPESYM).AllTypeArguments.List.Any(HasMethVar) : t?.ParentSym is TYPESYM && HasMethVar(t.ParentSym as TYPESYM);
+
+    // C# 3 inference: a lambda whose delegate parameter types are known gives its return type to the delegate's;
+    // repeated while that fixes more type variables. False on a conflict.
+    bool InferFromAnons(TypeArray pars, TypeArray tyVars, List<EXPR> args, TYPESYM[] found)
+    {
+        for (bool more = true; more; )
+        {
+            more = false;
+            TypeArray known = symmgr.AllocParams(found.Select((f, k) => f ?? tyVars[k]));
+            for (int i = 0; i < args.Count && i < pars.Count; i++)
+            {
+                EXPRANONMETH e = args[i] as EXPRANONMETH;
+                AGGTYPESYM del = symmgr.SubstType(pars[i], null, known) as AGGTYPESYM;
+                METHSYM inv = e?.TypeSym is ANONMETHSYM ? DelegateInvoke(del) : null;
+                if (inv == null) continue;
+                TypeArray ps = symmgr.SubstTypeArray(inv.ParameterTypes, del);
+                TYPESYM r = symmgr.SubstType(inv.ReturnTypeSym, del);
+                if (!HasMethVar(r) || ps.List.Any(HasMethVar)) continue;
+                AnonMethInfo a = BindAnon(e, del, ps, null, false);
+                TYPESYM t = a == null ? null : BestType(a.Returns);
+                if (t == null || t.IsVOIDSYM) continue;
+                int n = found.Count(f => f != null);
+                if (!Infer(r, t, found)) return false;
+                more |= found.Count(f => f != null) > n;
+            }
+        }
+        return true;
+    }
+
+    //------------------------------------------------------------------------------------------------------
+    // Closures
+
+    class Disp
+    {
+        internal AGGSYM Agg;
+        internal AGGTYPESYM Type;
+        internal METHSYM Ctor;
+        internal SCOPESYM Scope, Up;
+        internal MEMBVARSYM UpField;
+        internal LOCVARSYM Env;
+        internal Dictionary<LOCVARSYM, MEMBVARSYM> Fields = new Dictionary<LOCVARSYM, MEMBVARSYM>();
+    }
+
+    Dictionary<SCOPESYM, Disp> disps;
+    AnonMethInfo curFn;     // the function being rewritten (null: the method)
+    SCOPESYM rwScope;
+    Dictionary<EXPR, EXPR> seen;
+
+    // A compiler-made class (display class, anonymous type) under parent; emitted by the caller once complete.
+    AGGSYM NewGenAgg(string name, PARENTSYM parent, ACCESS access)
+    {
+        AGGSYM agg = symmgr.CreateGlobalSym(SYMKIND.AGGSYM, name, parent) as AGGSYM;
+        agg.AggKind = AggKindEnum.Class;
+        agg.IsSealed = agg.IsSource = true;
+        agg.Access = access;
+        agg.AggState = AggStateEnum.Compiled;
+        agg.BaseClassSym = GetPredef(PREDEFTYPE.OBJECT);
+        agg.Interfaces = agg.AllInterfaces = agg.TypeVariables = agg.AllTypeVariables = BSYMMGR.EmptyTypeArray;
+        return agg;
+    }
+
+    void EmitGenAgg(AGGSYM agg)
+    {
+        Compiler.Emitter.EmitAggregateDef(agg);
+        Compiler.Emitter.EmitAggregateBases(agg);
+        agg.TypeBuilder.SetCustomAttribute(CompilerGenerated);
+    }
+
+    MEMBVARSYM NewGenField(AGGSYM agg, string name, TYPESYM type)
+    {
+        MEMBVARSYM f = symmgr.CreateGlobalSym(SYMKIND.MEMBVARSYM, name, agg) as MEMBVARSYM;
+        f.TypeSym = type;
+        f.Access = ACCESS.PUBLIC;
+        Compiler.Emitter.EmitMembVarDef(f);
+        return f;
+    }
+
+    static Dictionary<Type, FieldInfo[]> exprFields = new Dictionary<Type, FieldInfo[]>();
+
+    // Walks an EXPR tree through its EXPR fields (once each: a shared node gets the same result); f may replace a
+    // node (its result) or leave it to the walk (null).
+    EXPR Walk(EXPR e, Func<EXPR, EXPR> f)
+    {
+        EXPR r = null;
+        if (e == null || seen.TryGetValue(e, out r)) return r;
+        seen[e] = e;
+        return seen[e] = f(e) ?? WalkFields(e, f);
+    }
+
+    EXPR WalkFields(EXPR e, Func<EXPR, EXPR> f)
+    {
+        FieldInfo[] fields;
+        if (!exprFields.TryGetValue(e.GetType(), out fields))
+            exprFields[e.GetType()] = fields = e.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Where(fi => typeof(EXPR).IsAssignableFrom(fi.FieldType)).ToArray();
+        foreach (FieldInfo fi in fields)
+        {
+            EXPR c = fi.GetValue(e) as EXPR, n = Walk(c, f);
+            if (n != c) fi.SetValue(e, n);
+        }
+        return e;
+    }
+
+    static bool Within(SYM s, SCOPESYM scope)
+    {
+        for (; s != null; s = s.ParentSym) if (s == scope) return true;
+        return false;
+    }
+
+    // Marks the locals a uses from outside it (in its nested lambdas too) for hoisting.
+    void Capture(AnonMethInfo a, EXPR root)
+    {
+        Walk(root, e =>
+        {
+            AnonMethInfo n = (e as EXPRANONMETH)?.AnonymousMethodInfo;
+            LOCVARSYM l = (e as EXPRLOCAL)?.LocVarSym;
+            if (n?.Body != null) Capture(a, n.Body);
+            else if (l != null && !Within(l, a.Scope))
+            {
+                a.Captures = true;
+                SCOPESYM s = l.ParentSym as SCOPESYM;
+                Disp d;
+                if (!disps.TryGetValue(s, out d))
+                {
+                    disps[s] = d = new Disp { Scope = s, Agg = NewGenAgg("<>c__DisplayClass" + ++genCount, parentAgg, ACCESS.PRIVATE) };
+                    d.Agg.AllTypeVariables = parentAgg.AllTypeVariables;
+                    d.Type = d.Agg.GetThisType();
+                    EmitGenAgg(d.Agg);
+                    d.Ctor = NewGenMethod(d.Agg, BSYMMGR.EmptyTypeArray, symmgr.GetVoid());
+                    d.Ctor.MethodKind = MethodKindEnum.Ctor;
+                    d.Ctor.ConstructorBuilder = d.Agg.TypeBuilder.DefineDefaultConstructor(MethodAttributes.Public);
+                    d.Env = lsymmgr.CreateLocalSym(SYMKIND.LOCVARSYM, "CS$<>8__locals" + genCount, s) as LOCVARSYM;
+                    d.Env.TypeSym = d.Type;
+                    d.Env.IsCompilerGenerated = true;
+                }
+                if (!d.Fields.ContainsKey(l)) d.Fields[l] = NewGenField(d.Agg, l.IsThis ? "<>4__this" : l.Name, l.TypeSym);
+                l.HoistForAnonMeth = true;
+            }
+            return null;
+        });
+    }
+
+    // Lowers the anonymous methods of the method just bound (body) into display classes and methods, and generates
+    // their IL.
+    internal void GenAnons(EXPRBLOCK body)
+    {
+        List<AnonMethInfo> list = anons.FindAll(a => a.Owner == methSym);
+        anons.Clear();
+        if (list.Count == 0) return;
+        disps = new Dictionary<SCOPESYM, Disp>();
+        foreach (AnonMethInfo a in list) { seen = new Dictionary<EXPR, EXPR>(); Capture(a, a.Body); }
+        foreach (AnonMethInfo a in list)
+        {
+            for (SYM p = a.Scope.ParentSym; a.Captures && a.HomeScope == null && p is SCOPESYM; p = p.ParentSym)
+                if (disps.ContainsKey(p as SCOPESYM)) a.HomeScope = p as SCOPESYM;
+            Disp h = a.HomeScope == null ? null : disps[a.HomeScope];
+            METHSYM m = a.Meth;
+            m.IsStatic = h == null;
+            m.Access = h == null ? ACCESS.PRIVATE : ACCESS.PUBLIC;
+            m.ContainingAggDeclSym = methSym.ContainingAggDeclSym;
+            symmgr.AddGlobalSym(m, "<" + methSym.Name + ">b__" + genCount++, h?.Agg ?? parentAgg);
+            Compiler.Emitter.EmitMethodDef(m);
+            m.MethodBuilder.SetCustomAttribute(CompilerGenerated);
+            if (h == null) continue;
+            a.This = lsymmgr.CreateLocalSym(SYMKIND.LOCVARSYM, "<this>", a.Scope) as LOCVARSYM;
+            a.This.TypeSym = h.Type;
+            a.This.IsThis = a.This.LocSlotInfo.IsParameter = true;
+            a.This.LocSlotInfo.Index = 0;
+        }
+        // each display class links to the one of the nearest enclosing scope it can reach
+        foreach (Disp d in disps.Values)
+            for (SCOPESYM p = d.Scope; p != null && d.Up == null; )
+            {
+                AnonMethInfo f = list.Find(a => a.Scope == p);
+                if (f != null && f.HomeScope == null) break;
+                p = p.ParentSym as SCOPESYM;
+                if (p != null && disps.ContainsKey(p)) d.UpField = NewGenField(d.Agg, "CS$<>8__locals" + ++genCount, disps[d.Up = p].Type);
+            }
+        seen = new Dictionary<EXPR, EXPR>();
+        curFn = null;
+        rwScope = body.ScopeSym;
+        Walk(body, Rewrite);
+        foreach (AnonMethInfo a in list)
+        {
+            curFn = a;
+            rwScope = a.Scope;
+            Walk(a.Body, Rewrite);
+        }
+        foreach (AnonMethInfo a in list) Compiler.IlGenRec.Compile(a.Meth, a.Info, a.Body);
+    }
+
+    EXPR Rewrite(EXPR e)
+    {
+        EXPRBLOCK b = e as EXPRBLOCK;
+        LOCVARSYM l = (e as EXPRLOCAL)?.LocVarSym;
+        AnonMethInfo a = (e as EXPRANONMETH)?.AnonymousMethodInfo;
+        Disp d;
+        if (b != null)
+        {
+            SCOPESYM saved = rwScope;
+            rwScope = b.ScopeSym ?? rwScope;
+            WalkFields(b, Rewrite);
+            if (b.ScopeSym != null && disps.TryGetValue(b.ScopeSym, out d))
+            {
+                // env = new DisplayClass(); env.up = <enclosing env>; env.p = p for each hoisted parameter
+                List<EXPRSTMT> init = new List<EXPRSTMT> { NewDecl(null, d.Env, NewObj(b.TreeNode, d.Ctor, d.Type, null)) };
+                if (d.Up != null) init.Add(NewStmtAs(null, SetField(d, d.UpField, Env(d.Scope, d.Up, true))));
+                foreach (KeyValuePair<LOCVARSYM, MEMBVARSYM> kv in d.Fields)
+                    if (kv.Key.LocSlotInfo.IsParameter) init.Add(NewStmtAs(null, SetField(d, kv.Value, NewLocal(null, kv.Key))));
+                EXPRSTMT rest = b.StatementsExpr;
+                b.StatementsExpr = Link(init);
+                init[init.Count - 1].NextStatement = rest;
+            }
+            rwScope = saved;
+            return b;
+        }
+        if (l != null && l.HoistForAnonMeth && !(l.IsThis && curFn == null))
+        {
+            d = disps[l.ParentSym as SCOPESYM];
+            EXPR f = NewField(e.TreeNode, d.Fields[l], d.Type, Env(rwScope, d.Scope, false));
+            f.TypeSym = e.TypeSym;
+            return f;
+        }
+        if (a?.Body == null) return null;
+        Disp h = a.HomeScope == null ? null : disps[a.HomeScope];
+        return NewDelegate(e.TreeNode, e.TypeSym as AGGTYPESYM, a.Meth, h?.Type ?? parentAgg.GetThisType(), null, h == null ? null : Env(rwScope, a.HomeScope, false), false);
+    }
+
+    EXPR SetField(Disp d, MEMBVARSYM field, EXPR value) =>
+        NewBinop(null, EXPRKIND.ASSG, field.TypeSym, NewField(null, field, d.Type, NewLocal(null, d.Env)), value, EXPRFLAG.ASSGOP);
+
+    // The display class instance of scope target, seen from scope from of the function being rewritten (skip: not
+    // from's own).
+    EXPR Env(SCOPESYM from, SCOPESYM target, bool skip)
+    {
+        SCOPESYM s = from;
+        EXPR e;
+        Disp d;
+        while (true)
+        {
+            if (!(skip && s == from) && disps.TryGetValue(s, out d)) { e = NewLocal(null, d.Env); break; }
+            if (curFn != null && s == curFn.Scope) { e = NewLocal(null, curFn.This); s = curFn.HomeScope; break; }
+            s = s.ParentSym as SCOPESYM;
+        }
+        for (; s != target; s = disps[s].Up) e = NewField(null, disps[s].UpField, disps[s].Type, e);
+        return e;
+    }
+}
+}
