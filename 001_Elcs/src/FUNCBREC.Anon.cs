@@ -188,6 +188,21 @@ internal partial class FUNCBREC
         return c.Count == 1 ? c[0] : null;
     }
 
+    // For a lambda argument of delegate types t1, t2 with the same parameters: their return types, and a stand-in of
+    // the lambda's inferred one to compare them with (null: no better conversion).
+    EXPR AnonBetter(EXPR arg, ref TYPESYM t1, ref TYPESYM t2)
+    {
+        AGGTYPESYM d1 = t1 as AGGTYPESYM, d2 = t2 as AGGTYPESYM;
+        METHSYM m1 = DelegateInvoke(d1), m2 = DelegateInvoke(d2);
+        TypeArray p = m1 == null || m2 == null ? null : symmgr.SubstTypeArray(m1.ParameterTypes, d1);
+        AnonMethInfo a = p != null && MemberLookup.SameTypes(p, symmgr.SubstTypeArray(m2.ParameterTypes, d2)) ? BindAnon(arg as EXPRANONMETH, d1, p, null, false) : null;
+        TYPESYM x = a == null ? null : BestType(a.Returns);
+        if (x == null) return null;
+        t1 = symmgr.SubstType(m1.ReturnTypeSym, d1);
+        t2 = symmgr.SubstType(m2.ReturnTypeSym, d2);
+        return TypeOnly(x);
+    }
+
     static bool HasMethVar(TYPESYM t) => t is TYVARSYM ? (t as TYVARSYM).IsMethodTypeVariable
         : t is AGGTYPESYM ? (t as AGGTYPESYM).AllTypeArguments.List.Any(HasMethVar) : t?.ParentSym is TYPESYM && HasMethVar(t.ParentSym as TYPESYM);
 

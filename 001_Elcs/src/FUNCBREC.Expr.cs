@@ -683,11 +683,23 @@ internal partial class FUNCBREC
         if (a.Expanded != b.Expanded) return a.Expanded ? -1 : 1;
         bool ag = TypeArray.Size(a.MethArgs) > 0, bg = TypeArray.Size(b.MethArgs) > 0;
         if (ag != bg) return ag ? -1 : 1;
-        return 0;
+        HashSet<int> spec = new HashSet<int>();
+        for (int i = 0; i < args.Count; i++) MoreSpecific(ParamAt(new Cand { Params = a.Sym.ParameterTypes, Expanded = a.Expanded }, i), ParamAt(new Cand { Params = b.Sym.ParameterTypes, Expanded = b.Expanded }, i), spec);
+        return spec.Count == 1 ? spec.First() : 0;
+    }
+
+    // C# 3: a parameter type is more specific than a type parameter, a constructed type when its arguments are.
+    static void MoreSpecific(TYPESYM x, TYPESYM y, HashSet<int> r)
+    {
+        if (x is TYVARSYM != y is TYVARSYM) r.Add(x is TYVARSYM ? -1 : 1);
+        else if (x is ARRAYSYM && y is ARRAYSYM) MoreSpecific(x.ParentSym as TYPESYM, y.ParentSym as TYPESYM, r);
+        else if (x is AGGTYPESYM && x.GetAggregate() == y.GetAggregate())
+            for (int k = 0; k < (x as AGGTYPESYM).AllTypeArguments.Count; k++) MoreSpecific((x as AGGTYPESYM).AllTypeArguments[k], (y as AGGTYPESYM).AllTypeArguments[k], r);
     }
 
     int BetterConversion(EXPR arg, TYPESYM t1, TYPESYM t2)
     {
+        if (arg.TypeSym is ANONMETHSYM && (arg = AnonBetter(arg, ref t1, ref t2)) == null) return 0;
         TYPESYM s = arg.TypeSym;
         if (s == t1) return 1;
         if (s == t2) return -1;

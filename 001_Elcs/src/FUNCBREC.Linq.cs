@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Text;
+using static System.Reflection.Emit.OpCodes;
 
 namespace Elcs {
 // C# 3 expressions beside lambdas: extension method calls, implicitly typed arrays, anonymous types and query
@@ -161,11 +162,20 @@ internal partial class FUNCBREC
     static ILGenerator Override(TypeBuilder tb, string name, Type ret, params Type[] pars) =>
         tb.DefineMethod(name, MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.HideBySig, ret, pars).GetILGenerator();
 
-    static MethodInfo ComparerMethod(Type cmp, string name, int args) =>
-        TypeBuilder.GetMethod(cmp, typeof(EqualityComparer<>).GetMethods().First(m => m.Name == name && m.GetParameters().Length == args));
+    // Emits a sequence of opcodes, each followed by its operand if it has one.
+    static void Emit(ILGenerator g, params object[] code)
+    {
+        for (int i = 0; i < code.Length; i++)
+        {
+            object op = code[i], a = i + 1 < code.Length && !(code[i + 1] is OpCode) ? code[++i] : null;
+            Type t = a?.GetType();
+            while (t != null && typeof(ILGenerator).GetMethod("Emit", new[] { typeof(OpCode), t }) == null) t = t.BaseType;
+            typeof(ILGenerator).GetMethod("Emit", a == null ? new[] { typeof(OpCode) } : new[] { typeof(OpCode), t }).Invoke(g, a == null ? new[] { op } : new[] { op, a });
+        }
+    }
 
-    // The constructor of <>f__AnonymousTypeN<<a>j__TPar, ...>, made (and its IL written) on first use: read-only
-    // properties over fields, Equals and GetHashCode through EqualityComparer<T>.Default, ToString "{ a = 1, b = 2 }".
+    // The constructor of <>f__AnonymousTypeN<<a>j__TPar, ...>, made with its IL on first use: read-only properties
+    // over fields, Equals and GetHashCode through EqualityComparer<T>.Default, ToString "{ a = 1, b = 2 }".
     METHSYM AnonTypeCtor(List<string> names)
     {
         string key = string.Join(",", names);
@@ -181,35 +191,23 @@ internal partial class FUNCBREC
         EmitGenAgg(agg);
         TypeBuilder tb = agg.TypeBuilder;
         Type[] gp = agg.GenericParameterTypes ?? Type.EmptyTypes;
-        Type self = gp.Length > 0 ? tb.MakeGenericType(gp) : tb;
+        Type self = gp.Length > 0 ? tb.MakeGenericType(gp) : tb, cmpDef = typeof(EqualityComparer<>), sb = typeof(StringBuilder);
         anonTypes[key] = ctor = NewGenMethod(agg, agg.TypeVariables, symmgr.GetVoid());
         ctor.MethodKind = MethodKindEnum.Ctor;
         ctor.ConstructorBuilder = tb.DefineConstructor(MethodAttributes.Public | MethodAttributes.HideBySig, CallingConventions.HasThis, gp);
         ILGenerator c = ctor.ConstructorBuilder.GetILGenerator(), ts = Override(tb, "ToString", typeof(string)),
             eq = Override(tb, "Equals", typeof(bool), typeof(object)), hc = Override(tb, "GetHashCode", typeof(int));
-        MethodInfo appendStr = typeof(StringBuilder).GetMethod("Append", new[] { typeof(string) }), appendObj = typeof(StringBuilder).GetMethod("Append", new[] { typeof(object) });
-        c.Emit(OpCodes.Ldarg_0);
-        c.Emit(OpCodes.Call, typeof(object).GetConstructor(Type.EmptyTypes));
-        ts.Emit(OpCodes.Newobj, typeof(StringBuilder).GetConstructor(Type.EmptyTypes));
+        MethodInfo appendStr = sb.GetMethod("Append", new[] { typeof(string) });
         LocalBuilder other = eq.DeclareLocal(self);
         Label no = eq.DefineLabel();
-        eq.Emit(OpCodes.Ldarg_1);
-        eq.Emit(OpCodes.Isinst, self);
-        eq.Emit(OpCodes.Stloc, other);
-        eq.Emit(OpCodes.Ldloc, other);
-        eq.Emit(OpCodes.Brfalse, no);
-        hc.Emit(OpCodes.Ldc_I4, key.Length * 7919);
+        Emit(c, Ldarg_0, Call, typeof(object).GetConstructor(Type.EmptyTypes));
+        Emit(ts, Newobj, sb.GetConstructor(Type.EmptyTypes));
+        Emit(eq, Ldarg_1, Isinst, self, Stloc, other, Ldloc, other, Brfalse, no);
+        Emit(hc, Ldc_I4, key.Length * 7919);
         for (int i = 0; i < gp.Length; i++)
         {
             FieldInfo f = TypeBuilder.GetField(self, tb.DefineField("<" + names[i] + ">i__Field", gp[i], FieldAttributes.Private | FieldAttributes.InitOnly));
-            c.Emit(OpCodes.Ldarg_0);
-            c.Emit(OpCodes.Ldarg, i + 1);
-            c.Emit(OpCodes.Stfld, f);
             MethodBuilder get = tb.DefineMethod("get_" + names[i], MethodAttributes.Public | MethodAttributes.HideBySig | MethodAttributes.SpecialName, gp[i], Type.EmptyTypes);
-            ILGenerator g = get.GetILGenerator();
-            g.Emit(OpCodes.Ldarg_0);
-            g.Emit(OpCodes.Ldfld, f);
-            g.Emit(OpCodes.Ret);
             tb.DefineProperty(names[i], PropertyAttributes.None, gp[i], null).SetGetMethod(get);
             PROPSYM p = symmgr.CreateGlobalSym(SYMKIND.PROPSYM, names[i], agg) as PROPSYM;
             p.Access = ACCESS.PUBLIC;
@@ -217,40 +215,22 @@ internal partial class FUNCBREC
             p.ParameterTypes = BSYMMGR.EmptyTypeArray;
             p.GetMethodSym = NewGenMethod(agg, BSYMMGR.EmptyTypeArray, p.ReturnTypeSym, get.Name);
             p.GetMethodSym.MethodBuilder = get;
-            ts.Emit(OpCodes.Ldstr, (i == 0 ? "{ " : ", ") + names[i] + " = ");
-            ts.Emit(OpCodes.Callvirt, appendStr);
-            ts.Emit(OpCodes.Ldarg_0);
-            ts.Emit(OpCodes.Ldfld, f);
-            ts.Emit(OpCodes.Box, gp[i]);
-            ts.Emit(OpCodes.Callvirt, appendObj);
-            Type cmp = typeof(EqualityComparer<>).MakeGenericType(gp[i]);
-            MethodInfo def = TypeBuilder.GetMethod(cmp, typeof(EqualityComparer<>).GetMethod("get_Default"));
-            eq.Emit(OpCodes.Call, def);
-            eq.Emit(OpCodes.Ldarg_0);
-            eq.Emit(OpCodes.Ldfld, f);
-            eq.Emit(OpCodes.Ldloc, other);
-            eq.Emit(OpCodes.Ldfld, f);
-            eq.Emit(OpCodes.Callvirt, ComparerMethod(cmp, "Equals", 2));
-            eq.Emit(OpCodes.Brfalse, no);
-            hc.Emit(OpCodes.Ldc_I4, -1521134295);
-            hc.Emit(OpCodes.Mul);
-            hc.Emit(OpCodes.Call, def);
-            hc.Emit(OpCodes.Ldarg_0);
-            hc.Emit(OpCodes.Ldfld, f);
-            hc.Emit(OpCodes.Callvirt, ComparerMethod(cmp, "GetHashCode", 1));
-            hc.Emit(OpCodes.Add);
+            Type cmp = cmpDef.MakeGenericType(gp[i]);
+            MethodInfo def = TypeBuilder.GetMethod(cmp, cmpDef.GetMethod("get_Default"));
+            Func<string, int, MethodInfo> m = (name, n) => TypeBuilder.GetMethod(cmp, cmpDef.GetMethods().First(x => x.Name == name && x.GetParameters().Length == n));
+            Emit(c, Ldarg_0, Ldarg, i + 1, Stfld, f);
+            Emit(get.GetILGenerator(), Ldarg_0, Ldfld, f, Ret);
+            Emit(ts, Ldstr, (i == 0 ? "{ " : ", ") + names[i] + " = ", Callvirt, appendStr, Ldarg_0, Ldfld, f, Box, gp[i],
+                Callvirt, sb.GetMethod("Append", new[] { typeof(object) }));
+            Emit(eq, Call, def, Ldarg_0, Ldfld, f, Ldloc, other, Ldfld, f, Callvirt, m("Equals", 2), Brfalse, no);
+            Emit(hc, Ldc_I4, -1521134295, Mul, Call, def, Ldarg_0, Ldfld, f, Callvirt, m("GetHashCode", 1), Add);
         }
-        c.Emit(OpCodes.Ret);
-        ts.Emit(OpCodes.Ldstr, gp.Length == 0 ? "{ }" : " }");
-        ts.Emit(OpCodes.Callvirt, appendStr);
-        ts.Emit(OpCodes.Callvirt, typeof(object).GetMethod("ToString"));
-        ts.Emit(OpCodes.Ret);
-        eq.Emit(OpCodes.Ldc_I4_1);
-        eq.Emit(OpCodes.Ret);
+        Emit(c, Ret);
+        Emit(ts, Ldstr, gp.Length == 0 ? "{ }" : " }", Callvirt, appendStr, Callvirt, typeof(object).GetMethod("ToString"), Ret);
+        Emit(eq, Ldc_I4_1, Ret);
         eq.MarkLabel(no);
-        eq.Emit(OpCodes.Ldc_I4_0);
-        eq.Emit(OpCodes.Ret);
-        hc.Emit(OpCodes.Ret);
+        Emit(eq, Ldc_I4_0, Ret);
+        Emit(hc, Ret);
         tb.CreateType();
         return ctor;
     }
