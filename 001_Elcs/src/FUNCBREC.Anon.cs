@@ -5,13 +5,13 @@ using System.Reflection;
 using System.Reflection.Emit;
 
 namespace Elcs {
-// An anonymous method or lambda. Unbound (the EXPRANONMETH of type ANONMETHSYM that binding the expression gives):
-// Tree, Creation scope, Pars (one name per parameter; several for a transparent identifier of a query) with ParNodes
-// when written, and the body (ExprBody, BlockBody or BodyFn). Bound (a clone made on a conversion to a delegate):
-// Scope (ARGSCOPE of the parameters), Meth/Info/Body, Returns (expressions returned, when the return type is inferred).
+// An anonymous method or lambda. Unbound (the EXPRANONMETH of type ANONMETHSYM bound from the expression): the
+// Creation scope, Pars (a name per parameter; several for a query's transparent identifier), ParNodes when written,
+// the body (ExprBody, BlockBody or BodyFn). Bound (a clone, per conversion to a delegate): Scope (its ARGSCOPE),
+// Meth, Info, Body, Returns (the values returned when the return type is inferred).
 internal partial class AnonMethInfo
 {
-    internal BASENODE Tree, ExprBody;
+    internal BASENODE ExprBody;
     internal BLOCKNODE BlockBody;
     internal Func<EXPR> BodyFn;
     internal List<string[]> Pars;
@@ -26,22 +26,20 @@ internal partial class AnonMethInfo
     internal AnonMethInfo Clone() => (AnonMethInfo)MemberwiseClone();
 }
 
-// Anonymous methods and lambdas: binding against a delegate type, inference of their return types, and (once the
-// method is bound without errors) closures: the locals a lambda uses from outside are hoisted into fields of a
-// display class made for their scope (<>c__DisplayClassN, an instance in the local CS$<>8__localsN made when
-// the scope is entered, linked to the enclosing one); a lambda becomes a method <M>b__N of the display class of
-// its nearest such scope, or a static method of the class when it uses nothing from outside.
+// Anonymous methods and lambdas: conversion to delegates, return type inference, and closures (once the method is
+// bound without errors): the locals a lambda uses from outside go into fields of a display class of their scope
+// (<>c__DisplayClassN, made in CS$<>8__localsN when the scope is entered, linked to the enclosing one); a lambda
+// becomes a method <M>b__N of the display class of its nearest such scope, or a static one of the class.
 internal partial class FUNCBREC
 {
     List<AnonMethInfo> anons = new List<AnonMethInfo>();
     AnonMethInfo curAnon;
-    Dictionary<LOCVARSYM, LOCVARSYM> rangeVars = new Dictionary<LOCVARSYM, LOCVARSYM>();   // range variable -> its transparent parameter
+    Dictionary<LOCVARSYM, LOCVARSYM> rangeVars = new Dictionary<LOCVARSYM, LOCVARSYM>();   // range variable -> transparent parameter
     int genCount;
     internal static readonly CustomAttributeBuilder CompilerGenerated = new CustomAttributeBuilder(typeof(System.Runtime.CompilerServices.CompilerGeneratedAttribute).GetConstructor(Type.EmptyTypes), new object[0]);
 
     EXPRANONMETH NewAnon(BASENODE tree, AnonMethInfo u)
     {
-        u.Tree = tree;
         u.Creation = curScope;
         bool lambda = tree.Kind != NODEKIND.ANONBLOCK;
         EXPRANONMETH e = NewExpr<EXPRANONMETH>(tree, lambda ? EXPRKIND.LAMBDAEXPR : EXPRKIND.ANONMETH, symmgr.NewSym(lambda ? SYMKIND.LAMBDAEXPRSYM : SYMKIND.ANONMETHSYM) as TYPESYM);
@@ -53,10 +51,7 @@ internal partial class FUNCBREC
     {
         AnonMethInfo u = new AnonMethInfo { BlockBody = tree.BodyNode, ExprBody = (tree as LAMBDAEXPRNODE)?.ExpressionNode };
         if ((tree.Flags & NODEFLAGS.ANON_NOPARAMS) == 0)
-        {
-            u.ParNodes = TypeBind.Nodes(tree.ArgumentsNode).OfType<PARAMETERNODE>().ToList();
-            u.Pars = u.ParNodes.Select(p => new[] { p.NameNode?.Name }).ToList();
-        }
+            u.Pars = (u.ParNodes = TypeBind.Nodes(tree.ArgumentsNode).OfType<PARAMETERNODE>().ToList()).Select(p => new[] { p.NameNode?.Name }).ToList();
         return NewAnon(tree, u);
     }
 
@@ -68,26 +63,21 @@ internal partial class FUNCBREC
         return t?.GetAggregate()?.IsDelegate == true && ml.Lookup(Compiler, t, "Invoke", parentAgg, SYMBMASK.METHSYM, MemLookFlags.None) ? ml.First as METHSYM : null;
     }
 
-    // The conversion of an unbound anonymous method to dest; without build only whether it exists (its body bound
-    // with errors held back).
+    // An unbound anonymous method converted to dest; without build only whether it converts.
     EXPR ConvertAnon(EXPRANONMETH e, TYPESYM dest, bool build)
     {
         AGGTYPESYM del = dest as AGGTYPESYM;
         METHSYM inv = DelegateInvoke(del);
-        if (inv == null)
-        {
-            if (build) Compiler.Error(e.TreeNode, CSCERRID.ERR_AnonMethToNonDel, AnonKind(e), new ErrArg(dest));
-            return build ? NewError(e.TreeNode) : null;
-        }
-        AnonMethInfo a = BindAnon(e, del, symmgr.SubstTypeArray(inv.ParameterTypes, del), symmgr.SubstType(inv.ReturnTypeSym, del), build);
+        if (inv == null && build) Compiler.Error(e.TreeNode, CSCERRID.ERR_AnonMethToNonDel, AnonKind(e), new ErrArg(dest));
+        AnonMethInfo a = inv == null ? null : BindAnon(e, del, symmgr.SubstTypeArray(inv.ParameterTypes, del), symmgr.SubstType(inv.ReturnTypeSym, del), build);
         if (a == null || !build) return a == null ? (build ? NewError(e.TreeNode) : null) : e;
         EXPRANONMETH r = NewExpr<EXPRANONMETH>(e.TreeNode, e.Kind, del);
         r.AnonymousMethodInfo = a;
         return r;
     }
 
-    // Binds the body for the parameter types pars and return type ret (null: inferred, into Returns); null when the
-    // parameters do not fit (or, without build, when the body has errors).
+    // Binds the body for parameter types pars and return type ret (null: inferred); null when the parameters do not
+    // fit, or without build (errors held back) when the body has errors.
     AnonMethInfo BindAnon(EXPRANONMETH e, AGGTYPESYM del, TypeArray pars, TYPESYM ret, bool build)
     {
         AnonMethInfo u = e.AnonymousMethodInfo, a = u.Clone();
@@ -105,8 +95,7 @@ internal partial class FUNCBREC
             for (int i = 0; u.ParNodes != null && i < pars.Count; i++)
             {
                 PARAMETERNODE p = u.ParNodes[i];
-                if (p.TypeNode == null) continue;
-                TYPESYM t = BindType(p.TypeNode) ?? symmgr.GetErrorSym();
+                TYPESYM t = p.TypeNode == null ? pars[i] : BindType(p.TypeNode) ?? symmgr.GetErrorSym();
                 if ((p.Flags & (NODEFLAGS.PARMMOD_REF | NODEFLAGS.PARMMOD_OUT)) != 0) t = symmgr.GetParamModifier(t, (p.Flags & NODEFLAGS.PARMMOD_OUT) != 0);
                 if (t == pars[i]) continue;
                 Compiler.Error(p, CSCERRID.ERR_BadParamType, new ErrArg(i + 1), new ErrArg(t), new ErrArg(pars[i]));
@@ -130,20 +119,18 @@ internal partial class FUNCBREC
             for (int i = 0; i < pars.Count; i++)
             {
                 PARAMMODSYM mod = pars[i] as PARAMMODSYM;
-                TYPESYM t = mod?.ParamTypeSym ?? pars[i];
                 string[] names = u.Pars?[i] ?? new[] { "<p" + i + ">" };
-                LOCVARSYM p = u.ParNodes != null ? DeclareLocal(u.ParNodes[i].NameNode, t, u.ParNodes[i]) : null;
-                p = p ?? lsymmgr.CreateLocalSym(SYMKIND.LOCVARSYM, names.Length == 1 ? names[0] : "<>h__TransparentIdentifier" + i, curScope) as LOCVARSYM;
-                p.TypeSym = t;
+                LOCVARSYM p = (u.ParNodes != null ? DeclareLocal(u.ParNodes[i].NameNode, null, null) : null)
+                    ?? lsymmgr.CreateLocalSym(SYMKIND.LOCVARSYM, names.Length == 1 ? names[0] : "<>h__TransparentIdentifier" + i, curScope) as LOCVARSYM;
+                p.TypeSym = mod?.ParamTypeSym ?? pars[i];
                 p.LocSlotInfo.IsParameter = true;
                 p.LocSlotInfo.IsReferenceParameter = mod != null;
-                if (names.Length > 1)
-                    foreach (string n in names)
-                    {
-                        LOCVARSYM r = lsymmgr.CreateLocalSym(SYMKIND.LOCVARSYM, n, curScope) as LOCVARSYM;
-                        r.TypeSym = t;
-                        rangeVars[r] = p;
-                    }
+                foreach (string n in names.Length > 1 ? names : new string[0])
+                {
+                    LOCVARSYM r = lsymmgr.CreateLocalSym(SYMKIND.LOCVARSYM, n, curScope) as LOCVARSYM;
+                    r.TypeSym = p.TypeSym;
+                    rangeVars[r] = p;
+                }
             }
             EXPRBLOCK body = a.Body = NewExpr<EXPRBLOCK>(tree, EXPRKIND.BLOCK, null);
             body.ScopeSym = a.Scope;
@@ -154,7 +141,7 @@ internal partial class FUNCBREC
             else
             {
                 EXPR v = u.BodyFn?.Invoke() ?? BindRValue(u.ExprBody);
-                if (a.Returns != null) a.Returns.Add(v);
+                a.Returns?.Add(v);
                 EXPRRETURN r = NewExpr<EXPRRETURN>(tree, EXPRKIND.RETURN, null);
                 r.ObjectExpr = ret == null ? v : MustConvert(v, ret, u.ExprBody ?? tree);
                 r.CurrentScopeSym = curScope;
@@ -173,14 +160,14 @@ internal partial class FUNCBREC
         }
     }
 
-    // A return in a body whose return type is inferred: the value is only noted.
+    // A return where the return type is being inferred: the value is only noted.
     bool NoteAnonReturn(EXPR value)
     {
         curAnon?.Returns?.Add(value);
         return curAnon?.Returns != null;
     }
 
-    // The one type of the expressions that all of them convert to (implicitly typed arrays, inferred returns).
+    // The one type that all the expressions convert to (implicitly typed arrays, inferred returns), or null.
     TYPESYM BestType(List<EXPR> es)
     {
         List<TYPESYM> c = es.Select(e => e.TypeSym).Where(t => TypeOK(t) && !(t is NULLSYM || t is ANONMETHSYM || t is METHGRPSYM || t.IsVOIDSYM)).Distinct()
@@ -188,8 +175,8 @@ internal partial class FUNCBREC
         return c.Count == 1 ? c[0] : null;
     }
 
-    // For a lambda argument of delegate types t1, t2 with the same parameters: their return types, and a stand-in of
-    // the lambda's inferred one to compare them with (null: no better conversion).
+    // A lambda argument against delegate types t1, t2 of equal parameters: their return types, and a stand-in of
+    // the lambda's inferred return type to compare them with (null: neither is better).
     EXPR AnonBetter(EXPR arg, ref TYPESYM t1, ref TYPESYM t2)
     {
         AGGTYPESYM d1 = t1 as AGGTYPESYM, d2 = t2 as AGGTYPESYM;
@@ -206,8 +193,8 @@ internal partial class FUNCBREC
     static bool HasMethVar(TYPESYM t) => t is TYVARSYM ? (t as TYVARSYM).IsMethodTypeVariable
         : t is AGGTYPESYM ? (t as AGGTYPESYM).AllTypeArguments.List.Any(HasMethVar) : t?.ParentSym is TYPESYM && HasMethVar(t.ParentSym as TYPESYM);
 
-    // C# 3 inference: a lambda whose delegate parameter types are known gives its return type to the delegate's;
-    // repeated while that fixes more type variables. False on a conflict.
+    // C# 3: a lambda whose delegate parameter types are known gives its return type to the delegate's; repeated
+    // while that fixes more type variables. False on a conflict.
     bool InferFromAnons(TypeArray pars, TypeArray tyVars, List<EXPR> args, TYPESYM[] found)
     {
         for (bool more = true; more; )
@@ -219,14 +206,13 @@ internal partial class FUNCBREC
                 EXPRANONMETH e = args[i] as EXPRANONMETH;
                 AGGTYPESYM del = symmgr.SubstType(pars[i], null, known) as AGGTYPESYM;
                 METHSYM inv = e?.TypeSym is ANONMETHSYM ? DelegateInvoke(del) : null;
-                if (inv == null) continue;
-                TypeArray ps = symmgr.SubstTypeArray(inv.ParameterTypes, del);
-                TYPESYM r = symmgr.SubstType(inv.ReturnTypeSym, del);
+                TypeArray ps = inv == null ? null : symmgr.SubstTypeArray(inv.ParameterTypes, del);
+                TYPESYM r = inv == null ? null : symmgr.SubstType(inv.ReturnTypeSym, del);
                 if (!HasMethVar(r) || ps.List.Any(HasMethVar)) continue;
                 AnonMethInfo a = BindAnon(e, del, ps, null, false);
                 TYPESYM t = a == null ? null : BestType(a.Returns);
-                if (t == null || t.IsVOIDSYM) continue;
                 int n = found.Count(f => f != null);
+                if (t == null) continue;
                 if (!Infer(r, t, found)) return false;
                 more |= found.Count(f => f != null) > n;
             }
@@ -234,8 +220,7 @@ internal partial class FUNCBREC
         return true;
     }
 
-    //------------------------------------------------------------------------------------------------------
-    // Closures
+    // ---- Closures
 
     class Disp
     {
@@ -252,8 +237,9 @@ internal partial class FUNCBREC
     AnonMethInfo curFn;     // the function being rewritten (null: the method)
     SCOPESYM rwScope;
     Dictionary<EXPR, EXPR> seen;
+    static Dictionary<Type, FieldInfo[]> exprFields = new Dictionary<Type, FieldInfo[]>();
 
-    // A compiler-made class (display class, anonymous type) under parent; emitted by the caller once complete.
+    // A compiler-made sealed class (display class, anonymous type) under parent; EmitGenAgg defines it.
     AGGSYM NewGenAgg(string name, PARENTSYM parent, ACCESS access)
     {
         AGGSYM agg = symmgr.CreateGlobalSym(SYMKIND.AGGSYM, name, parent) as AGGSYM;
@@ -276,16 +262,14 @@ internal partial class FUNCBREC
     MEMBVARSYM NewGenField(AGGSYM agg, string name, TYPESYM type)
     {
         MEMBVARSYM f = symmgr.CreateGlobalSym(SYMKIND.MEMBVARSYM, name, agg) as MEMBVARSYM;
-        f.TypeSym = type;
+        f.TypeSym = symmgr.SubstType(type, null, agg.TypeVariables);
         f.Access = ACCESS.PUBLIC;
         Compiler.Emitter.EmitMembVarDef(f);
         return f;
     }
 
-    static Dictionary<Type, FieldInfo[]> exprFields = new Dictionary<Type, FieldInfo[]>();
-
-    // Walks an EXPR tree through its EXPR fields (once each: a shared node gets the same result); f may replace a
-    // node (its result) or leave it to the walk (null).
+    // Walks an EXPR tree by its EXPR fields, once per node (a shared node gets the same result); f replaces a node
+    // or (null) leaves it to the walk.
     EXPR Walk(EXPR e, Func<EXPR, EXPR> f)
     {
         EXPR r = null;
@@ -298,7 +282,7 @@ internal partial class FUNCBREC
     {
         FieldInfo[] fields;
         if (!exprFields.TryGetValue(e.GetType(), out fields))
-            exprFields[e.GetType()] = fields = e.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Where(fi => typeof(EXPR).IsAssignableFrom(fi.FieldType)).ToArray();
+            exprFields[e.GetType()] = fields = e.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(fi => typeof(EXPR).IsAssignableFrom(fi.FieldType)).ToArray();
         foreach (FieldInfo fi in fields)
         {
             EXPR c = fi.GetValue(e) as EXPR, n = Walk(c, f);
@@ -307,52 +291,49 @@ internal partial class FUNCBREC
         return e;
     }
 
-    static bool Within(SYM s, SCOPESYM scope)
-    {
-        for (; s != null; s = s.ParentSym) if (s == scope) return true;
-        return false;
-    }
-
-    // Marks the locals a uses from outside it (in its nested lambdas too) for hoisting.
+    // Hoists the locals a uses from outside it (in nested lambdas too).
     void Capture(AnonMethInfo a, EXPR root)
     {
         Walk(root, e =>
         {
             AnonMethInfo n = (e as EXPRANONMETH)?.AnonymousMethodInfo;
             LOCVARSYM l = (e as EXPRLOCAL)?.LocVarSym;
+            SYM s = l;
+            while (s != null && s != a.Scope) s = s.ParentSym;
             if (n?.Body != null) Capture(a, n.Body);
-            else if (l != null && !Within(l, a.Scope))
+            if (l == null || s != null) return null;
+            a.Captures = l.HoistForAnonMeth = true;
+            Disp d;
+            SCOPESYM sc = l.ParentSym as SCOPESYM;
+            if (!disps.TryGetValue(sc, out d))
             {
-                a.Captures = true;
-                SCOPESYM s = l.ParentSym as SCOPESYM;
-                Disp d;
-                if (!disps.TryGetValue(s, out d))
+                disps[sc] = d = new Disp { Scope = sc, Agg = NewGenAgg("<>c__DisplayClass" + ++genCount, parentAgg, ACCESS.PRIVATE) };
+                // generic over the class's type variables and (as its own) the method's
+                d.Agg.TypeVariables = symmgr.AllocParams(methSym.TypeVariables.List.Select(t =>
                 {
-                    disps[s] = d = new Disp { Scope = s, Agg = NewGenAgg("<>c__DisplayClass" + ++genCount, parentAgg, ACCESS.PRIVATE) };
-                    d.Agg.AllTypeVariables = parentAgg.AllTypeVariables;
-                    d.Type = d.Agg.GetThisType();
-                    EmitGenAgg(d.Agg);
-                    d.Ctor = NewGenMethod(d.Agg, BSYMMGR.EmptyTypeArray, symmgr.GetVoid());
-                    d.Ctor.MethodKind = MethodKindEnum.Ctor;
-                    d.Ctor.ConstructorBuilder = d.Agg.TypeBuilder.DefineDefaultConstructor(MethodAttributes.Public);
-                    d.Env = lsymmgr.CreateLocalSym(SYMKIND.LOCVARSYM, "CS$<>8__locals" + genCount, s) as LOCVARSYM;
-                    d.Env.TypeSym = d.Type;
-                    d.Env.IsCompilerGenerated = true;
-                }
-                if (!d.Fields.ContainsKey(l)) d.Fields[l] = NewGenField(d.Agg, l.IsThis ? "<>4__this" : l.Name, l.TypeSym);
-                l.HoistForAnonMeth = true;
+                    TYVARSYM v = symmgr.CreateGlobalSym(SYMKIND.TYVARSYM, t.Name, d.Agg) as TYVARSYM;
+                    v.TotalIndex = parentAgg.AllTypeVariables.Count + (v.Index = (t as TYVARSYM).Index);
+                    return (TYPESYM)v;
+                }));
+                d.Agg.AllTypeVariables = symmgr.AllocParams(parentAgg.AllTypeVariables.List.Concat(d.Agg.TypeVariables.List));
+                d.Type = symmgr.GetInstAgg(d.Agg, symmgr.AllocParams(parentAgg.AllTypeVariables.List.Concat(methSym.TypeVariables.List)));
+                EmitGenAgg(d.Agg);
+                d.Ctor = NewGenMethod(d.Agg, BSYMMGR.EmptyTypeArray, symmgr.GetVoid());
+                d.Ctor.MethodKind = MethodKindEnum.Ctor;
+                d.Ctor.ConstructorBuilder = d.Agg.TypeBuilder.DefineDefaultConstructor(MethodAttributes.Public);
+                d.Env = lsymmgr.CreateLocalSym(SYMKIND.LOCVARSYM, "CS$<>8__locals" + genCount, sc) as LOCVARSYM;
+                d.Env.TypeSym = d.Type;
             }
+            if (!d.Fields.ContainsKey(l)) d.Fields[l] = NewGenField(d.Agg, l.IsThis ? "<>4__this" : l.Name, l.TypeSym);
             return null;
         });
     }
 
-    // Lowers the anonymous methods of the method just bound (body) into display classes and methods, and generates
-    // their IL.
+    // Lowers the anonymous methods of the method just bound (body) into display classes and methods with their IL.
     internal void GenAnons(EXPRBLOCK body)
     {
         List<AnonMethInfo> list = anons.FindAll(a => a.Owner == methSym);
         anons.Clear();
-        if (list.Count == 0) return;
         disps = new Dictionary<SCOPESYM, Disp>();
         foreach (AnonMethInfo a in list) { seen = new Dictionary<EXPR, EXPR>(); Capture(a, a.Body); }
         foreach (AnonMethInfo a in list)
@@ -364,6 +345,7 @@ internal partial class FUNCBREC
             m.IsStatic = h == null;
             m.Access = h == null ? ACCESS.PRIVATE : ACCESS.PUBLIC;
             m.ContainingAggDeclSym = methSym.ContainingAggDeclSym;
+            m.TypeVariables = methSym.TypeVariables;
             symmgr.AddGlobalSym(m, "<" + methSym.Name + ">b__" + genCount++, h?.Agg ?? parentAgg);
             Compiler.Emitter.EmitMethodDef(m);
             m.MethodBuilder.SetCustomAttribute(CompilerGenerated);
@@ -373,17 +355,11 @@ internal partial class FUNCBREC
             a.This.IsThis = a.This.LocSlotInfo.IsParameter = true;
             a.This.LocSlotInfo.Index = 0;
         }
-        // each display class links to the one of the nearest enclosing scope it can reach
+        // each display class links to that of the nearest enclosing scope it can reach
         foreach (Disp d in disps.Values)
-            for (SCOPESYM p = d.Scope; p != null && d.Up == null; )
-            {
-                AnonMethInfo f = list.Find(a => a.Scope == p);
-                if (f != null && f.HomeScope == null) break;
-                p = p.ParentSym as SCOPESYM;
-                if (p != null && disps.ContainsKey(p)) d.UpField = NewGenField(d.Agg, "CS$<>8__locals" + ++genCount, disps[d.Up = p].Type);
-            }
+            for (SCOPESYM p = d.Scope; p != null && d.Up == null && !list.Exists(a => a.Scope == p && a.HomeScope == null); )
+                if ((p = p.ParentSym as SCOPESYM) != null && disps.ContainsKey(p)) d.UpField = NewGenField(d.Agg, "CS$<>8__locals" + ++genCount, disps[d.Up = p].Type);
         seen = new Dictionary<EXPR, EXPR>();
-        curFn = null;
         rwScope = body.ScopeSym;
         Walk(body, Rewrite);
         foreach (AnonMethInfo a in list)
@@ -392,6 +368,7 @@ internal partial class FUNCBREC
             rwScope = a.Scope;
             Walk(a.Body, Rewrite);
         }
+        curFn = null;
         foreach (AnonMethInfo a in list) Compiler.IlGenRec.Compile(a.Meth, a.Info, a.Body);
     }
 
@@ -410,9 +387,9 @@ internal partial class FUNCBREC
             {
                 // env = new DisplayClass(); env.up = <enclosing env>; env.p = p for each hoisted parameter
                 List<EXPRSTMT> init = new List<EXPRSTMT> { NewDecl(null, d.Env, NewObj(b.TreeNode, d.Ctor, d.Type, null)) };
-                if (d.Up != null) init.Add(NewStmtAs(null, SetField(d, d.UpField, Env(d.Scope, d.Up, true))));
+                if (d.Up != null) init.Add(SetField(d, d.UpField, Env(d.Scope, d.Up, true)));
                 foreach (KeyValuePair<LOCVARSYM, MEMBVARSYM> kv in d.Fields)
-                    if (kv.Key.LocSlotInfo.IsParameter) init.Add(NewStmtAs(null, SetField(d, kv.Value, NewLocal(null, kv.Key))));
+                    if (kv.Key.LocSlotInfo.IsParameter) init.Add(SetField(d, kv.Value, NewLocal(null, kv.Key)));
                 EXPRSTMT rest = b.StatementsExpr;
                 b.StatementsExpr = Link(init);
                 init[init.Count - 1].NextStatement = rest;
@@ -429,14 +406,13 @@ internal partial class FUNCBREC
         }
         if (a?.Body == null) return null;
         Disp h = a.HomeScope == null ? null : disps[a.HomeScope];
-        return NewDelegate(e.TreeNode, e.TypeSym as AGGTYPESYM, a.Meth, h?.Type ?? parentAgg.GetThisType(), null, h == null ? null : Env(rwScope, a.HomeScope, false), false);
+        return NewDelegate(e.TreeNode, e.TypeSym as AGGTYPESYM, a.Meth, h?.Type ?? parentAgg.GetThisType(), a.Meth.TypeVariables, h == null ? null : Env(rwScope, a.HomeScope, false), false);
     }
 
-    EXPR SetField(Disp d, MEMBVARSYM field, EXPR value) =>
-        NewBinop(null, EXPRKIND.ASSG, field.TypeSym, NewField(null, field, d.Type, NewLocal(null, d.Env)), value, EXPRFLAG.ASSGOP);
+    EXPRSTMT SetField(Disp d, MEMBVARSYM field, EXPR value) =>
+        NewStmtAs(null, NewBinop(null, EXPRKIND.ASSG, field.TypeSym, NewField(null, field, d.Type, NewLocal(null, d.Env)), value, EXPRFLAG.ASSGOP));
 
-    // The display class instance of scope target, seen from scope from of the function being rewritten (skip: not
-    // from's own).
+    // The display class instance of scope target from scope from of the function being rewritten (skip: not from's).
     EXPR Env(SCOPESYM from, SCOPESYM target, bool skip)
     {
         SCOPESYM s = from;

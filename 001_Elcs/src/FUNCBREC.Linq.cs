@@ -7,20 +7,17 @@ using System.Text;
 using static System.Reflection.Emit.OpCodes;
 
 namespace Elcs {
-// C# 3 expressions beside lambdas: extension method calls, implicitly typed arrays, anonymous types and query
-// expressions. A query is translated into calls (C# 3 spec 7.15.2) whose lambdas take the range variables in scope:
-// one is the parameter itself, several an anonymous type of all of them (a transparent identifier: each name is
-// bound as a property of the parameter).
+// Extension method calls, implicitly typed arrays, anonymous types and queries. A query becomes calls (C# 3 spec
+// 7.15.2) whose lambdas take the range variables: one as the parameter, several as an anonymous type of them all
+// (a transparent identifier: each name is bound as its property).
 internal partial class FUNCBREC
 {
     Dictionary<string, METHSYM> anonTypes = new Dictionary<string, METHSYM>();    // property names -> constructor
     Dictionary<BASENODE, EXPR> prebound;    // elements of an implicitly typed array, bound for its type
 
-    //------------------------------------------------------------------------------------------------------
-    // Extension methods
+    // ---- Extension methods
 
-    // The extension methods named name visible here, one lookup per level: the namespaces of each enclosing
-    // namespace declaration and its using directives, innermost first.
+    // The extension methods named name, a lookup per enclosing namespace declaration (its namespaces and usings).
     IEnumerable<MemberLookup> ExtensionLevels(string name)
     {
         for (NSDECLSYM nd = TypeBind.DeclOf(declContext); nd != null; nd = nd.ParentDeclSym as NSDECLSYM)
@@ -49,8 +46,7 @@ internal partial class FUNCBREC
         }
     }
 
-    // recv.M(args) as a call of an extension method M(recv, args), when no instance method applies; null if there is
-    // no such call to make (the instance methods then report).
+    // recv.M(args) as M(recv, args) of an extension method when no instance method applies; else null.
     EXPR BindExtensionCall(EXPRMEMGRP grp, List<EXPR> args, List<BASENODE> nodes)
     {
         EXPR recv = grp.ObjectExpr;
@@ -88,10 +84,9 @@ internal partial class FUNCBREC
             : Err(tree, CSCERRID.ERR_QueryNoProvider, new ErrArg(recv.TypeSym), new ErrArg(name)));
     }
 
-    //------------------------------------------------------------------------------------------------------
-    // Implicitly typed arrays and anonymous types
+    // ---- Implicitly typed arrays and anonymous types
 
-    // new[] { ... }: the elements are bound once, for their best type, then converted to it.
+    // new[] { ... }: the elements are bound once for their best type, then converted.
     EXPR BindImplicitArray(NEWNODE tree)
     {
         int rank = (tree.TypeNode as ARRAYTYPENODE).Dimensions;
@@ -247,8 +242,7 @@ internal partial class FUNCBREC
         return m;
     }
 
-    //------------------------------------------------------------------------------------------------------
-    // Query expressions
+    // ---- Query expressions
 
     EXPR BindQuery(QUERYEXPRNODE q) =>
         BindQueryBody(q.QueryBodyNode, QuerySource(q.FromNode, BindRValue(q.FromNode.ExpressionNode)), new List<string> { q.FromNode.ParameterNode.NameNode.Name });
