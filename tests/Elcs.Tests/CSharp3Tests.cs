@@ -1,0 +1,59 @@
+using Xunit;
+
+namespace Elcs.Tests
+{
+    // C# 2/3: anonymous methods, lambdas and closures, extension methods, var, new[], anonymous types, queries.
+    public class CSharp3Tests
+    {
+        [Fact]
+        public void LambdasAndQueriesRunAsCSharpSays()
+        {
+            using (Elcs elcs = new Elcs())
+            {
+                elcs.Write("a.cs", @"using System;
+using System.Collections.Generic;
+using System.Linq;
+static class X { public static int Twice(this int x) { return x * 2; } }
+class P {
+    static Func<int> Counter() { int n = 0; return () => ++n; }
+    static void Main() {
+        Func<int> c = Counter(); c(); c();
+        Func<int, Func<int, int>> add = a => delegate (int b) { return a + b; };
+        var list = new List<int> { 1, 2, 3 };
+        Console.WriteLine(c() + "" "" + 4.Twice() + "" "" + add(1)(2) + "" "" + list.Max(x => x * 2));
+        foreach (int i in list.Where(x => x > 1).Select(x => x * 10)) Console.Write(i + "","");
+        Console.WriteLine(new { A = 1, B = ""b"" });
+        var q = from x in new[] { 1, 2, 3, 4 } where x % 2 == 0 orderby x descending select new { x, Sq = x * x };
+        foreach (var e in q) Console.WriteLine(e);
+    }
+}");
+                string output;
+                Assert.True(elcs.Compile("/nologo a.cs", out output) == 0, output);
+                Assert.Equal(0, elcs.Run("a.exe", "", out output));
+                Assert.Equal("3 8 3 6\n20,30,{ A = 1, B = b }\n{ x = 4, Sq = 16 }\n{ x = 2, Sq = 4 }\n", output.Replace("\r", ""));
+            }
+        }
+
+        [Theory]
+        [InlineData("int i = x => x;", "a.cs(3,34): error CS1660:")]
+        [InlineData("System.Func<int, int> f = (x, y) => x;", "a.cs(3,52): error CS1593:")]
+        [InlineData("System.Func<int, int> g = (long x) => 1;", "a.cs(3,53): error CS1678:")]
+        [InlineData("System.Func<int> h = () => { };", "a.cs(3,47): error CS1643:")]
+        [InlineData("var v;", "a.cs(3,30): error CS0818:")]
+        [InlineData("var w = null;", "a.cs(3,30): error CS0815:")]
+        [InlineData("var a = new[] { 1, \"a\" };", "a.cs(3,34): error CS0826:")]
+        [InlineData("var a = new { A = 1, A = 2 };", "a.cs(3,47): error CS0833:")]
+        [InlineData("var q = from c in 5 select c;", "a.cs(3,46): error CS1936:")]
+        [InlineData("} static void E(this int x) {", "a.cs(3,40): error CS1106:")]
+        public void ErrorsAtTheirPlace(string body, string expected)
+        {
+            using (Elcs elcs = new Elcs())
+            {
+                elcs.Write("a.cs", "class P {\n    static void M(int a) { }\n    static void Main() { " + body + " }\n}\n");
+                string output;
+                elcs.Compile("/nologo a.cs", out output);
+                Assert.Contains(expected, output);
+            }
+        }
+    }
+}
