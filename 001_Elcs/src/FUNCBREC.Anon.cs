@@ -11,18 +11,10 @@ namespace Elcs {
 // Meth, Info, Body, Returns (the values returned when the return type is inferred).
 internal partial class AnonMethInfo
 {
-    internal BASENODE ExprBody;
-    internal BLOCKNODE BlockBody;
-    internal Func<EXPR> BodyFn;
-    internal List<string[]> Pars;
-    internal List<PARAMETERNODE> ParNodes;
-    internal SCOPESYM Creation, Scope, HomeScope;
-    internal METHSYM Meth, Owner;
-    internal METHINFO Info;
-    internal EXPRBLOCK Body;
-    internal List<EXPR> Returns;
-    internal LOCVARSYM This;
-    internal bool Captures;
+    internal BASENODE ExprBody; internal BLOCKNODE BlockBody; internal Func<EXPR> BodyFn;
+    internal List<string[]> Pars; internal List<PARAMETERNODE> ParNodes;
+    internal SCOPESYM Creation, Scope, HomeScope; internal METHSYM Meth, Owner; internal METHINFO Info; internal EXPRBLOCK Body;
+    internal List<EXPR> Returns; internal LOCVARSYM This; internal bool Captures;
     internal AnonMethInfo Clone() => (AnonMethInfo)MemberwiseClone();
 }
 
@@ -111,9 +103,7 @@ internal partial class FUNCBREC
             a.Meth.ParameterTypes = pars;
             a.Meth.TypeVariables = BSYMMGR.EmptyTypeArray;
             methInfo = a.Info = new METHINFO { MethodSym = a.Meth, OuterScopeSym = a.Scope };
-            breakLabel = contLabel = null;
-            breakScope = null;
-            curSwitch = null;
+            breakLabel = contLabel = null; breakScope = null; curSwitch = null;
             stmtStarts = new Dictionary<EXPRSTMT, BASENODE>();
             a.Returns = ret == null ? new List<EXPR>() : null;
             for (int i = 0; i < pars.Count; i++)
@@ -224,12 +214,8 @@ internal partial class FUNCBREC
 
     class Disp
     {
-        internal AGGSYM Agg;
-        internal AGGTYPESYM Type;
-        internal METHSYM Ctor;
-        internal SCOPESYM Scope, Up;
-        internal MEMBVARSYM UpField;
-        internal LOCVARSYM Env;
+        internal AGGSYM Agg; internal AGGTYPESYM Type; internal METHSYM Ctor; internal SCOPESYM Scope, Up;
+        internal MEMBVARSYM UpField; internal LOCVARSYM Env;
         internal Dictionary<LOCVARSYM, MEMBVARSYM> Fields = new Dictionary<LOCVARSYM, MEMBVARSYM>();
     }
 

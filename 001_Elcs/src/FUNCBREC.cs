@@ -849,7 +849,7 @@ internal partial class FUNCBREC
         if (tree.ArgumentsNode != null)
         {
             EXPR value = BindRValue(tree.ArgumentsNode);
-            if (isVoid) { if (value.IsOK && !NoteAnonReturn(value)) Compiler.Error(tree, CSCERRID.ERR_RetNoObjectRequired, new ErrArg(methSym)); }
+            if (isVoid) { if (value.IsOK && !NoteAnonReturn(value)) Compiler.Error(tree, CSCERRID.ERR_RetNoObjectRequired, curAnon != null ? new ErrArg(ResNo.CSCSTR_AnonMethod) : new ErrArg(methSym)); }
             else ret.ObjectExpr = MustConvert(value, retType, tree.ArgumentsNode);
         }
         else if (!isVoid) Compiler.Error(tree, CSCERRID.ERR_RetObjectRequired, new ErrArg(retType));
