@@ -313,6 +313,7 @@ namespace Elcs
                 meth.Access = ACCESS.PROTECTED;
             }
             SetVirtual(meth, flags);
+            if (mn?.IsExtensionMethod == true) DefineExtension(meth, agg, errNode);
             if (meth.IsOperator) CheckOperator(meth, op, errNode);
             if (mn?.ConstraintsNode != null && (meth.IsOverride || iface != null)) compiler.Error(errNode, CSCERRID.ERR_OverrideWithConstraints);
             if (mn != null) DefineBounds(meth.TypeVariables, mn.ConstraintsNode, meth, meth);

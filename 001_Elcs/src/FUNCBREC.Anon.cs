@@ -1,0 +1,417 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
+
+namespace Elcs {
+// An anonymous method or lambda. Unbound (the EXPRANONMETH of type ANONMETHSYM bound from the expression): the
+// Creation scope, Pars (a name per parameter; several for a query's transparent identifier), ParNodes when written,
+// the body (ExprBody, BlockBody or BodyFn). Bound (a clone, per conversion to a delegate): Scope (its ARGSCOPE),
+// Meth, Info, Body, Returns (the values returned when the return type is inferred).
+internal partial class AnonMethInfo
+{
+    internal BASENODE ExprBody; internal BLOCKNODE BlockBody; internal Func<EXPR> BodyFn;
+    internal List<string[]> Pars; internal List<PARAMETERNODE> ParNodes;
+    internal SCOPESYM Creation, Scope, HomeScope; internal METHSYM Meth, Owner; internal METHINFO Info; internal EXPRBLOCK Body;
+    internal List<EXPR> Returns; internal LOCVARSYM This; internal bool Captures;
+    internal AnonMethInfo Clone() => (AnonMethInfo)MemberwiseClone();
+}
+
+// Anonymous methods and lambdas: conversion to delegates, return type inference, and closures (once the method is
+// bound without errors): the locals a lambda uses from outside go into fields of a display class of their scope
+// (<>c__DisplayClassN, made in CS$<>8__localsN when the scope is entered, linked to the enclosing one); a lambda
+// becomes a method <M>b__N of the display class of its nearest such scope, or a static one of the class.
+internal partial class FUNCBREC
+{
+    List<AnonMethInfo> anons = new List<AnonMethInfo>();
+    AnonMethInfo curAnon;
+    Dictionary<LOCVARSYM, LOCVARSYM> rangeVars = new Dictionary<LOCVARSYM, LOCVARSYM>();   // range variable -> transparent parameter
+    int genCount;
+    internal static readonly CustomAttributeBuilder CompilerGenerated = new CustomAttributeBuilder(typeof(System.Runtime.CompilerServices.CompilerGeneratedAttribute).GetConstructor(Type.EmptyTypes), new object[0]);
+
+    EXPRANONMETH NewAnon(BASENODE tree, AnonMethInfo u)
+    {
+        u.Creation = curScope;
+        bool lambda = tree.Kind != NODEKIND.ANONBLOCK;
+        EXPRANONMETH e = NewExpr<EXPRANONMETH>(tree, lambda ? EXPRKIND.LAMBDAEXPR : EXPRKIND.ANONMETH, symmgr.NewSym(lambda ? SYMKIND.LAMBDAEXPRSYM : SYMKIND.ANONMETHSYM) as TYPESYM);
+        e.AnonymousMethodInfo = u;
+        return e;
+    }
+
+    EXPR BindAnonNode(ANONBLOCKNODE tree)
+    {
+        AnonMethInfo u = new AnonMethInfo { BlockBody = tree.BodyNode, ExprBody = (tree as LAMBDAEXPRNODE)?.ExpressionNode };
+        if ((tree.Flags & NODEFLAGS.ANON_NOPARAMS) == 0)
+            u.Pars = (u.ParNodes = TypeBind.Nodes(tree.ArgumentsNode).OfType<PARAMETERNODE>().ToList()).Select(p => new[] { p.NameNode?.Name }).ToList();
+        return NewAnon(tree, u);
+    }
+
+    static ErrArg AnonKind(EXPR e) => new ErrArg(e.Kind == EXPRKIND.LAMBDAEXPR ? ResNo.CSCSTR_LambdaExpression : ResNo.CSCSTR_AnonMethod);
+
+    METHSYM DelegateInvoke(TYPESYM t)
+    {
+        MemberLookup ml = new MemberLookup();
+        return t?.GetAggregate()?.IsDelegate == true && ml.Lookup(Compiler, t, "Invoke", parentAgg, SYMBMASK.METHSYM, MemLookFlags.None) ? ml.First as METHSYM : null;
+    }
+
+    // An unbound anonymous method converted to dest; without build only whether it converts.
+    EXPR ConvertAnon(EXPRANONMETH e, TYPESYM dest, bool build)
+    {
+        AGGTYPESYM del = dest as AGGTYPESYM;
+        METHSYM inv = DelegateInvoke(del);
+        if (inv == null && build) Compiler.Error(e.TreeNode, CSCERRID.ERR_AnonMethToNonDel, AnonKind(e), new ErrArg(dest));
+        AnonMethInfo a = inv == null ? null : BindAnon(e, del, symmgr.SubstTypeArray(inv.ParameterTypes, del), symmgr.SubstType(inv.ReturnTypeSym, del), build);
+        if (a == null || !build) return a == null ? (build ? NewError(e.TreeNode) : null) : e;
+        EXPRANONMETH r = NewExpr<EXPRANONMETH>(e.TreeNode, e.Kind, del);
+        r.AnonymousMethodInfo = a;
+        return r;
+    }
+
+    // Binds the body for parameter types pars and return type ret (null: inferred); null when the parameters do not
+    // fit, or without build (errors held back) when the body has errors.
+    AnonMethInfo BindAnon(EXPRANONMETH e, AGGTYPESYM del, TypeArray pars, TYPESYM ret, bool build)
+    {
+        AnonMethInfo u = e.AnonymousMethodInfo, a = u.Clone();
+        BASENODE tree = e.TreeNode;
+        if (!build) Compiler.Suppress++;
+        int errors = Compiler.Suppressed;
+        var saved = (methSym, methInfo, outerScope, curScope, curBlock, breakLabel, contLabel, breakScope, curSwitch, curAnon, stmtStarts);
+        try
+        {
+            if (u.Pars != null && u.Pars.Count != pars.Count)
+            {
+                Compiler.Error(tree, CSCERRID.ERR_BadDelArgCount, new ErrArg(del), new ErrArg(u.Pars.Count));
+                return null;
+            }
+            for (int i = 0; u.ParNodes != null && i < pars.Count; i++)
+            {
+                PARAMETERNODE p = u.ParNodes[i];
+                TYPESYM t = p.TypeNode == null ? pars[i] : BindType(p.TypeNode) ?? symmgr.GetErrorSym();
+                if ((p.Flags & (NODEFLAGS.PARMMOD_REF | NODEFLAGS.PARMMOD_OUT)) != 0) t = symmgr.GetParamModifier(t, (p.Flags & NODEFLAGS.PARMMOD_OUT) != 0);
+                if (t == pars[i]) continue;
+                Compiler.Error(p, CSCERRID.ERR_BadParamType, new ErrArg(i + 1), new ErrArg(t), new ErrArg(pars[i]));
+                Compiler.Error(tree, CSCERRID.ERR_CantConvAnonMethParams, AnonKind(e), new ErrArg(del));
+                return null;
+            }
+            a.Owner = curAnon?.Owner ?? methSym;
+            curAnon = a;
+            curScope = u.Creation;
+            a.Scope = outerScope = curScope = NewScope(SCOPEFLAGS.ARGSCOPE);
+            methSym = a.Meth = symmgr.NewSym(SYMKIND.METHSYM) as METHSYM;
+            a.Meth.ReturnTypeSym = ret;
+            a.Meth.ParameterTypes = pars;
+            a.Meth.TypeVariables = BSYMMGR.EmptyTypeArray;
+            methInfo = a.Info = new METHINFO { MethodSym = a.Meth, OuterScopeSym = a.Scope };
+            breakLabel = contLabel = null; breakScope = null; curSwitch = null;
+            stmtStarts = new Dictionary<EXPRSTMT, BASENODE>();
+            a.Returns = ret == null ? new List<EXPR>() : null;
+            for (int i = 0; i < pars.Count; i++)
+            {
+                PARAMMODSYM mod = pars[i] as PARAMMODSYM;
+                string[] names = u.Pars?[i] ?? new[] { "<p" + i + ">" };
+                LOCVARSYM p = (u.ParNodes != null ? DeclareLocal(u.ParNodes[i].NameNode, null, null) : null)
+                    ?? lsymmgr.CreateLocalSym(SYMKIND.LOCVARSYM, names.Length == 1 ? names[0] : "<>h__TransparentIdentifier" + i, curScope) as LOCVARSYM;
+                p.TypeSym = mod?.ParamTypeSym ?? pars[i];
+                p.LocSlotInfo.IsParameter = true;
+                p.LocSlotInfo.IsReferenceParameter = mod != null;
+                foreach (string n in names.Length > 1 ? names : new string[0])
+                {
+                    LOCVARSYM r = lsymmgr.CreateLocalSym(SYMKIND.LOCVARSYM, n, curScope) as LOCVARSYM;
+                    r.TypeSym = p.TypeSym;
+                    rangeVars[r] = p;
+                }
+            }
+            EXPRBLOCK body = a.Body = NewExpr<EXPRBLOCK>(tree, EXPRKIND.BLOCK, null);
+            body.ScopeSym = a.Scope;
+            a.Scope.BlockExpr = curBlock = body;
+            List<EXPRSTMT> list = new List<EXPRSTMT>();
+            if (u.BlockBody != null) list.Add(BindBlock(u.BlockBody, 0));
+            else if (ret != null && ret.IsVOIDSYM) BindExprStatement(ExprStmt(u.ExprBody), list);
+            else
+            {
+                EXPR v = u.BodyFn?.Invoke() ?? BindRValue(u.ExprBody);
+                a.Returns?.Add(v);
+                EXPRRETURN r = NewExpr<EXPRRETURN>(tree, EXPRKIND.RETURN, null);
+                r.ObjectExpr = ret == null ? v : MustConvert(v, ret, u.ExprBody ?? tree);
+                r.CurrentScopeSym = curScope;
+                list.Add(r);
+            }
+            body.StatementsExpr = Link(list);
+            if (ret != null && CheckFlow(body) && !ret.IsVOIDSYM) Compiler.Error(tree, CSCERRID.ERR_AnonymousReturnExpected, AnonKind(e), new ErrArg(del));
+            if (!build) return Compiler.Suppressed == errors ? a : null;
+            if (Compiler.Suppress == 0) anons.Add(a);
+            return a;
+        }
+        finally
+        {
+            (methSym, methInfo, outerScope, curScope, curBlock, breakLabel, contLabel, breakScope, curSwitch, curAnon, stmtStarts) = saved;
+            if (!build) Compiler.Suppress--;
+        }
+    }
+
+    // A return where the return type is being inferred: the value is only noted.
+    bool NoteAnonReturn(EXPR value)
+    {
+        curAnon?.Returns?.Add(value);
+        return curAnon?.Returns != null;
+    }
+
+    // The one type that all the expressions convert to (implicitly typed arrays, inferred returns), or null.
+    TYPESYM BestType(List<EXPR> es)
+    {
+        List<TYPESYM> c = es.Select(e => e.TypeSym).Where(t => TypeOK(t) && !(t is NULLSYM || t is ANONMETHSYM || t is METHGRPSYM || t.IsVOIDSYM)).Distinct()
+            .Where(t => es.All(e => CanConvert(e, t, ConvKind.Implicit))).ToList();
+        return c.Count == 1 ? c[0] : null;
+    }
+
+    // A lambda argument against delegate types t1, t2 of equal parameters: their return types, and a stand-in of
+    // the lambda's inferred return type to compare them with (null: neither is better).
+    EXPR AnonBetter(EXPR arg, ref TYPESYM t1, ref TYPESYM t2)
+    {
+        AGGTYPESYM d1 = t1 as AGGTYPESYM, d2 = t2 as AGGTYPESYM;
+        METHSYM m1 = DelegateInvoke(d1), m2 = DelegateInvoke(d2);
+        TypeArray p = m1 == null || m2 == null ? null : symmgr.SubstTypeArray(m1.ParameterTypes, d1);
+        AnonMethInfo a = p != null && MemberLookup.SameTypes(p, symmgr.SubstTypeArray(m2.ParameterTypes, d2)) ? BindAnon(arg as EXPRANONMETH, d1, p, null, false) : null;
+        TYPESYM x = a == null ? null : BestType(a.Returns);
+        if (x == null) return null;
+        t1 = symmgr.SubstType(m1.ReturnTypeSym, d1);
+        t2 = symmgr.SubstType(m2.ReturnTypeSym, d2);
+        return TypeOnly(x);
+    }
+
+    static bool HasMethVar(TYPESYM t) => t is TYVARSYM ? (t as TYVARSYM).IsMethodTypeVariable
+        : t is AGGTYPESYM ? (t as AGGTYPESYM).AllTypeArguments.List.Any(HasMethVar) : t?.ParentSym is TYPESYM && HasMethVar(t.ParentSym as TYPESYM);
+
+    // C# 3: a lambda whose delegate parameter types are known gives its return type to the delegate's; repeated
+    // while that fixes more type variables. False on a conflict.
+    bool InferFromAnons(TypeArray pars, TypeArray tyVars, List<EXPR> args, TYPESYM[] found)
+    {
+        for (bool more = true; more; )
+        {
+            more = false;
+            TypeArray known = symmgr.AllocParams(found.Select((f, k) => f ?? tyVars[k]));
+            for (int i = 0; i < args.Count && i < pars.Count; i++)
+            {
+                EXPRANONMETH e = args[i] as EXPRANONMETH;
+                AGGTYPESYM del = symmgr.SubstType(pars[i], null, known) as AGGTYPESYM;
+                METHSYM inv = e?.TypeSym is ANONMETHSYM ? DelegateInvoke(del) : null;
+                TypeArray ps = inv == null ? null : symmgr.SubstTypeArray(inv.ParameterTypes, del);
+                TYPESYM r = inv == null ? null : symmgr.SubstType(inv.ReturnTypeSym, del);
+                if (!HasMethVar(r) || ps.List.Any(HasMethVar)) continue;
+                AnonMethInfo a = BindAnon(e, del, ps, null, false);
+                TYPESYM t = a == null ? null : BestType(a.Returns);
+                int n = found.Count(f => f != null);
+                if (t == null) continue;
+                if (!Infer(r, t, found)) return false;
+                more |= found.Count(f => f != null) > n;
+            }
+        }
+        return true;
+    }
+
+    // ---- Closures
+
+    class Disp
+    {
+        internal AGGSYM Agg; internal AGGTYPESYM Type; internal METHSYM Ctor; internal SCOPESYM Scope, Up;
+        internal MEMBVARSYM UpField; internal LOCVARSYM Env;
+        internal Dictionary<LOCVARSYM, MEMBVARSYM> Fields = new Dictionary<LOCVARSYM, MEMBVARSYM>();
+    }
+
+    Dictionary<SCOPESYM, Disp> disps;
+    AnonMethInfo curFn;     // the function being rewritten (null: the method)
+    SCOPESYM rwScope;
+    Dictionary<EXPR, EXPR> seen;
+    static Dictionary<Type, FieldInfo[]> exprFields = new Dictionary<Type, FieldInfo[]>();
+
+    // A compiler-made sealed class (display class, anonymous type) under parent; EmitGenAgg defines it.
+    AGGSYM NewGenAgg(string name, PARENTSYM parent, ACCESS access)
+    {
+        AGGSYM agg = symmgr.CreateGlobalSym(SYMKIND.AGGSYM, name, parent) as AGGSYM;
+        agg.AggKind = AggKindEnum.Class;
+        agg.IsSealed = agg.IsSource = true;
+        agg.Access = access;
+        agg.AggState = AggStateEnum.Compiled;
+        agg.BaseClassSym = GetPredef(PREDEFTYPE.OBJECT);
+        agg.Interfaces = agg.AllInterfaces = agg.TypeVariables = agg.AllTypeVariables = BSYMMGR.EmptyTypeArray;
+        return agg;
+    }
+
+    void EmitGenAgg(AGGSYM agg)
+    {
+        Compiler.Emitter.EmitAggregateDef(agg);
+        Compiler.Emitter.EmitAggregateBases(agg);
+        agg.TypeBuilder.SetCustomAttribute(CompilerGenerated);
+    }
+
+    MEMBVARSYM NewGenField(AGGSYM agg, string name, TYPESYM type)
+    {
+        MEMBVARSYM f = symmgr.CreateGlobalSym(SYMKIND.MEMBVARSYM, name, agg) as MEMBVARSYM;
+        f.TypeSym = symmgr.SubstType(type, null, agg.TypeVariables);
+        f.Access = ACCESS.PUBLIC;
+        Compiler.Emitter.EmitMembVarDef(f);
+        return f;
+    }
+
+    // Walks an EXPR tree by its EXPR fields, once per node (a shared node gets the same result); f replaces a node
+    // or (null) leaves it to the walk.
+    EXPR Walk(EXPR e, Func<EXPR, EXPR> f)
+    {
+        EXPR r = null;
+        if (e == null || seen.TryGetValue(e, out r)) return r;
+        seen[e] = e;
+        return seen[e] = f(e) ?? WalkFields(e, f);
+    }
+
+    EXPR WalkFields(EXPR e, Func<EXPR, EXPR> f)
+    {
+        FieldInfo[] fields;
+        if (!exprFields.TryGetValue(e.GetType(), out fields))
+            exprFields[e.GetType()] = fields = e.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(fi => typeof(EXPR).IsAssignableFrom(fi.FieldType)).ToArray();
+        foreach (FieldInfo fi in fields)
+        {
+            EXPR c = fi.GetValue(e) as EXPR, n = Walk(c, f);
+            if (n != c) fi.SetValue(e, n);
+        }
+        return e;
+    }
+
+    // Hoists the locals a uses from outside it (in nested lambdas too).
+    void Capture(AnonMethInfo a, EXPR root)
+    {
+        Walk(root, e =>
+        {
+            AnonMethInfo n = (e as EXPRANONMETH)?.AnonymousMethodInfo;
+            LOCVARSYM l = (e as EXPRLOCAL)?.LocVarSym;
+            SYM s = l;
+            while (s != null && s != a.Scope) s = s.ParentSym;
+            if (n?.Body != null) Capture(a, n.Body);
+            if (l == null || s != null) return null;
+            a.Captures = l.HoistForAnonMeth = true;
+            Disp d;
+            SCOPESYM sc = l.ParentSym as SCOPESYM;
+            if (!disps.TryGetValue(sc, out d))
+            {
+                disps[sc] = d = new Disp { Scope = sc, Agg = NewGenAgg("<>c__DisplayClass" + ++genCount, parentAgg, ACCESS.PRIVATE) };
+                // generic over the class's type variables and (as its own) the method's
+                d.Agg.TypeVariables = symmgr.AllocParams(methSym.TypeVariables.List.Select(t =>
+                {
+                    TYVARSYM v = symmgr.CreateGlobalSym(SYMKIND.TYVARSYM, t.Name, d.Agg) as TYVARSYM;
+                    v.TotalIndex = parentAgg.AllTypeVariables.Count + (v.Index = (t as TYVARSYM).Index);
+                    return (TYPESYM)v;
+                }));
+                d.Agg.AllTypeVariables = symmgr.AllocParams(parentAgg.AllTypeVariables.List.Concat(d.Agg.TypeVariables.List));
+                d.Type = symmgr.GetInstAgg(d.Agg, symmgr.AllocParams(parentAgg.AllTypeVariables.List.Concat(methSym.TypeVariables.List)));
+                EmitGenAgg(d.Agg);
+                d.Ctor = NewGenMethod(d.Agg, BSYMMGR.EmptyTypeArray, symmgr.GetVoid());
+                d.Ctor.MethodKind = MethodKindEnum.Ctor;
+                d.Ctor.ConstructorBuilder = d.Agg.TypeBuilder.DefineDefaultConstructor(MethodAttributes.Public);
+                d.Env = lsymmgr.CreateLocalSym(SYMKIND.LOCVARSYM, "CS$<>8__locals" + genCount, sc) as LOCVARSYM;
+                d.Env.TypeSym = d.Type;
+            }
+            if (!d.Fields.ContainsKey(l)) d.Fields[l] = NewGenField(d.Agg, l.IsThis ? "<>4__this" : l.Name, l.TypeSym);
+            return null;
+        });
+    }
+
+    // Lowers the anonymous methods of the method just bound (body) into display classes and methods with their IL.
+    internal void GenAnons(EXPRBLOCK body)
+    {
+        List<AnonMethInfo> list = anons.FindAll(a => a.Owner == methSym);
+        anons.Clear();
+        disps = new Dictionary<SCOPESYM, Disp>();
+        foreach (AnonMethInfo a in list) { seen = new Dictionary<EXPR, EXPR>(); Capture(a, a.Body); }
+        foreach (AnonMethInfo a in list)
+        {
+            for (SYM p = a.Scope.ParentSym; a.Captures && a.HomeScope == null && p is SCOPESYM; p = p.ParentSym)
+                if (disps.ContainsKey(p as SCOPESYM)) a.HomeScope = p as SCOPESYM;
+            Disp h = a.HomeScope == null ? null : disps[a.HomeScope];
+            METHSYM m = a.Meth;
+            m.IsStatic = h == null;
+            m.Access = h == null ? ACCESS.PRIVATE : ACCESS.PUBLIC;
+            m.ContainingAggDeclSym = methSym.ContainingAggDeclSym;
+            m.TypeVariables = methSym.TypeVariables;
+            symmgr.AddGlobalSym(m, "<" + methSym.Name + ">b__" + genCount++, h?.Agg ?? parentAgg);
+            Compiler.Emitter.EmitMethodDef(m);
+            m.MethodBuilder.SetCustomAttribute(CompilerGenerated);
+            if (h == null) continue;
+            a.This = lsymmgr.CreateLocalSym(SYMKIND.LOCVARSYM, "<this>", a.Scope) as LOCVARSYM;
+            a.This.TypeSym = h.Type;
+            a.This.IsThis = a.This.LocSlotInfo.IsParameter = true;
+            a.This.LocSlotInfo.Index = 0;
+        }
+        // each display class links to that of the nearest enclosing scope it can reach
+        foreach (Disp d in disps.Values)
+            for (SCOPESYM p = d.Scope; p != null && d.Up == null && !list.Exists(a => a.Scope == p && a.HomeScope == null); )
+                if ((p = p.ParentSym as SCOPESYM) != null && disps.ContainsKey(p)) d.UpField = NewGenField(d.Agg, "CS$<>8__locals" + ++genCount, disps[d.Up = p].Type);
+        seen = new Dictionary<EXPR, EXPR>();
+        rwScope = body.ScopeSym;
+        Walk(body, Rewrite);
+        foreach (AnonMethInfo a in list)
+        {
+            curFn = a;
+            rwScope = a.Scope;
+            Walk(a.Body, Rewrite);
+        }
+        curFn = null;
+        foreach (AnonMethInfo a in list) Compiler.IlGenRec.Compile(a.Meth, a.Info, a.Body);
+    }
+
+    EXPR Rewrite(EXPR e)
+    {
+        EXPRBLOCK b = e as EXPRBLOCK;
+        LOCVARSYM l = (e as EXPRLOCAL)?.LocVarSym;
+        AnonMethInfo a = (e as EXPRANONMETH)?.AnonymousMethodInfo;
+        Disp d;
+        if (b != null)
+        {
+            SCOPESYM saved = rwScope;
+            rwScope = b.ScopeSym ?? rwScope;
+            WalkFields(b, Rewrite);
+            if (b.ScopeSym != null && disps.TryGetValue(b.ScopeSym, out d))
+            {
+                // env = new DisplayClass(); env.up = <enclosing env>; env.p = p for each hoisted parameter
+                List<EXPRSTMT> init = new List<EXPRSTMT> { NewDecl(null, d.Env, NewObj(b.TreeNode, d.Ctor, d.Type, null)) };
+                if (d.Up != null) init.Add(SetField(d, d.UpField, Env(d.Scope, d.Up, true)));
+                foreach (KeyValuePair<LOCVARSYM, MEMBVARSYM> kv in d.Fields)
+                    if (kv.Key.LocSlotInfo.IsParameter) init.Add(SetField(d, kv.Value, NewLocal(null, kv.Key)));
+                EXPRSTMT rest = b.StatementsExpr;
+                b.StatementsExpr = Link(init);
+                init[init.Count - 1].NextStatement = rest;
+            }
+            rwScope = saved;
+            return b;
+        }
+        if (l != null && l.HoistForAnonMeth && !(l.IsThis && curFn == null))
+        {
+            d = disps[l.ParentSym as SCOPESYM];
+            EXPR f = NewField(e.TreeNode, d.Fields[l], d.Type, Env(rwScope, d.Scope, false));
+            f.TypeSym = e.TypeSym;
+            return f;
+        }
+        if (a?.Body == null) return null;
+        Disp h = a.HomeScope == null ? null : disps[a.HomeScope];
+        return NewDelegate(e.TreeNode, e.TypeSym as AGGTYPESYM, a.Meth, h?.Type ?? parentAgg.GetThisType(), a.Meth.TypeVariables, h == null ? null : Env(rwScope, a.HomeScope, false), false);
+    }
+
+    EXPRSTMT SetField(Disp d, MEMBVARSYM field, EXPR value) =>
+        NewStmtAs(null, NewBinop(null, EXPRKIND.ASSG, field.TypeSym, NewField(null, field, d.Type, NewLocal(null, d.Env)), value, EXPRFLAG.ASSGOP));
+
+    // The display class instance of scope target from scope from of the function being rewritten (skip: not from's).
+    EXPR Env(SCOPESYM from, SCOPESYM target, bool skip)
+    {
+        SCOPESYM s = from;
+        EXPR e;
+        Disp d;
+        while (true)
+        {
+            if (!(skip && s == from) && disps.TryGetValue(s, out d)) { e = NewLocal(null, d.Env); break; }
+            if (curFn != null && s == curFn.Scope) { e = NewLocal(null, curFn.This); s = curFn.HomeScope; break; }
+            s = s.ParentSym as SCOPESYM;
+        }
+        for (; s != target; s = disps[s].Up) e = NewField(null, disps[s].UpField, disps[s].Type, e);
+        return e;
+    }
+}
+}
