@@ -324,6 +324,7 @@ namespace Elcs
         ERR_BadArgExtraRef = 1615,
         ERR_BadCompatMode = 1617,
         ERR_BadArgRef = 1620,
+        ERR_YieldInAnonMeth = 1621,
         ERR_ReturnInIterator = 1622,
         ERR_BadIteratorReturn = 1624,
         ERR_BadYieldInFinally = 1625,

@@ -76,7 +76,7 @@ internal partial class FUNCBREC
         BASENODE tree = e.TreeNode;
         if (!build) Compiler.Suppress++;
         int errors = Compiler.Suppressed;
-        var saved = (methSym, methInfo, outerScope, curScope, curBlock, breakLabel, contLabel, breakScope, curSwitch, curAnon, stmtStarts);
+        var saved = (methSym, methInfo, outerScope, curScope, curBlock, breakLabel, contLabel, breakScope, curSwitch, curAnon, stmtStarts, iter);
         try
         {
             if (u.Pars != null && u.Pars.Count != pars.Count)
@@ -103,7 +103,7 @@ internal partial class FUNCBREC
             a.Meth.ParameterTypes = pars;
             a.Meth.TypeVariables = BSYMMGR.EmptyTypeArray;
             methInfo = a.Info = new METHINFO { MethodSym = a.Meth, OuterScopeSym = a.Scope };
-            breakLabel = contLabel = null; breakScope = null; curSwitch = null;
+            breakLabel = contLabel = null; breakScope = null; curSwitch = null; iter = null;
             stmtStarts = new Dictionary<EXPRSTMT, BASENODE>();
             a.Returns = ret == null ? new List<EXPR>() : null;
             for (int i = 0; i < pars.Count; i++)
@@ -145,7 +145,7 @@ internal partial class FUNCBREC
         }
         finally
         {
-            (methSym, methInfo, outerScope, curScope, curBlock, breakLabel, contLabel, breakScope, curSwitch, curAnon, stmtStarts) = saved;
+            (methSym, methInfo, outerScope, curScope, curBlock, breakLabel, contLabel, breakScope, curSwitch, curAnon, stmtStarts, iter) = saved;
             if (!build) Compiler.Suppress--;
         }
     }
@@ -320,6 +320,7 @@ internal partial class FUNCBREC
     {
         List<AnonMethInfo> list = anons.FindAll(a => a.Owner == methSym);
         anons.Clear();
+        if (list.Count == 0) return;    // (an iterator's were done on its body)
         disps = new Dictionary<SCOPESYM, Disp>();
         foreach (AnonMethInfo a in list) { seen = new Dictionary<EXPR, EXPR>(); Capture(a, a.Body); }
         foreach (AnonMethInfo a in list)
@@ -368,7 +369,7 @@ internal partial class FUNCBREC
         {
             SCOPESYM saved = rwScope;
             rwScope = b.ScopeSym ?? rwScope;
-            WalkFields(b, Rewrite);
+            b.StatementsExpr = Walk(b.StatementsExpr, Rewrite) as EXPRSTMT;
             if (b.ScopeSym != null && disps.TryGetValue(b.ScopeSym, out d))
             {
                 // env = new DisplayClass(); env.up = <enclosing env>; env.p = p for each hoisted parameter
@@ -381,6 +382,7 @@ internal partial class FUNCBREC
                 init[init.Count - 1].NextStatement = rest;
             }
             rwScope = saved;
+            b.NextStatement = Walk(b.NextStatement, Rewrite) as EXPRSTMT;     // in the enclosing scope
             return b;
         }
         if (l != null && l.HoistForAnonMeth && !(l.IsThis && curFn == null))

@@ -145,7 +145,8 @@ internal partial class FUNCBREC
 
     void BindYield(EXPRSTMTNODE tree, List<EXPRSTMT> list)
     {
-        Iter it = StartIterator(tree);
+        Iter it = curAnon == null ? StartIterator(tree) : null;
+        if (curAnon != null) Compiler.Error(tree, CSCERRID.ERR_YieldInAnonMeth);
         if (it == null) return;
         bool value = tree.ArgumentsNode != null;
         for (SCOPESYM s = curScope; s != null; s = s.ParentSym as SCOPESYM)
@@ -179,9 +180,9 @@ internal partial class FUNCBREC
         for (SYM s = scope.FirstChildSym; s != null; s = s.NextSym)
         {
             LOCVARSYM l = s as LOCVARSYM;
-            if (s is SCOPESYM) IterHoist(it, s as SCOPESYM);
-            if (l == null || l.IsIteratorLocal || l.IsCatch || l.IsConst) continue;
-            bool par = l.LocSlotInfo.IsParameter;
+            bool par = l?.LocSlotInfo.IsParameter == true;
+            if (s is SCOPESYM && ((s as SCOPESYM).ScopeFlags & SCOPEFLAGS.ARGSCOPE) == 0) IterHoist(it, s as SCOPESYM);     // not into lambdas
+            if (l == null || l.IsIteratorLocal || l.IsCatch || l.IsConst || l.HoistForAnonMeth && !par) continue;
             string name = l.IsThis ? "<>4__this" : par ? l.Name : l.IsCompilerGenerated ? "<>7__wrap" + ++it.Count : "<" + l.Name + ">5__" + ++it.Count;
             MEMBVARSYM f = l.MovedToFieldSym = IterField(it, name, l.TypeSym);
             if (par) it.Params.Add((l, it.Enumerable && !l.IsThis ? IterField(it, "<>3__" + name, l.TypeSym) : f, f));
@@ -192,6 +193,7 @@ internal partial class FUNCBREC
     EXPRBLOCK FinishIterator(EXPRBLOCK body)
     {
         Iter it = iter;
+        if (!(it.Failed = Compiler.ErrorCount() > 0)) GenAnons(body);     // closures first: their display classes live in fields
         it.Body = body;
         IterHoist(it, outerScope);
         TYPESYM voidType = symmgr.GetVoid(), cur = it.Current.TypeSym;

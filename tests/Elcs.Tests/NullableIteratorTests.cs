@@ -35,6 +35,28 @@ class P {
             }
         }
 
+        // Lambdas in iterators capture the iterator's locals, parameters and this (in a generic class too).
+        [Theory]
+        [InlineData(@"static IEnumerable<Func<int>> Make(int n) { for (int i = 0; i < n; i++) { int j = i; yield return () => j * 10 + n; } }
+    static void Main() { foreach (var f in Make(3)) Console.Write(f() + "" ""); }", "3 13 23 ")]
+        [InlineData(@"static void Main() { foreach (var f in new G<string>(""a"").M(new[] { ""x"", ""y"" })) Console.Write(f() + "" ""); }
+}
+class G<T> {
+    T tag; int k = 5;
+    public G(T t) { tag = t; }
+    public IEnumerable<Func<string>> M(T[] xs) { yield return () => ""c""; foreach (T x in xs) { T y = x; yield return () => tag + "":"" + y + k; } }", "c a:x5 a:y5 ")]
+        public void LambdaInIteratorRuns(string members, string expected)
+        {
+            using (Elcs elcs = new Elcs())
+            {
+                elcs.Write("a.cs", "using System; using System.Collections.Generic;\nclass P {\n    " + members + "\n}\n");
+                string output;
+                Assert.True(elcs.Compile("/nologo a.cs", out output) == 0, output);
+                Assert.Equal(0, elcs.Run("a.exe", "", out output));
+                Assert.Equal(expected, output);
+            }
+        }
+
         [Theory]
         [InlineData("IEnumerable<int> F() { return null; yield break; }", "a.cs(3,28): error CS1622:")]
         [InlineData("int F() { yield return 1; }", "a.cs(3,9): error CS1624:")]
