@@ -342,7 +342,7 @@ namespace Elcs
             { (ResNo)1615, "Argument '{0}' must not have the '{1}' keyword" },
             { (ResNo)1617, "'{0}' is not a valid value for /langversion: use ISO-1, ISO-2, 3 or default" },
             { (ResNo)1620, "Argument '{0}' needs the '{1}' keyword" },
-            { (ResNo)1621, "The yield statement cannot be used in an anonymous method or lambda expression" },
+            { (ResNo)1621, "An anonymous method or lambda cannot hold a yield statement" },
             { (ResNo)1622, "An iterator cannot return a value: use 'yield return' for a value, or 'yield break' to end it" },
             { (ResNo)1624, "'{0}' cannot be an iterator: its return type '{1}' is not an iterator interface type" },
             { (ResNo)1625, "A value cannot be yielded in the body of a finally clause" },
