@@ -584,6 +584,7 @@ internal partial class FUNCBREC
         Cand best = ResolveOverload(tree, ml, typeArgs, args, nodes, name, true);
         if (best == null) return NewError(tree);
         METHSYM meth = best.Sym as METHSYM;
+        if (best.MethArgs != null) Compiler.ClsDeclRec.TypeBinder.CheckConstraints(tree, meth, meth.TypeVariables, best.MethArgs, best.Ats.AllTypeArguments, best.MethArgs);
         bool isCtor = meth?.IsCtor == true;
         EXPR o = isCtor ? null : CheckStaticness(tree, meth, meth.IsStatic, obj);
         if (o != null && !o.IsOK) return o;
@@ -764,6 +765,14 @@ internal partial class FUNCBREC
         List<BASENODE> nodes = new List<BASENODE>();
         BindArgs(tree.ArgumentsNode, args, nodes);
         AGGTYPESYM ats = type as AGGTYPESYM ?? (type as NUBSYM)?.GetAggTypeSym();
+        if (type is TYVARSYM)
+        {
+            if (!(type as TYVARSYM).CanNew()) return Err(tree, CSCERRID.ERR_NoNewTyvar, new ErrArg(type));
+            // Activator.CreateInstance<T>(), as csc emits it
+            MemberLookup ml = new MemberLookup();
+            ml.Lookup(Compiler, ats = GetPredef(PREDEFTYPE.ACTIVATOR), "CreateInstance", null, SYMBMASK.METHSYM, MemLookFlags.NoBases);
+            return BindCallToCandidates(tree, ml, NewClassExpr(tree, ats), args, nodes, symmgr.AllocParams(new List<TYPESYM> { type }), "CreateInstance");
+        }
         if (ats == null) return Err(tree.TypeNode, CSCERRID.ERR_NoNewAbstract, new ErrArg(type));
         if (ats.GetAggregate().IsDelegate) return BindNewDelegate(tree, ats, args);
         EXPR obj = BindNew(tree, ats, args, nodes);

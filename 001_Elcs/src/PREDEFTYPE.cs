@@ -15,7 +15,7 @@ namespace Elcs
         COMIMPORT, COCLASS, STRUCTOFFSET, DEFAULTCHARSET, FRIENDASSEMBLY, KEYFILE, KEYNAME, DELAYSIGN, DEBUGGERHIDDEN,
         DECIMALCONSTANT, FIXEDBUFFER,
         RUNTIMECOMPATIBILITY, COMPILATIONRELAXATIONS, COMPILERGENERATED, UNSAFEVALUETYPE,
-        G_IENUMERABLE, G_IENUMERATOR, G_ICOLLECTION, G_ILIST, G_OPTIONAL, LINQ_ENUMERABLE, EXPRESSION, G_EXPRESSION,
+        G_IENUMERABLE, G_IENUMERATOR, G_ICOLLECTION, G_ILIST, G_OPTIONAL, LINQ_ENUMERABLE, EXPRESSION, G_EXPRESSION, ACTIVATOR,
         UNDEFINED,
         VOID,       // the keyword void in a PREDEFINEDTYPENODE; no aggregate
     }
@@ -59,7 +59,7 @@ namespace Elcs
             "System.Runtime.CompilerServices.CompilerGeneratedAttribute", "System.Runtime.CompilerServices.UnsafeValueTypeAttribute",
             "System.Collections.Generic.IEnumerable`1", "System.Collections.Generic.IEnumerator`1", "System.Collections.Generic.ICollection`1",
             "System.Collections.Generic.IList`1", "System.Nullable`1", "System.Linq.Enumerable",
-            "System.Linq.Expressions.Expression", "System.Linq.Expressions.Expression`1",
+            "System.Linq.Expressions.Expression", "System.Linq.Expressions.Expression`1", "System.Activator",
         };
 
         internal static string FullName(PREDEFTYPE pt) => names[(int)pt].TrimStart('!');

@@ -164,7 +164,44 @@ namespace Elcs
             if (name is GENERICNAMENODE g)
                 foreach (BASENODE arg in Nodes(g.ParametersNode)) args.Add(BindType(arg, context));
             else if (name is OPENNAMENODE) args.AddRange(agg.TypeVariables.List);
-            return SymMgr.GetInstAgg(agg, SymMgr.AllocParams(args));
+            TypeArray all = SymMgr.AllocParams(args);
+            if (name is GENERICNAMENODE) CheckConstraints(name, agg, agg.TypeVariables, all, all, null);
+            return SymMgr.GetInstAgg(agg, all);
+        }
+
+        // The last vars.Count of args against the constraints of vars, whose bounds take cls and meth.
+        internal void CheckConstraints(BASENODE node, SYM gen, TypeArray vars, TypeArray args, TypeArray cls, TypeArray meth)
+        {
+            compiler.EnsureState(gen as AGGSYM ?? gen.ParentSym as AGGSYM, AggStateEnum.Bounds);
+            for (int i = 0; i < vars.Count; i++)
+            {
+                TYVARSYM tv = vars[i] as TYVARSYM;
+                TYPESYM a = args[args.Count - vars.Count + i];
+                TYVARSYM av = a as TYVARSYM;
+                AGGSYM agg = a.GetAggregate();
+                if (!tv.FResolved() || av?.FResolved() == false || a.IsERRORSYM) continue;
+                ErrArg[] ea = { new ErrArg(gen), new ErrArg(tv), new ErrArg(a) };
+                if (tv.HasReferenceConstraint() && !a.IsReferenceType()) Err(node, CSCERRID.ERR_RefConstraintNotSatisfied, ea);
+                if (tv.HasValueConstraint() && !(av?.IsNonNullableValueType() ?? a.IsValueType() && !a.IsNUBSYM)) Err(node, CSCERRID.ERR_ValConstraintNotSatisfied, ea);
+                if (tv.HasNewConstraint() && !(av?.CanNew() ?? a.IsValueType() || agg != null && !agg.IsAbstract && Newable(agg)))
+                    Err(node, CSCERRID.ERR_NewConstraintNotSatisfied, ea);
+                foreach (TYPESYM b in tv.BoundArray.List)
+                {
+                    TYPESYM bs = SymMgr.SubstType(b, cls, meth, 0);
+                    if (!compiler.IsBaseType(a, bs))
+                        Err(node, a.IsNUBSYM ? (bs.IsInterfaceType() ? CSCERRID.ERR_GenericConstraintNotSatisfiedNullableInterface : CSCERRID.ERR_GenericConstraintNotSatisfiedNullableEnum) :
+                            av != null ? CSCERRID.ERR_GenericConstraintNotSatisfiedTyVar : a.IsValueType() ? CSCERRID.ERR_GenericConstraintNotSatisfiedValType : CSCERRID.ERR_GenericConstraintNotSatisfiedRefType,
+                            new ErrArg(gen), new ErrArg(bs), new ErrArg(tv), new ErrArg(a));
+                }
+            }
+        }
+
+        // A public parameterless constructor; a source class whose members are not defined yet gets a default one.
+        bool Newable(AGGSYM agg)
+        {
+            compiler.EnsureState(agg, AggStateEnum.DefinedMembers);
+            var ctors = SymIterator<SYM>.Children<METHSYM>(agg).Where(m => m.IsCtor && !m.IsStatic);
+            return agg.IsSource && !ctors.Any() || ctors.Any(m => m.Access == ACCESS.PUBLIC && m.ParameterTypes.Count == 0);
         }
 
         // arity -1: any arity (and no type variables nor namespaces), to tell "wrong arity" from "not found".
