@@ -189,14 +189,12 @@ namespace Elcs
                 {
                     TYPESYM bs = SymMgr.SubstType(b, cls, meth, 0);
                     if (!compiler.IsBaseType(a, bs))
-                        Err(node, a.IsNUBSYM ? (bs.IsInterfaceType() ? CSCERRID.ERR_GenericConstraintNotSatisfiedNullableInterface : CSCERRID.ERR_GenericConstraintNotSatisfiedNullableEnum) :
-                            av != null ? CSCERRID.ERR_GenericConstraintNotSatisfiedTyVar : a.IsValueType() ? CSCERRID.ERR_GenericConstraintNotSatisfiedValType : CSCERRID.ERR_GenericConstraintNotSatisfiedRefType,
-                            new ErrArg(gen), new ErrArg(bs), new ErrArg(tv), new ErrArg(a));
+                        Err(node, (CSCERRID)(a.IsNUBSYM ? bs.IsInterfaceType() ? 313 : 312 : av != null ? 314 : a.IsValueType() ? 315 : 311), new ErrArg(gen), new ErrArg(bs), new ErrArg(tv), new ErrArg(a));
                 }
             }
         }
 
-        // A public parameterless constructor; a source class whose members are not defined yet gets a default one.
+        // A public parameterless constructor (a source class whose members are not defined yet gets one).
         bool Newable(AGGSYM agg)
         {
             compiler.EnsureState(agg, AggStateEnum.DefinedMembers);

@@ -68,6 +68,12 @@ namespace Elcs.Tests
         [InlineData("class C<T> : T {}\n", "a.cs(1,14): error CS0689:")]
         [InlineData("class C { public int P { get; } }\n", "a.cs(1,22): error CS0840:")]
         [InlineData("class B { public virtual void M<T>() {} }\nclass D : B { public override void M<T>() where T : class {} }\n", "a.cs(2,36): error CS0460:")]
+        [InlineData("class G<T> where T : struct { G<string> g; }\n", "a.cs(1,31): error CS0453:")]
+        [InlineData("class G<T> where T : G<T> { G<int?> g; }\n", "a.cs(1,29): error CS0312:")]
+        [InlineData("class G<T> where T : G<T> { G<int> g; }\n", "a.cs(1,29): error CS0315:")]
+        [InlineData("class C { static void Main() { M(1); } static void M<T>(T t) where T : class {} }\n", "a.cs(1,32): error CS0452:")]
+        [InlineData("abstract class C { static void Main() { M<C>(); } static void M<T>() where T : new() {} }\n", "a.cs(1,41): error CS0310:")]
+        [InlineData("class C { static void Main() {} T M<T>() { return new T(); } }\n", "a.cs(1,51): error CS0304:")]
         public void RuleErrors(string source, string expected)
         {
             int exit;
@@ -110,8 +116,9 @@ namespace N.M {
     [Serializable] partial class D {
         public override string Say() { return ""d:"" + Inner.V; }
         class Inner { public static int V = K; }
+        static T New<T>() where T : new() { return new T(); }
         static void Main() {
-            Base b = new D();
+            Base b = New<D>();
             Con.WriteLine(b.Name + "" "" + ((I)b).Name + "" "" + b.Say() + "" "" + (int)E.C + "" "" + typeof(D).IsSerializable + "" "" + b.As<string>(""s""));
         }
     }
