@@ -201,7 +201,7 @@ namespace Elcs
                 {
                     TOKENID n = PeekID(1);
                     if (modifierTokens.ContainsKey(n)) Error(CSCERRID.ERR_PartialMisplaced);
-                    else if (n != TOKENID.CLASS && n != TOKENID.STRUCT && n != TOKENID.INTERFACE && n != TOKENID.VOID) break;
+                    else if (n != TOKENID.CLASS && n != TOKENID.STRUCT && n != TOKENID.INTERFACE && !IsPredefType(n)) break;
                     m = NODEFLAGS.MOD_PARTIAL;
                 }
                 else if (!modifierTokens.TryGetValue(CurID, out m) || (CurID == TOKENID.EXTERN && IsId(cur + 1, "alias")) ||

@@ -390,6 +390,7 @@ internal partial class FUNCBREC
             return build ? NewError(tree) : null;
         }
         if (!build) return grp;
+        if (meth.IsPartialDef && !meth.IsPartialImpl) { Compiler.Error(tree, CSCERRID.ERR_PartialMethodToDelegate, new ErrArg(meth)); return NewError(tree); }
         EXPR obj = CheckStaticness(tree, meth, meth.IsStatic, grp.ObjectExpr);
         if (obj != null && !obj.IsOK) return obj;
         return NewDelegate(tree, delType, meth, best.Ats, best.MethArgs, obj, IsBase(grp.ObjectExpr));

@@ -508,7 +508,7 @@ internal partial class FUNCBREC
     {
         switch (expr.Kind)
         {
-            case EXPRKIND.CALL: case EXPRKIND.ASSG: case EXPRKIND.MULTI: case EXPRKIND.CONCAT: return true;
+            case EXPRKIND.CALL: case EXPRKIND.NOOP: case EXPRKIND.ASSG: case EXPRKIND.MULTI: case EXPRKIND.CONCAT: return true;
             case EXPRKIND.CAST: return (expr.Flags & EXPRFLAG.USERDEFINEDCONVERSION) != 0 || IsStatementExpr((expr as EXPRCAST).Operand);
             case EXPRKIND.ZEROINIT: return expr.TreeNode?.Kind == NODEKIND.NEW;
             case EXPRKIND.SEQUENCE: return IsStatementExpr((expr as EXPRBINOP).Operand2);

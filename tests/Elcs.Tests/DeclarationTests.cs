@@ -123,5 +123,29 @@ namespace N.M {
                 Assert.Equal("D explicit d:7 6 True s", output.Trim());
             }
         }
+
+        [Fact]
+        public void PartialMethodsRun()
+        {
+            using (Elcs elcs = new Elcs())
+            {
+                elcs.Write("a.cs", @"partial class C { partial void Hook(int x); public void Run() { Hook(1); System.Console.WriteLine(""ran""); } }
+partial class C { partial void Hook(int x) { System.Console.WriteLine(""hook "" + x); } }
+partial class D { partial void Hook(int x); public void Run() { Hook(F()); System.Console.WriteLine(""D ran""); } static int F() { throw null; } }
+class P { static void Main() { new C().Run(); new D().Run(); } }
+");
+                string output;
+                Assert.Equal(0, elcs.Compile("/nologo a.cs", out output));
+                Assert.Equal(0, elcs.Run("a.exe", "", out output));
+                Assert.Equal("hook 1\nran\nD ran", output.Trim().Replace("\r", ""));
+            }
+        }
+
+        [Theory]
+        [InlineData("partial class C {\n    public partial void M();\n}\n", "a.cs(2,25): error CS0750:")]
+        [InlineData("class C {\n    partial void M();\n}\n", "a.cs(2,18): error CS0751:")]
+        [InlineData("partial class C {\n    partial void M(int x);\n    partial void M(long x) {}\n}\n", "a.cs(3,18): error CS0759:")]
+        [InlineData("partial class C {\n    static void Main() { System.Action a = G; }\n    static partial void G();\n}\n", "a.cs(2,44): error CS0762:")]
+        public void PartialMethodErrors(string source, string expected) => RuleErrors(source, expected);
     }
 }
