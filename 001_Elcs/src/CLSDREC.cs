@@ -103,7 +103,7 @@ namespace Elcs
 
         // Fields, methods, properties and events of agg, in declaration order.
         static List<SYM> Members(AGGSYM agg) =>
-            SymIterator<SYM>.Children<SYM>(agg).Where(s => s is MEMBVARSYM || s is METHPROPSYM || s is EVENTSYM).ToList();
+            SymIterator<SYM>.Children<SYM>(agg).Where(s => s is MEMBVARSYM || s is METHPROPSYM && !(s is METHSYM m && m.IsPartialDef && !m.IsPartialImpl) || s is EVENTSYM).ToList();
 
         static NAMENODE NameNodeOf(BASENODE node)
         {

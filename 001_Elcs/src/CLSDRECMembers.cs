@@ -307,7 +307,7 @@ namespace Elcs
             meth.ParameterTypes = DefineParams(node.ParametersNode, meth, out isParams);
             meth.IsParameterArray = isParams;
             meth.SlotSymWithType.AggTypeSym = iface;
-            NODEFLAGS flags = SetMemberFlags(meth, PartialMods(node.Flags, errNode), allowed, agg, iface != null, errNode);
+            NODEFLAGS flags = SetMemberFlags(meth, node.Flags, allowed, agg, iface != null, errNode);
             if (kind == MethodKindEnum.Dtor)
             {
                 flags |= NODEFLAGS.MOD_OVERRIDE;
@@ -320,9 +320,8 @@ namespace Elcs
             if (mn?.ConstraintsNode != null && (meth.IsOverride || iface != null)) compiler.Error(errNode, CSCERRID.ERR_OverrideWithConstraints);
             if (mn != null) DefineBounds(meth.TypeVariables, mn.ConstraintsNode, meth, meth);
             ResolveBounds(meth.TypeVariables);
-            bool partial = (flags & NODEFLAGS.MOD_PARTIAL) != 0;
-            CheckBody(meth, HasBody(node) || partial, errNode);
-            if (partial && DefinePartial(meth, node, agg, decl, errNode)) return null;
+            if ((flags & NODEFLAGS.MOD_PARTIAL) != 0 && DefinePartial(meth, node, agg, decl, errNode)) return null;
+            CheckBody(meth, HasBody(node) || meth.IsPartialDef, errNode);
             TYPESYM conv = meth.IsConversionOperator ? meth.ReturnTypeSym : null;
             if (!CheckDuplicate(name, agg, SYMKIND.METHSYM, conv, errNode, meth) || (conv != null && !CheckDuplicate(name == "op_Implicit" ? "op_Explicit" : "op_Implicit", agg, SYMKIND.METHSYM, conv, errNode, meth)))
                 meth.Name = null;   // keeps it out of lookups and checks, but still compiles its body

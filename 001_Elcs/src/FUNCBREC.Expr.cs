@@ -598,7 +598,7 @@ internal partial class FUNCBREC
             call.Flags |= EXPRFLAG.BASECALL;
             if (meth.IsAbstract) Compiler.Error(tree, CSCERRID.ERR_AbstractBaseCall, new ErrArg(meth));
         }
-        if (meth.IsPartialDef && !meth.IsPartialImpl) return NewExpr<EXPRNOOP>(tree, EXPRKIND.NOOP, call.TypeSym);   // never implemented: dropped
+        if (meth.IsPartialDef && !meth.IsPartialImpl) return NewExpr<EXPRNOOP>(tree, EXPRKIND.NOOP, call.TypeSym);
         return call;
     }
 

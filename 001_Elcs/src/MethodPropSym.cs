@@ -100,7 +100,7 @@ namespace Elcs
         internal bool IsVarargs;
         internal bool IsNewSlot;
         internal bool IsExtension;
-        internal bool IsPartialDef, IsPartialImpl;     // a partial method declared without / with a body
+        internal bool IsPartialDef, IsPartialImpl;
         private MethodKindEnum methodKind;
         internal CanInferStateEnum CanInferState;
         internal TypeArray TypeVariables;

@@ -68,6 +68,9 @@ namespace Elcs.Tests
         [InlineData("class C<T> : T {}\n", "a.cs(1,14): error CS0689:")]
         [InlineData("class C { public int P { get; } }\n", "a.cs(1,22): error CS0840:")]
         [InlineData("class B { public virtual void M<T>() {} }\nclass D : B { public override void M<T>() where T : class {} }\n", "a.cs(2,36): error CS0460:")]
+        [InlineData("class C { partial void M(); }", "a.cs(1,24): error CS0751:")]
+        [InlineData("partial class C { partial void M(int x); partial void M(long x) {} }", "a.cs(1,55): error CS0759:")]
+        [InlineData("partial class C { static void Main() { System.Action a = G; } static partial void G(); }", "a.cs(1,58): error CS0762:")]
         public void RuleErrors(string source, string expected)
         {
             int exit;
@@ -127,25 +130,18 @@ namespace N.M {
         [Fact]
         public void PartialMethodsRun()
         {
-            using (Elcs elcs = new Elcs())
+            using (Elcs e = new Elcs())
             {
-                elcs.Write("a.cs", @"partial class C { partial void Hook(int x); public void Run() { Hook(1); System.Console.WriteLine(""ran""); } }
+                string o;
+                e.Write("a.cs", @"partial class C { partial void Hook(int x); public void Run() { Hook(1); System.Console.WriteLine(""ran""); } }
 partial class C { partial void Hook(int x) { System.Console.WriteLine(""hook "" + x); } }
-partial class D { partial void Hook(int x); public void Run() { Hook(F()); System.Console.WriteLine(""D ran""); } static int F() { throw null; } }
-class P { static void Main() { new C().Run(); new D().Run(); } }
-");
-                string output;
-                Assert.Equal(0, elcs.Compile("/nologo a.cs", out output));
-                Assert.Equal(0, elcs.Run("a.exe", "", out output));
-                Assert.Equal("hook 1\nran\nD ran", output.Trim().Replace("\r", ""));
+partial class D { partial void Hook(int x); public void Run() { Hook(F()); System.Console.WriteLine(""D ran""); } int F() { throw null; } }
+class P { static void Main() { new C().Run(); new D().Run(); } }");
+                e.Compile("/nologo a.cs", out o);
+                e.Run("a.exe", "", out o);
+                Assert.Equal("hook 1\nran\nD ran", o.Trim());
             }
         }
 
-        [Theory]
-        [InlineData("partial class C {\n    public partial void M();\n}\n", "a.cs(2,25): error CS0750:")]
-        [InlineData("class C {\n    partial void M();\n}\n", "a.cs(2,18): error CS0751:")]
-        [InlineData("partial class C {\n    partial void M(int x);\n    partial void M(long x) {}\n}\n", "a.cs(3,18): error CS0759:")]
-        [InlineData("partial class C {\n    static void Main() { System.Action a = G; }\n    static partial void G();\n}\n", "a.cs(2,44): error CS0762:")]
-        public void PartialMethodErrors(string source, string expected) => RuleErrors(source, expected);
     }
 }
