@@ -2,8 +2,7 @@ using System.Linq;
 
 namespace Elcs
 {
-    // Partial methods: the declarations merge into the first. Members() leaves out one never implemented (not
-    // emitted, calls to it dropped) and the later declarations, which also leave lookups.
+    // Partial methods merge into the first declaration; Members() leaves out the others and one never implemented.
     internal partial class CLSDREC
     {
         bool DefinePartial(METHSYM meth, METHODBASENODE node, AGGSYM agg, AGGDECLSYM decl, BASENODE errNode)
