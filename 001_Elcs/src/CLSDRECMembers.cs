@@ -62,6 +62,7 @@ namespace Elcs
                 cctor.Access = ACCESS.PRIVATE;
             }
             CheckOperatorPairs(agg);
+            EndPartials(agg);
         }
 
         METHSYM NewMethod(string name, AGGSYM agg, AGGDECLSYM decl, BASENODE node, MethodKindEnum kind)
@@ -294,6 +295,7 @@ namespace Elcs
                 default:
                     if (nameNode == null) return null;
                     name = iface != null ? null : nameNode.Name;
+                    allowed |= NODEFLAGS.MOD_PARTIAL;
                     break;
             }
             METHSYM meth = NewMethod(name, agg, decl, node, kind);
@@ -318,7 +320,8 @@ namespace Elcs
             if (mn?.ConstraintsNode != null && (meth.IsOverride || iface != null)) compiler.Error(errNode, CSCERRID.ERR_OverrideWithConstraints);
             if (mn != null) DefineBounds(meth.TypeVariables, mn.ConstraintsNode, meth, meth);
             ResolveBounds(meth.TypeVariables);
-            CheckBody(meth, HasBody(node), errNode);
+            if ((flags & NODEFLAGS.MOD_PARTIAL) != 0 && DefinePartial(meth, node, agg, decl, errNode)) return null;
+            CheckBody(meth, HasBody(node) || meth.IsPartialDef, errNode);
             TYPESYM conv = meth.IsConversionOperator ? meth.ReturnTypeSym : null;
             if (!CheckDuplicate(name, agg, SYMKIND.METHSYM, conv, errNode, meth) || (conv != null && !CheckDuplicate(name == "op_Implicit" ? "op_Explicit" : "op_Implicit", agg, SYMKIND.METHSYM, conv, errNode, meth)))
                 meth.Name = null;   // keeps it out of lookups and checks, but still compiles its body

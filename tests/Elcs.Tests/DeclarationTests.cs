@@ -74,6 +74,9 @@ namespace Elcs.Tests
         [InlineData("class C { static void Main() { M(1); } static void M<T>(T t) where T : class {} }\n", "a.cs(1,32): error CS0452:")]
         [InlineData("abstract class C { static void Main() { M<C>(); } static void M<T>() where T : new() {} }\n", "a.cs(1,41): error CS0310:")]
         [InlineData("class C { static void Main() {} T M<T>() { return new T(); } }\n", "a.cs(1,51): error CS0304:")]
+        [InlineData("class C { partial void M(); }", "a.cs(1,24): error CS0751:")]
+        [InlineData("partial class C { partial void M(int x); partial void M(long x) {} }", "a.cs(1,55): error CS0759:")]
+        [InlineData("partial class C { static void Main() { System.Action a = G; } static partial void G(); }", "a.cs(1,58): error CS0762:")]
         public void RuleErrors(string source, string expected)
         {
             int exit;
@@ -130,5 +133,22 @@ namespace N.M {
                 Assert.Equal("D explicit d:7 6 True s", output.Trim());
             }
         }
+
+        [Fact]
+        public void PartialMethodsRun()
+        {
+            using (Elcs e = new Elcs())
+            {
+                string o;
+                e.Write("a.cs", @"partial class C { partial void Hook(int x); public void Run() { Hook(1); System.Console.WriteLine(""ran""); } }
+partial class C { partial void Hook(int x) { System.Console.WriteLine(""hook "" + x); } }
+partial class D { partial void Hook(int x); public void Run() { Hook(F()); System.Console.WriteLine(""D ran""); } int F() { throw null; } }
+class P { static void Main() { new C().Run(); new D().Run(); } }");
+                e.Compile("/nologo a.cs", out o);
+                e.Run("a.exe", "", out o);
+                Assert.Equal("hook 1\nran\nD ran", o.Trim());
+            }
+        }
+
     }
 }
