@@ -713,6 +713,13 @@ internal partial class FUNCBREC
         if (arr != null) coll = MustConvert(coll, GetPredef(PREDEFTYPE.IENUMERABLE), tree.ExpressionNode);
         // The GetEnumerator pattern (IEnumerable's GetEnumerator is found the same way).
         EXPR getEnum = BindPatternCall(tree.ExpressionNode, coll, "GetEnumerator");
+        if (getEnum == null)    // else the one IEnumerable<X> implemented, or IEnumerable
+        {
+            List<AGGTYPESYM> ifs = MemberLookup.SearchTypes(Compiler, coll.TypeSym, false).Where(t => t != null).SelectMany(t => t.GetIfacesAll().List.OfType<AGGTYPESYM>().Concat(new[] { t })).Distinct().ToList();
+            List<AGGTYPESYM> gen = ifs.Where(t => t.GetAggregate() == GetPredef(PREDEFTYPE.G_IENUMERABLE).GetAggregate()).ToList();
+            AGGTYPESYM target = gen.Count == 1 ? gen[0] : ifs.FirstOrDefault(t => t.IsPredefType(PREDEFTYPE.IENUMERABLE));
+            if (target != null) getEnum = BindPatternCall(tree.ExpressionNode, MustConvert(coll, target, tree.ExpressionNode), "GetEnumerator");
+        }
         LOCVARSYM en = getEnum == null ? null : NewTemp(getEnum.TypeSym, "enumerator");
         EXPR current = en == null ? null : BindPatternProperty(tree.ExpressionNode, NewLocal(tree, en), "Current");
         EXPR moveNext = en == null ? null : BindPatternCall(tree.ExpressionNode, NewLocal(tree, en), "MoveNext");
