@@ -19,6 +19,7 @@ namespace Elcs
         OUTFILESYM outfile;
         TypeBuilder globalType;     // <PrivateImplementationDetails>: the data of constant arrays
         int globalFields;
+        readonly List<MethodBuilder> implsOnBuilders = new List<MethodBuilder>();
         readonly Dictionary<INFILESYM, ISymbolDocumentWriter> documents = new Dictionary<INFILESYM, ISymbolDocumentWriter>();
         static readonly Type runtimeType = typeof(object).GetType();
 
@@ -34,7 +35,16 @@ namespace Elcs
             globalFields = 0;
         }
 
-        internal void EndOutputFile(bool writeFile) { outfile = null; }
+        // Mono's writer takes no MethodOnTypeBuilderInst as a MethodImpl: once the types exist, their runtime method.
+        internal void EndOutputFile(bool writeFile)
+        {
+            FieldInfo f = typeof(MethodBuilder).GetField("override_methods", BindingFlags.NonPublic | BindingFlags.Instance);
+            MethodInfo resolve = typeof(ModuleBuilder).GetMethod("RuntimeResolve", BindingFlags.NonPublic | BindingFlags.Static);
+            foreach (MethodInfo[] o in implsOnBuilders.Select(mb => (MethodInfo[])f.GetValue(mb)))
+                for (int i = 0; i < o.Length; i++) o[i] = (MethodInfo)resolve.Invoke(null, new object[] { o[i] });
+            implsOnBuilders.Clear();
+            outfile = null;
+        }
 
         internal void CreateGlobalType() { globalType?.CreateType(); }
 
@@ -294,6 +304,7 @@ namespace Elcs
                 decl = ((TypeBuilder)mb.DeclaringType).CreateType().GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly)
                     .First(m => m.MetadataToken == mb.GetToken().Token);
             meth.ClassSym.TypeBuilder.DefineMethodOverride(meth.MethodBuilder, decl);
+            if (decl.GetType().Name == "MethodOnTypeBuilderInst") implsOnBuilders.Add(meth.MethodBuilder);
         }
 
         internal void EmitPropertyDef(PROPSYM prop)

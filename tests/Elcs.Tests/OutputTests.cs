@@ -119,6 +119,25 @@ class Square : Shape {
         }
 
         [Fact]
+        public void ForeachOverExplicitGenericInterfaceRuns()
+        {
+            using (Elcs elcs = new Elcs())
+            {
+                Build(elcs, elcs.Write("p.cs", @"using System; using System.Collections; using System.Collections.Generic;
+class Bag<T> : IEnumerable<T> {
+    List<T> items = new List<T>();
+    public void Add(T t) { items.Add(t); }
+    IEnumerator<T> IEnumerable<T>.GetEnumerator() { return items.GetEnumerator(); }
+    IEnumerator IEnumerable.GetEnumerator() { return items.GetEnumerator(); }
+}
+class C : IComparable<C> { int v; int IComparable<C>.CompareTo(C o) { return v - o.v; }
+    static void Main() { Bag<int> b = new Bag<int>(); b.Add(1); b.Add(2); foreach (int i in b) Console.Write(i);
+        C c = new C(); c.v = 5; Console.WriteLine(((IComparable<C>)c).CompareTo(new C())); } }"));
+                Assert.Equal("125\n", Run(elcs, "p.exe"));
+            }
+        }
+
+        [Fact]
         public void StatementsAndExpressionsRunRight()
         {
             using (Elcs elcs = new Elcs())
