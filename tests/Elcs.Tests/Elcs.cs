@@ -41,5 +41,11 @@ namespace Elcs.Tests
         }
 
         public int Compile(string args, out string output) { return Run(ExePath(), args, out output); }
+
+        // Compiles with /nologo, expecting the exit code; returns what elcs printed.
+        public string Build(string args, int exit = 0) { string o; Xunit.Assert.Equal(exit, Compile("/nologo " + args, out o)); return o; }
+
+        // Runs a program that elcs wrote in Dir; it must end with 0.
+        public string RunExe(string exe) { string o; Xunit.Assert.Equal(0, Run(Path.Combine(Dir, exe), "", out o)); return o.Replace("\r", ""); }
     }
 }

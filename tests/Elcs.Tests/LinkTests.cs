@@ -13,19 +13,7 @@ namespace Elcs.Tests
     public class LinkTests
     {
 
-        static string Build(Elcs e, string args, int exit = 0)
-        {
-            string o;
-            Assert.Equal(exit, e.Compile("/nologo " + args, out o));
-            return o;
-        }
 
-        static string Run(Elcs e, string exe)
-        {
-            string o;
-            Assert.Equal(0, e.Run(e.Dir + "/" + exe, "", out o));
-            return o;
-        }
 
         static PEReader Pe(Elcs e, string file) => new PEReader(File.OpenRead(e.Dir + "/" + file));
 
@@ -46,11 +34,11 @@ namespace Elcs.Tests
         {
             using (Elcs e = new Elcs())
             {
-                Build(e, "/target:module /out:m.netmodule " + e.Write("m.cs", "namespace M { interface S { } }"));
-                Build(e, "/target:library /out:l.dll /addmodule:m.netmodule " + e.Write("l.cs", "interface Z : M.S {}"));
+                e.Build("/target:module /out:m.netmodule " + e.Write("m.cs", "namespace M { interface S { } }"));
+                e.Build("/target:library /out:l.dll /addmodule:m.netmodule " + e.Write("l.cs", "interface Z : M.S {}"));
                 MetadataReader md = Pe(e, "l.dll").GetMetadataReader();
                 Assert.Equal("m.netmodule", md.GetString(md.GetAssemblyFile(md.AssemblyFiles.Single()).Name));
-                Assert.Contains("w.cs(1,17): error CS0122:", Build(e, "/target:library /r:l.dll " + e.Write("w.cs", "interface W : M.S {}"), 1));
+                Assert.Contains("w.cs(1,17): error CS0122:", e.Build("/target:library /r:l.dll " + e.Write("w.cs", "interface W : M.S {}"), 1));
             }
         }
 
@@ -63,7 +51,7 @@ namespace Elcs.Tests
                 Directory.CreateDirectory(e.Dir + "/res");
                 e.Write("res/a.txt", "embedded");
                 e.Write("res/b.txt", "linked");
-                Build(e, "/target:library /out:r.dll /resource:res/a.txt,A /linkresource:res/b.txt,B,private /win32icon:a.ico");
+                e.Build("/target:library /out:r.dll /resource:res/a.txt,A /linkresource:res/b.txt,B,private /win32icon:a.ico");
                 Assert.Equal("linked", File.ReadAllText(e.Dir + "/b.txt"));     // copied beside r.dll
                 MetadataReader md = Pe(e, "r.dll").GetMetadataReader();
                 Assert.Equal("AB", string.Concat(md.ManifestResources.Select(h => md.GetString(md.GetManifestResource(h).Name)).OrderBy(n => n)));
@@ -80,7 +68,7 @@ namespace Elcs.Tests
             using (Elcs e = new Elcs())
             {
                 RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(1024);
-                Build(e, "/target:library /out:s.dll" + Key(e, rsa) + delay);
+                e.Build("/target:library /out:s.dll" + Key(e, rsa) + delay);
                 PEReader pe = Pe(e, "s.dll");
                 MetadataReader md = pe.GetMetadataReader();
                 Assert.Equal(rsa.ExportCspBlob(false).Skip(8), md.GetBlobBytes(md.GetAssemblyDefinition().PublicKey).Skip(20));
@@ -98,7 +86,7 @@ namespace Elcs.Tests
             using (Elcs e = new Elcs())
             {
                 e.Write("x.ico", "");
-                Assert.Contains(expected, Build(e, "/target:library /out:x.dll " + args, 1));
+                Assert.Contains(expected, e.Build("/target:library /out:x.dll " + args, 1));
             }
         }
 
@@ -107,9 +95,9 @@ namespace Elcs.Tests
         {
             using (Elcs e = new Elcs())
             {
-                Build(e, "/target:module /out:Sub.netmodule " + Sample("002_Sub/src/Sub.Prog1.cs"));
-                Build(e, "/addmodule:Sub.netmodule /out:part.exe " + Sample("003_part/src/Program.cs"));
-                Assert.Equal("Sub Program: Called from Main\n", Run(e, "part.exe"));
+                e.Build("/target:module /out:Sub.netmodule " + Sample("002_Sub/src/Sub.Prog1.cs"));
+                e.Build("/addmodule:Sub.netmodule /out:part.exe " + Sample("003_part/src/Program.cs"));
+                Assert.Equal("Sub Program: Called from Main\n", e.RunExe("part.exe"));
             }
         }
 
@@ -119,13 +107,13 @@ namespace Elcs.Tests
             using (Elcs e = new Elcs())
             {
                 Directory.CreateDirectory(e.Dir + "/lib");
-                Build(e, "/target:library /out:lib/l.dll" + Key(e, new RSACryptoServiceProvider(1024)) + e.Write("l.cs", @"[assembly: System.Reflection.AssemblyVersion(""1.2.3.4"")]
+                e.Build("/target:library /out:lib/l.dll" + Key(e, new RSACryptoServiceProvider(1024)) + e.Write("l.cs", @"[assembly: System.Reflection.AssemblyVersion(""1.2.3.4"")]
 namespace N { public class C { public static string Hi() { return ""hi""; } } }"));
                 e.Write("t.txt", "text of t");
-                Build(e, "/lib:lib /r:l.dll /r:A=lib/l.dll /resource:t.txt,T /out:lib/p.exe " + e.Write("p.cs", @"extern alias A; using System;
+                e.Build("/lib:lib /r:l.dll /r:A=lib/l.dll /resource:t.txt,T /out:lib/p.exe " + e.Write("p.cs", @"extern alias A; using System;
 class P { static void Main() { Console.WriteLine(N.C.Hi() + A::N.C.Hi()); var n = typeof(N.C).Assembly.GetName();
 Console.WriteLine(new System.IO.StreamReader(typeof(P).Assembly.GetManifestResourceStream(""T"")).ReadToEnd() + n.Version + n.GetPublicKeyToken().Length); } }"));
-                Assert.Equal("hihi\ntext of t1.2.3.48\n", Run(e, "lib/p.exe"));
+                Assert.Equal("hihi\ntext of t1.2.3.48\n", e.RunExe("lib/p.exe"));
             }
         }
     }

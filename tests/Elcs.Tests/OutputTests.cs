@@ -7,27 +7,15 @@ namespace Elcs.Tests
     public class OutputTests
     {
 
-        static string Build(Elcs elcs, string args, int exit = 0)
-        {
-            string output;
-            Assert.Equal(exit, elcs.Compile("/nologo " + args, out output));
-            return output;
-        }
 
-        static string Run(Elcs elcs, string exe)
-        {
-            string output;
-            Assert.Equal(0, elcs.Run(Path.Combine(elcs.Dir, exe), "", out output));
-            return output.Replace("\r", "");
-        }
 
         [Fact]
         public void HelloWritesAnExeThatRuns()
         {
             using (Elcs elcs = new Elcs())
             {
-                Build(elcs, elcs.Write("hello.cs", "class Hello { static void Main() { System.Console.WriteLine(\"Hello, world!\"); } }"));
-                Assert.Equal("Hello, world!\n", Run(elcs, "hello.exe"));
+                elcs.Build(elcs.Write("hello.cs", "class Hello { static void Main() { System.Console.WriteLine(\"Hello, world!\"); } }"));
+                Assert.Equal("Hello, world!\n", elcs.RunExe("hello.exe"));
             }
         }
 
@@ -75,8 +63,8 @@ class Square : Shape {
     public override double Area() { return side * side; }
     public static void Check(int n) { if (n < 0) throw new ArgumentException(""negative""); }
 }");
-                Build(elcs, "a.cs b.cs");
-                Assert.Equal("circle 3\nshape 4\n2\n12\n8\nsquare?\nnegative\ndone\n", Run(elcs, "a.exe"));
+                elcs.Build("a.cs b.cs");
+                Assert.Equal("circle 3\nshape 4\n2\n12\n8\nsquare?\nnegative\ndone\n", elcs.RunExe("a.exe"));
             }
         }
 
@@ -85,9 +73,9 @@ class Square : Shape {
         {
             using (Elcs elcs = new Elcs())
             {
-                Build(elcs, "/target:library " + elcs.Write("lib.cs", "namespace N { public class Lib { public static string Hi() { return \"from lib\"; } } }"));
-                Build(elcs, elcs.Write("use.cs", "class Use { static void Main() { System.Console.WriteLine(System.Reflection.Assembly.LoadFrom(\"lib.dll\").GetType(\"N.Lib\").GetMethod(\"Hi\").Invoke(null, null)); } }"));
-                Assert.Equal("from lib\n", Run(elcs, "use.exe"));
+                elcs.Build("/target:library " + elcs.Write("lib.cs", "namespace N { public class Lib { public static string Hi() { return \"from lib\"; } } }"));
+                elcs.Build(elcs.Write("use.cs", "class Use { static void Main() { System.Console.WriteLine(System.Reflection.Assembly.LoadFrom(\"lib.dll\").GetType(\"N.Lib\").GetMethod(\"Hi\").Invoke(null, null)); } }"));
+                Assert.Equal("from lib\n", elcs.RunExe("use.exe"));
             }
         }
 
@@ -98,8 +86,8 @@ class Square : Shape {
         {
             using (Elcs elcs = new Elcs())
             {
-                Build(elcs, "/main:B " + elcs.Write("a.cs", TwoMains));
-                Assert.Equal("B\n", Run(elcs, "a.exe"));
+                elcs.Build("/main:B " + elcs.Write("a.cs", TwoMains));
+                Assert.Equal("B\n", elcs.RunExe("a.exe"));
             }
         }
 
@@ -113,7 +101,7 @@ class Square : Shape {
         {
             using (Elcs elcs = new Elcs())
             {
-                Assert.Contains(expected, Build(elcs, options + " " + elcs.Write("a.cs", source), 1));
+                Assert.Contains(expected, elcs.Build(options + " " + elcs.Write("a.cs", source), 1));
                 Assert.Empty(Directory.GetFiles(elcs.Dir, "a.*").Where(f => !f.EndsWith(".cs")));
             }
         }
@@ -123,7 +111,7 @@ class Square : Shape {
         {
             using (Elcs elcs = new Elcs())
             {
-                Build(elcs, elcs.Write("p.cs", @"using System; using System.Collections; using System.Collections.Generic;
+                elcs.Build(elcs.Write("p.cs", @"using System; using System.Collections; using System.Collections.Generic;
 class Bag<T> : IEnumerable<T> {
     List<T> items = new List<T>();
     public void Add(T t) { items.Add(t); }
@@ -133,7 +121,7 @@ class Bag<T> : IEnumerable<T> {
 class C : IComparable<C> { int v; int IComparable<C>.CompareTo(C o) { return v - o.v; }
     static void Main() { Bag<int> b = new Bag<int>(); b.Add(1); b.Add(2); foreach (int i in b) Console.Write(i);
         C c = new C(); c.v = 5; Console.WriteLine(((IComparable<C>)c).CompareTo(new C())); } }"));
-                Assert.Equal("125\n", Run(elcs, "p.exe"));
+                Assert.Equal("125\n", elcs.RunExe("p.exe"));
             }
         }
 
@@ -142,7 +130,7 @@ class C : IComparable<C> { int v; int IComparable<C>.CompareTo(C o) { return v -
         {
             using (Elcs elcs = new Elcs())
             {
-                Build(elcs, "/debug " + elcs.Write("p.cs", @"using System;
+                elcs.Build("/debug " + elcs.Write("p.cs", @"using System;
 class P {
     int v;
     int V { get { return v; } set { v = value; } }
@@ -161,7 +149,7 @@ class P {
         int n = 0; for (;;) { try { if (++n == 3) break; } finally { Console.Write(n); } } Console.WriteLine();
     }
 }"));
-                Assert.Equal("ff2,-1\nAND\n19\n12\noverflow\npositive\n123\n", Run(elcs, "p.exe"));
+                Assert.Equal("ff2,-1\nAND\n19\n12\noverflow\npositive\n123\n", elcs.RunExe("p.exe"));
                 Assert.True(File.Exists(Path.Combine(elcs.Dir, "p.exe.mdb")));
             }
         }
