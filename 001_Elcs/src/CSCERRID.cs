@@ -98,6 +98,7 @@ namespace Elcs
         ERR_SwitchFallThrough = 163,
         WRN_UnreferencedLabel = 164,
         ERR_UseDefViolation = 165,
+        WRN_UnreferencedVar = 168,
         WRN_UnreferencedField = 169,
         ERR_InvalidQM = 173,
         ERR_ObjectProhibited = 176,
@@ -115,6 +116,7 @@ namespace Elcs
         ERR_FixedNeeded = 212,
         ERR_UnsafeNeeded = 214,
         ERR_OperatorNeedsMatch = 216,
+        WRN_UnreferencedVarAssg = 219,
         ERR_CheckedOverflow = 220,
         ERR_ConstOutOfRangeChecked = 221,
         ERR_ParamsMustBeArray = 225,
@@ -406,6 +408,7 @@ namespace Elcs
             { CSCERRID.WRN_NewOrOverrideExpected, 2 },
             { CSCERRID.WRN_InvalidMainSig, 4 }, { CSCERRID.WRN_MainCantBeGeneric, 4 },
             { CSCERRID.WRN_LowercaseEllSuffix, 4 },
+            { CSCERRID.WRN_UnreferencedVar, 3 }, { CSCERRID.WRN_UnreferencedVarAssg, 3 },
             { CSCERRID.WRN_UnreachableCode, 2 }, { CSCERRID.WRN_UnreferencedLabel, 2 },
         };
 

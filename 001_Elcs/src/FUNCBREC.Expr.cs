@@ -9,6 +9,7 @@ internal enum BindFlags
     None = 0,
     LValue = 1,         // the target of an assignment or a ref/out argument
     Statement = 2,      // an expression statement: the value is not used
+    Assign = 4,         // the target of a simple assignment: not a read
 }
 
 // Expressions: names, member access, calls, object and array creation, element access.
@@ -253,6 +254,7 @@ internal partial class FUNCBREC
             if (local != null)
             {
                 if (local.IsConst) return NewConst(local.TypeSym, local.ConstVal.Value, name);
+                if ((flags & BindFlags.Assign) == 0) local.LocSlotInfo.IsReferenced = true;
                 return BindRangeVar(name, local);
             }
         }

@@ -299,6 +299,28 @@ internal partial class FUNCBREC
         cur[slot] = true;   // reported once
     }
 
+    // x = v: a local given only constants is never used (CS0219); any other value counts as a use.
+    EXPR NoteAssign(EXPR left, EXPR value)
+    {
+        LOCSLOTINFO s = (left as EXPRLOCAL)?.LocVarSym.LocSlotInfo;
+        if (s != null) { s.IsReferencedAssignement = true; s.IsReferenced |= value.Kind != EXPRKIND.CONSTANT; }
+        return left;
+    }
+
+    // CS0168/CS0219 for the user's locals of a body, lambdas' own locals left out.
+    void ReportUnused(SCOPESYM scope)
+    {
+        for (SYM s = scope.FirstChildSym; s != null; s = s.NextSym)
+        {
+            LOCVARSYM l = s as LOCVARSYM;
+            SCOPESYM sc = s as SCOPESYM;
+            if (sc != null && (sc.ScopeFlags & SCOPEFLAGS.ARGSCOPE) == 0) ReportUnused(sc);
+            BASENODE at = (l?.DeclTreeNode as VARDECLNODE)?.NameNode ?? (l?.DeclTreeNode as CATCHNODE)?.NameNode;
+            if (at != null && !l.LocSlotInfo.IsReferenced && !l.IsConst && !l.IsNonWriteable)
+                Compiler.Error(at, l.LocSlotInfo.IsReferencedAssignement ? CSCERRID.WRN_UnreferencedVarAssg : CSCERRID.WRN_UnreferencedVar, new ErrArg(l.Name));
+        }
+    }
+
     void CheckOutParams(BitArray cur, BASENODE tree)
     {
         if (cur == null || !report) return;

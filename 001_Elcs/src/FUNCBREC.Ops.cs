@@ -466,11 +466,12 @@ internal partial class FUNCBREC
 
     EXPR BindAssign(BINOPNODE tree)
     {
-        EXPR left = BindExprCore(tree.Operand1, BindFlags.LValue);
+        EXPR left = BindExprCore(tree.Operand1, BindFlags.LValue | BindFlags.Assign);
         EXPR right = tree.Operand2?.Kind == NODEKIND.ARRAYINIT && left.TypeSym is ARRAYSYM ? BindArrayInit(tree.Operand2 as UNOPNODE, left.TypeSym as ARRAYSYM, null) : BindExprCore(tree.Operand2, 0);
         if (right.Kind != EXPRKIND.MEMGRP) right = CheckRValue(right, false);
         if (!left.IsOK || !right.IsOK || !CheckLvalue(left, tree.Operand1, false)) return NewError(tree);
         right = MustConvert(right, left.TypeSym, tree.Operand2);
+        NoteAssign(left, right);
         return NewBinop(tree, EXPRKIND.ASSG, left.TypeSym, left, right, EXPRFLAG.ASSGOP);
     }
 

@@ -79,6 +79,7 @@ internal partial class FUNCBREC
     internal EXPRBLOCK CompileMethod(METHSYM meth, BASENODE tree, METHINFO info, AGGINFO aggInfo)
     {
         DiscardLocalState();
+        int errs = Compiler.ErrorCount();
         methSym = meth;
         methInfo = info;
         InitContext(meth.ClassSym, meth, meth.IsStatic);
@@ -103,7 +104,9 @@ internal partial class FUNCBREC
         body.StatementsExpr = Link(list);
         ResolveGotos();
 
-        if (CheckFlow(body) && !info.IsIterator && meth.ReturnTypeSym != null && !meth.ReturnTypeSym.IsVOIDSYM)
+        bool end = CheckFlow(body);
+        if (Compiler.ErrorCount() == errs) ReportUnused(outerScope);
+        if (end && !info.IsIterator && meth.ReturnTypeSym != null && !meth.ReturnTypeSym.IsVOIDSYM)
             Compiler.Error(MethodNameNode(tree), CSCERRID.ERR_ReturnExpected, new ErrArg(meth));
         return iter != null ? FinishIterator(body) : body;
     }
@@ -553,7 +556,7 @@ internal partial class FUNCBREC
             }
             EXPRDECL d = NewExpr<EXPRDECL>(decl, EXPRKIND.DECL, null);
             d.LocVarSym = local;
-            if (value != null) d.InitialExpr = NewBinop(decl, EXPRKIND.ASSG, local.TypeSym, NewLocal(decl.NameNode, local), value, EXPRFLAG.ASSGOP);
+            if (value != null) d.InitialExpr = NewBinop(decl, EXPRKIND.ASSG, local.TypeSym, NoteAssign(NewLocal(decl.NameNode, local), value), value, EXPRFLAG.ASSGOP);
             list.Add(d);
         }
     }
