@@ -99,6 +99,18 @@ class P {
             }
         }
 
+        [Theory]
+        [InlineData("int i;", "a.cs(1,36): warning CS0168:")]
+        [InlineData("string s = null;", "a.cs(1,39): warning CS0219:")]
+        [InlineData("int i = 1, j; System.Func<int> f = () => i; M(out j); f();", "")]
+        public void UnusedLocals(string body, string expected)
+        {
+            string o;
+            CompileAndRun("class P { static void Main() { " + body + " } static void M(out int a) { a = 0; } }", out o);
+            Assert.Equal(expected != "", o.Contains("warning"));
+            Assert.Contains(expected, o);
+        }
+
         [Fact]
         public void MissingReturnIsReported()
         {
