@@ -135,7 +135,7 @@ namespace Elcs
             { (ResNo)212, "Only a fixed statement's initializer may take the address of an unfixed expression" },
             { (ResNo)214, "Pointers and fixed size buffers need an unsafe context" },
             { (ResNo)216, "Operator '{0}' must come with a matching operator '{1}'" },
-            { (ResNo)219, "The local '{0}' gets a value that nothing reads" },
+            { (ResNo)219, "The local '{0}' is set but never read" },
             { (ResNo)220, "Constant overflow in a checked context" },
             { (ResNo)221, "The constant '{0}' does not fit in '{1}' (write 'unchecked' to allow it)" },
             { (ResNo)225, "A params parameter must be a one-dimensional array" },

@@ -9,7 +9,7 @@ internal enum BindFlags
     None = 0,
     LValue = 1,         // the target of an assignment or a ref/out argument
     Statement = 2,      // an expression statement: the value is not used
-    Assign = 4,         // the target of a simple assignment: not a read
+    Assign = 4,         // x in x = v: not a read
 }
 
 // Expressions: names, member access, calls, object and array creation, element access.

@@ -299,7 +299,7 @@ internal partial class FUNCBREC
         cur[slot] = true;   // reported once
     }
 
-    // x = v: a local given only constants is never used (CS0219); any other value counts as a use.
+    // x = v: a value not constant counts as a use of x
     EXPR NoteAssign(EXPR left, EXPR value)
     {
         LOCSLOTINFO s = (left as EXPRLOCAL)?.LocVarSym.LocSlotInfo;
@@ -307,14 +307,13 @@ internal partial class FUNCBREC
         return left;
     }
 
-    // CS0168/CS0219 for the user's locals of a body, lambdas' own locals left out.
+    // CS0168/CS0219, not in lambdas
     void ReportUnused(SCOPESYM scope)
     {
         for (SYM s = scope.FirstChildSym; s != null; s = s.NextSym)
         {
             LOCVARSYM l = s as LOCVARSYM;
-            SCOPESYM sc = s as SCOPESYM;
-            if (sc != null && (sc.ScopeFlags & SCOPEFLAGS.ARGSCOPE) == 0) ReportUnused(sc);
+            if (s is SCOPESYM sc && (sc.ScopeFlags & SCOPEFLAGS.ARGSCOPE) == 0) ReportUnused(sc);
             BASENODE at = (l?.DeclTreeNode as VARDECLNODE)?.NameNode ?? (l?.DeclTreeNode as CATCHNODE)?.NameNode;
             if (at != null && !l.LocSlotInfo.IsReferenced && !l.IsConst && !l.IsNonWriteable)
                 Compiler.Error(at, l.LocSlotInfo.IsReferencedAssignement ? CSCERRID.WRN_UnreferencedVarAssg : CSCERRID.WRN_UnreferencedVar, new ErrArg(l.Name));

@@ -104,10 +104,9 @@ internal partial class FUNCBREC
         body.StatementsExpr = Link(list);
         ResolveGotos();
 
-        bool end = CheckFlow(body);
-        if (Compiler.ErrorCount() == errs) ReportUnused(outerScope);
-        if (end && !info.IsIterator && meth.ReturnTypeSym != null && !meth.ReturnTypeSym.IsVOIDSYM)
+        if (CheckFlow(body) && !info.IsIterator && meth.ReturnTypeSym != null && !meth.ReturnTypeSym.IsVOIDSYM)
             Compiler.Error(MethodNameNode(tree), CSCERRID.ERR_ReturnExpected, new ErrArg(meth));
+        if (Compiler.ErrorCount() == errs) ReportUnused(outerScope);
         return iter != null ? FinishIterator(body) : body;
     }
 
