@@ -89,6 +89,7 @@ namespace Elcs
         // BindAttr and VerifyAndEmitPredef for each attribute, then ValidateAttrs.
         protected void ProcessAll(BASENODE attributes, Dictionary<SecurityAction, PermissionSet> permissionSets)
         {
+            checkUsage = !isEarly && permissionSets == null;
             if (sym is AGGSYM) ProcessAll(sym as AGGSYM, permissionSets);
             else
             {
@@ -121,18 +122,35 @@ namespace Elcs
 
         void ProcessSections(BASENODE attributes)
         {
-            foreach (ATTRDECLNODE section in TypeBind.Nodes(attributes).OfType<ATTRDECLNODE>())
+            // A global attribute symbol holds one section of the chain.
+            foreach (ATTRDECLNODE section in (sym is GLOBALATTRSYM ? new[] { attributes } : TypeBind.Nodes(attributes)).OfType<ATTRDECLNODE>())
             {
                 if (attrTarget == ATTRTARGET.UNKNOWN || (section.Target != attrTarget && section.Target != ATTRTARGET.UNKNOWN)) continue;
                 foreach (ATTRNODE attr in TypeBind.Nodes(section.AttributesNode).OfType<ATTRNODE>())
                 {
                     attributeTypeSym = BindAttributeType(attr.NameNode);
-                    if (attributeTypeSym == null) continue;
+                    if (attributeTypeSym == null || checkUsage && !ValidUsage(attr.NameNode)) continue;
                     predefinedAttribute = PredefAttrOf(attributeTypeSym);
                     ctorExpr = namedArgumentsExpr = null;
                     if (BindAttr(attr)) VerifyAndEmitPredef(attr);
                 }
             }
+        }
+
+        bool checkUsage;
+        HashSet<AGGSYM> used = new HashSet<AGGSYM>();
+
+        // CS0592 if the AttributeUsage of the class (or of its nearest base that has one) leaves out this target,
+        // CS0579 if given twice without AllowMultiple (AttributeUsage's own duplicate is reported early).
+        bool ValidUsage(BASENODE name)
+        {
+            AGGSYM agg = attributeTypeSym.GetAggregate(), u = agg;
+            while (u.AttributeClass == 0 && u.GetBaseAgg() != null) u = u.GetBaseAgg();
+            if (attributeTargets != 0 && u.AttributeClass != 0 && (u.AttributeClass & attributeTargets) == 0)
+                compiler.Error(name, CSCERRID.ERR_AttributeOnBadSymbolType, new ErrArgNameNode(name), new ErrArg(u.AttributeClass.ToString().ToLower()));
+            else if (used.Add(agg) || u.IsMultipleAttribute || predefinedAttribute == PREDEFATTR.ATTRIBUTEUSAGE) return true;
+            else compiler.Error(name, CSCERRID.ERR_DuplicateAttribute, new ErrArgNameNode(name));
+            return false;
         }
 
         // The attribute class named Name or NameAttribute (CS0246 if neither, CS0616 if not an attribute class).

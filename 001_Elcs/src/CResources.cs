@@ -232,6 +232,7 @@ namespace Elcs
             { (ResNo)575, "Destructors are allowed only in classes" },
             { (ResNo)579, "The attribute '{0}' is given more than once" },
             { (ResNo)591, "Attribute '{0}' has a bad argument" },
+            { (ResNo)592, "Attribute '{0}' cannot be put on this kind of declaration; it may go only on '{1}' declarations" },
             { (ResNo)594, "The real constant is out of range for type '{0}'" },
             { (ResNo)616, "Class '{0}' is not an attribute" },
             { (ResNo)617, "Named attribute argument '{0}' must be a public, writable, non-static field or property" },

@@ -214,6 +214,7 @@ namespace Elcs
         ERR_OnlyClassesCanContainDestructors = 575,
         ERR_DuplicateAttribute = 579,
         ERR_InvalidAttributeArgument = 591,
+        ERR_AttributeOnBadSymbolType = 592,
         ERR_FloatOverflow = 594,
         ERR_NotAnAttributeClass = 616,
         ERR_InvalidNamedArgument = 617,

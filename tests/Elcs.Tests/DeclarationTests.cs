@@ -77,6 +77,9 @@ namespace Elcs.Tests
         [InlineData("class C { partial void M(); }", "a.cs(1,24): error CS0751:")]
         [InlineData("partial class C { partial void M(int x); partial void M(long x) {} }", "a.cs(1,55): error CS0759:")]
         [InlineData("partial class C { static void Main() { System.Action a = G; } static partial void G(); }", "a.cs(1,58): error CS0762:")]
+        [InlineData("[System.Obsolete, System.Obsolete] class C { static void Main() {} }", "a.cs(1,19): error CS0579:")]
+        [InlineData("class C { [System.Flags] void M() {} static void Main() {} }", "a.cs(1,12): error CS0592:")]
+        [InlineData("[System.AttributeUsage(System.AttributeTargets.Method)] class MAttribute : System.Attribute {}\nclass D : MAttribute {}\n[D] class C { static void Main() {} }", "a.cs(3,2): error CS0592:")]
         public void RuleErrors(string source, string expected)
         {
             int exit;
