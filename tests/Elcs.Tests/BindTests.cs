@@ -6,19 +6,6 @@ namespace Elcs.Tests
     public class BindTests
     {
 
-        static string CompileAndRun(string source, out string compilerOutput)
-        {
-            using (Elcs elcs = new Elcs())
-            {
-                elcs.Write("a.cs", source);
-                int rc = elcs.Compile("/nologo a.cs", out compilerOutput);
-                Assert.True(rc == 0, compilerOutput);
-                string output;
-                Assert.Equal(0, elcs.Run("a.exe", "", out output));
-                return output.Replace("\r", "");
-            }
-        }
-
         const string Features = @"using System;
 using System.Collections;
 enum Color { Red, Green = 5, Blue }
@@ -71,9 +58,7 @@ class P {
         [Fact]
         public void FeaturesPrintWhatCSharpPrints()
         {
-            string compilerOutput;
-            string output = CompileAndRun(Features, out compilerOutput);
-            Assert.Equal("2 1 28 2147483648 3.5 c\n3,7 out 06 intobject\n$5\n42 1\n2 3 Green 6\n1233.1..3..5...\nx!sdfltstrInt328\noverflow 3\n", output);
+            Assert.Equal("2 1 28 2147483648 3.5 c\n3,7 out 06 intobject\n$5\n42 1\n2 3 Green 6\n1233.1..3..5...\nx!sdfltstrInt328\noverflow 3\n", Elcs.Program(Features));
         }
 
         [Theory]
@@ -90,13 +75,7 @@ class P {
         [InlineData("System.Array.AsReadOnly(null);", "error CS0411:")]
         public void ErrorsAtTheirLine(string body, string expected)
         {
-            using (Elcs elcs = new Elcs())
-            {
-                elcs.Write("a.cs", "class P {\n    static void M(int a) { }\n    static void Main() { " + body + " }\n}\n");
-                string output;
-                elcs.Compile("/nologo a.cs", out output);
-                Assert.Contains(expected, output);
-            }
+            Assert.Contains(expected, Elcs.Compile(Elcs.InMain(body), out int exit));
         }
 
         [Theory]
@@ -105,8 +84,8 @@ class P {
         [InlineData("int i = 1, j; System.Func<int> f = () => i; M(out j); f();", "")]
         public void UnusedLocals(string body, string expected)
         {
-            string o;
-            CompileAndRun("class P { static void Main() { " + body + " } static void M(out int a) { a = 0; } }", out o);
+            string o = Elcs.Compile("class P { static void Main() { " + body + " } static void M(out int a) { a = 0; } }", out int exit);
+            Assert.True(exit == 0, o);
             Assert.Equal(expected != "", o.Contains("warning"));
             Assert.Contains(expected, o);
         }
@@ -114,13 +93,8 @@ class P {
         [Fact]
         public void MissingReturnIsReported()
         {
-            using (Elcs elcs = new Elcs())
-            {
-                elcs.Write("a.cs", "class P {\n    static int F(int x) {\n        if (x > 0) return 1;\n    }\n    static void Main() { }\n}\n");
-                string output;
-                Assert.Equal(1, elcs.Compile("/nologo a.cs", out output));
-                Assert.Contains("a.cs(2,16): error CS0161:", output);
-            }
+            Assert.Contains("a.cs(2,16): error CS0161:", Elcs.Compile("class P {\n    static int F(int x) {\n        if (x > 0) return 1;\n    }\n    static void Main() { }\n}\n", out int exit));
+            Assert.Equal(1, exit);
         }
     }
 }

@@ -8,9 +8,7 @@ namespace Elcs.Tests
         [Fact]
         public void LambdasAndQueriesRunAsCSharpSays()
         {
-            using (Elcs elcs = new Elcs())
-            {
-                elcs.Write("a.cs", @"using System;
+            Assert.Equal("3 8 3 6\n20,30,{ A = 1, B = b }\n{ x = 4, Sq = 16 }\n{ x = 2, Sq = 4 }\n", Elcs.Program(@"using System;
 using System.Collections.Generic;
 using System.Linq;
 static class X { public static int Twice(this int x) { return x * 2; } }
@@ -26,12 +24,7 @@ class P {
         var q = from x in new[] { 1, 2, 3, 4 } where x % 2 == 0 orderby x descending select new { x, Sq = x * x };
         foreach (var e in q) Console.WriteLine(e);
     }
-}");
-                string output;
-                Assert.True(elcs.Compile("/nologo a.cs", out output) == 0, output);
-                Assert.Equal(0, elcs.Run("a.exe", "", out output));
-                Assert.Equal("3 8 3 6\n20,30,{ A = 1, B = b }\n{ x = 4, Sq = 16 }\n{ x = 2, Sq = 4 }\n", output.Replace("\r", ""));
-            }
+}"));
         }
 
         [Theory]
@@ -47,13 +40,7 @@ class P {
         [InlineData("} static void E(this int x) {", "a.cs(3,40): error CS1106:")]
         public void ErrorsAtTheirPlace(string body, string expected)
         {
-            using (Elcs elcs = new Elcs())
-            {
-                elcs.Write("a.cs", "class P {\n    static void M(int a) { }\n    static void Main() { " + body + " }\n}\n");
-                string output;
-                elcs.Compile("/nologo a.cs", out output);
-                Assert.Contains(expected, output);
-            }
+            Assert.Contains(expected, Elcs.Compile(Elcs.InMain(body), out int exit));
         }
     }
 }

@@ -6,16 +6,6 @@ namespace Elcs.Tests
     // whose declarations (partial, nested, override, interfaces, enums, constants) run.
     public class DeclarationTests
     {
-        static string Compile(string source, out int exit)
-        {
-            using (Elcs elcs = new Elcs())
-            {
-                string output;
-                exit = elcs.Compile("/nologo " + elcs.Write("a.cs", source), out output);
-                return output;
-            }
-        }
-
         [Theory]
         [InlineData("namespace N {\n    class A {}\n    class A {}\n}\n", "a.cs(3,11): error CS0101:")]
         [InlineData("class C {\n    void M(int x) {}\n    void M(int y) {}\n}\n", "a.cs(3,10): error CS0111:")]
@@ -28,7 +18,7 @@ namespace Elcs.Tests
         public void MustShowErrors(string source, string expected)
         {
             int exit;
-            Assert.Contains(expected, Compile(source, out exit));
+            Assert.Contains(expected, Elcs.Compile(source, out exit));
             Assert.Equal(1, exit);
         }
 
@@ -36,7 +26,7 @@ namespace Elcs.Tests
         public void UnusedPrivateFieldWarns()
         {
             int exit;
-            string output = Compile("class C {\n    int x;\n    static void Main() {}\n}\n", out exit);
+            string output = Elcs.Compile("class C {\n    int x;\n    static void Main() {}\n}\n", out exit);
             Assert.Contains("a.cs(2,9): warning CS0169:", output);
             Assert.Equal(0, exit);
         }
@@ -83,7 +73,7 @@ namespace Elcs.Tests
         public void RuleErrors(string source, string expected)
         {
             int exit;
-            Assert.Contains(expected, Compile(source, out exit));
+            Assert.Contains(expected, Elcs.Compile(source, out exit));
             Assert.Equal(1, exit);
         }
 
@@ -94,16 +84,14 @@ namespace Elcs.Tests
         public void HidingWarns(string source, string expected)
         {
             int exit;
-            Assert.Contains(expected, Compile(source, out exit));
+            Assert.Contains(expected, Elcs.Compile(source, out exit));
             Assert.Equal(0, exit);
         }
 
         [Fact]
         public void DeclarationsRun()
         {
-            using (Elcs elcs = new Elcs())
-            {
-                elcs.Write("a.cs", @"using System;
+            Assert.Equal("D explicit d:7 6 True s\n", Elcs.Program(@"using System;
 using Con = System.Console;
 namespace N.M {
     enum E { A, B = 5, C }
@@ -129,29 +117,16 @@ namespace N.M {
         }
     }
 }
-");
-                string output;
-                Assert.Equal(0, elcs.Compile("/nologo a.cs", out output));
-                Assert.Equal(0, elcs.Run("a.exe", "", out output));
-                Assert.Equal("D explicit d:7 6 True s", output.Trim());
-            }
+"));
         }
 
         [Fact]
         public void PartialMethodsRun()
         {
-            using (Elcs e = new Elcs())
-            {
-                string o;
-                e.Write("a.cs", @"partial class C { partial void Hook(int x); public void Run() { Hook(1); System.Console.WriteLine(""ran""); } }
+            Assert.Equal("hook 1\nran\nD ran\n", Elcs.Program(@"partial class C { partial void Hook(int x); public void Run() { Hook(1); System.Console.WriteLine(""ran""); } }
 partial class C { partial void Hook(int x) { System.Console.WriteLine(""hook "" + x); } }
 partial class D { partial void Hook(int x); public void Run() { Hook(F()); System.Console.WriteLine(""D ran""); } int F() { throw null; } }
-class P { static void Main() { new C().Run(); new D().Run(); } }");
-                e.Compile("/nologo a.cs", out o);
-                e.Run("a.exe", "", out o);
-                Assert.Equal("hook 1\nran\nD ran", o.Trim());
-            }
+class P { static void Main() { new C().Run(); new D().Run(); } }"));
         }
-
     }
 }

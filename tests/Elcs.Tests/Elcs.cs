@@ -47,5 +47,20 @@ namespace Elcs.Tests
 
         // Runs a program that elcs wrote in Dir; it must end with 0.
         public string RunExe(string exe) { string o; Xunit.Assert.Equal(0, Run(Path.Combine(Dir, exe), "", out o)); return o.Replace("\r", ""); }
+
+        // Compiles source as a.cs (/nologo and options) in a folder of its own; returns what elcs printed.
+        public static string Compile(string source, out int exit, string options = "")
+        {
+            using (Elcs e = new Elcs()) { string o; exit = e.Compile("/nologo " + options + " " + e.Write("a.cs", source), out o); return o; }
+        }
+
+        // A class P with M(int) and a Main that holds body.
+        public static string InMain(string body) { return "class P {\n    static void M(int a) { }\n    static void Main() { " + body + " }\n}\n"; }
+
+        // Compiles source as a.cs, which must succeed, and returns what a.exe prints.
+        public static string Program(string source, string options = "")
+        {
+            using (Elcs e = new Elcs()) { Xunit.Assert.True(e.Compile("/nologo " + options + " " + e.Write("a.cs", source), out string o) == 0, o); return e.RunExe("a.exe"); }
+        }
     }
 }

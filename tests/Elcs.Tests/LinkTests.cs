@@ -12,9 +12,6 @@ namespace Elcs.Tests
     // Modules, libraries, resources, identity; output read with System.Reflection.Metadata.
     public class LinkTests
     {
-
-
-
         static PEReader Pe(Elcs e, string file) => new PEReader(File.OpenRead(e.Dir + "/" + file));
 
         static string Sample(string file)

@@ -25,14 +25,7 @@ class P {
         [Fact]
         public void NullableAndIteratorProgramRuns()
         {
-            using (Elcs elcs = new Elcs())
-            {
-                elcs.Write("a.cs", Program);
-                string output;
-                Assert.True(elcs.Compile("/nologo a.cs", out output) == 0, output);
-                Assert.Equal(0, elcs.Run("a.exe", "", out output));
-                Assert.Equal("6 TrueFalseTrueFalse75\nTrue False10False\nxFf1xyFf2f3F\n1f1f2", output.Replace("\r", ""));
-            }
+            Assert.Equal("6 TrueFalseTrueFalse75\nTrue False10False\nxFf1xyFf2f3F\n1f1f2", Elcs.Program(Program));
         }
 
         // Lambdas in iterators capture the iterator's locals, parameters and this (in a generic class too).
@@ -47,14 +40,7 @@ class G<T> {
     public IEnumerable<Func<string>> M(T[] xs) { yield return () => ""c""; foreach (T x in xs) { T y = x; yield return () => tag + "":"" + y + k; } }", "c a:x5 a:y5 ")]
         public void LambdaInIteratorRuns(string members, string expected)
         {
-            using (Elcs elcs = new Elcs())
-            {
-                elcs.Write("a.cs", "using System; using System.Collections.Generic;\nclass P {\n    " + members + "\n}\n");
-                string output;
-                Assert.True(elcs.Compile("/nologo a.cs", out output) == 0, output);
-                Assert.Equal(0, elcs.Run("a.exe", "", out output));
-                Assert.Equal(expected, output);
-            }
+            Assert.Equal(expected, Elcs.Program("using System; using System.Collections.Generic;\nclass P {\n    " + members + "\n}\n"));
         }
 
         [Theory]
@@ -65,13 +51,8 @@ class G<T> {
         [InlineData("IEnumerable<int> F() { int? x = null; int y = x; yield break; }", "a.cs(3,51): error CS0266:")]
         public void IteratorAndNullableErrors(string member, string expected)
         {
-            using (Elcs elcs = new Elcs())
-            {
-                elcs.Write("a.cs", "using System.Collections.Generic;\nclass P {\n    " + member + "\n    static void Main() { }\n}\n");
-                string output;
-                Assert.Equal(1, elcs.Compile("/nologo a.cs", out output));
-                Assert.Contains(expected, output);
-            }
+            Assert.Contains(expected, Elcs.Compile("using System.Collections.Generic;\nclass P {\n    " + member + "\n    static void Main() { }\n}\n", out int exit));
+            Assert.Equal(1, exit);
         }
     }
 }

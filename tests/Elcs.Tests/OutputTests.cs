@@ -6,9 +6,6 @@ namespace Elcs.Tests
 {
     public class OutputTests
     {
-
-
-
         [Fact]
         public void HelloWritesAnExeThatRuns()
         {
@@ -109,9 +106,7 @@ class Square : Shape {
         [Fact]
         public void ForeachOverExplicitGenericInterfaceRuns()
         {
-            using (Elcs elcs = new Elcs())
-            {
-                elcs.Build(elcs.Write("p.cs", @"using System; using System.Collections; using System.Collections.Generic;
+            Assert.Equal("125\n", Elcs.Program(@"using System; using System.Collections; using System.Collections.Generic;
 class Bag<T> : IEnumerable<T> {
     List<T> items = new List<T>();
     public void Add(T t) { items.Add(t); }
@@ -121,8 +116,6 @@ class Bag<T> : IEnumerable<T> {
 class C : IComparable<C> { int v; int IComparable<C>.CompareTo(C o) { return v - o.v; }
     static void Main() { Bag<int> b = new Bag<int>(); b.Add(1); b.Add(2); foreach (int i in b) Console.Write(i);
         C c = new C(); c.v = 5; Console.WriteLine(((IComparable<C>)c).CompareTo(new C())); } }"));
-                Assert.Equal("125\n", elcs.RunExe("p.exe"));
-            }
         }
 
         [Fact]

@@ -5,16 +5,7 @@ namespace Elcs.Tests
     // Lexer, preprocessor and parser: the CSnnnn lines only (declaration is not written yet).
     public class ParserTests
     {
-        static string Compile(string source, string args = "")
-        {
-            using (Elcs elcs = new Elcs())
-            {
-                elcs.Write("a.cs", source);
-                string output;
-                elcs.Compile("/nologo /warn:4 " + args + " a.cs", out output);
-                return output;
-            }
-        }
+        static string Compile(string source, string args = "") { return Elcs.Compile(source, out int exit, "/warn:4 " + args); }
 
         [Fact]
         public void MissingSemicolonIsCS1002AfterTheToken()

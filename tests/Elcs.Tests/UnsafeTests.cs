@@ -8,9 +8,7 @@ namespace Elcs.Tests
         [Fact]
         public void PointersFixedAndStackalloc()
         {
-            using (Elcs elcs = new Elcs())
-            {
-                elcs.Write("a.cs", @"using System;
+            Assert.Equal("6 169 4 127i20\nTrue\n", Elcs.Program(@"using System;
 unsafe struct Buf { public fixed int b[4]; public int n; }
 unsafe class P {
     static int Sum(int[] a) { int s = 0; fixed (int* p = a) { for (int* q = p; q < p + a.Length; q++) s += *q; } return s; }
@@ -22,12 +20,7 @@ unsafe class P {
         fixed (char* c = ""hi"") Console.WriteLine(Sum(new int[] { 1, 2, 3 }) + "" "" + st[4] + *(st + 3) + "" "" + (st + 4 - st) + "" "" + b.b[2] + pb->n + c[1] + sizeof(Buf));
         fixed (int* e = new int[0]) Console.WriteLine(e == null);
     }
-}");
-                string output;
-                Assert.True(elcs.Compile("/nologo /unsafe a.cs", out output) == 0, output);
-                Assert.Equal(0, elcs.Run("a.exe", "", out output));
-                Assert.Equal("6 169 4 127i20\nTrue\n", output.Replace("\r", ""));
-            }
+}", "/unsafe"));
         }
 
         [Theory]
@@ -39,13 +32,8 @@ unsafe class P {
         [InlineData("", "unsafe { }", "a.cs(3,7): error CS0227:")]
         public void Errors(string options, string body, string expected)
         {
-            using (Elcs elcs = new Elcs())
-            {
-                elcs.Write("a.cs", "class C {\n    static void Main()\n    { " + body + " }\n}\n");
-                string output;
-                Assert.Equal(1, elcs.Compile("/nologo " + options + " a.cs", out output));
-                Assert.Contains(expected, output);
-            }
+            Assert.Contains(expected, Elcs.Compile("class C {\n    static void Main()\n    { " + body + " }\n}\n", out int exit, options));
+            Assert.Equal(1, exit);
         }
     }
 }
