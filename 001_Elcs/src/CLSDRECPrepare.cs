@@ -220,15 +220,15 @@ namespace Elcs
             }
         }
 
-        // Each member of each interface of agg must be implemented (CS0535, CS0536); implicit implementations
-        // become virtual in metadata.
+        // Each member of each interface of agg must be implemented (CS0535, CS0536), unless a base class implements
+        // it (agg names it again: re-implementation); implicit implementations become virtual in metadata.
         void CheckInterfaces(AGGSYM agg)
         {
             AGGTYPESYM self = agg.GetThisType();
             AGGSYM baseAgg = agg.GetBaseAgg();
             foreach (AGGTYPESYM iface in agg.AllInterfaces.List.OfType<AGGTYPESYM>())
             {
-                if (baseAgg != null && compiler.IsBaseType(baseAgg.GetThisType(), iface)) continue;
+                bool inherited = baseAgg != null && compiler.IsBaseType(baseAgg.GetThisType(), iface);
                 foreach (SYM s in Members(iface.GetAggregate()))
                 {
                     if ((s as METHSYM)?.IsAnyAccessor == true || s is MEMBVARSYM || s.Name == null) continue;
@@ -244,6 +244,7 @@ namespace Elcs
                         }
                         if (impl != null) break;
                     }
+                    if (impl == null && inherited) continue;
                     if (impl == null)
                     {
                         ErrArg member = new ErrArg(new SymWithType { Sym = s, AggTypeSym = iface });

@@ -146,7 +146,7 @@ internal partial class FUNCBREC
         finally
         {
             (methSym, methInfo, outerScope, curScope, curBlock, breakLabel, contLabel, breakScope, curSwitch, curAnon, stmtStarts, iter) = saved;
-            if (!build) Compiler.Suppress--;
+            if (!build) { Compiler.Suppress--; Compiler.Suppressed = errors; }     // a trial's errors are not its caller's
         }
     }
 
@@ -180,11 +180,11 @@ internal partial class FUNCBREC
         return TypeOnly(x);
     }
 
-    static bool HasMethVar(TYPESYM t) => t is TYVARSYM ? (t as TYVARSYM).IsMethodTypeVariable
-        : t is AGGTYPESYM ? (t as AGGTYPESYM).AllTypeArguments.List.Any(HasMethVar) : t?.ParentSym is TYPESYM && HasMethVar(t.ParentSym as TYPESYM);
+    static bool HasMethVar(TYPESYM t, TypeArray vs) => t is TYVARSYM ? vs.List.Contains(t)
+        : t is AGGTYPESYM ? (t as AGGTYPESYM).AllTypeArguments.List.Any(x => HasMethVar(x, vs)) : t?.ParentSym is TYPESYM && HasMethVar(t.ParentSym as TYPESYM, vs);
 
-    // C# 3: a lambda whose delegate parameter types are known gives its return type to the delegate's; repeated
-    // while that fixes more type variables. False on a conflict.
+    // C# 3: a lambda (or method group) whose delegate parameter types are known gives its return type to the
+    // delegate's; repeated while that fixes more type variables. False on a conflict.
     bool InferFromAnons(TypeArray pars, TypeArray tyVars, List<EXPR> args, TYPESYM[] found)
     {
         for (bool more = true; more; )
@@ -194,13 +194,15 @@ internal partial class FUNCBREC
             for (int i = 0; i < args.Count && i < pars.Count; i++)
             {
                 EXPRANONMETH e = args[i] as EXPRANONMETH;
+                EXPRMEMGRP g = args[i] as EXPRMEMGRP;
                 AGGTYPESYM del = symmgr.SubstType(pars[i], null, known) as AGGTYPESYM;
-                METHSYM inv = e?.TypeSym is ANONMETHSYM ? DelegateInvoke(del) : null;
+                METHSYM inv = e?.TypeSym is ANONMETHSYM || g != null ? DelegateInvoke(del) : null;
                 TypeArray ps = inv == null ? null : symmgr.SubstTypeArray(inv.ParameterTypes, del);
                 TYPESYM r = inv == null ? null : symmgr.SubstType(inv.ReturnTypeSym, del);
-                if (!HasMethVar(r) || ps.List.Any(HasMethVar)) continue;
-                AnonMethInfo a = BindAnon(e, del, ps, null, false);
-                TYPESYM t = a == null ? null : BestType(a.Returns);
+                if (!HasMethVar(r, tyVars) || ps.List.Any(x => HasMethVar(x, tyVars))) continue;
+                Cand c = g == null ? null : ResolveOverload(null, groupLookups[g], g.TypeArguments, ps.List.Select(TypeOnly).ToList(), null, g.Name, false);
+                AnonMethInfo a = g != null ? null : BindAnon(e, del, ps, null, false);
+                TYPESYM t = c != null ? symmgr.SubstType(c.Sym.ReturnTypeSym, c.Ats, c.MethArgs) : a == null ? null : BestType(a.Returns);
                 int n = found.Count(f => f != null);
                 if (t == null) continue;
                 if (!Infer(r, t, found)) return false;

@@ -328,6 +328,9 @@ internal partial class FUNCBREC
             else Compiler.Error(right, CSCERRID.ERR_NoSuchMemberOrExtension, new ErrArg(type), new ErrArg(right.Name));
             return NewError(right);
         }
+        TYPESYM ft = (ml.First as PROPSYM)?.ReturnTypeSym ?? (ml.First as MEMBVARSYM)?.TypeSym;  // invoked: not a candidate unless a delegate
+        if (ft != null && ft.GetAggregate()?.IsDelegate != true && tree.ParentNode?.Kind == NODEKIND.CALL && (tree.ParentNode as CALLNODE).Operand1 == tree && left.Kind != EXPRKIND.CLASS && ExtensionLevels(right.Name).Any())
+            ml = new MemberLookup();
         return BindMemberResult(right, ml, type, left, typeArgs, flags);
     }
 
@@ -515,9 +518,9 @@ internal partial class FUNCBREC
         return list;
     }
 
-    // C# 2 inference: each argument's type is matched with its parameter's (through ref/out, arrays, and the type
-    // arguments of a generic type met among the argument type's bases and interfaces); null when a type
-    // variable stays unbound or is bound to two types.
+    // C# 2 inference: each argument's type is matched with its parameter's (through ref/out, T?, arrays, and the type
+    // arguments of a generic type met among the argument type's bases and their interfaces); null when a type
+    // variable stays unbound or its bounds have no one type that the others convert to.
     TypeArray InferTypeArgs(METHPROPSYM mps, AGGTYPESYM ats, TypeArray tyVars, List<EXPR> args)
     {
         TYPESYM[] found = new TYPESYM[tyVars.Count];
@@ -535,12 +538,14 @@ internal partial class FUNCBREC
     bool Infer(TYPESYM p, TYPESYM a, TYPESYM[] found)
     {
         p = (p as PARAMMODSYM)?.ParamTypeSym ?? p;
+        p = (p as NUBSYM)?.GetAggTypeSym() ?? p;
         TYVARSYM tv = p as TYVARSYM;
         if (a == null || a is NULLSYM || a is METHGRPSYM || a.IsERRORSYM) return true;
         if (tv != null && tv.IsMethodTypeVariable)
         {
-            if (found[tv.Index] != null && found[tv.Index] != a) return false;
-            found[tv.Index] = a;
+            TYPESYM f = found[tv.Index];
+            if (f != null && f != a && CanConvertType(a, f) == CanConvertType(f, a)) return false;
+            if (f == null || CanConvertType(f, a)) found[tv.Index] = a;
             return true;
         }
         if (p is ARRAYSYM)
@@ -549,9 +554,7 @@ internal partial class FUNCBREC
         if (pa == null || pa.AllTypeArguments.Count == 0) return true;
         if (a is ARRAYSYM && (a as ARRAYSYM).Rank == 1 && pa.IsInterfaceType() && pa.AllTypeArguments.Count == 1)   // T[] is an IList<T>
             return Infer(pa.AllTypeArguments[0], (a as ARRAYSYM).ElementTypeSym, found);
-        IEnumerable<AGGTYPESYM> bases = MemberLookup.SearchTypes(Compiler, a, false);
-        if (a is AGGTYPESYM) bases = bases.Concat((a as AGGTYPESYM).GetIfacesAll().List.OfType<AGGTYPESYM>());
-        AGGTYPESYM match = bases.FirstOrDefault(t => t?.GetAggregate() == pa.GetAggregate());
+        AGGTYPESYM match = MemberLookup.SearchTypes(Compiler, a, false).Where(t => t != null).SelectMany(t => t.GetIfacesAll().List.OfType<AGGTYPESYM>().Prepend(t)).FirstOrDefault(t => t.GetAggregate() == pa.GetAggregate());
         for (int k = 0; match != null && k < pa.AllTypeArguments.Count; k++)
             if (!Infer(pa.AllTypeArguments[k], match.AllTypeArguments[k], found)) return false;
         return true;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Elcs {
 [Flags]
@@ -78,7 +79,7 @@ internal class MemberLookup
         return true;
     }
 
-    // The types searched, most derived first.
+    // The types searched, most derived first (an interface before its bases: its members hide theirs).
     internal static IEnumerable<AGGTYPESYM> SearchTypes(COMPILER c, TYPESYM type, bool noBases)
     {
         AGGTYPESYM obj = c.GetReqPredefType(PREDEFTYPE.OBJECT, false);
@@ -90,7 +91,7 @@ internal class MemberLookup
                 if (ats.IsInterfaceType())
                 {
                     yield return ats;
-                    foreach (TYPESYM i in ats.GetIfacesAll().List) yield return i as AGGTYPESYM;
+                    foreach (TYPESYM i in ats.GetIfacesAll().List.OrderByDescending(x => (x as AGGTYPESYM)?.GetIfacesAll().Count)) yield return i as AGGTYPESYM;
                     yield return obj;
                     yield break;
                 }

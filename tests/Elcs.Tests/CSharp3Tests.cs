@@ -27,6 +27,28 @@ class P {
 }"));
         }
 
+        [Fact]
+        public void InferenceLookupAndReimplementation()
+        {
+            Assert.Equal("323v2ab212B\n", Elcs.Program(@"using System; using System.Linq; using System.Collections.Generic;
+class IntList : List<int> { }
+interface I { string N(); } class A : I { public string N() { return ""A""; } } class B : A, I { public new string N() { return ""B""; } }
+class P {
+    static void F(Action<int> f) { f(1); } static void F(Action<int, int> f) { f(1, 2); }
+    static R Apply<T, R>(T a, Func<T, R> f) { return f(a); }
+    static string G<T>(T v) { return Apply(v, x => ""v""); }
+    static string Len(string s) { return s + s.Length; }
+    static T Pick<T>(T a, T b) { return b; }
+    static int H<T>(IEnumerable<T> xs) { return 1; } static int K<T>(T? x) where T : struct { return 2; }
+    static void Main() {
+        IList<string> xs = new List<string> { ""abc"" }; int? n = 1; int[][] a = { new[] { 1, 2 }, new[] { 3 } };
+        foreach (var s in xs) Console.Write(s.Length);
+        F(i => F(j => Console.Write(i + j)));
+        Console.WriteLine(new List<int> { 4, 5 }.Count(x => x > 4) + a.Select(r => r.Where(x => x > 1).Count()).Sum() + G(12) + Pick(1.5, 2) + Apply(""ab"", Len) + H(new IntList()) + K(n) + ((I)new B()).N());
+    }
+}"));
+        }
+
         [Theory]
         [InlineData("int i = x => x;", "a.cs(3,34): error CS1660:")]
         [InlineData("System.Func<int, int> f = (x, y) => x;", "a.cs(3,52): error CS1593:")]
