@@ -125,7 +125,7 @@ namespace Elcs
             // A global attribute symbol holds one section of the chain.
             foreach (ATTRDECLNODE section in (sym is GLOBALATTRSYM ? new[] { attributes } : TypeBind.Nodes(attributes)).OfType<ATTRDECLNODE>())
             {
-                if (attrTarget == ATTRTARGET.UNKNOWN || (section.Target != attrTarget && section.Target != ATTRTARGET.UNKNOWN)) continue;
+                if (attrTarget == ATTRTARGET.UNKNOWN || section.Target != attrTarget && (section.Target != ATTRTARGET.UNKNOWN || attrTarget == ATTRTARGET.RETURN)) continue;
                 foreach (ATTRNODE attr in TypeBind.Nodes(section.AttributesNode).OfType<ATTRNODE>())
                 {
                     attributeTypeSym = BindAttributeType(attr.NameNode);
@@ -258,6 +258,11 @@ namespace Elcs
                 sym.IsCLS = isCLS;
             }
             else if (predefinedAttribute == PREDEFATTR.CONDITIONAL && GetValue(first, out name)) AddConditionalName(name);
+            else if (predefinedAttribute == PREDEFATTR.OBSOLETE && sym != null)
+            {
+                GetValue(first, out name);
+                sym.SetDeprecated(GetValue(ILGENREC.Items((ctorExpr as EXPRCALL).ArgumentsExpr).ElementAtOrDefault(1), out isCLS) && isCLS, name);
+            }
             if (!isEarly) VerifyAndEmitCore(attrNode);
         }
 

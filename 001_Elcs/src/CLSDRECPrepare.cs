@@ -428,6 +428,8 @@ namespace Elcs
                 });
             }
             compiler.Emitter.EmitMethodInfo(meth, info);
+            foreach (PARAMINFO p in info.ParameterInfos) DefaultAttrBind.CompileParam(compiler, meth, p, p.AttrBaseNode, AttributeTargets.Parameter);
+            if (!meth.IsCtor) DefaultAttrBind.CompileParam(compiler, meth, info.ReturnValueInfo, info.AttributesNode, AttributeTargets.ReturnValue);
             if (meth.IsExtension) EmitExtension(meth);
             if (meth.IsAbstract || meth.IsExternal || meth.ClassSym.IsInterface) return;
             int errors = compiler.ErrorCount();

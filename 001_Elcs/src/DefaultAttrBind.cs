@@ -6,7 +6,7 @@ using System.Security.Permissions;
 namespace Elcs
 {
     /// <summary>
-    /// Binds the attributes on a symbol in two passes. The early pass handles only Obsolete and
+    /// Binds the attributes on a symbol in two passes. The early pass handles only Obsolete, Conditional and
     /// CLSCompliant. The late pass binds everything and emits the results to Reflection.Emit
     /// builders.
     /// </summary>
@@ -59,6 +59,17 @@ namespace Elcs
             attrBind.ProcessAll(attributesNode, null);
         }
 
+        // The attributes of a parameter, or (target ReturnValue) of the return value of meth, on its ParameterBuilder.
+        internal static void CompileParam(COMPILER compiler, METHSYM meth, PARAMINFO param, BASENODE attributes, AttributeTargets target)
+        {
+            DefaultAttrBind attrBind = new DefaultAttrBind(compiler, meth, false) { param = param, meth = meth };
+            attrBind.Init(target, attrBind.contextSym);
+            attrBind.ProcessAll(attributes, null);
+        }
+
+        PARAMINFO param;
+        METHSYM meth;
+
         //////////////////////////////////////////////////////////////////////////////////
 
         protected DefaultAttrBind(COMPILER compiler, SYM sym, bool early) : base(compiler, early)
@@ -75,9 +86,9 @@ namespace Elcs
         {
             if (isEarly)
             {
-                // The early pass skips every attribute except these two. They can change
+                // The early pass skips every attribute except these three. They can change
                 // symbol-table construction, so they must be known before the later pass.
-                if (!(predefinedAttribute == PREDEFATTR.OBSOLETE || predefinedAttribute == PREDEFATTR.CLSCOMPLIANT))
+                if (!(predefinedAttribute == PREDEFATTR.OBSOLETE || predefinedAttribute == PREDEFATTR.CLSCOMPLIANT || predefinedAttribute == PREDEFATTR.CONDITIONAL))
                     return false;
             }
 
@@ -88,8 +99,10 @@ namespace Elcs
 
         internal override void EmitCustomAttribute(CustomAttributeBuilder caBuilder)
         {
-            // Events set the attribute here; other symbols through the base.
-            if (sym is EVENTSYM)
+            // Events and parameters set the attribute here; other symbols through the base.
+            if (param != null)
+                (param.ParameterBuilder ?? (param.ParameterBuilder = meth.MethodBuilder.DefineParameter(0, 0, null))).SetCustomAttribute(caBuilder);
+            else if (sym is EVENTSYM)
             {
                 EventBuilder evbBuilder = (sym as EVENTSYM).EventBuilder;
                 if (caBuilder != null && evbBuilder != null)

@@ -374,6 +374,7 @@ internal partial class FUNCBREC
     EXPR BindMember(BASENODE tree, SymWithType swt, EXPR obj, bool lvalue)
     {
         SYM sym = swt.Sym;
+        Compiler.ClsDeclRec.TypeBinder.CheckDeprecated(tree, sym, declContext);
         bool isStaticMember = (sym as MEMBVARSYM)?.IsStatic ?? (sym as PROPSYM)?.IsStatic ?? (sym as EVENTSYM)?.IsStatic ?? false;
         obj = CheckStaticness(tree, sym, isStaticMember, obj);
         if (obj != null && !obj.IsOK) return obj;
@@ -589,6 +590,7 @@ internal partial class FUNCBREC
         Cand best = ResolveOverload(tree, ml, typeArgs, args, nodes, name, true);
         if (best == null) return NewError(tree);
         METHSYM meth = best.Sym as METHSYM;
+        Compiler.ClsDeclRec.TypeBinder.CheckDeprecated(tree, meth, declContext);
         if (best.MethArgs != null) Compiler.ClsDeclRec.TypeBinder.CheckConstraints(tree, meth, meth.TypeVariables, best.MethArgs, best.Ats.AllTypeArguments, best.MethArgs);
         bool isCtor = meth?.IsCtor == true;
         EXPR o = isCtor ? null : CheckStaticness(tree, meth, meth.IsStatic, obj);
@@ -604,9 +606,14 @@ internal partial class FUNCBREC
             call.Flags |= EXPRFLAG.BASECALL;
             if (meth.IsAbstract) Compiler.Error(tree, CSCERRID.ERR_AbstractBaseCall, new ErrArg(meth));
         }
-        if (meth.IsPartialDef && !meth.IsPartialImpl) return NewExpr<EXPRNOOP>(tree, EXPRKIND.NOOP, call.TypeSym);
+        if (meth.IsPartialDef && !meth.IsPartialImpl || ConditionalNames(meth)?.Exists(declContext.GetInputFile().SourceData.Module.IsSymbolDefined) == false)
+            return NewExpr<EXPRNOOP>(tree, EXPRKIND.NOOP, call.TypeSym);
         return call;
     }
+
+    // The [Conditional] symbols of meth (unless the calling file defines one, its calls are left out); an override
+    // has those of the method it overrides.
+    static List<string> ConditionalNames(METHSYM meth) => meth.IsOverride && meth.SlotSymWithType.Sym is METHSYM slot ? ConditionalNames(slot) : meth.ConditionalSymbolNameList;
 
     EXPR ConvertArgs(Cand c, List<EXPR> args, List<BASENODE> nodes)
     {

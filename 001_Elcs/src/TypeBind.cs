@@ -158,6 +158,7 @@ namespace Elcs
             AGGSYM agg = sym as AGGSYM;
             if (agg == null) return sym;
             if (!CheckAccess(agg, context)) Err(name, CSCERRID.ERR_BadAccess, new ErrArg(agg));
+            CheckDeprecated(name, agg, context);
             List<TYPESYM> args = new List<TYPESYM>();
             AGGSYM outerAgg = agg.ParentSym as AGGSYM;
             if (outerAgg != null) args.AddRange((outer ?? outerAgg.GetThisType()).AllTypeArguments.List);
@@ -167,6 +168,16 @@ namespace Elcs
             TypeArray all = SymMgr.AllocParams(args);
             if (name is GENERICNAMENODE) CheckConstraints(name, agg, agg.TypeVariables, all, all, null);
             return SymMgr.GetInstAgg(agg, all);
+        }
+
+        // CS0618 (CS0612 without message, CS0619 as error) at a use of an [Obsolete] symbol outside obsolete members.
+        internal void CheckDeprecated(BASENODE node, SYM sym, SYM context)
+        {
+            if (!sym.IsDeprecated) return;
+            for (SYM s = context; s != null; s = (s as AGGDECLSYM)?.AggSym ?? (s as METHSYM)?.PropertySym ?? s.ParentSym) if (s.IsDeprecated) return;
+            string text = (sym as METHPROPSYM)?.deprecatedMessage ?? (sym as MEMBVARSYM)?.deprecatedMessage ?? (sym as EVENTSYM)?.deprecatedMessage ?? (sym as AGGSYM)?.DeprecatedMessage;
+            if (text == null) Err(node, CSCERRID.WRN_DeprecatedSymbol, new ErrArg(sym));
+            else Err(node, sym.IsDeprecatedError ? CSCERRID.ERR_DeprecatedSymbolStr : CSCERRID.WRN_DeprecatedSymbolStr, new ErrArg(sym), new ErrArg(text));
         }
 
         // The last vars.Count of args against the constraints of vars, whose bounds take cls and meth.

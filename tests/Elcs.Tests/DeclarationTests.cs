@@ -70,6 +70,8 @@ namespace Elcs.Tests
         [InlineData("[System.Obsolete, System.Obsolete] class C { static void Main() {} }", "a.cs(1,19): error CS0579:")]
         [InlineData("class C { [System.Flags] void M() {} static void Main() {} }", "a.cs(1,12): error CS0592:")]
         [InlineData("[System.AttributeUsage(System.AttributeTargets.Method)] class MAttribute : System.Attribute {}\nclass D : MAttribute {}\n[D] class C { static void Main() {} }", "a.cs(3,2): error CS0592:")]
+        [InlineData("class C { static void M([System.Flags] int x) {} static void Main() {} }", "a.cs(1,26): error CS0592:")]
+        [InlineData("class C { [System.Obsolete(\"gone\", true)] static void O() {} static void Main() { O(); } }", "a.cs(1,83): error CS0619:")]
         public void RuleErrors(string source, string expected)
         {
             int exit;
@@ -127,6 +129,39 @@ namespace N.M {
 partial class C { partial void Hook(int x) { System.Console.WriteLine(""hook "" + x); } }
 partial class D { partial void Hook(int x); public void Run() { Hook(F()); System.Console.WriteLine(""D ran""); } int F() { throw null; } }
 class P { static void Main() { new C().Run(); new D().Run(); } }"));
+        }
+
+        [Fact]
+        public void AttributesRun()
+        {
+            using (Elcs e = new Elcs())
+            {
+                e.Write("a.cs", @"using System;
+using System.Diagnostics;
+class TagAttribute : Attribute { public string N; public TagAttribute(string n) { N = n; } public override string ToString() { return N; } }
+[Obsolete] class O { }
+class B { [Conditional(""DEBUG"")] public virtual void T(string s) { Console.WriteLine(""trace "" + s); } }
+class P : B
+{
+    public override void T(string s) { base.T(s); }
+    static bool S(string s) { Console.WriteLine(s); return true; }
+    [return: Tag(""ret"")] public static int F([Tag(""p"")] int x, [Tag(""q"")] ref string y) { return x; }
+    [Obsolete(""use F"")] static int Old() { return 1; }
+    [Obsolete] static void Older() { Old(); new O(); }
+    static void Main()
+    {
+        new P().T(""a""); Debug.Assert(S(""assert""));
+        var f = typeof(P).GetMethod(""F"");
+        Console.WriteLine(f.ReturnParameter.GetCustomAttributes(false)[0]);
+        foreach (var p in f.GetParameters()) Console.WriteLine(p.Name + "" "" + p.GetCustomAttributes(false)[0]);
+        Console.WriteLine(Old() + "" "" + new O());
+    }
+}");
+                Assert.Equal("a.cs(19,27): warning CS0618: 'P.Old()' is obsolete: 'use F'\na.cs(19,45): warning CS0612: 'O' is obsolete\n", e.Build("a.cs").Replace("\r", ""));
+                Assert.Equal("ret\nx p\ny q\n1 O\n", e.RunExe("a.exe"));
+                e.Build("/define:DEBUG a.cs");
+                Assert.Equal("trace a\nassert\nret\nx p\ny q\n1 O\n", e.RunExe("a.exe"));
+            }
         }
     }
 }
