@@ -4,54 +4,22 @@ using System.Collections.Generic;
 namespace Elcs
 {
     // Turns the tokens of a CSourceModule into the NODE.cs trees (grammar in CParser.Decl/Member/Stmt/Expr/Query.cs).
-    //
-    // Shapes not obvious from NODE.cs. TokenIndex: the node's first token, but the name token of a declared type,
-    // delegate, method, ctor, dtor, property, event, enum member and variable ('operator' of an operator, 'this'
-    // of an indexer), so that errors on them point at the name. Modifiers are in Flags (MOD_*).
-    // - Lists: LIST BINOPNODEs nested to the right: a | LIST(a, b) | LIST(a, LIST(b, c)); an item's ParentNode is
-    //   its LIST. Statements, members, namespace elements, ATTRDECLs and ENUMMBRs chain through NextNode.
-    // - Names: NAME; GENERICNAME (ParametersNode: LIST of types; of a declared method: its type parameters);
-    //   A.B.C = DOT(DOT(A, B), C); alias::X and global::X = DOT(ALIASNAME, X); X<> / X<,> = OPENNAME (typeof only,
-    //   in an OPENTYPE). A name the parser made up has NAME_MISSING and Name "".
-    // - Types: PREDEFINEDTYPE (void: PREDEFTYPE.VOID), NAMEDTYPE, int[][,] = ARRAYTYPE(ARRAYTYPE(int, 2), 1),
-    //   IMPLICITTYPE for a lone 'var' of a local, foreach, using, for or fixed declaration. A type parameter is a
-    //   NAME, or TYPEWITHATTR(NAMEDTYPE(NAME)) with attributes. Enum base: BasesNode.
-    // - NAMESPACENODE (top one: NameNode null). UsingNode: LIST of USING: 'using A.B;' NameNode; 'using X = A;'
-    //   NameNode + AliasNode; 'extern alias X;' AliasNode only. A nested type is a NESTEDTYPE member (TypeNode).
-    // - FIELD, CONST: DeclarationsNode a LIST of VARDECL; 'x = e' has ArgumentsNode ASSIGN(NameNode, e or
-    //   ARRAYINIT); a fixed size buffer (FIXED_BUFFER) 'b[n]' has VARDECL_ARRAY and ArgumentsNode n.
-    //   VARDECL.DeclarationsNode: its FIELD/CONST/DECLSTMT. Event field: FIELD with EVENT; event with accessors:
-    //   PROPERTY with EVENT, GetNode add, SetNode remove. METHOD NameNode: NAME, GENERICNAME or DOT(I, name)
-    //   (explicit implementation); INDEXER NameNode: null or I. DTOR: METHODNODE, NameNode the class name.
-    //   OPERATOR: conversions IMPLICIT/EXPLICIT; unary +, -, ++, -- are UPLUS, NEG, PREINC, PREDEC.
-    //   ': base(a)' / ': this(a)': CTOR_BASE / CTOR_THIS, ThisOrBaseCallNode CALL(OP BASE/THIS, args).
-    //   OpenIndex (ACCESSOR: OpenCurlyIndex): the body's '{' or the ';'; BodyNode is parsed with the member.
-    //   ATTRDECL: Target (UNKNOWN if none); AttributesNode LIST of ATTR (ArgumentsNode: LIST of ATTRARG ATTRNODEs,
-    //   NameNode the name of a named argument, ArgumentsNode the value).
-    // - Statements: EXPRSTMTNODE also for BREAK, CONTINUE, RETURN, THROW, YIELD (no ArgumentsNode: yield break),
-    //   GOTO (label NAME; GOTO_CASE: the case value, null for default). LOOPSTMTNODE: WHILE, DO, LOCK. FOR: for
-    //   (InitialNode a DECLSTMT or LIST of expressions), FOR_FOREACH (InitialNode a DECLSTMT of one VARDECL,
-    //   ExpressionNode the collection), USING_DECL, FIXED_DECL (InitialNode a DECLSTMT or, for using, an
-    //   expression). LABELSTMTNODE: LABEL, CHECKED (UNCHECKED flag), UNSAFE. Local const: DECLSTMT CONST_DECL.
-    //   SWITCH CasesNode: LIST of CASE (LabelsNode: LIST of CASELABEL UNOPs, Operand null for default). TRY:
-    //   TRY_CATCH (CatchNode a LIST of CATCH) or TRY_FINALLY (CatchNode the BLOCK); try-catch-finally is a
+    // TokenIndex: the node's first token, but the name token of a declaration ('operator', 'this' of an indexer), so
+    // that errors point at the name. Modifiers are in Flags (MOD_*). Shapes not obvious from NODE.cs:
+    // - Lists: LIST(a, LIST(b, c)); statements, members, ATTRDECLs and ENUMMBRs chain through NextNode.
+    // - A.B.C = DOT(DOT(A, B), C); alias::X = DOT(ALIASNAME, X); X<,> = OPENNAME; a made-up name has NAME_MISSING.
+    //   int[][,] = ARRAYTYPE(ARRAYTYPE(int, 2), 1); a lone 'var' is IMPLICITTYPE.
+    // - FIELD, CONST: a LIST of VARDECL, 'x = e' ArgumentsNode ASSIGN(NameNode, e). Event with accessors: PROPERTY
+    //   with EVENT (GetNode add). Explicit implementation: NameNode DOT(I, name). ': base(a)': CTOR_BASE,
+    //   ThisOrBaseCallNode CALL(OP BASE, args). ATTRDECL Target UNKNOWN if none.
+    // - Statements: EXPRSTMTNODE also for BREAK, CONTINUE, RETURN, THROW, YIELD, GOTO (GOTO_CASE: the value, null
+    //   for default). FOR_FOREACH: InitialNode a DECLSTMT, ExpressionNode the collection. try-catch-finally is a
     //   TRY_FINALLY whose BlockNode holds the TRY_CATCH.
-    // - Expressions: BINOP/UNOP by Operator. 'this', 'base', '__arglist': OP nodes. Literals, true, false, null:
-    //   CONSTVAL (null: Operator NULL, Value null). a.b: DOT(a, b); p->b: ARROW. f(x): CALL(f, args); a[i]: DEREF
-    //   CALLNODE; ref/out arguments carry PARMMOD_REF/OUT. (T)e: BINOP CAST(T, e). a ? b : c: QUESTION(a, COLON(b,
-    //   c)). is/as: BINOP(e, type). typeof/sizeof/default(T), checked/unchecked(e), __makeref/__reftype: UNOP;
-    //   __refvalue(e, T): BINOP REFVALUE. x++: UNOP POSTINC. Parentheses leave no node.
-    //   NEW: TypeNode, ArgumentsNode (ctor arguments, or an array's sizes: TypeNode the ARRAYTYPE), InitialNode:
-    //   ARRAYINIT of an array; of an object/collection initializer (MOD_PRIVATE / MOD_PROTECTED) a LIST of
-    //   ASSIGN(NAME, value) / elements, a nested '{..}' value being a NEWNODE without TypeNode and a '{a, b}'
-    //   element an ARRAYINIT. Anonymous type: MOD_INTERNAL, InitialNode LIST of ASSIGN(NAME, e) or e. new[]:
-    //   MOD_PUBLIC, ARRAYTYPE of IMPLICITTYPE. stackalloc T[n]: NEW_STACKALLOC, TypeNode T, ArgumentsNode n.
-    //   ARRAYINIT: UNOPNODE, Operand a LIST of elements. Lambda: LAMBDAEXPR, ArgumentsNode a LIST of PARAMETER
-    //   (TypeNode null when implicit), then ExpressionNode or BodyNode. 'delegate {}': ANONBLOCK, ANON_NOPARAMS.
-    //   Query: QUERYEXPR(FromNode, QueryBodyNode: LIST of the clauses in order, then the SELECT/GROUP clause, then
-    //   a QUERYCONTINUATION for 'into'). Each clause lambda takes the range variables in scope as PARAMETERs (after
-    //   'into': that name only); output lambdas (FROMCLAUSE2, LET, JOIN) have no ExpressionNode and take those in
-    //   scope after the clause. JOIN: InNode a FROMCLAUSE; its EqualRight lambda takes the joined variable only.
+    // - (T)e: BINOP CAST(T, e); a ? b : c: QUESTION(a, COLON(b, c)); a[i]: DEREF. NEW InitialNode: ARRAYINIT, or
+    //   the LIST of an object/collection initializer (MOD_PRIVATE / MOD_PROTECTED); anonymous type MOD_INTERNAL,
+    //   new[] MOD_PUBLIC. Lambda: LAMBDAEXPR (ArgumentsNode a LIST of PARAMETER). Query: QUERYEXPR(FromNode,
+    //   QueryBodyNode: the clauses, then SELECT/GROUP, then QUERYCONTINUATION); each clause lambda takes the range
+    //   variables in scope as PARAMETERs.
     internal partial class CParser
     {
         readonly CSourceModule module;
