@@ -138,7 +138,7 @@ namespace Elcs
         TRY_CATCH = 0x10000,                // TRY: CatchNode a list of CATCH
         TRY_FINALLY = 0x20000,              // TRY: CatchNode the finally BLOCK
         VARDECL_ARRAY = 0x10000,            // VARDECL of a fixed size buffer: ArgumentsNode the size
-        ANON_NOPARAMS = 0x10000,            // ANONBLOCK: "delegate { }" without a parameter list
+        ANON_NOPARAMS = 0x200000,           // ANONBLOCK: "delegate { }" without a parameter list
         FIXED_BUFFER = 0x20000,             // FIELD: fixed size buffers
     }
 

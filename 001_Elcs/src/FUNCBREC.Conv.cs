@@ -135,8 +135,8 @@ internal partial class FUNCBREC
         {
             if (dest.IsValueType() && Compiler.IsBaseType(StripNub(dest), src) && src.IsReferenceType())
                 return build ? NewCast(expr, dest, 0) : expr;
-            if (IsExplicitReference(src, dest))
-                return build ? NewCast(expr, dest, EXPRFLAG.REFCHECK) : expr;
+            if (IsExplicitReference(src, dest) || dest is TYVARSYM && (src.IsInterfaceType() || Compiler.IsBaseType(dest, src)) || src is TYVARSYM && dest.IsInterfaceType())
+                return build ? NewCast(expr, dest, EXPRFLAG.REFCHECK) : expr;   // type parameters: unboxing or a type check
         }
         if (src is NUBSYM || dest is NUBSYM)
         {
@@ -424,7 +424,10 @@ internal partial class FUNCBREC
         if (!arg.IsOK) return arg;
         if (arg.Kind == EXPRKIND.MEMGRP) return BindGrpToDelegate(tree, arg as EXPRMEMGRP, delType, true);
         if (arg.TypeSym is ANONMETHSYM) return MustConvert(arg, delType, tree);
-        return Err(tree, CSCERRID.ERR_MethodNameExpected);
+        if (arg.TypeSym.GetAggregate()?.IsDelegate != true) return Err(tree, CSCERRID.ERR_MethodNameExpected);
+        MemberLookup ml = new MemberLookup();   // new D(d): the group d.Invoke
+        ml.Lookup(Compiler, arg.TypeSym, "Invoke", parentAgg, SYMBMASK.METHSYM, MemLookFlags.None);
+        return BindGrpToDelegate(tree, BindMemberResult(new NAMENODE { Name = "Invoke" }, ml, arg.TypeSym, arg, BSYMMGR.EmptyTypeArray, 0) as EXPRMEMGRP, delType, true);
     }
 
     // (D)Delegate.Combine(a, b) or Remove.

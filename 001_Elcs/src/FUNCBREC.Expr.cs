@@ -92,6 +92,7 @@ internal partial class FUNCBREC
         AGGTYPESYM systemType = GetPredef(PREDEFTYPE.TYPE);
         EXPRTYPEOF t = NewExpr<EXPRTYPEOF>(tree, EXPRKIND.TYPEOF, systemType);
         t.SourceTypeSym = type;
+        if ((tree as UNOPNODE)?.Operand is OPENTYPENODE) t.Flags |= EXPRFLAG.OPENTYPE;    // typeof(List<>)
         MemberLookup ml = new MemberLookup();
         if (ml.Lookup(Compiler, systemType, "GetTypeFromHandle", null, SYMBMASK.METHSYM, MemLookFlags.NoBases)) t.MethodSym = ml.First as METHSYM;
         return t;

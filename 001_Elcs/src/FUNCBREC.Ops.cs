@@ -198,6 +198,14 @@ internal partial class FUNCBREC
         }
         AGGTYPESYM str = GetPredef(PREDEFTYPE.STRING), bt = GetPredef(PREDEFTYPE.BOOL);
         if (ek == EXPRKIND.ADD && (ta == str || tb == str)) return BindConcat(tree, a, b);
+        // null with a value type: a null of its T?; T == null and T != null box the T
+        TYPESYM v = ta is NULLSYM ? tb : tb is NULLSYM ? ta : null;
+        bool eq = ek == EXPRKIND.EQ || ek == EXPRKIND.NE;
+        if (v is TYVARSYM ? eq && !v.IsValueType() : v?.IsValueType() == true && !(v is NUBSYM && eq))
+        {
+            TYPESYM n = v is TYVARSYM ? (TYPESYM)GetPredef(PREDEFTYPE.OBJECT) : symmgr.GetNubType(StripNub(v));
+            return BindBinaryOp(tree, ek, MustConvert(a, n, tree), MustConvert(b, n, tree));
+        }
         if (ta is NUBSYM || tb is NUBSYM) return BindLiftedOp(tree, ek, a, b);
         if ((ek == EXPRKIND.ADD || ek == EXPRKIND.SUB) && ta.GetAggregate()?.IsDelegate == true && (ta == tb || tb is NULLSYM))
             return BindDelegateCombine(tree, ek == EXPRKIND.ADD, a, b, ta);
@@ -405,7 +413,16 @@ internal partial class FUNCBREC
         EXPR a = BindRValue(tree.Operand1), b = BindRValue(tree.Operand2);
         if (!a.IsOK || !b.IsOK) return NewError(tree);
         AGGTYPESYM bt = GetPredef(PREDEFTYPE.BOOL);
-        if (!CanConvert(a, bt, ConvKind.Implicit) || !CanConvert(b, bt, ConvKind.Implicit)) return OpError(tree, CSCERRID.ERR_BadBinaryOps, OpText(ek), a, b);
+        if (!CanConvert(a, bt, ConvKind.Implicit) || !CanConvert(b, bt, ConvKind.Implicit))
+        {   // user-defined: T.false(x) ? x : T.&(x, y); || with true and |
+            bool and = ek == EXPRKIND.LOGAND;
+            EXPRUSERLOGOP u = NewExpr<EXPRUSERLOGOP>(tree, EXPRKIND.USERLOGOP, null);
+            u.OpX = Wrap(a);
+            u.CallOp = BindUserOp(tree, and ? "op_BitwiseAnd" : "op_BitwiseOr", u.OpX, b);
+            u.CallTF = u.CallOp != null ? BindUserOp(tree, and ? "op_False" : "op_True", u.OpX) : null;
+            u.TypeSym = u.CallOp?.TypeSym;
+            return u.CallTF != null ? u : OpError(tree, CSCERRID.ERR_BadBinaryOps, OpText(ek), a, b);
+        }
         a = MustConvert(a, bt, tree.Operand1);
         b = MustConvert(b, bt, tree.Operand2);
         if (a.Kind == EXPRKIND.CONSTANT && b.Kind == EXPRKIND.CONSTANT) return FoldBinary(tree, ek, bt, a as EXPRCONSTANT, b as EXPRCONSTANT);
@@ -436,7 +453,7 @@ internal partial class FUNCBREC
         EXPR a = BindRValue(tree.Operand1), b = BindRValue(tree.Operand2);
         if (!a.IsOK || !b.IsOK) return NewError(tree);
         TYPESYM ta = a.TypeSym is NUBSYM ? (a.TypeSym as NUBSYM).BaseTypeSym : a.TypeSym, t;
-        if (!IsReferenceOrNull(a.TypeSym) && !(a.TypeSym is NUBSYM)) return OpError(tree, CSCERRID.ERR_BadBinaryOps, "??", a, b);
+        if (a.TypeSym is NULLSYM || !IsReferenceOrNull(a.TypeSym) && !(a.TypeSym is NUBSYM)) return OpError(tree, CSCERRID.ERR_BadBinaryOps, "??", a, b);
         if (CanConvert(b, ta, ConvKind.Implicit)) t = ta;
         else if (CanConvert(b, a.TypeSym, ConvKind.Implicit)) t = a.TypeSym;
         else if (CanConvert(TypeOnly(ta), b.TypeSym, ConvKind.Implicit)) t = b.TypeSym;

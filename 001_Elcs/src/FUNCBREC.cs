@@ -330,6 +330,8 @@ internal partial class FUNCBREC
         List<EXPR> args = new List<EXPR>();
         List<BASENODE> argNodes = new List<BASENODE>();
         if (call != null) BindArgs(call.Operand2, args, argNodes);
+        if (thisCall && thisType.IsValueType() && args.Count == 0)     // struct ': this()': this = default
+        { list.Add(NewStmtAs(call, NewBinop(call, EXPRKIND.ASSG, thisType, NewThis(call, thisType), NewExpr<EXPRZEROINIT>(call, EXPRKIND.ZEROINIT, thisType)))); return; }
         MemberLookup ml = new MemberLookup();
         ml.Lookup(Compiler, target, Compiler.NameManager.GetPredefinedName(PREDEFNAME.CTOR), parentAgg, SYMBMASK.METHSYM, MemLookFlags.NoBases);
         BASENODE errNode = (BASENODE)call ?? tree ?? (BASENODE)parentAgg.GetParseTree();
@@ -626,7 +628,12 @@ internal partial class FUNCBREC
     }
 
     // A condition: converted to bool (or operator true).
-    EXPR BindCondition(BASENODE tree) => tree == null ? NewConst(GetPredef(PREDEFTYPE.BOOL), true, null) : MustConvert(BindRValue(tree), GetPredef(PREDEFTYPE.BOOL), tree);
+    EXPR BindCondition(BASENODE tree)
+    {
+        AGGTYPESYM bt = GetPredef(PREDEFTYPE.BOOL);
+        EXPR e = tree == null ? NewConst(bt, true, null) : BindRValue(tree);
+        return (CanConvert(e, bt, ConvKind.Implicit) ? null : BindUserOp(tree, "op_True", e)) ?? MustConvert(e, bt, tree);
+    }
 
     void BindIf(IFSTMTNODE tree, List<EXPRSTMT> list)
     {
@@ -1055,7 +1062,9 @@ internal partial class FUNCBREC
 
     void BindSwitch(SWITCHSTMTNODE tree, List<EXPRSTMT> list)
     {
-        EXPR arg = BindRValue(tree.ExpressionNode);
+        EXPR arg = BindRValue(tree.ExpressionNode), has = null;
+        EXPRWRAP w = Wrap(arg);     // T?: a switch on the value, entered after a HasValue test
+        if (arg.TypeSym is NUBSYM) { has = NubHas(w); arg = NubValue(w); }
         arg = ConvertSwitchArg(arg, tree.ExpressionNode);
         EXPRBLOCK block = PushBlock(tree, SCOPEFLAGS.SWITCHSCOPE);
         EXPRSWITCH sw = NewExpr<EXPRSWITCH>(tree, EXPRKIND.SWITCH, null);
@@ -1081,12 +1090,13 @@ internal partial class FUNCBREC
                 BASENODE keyNode = (ln as UNOPNODE)?.Operand;
                 if (keyNode != null)
                 {
-                    EXPR key = arg.IsOK ? MustConvert(BindRValue(keyNode), arg.TypeSym, keyNode) : BindRValue(keyNode);
+                    EXPR key = BindRValue(keyNode);
+                    if (arg.IsOK && !(has != null && key.TypeSym is NULLSYM)) key = MustConvert(key, arg.TypeSym, keyNode);
                     if (key.IsOK && key.Kind != EXPRKIND.CONSTANT) { Compiler.Error(keyNode, CSCERRID.ERR_ConstantExpected); key = NewError(keyNode); }
                     label.KeyExpr = key;
                     if (key.IsOK && FindCase(sw, key as EXPRCONSTANT) != null)
                         Compiler.Error(ln, CSCERRID.ERR_DuplicateCaseLabel, new ErrArg(CaseText(key)));
-                    if (key.IsOK && key.TypeSym.IsPredefType(PREDEFTYPE.STRING) && (key as EXPRCONSTANT).ConstVal.IsNull) sw.NullLabelExpr = label;
+                    if (key.IsOK && (key as EXPRCONSTANT).ConstVal.IsNull) sw.NullLabelExpr = label;
                 }
                 else if (hasDefault) Compiler.Error(ln, CSCERRID.ERR_DuplicateCaseLabel, new ErrArg("default"));
                 else hasDefault = true;
@@ -1110,7 +1120,9 @@ internal partial class FUNCBREC
         }
         breakLabel = sb; breakScope = ss;
         curSwitch = info.Prev;
-        list.Add(PopBlock(block, new List<EXPRSTMT> { sw, lBreak }));
+        List<EXPRSTMT> body = new List<EXPRSTMT> { sw, lBreak };
+        if (has != null) body.Insert(0, NewGotoIf(tree, has, sw.NullLabelExpr ?? sw.LabelArray.Find(l => l.KeyExpr == null) ?? lBreak, false));
+        list.Add(PopBlock(block, body));
     }
 
     EXPRSWITCHLABEL FindCase(EXPRSWITCH sw, EXPRCONSTANT key)

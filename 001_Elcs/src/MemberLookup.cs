@@ -67,7 +67,7 @@ internal class MemberLookup
         {
             METHPROPSYM r = Results[i].Sym as METHPROPSYM;
             if (r == null || r.Kind != mps.Kind || TypeArray.Size((r as METHSYM)?.TypeVariables) != TypeArray.Size((mps as METHSYM)?.TypeVariables)) continue;
-            if (SameTypes(c.MainSymbolManager.SubstTypeArray(r.ParameterTypes, Results[i].AggTypeSym), pars)) return i;
+            if (SameTypes(c.MainSymbolManager.SubstTypeArray(r.ParameterTypes, Results[i].AggTypeSym), pars) && (r.ReturnTypeSym == mps.ReturnTypeSym || (mps as METHSYM)?.IsConversionOperator != true)) return i;
         }
         return -1;
     }

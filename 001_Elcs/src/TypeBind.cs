@@ -166,6 +166,7 @@ namespace Elcs
             else if (name is OPENNAMENODE) args.AddRange(agg.TypeVariables.List);
             TypeArray all = SymMgr.AllocParams(args);
             if (name is GENERICNAMENODE) CheckConstraints(name, agg, agg.TypeVariables, all, all, null);
+            if (name is GENERICNAMENODE && agg == SymMgr.GetNullable()) return Derive(all[0], SymMgr.GetNubType);   // Nullable<T> is T?
             return SymMgr.GetInstAgg(agg, all);
         }
 

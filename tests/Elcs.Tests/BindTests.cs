@@ -73,6 +73,7 @@ class P {
         [InlineData("string s = null; s.Nope();", "a.cs(3,45): error CS1061:")]
         [InlineData("M(\"x\");", "a.cs(3,28): error CS1503:")]
         [InlineData("System.Array.AsReadOnly(null);", "error CS0411:")]
+        [InlineData("object o = null ?? \"x\";", "a.cs(3,37): error CS0019:")]
         public void ErrorsAtTheirLine(string body, string expected)
         {
             Assert.Contains(expected, Elcs.Compile(Elcs.InMain(body), out int exit));
@@ -95,6 +96,33 @@ class P {
         {
             Assert.Contains("a.cs(2,16): error CS0161:", Elcs.Compile("class P {\n    static int F(int x) {\n        if (x > 0) return 1;\n    }\n    static void Main() { }\n}\n", out int exit));
             Assert.Equal(1, exit);
+        }
+
+        // Issue 11: structs, conversions, operators and nullable types
+        [Fact]
+        public void StructConversionOperatorNullableRules()
+        {
+            Assert.Equal("3 FalseTrue86.5B55notortwonullTrueList`1", Elcs.Program(@"using System;
+struct S { public int X; public S(int x) : this() { X = x; } }
+class B {
+    public bool V; public B(bool v) { V = v; }
+    public static bool operator true(B b) { return b.V; } public static bool operator false(B b) { return !b.V; }
+    public static B operator &(B a, B b) { return a.V ? b : a; } public static B operator |(B a, B b) { return a.V ? a : b; }
+}
+class P {
+    static int f;
+    static bool IsNull<T>(T x) { return x == null; }
+    static T Cast<T>(object o) { return (T)o; }
+    static string Sw(int? x) { switch (x) { case 2: return ""two""; case null: return ""null""; } return """"; }
+    static void Run(Action a) { a(); }
+    static void Main() {
+        decimal m = 6.5m; Nullable<int> c = 7; int? r = 1 + null; B t = new B(true), u = new B(false);
+        Action a = () => Console.Write(new S(3).X), d = new Action(a); d();
+        Run(delegate { f = 5; });
+        if (t) Console.Write("" "" + IsNull(1) + IsNull<string>(null) + (c + 1) + (double)m + (char)(m + 60) + Cast<int>(5) + f + (t && u ? ""both"" : ""not""));
+        Console.Write((u || t ? ""or"" : """") + Sw(2) + Sw(null) + (r == null) + typeof(System.Collections.Generic.List<>).Name);
+    }
+}"));
         }
     }
 }
