@@ -4,26 +4,13 @@ using System.Linq;
 
 namespace Elcs {
 // Binds method bodies, constant initializers and attribute arguments into EXPR trees (SSCLI FUNCBREC).
-// Entry points (CLSDREC, attribute binders):
-//   CompileMethod(meth, tree, info, aggInfo): tree is meth.ParseTreeNode (METHODBASENODE or ACCESSORNODE; the
-//     CLASS/STRUCT node of a compiler-made constructor; the VARDECL of a field-like event's accessors); null when
-//     there is no body. info.OuterScopeSym (ARGSCOPE) holds this and the parameters. Flow errors are reported here.
-//   BindConstInitializer(field, tree): an EXPRCONSTANT of the field's type or null.
-//   BindAttribute(context, attrType, attr, out namedArgs): the ctor EXPRCALL; namedArgs a LIST of ASSG(member
-//     without object, value).
-// Parse trees as CParser's top comment states. The EXPR trees are those ILGENREC's top comment states; statements:
-//   if: GOTOIF(cond, HasSense false)->Lelse; then; GOTO Lend; Lelse: else; Lend:
-//   while: GOTO Lcont; Lbody: body; Lcont: GOTOIF(cond)->Lbody; Lbreak:    do: the same without the first GOTO
-//   for: BLOCK{init; GOTO Lcond; Lbody: body; Lcont: incr; Lcond: GOTOIF(cond)->Lbody; Lbreak:}
-//   foreach: arrays BLOCK{arr = e; i = 0; GOTO Lcond; Lbody: BLOCK{x = arr[i]; body}; Lcont: i = i + 1;
-//     Lcond: GOTOIF(i < ARRLEN(arr))->Lbody; Lbreak:}; else BLOCK{en = e.GetEnumerator(); TRY{GOTO
-//     Lcont; Lbody: BLOCK{x = (T)en.Current; body}; Lcont: GOTOIF(en.MoveNext())->Lbody; Lbreak:} finally{dispose}}
-//   using: BLOCK{r = e; TRY{body} finally{GOTOIF(r == null)->L; ((IDisposable)r).Dispose(); L:}}
-//   lock: BLOCK{t = e; Monitor.Enter(t); TRY{body} finally{Monitor.Exit(t)}}
-//   switch: BLOCK{SWITCH; Lbreak:}, BreakLabelExpr that Lbreak. Scopes: TRYSCOPE, CATCHSCOPE, FINALLYSCOPE.
-// Expressions beside: compound assignment and ++/-- on a local or a field of a local or static are
-//   ASSG(v, op(v, x)); user operators and decimal arithmetic are static CALLs; string + is a CONCAT of strings
-//   and boxed values; params arguments an ARRINIT; a struct's ctor on this is a CALL without NEWOBJCALL.
+// Entry points: CompileMethod(meth, tree, info, aggInfo) (tree: meth.ParseTreeNode, null without a body;
+//   info.OuterScopeSym holds this and the parameters), BindConstInitializer(field, tree), BindAttribute(context,
+//   attrType, attr, out namedArgs) (namedArgs a LIST of ASSG(member without object, value)).
+// Statements are lowered to GOTO/GOTOIF and LABELs, e.g. while: GOTO Lcont; Lbody: body; Lcont: GOTOIF(cond)->Lbody;
+//   Lbreak:. foreach over an array indexes it; else en = e.GetEnumerator() in a TRY whose finally disposes it;
+//   using and lock are TRY/finally too; switch: BLOCK{SWITCH; Lbreak:}.
+// User operators and decimal arithmetic are static CALLs; string + is a CONCAT; params arguments an ARRINIT.
 internal partial class FUNCBREC
 {
     internal COMPILER Compiler;

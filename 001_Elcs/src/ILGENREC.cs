@@ -10,43 +10,18 @@ namespace Elcs
 {
     // ILGENREC turns the bound body of a method (FUNCBREC's EXPR tree) into IL: the code is gathered in BBLOCKs, the
     // branches between them are optimised and sized, then everything goes through the method's ILGenerator.
-    //
-    // What ILGENREC accepts from the binder (CLSDREC calls Compile(meth, info, body) once the method has a builder):
-    // - Parameters are LOCVARSYMs in info.OuterScopeSym with LocSlotInfo.IsParameter ('this' too, IsThis); their
-    //   Index (IL argument number) is assigned here unless set. Other LOCVARSYMs get a local on first use.
-    // - Statements: BLOCK (StatementsExpr chained by NextStatement), STMTAS, DECL (InitialExpr is the assignment
-    //   or null), RETURN (ObjectExpr or null; inside try/catch it becomes a leave), LABEL, GOTO and GOTOIF
-    //   (LabelExpr; GOTOIF jumps when ConditionExpr == HasSense; a jump out of a try becomes a leave), THROW
-    //   (ObjectExpr null: rethrow), SWITCH (ArgumentExpr; LabelArray holds every case label, KeyExpr a constant
-    //   or null for default; BodiesExpr chains the labels in order, each with its StatementsExpr; BreakLabelExpr,
-    //   if any, is placed by the LABEL statement that follows the SWITCH; NullLabelExpr: a string switch's 'case null'), TRY (TryBlockExpr; HandlersExpr
-    //   is a BLOCK for finally (fault with ISFAULT) or a chain of HANDLERs whose TypeSym is the caught type and
-    //   ParameterSym the catch variable or null), NOOP, DEBUGNOOP, DELIM. UNREACHABLE flags are not needed.
-    // - Expressions: CONSTANT, LOCAL, FIELD, PROP, CALL, FUNCPTR, CAST, TYPEOF, SIZEOF, ZEROINIT, ARRINIT, CONCAT,
-    //   STTMP/LDTMP/FREETMP, WRAP, MULTI/MULTIGET, USERLOGOP, DBLQMARK, CLASS; and EXPRBINOP kinds: ASSG, ADD..RSHIFT,
-    //   NEG, UPLUS, BITNOT, EQ..GE, LOGAND, LOGOR, LOGNOT, SEQUENCE, SEQREV, SAVE, ARRINDEX, INDIR, ADDR, LOCALLOC,
-    //   QMARK (Operand2 a BINOP of the two values), ARRLEN, IS (Operand2 a CLASS of the type), AS, NEWARRAY.
-    //   LIST chains arguments, indices and elements. The operation follows the fundamental type of Operand1;
-    //   CHECKOVERFLOW asks for the checked instructions. Operands are already converted (EXPRCAST) to their types.
-    // - Conditions (GOTOIF, QMARK, LOGAND/LOGOR): constants, LOGNOT, LOGAND, LOGOR, EQ..GE, IS, anything bool.
-    // - Assignment: ASSG(left, value) with left LOCAL, FIELD, ARRINDEX, INDIR or PROP (setter called with value).
-    //   Compound assignment and ++/--: MULTI(LeftExpr, OperandExpr) whose OperandExpr reads the old value through
-    //   a MULTIGET of that MULTI (e.g. ADD(MULTIGET, 1)); ISPOSTOP when the value is the old one.
-    // - LOCAL of a ref/out parameter has the value's type (a PARAMMODSYM type only as a ref/out argument); FIELD
-    //   and PROP have ObjectExpr null when static; PROP uses Get/SetMethodWithType with ArgumentsExpr (indexers).
-    //   Members of generic types are found from the symbol's MemberInfo of the generic definition and AggTypeSym.
-    // - Calls: CALL with MethodWithInst (TypeArguments for a generic method), ObjectExpr (null when static) and
-    //   ArgumentsExpr; NEWOBJCALL for 'new C(...)', BASECALL for a non-virtual call. A value-type receiver is
-    //   passed by address (a struct's own method: call; an inherited or interface one: constrained callvirt), so
-    //   no boxing is needed for it. An argument whose TypeSym is a PARAMMODSYM (ref/out) is passed by address.
-    //   A delegate is NEWOBJCALL of its constructor with (object, FUNCPTR); FUNCPTR's ObjectExpr set: ldvirtftn.
-    // - Casts: CAST boxes a value type or type variable converted to a reference type (or to another type
-    //   variable), unboxes a reference converted to a value type or type variable, converts numbers by their
-    //   fundamental types, and checks a reference conversion only with REFCHECK (castclass).
-    // - Temporaries: SAVE(value, WRAP) stores into the WRAP's slot, a WRAP then loads it (and frees it unless
-    //   DoNotFree); an unsaved WRAP is stored on first use. STTMP stores SourceExpr, LDTMP loads it, FREETMP frees.
-    // - ZEROINIT: the default value of TypeSym, or initobj of Operand when given. DBLQMARK: TestExpr is a condition
-    //   true when the saved left operand is not null, ConvertExpr the value then, ElseExpr the value otherwise.
+    // What it takes from the binder (CLSDREC calls Compile(meth, info, body) once the method has a builder):
+    // - Parameters are LOCVARSYMs in info.OuterScopeSym (LocSlotInfo.IsParameter); other locals get a slot on first use.
+    // - GOTOIF jumps when ConditionExpr == HasSense; RETURN or a jump out of a try becomes a leave. SWITCH: LabelArray
+    //   holds every case label (KeyExpr null: default), NullLabelExpr a string switch's 'case null'. TRY: HandlersExpr
+    //   a BLOCK for finally (ISFAULT: fault) or a chain of HANDLERs.
+    // - Operands are already converted (EXPRCAST) to their types; the operation follows Operand1's fundamental type.
+    //   QMARK: Operand2 a BINOP of the two values; IS: Operand2 a CLASS of the type. LIST chains arguments.
+    // - Compound assignment and ++/--: MULTI(LeftExpr, OperandExpr) whose OperandExpr reads the old value through a
+    //   MULTIGET of that MULTI; ISPOSTOP when the value is the old one. A ref/out argument's TypeSym is a PARAMMODSYM.
+    // - A value-type receiver is passed by address (inherited or interface methods: constrained callvirt). CAST boxes,
+    //   unboxes or converts by the fundamental types, and checks a reference conversion only with REFCHECK.
+    // - SAVE(value, WRAP) stores into the WRAP's slot, a WRAP loads it (and frees it unless DoNotFree).
     //   USERLOGOP: OpX pushes x, CallTF tests it (true: the result is x), CallOp computes the result otherwise.
     internal class ILGENREC
     {
