@@ -283,6 +283,7 @@ namespace Elcs
             { (ResNo)826, "The elements of this implicitly typed array have no best common type" },
             { (ResNo)828, "An anonymous type property cannot be given {0}" },
             { (ResNo)833, "Two properties of an anonymous type have the same name" },
+            { (ResNo)834, "A lambda expression with a statement body cannot be converted to an expression tree" },
             { (ResNo)840, "'{0}' needs a body unless it is abstract or extern; an automatic property needs both get and set" },
             { (ResNo)841, "Local variable '{0}' is used before its declaration" },
             { (ResNo)847, "The array initializer must have '{0}' elements" },

@@ -265,6 +265,7 @@ namespace Elcs
         ERR_ImplicitlyTypedArrayNoBestType = 826,
         ERR_AnonymousTypePropertyAssignedBadValue = 828,
         ERR_AnonymousTypeDuplicatePropertyName = 833,
+        ERR_StatementLambdaToExpressionTree = 834,
         ERR_AutoPropertiesMustHaveBothAccessors = 840,
         ERR_VariableUsedBeforeDeclaration = 841,
         ERR_ArrayInitializerIncorrectLength = 847,

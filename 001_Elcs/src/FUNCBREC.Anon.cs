@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Reflection;
 using System.Reflection.Emit;
 
@@ -8,13 +9,14 @@ namespace Elcs {
 // An anonymous method or lambda. Unbound (the EXPRANONMETH of type ANONMETHSYM bound from the expression): the
 // Creation scope, Pars (a name per parameter; several for a query's transparent identifier), ParNodes when written,
 // the body (ExprBody, BlockBody or BodyFn). Bound (a clone, per conversion to a delegate): Scope (its ARGSCOPE),
-// Meth, Info, Body, Returns (the values returned when the return type is inferred).
+// Meth, Info, Body, Returns (the values returned when the return type is inferred), Tree (D when it becomes an
+// Expression<D> or is inside one).
 internal partial class AnonMethInfo
 {
     internal BASENODE ExprBody; internal BLOCKNODE BlockBody; internal Func<EXPR> BodyFn;
     internal List<string[]> Pars; internal List<PARAMETERNODE> ParNodes;
     internal SCOPESYM Creation, Scope, HomeScope; internal METHSYM Meth, Owner; internal METHINFO Info; internal EXPRBLOCK Body;
-    internal List<EXPR> Returns; internal LOCVARSYM This; internal bool Captures;
+    internal List<EXPR> Returns; internal LOCVARSYM This; internal bool Captures; internal AGGTYPESYM Tree;
     internal AnonMethInfo Clone() => (AnonMethInfo)MemberwiseClone();
 }
 
@@ -55,25 +57,29 @@ internal partial class FUNCBREC
         return t?.GetAggregate()?.IsDelegate == true && ml.Lookup(Compiler, t, "Invoke", parentAgg, SYMBMASK.METHSYM, MemLookFlags.None) ? ml.First as METHSYM : null;
     }
 
+    // D of Expression<D>, else t.
+    static AGGTYPESYM TreeDel(TYPESYM t) => (t?.IsPredefType(PREDEFTYPE.G_EXPRESSION) == true ? (t as AGGTYPESYM).AllTypeArguments[0] : t) as AGGTYPESYM;
+
     // An unbound anonymous method converted to dest; without build only whether it converts.
     EXPR ConvertAnon(EXPRANONMETH e, TYPESYM dest, bool build)
     {
-        AGGTYPESYM del = dest as AGGTYPESYM;
+        AGGTYPESYM del = TreeDel(dest);
         METHSYM inv = DelegateInvoke(del);
         if (inv == null && build) Compiler.Error(e.TreeNode, CSCERRID.ERR_AnonMethToNonDel, AnonKind(e), new ErrArg(dest));
-        AnonMethInfo a = inv == null ? null : BindAnon(e, del, symmgr.SubstTypeArray(inv.ParameterTypes, del), symmgr.SubstType(inv.ReturnTypeSym, del), build);
+        AnonMethInfo a = inv == null ? null : BindAnon(e, dest as AGGTYPESYM, symmgr.SubstTypeArray(inv.ParameterTypes, del), symmgr.SubstType(inv.ReturnTypeSym, del), build);
         if (a == null || !build) return a == null ? (build ? NewError(e.TreeNode) : null) : e;
-        EXPRANONMETH r = NewExpr<EXPRANONMETH>(e.TreeNode, e.Kind, del);
+        EXPRANONMETH r = NewExpr<EXPRANONMETH>(e.TreeNode, e.Kind, dest);
         r.AnonymousMethodInfo = a;
         return r;
     }
 
     // Binds the body for parameter types pars and return type ret (null: inferred); null when the parameters do not
-    // fit, or without build (errors held back) when the body has errors.
+    // fit, or without build (errors held back) when the body has errors. del: the delegate type or Expression<D>.
     AnonMethInfo BindAnon(EXPRANONMETH e, AGGTYPESYM del, TypeArray pars, TYPESYM ret, bool build)
     {
         AnonMethInfo u = e.AnonymousMethodInfo, a = u.Clone();
         BASENODE tree = e.TreeNode;
+        a.Tree = del != (del = TreeDel(del)) || curAnon?.Tree != null ? del : null;
         if (!build) Compiler.Suppress++;
         int errors = Compiler.Suppressed;
         var saved = (methSym, methInfo, outerScope, curScope, curBlock, breakLabel, contLabel, breakScope, curSwitch, curAnon, stmtStarts, iter);
@@ -126,6 +132,7 @@ internal partial class FUNCBREC
             body.ScopeSym = a.Scope;
             a.Scope.BlockExpr = curBlock = body;
             List<EXPRSTMT> list = new List<EXPRSTMT>();
+            if (u.BlockBody != null && a.Tree != null) Compiler.Error(tree, CSCERRID.ERR_StatementLambdaToExpressionTree);
             if (u.BlockBody != null) list.Add(BindBlock(u.BlockBody, 0));
             else if (ret != null && ret.IsVOIDSYM) BindExprStatement(ExprStmt(u.ExprBody), list);
             else
@@ -140,7 +147,7 @@ internal partial class FUNCBREC
             body.StatementsExpr = Link(list);
             if (ret != null && CheckFlow(body) && !ret.IsVOIDSYM) Compiler.Error(tree, CSCERRID.ERR_AnonymousReturnExpected, AnonKind(e), new ErrArg(del));
             if (!build) return Compiler.Suppressed == errors ? a : null;
-            if (Compiler.Suppress == 0) anons.Add(a);
+            if (Compiler.Suppress == 0 && saved.curAnon?.Tree == null) anons.Add(a);     // (one inside a tree is a part of it)
             return a;
         }
         finally
@@ -169,7 +176,7 @@ internal partial class FUNCBREC
     // the lambda's inferred return type to compare them with (null: neither is better).
     EXPR AnonBetter(EXPR arg, ref TYPESYM t1, ref TYPESYM t2)
     {
-        AGGTYPESYM d1 = t1 as AGGTYPESYM, d2 = t2 as AGGTYPESYM;
+        AGGTYPESYM d1 = TreeDel(t1), d2 = TreeDel(t2);
         METHSYM m1 = DelegateInvoke(d1), m2 = DelegateInvoke(d2);
         TypeArray p = m1 == null || m2 == null ? null : symmgr.SubstTypeArray(m1.ParameterTypes, d1);
         AnonMethInfo a = p != null && MemberLookup.SameTypes(p, symmgr.SubstTypeArray(m2.ParameterTypes, d2)) ? BindAnon(arg as EXPRANONMETH, d1, p, null, false) : null;
@@ -194,7 +201,7 @@ internal partial class FUNCBREC
             for (int i = 0; i < args.Count && i < pars.Count; i++)
             {
                 EXPRANONMETH e = args[i] as EXPRANONMETH;
-                AGGTYPESYM del = symmgr.SubstType(pars[i], null, known) as AGGTYPESYM;
+                AGGTYPESYM del = TreeDel(symmgr.SubstType(pars[i], null, known));
                 METHSYM inv = e?.TypeSym is ANONMETHSYM ? DelegateInvoke(del) : null;
                 TypeArray ps = inv == null ? null : symmgr.SubstTypeArray(inv.ParameterTypes, del);
                 TYPESYM r = inv == null ? null : symmgr.SubstType(inv.ReturnTypeSym, del);
@@ -323,6 +330,7 @@ internal partial class FUNCBREC
         if (list.Count == 0) return;    // (an iterator's were done on its body)
         disps = new Dictionary<SCOPESYM, Disp>();
         foreach (AnonMethInfo a in list) { seen = new Dictionary<EXPR, EXPR>(); Capture(a, a.Body); }
+        list.RemoveAll(a => a.Tree != null);    // (ILGENREC builds it where it stands)
         foreach (AnonMethInfo a in list)
         {
             for (SYM p = a.Scope.ParentSym; a.Captures && a.HomeScope == null && p is SCOPESYM; p = p.ParentSym)
@@ -393,6 +401,7 @@ internal partial class FUNCBREC
             return f;
         }
         if (a?.Body == null) return null;
+        if (a.Tree != null) { Walk(a.Body, Rewrite); return e; }
         Disp h = a.HomeScope == null ? null : disps[a.HomeScope];
         return NewDelegate(e.TreeNode, e.TypeSym as AGGTYPESYM, a.Meth, h?.Type ?? parentAgg.GetThisType(), a.Meth.TypeVariables, h == null ? null : Env(rwScope, a.HomeScope, false), false);
     }
@@ -414,6 +423,128 @@ internal partial class FUNCBREC
         }
         for (; s != target; s = disps[s].Up) e = NewField(null, disps[s].UpField, disps[s].Type, e);
         return e;
+    }
+}
+
+// A lambda converted to Expression<D> (left bound by GenAnons, its outer locals hoisted): IL that builds its tree by
+// the factory methods of Expression; each part returns the type it pushed, which picks the factory overload.
+internal partial class ILGENREC
+{
+    static readonly Type EX = typeof(Expression), TY = typeof(Type);
+    static readonly string[] treeOps = ("Add Subtract Multiply Divide Modulo Negate UnaryPlus And Or ExclusiveOr Not LeftShift RightShift Equal NotEqual " +
+        "LessThan LessThanOrEqual GreaterThan GreaterThanOrEqual AndAlso OrElse Not    ArrayIndex    Condition ArrayLength TypeIs TypeAs").Split(' ');
+    readonly Dictionary<LOCVARSYM, LOCSLOTINFO> treePars = new Dictionary<LOCVARSYM, LOCSLOTINFO>();
+
+    Type Factory(string name, params Type[] ps) { MethodInfo m = EX.GetMethod(name, ps); Op(ILCODE.CALL, m); return m.ReturnType; }
+
+    Type TypeOf(Type t) { Op(ILCODE.LDTOKEN, t); Op(ILCODE.CALL, TY.GetMethod("GetTypeFromHandle")); return TY; }
+
+    // An array of t, item(i) pushing each element.
+    Type TreeArray(Type t, int n, Action<int> item)
+    {
+        LdcI4(n); Op(ILCODE.NEWARR, t);
+        for (int i = 0; i < n; i++) { Op(ILCODE.DUP); LdcI4(i); item(i); Op(ILCODE.STELEM_REF); }
+        return t.MakeArrayType();
+    }
+
+    Type TreeArgs(EXPR list) { List<EXPR> l = Items(list).ToList(); return TreeArray(EX, l.Count, i => GenTree(l[i])); }
+
+    // The FieldInfo, MethodInfo or ConstructorInfo m of type t: ldtoken, Get..FromHandle.
+    Type MemberOf(MemberInfo m, Type t)
+    {
+        if (m is FieldInfo) Op(ILCODE.LDTOKEN, (FieldInfo)m); else if (m is MethodInfo) Op(ILCODE.LDTOKEN, (MethodInfo)m); else Op(ILCODE.LDTOKEN, (ConstructorInfo)m);
+        Op(ILCODE.LDTOKEN, t);
+        Op(ILCODE.CALL, (m is FieldInfo ? typeof(FieldInfo) : typeof(MethodBase)).GetMethods().First(x => x.Name.EndsWith("FromHandle") && x.GetParameters().Length == 2));
+        return m.GetType();
+    }
+
+    // That of the member of a FIELD, CALL or PROP (its getter, or with set its setter).
+    Type MemberOf(EXPR e, bool set = false)
+    {
+        EXPRPROP p = e as EXPRPROP;
+        EXPRCALL c = e as EXPRCALL;
+        SymWithType m = p == null ? c?.MethodWithInst ?? (SymWithType)(e as EXPRFIELD).FieldWithType : set ? p.SetMethodWithType : p.GetMethodWithType;
+        METHSYM meth = m.Sym as METHSYM;
+        return MemberOf(meth == null ? Compiler.Emitter.GetFieldInfo((MEMBVARSYM)m.Sym, m.AggTypeSym, cls, method) : meth.IsCtor ? Compiler.Emitter.GetConstructorInfo(meth, m.AggTypeSym, cls, method)
+            : (MemberInfo)MethodOf(meth, m.AggTypeSym, c?.MethodWithInst.TypeArguments), T(m.AggTypeSym));
+    }
+
+    // Lambda(typeof(D), body, parameters), each a Parameter(type, name) kept in a temporary.
+    Type GenLambda(AnonMethInfo a)
+    {
+        List<LOCSLOTINFO> ps = new List<LOCSLOTINFO>();
+        foreach (LOCVARSYM l in SymIterator<SYM>.Children<LOCVARSYM>(a.Scope).Where(l => l.LocSlotInfo.IsParameter))
+        {
+            TypeOf(T(l.TypeSym));
+            Put(new ILInstruction_String(ILCODE.LDSTR, l.Name));
+            Factory("Parameter", TY, typeof(string));
+            ps.Add(treePars[l] = Spill(typeof(ParameterExpression)));
+        }
+        EXPRSTMT st = a.Body.StatementsExpr;
+        return Factory("Lambda", TypeOf(T(a.Tree)), GenTree((st as EXPRRETURN)?.ObjectExpr ?? (st as EXPRSTMTAS).Expr),
+            TreeArray(typeof(ParameterExpression), ps.Count, i => LoadSlot(ps[i])));
+    }
+
+    Type GenTree(EXPR e)
+    {
+        EXPRBINOP b = e as EXPRBINOP;
+        EXPRCALL c = e as EXPRCALL;
+        EXPRFIELD f = e as EXPRFIELD;
+        EXPRPROP p = e as EXPRPROP;
+        LOCSLOTINFO s;
+        Type r = null;
+        switch (e.Kind)
+        {
+            case EXPRKIND.LAMBDAEXPR:
+                AnonMethInfo a = ((EXPRANONMETH)e).AnonymousMethodInfo;
+                return e.TypeSym != a.Tree ? Factory("Quote", GenLambda(a)) : GenLambda(a);
+            case EXPRKIND.LOCAL when treePars.TryGetValue(((EXPRLOCAL)e).LocVarSym, out s): LoadSlot(s); return EX;
+            case EXPRKIND.WRAP: return GenTree(((EXPRWRAP)e).Expr);
+            case EXPRKIND.ZEROINIT: return Factory("New", TypeOf(T(e.TypeSym)));
+            case EXPRKIND.CAST: return Factory("Convert", GenTree(((EXPRCAST)e).Operand), TypeOf(T(e.TypeSym)));
+            case EXPRKIND.DBLQMARK:
+                EXPRDBLQMARK q = (EXPRDBLQMARK)e;
+                return Factory("Coalesce", GenTree(q.TestExpr as EXPRWRAP ?? (q.TestExpr as EXPRPROP).ObjectExpr), GenTree(q.ElseExpr));
+            case EXPRKIND.ARRINIT: case EXPRKIND.NEWARRAY:
+                return Factory(b == null ? "NewArrayInit" : "NewArrayBounds", TypeOf(T(((ARRAYSYM)e.TypeSym).ElementTypeSym)), TreeArgs(b?.Operand1 ?? ((EXPRARRINIT)e).ArgumentsExpr));
+            case EXPRKIND.FIELD: case EXPRKIND.PROP: case EXPRKIND.CALL:
+                EXPR obj = f?.ObjectExpr ?? p?.ObjectExpr ?? c?.ObjectExpr, args = p?.ArgumentsExpr ?? c?.ArgumentsExpr;
+                bool ctor = (e.Flags & EXPRFLAG.NEWOBJCALL) != 0;
+                r = obj != null ? GenTree(obj) : EX;
+                if (obj == null && !ctor) Op(ILCODE.LDNULL);
+                Type m = MemberOf(e);
+                return f != null ? Factory("Field", r, m) : p != null && args == null ? Factory("Property", r, m) : ctor ? Factory("New", m, TreeArgs(args)) : Factory("Call", r, m, TreeArgs(args));
+            case EXPRKIND.CONCAT:
+                foreach (EXPR x in Items(((EXPRCONCAT)e).List))
+                {
+                    Type t = FT(x) == FUNDTYPE.REF ? GenTree(x) : Factory("Convert", GenTree(x), TypeOf(typeof(object)));
+                    r = r == null ? t : Factory("Add", r, t, MemberOf(typeof(string).GetMethod("Concat", new[] { typeof(object), typeof(object) }), typeof(string)));
+                }
+                return r;
+            case EXPRKIND.SEQUENCE:
+                // an initializer (FUNCBREC.BindNew): SEQUENCE(tmp = new T(..), SEQUENCE(each member set or Add, .. tmp))
+                List<EXPR> steps = new List<EXPR>();
+                for (EXPR x = b.Operand2; x.Kind == EXPRKIND.SEQUENCE; x = ((EXPRBINOP)x).Operand2) steps.Add(((EXPRBINOP)x).Operand1);
+                bool list = steps.FirstOrDefault() is EXPRCALL;
+                return Factory(list ? "ListInit" : "MemberInit", GenTree(((EXPRBINOP)b.Operand1).Operand2), TreeArray(list ? typeof(ElementInit) : typeof(MemberBinding), steps.Count, i =>
+                {
+                    EXPRBINOP set = steps[i] as EXPRBINOP;
+                    Type mi = MemberOf(set?.Operand1 ?? steps[i], true);
+                    if (list) Factory("ElementInit", mi, TreeArgs(((EXPRCALL)steps[i]).ArgumentsExpr)); else Factory("Bind", mi, GenTree(set.Operand2));
+                }));
+        }
+        int k = e.Kind - EXPRKIND.ADD;
+        if (k >= 0 && k < treeOps.Length && treeOps[k] != "")
+        {
+            // the operands (a CLASS: the type of IS, AS), a QMARK's three
+            EXPRBINOP alt = e.Kind == EXPRKIND.QMARK ? (EXPRBINOP)b.Operand2 : null;
+            return Factory(treeOps[k], new[] { b.Operand1, alt?.Operand1 ?? b.Operand2, alt?.Operand2 }.Where(x => x != null)
+                .Select(x => x.Kind == EXPRKIND.CLASS ? TypeOf(T(x.TypeSym)) : GenTree(x)).ToArray());
+        }
+        // anything else is a value: Constant(value, type)
+        GenExpr(e);
+        if (FT(e) != FUNDTYPE.REF) Op(ILCODE.BOX, T(e.TypeSym));
+        return Factory("Constant", typeof(object), TypeOf(T(e.TypeSym)));
     }
 }
 }

@@ -254,7 +254,7 @@ internal partial class FUNCBREC
             object v = f.GetValue(e), sub = v is TYPESYM ? (object)symmgr.SubstType(v as TYPESYM, null, it.Agg.TypeVariables)
                 : v is TypeArray ? symmgr.SubstTypeArray(v as TypeArray, null, it.Agg.TypeVariables) : null;
             if (sub != null && f.FieldType.IsInstanceOfType(sub)) f.SetValue(e, sub);
-            if (v is EXPR || v is SymWithType) IterWalk(it, v, seen);
+            if (v is EXPR || v is SymWithType || v is AnonMethInfo) IterWalk(it, v, seen);
             MEMBVARSYM moved = (v as EXPRLOCAL)?.LocVarSym.MovedToFieldSym;
             EXPRTRY t = v as EXPRTRY;
             EXPRLABEL label;

@@ -48,7 +48,7 @@ namespace Elcs
     // - ZEROINIT: the default value of TypeSym, or initobj of Operand when given. DBLQMARK: TestExpr is a condition
     //   true when the saved left operand is not null, ConvertExpr the value then, ElseExpr the value otherwise.
     //   USERLOGOP: OpX pushes x, CallTF tests it (true: the result is x), CallOp computes the result otherwise.
-    internal class ILGENREC
+    internal partial class ILGENREC
     {
         internal COMPILER Compiler;
         internal ILGENREC(COMPILER compiler) { Compiler = compiler; }
@@ -560,6 +560,7 @@ namespace Elcs
                     StartBB(done);
                     return true;
                 case EXPRKIND.CLASS: case EXPRKIND.NSPACE: case EXPRKIND.NOOP: return false;
+                case EXPRKIND.LAMBDAEXPR: GenLambda(((EXPRANONMETH)e).AnonymousMethodInfo); return true;
                 default: return GenBinop((EXPRBINOP)e, used);
             }
         }

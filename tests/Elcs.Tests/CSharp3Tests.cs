@@ -34,6 +34,39 @@ class P {
             }
         }
 
+        [Fact]
+        public void LambdasToExpressionTrees()
+        {
+            using (Elcs elcs = new Elcs())
+            {
+                elcs.Write("a.cs", @"using System; using System.Linq; using System.Linq.Expressions;
+class Item { public string Name; public int Price; public Item(string n, int p) { Name = n; Price = p; } }
+class P {
+    static int Twice(int x) { return 2 * x; }
+    static void Main() {
+        int limit = 10;
+        Expression<Func<Item, bool>> cheap = i => i.Price < limit && i.Name != null;
+        Expression<Func<int, string>> show = n => n > 0 ? ""pos"" + Twice(n) : ((double)n).ToString();
+        Expression<Func<string, Item>> make = s => new Item(s, s.Length);
+        Expression<Func<int[], int>> first = a => a[0] + a.Length;
+        Expression<Func<int, int>> e = x => x * 2 + 1;
+        Console.WriteLine(cheap.Body.NodeType + "" "" + cheap.Parameters[0].Name + "" "" + cheap.Compile()(new Item(""pen"", 3)));
+        Console.WriteLine(show.Compile()(4) + "" "" + show.Compile()(-2) + "" "" + show.Body.NodeType);
+        Console.WriteLine(make.Compile()(""book"").Price + "" "" + first.Compile()(new[] { 7, 8 }) + "" "" + e);
+        IQueryable<Item> items = new[] { new Item(""pen"", 3), new Item(""lamp"", 25), new Item(""cup"", 6) }.AsQueryable();
+        var names = from i in items where i.Price < limit orderby i.Name select i.Name.ToUpper();
+        Console.WriteLine(string.Join("","", names.ToArray()));
+        limit = 30;
+        Console.WriteLine(items.Count(i => i.Price < limit) + "" "" + items.Where(i => i.Name.StartsWith(""l"")).Select(i => i.Price).Sum());
+    }
+}");
+                string output;
+                Assert.True(elcs.Compile("/nologo a.cs", out output) == 0, output);
+                Assert.Equal(0, elcs.Run("a.exe", "", out output));
+                Assert.Equal("AndAlso i True\npos8 -2 Conditional\n4 9 x => ((x * 2) + 1)\nCUP,PEN\n3 25\n", output.Replace("\r", ""));
+            }
+        }
+
         [Theory]
         [InlineData("int i = x => x;", "a.cs(3,34): error CS1660:")]
         [InlineData("System.Func<int, int> f = (x, y) => x;", "a.cs(3,52): error CS1593:")]
@@ -45,6 +78,7 @@ class P {
         [InlineData("var a = new { A = 1, A = 2 };", "a.cs(3,47): error CS0833:")]
         [InlineData("var q = from c in 5 select c;", "a.cs(3,46): error CS1936:")]
         [InlineData("} static void E(this int x) {", "a.cs(3,40): error CS1106:")]
+        [InlineData("System.Linq.Expressions.Expression<System.Func<int, int>> e = x => { return x; };", "a.cs(3,88): error CS0834:")]
         public void ErrorsAtTheirPlace(string body, string expected)
         {
             using (Elcs elcs = new Elcs())
