@@ -84,9 +84,7 @@ namespace Elcs
             }
         }
 
-        // Binds the attribute sections that apply here (their target is this binder's, or none (UNKNOWN) is given: the
-        // UNKNOWN binder takes none), calls
-        // BindAttr and VerifyAndEmitPredef for each attribute, then ValidateAttrs.
+        // Binds the attribute sections whose target is this binder's (or none is given), then ValidateAttrs.
         protected void ProcessAll(BASENODE attributes, Dictionary<SecurityAction, PermissionSet> permissionSets)
         {
             checkUsage = !isEarly && permissionSets == null;

@@ -89,10 +89,8 @@ namespace Elcs
         internal override Module[] GetModules() => new[] { Module };
         internal override Type[] GetAllTypes() => CAssemblyEx.TypesOf(Module.GetTypes);
 
-        // Code of the output refers to the types of a module through the assembly that holds it. Mono's emitter
-        // names the assembly of the module's image there, so the added modules are loaded again, all in one stub
-        // that bears the identity of the output assembly (those references then resolve to the output itself,
-        // whose File rows lead the runtime to the module). The members are imported first, from the old image.
+        // Mono names a module's own image where code refers to its types, so the added modules are loaded again in one
+        // stub that bears the output assembly's identity; the members are imported first, from the old image.
         internal bool SetImageToAssemblyBuilder(CAssemblyBuilderEx assemblyBuilder, bool replace)
         {
             if (LinkedModule != null && !replace) return true;

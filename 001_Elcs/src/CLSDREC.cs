@@ -4,10 +4,7 @@ using System.Linq;
 
 namespace Elcs
 {
-    // Declares the types and members of the source files (SSCLI CLSDREC), phase by phase: declare the
-    // namespaces and aggregates, resolve the bases, define the type variable bounds, define the members,
-    // evaluate the constants, prepare (override, hiding and interface checks), emit the definitions,
-    // compile the bodies (FUNCBREC, ILGENREC) and create the types.
+    // Declares the types and members of the source files (SSCLI CLSDREC), in the phases COMPILER.CompileAll runs.
     internal partial class CLSDREC
     {
         protected COMPILER compiler;

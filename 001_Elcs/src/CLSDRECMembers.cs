@@ -4,8 +4,7 @@ using System.Linq;
 
 namespace Elcs
 {
-    // CLSDREC: the members of the aggregates (fields, constants, methods, constructors, operators, properties,
-    // indexers, events, enum values, delegate methods) and the evaluation of the constants.
+    // CLSDREC: the members of the aggregates and the evaluation of the constants.
     internal partial class CLSDREC
     {
         internal void DefineObject()

@@ -4,8 +4,7 @@ using System.Linq;
 
 namespace Elcs
 {
-    // CLSDREC: the checks of the prepare phase (overriding, hiding, abstract members, interface implementations,
-    // struct layout, CLS), of the signatures (accessibility, static types), and the emit, compile and create phases.
+    // CLSDREC: the checks of the prepare phase and of the signatures, and the emit, compile and create phases.
     internal partial class CLSDREC
     {
         internal void PrepareNamespace(NSDECLSYM nsDecl)

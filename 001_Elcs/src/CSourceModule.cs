@@ -4,9 +4,8 @@ using System.IO;
 
 namespace Elcs
 {
-    // The lexer/parser state of one source file. ParseTopLevel lexes the whole file (running the
-    // preprocessor), then parses it; method bodies are parsed on the way and again on demand
-    // through ParseInteriorNode (errors already reported are not reported twice).
+    // The lexer/parser state of one source file: ParseTopLevel lexes (with the preprocessor) and parses it;
+    // ParseInteriorNode parses a method body again on demand, without its errors.
     internal class CSourceModule : CSourceModuleBase
     {
         readonly CErrorContainer[] errors = { new CErrorContainer(), new CErrorContainer(), new CErrorContainer() };

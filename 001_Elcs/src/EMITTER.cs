@@ -8,10 +8,7 @@ using System.Reflection.Emit;
 namespace Elcs
 {
     // Defines the types and members of the output through Reflection.Emit and resolves the symbols that IL refers
-    // to into their reflection objects (SSCLI EMITTER). CLSDREC calls, per output file after BeginOutputFile:
-    // EmitAggregateDef (outer types before nested), then EmitAggregateBases, then EmitMembVarDef, EmitMethodDef,
-    // EmitPropertyDef and EmitEventDef (accessors before their property or event); when it compiles a method,
-    // EmitMethodInfo (parameters) and ILGENREC.Compile; at last EmitMethodImpl and CreateType on each TypeBuilder.
+    // to into their reflection objects (SSCLI EMITTER), in the order CLSDREC calls it per output file.
     internal class EMITTER
     {
         internal COMPILER Compiler;

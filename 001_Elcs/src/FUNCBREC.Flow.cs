@@ -3,10 +3,9 @@ using System.Collections;
 using System.Collections.Generic;
 
 namespace Elcs {
-// Reachability and definite assignment over a bound body. A state is the set of definitely assigned locals
-// (a BitArray over the method's tracked locals), null where the code is unreachable. Label states join the
-// fall-through and every jump to them; passes repeat until no label state changes, then a last pass reports
-// CS0162, CS0163, CS0165, CS0177, CS0269 and sets UNREACHABLEBEGIN/END on the statements.
+// Reachability and definite assignment over a bound body. A state is a BitArray of the definitely assigned locals,
+// null where unreachable; label states join every jump to them. Passes repeat until no label state changes, then
+// a last pass reports the errors.
 internal partial class FUNCBREC
 {
     Dictionary<EXPRSTMT, BASENODE> stmtStarts = new Dictionary<EXPRSTMT, BASENODE>();   // first EXPR of a user statement

@@ -3,17 +3,12 @@ using System.Linq;
 using System.Reflection;
 
 namespace Elcs {
-// Iterators. A method with yield gets a nested class <M>d__N (IEnumerable[<T>] when the method returns one, IEnumerator[<T>],
-// IDisposable; its type variables are the outer ones and copies of the method's), and its body becomes
-// { d = new <M>d__N(-2, or 0 for an enumerator); d.<>4__this = this; d.<>3__p = p (d.p for an enumerator); return d; }.
-// The body is bound in the method's context, the object of the iterator being It (argument 0 of MoveNext):
-//   yield return v: It.current = v; It.state = n; RETURN true (flow goes on); Ln: It.state = -1; if (It.disposing) goto End
-//   yield break: goto End
-// Then the locals, parameters and this move to fields (MovedToFieldSym; their EXPRLOCALs become EXPRFIELDs) and MoveNext is
-//   if (state == n) goto Ln ...; if (state != 0) goto End; state = -1; body; End: return false
-// where a yield inside a try/finally is reached through a label just before the try and a dispatch at the start of its
-// block; such a finally runs only in state -1, not when MoveNext returns from a yield. Dispose of a suspended iterator sets
-// disposing and resumes it, so that it leaves through its finally blocks.
+// Iterators. A method with yield gets a nested class <M>d__N (the enumerable/enumerator interfaces and IDisposable),
+// and its body becomes { d = new <M>d__N(-2, or 0 for an enumerator); d.<>4__this = this; d.<>3__p = p; return d; }.
+// In the body, bound as the method's, yield return v is It.current = v; It.state = n; RETURN true; Ln: It.state = -1;
+// if (It.disposing) goto End. Then the locals move to fields (MovedToFieldSym) and MoveNext dispatches on the state
+// to Ln (through a label before each enclosing try). Dispose resumes a suspended iterator with disposing set, so
+// that it leaves through its finally blocks.
 internal partial class FUNCBREC
 {
     class Iter
@@ -254,7 +249,7 @@ internal partial class FUNCBREC
             object v = f.GetValue(e), sub = v is TYPESYM ? (object)symmgr.SubstType(v as TYPESYM, null, it.Agg.TypeVariables)
                 : v is TypeArray ? symmgr.SubstTypeArray(v as TypeArray, null, it.Agg.TypeVariables) : null;
             if (sub != null && f.FieldType.IsInstanceOfType(sub)) f.SetValue(e, sub);
-            if (v is EXPR || v is SymWithType) IterWalk(it, v, seen);
+            if (v is EXPR || v is SymWithType || v is AnonMethInfo) IterWalk(it, v, seen);
             MEMBVARSYM moved = (v as EXPRLOCAL)?.LocVarSym.MovedToFieldSym;
             EXPRTRY t = v as EXPRTRY;
             EXPRLABEL label;

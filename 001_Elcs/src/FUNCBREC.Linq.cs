@@ -8,8 +8,7 @@ using static System.Reflection.Emit.OpCodes;
 
 namespace Elcs {
 // Extension method calls, implicitly typed arrays, anonymous types and queries. A query becomes calls (C# 3 spec
-// 7.15.2) whose lambdas take the range variables: one as the parameter, several as an anonymous type of them all
-// (a transparent identifier: each name is bound as its property).
+// 7.15.2) whose lambdas take the range variables (several as a transparent identifier).
 internal partial class FUNCBREC
 {
     Dictionary<string, METHSYM> anonTypes = new Dictionary<string, METHSYM>();    // property names -> constructor

@@ -1,9 +1,8 @@
 using System.Collections.Generic;
 
 namespace Elcs {
-// Nullable types (T?, a NUBSYM over System.Nullable<T>): the nullable conversions and the lifted operators.
-// Operands are saved in WRAPs; a lifted result is QMARK(has, new T?(op(values)), default(T?)) with has the
-// BITAND of the operands' HasValue, values their GetValueOrDefault().
+// Nullable types (T?, a NUBSYM over System.Nullable<T>): the nullable conversions and the lifted operators, whose
+// result is QMARK(has, new T?(op(values)), default(T?)) over the operands saved in WRAPs.
 internal partial class FUNCBREC
 {
     static TYPESYM StripNub(TYPESYM t) => (t as NUBSYM)?.BaseTypeSym ?? t;

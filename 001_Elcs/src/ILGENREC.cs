@@ -23,7 +23,7 @@ namespace Elcs
     //   unboxes or converts by the fundamental types, and checks a reference conversion only with REFCHECK.
     // - SAVE(value, WRAP) stores into the WRAP's slot, a WRAP loads it (and frees it unless DoNotFree).
     //   USERLOGOP: OpX pushes x, CallTF tests it (true: the result is x), CallOp computes the result otherwise.
-    internal class ILGENREC
+    internal partial class ILGENREC
     {
         internal COMPILER Compiler;
         internal ILGENREC(COMPILER compiler) { Compiler = compiler; }
@@ -535,6 +535,7 @@ namespace Elcs
                     StartBB(done);
                     return true;
                 case EXPRKIND.CLASS: case EXPRKIND.NSPACE: case EXPRKIND.NOOP: return false;
+                case EXPRKIND.LAMBDAEXPR: GenLambda(((EXPRANONMETH)e).AnonymousMethodInfo); return true;
                 default: return GenBinop((EXPRBINOP)e, used);
             }
         }

@@ -6,9 +6,8 @@ using System.Reflection;
 
 namespace Elcs
 {
-    // Imports the types of referenced assemblies and added modules into the symbol table, a namespace
-    // at a time when a lookup needs it (LoadTypesInNsAid); members when the type is used (DefineImportedType).
-    // The System.Reflection objects are kept in the symbols for the later phases.
+    // Imports the types of referenced assemblies and added modules, a namespace at a time when a lookup needs it
+    // (LoadTypesInNsAid); members when the type is used (DefineImportedType).
     internal class IMPORTER
     {
         const BindingFlags AllDeclared = BindingFlags.DeclaredOnly | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;

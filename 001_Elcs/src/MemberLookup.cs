@@ -11,10 +11,9 @@ internal enum MemLookFlags
     Special = 2,        // operators and accessors too (found by their metadata names)
 }
 
-// The members of a name in a type and its bases (SSCLI MemberLookup). Methods and indexers are gathered from
-// every type up the chain, a member hiding a base one of the same signature; any other kind ends the search.
-// Results keep the (instantiated) type each was found in; DeclTypes the type that declares the slot (an
-// override counts as declared where the method it overrides is), for the "most derived" rule of overloads.
+// The members of a name in a type and its bases (SSCLI MemberLookup): methods and indexers from every type up the
+// chain, a member hiding a base one of the same signature; any other kind ends the search. DeclTypes: the type that
+// declares each slot, for the "most derived" rule of overloads.
 internal class MemberLookup
 {
     internal List<SymWithType> Results = new List<SymWithType>();

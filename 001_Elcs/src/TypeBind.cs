@@ -4,9 +4,7 @@ using System.Linq;
 
 namespace Elcs
 {
-    // Binds the type and namespace names of declarations (SSCLI TypeBind): simple names through the enclosing
-    // methods, types and namespace declarations (with their aliases and using directives), dotted and
-    // alias-qualified names, generic, array, pointer and nullable types. Errors are reported at the node.
+    // Binds the type and namespace names of declarations (SSCLI TypeBind); errors are reported at the node.
     internal class TypeBind
     {
         readonly COMPILER compiler;
