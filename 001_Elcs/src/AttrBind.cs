@@ -130,7 +130,7 @@ namespace Elcs
                     if (attributeTypeSym == null || checkUsage && !ValidUsage(attr.NameNode)) continue;
                     predefinedAttribute = PredefAttrOf(attributeTypeSym);
                     ctorExpr = namedArgumentsExpr = null;
-                    if (BindAttr(attr)) VerifyAndEmitPredef(attr);
+                    if (BindAttr(attr) && (isEarly || checkUsage)) VerifyAndEmitPredef(attr);
                 }
             }
         }
@@ -200,14 +200,14 @@ namespace Elcs
         protected void ProcessSynthAttr(AGGTYPESYM attrType, EXPR ctor, EXPR namedArgs) { ProcessSynthAttr(attrType, ctor, namedArgs, null); }
         protected void ProcessSynthAttr(AGGTYPESYM attrType, EXPRBLOCK ctor, Dictionary<SecurityAction, PermissionSet> permissionSets)
         {
-            ProcessSynthAttr(attrType, (ctor?.StatementsExpr as EXPRSTMTAS)?.Expr ?? ctor, null, permissionSets);
+            ProcessSynthAttr(attrType, ctor, null, permissionSets);
         }
 
         protected void ProcessSynthAttr(AGGTYPESYM attrType, EXPR ctor, EXPR namedArgs, Dictionary<SecurityAction, PermissionSet> permissionSets)
         {
             attributeTypeSym = attrType;
             predefinedAttribute = PredefAttrOf(attrType);
-            ctorExpr = ctor;
+            ctorExpr = ((ctor as EXPRBLOCK)?.StatementsExpr as EXPRSTMTAS)?.Expr ?? ctor;
             namedArgumentsExpr = namedArgs;
             if (ctor != null) VerifyAndEmitCore(null);
         }

@@ -51,7 +51,9 @@ namespace Elcs
         internal AssemblyBuilder AssemblyBuilder;
         internal ModuleBuilder ManifestModule;  // (Mono's AssemblyBuilder.ManifestModule is a transient module of its own)
         internal Assembly LinkStub;             // the added modules, in a stub of this identity (CModuleEx)
-        internal void SetCustomAttribute(CustomAttributeBuilder caBuilder) { AssemblyBuilder.SetCustomAttribute(caBuilder); }
+        // Set at Save, when the source types are made: Mono reads every attribute when given a RuntimeCompatibility.
+        internal List<CustomAttributeBuilder> Attributes = new List<CustomAttributeBuilder>();
+        internal void SetCustomAttribute(CustomAttributeBuilder caBuilder) { Attributes.Add(caBuilder); }
 
         // An embedded resource goes into the manifest module, a linked one is named in the manifest. Mono hashes
         // a linked file in the output folder, where the program also looks for it: it is copied there.

@@ -4050,6 +4050,7 @@ namespace Elcs
             if (AssemblyOutfileSym != null)
             {
                 GlobalAttrBind.Compile(this, AssemblyOutfileSym, AssemblyAttributes, false, null);
+                foreach (OUTFILESYM f in SourceOutFileIterator.OutFiles(this)) GlobalAttrBind.Compile(this, f, f.AttributesSym, true, null);
                 UnknownAttrBind.Compile(this, UnknownGlobalAttributes);
                 if (BuildAssembly)
                 {

@@ -447,6 +447,25 @@ internal partial class ILGENREC
 
     Type TreeArgs(EXPR list) { List<EXPR> l = Items(list).ToList(); return TreeArray(EX, l.Count, i => GenTree(l[i])); }
 
+    static EXPR Obj(EXPR e) => (e as EXPRFIELD)?.ObjectExpr ?? (e as EXPRPROP)?.ObjectExpr ?? (e as EXPRCALL)?.ObjectExpr;
+
+    // The steps of an initializer on target, grouped by the member of target each sets or reaches: Bind, or
+    // MemberBind (a nested object initializer) or ListBind (Adds to it).
+    Type Bindings(IEnumerable<EXPR> steps, EXPR target)
+    {
+        var groups = steps.GroupBy(x => { EXPR m = (x as EXPRBINOP)?.Operand1 ?? x; while (Obj(m) != target && !(Obj(m) is EXPRLOCAL)) m = Obj(m); return m; }).ToList();
+        return TreeArray(typeof(MemberBinding), groups.Count, i =>
+        {
+            EXPR m = groups[i].Key, x = groups[i].First();
+            EXPRBINOP set = x as EXPRBINOP;
+            if (set?.Operand1 == m) Factory("Bind", MemberOf(m, true), GenTree(set.Operand2));
+            else if (Obj(x) == m) Factory("ListBind", MemberOf(m), Inits(groups[i]));
+            else Factory("MemberBind", MemberOf(m), Bindings(groups[i], m));
+        });
+    }
+
+    Type Inits(IEnumerable<EXPR> adds) { List<EXPR> l = adds.ToList(); return TreeArray(typeof(ElementInit), l.Count, i => Factory("ElementInit", MemberOf(l[i]), TreeArgs(((EXPRCALL)l[i]).ArgumentsExpr))); }
+
     // The FieldInfo, MethodInfo or ConstructorInfo m of type t: ldtoken, Get..FromHandle.
     Type MemberOf(MemberInfo m, Type t)
     {
@@ -491,6 +510,7 @@ internal partial class ILGENREC
         EXPRPROP p = e as EXPRPROP;
         LOCSLOTINFO s;
         Type r = null;
+        string ck = (e.Flags & EXPRFLAG.CHECKOVERFLOW) != 0 ? "Checked" : "";
         switch (e.Kind)
         {
             case EXPRKIND.LAMBDAEXPR:
@@ -499,14 +519,14 @@ internal partial class ILGENREC
             case EXPRKIND.LOCAL when treePars.TryGetValue(((EXPRLOCAL)e).LocVarSym, out s): LoadSlot(s); return EX;
             case EXPRKIND.WRAP: return GenTree(((EXPRWRAP)e).Expr);
             case EXPRKIND.ZEROINIT: return Factory("New", TypeOf(T(e.TypeSym)));
-            case EXPRKIND.CAST: return Factory("Convert", GenTree(((EXPRCAST)e).Operand), TypeOf(T(e.TypeSym)));
+            case EXPRKIND.CAST: return Factory("Convert" + ck, GenTree(((EXPRCAST)e).Operand), TypeOf(T(e.TypeSym)));
             case EXPRKIND.DBLQMARK:
                 EXPRDBLQMARK q = (EXPRDBLQMARK)e;
                 return Factory("Coalesce", GenTree(q.TestExpr as EXPRWRAP ?? (q.TestExpr as EXPRPROP).ObjectExpr), GenTree(q.ElseExpr));
             case EXPRKIND.ARRINIT: case EXPRKIND.NEWARRAY:
                 return Factory(b == null ? "NewArrayInit" : "NewArrayBounds", TypeOf(T(((ARRAYSYM)e.TypeSym).ElementTypeSym)), TreeArgs(b?.Operand1 ?? ((EXPRARRINIT)e).ArgumentsExpr));
             case EXPRKIND.FIELD: case EXPRKIND.PROP: case EXPRKIND.CALL:
-                EXPR obj = f?.ObjectExpr ?? p?.ObjectExpr ?? c?.ObjectExpr, args = p?.ArgumentsExpr ?? c?.ArgumentsExpr;
+                EXPR obj = Obj(e), args = p?.ArgumentsExpr ?? c?.ArgumentsExpr;
                 bool ctor = (e.Flags & EXPRFLAG.NEWOBJCALL) != 0;
                 r = obj != null ? GenTree(obj) : EX;
                 if (obj == null && !ctor) Op(ILCODE.LDNULL);
@@ -523,20 +543,15 @@ internal partial class ILGENREC
                 // an initializer (FUNCBREC.BindNew): SEQUENCE(tmp = new T(..), SEQUENCE(each member set or Add, .. tmp))
                 List<EXPR> steps = new List<EXPR>();
                 for (EXPR x = b.Operand2; x.Kind == EXPRKIND.SEQUENCE; x = ((EXPRBINOP)x).Operand2) steps.Add(((EXPRBINOP)x).Operand1);
-                bool list = steps.FirstOrDefault() is EXPRCALL;
-                return Factory(list ? "ListInit" : "MemberInit", GenTree(((EXPRBINOP)b.Operand1).Operand2), TreeArray(list ? typeof(ElementInit) : typeof(MemberBinding), steps.Count, i =>
-                {
-                    EXPRBINOP set = steps[i] as EXPRBINOP;
-                    Type mi = MemberOf(set?.Operand1 ?? steps[i], true);
-                    if (list) Factory("ElementInit", mi, TreeArgs(((EXPRCALL)steps[i]).ArgumentsExpr)); else Factory("Bind", mi, GenTree(set.Operand2));
-                }));
+                bool list = Obj(steps.FirstOrDefault()) is EXPRLOCAL;
+                return Factory(list ? "ListInit" : "MemberInit", GenTree(((EXPRBINOP)b.Operand1).Operand2), list ? Inits(steps) : Bindings(steps, null));
         }
         int k = e.Kind - EXPRKIND.ADD;
         if (k >= 0 && k < treeOps.Length && treeOps[k] != "")
         {
             // the operands (a CLASS: the type of IS, AS), a QMARK's three
             EXPRBINOP alt = e.Kind == EXPRKIND.QMARK ? (EXPRBINOP)b.Operand2 : null;
-            return Factory(treeOps[k], new[] { b.Operand1, alt?.Operand1 ?? b.Operand2, alt?.Operand2 }.Where(x => x != null)
+            return Factory(treeOps[k] + ck, new[] { b.Operand1, alt?.Operand1 ?? b.Operand2, alt?.Operand2 }.Where(x => x != null)
                 .Select(x => x.Kind == EXPRKIND.CLASS ? TypeOf(T(x.TypeSym)) : GenTree(x)).ToArray());
         }
         // anything else is a value: Constant(value, type)

@@ -495,7 +495,7 @@ internal partial class FUNCBREC
     // A variable (local, field, array element) for ref/out.
     static bool IsVariable(EXPR e) => e.Kind == EXPRKIND.LOCAL || e.Kind == EXPRKIND.FIELD || e.Kind == EXPRKIND.ARRINDEX;
 
-    // Can e be assigned? Reports CS0131, CS0191, CS0200, CS1612, CS1604 (CS1059 for ++/--).
+    // Can e be assigned? Reports CS0131, CS0191, CS0200, CS1612, CS1656 (CS1059 for ++/--).
     bool CheckLvalue(EXPR e, BASENODE tree, bool incDec)
     {
         switch (e.Kind)

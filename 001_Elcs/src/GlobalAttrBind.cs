@@ -320,7 +320,8 @@ namespace Elcs
                 outFileSym = contextSym as OUTFILESYM;
             }
 
-            if ((outFileSym != null) && (outFileSym.AssemblyBuilderEx != null))
+            if (isModule) outFileSym.ModuleBuilder.SetCustomAttribute(caBuilder);
+            else if ((outFileSym != null) && (outFileSym.AssemblyBuilderEx != null))
             {
                 outFileSym.AssemblyBuilderEx.SetCustomAttribute(caBuilder);
             }

@@ -173,7 +173,7 @@ namespace Elcs
             int platform = (int)compiler.OptionManager.Platform;
             // Mono writes only I386 PE32 images: a 64-bit platform is written as anycpu (which runs as 64-bit there).
             bool pe32 = (COMPILER.PlatformPEKind[platform] & PortableExecutableKinds.PE32Plus) == 0;
-            try { AssemblyBuilderEx.AssemblyBuilder.Save(FileInfo.Name, COMPILER.PlatformPEKind[pe32 ? platform : 0], COMPILER.PlatformMachine[pe32 ? platform : 0]); }
+            try { AssemblyBuilderEx.Attributes.ForEach(AssemblyBuilderEx.AssemblyBuilder.SetCustomAttribute); AssemblyBuilderEx.AssemblyBuilder.Save(FileInfo.Name, COMPILER.PlatformPEKind[pe32 ? platform : 0], COMPILER.PlatformMachine[pe32 ? platform : 0]); }
             catch (Exception e) { compiler.Error(CSCERRID.ERR_OutputWriteFailed, new ErrArg(FileInfo.FullName), new ErrArg(e.Message)); }
         }
     }

@@ -93,7 +93,7 @@ namespace Elcs
                 case AGGDECLSYM d: return d.ParentDeclSym?.GetInputFile();
                 case AGGSYM a: return a.IsUnresolved ? a.AsUnresolved().ModuleErr : a.FirstDeclSym?.GetInputFile();
                 case AGGTYPESYM t: return t.GetAggregate()?.GetInputFile();
-                case TYVARSYM v: return v.ParentSym?.GetInputFile();
+                case TYVARSYM _: case GLOBALATTRSYM _: return ParentSym?.GetInputFile();
                 default: return ContainingDeclaration()?.GetInputFile();
             }
         }

@@ -74,6 +74,7 @@ class P {
         [InlineData("M(\"x\");", "a.cs(3,28): error CS1503:")]
         [InlineData("System.Array.AsReadOnly(null);", "error CS0411:")]
         [InlineData("object o = null ?? \"x\";", "a.cs(3,37): error CS0019:")]
+        [InlineData("} static int F(int x) { if (x > 0) return 1;", "a.cs(3,39): error CS0161:")]
         public void ErrorsAtTheirLine(string body, string expected)
         {
             Assert.Contains(expected, Elcs.Compile(Elcs.InMain(body), out int exit));
@@ -89,13 +90,6 @@ class P {
             Assert.True(exit == 0, o);
             Assert.Equal(expected != "", o.Contains("warning"));
             Assert.Contains(expected, o);
-        }
-
-        [Fact]
-        public void MissingReturnIsReported()
-        {
-            Assert.Contains("a.cs(2,16): error CS0161:", Elcs.Compile("class P {\n    static int F(int x) {\n        if (x > 0) return 1;\n    }\n    static void Main() { }\n}\n", out int exit));
-            Assert.Equal(1, exit);
         }
 
         // Issue 11: structs, conversions, operators and nullable types

@@ -15,24 +15,6 @@ namespace Elcs.Tests
         [InlineData("class A : B {}\nclass B : A {}\n", "a.cs(2,7): error CS0146:")]
         [InlineData("class A { class P {} }\nclass B { A.P f; }\n", "a.cs(2,13): error CS0122:")]
         [InlineData("class C {\n    virtual int x;\n}\n", "a.cs(2,17): error CS0106:")]
-        public void MustShowErrors(string source, string expected)
-        {
-            int exit;
-            Assert.Contains(expected, Elcs.Compile(source, out exit));
-            Assert.Equal(1, exit);
-        }
-
-        [Fact]
-        public void UnusedPrivateFieldWarns()
-        {
-            int exit;
-            string output = Elcs.Compile("class C {\n    int x;\n    static void Main() {}\n}\n", out exit);
-            Assert.Contains("a.cs(2,9): warning CS0169:", output);
-            Assert.Equal(0, exit);
-        }
-
-        // Rules the phases rest on: names, bases, members, modifiers, constants.
-        [Theory]
         [InlineData("class C : Missing {}\n", "a.cs(1,11): error CS0246:")]
         [InlineData("namespace N {}\nclass C : N.Missing {}\n", "a.cs(2,13): error CS0234:")]
         [InlineData("extern alias X;\nclass C {}\n", "a.cs(1,14): error CS0430:")]
@@ -83,7 +65,8 @@ namespace Elcs.Tests
         [InlineData("class B { public void M() {} }\nclass C : B { public void M() {} static void Main() {} }\n", "a.cs(2,27): warning CS0108:")]
         [InlineData("class B { public virtual void M() {} }\nclass C : B { public void M() {} static void Main() {} }\n", "a.cs(2,27): warning CS0114:")]
         [InlineData("class C { public new void M() {} static void Main() {} }\n", "a.cs(1,27): warning CS0109:")]
-        public void HidingWarns(string source, string expected)
+        [InlineData("class C {\n    int x;\n    static void Main() {}\n}\n", "a.cs(2,9): warning CS0169:")]
+        public void DeclarationWarnings(string source, string expected)
         {
             int exit;
             Assert.Contains(expected, Elcs.Compile(source, out exit));

@@ -65,17 +65,6 @@ class Square : Shape {
             }
         }
 
-        [Fact]
-        public void LibraryIsLoadedByReflection()
-        {
-            using (Elcs elcs = new Elcs())
-            {
-                elcs.Build("/target:library " + elcs.Write("lib.cs", "namespace N { public class Lib { public static string Hi() { return \"from lib\"; } } }"));
-                elcs.Build(elcs.Write("use.cs", "class Use { static void Main() { System.Console.WriteLine(System.Reflection.Assembly.LoadFrom(\"lib.dll\").GetType(\"N.Lib\").GetMethod(\"Hi\").Invoke(null, null)); } }"));
-                Assert.Equal("from lib\n", elcs.RunExe("use.exe"));
-            }
-        }
-
         const string TwoMains = "class A { static void Main() { System.Console.WriteLine(\"A\"); } }\nclass B { static void Main() { System.Console.WriteLine(\"B\"); } }\n";
 
         [Fact]

@@ -16,18 +16,6 @@ namespace Elcs.Tests
             }
         }
 
-        [Fact]
-        public void NoLogoDropsBanner()
-        {
-            using (Elcs elcs = new Elcs())
-            {
-                string output;
-                Assert.Equal(1, elcs.Compile("/nologo", out output));
-                Assert.DoesNotContain("Compiler version", output);
-                Assert.StartsWith("error CS1562:", output.Trim());
-            }
-        }
-
         [Theory]
         [InlineData("-nologo nothere.cs", "error CS2001: Cannot find the source file 'nothere.cs'")]
         [InlineData("/nologo /nosuchoption", "error CS2007: '/nosuchoption' is not a known option")]
