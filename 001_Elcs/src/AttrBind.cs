@@ -17,7 +17,6 @@ namespace Elcs
         protected PARENTSYM contextSym;                 // declaration the attributes are bound in
         protected AttributeTargets attributeTargets;    // element kind of sym
         protected ATTRTARGET attrTarget;                // location that sym accepts
-        // The attribute being bound.
         protected AGGTYPESYM attributeTypeSym;
         protected PREDEFATTR predefinedAttribute;
         protected EXPR ctorExpr;
@@ -196,7 +195,6 @@ namespace Elcs
             return name != null && predefAttrs.TryGetValue(name, out pa) ? pa : PREDEFATTR.NONE;
         }
 
-        // Binds an attribute the compiler makes itself (no source node).
         protected void ProcessSynthAttr(AGGTYPESYM attrType, EXPR ctor, EXPR namedArgs) { ProcessSynthAttr(attrType, ctor, namedArgs, null); }
         protected void ProcessSynthAttr(AGGTYPESYM attrType, EXPRBLOCK ctor, Dictionary<SecurityAction, PermissionSet> permissionSets)
         {
@@ -225,7 +223,6 @@ namespace Elcs
             return ctorExpr is EXPRCALL;
         }
 
-        // Sets the attribute on the builder of sym.
         internal virtual void EmitCustomAttribute(System.Reflection.Emit.CustomAttributeBuilder caBuilder)
         {
             Exception ex = null;

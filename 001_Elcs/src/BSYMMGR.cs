@@ -109,7 +109,6 @@ namespace Elcs
             return i >= 0 && i < list.Count ? list[i] : null;
         }
 
-        // The namespace ns as seen through assembly id aid.
         internal NSAIDSYM GetNsAid(NSSYM ns, int aid)
         {
             var key = (ns, aid);
@@ -383,7 +382,6 @@ namespace Elcs
             return true;
         }
 
-        // The namespace name in parent, created if need be.
         internal NSSYM GetNamespace(string name, NSSYM parent) =>
             LookupGlobalSymCore(name, parent, SYMBMASK.NSSYM) as NSSYM ?? CreateGlobalSym(SYMKIND.NSSYM, name, parent) as NSSYM;
 
@@ -416,7 +414,6 @@ namespace Elcs
             return decl;
         }
 
-        // A member (field, method, property, indexer, event) or type variable of parent, declared in decl.
         internal SYM CreateMember(SYMKIND kind, string name, PARENTSYM parent, AGGDECLSYM decl) => CreateMember(NewSym(kind), name, parent, decl);
 
         internal SYM CreateMember(SYM sym, string name, PARENTSYM parent, AGGDECLSYM decl)
@@ -518,7 +515,6 @@ namespace Elcs
             first.NextSameNameSym = sym;
         }
 
-        // The first symbol named name in parent whose kind is in mask.
         internal SYM Lookup(string name, PARENTSYM parent, SYMBMASK mask)
         {
             SYM sym;

@@ -157,7 +157,6 @@ namespace Elcs
             return staticInit;
         }
 
-        // The modifiers of a method, property or event: checks them and sets the symbol's flags.
         NODEFLAGS SetMemberFlags(SYM sym, NODEFLAGS flags, NODEFLAGS allowed, AGGSYM agg, bool isExplicit, BASENODE errNode)
         {
             if (agg.IsInterface) allowed = NODEFLAGS.MOD_NEW | NODEFLAGS.MOD_UNSAFE;

@@ -243,7 +243,7 @@ namespace Elcs
             return suffix == 'F' ? new CONSTVAL((float)d) : suffix == 'M' ? new CONSTVAL(0m) : new CONSTVAL(d);
         }
 
-        // ===== preprocessor =====
+        // preprocessor
         // Reads '#name rest' at pos: gives name; the rest of the line goes in dirText, its column in dirPos.
         string ReadDirective(out int hashCol)
         {
@@ -391,7 +391,7 @@ namespace Elcs
             }
         }
 
-        // ===== #if expressions: || && == != ! ( ) true false symbols =====
+        // #if expressions: || && == != ! ( ) true false symbols
         string expr; int ep; bool exprBad;
 
         bool Evaluate(string s)

@@ -14,7 +14,6 @@ namespace Elcs
     [Flags]
     internal enum CompilerCreationFlags { NONE = 0 }
 
-    // The options of the command line, read by COptionManager.ProcessArgs.
     internal class COptionManager
     {
         internal bool NoLogo, NoStdLib, Unsafe, CheckOverflow, GenerateDebugInfo, Optimize, FullPaths, WarnAsError, DelaySign;

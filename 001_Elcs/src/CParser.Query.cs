@@ -134,7 +134,7 @@ namespace Elcs
             return l;
         }
 
-        // ===== query expressions =====
+        // query expressions
         bool IsQueryStart()
         {
             if (!CurIs("from")) return false;

@@ -121,7 +121,6 @@ namespace Elcs
                 else return MakeArrayType(t, ParseRanks(new List<int>()), parent, start);
         }
 
-        // The rank specifiers [] [,] ... at the current token, added to ranks.
         List<int> ParseRanks(List<int> ranks)
         {
             while (CurID == TOKENID.OPENSQUARE && (PeekID(1) == TOKENID.COMMA || PeekID(1) == TOKENID.CLOSESQUARE))
@@ -159,7 +158,7 @@ namespace Elcs
             }
         }
 
-        // ===== look-ahead without nodes =====
+        // look-ahead without nodes
         bool ScanType(ref int i)
         {
             if (IsPredefType(TokID(i))) i++;

@@ -31,7 +31,7 @@ namespace Elcs
         internal static TOKINFO GetTokenInfo(TOKENID id) { return TokenTables.Tokens[(int)id]; }
         internal static OPINFO GetOperatorInfo(OPERATOR op) { return TokenTables.Operators[(int)op]; }
 
-        // ===== token stream =====
+        // token stream
         CSTOKEN Tok(int i) { return (CSTOKEN)tokens[Math.Min(i, tokens.Count - 1)]; }
         TOKENID TokID(int i) { return Tok(i).TokenID; }
         CSTOKEN CurTok => Tok(cur);
@@ -47,7 +47,6 @@ namespace Elcs
         static bool IsPredefType(TOKENID id) { return GetTokenInfo(id).PredefType != PREDEFTYPE.UNDEFINED; }
         static string Text(TOKENID id) { return GetTokenInfo(id).Text; }
 
-        // The source text of the current token.
         string CurText
         {
             get
@@ -58,7 +57,7 @@ namespace Elcs
             }
         }
 
-        // ===== errors =====
+        // errors
         void ErrorAtTok(int i, CSCERRID id, params string[] args)
         {
             CSTOKEN t = Tok(i);
@@ -96,13 +95,12 @@ namespace Elcs
             return -1;
         }
 
-        // ===== nodes =====
+        // nodes
         T Alloc<T>(NODEKIND kind, BASENODE parent, int tok = -1) where T : BASENODE, new()
         {
             return new T { Kind = kind, ParentNode = parent, TokenIndex = tok < 0 ? cur : tok };
         }
 
-        // child, made a child of parent.
         static T Adopt<T>(T child, BASENODE parent) where T : BASENODE
         {
             if (child != null) child.ParentNode = parent;
@@ -143,7 +141,7 @@ namespace Elcs
             return items.Count > 0 ? items[0] : null;
         }
 
-        // ===== extents: from the node's token to the last one found through its closing index or operands =====
+        // extents: from the node's token to the last one found through its closing index or operands
         int LastToken(BASENODE n)
         {
             if (n is BLOCKNODE) return (n as BLOCKNODE).CloseCurlyIndex;

@@ -411,7 +411,6 @@ namespace Elcs
 
         internal int GetErrorNumber(CSCERRID id) { return id == CSCERRID.Invalid ? -1 : (int)id; }
 
-        // Error texts are kept in CResources under the error's number.
         internal ResNo GetResourceNumber(CSCERRID id) { return (ResNo)(int)id; }
 
         internal ERRORKIND GetKind(CSCERRID id)
@@ -420,7 +419,6 @@ namespace Elcs
             return name.StartsWith("FTL_") ? ERRORKIND.FATAL : name.StartsWith("WRN_") ? ERRORKIND.WARNING : ERRORKIND.ERROR;
         }
 
-        // 1 unless listed; errors have level 0.
         internal int GetWarningLevel(CSCERRID id)
         {
             int level;

@@ -215,7 +215,7 @@ internal partial class FUNCBREC
         return true;
     }
 
-    // ---- Closures
+    // Closures
 
     class Disp
     {

@@ -124,7 +124,6 @@ internal partial class FUNCBREC
         PREDEFTYPE se = NumKind(src, true), de = NumKind(dest, true);
         if (isExplicit && se != PREDEFTYPE.UNDEFINED && de != PREDEFTYPE.UNDEFINED && (src.IsEnumType() || dest.IsEnumType()))
             return build ? BuildNumericConversion(expr, dest, true, tree) : expr;
-        // Reference and boxing conversions.
         if (IsImplicitReferenceOrBoxing(src, dest))
         {
             if (!build) return expr;
@@ -231,7 +230,6 @@ internal partial class FUNCBREC
         }
         if ((s == PREDEFTYPE.DECIMAL) != (d == PREDEFTYPE.DECIMAL))
         {
-            // Through the underlying type for enums.
             TYPESYM from = expr.TypeSym.IsEnumType() ? (TYPESYM)GetPredef(s) : expr.TypeSym;
             TYPESYM to = dest.IsEnumType() ? (TYPESYM)GetPredef(d) : dest;
             EXPR e = from == expr.TypeSym ? expr : NewCast(expr, from, 0);
@@ -356,7 +354,6 @@ internal partial class FUNCBREC
         return Convert(call, dest, kind, tree, true, false);
     }
 
-    //------------------------------------------------------------------------------------------------------
     // Delegates
 
     // A method group converted to a delegate: new D(object, &method).

@@ -29,7 +29,7 @@ internal partial class FUNCBREC
         internal Dictionary<SCOPESYM, EXPRLABEL> TryLabels = new Dictionary<SCOPESYM, EXPRLABEL>();
     }
 
-    Iter iter;          // the iterator being bound
+    Iter iter;
     HashSet<EXPRSTMT> yieldRets = new HashSet<EXPRSTMT>();
     Dictionary<AGGSYM, Iter> iterClasses = new Dictionary<AGGSYM, Iter>();
 

@@ -14,7 +14,7 @@ internal partial class FUNCBREC
     Dictionary<string, METHSYM> anonTypes = new Dictionary<string, METHSYM>();    // property names -> constructor
     Dictionary<BASENODE, EXPR> prebound;    // elements of an implicitly typed array, bound for its type
 
-    // ---- Extension methods
+    // Extension methods
 
     // The extension methods named name, a lookup per enclosing namespace declaration (its namespaces and usings).
     IEnumerable<MemberLookup> ExtensionLevels(string name)
@@ -83,7 +83,7 @@ internal partial class FUNCBREC
             : Err(tree, CSCERRID.ERR_QueryNoProvider, new ErrArg(recv.TypeSym), new ErrArg(name)));
     }
 
-    // ---- Implicitly typed arrays and anonymous types
+    // Implicitly typed arrays and anonymous types
 
     // new[] { ... }: the elements are bound once for their best type, then converted.
     EXPR BindImplicitArray(NEWNODE tree)
@@ -241,7 +241,7 @@ internal partial class FUNCBREC
         return m;
     }
 
-    // ---- Query expressions
+    // Query expressions
 
     EXPR BindQuery(QUERYEXPRNODE q) =>
         BindQueryBody(q.QueryBodyNode, QuerySource(q.FromNode, BindRValue(q.FromNode.ExpressionNode)), new List<string> { q.FromNode.ParameterNode.NameNode.Name });

@@ -308,7 +308,6 @@ internal partial class FUNCBREC
         return call;
     }
 
-    //------------------------------------------------------------------------------------------------------
     // Constant folding
 
     EXPR FoldUnary(BASENODE tree, EXPRKIND ek, TYPESYM t, EXPRCONSTANT a)
@@ -405,7 +404,6 @@ internal partial class FUNCBREC
         }
     }
 
-    //------------------------------------------------------------------------------------------------------
     // &&, ||, ?:, ??, is, as
 
     EXPR BindLogical(BINOPNODE tree, EXPRKIND ek)
@@ -478,7 +476,6 @@ internal partial class FUNCBREC
         return NewBinop(tree, isAs ? EXPRKIND.AS : EXPRKIND.IS, isAs ? t : GetPredef(PREDEFTYPE.BOOL), a, NewClassExpr(tree.Operand2, t));
     }
 
-    //------------------------------------------------------------------------------------------------------
     // Assignment
 
     EXPR BindAssign(BINOPNODE tree)
@@ -492,7 +489,6 @@ internal partial class FUNCBREC
         return NewBinop(tree, EXPRKIND.ASSG, left.TypeSym, left, right, EXPRFLAG.ASSGOP);
     }
 
-    // A variable (local, field, array element) for ref/out.
     static bool IsVariable(EXPR e) => e.Kind == EXPRKIND.LOCAL || e.Kind == EXPRKIND.FIELD || e.Kind == EXPRKIND.ARRINDEX;
 
     // Can e be assigned? Reports CS0131, CS0191, CS0200, CS1612, CS1656 (CS1059 for ++/--).

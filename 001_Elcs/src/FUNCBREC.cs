@@ -19,7 +19,6 @@ internal partial class FUNCBREC
     BSYMMGR symmgr => Compiler.MainSymbolManager;
     LSYMMGR lsymmgr => Compiler.LocalSymbolManager;
 
-    // The member being bound.
     METHSYM methSym;
     METHINFO methInfo;
     AGGSYM parentAgg;
@@ -28,7 +27,6 @@ internal partial class FUNCBREC
     LOCVARSYM thisPointer;
     bool isStatic, inFieldInit, checkedMode, constChecked;   // constChecked: constants overflow unless in unchecked
 
-    // Scopes, blocks and jumps.
     SCOPESYM outerScope, curScope;
     EXPRBLOCK curBlock;
     EXPRLABEL breakLabel, contLabel;
@@ -60,7 +58,6 @@ internal partial class FUNCBREC
 
     internal bool IsThisPointer(EXPR expr) => expr.Kind == EXPRKIND.LOCAL && ((EXPRLOCAL)expr).LocVarSym.IsThis;
 
-    //------------------------------------------------------------------------------------------------------
     // Entry points
 
     internal EXPRBLOCK CompileMethod(METHSYM meth, BASENODE tree, METHINFO info, AGGINFO aggInfo)
@@ -139,7 +136,6 @@ internal partial class FUNCBREC
         finally { Compiler.FuncBRec = saved; }
     }
 
-    // The constructor call of an attribute; namedArgs gets the named arguments.
     internal EXPR BindAttribute(PARENTSYM context, AGGTYPESYM attrType, ATTRNODE attr, out EXPR namedArgs)
     {
         namedArgs = null;
@@ -234,7 +230,6 @@ internal partial class FUNCBREC
         return NewBinop(null, EXPRKIND.ASSG, lhs.TypeSym, lhs, NewConst(Compiler.GetReqPredefType(PREDEFTYPE.BOOL, false), value, null), EXPRFLAG.ASSGOP);
     }
 
-    //------------------------------------------------------------------------------------------------------
     // Context
 
     void InitContext(AGGSYM agg, PARENTSYM context, bool isStatic)
@@ -303,7 +298,6 @@ internal partial class FUNCBREC
 
     BASENODE MethodNameNode(BASENODE tree) => (tree as METHODNODE)?.NameNode ?? tree;
 
-    //------------------------------------------------------------------------------------------------------
     // Constructors and synthesized bodies
 
     void BindCtorPreamble(CTORMETHODNODE tree, List<EXPRSTMT> list)
@@ -385,7 +379,6 @@ internal partial class FUNCBREC
         list.Add(NewStmtAs(tree, NewBinop(tree, EXPRKIND.ASSG, f.TypeSym, f, op, EXPRFLAG.ASSGOP)));
     }
 
-    //------------------------------------------------------------------------------------------------------
     // Statements
 
     static EXPRSTMT Link(List<EXPRSTMT> list)

@@ -39,7 +39,6 @@ namespace Elcs
         readonly List<HANDLERINFO> tries = new List<HANDLERINFO>();     // first clause of each try, in order
         readonly List<LOCSLOTINFO> temps = new List<LOCSLOTINFO>(), stmtTemps = new List<LOCSLOTINFO>();
 
-        // Marks a block reachable; false if it was already.
         internal static bool MarkAsVisited(BBLOCK block)
         {
             if (block.Reachable) return false;
@@ -61,7 +60,6 @@ namespace Elcs
         }
         internal static bool ILCodeToOpCode(ILCODE code, out OpCode op) => opMap.TryGetValue(code, out op);
 
-        ////////////////////////////////////////////////////////////////////////////////
         // Method
 
         internal void Compile(METHSYM meth, METHINFO info, EXPRBLOCK body)
@@ -94,7 +92,6 @@ namespace Elcs
             EmitBlocks();
         }
 
-        ////////////////////////////////////////////////////////////////////////////////
         // Blocks and instructions
 
         static BBLOCK NewBB() => new BBLOCK { CodeList = new List<ILInstruction>() };
@@ -162,7 +159,6 @@ namespace Elcs
 
         Type T(TYPESYM t) => Compiler.Emitter.GetType(t is PARAMMODSYM ? ((PARAMMODSYM)t).ParamTypeSym : t, cls, method);
 
-        ////////////////////////////////////////////////////////////////////////////////
         // Locals and temporaries
 
         LOCSLOTINFO Slot(LOCVARSYM l)
@@ -186,7 +182,6 @@ namespace Elcs
             else ArgOp(ILCODE.LDARGA_S, ILCODE.LDARGA, s.Index);
         }
 
-        // A free temporary of the type and kind, or a new one (always new when fresh).
         LOCSLOTINFO AllocTemp(Type t, TEMP_KIND kind = TEMP_KIND.SHORTLIVED, bool fresh = false, bool pinned = false)
         {
             LOCSLOTINFO s = fresh || pinned ? null : temps.Find(x => !x.IsTaken && x.TempKind == kind && x.LocalBuilder.LocalType == t);
@@ -199,7 +194,6 @@ namespace Elcs
 
         LOCSLOTINFO Spill(Type t) { LOCSLOTINFO s = AllocTemp(t); StoreSlot(s); return s; }
 
-        ////////////////////////////////////////////////////////////////////////////////
         // Statements
 
         void GenStmts(EXPRSTMT s) { for (; s != null; s = s.NextStatement) GenStmt(s); }
@@ -301,7 +295,6 @@ namespace Elcs
                 if (l.KeyExpr == null) def = LabelBB(l);
                 else if (l.KeyExpr.IsNull()) nul = LabelBB(l);
                 else cases.Add(l);
-            // The value is read from its local, or from a temporary.
             LOCSLOTINFO v = arg.Kind == EXPRKIND.LOCAL ? Slot(((EXPRLOCAL)arg).LocVarSym) : null;
             if (v == null || v.IsReferenceParameter) { GenExpr(arg); v = Spill(T(arg.TypeSym)); }
             if (ft == FUNDTYPE.REF)
@@ -368,7 +361,6 @@ namespace Elcs
             if (s.BreakLabelExpr == null) StartBB(brk);
         }
 
-        ////////////////////////////////////////////////////////////////////////////////
         // Conditions
 
         static readonly ILCODE[] brSigned = { ILCODE.BEQ, ILCODE.BNE_UN, ILCODE.BLT, ILCODE.BLE, ILCODE.BGT, ILCODE.BGE };
@@ -382,7 +374,6 @@ namespace Elcs
             return (sense ? (un ? brUnsigned : brSigned) : (un || fl ? brNotUnordered : brNotSigned))[k - EXPRKIND.EQ];
         }
 
-        // Jumps to dest when e has the value sense.
         void GenCondBranch(EXPR e, BBLOCK dest, bool sense)
         {
             EXPRBINOP b = e as EXPRBINOP;
@@ -415,7 +406,6 @@ namespace Elcs
             StartBB(null, sense ? ILCODE.BRTRUE : ILCODE.BRFALSE, dest, sense ? ILCODE.BRFALSE : ILCODE.BRTRUE);
         }
 
-        // A condition as the value 1 or 0.
         void GenBoolValue(EXPR e)
         {
             BBLOCK f = NewBB(), end = NewBB();
@@ -426,7 +416,6 @@ namespace Elcs
             StartBB(end);
         }
 
-        ////////////////////////////////////////////////////////////////////////////////
         // Expressions
 
         static FUNDTYPE FT(EXPR e) => e.TypeSym.FundamentalType();
@@ -677,7 +666,6 @@ namespace Elcs
         static readonly ILCODE[] ldelem = { ILCODE.ILLEGAL, ILCODE.LDELEM_I1, ILCODE.LDELEM_I2, ILCODE.LDELEM_I4, ILCODE.LDELEM_U1, ILCODE.LDELEM_U2, ILCODE.LDELEM_U4, ILCODE.LDELEM_I8, ILCODE.LDELEM_I8, ILCODE.LDELEM_R4, ILCODE.LDELEM_R8, ILCODE.LDELEM_REF, ILCODE.ILLEGAL, ILCODE.LDELEM_I, ILCODE.ILLEGAL };
         static readonly ILCODE[] stelem = { ILCODE.ILLEGAL, ILCODE.STELEM_I1, ILCODE.STELEM_I2, ILCODE.STELEM_I4, ILCODE.STELEM_I1, ILCODE.STELEM_I2, ILCODE.STELEM_I4, ILCODE.STELEM_I8, ILCODE.STELEM_I8, ILCODE.STELEM_R4, ILCODE.STELEM_R8, ILCODE.STELEM_REF, ILCODE.ILLEGAL, ILCODE.STELEM_I, ILCODE.ILLEGAL };
 
-        // The instruction of the table for the type's fundamental type, or the typed form.
         void ElemOp(TYPESYM t, ILCODE[] table, ILCODE typed)
         {
             ILCODE c = table[(int)t.FundamentalType()];
@@ -738,7 +726,7 @@ namespace Elcs
             if (m.IsCtor) Op(code, Compiler.Emitter.GetConstructorInfo(m, ats, cls, method)); else Op(code, MethodOf(m, ats, args));
         }
 
-        // A call; true when it leaves a value.
+        // True when it leaves a value.
         bool GenCall(METHSYM m, AGGTYPESYM ats, TypeArray typeArgs, EXPR obj, EXPR args, EXPRFLAG flags)
         {
             Type cons;
@@ -749,7 +737,6 @@ namespace Elcs
             return !m.IsCtor && m.ReturnTypeSym != null && !m.ReturnTypeSym.IsVOIDSYM;
         }
 
-        // Whether the address of e can be taken without copying it.
         bool IsAddressable(EXPR e)
         {
             switch (e.Kind)
@@ -797,7 +784,6 @@ namespace Elcs
             }
         }
 
-        // The object of an instance field: its address for a value type, else the reference.
         void GenReceiverOf(EXPR obj) { if (ByAddr(obj.TypeSym)) GenAddr(obj); else GenExpr(obj); }
 
         void StoreWrap(EXPRWRAP w)
@@ -806,7 +792,6 @@ namespace Elcs
             StoreSlot(w.LocSlotInfo);
         }
 
-        ////////////////////////////////////////////////////////////////////////////////
         // Assignments
 
         // Pushes what a store into e takes before the value (multi: for a read and a write); the count of values.
@@ -930,7 +915,6 @@ namespace Elcs
             if (info.Temps != null) foreach (LOCSLOTINFO t in info.Temps) FreeTemp(t);
         }
 
-        ////////////////////////////////////////////////////////////////////////////////
         // Conversions, arrays, strings, defaults
 
         static readonly ILCODE[] conv = { ILCODE.ILLEGAL, ILCODE.CONV_I1, ILCODE.CONV_I2, ILCODE.CONV_I4, ILCODE.CONV_U1, ILCODE.CONV_U2, ILCODE.CONV_U4, ILCODE.CONV_I8, ILCODE.CONV_U8 };
@@ -1079,7 +1063,6 @@ namespace Elcs
             }
         }
 
-        ////////////////////////////////////////////////////////////////////////////////
         // Optimisation: reachability, jump threading, leaves, short branches
 
         static bool IsCond(ILCODE c) => c >= ILCODE.BRFALSE && c <= ILCODE.BLT_UN;

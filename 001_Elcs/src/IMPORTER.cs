@@ -141,7 +141,6 @@ namespace Elcs
             return ns;
         }
 
-        // The declaration of ns in the metadata file infile.
         NSDECLSYM DeclOf(INFILESYM infile, NSSYM ns)
         {
             NSDECLSYM decl;
