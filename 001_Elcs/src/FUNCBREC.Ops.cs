@@ -143,7 +143,7 @@ internal partial class FUNCBREC
         {
             TYPESYM u = GetPredef(NumKind(a.TypeSym, true));
             EXPR r = BindUnaryOp(tree, ek, BuildNumericConversion(a, u, true, tree));
-            return r.IsOK ? BuildNumericConversion(r, a.TypeSym, true, tree) : r;
+            return r.IsOK ? BuildNumericConversion(r, a.TypeSym, false, tree) : r;
         }
         bool ambiguous;
         TYPESYM t = BestOperatorType(ek == EXPRKIND.NEG ? negTypes : ek == EXPRKIND.BITNOT ? intTypes : arithTypes, out ambiguous, a);

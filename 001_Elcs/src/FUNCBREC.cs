@@ -19,7 +19,6 @@ internal partial class FUNCBREC
     BSYMMGR symmgr => Compiler.MainSymbolManager;
     LSYMMGR lsymmgr => Compiler.LocalSymbolManager;
 
-    // The member being bound.
     METHSYM methSym;
     METHINFO methInfo;
     AGGSYM parentAgg;
@@ -28,7 +27,6 @@ internal partial class FUNCBREC
     LOCVARSYM thisPointer;
     bool isStatic, inFieldInit, checkedMode, constChecked;   // constChecked: constants overflow unless in unchecked
 
-    // Scopes, blocks and jumps.
     SCOPESYM outerScope, curScope;
     EXPRBLOCK curBlock;
     EXPRLABEL breakLabel, contLabel;
@@ -685,8 +683,8 @@ internal partial class FUNCBREC
         EXPRBLOCK block = PushBlock(tree, 0);
         List<EXPRSTMT> inner = new List<EXPRSTMT>();
         EXPRLABEL lBody = NewLabel(), lCont = NewLabel(), lCond = NewLabel(), lBreak = NewLabel();
-        TYPESYM declType = declNode == null ? null : BindLocalType(declNode.TypeNode);
         ARRAYSYM arr = coll.TypeSym as ARRAYSYM;
+        TYPESYM declType = declNode == null ? null : BindLocalType(declNode.TypeNode) ?? arr?.ElementTypeSym;
         AGGTYPESYM intType = GetPredef(PREDEFTYPE.INT), bt = GetPredef(PREDEFTYPE.BOOL), disp = GetPredef(PREDEFTYPE.IDISPOSABLE);
         if (coll.TypeSym is NULLSYM) Compiler.Error(tree.ExpressionNode, CSCERRID.ERR_NoImplicitConv, new ErrArg(coll.TypeSym), new ErrArg(GetPredef(PREDEFTYPE.IENUMERABLE)));
         if (!coll.IsOK || varNode == null || coll.TypeSym is NULLSYM) { list.Add(PopBlock(block, inner)); return; }
@@ -1008,7 +1006,7 @@ internal partial class FUNCBREC
             EXPR key = null;
             if (tree.ArgumentsNode != null)
             {
-                key = MustConvert(BindRValue(tree.ArgumentsNode), curSwitch.Switch.ArgumentExpr.TypeSym, tree.ArgumentsNode);
+                key = BindRValue(tree.ArgumentsNode); if (!key.IsNull()) key = MustConvert(key, curSwitch.Switch.ArgumentExpr.TypeSym, tree.ArgumentsNode);
                 if (!key.IsOK) return;
                 if (key.Kind != EXPRKIND.CONSTANT) { Compiler.Error(tree.ArgumentsNode, CSCERRID.ERR_ConstantExpected); return; }
             }
@@ -1023,7 +1021,6 @@ internal partial class FUNCBREC
         list.Add(g);
     }
 
-    // User gotos find their label in an enclosing scope.
     void ResolveGotos()
     {
         foreach (EXPRGOTO g in userGotos)

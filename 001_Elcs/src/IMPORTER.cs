@@ -141,7 +141,6 @@ namespace Elcs
             return ns;
         }
 
-        // The declaration of ns in the metadata file infile.
         NSDECLSYM DeclOf(INFILESYM infile, NSSYM ns)
         {
             NSDECLSYM decl;
@@ -204,7 +203,6 @@ namespace Elcs
         // Whether a member of this access is imported from infile (private ones never).
         static bool Visible(ACCESS access, INFILESYM infile) => access >= ACCESS.PROTECTED || (access == ACCESS.INTERNAL && Internals(infile));
 
-        // Declares the aggregate of t (and its nested types) in declPar.
         void ImportAgg(Type t, DECLSYM declPar, INFILESYM infile, List<AGGSYM> created)
         {
             AGGSYM agg = Mgr.CreateAgg(AggName(t), declPar);
@@ -262,6 +260,7 @@ namespace Elcs
                 AGGTYPESYM baseType = ImportTypeRef(t.BaseType, agg, null) as AGGTYPESYM;
                 if (baseType != null) ResolveInheritance(baseType.GetAggregate());
                 Compiler.SetBaseType(agg, baseType);
+                if (t.IsEnum) agg.UnderlyingTypeSym = ImportTypeRef(t.GetEnumUnderlyingType(), agg, null) as AGGTYPESYM;
             }
             Type[] inherited = t.BaseType != null ? t.BaseType.GetInterfaces() : Type.EmptyTypes;
             List<AGGTYPESYM> ifaces = new List<AGGTYPESYM>();
@@ -354,7 +353,6 @@ namespace Elcs
             return agg;
         }
 
-        // The bounds of the type variables of agg (state Bounds).
         internal void DefineBounds(AGGSYM agg)
         {
             ResolveInheritance(agg);
@@ -395,7 +393,7 @@ namespace Elcs
 
             foreach (FieldInfo f in t.GetFields(AllDeclared))
             {
-                if (f.IsSpecialName && agg.IsEnum) { agg.UnderlyingTypeSym = ImportTypeRef(f.FieldType, agg, null) as AGGTYPESYM; continue; }
+                if (f.IsSpecialName && agg.IsEnum) continue;
                 ACCESS access = AccessOf((MethodAttributes)(int)(f.Attributes & FieldAttributes.FieldAccessMask));
                 TYPESYM type = Visible(access, infile) ? ImportTypeRef(f.FieldType, agg, null) : null;
                 if (type == null) continue;

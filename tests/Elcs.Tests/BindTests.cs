@@ -9,6 +9,7 @@ namespace Elcs.Tests
         const string Features = @"using System;
 using System.Collections;
 enum Color { Red, Green = 5, Blue }
+enum E : byte { X = 1, Y }
 struct Money {
     public int Cents;
     public Money(int c) { Cents = c; }
@@ -52,13 +53,15 @@ class P {
         string n = null; Console.WriteLine((n ?? ""dflt"") + (o as string) + typeof(int).Name + sizeof(long));
         int k = 0; again: k++; if (k < 3) goto again;
         try { checked { a = int.MaxValue; a++; } } catch (OverflowException) { Console.WriteLine(""overflow "" + k); }
+        DayOfWeek d = 0; d++; foreach (var g in grid) k += g;
+        switch ((int?)k) { case 5: goto case null; case null: Console.Write(d + 1 + """" + (int)d + (~E.Y & E.X)); break; }
     }
 }";
 
         [Fact]
         public void FeaturesPrintWhatCSharpPrints()
         {
-            Assert.Equal("2 1 28 2147483648 3.5 c\n3,7 out 06 intobject\n$5\n42 1\n2 3 Green 6\n1233.1..3..5...\nx!sdfltstrInt328\noverflow 3\n", Elcs.Program(Features));
+            Assert.Equal("2 1 28 2147483648 3.5 c\n3,7 out 06 intobject\n$5\n42 1\n2 3 Green 6\n1233.1..3..5...\nx!sdfltstrInt328\noverflow 3\nTuesday1X", Elcs.Program(Features));
         }
 
         [Theory]
