@@ -678,8 +678,8 @@ internal partial class FUNCBREC
         EXPRBLOCK block = PushBlock(tree, 0);
         List<EXPRSTMT> inner = new List<EXPRSTMT>();
         EXPRLABEL lBody = NewLabel(), lCont = NewLabel(), lCond = NewLabel(), lBreak = NewLabel();
-        TYPESYM declType = declNode == null ? null : BindLocalType(declNode.TypeNode);
         ARRAYSYM arr = coll.TypeSym as ARRAYSYM;
+        TYPESYM declType = declNode == null ? null : BindLocalType(declNode.TypeNode) ?? arr?.ElementTypeSym;
         AGGTYPESYM intType = GetPredef(PREDEFTYPE.INT), bt = GetPredef(PREDEFTYPE.BOOL), disp = GetPredef(PREDEFTYPE.IDISPOSABLE);
         if (coll.TypeSym is NULLSYM) Compiler.Error(tree.ExpressionNode, CSCERRID.ERR_NoImplicitConv, new ErrArg(coll.TypeSym), new ErrArg(GetPredef(PREDEFTYPE.IENUMERABLE)));
         if (!coll.IsOK || varNode == null || coll.TypeSym is NULLSYM) { list.Add(PopBlock(block, inner)); return; }
@@ -1001,7 +1001,7 @@ internal partial class FUNCBREC
             EXPR key = null;
             if (tree.ArgumentsNode != null)
             {
-                key = MustConvert(BindRValue(tree.ArgumentsNode), curSwitch.Switch.ArgumentExpr.TypeSym, tree.ArgumentsNode);
+                key = BindRValue(tree.ArgumentsNode); if (!key.IsNull()) key = MustConvert(key, curSwitch.Switch.ArgumentExpr.TypeSym, tree.ArgumentsNode);
                 if (!key.IsOK) return;
                 if (key.Kind != EXPRKIND.CONSTANT) { Compiler.Error(tree.ArgumentsNode, CSCERRID.ERR_ConstantExpected); return; }
             }
@@ -1016,7 +1016,6 @@ internal partial class FUNCBREC
         list.Add(g);
     }
 
-    // User gotos find their label in an enclosing scope.
     void ResolveGotos()
     {
         foreach (EXPRGOTO g in userGotos)
