@@ -382,7 +382,7 @@ internal partial class FUNCBREC
                 List<EXPRSTMT> init = new List<EXPRSTMT> { NewDecl(null, d.Env, NewObj(b.TreeNode, d.Ctor, d.Type, null)) };
                 if (d.Up != null) init.Add(SetField(d, d.UpField, Env(d.Scope, d.Up, true)));
                 foreach (KeyValuePair<LOCVARSYM, MEMBVARSYM> kv in d.Fields)
-                    if (kv.Key.LocSlotInfo.IsParameter) init.Add(SetField(d, kv.Value, NewLocal(null, kv.Key)));
+                    if (kv.Key.LocSlotInfo.IsParameter || kv.Key.IsCatch) init.Add(SetField(d, kv.Value, NewLocal(null, kv.Key)));
                 EXPRSTMT rest = b.StatementsExpr;
                 b.StatementsExpr = Link(init);
                 init[init.Count - 1].NextStatement = rest;

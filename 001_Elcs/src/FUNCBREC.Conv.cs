@@ -434,7 +434,7 @@ internal partial class FUNCBREC
     EXPR BindDelegateCombine(BASENODE tree, bool add, EXPR a, EXPR b, TYPESYM delType)
     {
         AGGTYPESYM del = GetPredef(PREDEFTYPE.DELEGATE);
-        EXPR call = BindStaticCall(tree, del, add ? "Combine" : "Remove", MustConvert(a, del, tree), MustConvert(b, del, tree));
+        EXPR call = BindStaticCall(tree, del, add ? "Combine" : "Remove", a, MustConvert(b, delType, tree));
         return call.IsOK ? NewCast(call, delType, EXPRFLAG.REFCHECK) : call;
     }
 }

@@ -207,7 +207,7 @@ internal partial class FUNCBREC
             return BindBinaryOp(tree, ek, MustConvert(a, n, tree), MustConvert(b, n, tree));
         }
         if (ta is NUBSYM || tb is NUBSYM) return BindLiftedOp(tree, ek, a, b);
-        if ((ek == EXPRKIND.ADD || ek == EXPRKIND.SUB) && ta.GetAggregate()?.IsDelegate == true && (ta == tb || tb is NULLSYM))
+        if ((ek == EXPRKIND.ADD || ek == EXPRKIND.SUB) && ta.GetAggregate()?.IsDelegate == true && CanConvert(b, ta, ConvKind.Implicit))
             return BindDelegateCombine(tree, ek == EXPRKIND.ADD, a, b, ta);
         if (ta.IsEnumType() || tb.IsEnumType())
         {
@@ -280,7 +280,7 @@ internal partial class FUNCBREC
         foreach (EXPR e in new[] { a, b })
         {
             if (e.Kind == EXPRKIND.CONCAT) items.AddRange(ILGENREC.Items((e as EXPRCONCAT).List));
-            else items.Add(e.TypeSym == str ? e : e.TypeSym is NULLSYM ? NewConst(str, null, e.TreeNode) : MustConvert(e, obj, e.TreeNode));
+            else items.Add(MustConvert(e, CanConvert(e, str, ConvKind.Implicit) ? str : obj, e.TreeNode));
         }
         EXPRCONCAT concat = NewExpr<EXPRCONCAT>(tree, EXPRKIND.CONCAT, str);
         concat.List = NewList(items);

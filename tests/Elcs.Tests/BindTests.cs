@@ -21,7 +21,7 @@ class Bag {
     public int this[int i] { get { return items[i]; } set { items[i] = value; } }
     public int Total { get { return items[0] + items[1]; } }
     public event EventHandler Changed;
-    public void Fire() { if (Changed != null) Changed(this, EventArgs.Empty); }
+    public void Fire() { if (Changed != null) Changed(this, EventArgs.Empty); } public static implicit operator string(Bag b) { return ""b""; }
 }
 class P {
     static int Sum(params int[] xs) { int s = 0; foreach (int x in xs) s += x; return s; }
@@ -39,7 +39,7 @@ class P {
         Console.WriteLine(a + "","" + b + "" "" + s + "" "" + Sum() + Sum(1, 2, 3) + "" "" + Ov(1) + Ov(""x""));
         Money m = 5; m = m + new Money(50); Console.WriteLine(m);
         Bag bag = new Bag(); bag[0] = 40; bag[1] += 2; bag.Changed += OnChanged; bag.Fire();
-        Console.WriteLine(bag.Total + "" "" + Pick(0, fired));
+        Console.WriteLine(bag.Total + "" "" + Pick(0, fired) + bag);
         int[] arr = { 3, 1, 2 }; int[,] grid = new int[2, 3]; grid[1, 2] = arr[arr.Length - 1]++;
         Console.WriteLine(grid[1, 2] + "" "" + arr[2] + "" "" + (Color.Green | Color.Red) + "" "" + (int)Color.Blue);
         foreach (string w in new string[] { ""go"", ""stop"", ""x"" })
@@ -58,7 +58,7 @@ class P {
         [Fact]
         public void FeaturesPrintWhatCSharpPrints()
         {
-            Assert.Equal("2 1 28 2147483648 3.5 c\n3,7 out 06 intobject\n$5\n42 1\n2 3 Green 6\n1233.1..3..5...\nx!sdfltstrInt328\noverflow 3\n", Elcs.Program(Features));
+            Assert.Equal("2 1 28 2147483648 3.5 c\n3,7 out 06 intobject\n$5\n42 1b\n2 3 Green 6\n1233.1..3..5...\nx!sdfltstrInt328\noverflow 3\n", Elcs.Program(Features));
         }
 
         [Theory]

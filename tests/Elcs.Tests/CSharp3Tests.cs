@@ -8,7 +8,7 @@ namespace Elcs.Tests
         [Fact]
         public void LambdasAndQueriesRunAsCSharpSays()
         {
-            Assert.Equal("3 8 3 6\n20,30,{ A = 1, B = b }\n{ x = 4, Sq = 16 }\n{ x = 2, Sq = 4 }\n", Elcs.Program(@"using System;
+            Assert.Equal("3 8 3 65\n20,30,{ A = 1, B = b }\n{ x = 4, Sq = 16 }\n{ x = 2, Sq = 4 }\n", Elcs.Program(@"using System;
 using System.Collections.Generic;
 using System.Linq;
 static class X { public static int Twice(this int x) { return x * 2; } }
@@ -18,7 +18,7 @@ class P {
         Func<int> c = Counter(); c(); c();
         Func<int, Func<int, int>> add = a => delegate (int b) { return a + b; };
         var list = new List<int> { 1, 2, 3 };
-        Console.WriteLine(c() + "" "" + 4.Twice() + "" "" + add(1)(2) + "" "" + list.Max(x => x * 2));
+        Console.WriteLine(c() + "" "" + 4.Twice() + "" "" + add(1)(2) + "" "" + list.Max(x => x * 2) + (c + (() => 5))());
         foreach (int i in list.Where(x => x > 1).Select(x => x * 10)) Console.Write(i + "","");
         Console.WriteLine(new { A = 1, B = ""b"" });
         var q = from x in new[] { 1, 2, 3, 4 } where x % 2 == 0 orderby x descending select new { x, Sq = x * x };

@@ -43,7 +43,7 @@ class Program {
         while (sum > 8) sum--;
         Console.WriteLine(sum);
         Console.WriteLine(Describe(Kind.Square) + Describe((Kind)7));
-        try { Square.Check(-1); } catch (ArgumentException e) { Console.WriteLine(e.Message); } finally { Console.WriteLine(""done""); }
+        try { Square.Check(-1); } catch (ArgumentException e) { new Action(() => Console.WriteLine(e.Message))(); } finally { Console.WriteLine(""done""); }
     }
     static string Describe(Kind k) { switch (k) { case Kind.Round: return ""round""; case Kind.Square: return ""square""; default: return ""?""; } }
 }");
