@@ -39,7 +39,7 @@ namespace Elcs
         // Returns the exit code: 0 when no error was reported.
         internal int Run(string[] args)
         {
-            List<string> argList = COptionManager.ExpandArgs(this, args);
+            List<string> argList = COptionManager.ExpandArgs(this, args, new HashSet<string>());
             if (!argList.Exists(a => a.Length > 1 && (a[0] == '/' || a[0] == '-') && a.Substring(1).ToLowerInvariant() == "nologo"))
                 output.PrintBanner();
             CInputSet inputSet = new CInputSet();

@@ -46,7 +46,7 @@ namespace Elcs
         }
 
         // Reads @response files: one or more arguments a line, "quoted" ones may hold blanks; # starts a comment line.
-        internal static List<string> ExpandArgs(CController controller, IEnumerable<string> args)
+        internal static List<string> ExpandArgs(CController controller, IEnumerable<string> args, HashSet<string> seen)
         {
             List<string> list = new List<string>();
             foreach (string arg in args)
@@ -55,6 +55,7 @@ namespace Elcs
                 string[] lines;
                 try { lines = File.ReadAllLines(arg.Substring(1)); }
                 catch (Exception e) { controller.ReportError(CSCERRID.ERR_OpenResponseFile, new ErrArg(arg.Substring(1)), new ErrArg(e.Message)); continue; }
+                if (!seen.Add(Path.GetFullPath(arg.Substring(1)))) { controller.ReportError(CSCERRID.ERR_DuplicateResponseFile, new ErrArg(arg.Substring(1))); continue; }
                 List<string> inner = new List<string>();
                 foreach (string line in lines)
                 {
@@ -62,7 +63,7 @@ namespace Elcs
                     foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(line, "\"[^\"]*\"|[^\\s\"]+"))
                         inner.Add(m.Value.Trim('"'));
                 }
-                list.AddRange(ExpandArgs(controller, inner));
+                list.AddRange(ExpandArgs(controller, inner, seen));
             }
             return list;
         }

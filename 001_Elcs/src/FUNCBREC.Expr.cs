@@ -825,7 +825,7 @@ internal partial class FUNCBREC
             else
             {
                 EXPR member = BindMember(name, ml.Results[0], target, true);
-                steps.Add(member.IsOK ? NewBinop(n, EXPRKIND.ASSG, member.TypeSym, member, MustConvert(BindRValue(assg.Operand2), member.TypeSym, assg.Operand2)) : member);
+                steps.Add(member.IsOK && CheckAssignable(member, name) ? NewBinop(n, EXPRKIND.ASSG, member.TypeSym, member, MustConvert(BindRValue(assg.Operand2), member.TypeSym, assg.Operand2)) : member);
             }
         }
     }

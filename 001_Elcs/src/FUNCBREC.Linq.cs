@@ -263,8 +263,10 @@ internal partial class FUNCBREC
 
     EXPR BindQueryBody(BASENODE body, EXPR src, List<string> vars)
     {
-        foreach (BASENODE c in TypeBind.Nodes(body))
+        BASENODE[] cs = TypeBind.Nodes(body).ToArray();
+        for (int i = 0; i < cs.Length; i++)
         {
+            BASENODE c = cs[i];
             List<string> v = vars;
             Func<BASENODE, Func<EXPR>> val = n => () => BindRValue(n);
             Func<List<string>, string, Func<EXPR>, EXPR> lam = (ps, next, fn) =>
@@ -276,13 +278,17 @@ internal partial class FUNCBREC
             Func<string, BASENODE, Func<EXPR>> tuple = (name, last) =>
             {
                 List<string> all = vars = v.Concat(new[] { name }).ToList();
+                if (v.Contains(name)) Compiler.Error(c, CSCERRID.ERR_QueryDuplicateRangeVariable, new ErrArg(name));
                 return () => NewAnonObject(c, all, all.Select(n => n == name && last != null ? BindRValue(last) : BindRangeVar(c, LookupLocal(n))).ToList());
             };
+            // a select right after a from or join is its result selector (++i skips it)
+            Func<string, Func<EXPR>> res = z => { Func<EXPR> t = tuple(z, null); return cs.ElementAtOrDefault(i + 1) is SELECTCLAUSENODE q && ++i > 0 ? val(q.LambdaExpressionNode.ExpressionNode) : t; };
+            Func<LAMBDAEXPRNODE, bool> same = l => v.Count == 1 && (l.ExpressionNode as NAMENODE)?.Name == v[0];
             switch (c)
             {
                 case FROMCLAUSENODE2 f:
                     string y = f.ParameterNode.NameNode.Name;
-                    src = BindQueryCall(c, src, "SelectMany", null, lam(v, null, () => QuerySource(f, BindRValue(f.ExpressionNode))), lam(v, y, tuple(y, null)));
+                    src = BindQueryCall(c, src, "SelectMany", null, lam(v, null, () => QuerySource(f, BindRValue(f.ExpressionNode))), lam(v, y, res(y)));
                     break;
                 case LETCLAUSENODE l:
                     src = BindQueryCall(c, src, "Select", null, lam(v, null, tuple(l.NameNode.Name, l.ExpressionNode)));
@@ -294,17 +300,17 @@ internal partial class FUNCBREC
                     string z = (j.IntoNameNode ?? j.InNode.ParameterNode.NameNode).Name;
                     src = BindQueryCall(c, src, j.IsJoinIntoClause ? "GroupJoin" : "Join", null, QuerySource(j.InNode, BindRValue(j.InNode.ExpressionNode)),
                         lam(v, null, val(j.EqualLeftLambdaExpressionNode.ExpressionNode)),
-                        lam(new List<string> { j.InNode.ParameterNode.NameNode.Name }, null, val(j.EqualRightLambdaExpressionNode.ExpressionNode)), lam(v, z, tuple(z, null)));
+                        lam(new List<string> { j.InNode.ParameterNode.NameNode.Name }, null, val(j.EqualRightLambdaExpressionNode.ExpressionNode)), lam(v, z, res(z)));
                     break;
                 case ORDERBYCLAUSENODE o:
                     for (ORDERBYCLAUSENODE.Ordering k = o.FirstOrdering; k != null && src.IsOK; k = k.Next)
                         src = BindQueryCall(c, src, (k == o.FirstOrdering ? "OrderBy" : "ThenBy") + (k.ByDesending ? "Descending" : ""), null, lam(v, null, val(k.LambdaExpressionNode.ExpressionNode)));
                     break;
                 case SELECTCLAUSENODE s:
-                    src = BindQueryCall(c, src, "Select", null, lam(v, null, val(s.LambdaExpressionNode.ExpressionNode)));
+                    if (i == 0 || !same(s.LambdaExpressionNode)) src = BindQueryCall(c, src, "Select", null, lam(v, null, val(s.LambdaExpressionNode.ExpressionNode)));
                     break;
                 case GROUPCLAUSENODE g:
-                    src = BindQueryCall(c, src, "GroupBy", null, lam(v, null, val(g.ByExpressionNode.ExpressionNode)), lam(v, null, val(g.ElementExpressionNode.ExpressionNode)));
+                    src = BindQueryCall(c, src, "GroupBy", null, new[] { lam(v, null, val(g.ByExpressionNode.ExpressionNode)), lam(v, null, val(g.ElementExpressionNode.ExpressionNode)) }.Take(same(g.ElementExpressionNode) ? 1 : 2).ToArray());
                     break;
                 case QUERYCONTINUATIONNODE k:
                     return BindQueryBody(k.QueryBodyNode, src, new List<string> { k.NameNode.Name });

@@ -8,10 +8,12 @@ namespace Elcs.Tests
         [Fact]
         public void LambdasAndQueriesRunAsCSharpSays()
         {
-            Assert.Equal("3 8 3 6\n20,30,{ A = 1, B = b }\n{ x = 4, Sq = 16 }\n{ x = 2, Sq = 4 }\n", Elcs.Program(@"using System;
+            Assert.Equal("3 8 3 6\n20,30,{ A = 1, B = b }\n{ x = 4, Sq = 16 }\n{ x = 2, Sq = 4 }\n2,1,331257\n", Elcs.Program(@"using System;
 using System.Collections.Generic;
-using System.Linq;
+using System.Linq; using F = System.Func<int, int>; using G = System.Func<int, int, int>;
 static class X { public static int Twice(this int x) { return x * 2; } }
+class S { public int SelectMany(F c, G r) { return r(1, 2); } public int Join(int i, F o, F k, G r) { return r(3, i); } public int GroupJoin(int i, F o, F k, G r) { return r(5, i); }
+    public int GroupBy(F k) { return k(6); } }
 class P {
     static Func<int> Counter() { int n = 0; return () => ++n; }
     static void Main() {
@@ -23,6 +25,9 @@ class P {
         Console.WriteLine(new { A = 1, B = ""b"" });
         var q = from x in new[] { 1, 2, 3, 4 } where x % 2 == 0 orderby x descending select new { x, Sq = x * x };
         foreach (var e in q) Console.WriteLine(e);
+        S s = new S();
+        Console.WriteLine(string.Join("","", (from x in new[] { 3, 1, 2 } orderby x % 2 select x).ThenBy(x => x)) + (from x in s from y in 0 select x + y)
+            + (from x in s join y in 4 on x equals y select x * y) + (from x in s join y in 0 on x equals y into g select x) + (from x in s group x by x + 1));
     }
 }"));
         }
@@ -89,6 +94,8 @@ class P {
         [InlineData("var a = new[] { 1, \"a\" };", "a.cs(3,34): error CS0826:")]
         [InlineData("var a = new { A = 1, A = 2 };", "a.cs(3,47): error CS0833:")]
         [InlineData("var q = from c in 5 select c;", "a.cs(3,46): error CS1936:")]
+        [InlineData("var q = from x in new[] { 1 } let x = 2 select x;", "a.cs(3,56): error CS1930:")]
+        [InlineData("var l = new System.Collections.Generic.List<int> { Count = 1 };", "a.cs(3,77): error CS0200:")]
         [InlineData("} static void E(this int x) {", "a.cs(3,40): error CS1106:")]
         [InlineData("System.Linq.Expressions.Expression<System.Func<int, int>> e = x => { return x; };", "a.cs(3,88): error CS0834:")]
         public void ErrorsAtTheirPlace(string body, string expected)

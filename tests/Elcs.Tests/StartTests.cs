@@ -38,10 +38,10 @@ namespace Elcs.Tests
         {
             using (Elcs elcs = new Elcs())
             {
-                elcs.Write("args.rsp", "# options\n/nologo \"nothere 2.cs\"\n");
+                elcs.Write("args.rsp", "# options\n/nologo \"nothere 2.cs\" @args.rsp\n");
                 string output;
                 Assert.Equal(1, elcs.Compile("@args.rsp", out output));
-                Assert.Equal("error CS2001: Cannot find the source file 'nothere 2.cs'", output.Trim());
+                Assert.Equal("error CS2003: The response file 'args.rsp' is included more than once\nerror CS2001: Cannot find the source file 'nothere 2.cs'", output.Trim());
             }
         }
     }
