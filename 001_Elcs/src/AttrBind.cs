@@ -127,7 +127,7 @@ namespace Elcs
                 foreach (ATTRNODE attr in TypeBind.Nodes(section.AttributesNode).OfType<ATTRNODE>())
                 {
                     attributeTypeSym = BindAttributeType(attr.NameNode);
-                    if (attributeTypeSym == null || checkUsage && !ValidUsage(attr.NameNode)) continue;
+                    if (attributeTypeSym == null || (checkUsage ? !ValidUsage(attr.NameNode) : !isEarly && !attributeTypeSym.IsSecurityAttribute())) continue;
                     predefinedAttribute = PredefAttrOf(attributeTypeSym);
                     ctorExpr = namedArgumentsExpr = null;
                     if (BindAttr(attr) && (isEarly || checkUsage)) VerifyAndEmitPredef(attr);
@@ -218,14 +218,12 @@ namespace Elcs
             if (sym != null && sym.Name != null && sym.Name.StartsWith("<")) CompilerGeneratedAttrBind.EmitAttribute(compiler, sym);
         }
 
-        // Binds the constructor call and named arguments through FUNCBREC.
         protected virtual bool BindAttr(ATTRNODE attr)
         {
             ctorExpr = compiler.FuncBRec.BindAttribute(contextSym, attributeTypeSym, attr, out namedArgumentsExpr);
             return ctorExpr is EXPRCALL;
         }
 
-        // Sets the attribute on the builder of sym.
         internal virtual void EmitCustomAttribute(System.Reflection.Emit.CustomAttributeBuilder caBuilder)
         {
             Exception ex = null;
@@ -295,14 +293,24 @@ namespace Elcs
             catch (ArgumentException e) { compiler.Error(attrNode, ERRORKIND.ERROR, e); }
         }
 
-        // The value of a constant or typeof argument as a custom attribute builder takes it.
-        static object ValueOf(EXPR expr)
+        // The value of an argument as a custom attribute builder takes it.
+        object ValueOf(EXPR expr)
         {
-            if (expr is EXPRTYPEOF) return (expr as EXPRTYPEOF).SourceTypeSym?.Type;
+            EXPRTYPEOF t = expr as EXPRTYPEOF;
+            CLSDREC c = compiler.ClsDeclRec;
+            if (t != null) return (t.Flags & EXPRFLAG.OPENTYPE) != 0 ? t.SourceTypeSym.GetAggregate().Type : c.RuntimeType(t.SourceTypeSym);
+            if (expr is EXPRCAST) return ValueOf((expr as EXPRCAST).Operand);
+            if (expr is EXPRARRINIT)
+            {
+                object[] v = ILGENREC.Items((expr as EXPRARRINIT).ArgumentsExpr).Select(ValueOf).ToArray();
+                Array a = Array.CreateInstance(c.RuntimeType((expr.TypeSym as ARRAYSYM).ElementTypeSym), v.Length);
+                Array.Copy(v, a, v.Length);
+                return a;
+            }
             object value = (expr as EXPRCONSTANT)?.ConstVal.GetObject();
-            Type type = expr?.TypeSym?.Type;
+            Type type = c.RuntimeType(expr.TypeSym);
             if (value == null || type == null || type == value.GetType() || value is string) return value;
-            if (type.IsEnum && !(type is System.Reflection.Emit.TypeBuilder)) return Enum.ToObject(type, value);
+            if (type.IsEnum) return Enum.ToObject(type, value);
             return type.IsPrimitive ? Convert.ChangeType(value, type) : value;
         }
 

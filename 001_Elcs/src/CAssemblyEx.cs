@@ -33,7 +33,6 @@ namespace Elcs
         internal override Module[] GetModules() => Assembly.GetModules();
         internal override Type[] GetAllTypes() => TypesOf(Assembly.GetTypes);
 
-        // The types that could be loaded.
         internal static Type[] TypesOf(Func<Type[]> get)
         {
             try { return get(); }

@@ -396,16 +396,27 @@ namespace Elcs
 
         internal void CompileNamespace(NSDECLSYM nsDecl)
         {
-            foreach (AGGSYM agg in Aggs(nsDecl))
+            foreach (AGGSYM agg in Aggs(nsDecl)) if (!created.Contains(agg)) Compile(agg);
+        }
+
+        // Mono's attribute encoder needs a source enum's runtime type: the enum is compiled and created first.
+        internal Type RuntimeType(TYPESYM t)
+        {
+            AGGSYM a = t.GetAggregate();
+            if (a?.TypeBuilder == null || !a.IsEnum) return compiler.Emitter.GetType(t, null, null);
+            if (created.Add(a)) Compile(a);
+            return a.TypeBuilder.CreateType();
+        }
+
+        void Compile(AGGSYM agg)
+        {
+            DefaultAttrBind.CompileAndEmit(compiler, agg);
+            AGGINFO info = new AGGINFO { HasExplicitLayout = (agg.TypeBuilder.Attributes & System.Reflection.TypeAttributes.ExplicitLayout) != 0 };
+            foreach (SYM m in Members(agg))
             {
-                DefaultAttrBind.CompileAndEmit(compiler, agg);
-                AGGINFO info = new AGGINFO { HasExplicitLayout = (agg.TypeBuilder.Attributes & System.Reflection.TypeAttributes.ExplicitLayout) != 0 };
-                foreach (SYM m in Members(agg))
-                {
-                    if (m is MEMBVARSYM) { if (!(m as MEMBVARSYM).IsEvent) FieldAttrBind.Compile(compiler, m as MEMBVARSYM, new MEMBVARINFO(), info); }
-                    else if (!(m.GetParseTree() is VARDECLNODE)) DefaultAttrBind.CompileAndEmit(compiler, m);
-                    if (m is METHSYM) CompileMethod(m as METHSYM, info);
-                }
+                if (m is MEMBVARSYM) { if (!(m as MEMBVARSYM).IsEvent) FieldAttrBind.Compile(compiler, m as MEMBVARSYM, new MEMBVARINFO(), info); }
+                else if (!(m.GetParseTree() is VARDECLNODE)) DefaultAttrBind.CompileAndEmit(compiler, m);
+                if (m is METHSYM) CompileMethod(m as METHSYM, info);
             }
         }
 

@@ -47,7 +47,6 @@ namespace Elcs
         static bool IsPredefType(TOKENID id) { return GetTokenInfo(id).PredefType != PREDEFTYPE.UNDEFINED; }
         static string Text(TOKENID id) { return GetTokenInfo(id).Text; }
 
-        // The source text of the current token.
         string CurText
         {
             get

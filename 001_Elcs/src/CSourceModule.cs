@@ -77,7 +77,6 @@ namespace Elcs
         internal CErrorContainer GetErrors(ERRORCATEGORY category) { return Module.GetErrors(this, category); }
     }
 
-    // The text of a source file.
     internal class CSourceText
     {
         internal FileInfo SourceFileInfo;

@@ -53,7 +53,6 @@ internal partial class FUNCBREC
         return t?.GetAggregate()?.IsDelegate == true && ml.Lookup(Compiler, t, "Invoke", parentAgg, SYMBMASK.METHSYM, MemLookFlags.None) ? ml.First as METHSYM : null;
     }
 
-    // D of Expression<D>, else t.
     static AGGTYPESYM TreeDel(TYPESYM t) => (t?.IsPredefType(PREDEFTYPE.G_EXPRESSION) == true ? (t as AGGTYPESYM).AllTypeArguments[0] : t) as AGGTYPESYM;
 
     // An unbound anonymous method converted to dest; without build only whether it converts.

@@ -124,7 +124,6 @@ internal partial class FUNCBREC
         PREDEFTYPE se = NumKind(src, true), de = NumKind(dest, true);
         if (isExplicit && se != PREDEFTYPE.UNDEFINED && de != PREDEFTYPE.UNDEFINED && (src.IsEnumType() || dest.IsEnumType()))
             return build ? BuildNumericConversion(expr, dest, true, tree) : expr;
-        // Reference and boxing conversions.
         if (IsImplicitReferenceOrBoxing(src, dest))
         {
             if (!build) return expr;

@@ -15,7 +15,6 @@ namespace Elcs
         internal static void EmitAttribute(COMPILER compiler, System.Reflection.Emit.TypeBuilder builder)
         {
             EXPR predefAttr = compiler.FuncBRec.BindSimplePredefinedAttribute(PREDEFTYPE.UNSAFEVALUETYPE);
-            // Returns silently when binding yields null.
             if( predefAttr != null)
             {
                 builder.SetCustomAttribute(new System.Reflection.Emit.CustomAttributeBuilder((predefAttr as EXPRCALL).MethodWithInst.MethSym.ConstructorInfo, new object[0]));

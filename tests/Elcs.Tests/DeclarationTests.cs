@@ -120,15 +120,17 @@ class P { static void Main() { new C().Run(); new D().Run(); } }"));
             using (Elcs e = new Elcs())
             {
                 e.Write("a.cs", @"using System;
-using System.Diagnostics;
-class TagAttribute : Attribute { public string N; public TagAttribute(string n) { N = n; } public override string ToString() { return N; } }
+using System.Diagnostics; [assembly: Tag(K.E.B)]
+class TagAttribute : Attribute { public string N; public TagAttribute(string n) { N = n; }
+    public TagAttribute(params object[] v) { N = string.Join("","", v); } public override string ToString() { return N; } }
+[Tag(K.E.A)] class K { public enum E : byte { A, [Obsolete(""old"")] B } }
 [Obsolete] class O { }
 class B { [Conditional(""DEBUG"")] public virtual void T(string s) { Console.WriteLine(""trace "" + s); } }
 class P : B
 {
     public override void T(string s) { base.T(s); }
     static bool S(string s) { Console.WriteLine(s); return true; }
-    [return: Tag(""ret"")] public static int F([Tag(""p"")] int x, [Tag(""q"")] ref string y) { return x; }
+    [Tag(1, ""two"", typeof(K), null, typeof(int[]), typeof(Action<int>), typeof(Action<>))] [return: Tag(""ret"")] public static int F([Tag(""p"")] int x, [Tag(""q"")] ref string y) { return x; }
     [Obsolete(""use F"")] static int Old() { return 1; }
     [Obsolete] static void Older() { Old(); new O(); }
     static void Main()
@@ -138,12 +140,14 @@ class P : B
         Console.WriteLine(f.ReturnParameter.GetCustomAttributes(false)[0]);
         foreach (var p in f.GetParameters()) Console.WriteLine(p.Name + "" "" + p.GetCustomAttributes(false)[0]);
         Console.WriteLine(Old() + "" "" + new O());
+        Console.WriteLine(typeof(P).Assembly.GetCustomAttributes(typeof(TagAttribute), false)[0] + "" "" + typeof(K).GetCustomAttributes(false)[0] + "" "" + f.GetCustomAttributes(false)[0] + "" "" + typeof(K.E).GetField(""B"").IsDefined(typeof(ObsoleteAttribute), false));
     }
 }");
-                Assert.Equal("a.cs(19,27): warning CS0618: 'P.Old()' is obsolete: 'use F'\na.cs(19,45): warning CS0612: 'O' is obsolete\n", e.Build("a.cs").Replace("\r", ""));
-                Assert.Equal("ret\nx p\ny q\n1 O\n", e.RunExe("a.exe"));
+                Assert.Equal("a.cs(2,46): warning CS0618: 'K.E.B' is obsolete: 'old'\na.cs(21,27): warning CS0618: 'P.Old()' is obsolete: 'use F'\na.cs(21,45): warning CS0612: 'O' is obsolete\n", e.Build("a.cs").Replace("\r", ""));
+                string r = "ret\nx p\ny q\n1 O\nB A 1,two,K,,System.Int32[],System.Action`1[System.Int32],System.Action`1[T] True\n";
+                Assert.Equal(r, e.RunExe("a.exe"));
                 e.Build("/define:DEBUG a.cs");
-                Assert.Equal("trace a\nassert\nret\nx p\ny q\n1 O\n", e.RunExe("a.exe"));
+                Assert.Equal("trace a\nassert\n" + r, e.RunExe("a.exe"));
             }
         }
     }
