@@ -46,7 +46,7 @@ namespace Elcs
         // The method that tells whether a member is virtual: itself, or an accessor of a property or event.
         static METHSYM MethodOf(SYM s) => s as METHSYM ?? (s as PROPSYM)?.GetMethodSym ?? (s as PROPSYM)?.SetMethodSym ?? (s as EVENTSYM)?.AddMethodSym;
 
-        static bool IsStatic(SYM s) => (s as METHPROPSYM)?.IsStatic ?? (s as EVENTSYM)?.IsStatic ?? (s as MEMBVARSYM)?.IsStatic ?? false;
+        internal static bool IsStatic(SYM s) => (s as METHPROPSYM)?.IsStatic ?? (s as EVENTSYM)?.IsStatic ?? (s as MEMBVARSYM)?.IsStatic ?? false;
 
         TypeArray Subst(TypeArray types, AGGTYPESYM ats, TypeArray methodArgs) =>
             TypeArray.Size(ats?.AllTypeArguments) == 0 && TypeArray.Size(methodArgs) == 0 ? types : SymMgr.SubstTypeArray(types, ats.AllTypeArguments, methodArgs, SubstTypeFlagsEnum.NormNone);
@@ -135,6 +135,7 @@ namespace Elcs
             else
             {
                 SetSlot(member, exact, exactIn);
+                if (exact is METHPROPSYM b) (member as METHPROPSYM).IsParameterArray = b.IsParameterArray;
                 if (member is PROPSYM p) CheckAccessors(p, exact as PROPSYM, errNode, true);
             }
         }

@@ -164,7 +164,7 @@ internal partial class FUNCBREC
     TYPESYM BestType(List<EXPR> es)
     {
         List<TYPESYM> c = es.Select(e => e.TypeSym).Where(t => TypeOK(t) && !(t is NULLSYM || t is ANONMETHSYM || t is METHGRPSYM || t.IsVOIDSYM)).Distinct()
-            .Where(t => es.All(e => CanConvert(e, t, ConvKind.Implicit))).ToList();
+            .Where(t => es.All(e => CanConvert(e is EXPRCONSTANT ? TypeOnly(e.TypeSym) : e, t, ConvKind.Implicit))).ToList();
         return c.Count == 1 ? c[0] : null;
     }
 
@@ -202,11 +202,14 @@ internal partial class FUNCBREC
                 METHSYM inv = e?.TypeSym is ANONMETHSYM || g != null ? DelegateInvoke(del) : null;
                 TypeArray ps = inv == null ? null : symmgr.SubstTypeArray(inv.ParameterTypes, del);
                 TYPESYM r = inv == null ? null : symmgr.SubstType(inv.ReturnTypeSym, del);
+                int n = found.Count(f => f != null);
+                var pn = e?.AnonymousMethodInfo.ParNodes;
+                for (int j = 0; pn?.Count == ps?.Count && j < pn?.Count; j++) if (pn[j].TypeNode != null) Infer(ps[j], BindType(pn[j].TypeNode), found);
+                more |= found.Count(f => f != null) > n;
                 if (!HasMethVar(r, tyVars) || ps.List.Any(x => HasMethVar(x, tyVars))) continue;
                 Cand c = g == null ? null : ResolveOverload(null, groupLookups[g], g.TypeArguments, ps.List.Select(TypeOnly).ToList(), null, g.Name, false);
                 AnonMethInfo a = g != null ? null : BindAnon(e, del, ps, null, false);
                 TYPESYM t = c != null ? symmgr.SubstType(c.Sym.ReturnTypeSym, c.Ats, c.MethArgs) : a == null ? null : BestType(a.Returns);
-                int n = found.Count(f => f != null);
                 if (t == null) continue;
                 if (!Infer(r, t, found)) return false;
                 more |= found.Count(f => f != null) > n;

@@ -363,7 +363,7 @@ internal partial class FUNCBREC
     EXPR BindGrpToDelegate(BASENODE tree, EXPRMEMGRP grp, AGGTYPESYM delType, bool build)
     {
         MemberLookup inv = new MemberLookup();
-        if (!inv.Lookup(Compiler, delType, "Invoke", null, SYMBMASK.METHSYM, MemLookFlags.None)) return null;
+        if (!inv.Lookup(Compiler, delType, "Invoke", parentAgg, SYMBMASK.METHSYM, MemLookFlags.None)) return null;
         METHSYM invoke = inv.First as METHSYM;
         TypeArray pars = symmgr.SubstTypeArray(invoke.ParameterTypes, inv.Results[0].AggTypeSym);
         TYPESYM ret = symmgr.SubstType(invoke.ReturnTypeSym, inv.Results[0].AggTypeSym);
@@ -377,8 +377,11 @@ internal partial class FUNCBREC
         }
         MemberLookup ml = groupLookups[grp];
         Cand best = ResolveOverload(tree, ml, grp.TypeArguments, args, nodes, grp.Name, false);
+        EXPR recv = grp.ObjectExpr;
+        if (best == null && !(recv is EXPRCLASS) && !implicitObjects.Contains(recv))
+        { args.Insert(0, recv); nodes.Insert(0, null); foreach (MemberLookup l in ExtensionLevels(grp.Name)) if ((best = ResolveOverload(tree, l, grp.TypeArguments, args, nodes, grp.Name, false)) != null) break; }
         METHSYM meth = best?.Sym as METHSYM;
-        if (meth == null || best.Expanded || TypeArray.Size(meth.ParameterTypes) != pars.Count)
+        if (meth == null || best.Expanded || TypeArray.Size(meth.ParameterTypes) != args.Count)
         {
             if (build) Compiler.Error(tree, CSCERRID.ERR_MethDelegateMismatch, new ErrArg(grp.Name), new ErrArg(delType));
             return build ? NewError(tree) : null;
@@ -391,7 +394,7 @@ internal partial class FUNCBREC
         }
         if (!build) return grp;
         if (meth.IsPartialDef && !meth.IsPartialImpl) { Compiler.Error(tree, CSCERRID.ERR_PartialMethodToDelegate, new ErrArg(meth)); return NewError(tree); }
-        EXPR obj = CheckStaticness(tree, meth, meth.IsStatic, grp.ObjectExpr);
+        EXPR obj = args.Count > pars.Count ? recv : CheckStaticness(tree, meth, meth.IsStatic, recv);
         if (obj != null && !obj.IsOK) return obj;
         return NewDelegate(tree, delType, meth, best.Ats, best.MethArgs, obj, IsBase(grp.ObjectExpr));
     }

@@ -266,6 +266,7 @@ internal partial class FUNCBREC
             if (ml.Lookup(Compiler, ats, name.Name, parentAgg, MemberMask, MemLookFlags.None))
             {
                 EXPR obj = agg == parentAgg && thisPointer != null && !inFieldInit ? NewThis(name, ats) : NewClassExpr(name, ats);
+                if (obj.Kind == EXPRKIND.CLASS && !CLSDREC.IsStatic(ml.First) && (name.ParentNode as BINOPNODE)?.Operand1 == name && ((ml.First as PROPSYM)?.ReturnTypeSym ?? (ml.First as VARSYM)?.TypeSym) == Compiler.ClsDeclRec.TypeBinder.BindQuietly(name, declContext)) break;
                 implicitObjects.Add(obj);
                 return BindMemberResult(name, ml, ats, obj, typeArgs, flags);
             }
@@ -329,6 +330,7 @@ internal partial class FUNCBREC
             else Compiler.Error(right, CSCERRID.ERR_NoSuchMemberOrExtension, new ErrArg(type), new ErrArg(right.Name));
             return NewError(right);
         }
+        if (tree.Operand1.Kind == NODEKIND.NAME && left.TypeSym == Compiler.ClsDeclRec.TypeBinder.BindQuietly(tree.Operand1, declContext)) implicitObjects.Add(left);  // Color Color (7.5.4.1)
         TYPESYM ft = (ml.First as PROPSYM)?.ReturnTypeSym ?? (ml.First as MEMBVARSYM)?.TypeSym;  // invoked: not a candidate unless a delegate
         if (ft != null && ft.GetAggregate()?.IsDelegate != true && tree.ParentNode?.Kind == NODEKIND.CALL && (tree.ParentNode as CALLNODE).Operand1 == tree && left.Kind != EXPRKIND.CLASS && ExtensionLevels(right.Name).Any())
             ml = new MemberLookup();
@@ -699,6 +701,7 @@ internal partial class FUNCBREC
         if (a.Expanded != b.Expanded) return a.Expanded ? -1 : 1;
         bool ag = TypeArray.Size(a.MethArgs) > 0, bg = TypeArray.Size(b.MethArgs) > 0;
         if (ag != bg) return ag ? -1 : 1;
+        if (a.Params.Count != b.Params.Count) return a.Params.Count - b.Params.Count;
         HashSet<int> spec = new HashSet<int>();
         for (int i = 0; i < args.Count; i++) MoreSpecific(ParamAt(new Cand { Params = a.Sym.ParameterTypes, Expanded = a.Expanded }, i), ParamAt(new Cand { Params = b.Sym.ParameterTypes, Expanded = b.Expanded }, i), spec);
         return spec.Count == 1 ? spec.First() : 0;

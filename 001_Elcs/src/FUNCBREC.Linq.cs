@@ -16,7 +16,7 @@ internal partial class FUNCBREC
 
     // ---- Extension methods
 
-    // The extension methods named name, a lookup per enclosing namespace declaration (its namespaces and usings).
+    // The extension methods named name, a lookup per enclosing namespace, then one for its declaration's usings.
     IEnumerable<MemberLookup> ExtensionLevels(string name)
     {
         for (NSDECLSYM nd = TypeBind.DeclOf(declContext); nd != null; nd = nd.ParentDeclSym as NSDECLSYM)
@@ -24,6 +24,7 @@ internal partial class FUNCBREC
             NSSYM stop = (nd.ParentDeclSym as NSDECLSYM)?.NamespaceSym;
             List<NSSYM> spaces = new List<NSSYM>();
             for (NSSYM ns = nd.NamespaceSym; ns != null && ns != stop; ns = ns.ParentSym as NSSYM) spaces.Add(ns);
+            int own = spaces.Count;
             spaces.AddRange(Compiler.ClsDeclRec.TypeBinder.BindUsings(nd).Select(u => u.NamespaceSym));
             MemberLookup ml = new MemberLookup();
             foreach (NSSYM ns in spaces)
@@ -40,6 +41,7 @@ internal partial class FUNCBREC
                             ml.DeclTypes.Add(agg.GetThisType());
                         }
                 }
+                if (--own >= 0 && ml.Results.Count > 0) { yield return ml; ml = new MemberLookup(); }
             }
             if (ml.Results.Count > 0) yield return ml;
         }

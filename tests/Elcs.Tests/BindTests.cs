@@ -20,10 +20,12 @@ class Bag {
     int[] items = new int[4];
     public int this[int i] { get { return items[i]; } set { items[i] = value; } }
     public int Total { get { return items[0] + items[1]; } }
+    public Color Color = Color.Green;
     public event EventHandler Changed;
     public void Fire() { if (Changed != null) Changed(this, EventArgs.Empty); }
 }
 class P {
+    delegate int D(int[] x);
     static int Sum(params int[] xs) { int s = 0; foreach (int x in xs) s += x; return s; }
     static void Swap(ref int a, ref int b) { int t = a; a = b; b = t; }
     static bool Get(out string v) { v = ""out""; return true; }
@@ -39,9 +41,9 @@ class P {
         Console.WriteLine(a + "","" + b + "" "" + s + "" "" + Sum() + Sum(1, 2, 3) + "" "" + Ov(1) + Ov(""x""));
         Money m = 5; m = m + new Money(50); Console.WriteLine(m);
         Bag bag = new Bag(); bag[0] = 40; bag[1] += 2; bag.Changed += OnChanged; bag.Fire();
-        Console.WriteLine(bag.Total + "" "" + Pick(0, fired));
-        int[] arr = { 3, 1, 2 }; int[,] grid = new int[2, 3]; grid[1, 2] = arr[arr.Length - 1]++;
-        Console.WriteLine(grid[1, 2] + "" "" + arr[2] + "" "" + (Color.Green | Color.Red) + "" "" + (int)Color.Blue);
+        Console.WriteLine(bag.Total + "" "" + Pick(0, fired) + bag.Color);
+        int[] arr = { 3, 1, 2 }; Color Color = Color.Blue; int[,] grid = new int[2, 3]; grid[1, 2] = arr[arr.Length - 1]++;
+        Console.WriteLine(grid[1, 2] + "" "" + arr[2] + "" "" + (Color.Green | Color.Red) + "" "" + (int)Color + new D(Sum)(arr));
         foreach (string w in new string[] { ""go"", ""stop"", ""x"" })
             switch (w) { case ""go"": Console.Write(1); break; case ""stop"": Console.Write(2); goto default; default: Console.Write(3); break; }
         for (int i = 0; i < 10; i++) { try { if (i % 2 == 0) continue; if (i > 5) break; Console.Write(i); } finally { Console.Write('.'); } }
@@ -58,7 +60,7 @@ class P {
         [Fact]
         public void FeaturesPrintWhatCSharpPrints()
         {
-            Assert.Equal("2 1 28 2147483648 3.5 c\n3,7 out 06 intobject\n$5\n42 1\n2 3 Green 6\n1233.1..3..5...\nx!sdfltstrInt328\noverflow 3\n", Elcs.Program(Features));
+            Assert.Equal("2 1 28 2147483648 3.5 c\n3,7 out 06 intobject\n$5\n42 1Green\n2 3 Green 67\n1233.1..3..5...\nx!sdfltstrInt328\noverflow 3\n", Elcs.Program(Features));
         }
 
         [Theory]

@@ -30,12 +30,15 @@ class P {
         [Fact]
         public void InferenceLookupAndReimplementation()
         {
-            Assert.Equal("323v2ab212B\n", Elcs.Program(@"using System; using System.Linq; using System.Collections.Generic;
+            Assert.Equal("323v2ab212Bn3221\n", Elcs.Program(@"using System; using System.Linq; using System.Collections.Generic; using N;
+namespace N { static class X { public static int L(this string s) { return 0; } } }
+static class E { public static int L(this string s) { return s.Length; } }
 class IntList : List<int> { }
 interface I { string N(); } class A : I { public string N() { return ""A""; } } class B : A, I { public new string N() { return ""B""; } }
 class P {
     static void F(Action<int> f) { f(1); } static void F(Action<int, int> f) { f(1, 2); }
     static R Apply<T, R>(T a, Func<T, R> f) { return f(a); }
+    static int Y(int a, params int[] b) { return 1; } static int Y(params int[] b) { return 2; }
     static string G<T>(T v) { return Apply(v, x => ""v""); }
     static string Len(string s) { return s + s.Length; }
     static T Pick<T>(T a, T b) { return b; }
@@ -44,7 +47,7 @@ class P {
         IList<string> xs = new List<string> { ""abc"" }; int? n = 1; int[][] a = { new[] { 1, 2 }, new[] { 3 } };
         foreach (var s in xs) Console.Write(s.Length);
         F(i => F(j => Console.Write(i + j)));
-        Console.WriteLine(new List<int> { 4, 5 }.Count(x => x > 4) + a.Select(r => r.Where(x => x > 1).Count()).Sum() + G(12) + Pick(1.5, 2) + Apply(""ab"", Len) + H(new IntList()) + K(n) + ((I)new B()).N());
+        Console.WriteLine(new List<int> { 4, 5 }.Count(x => x > 4) + a.Select(r => r.Where(x => x > 1).Count()).Sum() + G(12) + Pick(1.5, 2) + Apply(""ab"", Len) + H(new IntList()) + K(n) + ((I)new B()).N() + Apply(null, (string s) => ""n"") + ((Func<int>)""abc"".L)() + ""ab"".L() + new[] { 1, (short)2 }[1] + Y(0));
     }
 }"));
         }

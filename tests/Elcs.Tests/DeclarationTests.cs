@@ -76,7 +76,7 @@ namespace Elcs.Tests
         [Fact]
         public void DeclarationsRun()
         {
-            Assert.Equal("D explicit d:7 6 True s\n", Elcs.Program(@"using System;
+            Assert.Equal("D explicit d:7 6 True s2\n", Elcs.Program(@"using System;
 using Con = System.Console;
 namespace N.M {
     enum E { A, B = 5, C }
@@ -86,10 +86,12 @@ namespace N.M {
         public abstract string Name { get; }
         string I.Name { get { return ""explicit""; } }
         public virtual string Say() { return ""base""; }
+        public virtual int M(params int[] a) { return 1; }
         public virtual U As<U>(object o) where U : class { return null; }
     }
     partial class D : Base {
         public override string Name { get { return ""D""; } }
+        public override int M(int[] a) { return 2; }
         public override U As<U>(object o) { return o as U; }
     }
     [Serializable] partial class D {
@@ -98,7 +100,7 @@ namespace N.M {
         static T New<T>() where T : new() { return new T(); }
         static void Main() {
             Base b = New<D>();
-            Con.WriteLine(b.Name + "" "" + ((I)b).Name + "" "" + b.Say() + "" "" + (int)E.C + "" "" + typeof(D).IsSerializable + "" "" + b.As<string>(""s""));
+            Con.WriteLine(b.Name + "" "" + ((I)b).Name + "" "" + b.Say() + "" "" + (int)E.C + "" "" + typeof(D).IsSerializable + "" "" + b.As<string>(""s"") + new D().M(1, 2));
         }
     }
 }
