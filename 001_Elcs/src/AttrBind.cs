@@ -88,12 +88,14 @@ namespace Elcs
         protected void ProcessAll(BASENODE attributes, Dictionary<SecurityAction, PermissionSet> permissionSets)
         {
             checkUsage = !isEarly && permissionSets == null;
+            perms = permissionSets ?? perms;
             if (sym is AGGSYM) ProcessAll(sym as AGGSYM, permissionSets);
             else
             {
                 ProcessSections(attributes);
                 ValidateAttrs();
             }
+            if (checkUsage) foreach (var p in perms) if (sym is METHSYM m) if (m.IsCtor) m.ConstructorBuilder.AddDeclarativeSecurity(p.Key, p.Value); else m.MethodBuilder.AddDeclarativeSecurity(p.Key, p.Value); else (sym as AGGSYM).TypeBuilder.AddDeclarativeSecurity(p.Key, p.Value);
         }
 
         // The attributes of each declaration of agg, in its context.
@@ -127,15 +129,16 @@ namespace Elcs
                 foreach (ATTRNODE attr in TypeBind.Nodes(section.AttributesNode).OfType<ATTRNODE>())
                 {
                     attributeTypeSym = BindAttributeType(attr.NameNode);
-                    if (attributeTypeSym == null || checkUsage && !ValidUsage(attr.NameNode)) continue;
+                    if (attributeTypeSym == null || checkUsage && !ValidUsage(attr.NameNode) || this is GlobalAttrBind && attributeTypeSym.IsSecurityAttribute() == checkUsage) continue;
                     predefinedAttribute = PredefAttrOf(attributeTypeSym);
                     ctorExpr = namedArgumentsExpr = null;
-                    if (BindAttr(attr) && (isEarly || checkUsage)) VerifyAndEmitPredef(attr);
+                    if (BindAttr(attr)) VerifyAndEmitPredef(attr);
                 }
             }
         }
 
         bool checkUsage;
+        Dictionary<SecurityAction, PermissionSet> perms = new Dictionary<SecurityAction, PermissionSet>();
         HashSet<AGGSYM> used = new HashSet<AGGSYM>();
 
         // CS0592 if the AttributeUsage of the class (or of its nearest base that has one) leaves out this target,
@@ -209,6 +212,7 @@ namespace Elcs
             predefinedAttribute = PredefAttrOf(attrType);
             ctorExpr = ((ctor as EXPRBLOCK)?.StatementsExpr as EXPRSTMTAS)?.Expr ?? ctor;
             namedArgumentsExpr = namedArgs;
+            perms = permissionSets ?? perms;
             if (ctor != null) VerifyAndEmitCore(null);
         }
 
@@ -285,6 +289,14 @@ namespace Elcs
                 object value = ValueOf(GetNamedArgumentValue(named));
                 if (lhs.Kind == EXPRKIND.FIELD) { fields.Add((lhs as EXPRFIELD).FieldWithType.FieldSym.FieldInfo); fieldValues.Add(value); }
                 else { props.Add(((lhs as EXPRPROP).SlotPropWithType.Sym as PROPSYM).PropertyInfo); propValues.Add(value); }
+            }
+            if (attributeTypeSym.IsSecurityAttribute())
+            {
+                SecurityAttribute a = (SecurityAttribute)ctor.Invoke(ILGENREC.Items(call.ArgumentsExpr).Select(ValueOf).ToArray());
+                for (int i = 0; i < props.Count; i++) props[i].SetValue(a, propValues[i]);
+                if (!perms.ContainsKey(a.Action)) perms[a.Action] = new PermissionSet(null);
+                perms[a.Action].AddPermission(a.CreatePermission());
+                return;
             }
             try
             {

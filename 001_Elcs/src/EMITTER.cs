@@ -45,7 +45,6 @@ namespace Elcs
 
         internal void CreateGlobalType() { globalType?.CreateType(); }
 
-        ////////////////////////////////////////////////////////////////////////////////
         // Entry point
 
         internal void FindEntryPoint(OUTFILESYM outfileSym)
@@ -128,7 +127,6 @@ namespace Elcs
         static string MemberName(METHPROPSYM s) =>
             s.IsExplicitImplementation ? TypeName(s.SlotSymWithType.AggTypeSym) + "." + s.SlotSymWithType.Sym.Name : s is PROPSYM ? ((PROPSYM)s).GetRealName() : s.Name;
 
-        ////////////////////////////////////////////////////////////////////////////////
         // Definitions
 
         // The access bits, equal in TypeAttributes (nested), MethodAttributes and FieldAttributes.
@@ -344,7 +342,6 @@ namespace Elcs
             return doc;
         }
 
-        ////////////////////////////////////////////////////////////////////////////////
         // References (the type variables resolve in the context of ctxAgg and ctxMeth)
 
         internal Type GetType(TYPESYM type, AGGSYM ctxAgg, METHSYM ctxMeth) => SymUtil.GetSystemTypeFromSym(type, ctxAgg, ctxMeth);

@@ -356,7 +356,6 @@ internal partial class FUNCBREC
         return Convert(call, dest, kind, tree, true, false);
     }
 
-    //------------------------------------------------------------------------------------------------------
     // Delegates
 
     // A method group converted to a delegate: new D(object, &method).

@@ -17,7 +17,6 @@ internal partial class FUNCBREC
 {
     HashSet<EXPR> implicitObjects = new HashSet<EXPR>();   // the implied this (or class) of a simple name
 
-    //------------------------------------------------------------------------------------------------------
     // Factory
 
     static T NewExpr<T>(BASENODE tree, EXPRKIND kind, TYPESYM type) where T : EXPR, new()
@@ -110,7 +109,6 @@ internal partial class FUNCBREC
 
     static bool TypeOK(TYPESYM t) => t != null && !t.IsERRORSYM;
 
-    //------------------------------------------------------------------------------------------------------
     // Expressions
 
     internal EXPR BindRValue(BASENODE tree) => CheckRValue(BindExprCore(tree, 0), false);
@@ -432,7 +430,6 @@ internal partial class FUNCBREC
         return obj;
     }
 
-    //------------------------------------------------------------------------------------------------------
     // Calls and overload resolution
 
     void BindArgs(BASENODE argsNode, List<EXPR> args, List<BASENODE> nodes)
@@ -764,7 +761,6 @@ internal partial class FUNCBREC
         return BindCallToCandidates(tree, ml, NewClassExpr(tree, type), new List<EXPR>(args), null, null, name);
     }
 
-    //------------------------------------------------------------------------------------------------------
     // Object and array creation
 
     EXPR BindNewNode(NEWNODE tree)
@@ -926,7 +922,6 @@ internal partial class FUNCBREC
         return ok;
     }
 
-    //------------------------------------------------------------------------------------------------------
     // Element access
 
     EXPR BindElementAccess(CALLNODE tree)

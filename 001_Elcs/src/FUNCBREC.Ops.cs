@@ -308,7 +308,6 @@ internal partial class FUNCBREC
         return call;
     }
 
-    //------------------------------------------------------------------------------------------------------
     // Constant folding
 
     EXPR FoldUnary(BASENODE tree, EXPRKIND ek, TYPESYM t, EXPRCONSTANT a)
@@ -405,7 +404,6 @@ internal partial class FUNCBREC
         }
     }
 
-    //------------------------------------------------------------------------------------------------------
     // &&, ||, ?:, ??, is, as
 
     EXPR BindLogical(BINOPNODE tree, EXPRKIND ek)
@@ -478,7 +476,6 @@ internal partial class FUNCBREC
         return NewBinop(tree, isAs ? EXPRKIND.AS : EXPRKIND.IS, isAs ? t : GetPredef(PREDEFTYPE.BOOL), a, NewClassExpr(tree.Operand2, t));
     }
 
-    //------------------------------------------------------------------------------------------------------
     // Assignment
 
     EXPR BindAssign(BINOPNODE tree)

@@ -60,7 +60,6 @@ internal partial class FUNCBREC
 
     internal bool IsThisPointer(EXPR expr) => expr.Kind == EXPRKIND.LOCAL && ((EXPRLOCAL)expr).LocVarSym.IsThis;
 
-    //------------------------------------------------------------------------------------------------------
     // Entry points
 
     internal EXPRBLOCK CompileMethod(METHSYM meth, BASENODE tree, METHINFO info, AGGINFO aggInfo)
@@ -234,7 +233,6 @@ internal partial class FUNCBREC
         return NewBinop(null, EXPRKIND.ASSG, lhs.TypeSym, lhs, NewConst(Compiler.GetReqPredefType(PREDEFTYPE.BOOL, false), value, null), EXPRFLAG.ASSGOP);
     }
 
-    //------------------------------------------------------------------------------------------------------
     // Context
 
     void InitContext(AGGSYM agg, PARENTSYM context, bool isStatic)
@@ -303,7 +301,6 @@ internal partial class FUNCBREC
 
     BASENODE MethodNameNode(BASENODE tree) => (tree as METHODNODE)?.NameNode ?? tree;
 
-    //------------------------------------------------------------------------------------------------------
     // Constructors and synthesized bodies
 
     void BindCtorPreamble(CTORMETHODNODE tree, List<EXPRSTMT> list)
@@ -385,7 +382,6 @@ internal partial class FUNCBREC
         list.Add(NewStmtAs(tree, NewBinop(tree, EXPRKIND.ASSG, f.TypeSym, f, op, EXPRFLAG.ASSGOP)));
     }
 
-    //------------------------------------------------------------------------------------------------------
     // Statements
 
     static EXPRSTMT Link(List<EXPRSTMT> list)

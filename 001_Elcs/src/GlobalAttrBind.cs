@@ -81,15 +81,6 @@ namespace Elcs
                 hadDebuggable = compileGlobalAttrBind.HadDebuggable;
             }
 
-            // A non-null permissionSets means this call only collects declarative security.
-            // Synthesized attributes must wait for the normal call, or they would be emitted
-            // twice.
-            if (permissionSets != null)
-            {
-                // We are only compiling for decl security in early bind mode. Nothing more to do really.
-                return;
-            }
-
             // Now compile the synthesized attributes.
 
             compileGlobalAttrBind = new GlobalAttrBind(compiler, isModule, contextSym);
@@ -123,9 +114,18 @@ namespace Elcs
                             compiler.FuncBRec.BindSimplePredefinedAttribute(
                                 PREDEFTYPE.SECURITYPERMATTRIBUTE,
                                 compiler.FuncBRec.BindSkipVerifyArgs()),
-                            compiler.FuncBRec.BindSkipVerifyNamedArgs());
+                            compiler.FuncBRec.BindSkipVerifyNamedArgs(), permissionSets);
                     }
                 }
+            }
+
+            // A non-null permissionSets means this call only collects declarative security.
+            // Synthesized attributes must wait for the normal call, or they would be emitted
+            // twice.
+            if (permissionSets != null)
+            {
+                // We are only compiling for decl security in early bind mode. Nothing more to do really.
+                return;
             }
 
             if (!isModule)

@@ -61,7 +61,6 @@ namespace Elcs
         }
         internal static bool ILCodeToOpCode(ILCODE code, out OpCode op) => opMap.TryGetValue(code, out op);
 
-        ////////////////////////////////////////////////////////////////////////////////
         // Method
 
         internal void Compile(METHSYM meth, METHINFO info, EXPRBLOCK body)
@@ -94,7 +93,6 @@ namespace Elcs
             EmitBlocks();
         }
 
-        ////////////////////////////////////////////////////////////////////////////////
         // Blocks and instructions
 
         static BBLOCK NewBB() => new BBLOCK { CodeList = new List<ILInstruction>() };
@@ -162,7 +160,6 @@ namespace Elcs
 
         Type T(TYPESYM t) => Compiler.Emitter.GetType(t is PARAMMODSYM ? ((PARAMMODSYM)t).ParamTypeSym : t, cls, method);
 
-        ////////////////////////////////////////////////////////////////////////////////
         // Locals and temporaries
 
         LOCSLOTINFO Slot(LOCVARSYM l)
@@ -199,7 +196,6 @@ namespace Elcs
 
         LOCSLOTINFO Spill(Type t) { LOCSLOTINFO s = AllocTemp(t); StoreSlot(s); return s; }
 
-        ////////////////////////////////////////////////////////////////////////////////
         // Statements
 
         void GenStmts(EXPRSTMT s) { for (; s != null; s = s.NextStatement) GenStmt(s); }
@@ -368,7 +364,6 @@ namespace Elcs
             if (s.BreakLabelExpr == null) StartBB(brk);
         }
 
-        ////////////////////////////////////////////////////////////////////////////////
         // Conditions
 
         static readonly ILCODE[] brSigned = { ILCODE.BEQ, ILCODE.BNE_UN, ILCODE.BLT, ILCODE.BLE, ILCODE.BGT, ILCODE.BGE };
@@ -426,7 +421,6 @@ namespace Elcs
             StartBB(end);
         }
 
-        ////////////////////////////////////////////////////////////////////////////////
         // Expressions
 
         static FUNDTYPE FT(EXPR e) => e.TypeSym.FundamentalType();
@@ -806,7 +800,6 @@ namespace Elcs
             StoreSlot(w.LocSlotInfo);
         }
 
-        ////////////////////////////////////////////////////////////////////////////////
         // Assignments
 
         // Pushes what a store into e takes before the value (multi: for a read and a write); the count of values.
@@ -930,7 +923,6 @@ namespace Elcs
             if (info.Temps != null) foreach (LOCSLOTINFO t in info.Temps) FreeTemp(t);
         }
 
-        ////////////////////////////////////////////////////////////////////////////////
         // Conversions, arrays, strings, defaults
 
         static readonly ILCODE[] conv = { ILCODE.ILLEGAL, ILCODE.CONV_I1, ILCODE.CONV_I2, ILCODE.CONV_I4, ILCODE.CONV_U1, ILCODE.CONV_U2, ILCODE.CONV_U4, ILCODE.CONV_I8, ILCODE.CONV_U8 };
@@ -1079,7 +1071,6 @@ namespace Elcs
             }
         }
 
-        ////////////////////////////////////////////////////////////////////////////////
         // Optimisation: reachability, jump threading, leaves, short branches
 
         static bool IsCond(ILCODE c) => c >= ILCODE.BRFALSE && c <= ILCODE.BLT_UN;

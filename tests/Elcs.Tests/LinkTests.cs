@@ -87,7 +87,7 @@ namespace Elcs.Tests
             }
         }
 
-        // Assembly and module attributes from source, a friend assembly, a key file named by attribute (CS1699 once).
+        // Assembly and module attributes from source, a friend assembly, a key file named by attribute (CS1699 once), declarative security (CS0618 once).
         [Fact]
         public void GlobalAttributesAreWritten()
         {
@@ -95,11 +95,13 @@ namespace Elcs.Tests
             {
                 e.Build("/target:library /out:f.dll " + e.Write("f.cs", "[assembly: System.Runtime.CompilerServices.InternalsVisibleTo(\"a\")] [module: System.Runtime.InteropServices.DefaultCharSet(System.Runtime.InteropServices.CharSet.Unicode)] public class F { internal static string S() { return \"f\"; } }"));
                 Key(e, new RSACryptoServiceProvider(1024));
-                Assert.Single(e.Build("/r:f.dll " + e.Write("a.cs", @"using System; using System.Linq; using System.Reflection;
-[module: Tag] [assembly: Tag] [assembly: AssemblyTitle(""t"")] [assembly: AssemblyKeyFile(""k.snk"")]
+                Assert.Equal(2, e.Build("/r:f.dll " + e.Write("a.cs", @"using System; using System.Linq; using System.Reflection; using System.Security.Permissions;
+[module: Tag] [assembly: Tag] [assembly: SecurityPermission(SecurityAction.RequestMinimum)] [assembly: AssemblyTitle(""t"")] [assembly: AssemblyKeyFile(""k.snk"")]
 class TagAttribute : Attribute { }
-class P { static void Main() { Console.Write(F.S() + string.Concat(typeof(P).Module.GetCustomAttributes(false).Concat(typeof(P).Assembly.GetCustomAttributes(false)).Select(a => "" "" + a.GetType().Name).OrderBy(n => n))); } }")).Split('\n', StringSplitOptions.RemoveEmptyEntries));
+[SecurityPermission(SecurityAction.Demand)] class P { static void Main() { Console.Write(F.S() + string.Concat(typeof(P).Module.GetCustomAttributes(false).Concat(typeof(P).Assembly.GetCustomAttributes(false)).Select(a => "" "" + a.GetType().Name).OrderBy(n => n))); } }")).Split('\n', StringSplitOptions.RemoveEmptyEntries).Length);
                 Assert.Equal("f AssemblyKeyFileAttribute AssemblyTitleAttribute CompilationRelaxationsAttribute DebuggableAttribute RuntimeCompatibilityAttribute TagAttribute TagAttribute", e.RunExe("a.exe"));
+                MetadataReader md = Pe(e, "a.exe").GetMetadataReader();
+                Assert.Equal("RequestMinimumDemand", string.Concat(md.DeclarativeSecurityAttributes.Select(h => md.GetDeclarativeSecurityAttribute(h).Action)));
             }
         }
 
