@@ -62,7 +62,6 @@ namespace Elcs
         internal bool IsFirst => AggSym.FirstDeclSym == this;
     }
 
-    // A type referenced from metadata whose assembly could not be found.
     internal class UNRESAGGSYM : AGGSYM
     {
         internal string AssemblyName;

@@ -22,7 +22,7 @@ namespace Elcs
         protected PREDEFATTR predefinedAttribute;
         protected EXPR ctorExpr;
         protected EXPR namedArgumentsExpr;
-        protected bool hasLinkDemand;
+        protected bool hasLinkDemand, onlyTargeted;
 
         protected AttrBind(COMPILER compiler, bool isEarly) { this.compiler = compiler; this.isEarly = isEarly; }
 
@@ -32,6 +32,7 @@ namespace Elcs
             contextSym = sym.ContainingDeclaration() as PARENTSYM ?? sym.ParentSym as PARENTSYM;
             attributeTargets = ElementKind(sym);
             attrTarget = TargetOf(attributeTargets);
+            onlyTargeted = sym is METHSYM && sym.GetParseTree() is VARDECLNODE || (sym as MEMBVARSYM)?.IsEvent == true;
         }
 
         protected void Init(AttributeTargets targets, PARENTSYM context)
@@ -125,7 +126,7 @@ namespace Elcs
             // A global attribute symbol holds one section of the chain.
             foreach (ATTRDECLNODE section in (sym is GLOBALATTRSYM ? new[] { attributes } : TypeBind.Nodes(attributes)).OfType<ATTRDECLNODE>())
             {
-                if (attrTarget == ATTRTARGET.UNKNOWN || section.Target != attrTarget && (section.Target != ATTRTARGET.UNKNOWN || attrTarget == ATTRTARGET.RETURN)) continue;
+                if (attrTarget == ATTRTARGET.UNKNOWN || section.Target != attrTarget && (section.Target != ATTRTARGET.UNKNOWN || onlyTargeted)) continue;
                 foreach (ATTRNODE attr in TypeBind.Nodes(section.AttributesNode).OfType<ATTRNODE>())
                 {
                     attributeTypeSym = BindAttributeType(attr.NameNode);
@@ -239,6 +240,7 @@ namespace Elcs
                 case PROPSYM p: p.SetCustomAttribute(caBuilder, out ex); break;
                 case MEMBVARSYM f: f.SetCustomAttribute(caBuilder, out ex); break;
                 case EVENTSYM e: e.SetCustomAttribute(caBuilder, out ex); break;
+                case TYVARSYM t: ((System.Reflection.Emit.GenericTypeParameterBuilder)((t.ParentSym as METHSYM)?.GenericParameterTypes ?? (t.ParentSym as AGGSYM).GenericParameterTypes)[t.TotalIndex]).SetCustomAttribute(caBuilder); break;
                 case AGGSYM a:
                     try { a.TypeBuilder?.SetCustomAttribute(caBuilder); }
                     catch (ArgumentException e) { ex = e; }
@@ -265,6 +267,8 @@ namespace Elcs
                 GetValue(first, out name);
                 sym.SetDeprecated(GetValue(ILGENREC.Items((ctorExpr as EXPRCALL).ArgumentsExpr).ElementAtOrDefault(1), out isCLS) && isCLS, name);
             }
+            else if (attributeTypeSym.IsPredefType(PREDEFTYPE.INDEXERNAME) && GetValue(first, out name) && sym is INDEXERSYM ix)
+                foreach (METHSYM a in new[] { ix.GetMethodSym, ix.SetMethodSym }) if (a != null) a.Name = a.Name.Substring(0, 4) + (ix.RealName = name);
             if (!isEarly) VerifyAndEmitCore(attrNode);
         }
 
@@ -279,7 +283,8 @@ namespace Elcs
         {
             EXPRCALL call = ctorExpr as EXPRCALL;
             ConstructorInfo ctor = call?.MethodWithInst.MethSym?.ConstructorInfo;
-            if (ctor == null || (attrNode != null && attrNode.Emitted)) return;
+            List<string> cond = attributeTypeSym.GetAggregate().ConditionalSymbolNameList;
+            if (ctor == null || cond.Count > 0 && !cond.Exists(contextSym.GetInputFile().SourceData.Module.IsSymbolDefined)) return;
             List<PropertyInfo> props = new List<PropertyInfo>();
             List<FieldInfo> fields = new List<FieldInfo>();
             List<object> propValues = new List<object>(), fieldValues = new List<object>();
@@ -302,7 +307,6 @@ namespace Elcs
             {
                 EmitCustomAttribute(ReflectionUtil.CreateCustomAttributeBuilder(ctor, ILGENREC.Items(call.ArgumentsExpr).Select(ValueOf).ToArray(),
                     props.ToArray(), propValues.ToArray(), fields.ToArray(), fieldValues.ToArray()));
-                if (attrNode != null) attrNode.Emitted = true;
             }
             catch (ArgumentException e) { compiler.Error(attrNode, ERRORKIND.ERROR, e); }
         }

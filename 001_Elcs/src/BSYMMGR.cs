@@ -109,7 +109,6 @@ namespace Elcs
             return i >= 0 && i < list.Count ? list[i] : null;
         }
 
-        // The namespace ns as seen through assembly id aid.
         internal NSAIDSYM GetNsAid(NSSYM ns, int aid)
         {
             var key = (ns, aid);
@@ -166,7 +165,6 @@ namespace Elcs
 
         internal static bool FindAts(AGGTYPESYM ats, List<AGGTYPESYM> list) => list.Contains(ats);
 
-        // The C# keyword of a predefined type, or null.
         internal static string GetNiceName(AGGSYM agg) => agg != null && agg.IsPredefined ? GetNiceName(agg.PredefinedTypeID) : null;
 
         internal static string GetNiceName(PREDEFTYPE pt)
@@ -374,7 +372,6 @@ namespace Elcs
             return types;
         }
 
-        // Whether substituting context into src gives dst.
         internal bool SubstEqualTypeArrays(TypeArray dst, TypeArray src, SubstContext context)
         {
             if (dst == src) return true;
@@ -383,7 +380,6 @@ namespace Elcs
             return true;
         }
 
-        // The namespace name in parent, created if need be.
         internal NSSYM GetNamespace(string name, NSSYM parent) =>
             LookupGlobalSymCore(name, parent, SYMBMASK.NSSYM) as NSSYM ?? CreateGlobalSym(SYMKIND.NSSYM, name, parent) as NSSYM;
 
@@ -518,7 +514,6 @@ namespace Elcs
             first.NextSameNameSym = sym;
         }
 
-        // The first symbol named name in parent whose kind is in mask.
         internal SYM Lookup(string name, PARENTSYM parent, SYMBMASK mask)
         {
             SYM sym;

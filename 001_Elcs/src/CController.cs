@@ -97,7 +97,6 @@ namespace Elcs
             return CreateError(kind, excp.Message, out error);
         }
 
-        // Counts and prints the error.
         internal void SubmitError(CError error)
         {
             if (error == null) return;

@@ -169,7 +169,6 @@ namespace Elcs
         internal CSException() : base("fatal error") { }
     }
 
-    // An internal inconsistency of the compiler.
     internal class LogicError : Exception
     {
         internal LogicError(string message) : base(message) { }

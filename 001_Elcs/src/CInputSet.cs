@@ -4,7 +4,6 @@ using System.IO;
 
 namespace Elcs
 {
-    // A dictionary keyed by file name.
     internal abstract class CDictionary<CDATA> where CDATA : class
     {
         protected Dictionary<string, CDATA> cdataDictionary;

@@ -19,6 +19,11 @@ namespace Elcs
             if (body ? o.IsPartialImpl : o.IsPartialDef) compiler.Error(errNode, body ? CSCERRID.ERR_PartialMethodOnlyOneActual : CSCERRID.ERR_PartialMethodOnlyOneLatent, a);
             if (o.IsStatic != meth.IsStatic) compiler.Error(errNode, CSCERRID.ERR_PartialMethodStaticDifference, a);
             if (o.IsUnsafe != meth.IsUnsafe) compiler.Error(errNode, CSCERRID.ERR_PartialMethodUnsafeDifference, a);
+            BASENODE Join(BASENODE x, BASENODE y) { BASENODE l = Nodes(x).LastOrDefault(); if (l != null) l.NextNode = y; return x ?? y; }
+            METHODBASENODE d = o.ParseTreeNode as METHODBASENODE;
+            d.AttributesNode = node.AttributesNode = Join(d.AttributesNode, node.AttributesNode);
+            foreach (var p in Nodes(d.ParametersNode).Zip(Nodes(node.ParametersNode), (x, y) => new[] { x as PARAMETERNODE, y as PARAMETERNODE }))
+                p[0].AttributesNode = p[1].AttributesNode = Join(p[0].AttributesNode, p[1].AttributesNode);
             if (body) { o.ParseTreeNode = node; o.ContainingAggDeclSym = decl; }
             o.IsPartialDef = o.IsPartialImpl = meth.IsPartialDef = true;
             meth.IsPartialImpl = false;

@@ -59,7 +59,6 @@ namespace Elcs
             }
         }
 
-        // The modifiers written on the declaration of sym.
         static NODEFLAGS ModsOf(SYM sym)
         {
             BASENODE node = sym.GetParseTree();

@@ -253,6 +253,7 @@ namespace Elcs
                     }
                     foreach (METHSYM m in new[] { impl as METHSYM, (impl as PROPSYM)?.GetMethodSym, (impl as PROPSYM)?.SetMethodSym, (impl as EVENTSYM)?.AddMethodSym, (impl as EVENTSYM)?.RemoveMethodSym })
                         if (m != null && m.ClassSym.IsSource && !m.IsMetadataVirtual) m.IsMetadataVirtual = m.IsNewSlot = true;
+                    if (impl is PROPSYM p && p.SlotSymWithType.Sym == null && p.GetRealName() != (s as PROPSYM).GetRealName()) SetSlot(p, s, iface);
                 }
             }
         }
@@ -399,11 +400,13 @@ namespace Elcs
             foreach (AGGSYM agg in Aggs(nsDecl))
             {
                 DefaultAttrBind.CompileAndEmit(compiler, agg);
+                foreach (INDEXERSYM ix in Members(agg).OfType<INDEXERSYM>().Where(p => p.Name != null).Take(1))
+                    agg.TypeBuilder.SetCustomAttribute(new System.Reflection.Emit.CustomAttributeBuilder(typeof(System.Reflection.DefaultMemberAttribute).GetConstructors()[0], new object[] { ix.RealName }));
                 AGGINFO info = new AGGINFO { HasExplicitLayout = (agg.TypeBuilder.Attributes & System.Reflection.TypeAttributes.ExplicitLayout) != 0 };
-                foreach (SYM m in Members(agg))
+                foreach (SYM m in Members(agg).Concat(agg.TypeVariables.List))
                 {
-                    if (m is MEMBVARSYM) { if (!(m as MEMBVARSYM).IsEvent) FieldAttrBind.Compile(compiler, m as MEMBVARSYM, new MEMBVARINFO(), info); }
-                    else if (!(m.GetParseTree() is VARDECLNODE)) DefaultAttrBind.CompileAndEmit(compiler, m);
+                    if (m is MEMBVARSYM) FieldAttrBind.Compile(compiler, m as MEMBVARSYM, new MEMBVARINFO(), info);
+                    else DefaultAttrBind.CompileAndEmit(compiler, m);
                     if (m is METHSYM) CompileMethod(m as METHSYM, info);
                 }
             }
@@ -412,25 +415,26 @@ namespace Elcs
         // Emits the parameters, binds the body (FUNCBREC) and generates its IL (ILGENREC); delegates have none.
         void CompileMethod(METHSYM meth, AGGINFO aggInfo)
         {
-            if (meth.ClassSym.IsDelegate) return;
+            if (meth.ClassSym.IsDelegate && !meth.IsInvoke) return;
             BASENODE node = meth.ParseTreeNode;
-            BASENODE parameters = (node as METHODBASENODE)?.ParametersNode ?? (meth.PropertySym?.ParseTreeNode as PROPERTYNODE)?.ParametersNode;
+            BASENODE parameters = (node as METHODBASENODE)?.ParametersNode ?? (meth.PropertySym?.ParseTreeNode as PROPERTYNODE)?.ParametersNode ?? (node as DELEGATENODE)?.ParametersNode;
             List<PARAMETERNODE> paramNodes = Nodes(parameters).OfType<PARAMETERNODE>().ToList();
-            METHINFO info = new METHINFO { MethodSym = meth, ParametersNode = parameters, AttributesNode = meth.GetAttributesNode() };
+            METHINFO info = new METHINFO { MethodSym = meth, ParametersNode = parameters, AttributesNode = meth.GetAttributesNode() ?? (node as DELEGATENODE)?.AttributesNode };
             for (int i = 0; i < meth.ParameterTypes.Count; i++)
             {
                 PARAMETERNODE p = i < paramNodes.Count ? paramNodes[i] : null;
                 info.ParameterInfos.Add(new PARAMINFO
                 {
-                    Name = p?.NameNode?.Name ?? "value", TypeSym = meth.ParameterTypes[i], ParameterNode = p, AttrBaseNode = p?.AttributesNode,
+                    Name = p?.NameNode?.Name ?? "value", TypeSym = meth.ParameterTypes[i], ParameterNode = p, AttrBaseNode = p == null ? info.AttributesNode : p.AttributesNode,
                     IsOut = (meth.ParameterTypes[i] as PARAMMODSYM)?.IsOut == true, IsParametersArray = p != null && (p.Flags & NODEFLAGS.PARMMOD_PARAMS) != 0,
                 });
             }
             compiler.Emitter.EmitMethodInfo(meth, info);
+            foreach (SYM tv in meth.TypeVariables.List) DefaultAttrBind.CompileAndEmit(compiler, tv);
             foreach (PARAMINFO p in info.ParameterInfos) DefaultAttrBind.CompileParam(compiler, meth, p, p.AttrBaseNode, AttributeTargets.Parameter);
             if (!meth.IsCtor) DefaultAttrBind.CompileParam(compiler, meth, info.ReturnValueInfo, info.AttributesNode, AttributeTargets.ReturnValue);
             if (meth.IsExtension) EmitExtension(meth);
-            if (meth.IsAbstract || meth.IsExternal || meth.ClassSym.IsInterface) return;
+            if (meth.IsAbstract || meth.IsExternal || meth.ClassSym.IsInterface || meth.IsInvoke) return;
             int errors = compiler.ErrorCount();
             EXPRBLOCK body = compiler.FuncBRec.CompileMethod(meth, node, info, aggInfo);
             if (body == null || compiler.FAbortCodeGen(errors)) return;
@@ -450,7 +454,7 @@ namespace Elcs
             CreateType(agg.ParentSym as AGGSYM);
             CreateType(agg.GetBaseAgg());
             foreach (AGGTYPESYM iface in agg.Interfaces.List.OfType<AGGTYPESYM>()) CreateType(iface.GetAggregate());
-            foreach (METHSYM m in Members(agg).OfType<METHSYM>()) if (m.IsExplicitImplementation) compiler.Emitter.EmitMethodImpl(m);
+            foreach (METHSYM m in Members(agg).OfType<METHSYM>()) if (m.IsExplicitImplementation || (m.SlotSymWithType.Sym as METHSYM)?.ClassSym.IsInterface == true) compiler.Emitter.EmitMethodImpl(m);
             try { agg.TypeBuilder.CreateType(); }
             catch (Exception e) { compiler.Error(ERRORKIND.ERROR, e); }
             foreach (AGGSYM g in SymIterator<SYM>.Children<AGGSYM>(agg).Where(a => a.FirstDeclSym == null).ToList()) CreateType(g);   // compiler-made

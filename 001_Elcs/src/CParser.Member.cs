@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 namespace Elcs
 {
-    // Members of classes, structs and interfaces.
     internal partial class CParser
     {
         MEMBERNODE ParseMembers(AGGREGATENODE a)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 namespace Elcs
 {
-    // Statements.
     internal partial class CParser
     {
         // '{' statements '}' at the current token (closeIndex: unused, the block ends at its own '}').

@@ -206,7 +206,6 @@ namespace Elcs
             return false;
         }
 
-        // Index of the ')' that closes the '(' at i, or -1.
         int MatchingParen(int i)
         {
             for (int depth = 0; ; i++)

@@ -47,7 +47,6 @@ namespace Elcs
         static bool IsPredefType(TOKENID id) { return GetTokenInfo(id).PredefType != PREDEFTYPE.UNDEFINED; }
         static string Text(TOKENID id) { return GetTokenInfo(id).Text; }
 
-        // The source text of the current token.
         string CurText
         {
             get
@@ -102,7 +101,6 @@ namespace Elcs
             return new T { Kind = kind, ParentNode = parent, TokenIndex = tok < 0 ? cur : tok };
         }
 
-        // child, made a child of parent.
         static T Adopt<T>(T child, BASENODE parent) where T : BASENODE
         {
             if (child != null) child.ParentNode = parent;

@@ -68,7 +68,6 @@ namespace Elcs
         }
     }
 
-    // A client's handle on a CSourceModule.
     internal class CSourceData
     {
         internal CSourceModule Module;
@@ -77,7 +76,6 @@ namespace Elcs
         internal CErrorContainer GetErrors(ERRORCATEGORY category) { return Module.GetErrors(this, category); }
     }
 
-    // The text of a source file.
     internal class CSourceText
     {
         internal FileInfo SourceFileInfo;

@@ -62,7 +62,7 @@ namespace Elcs
         // The attributes of a parameter, or (target ReturnValue) of the return value of meth, on its ParameterBuilder.
         internal static void CompileParam(COMPILER compiler, METHSYM meth, PARAMINFO param, BASENODE attributes, AttributeTargets target)
         {
-            DefaultAttrBind attrBind = new DefaultAttrBind(compiler, meth, false) { param = param, meth = meth };
+            DefaultAttrBind attrBind = new DefaultAttrBind(compiler, meth, false) { param = param, meth = meth, onlyTargeted = param.ParameterNode == null };
             attrBind.Init(target, attrBind.contextSym);
             attrBind.ProcessAll(attributes, null);
         }
@@ -88,7 +88,7 @@ namespace Elcs
             {
                 // The early pass skips every attribute except these three. They can change
                 // symbol-table construction, so they must be known before the later pass.
-                if (!(predefinedAttribute == PREDEFATTR.OBSOLETE || predefinedAttribute == PREDEFATTR.CLSCOMPLIANT || predefinedAttribute == PREDEFATTR.CONDITIONAL))
+                if (!(predefinedAttribute == PREDEFATTR.OBSOLETE || predefinedAttribute == PREDEFATTR.CLSCOMPLIANT || predefinedAttribute == PREDEFATTR.CONDITIONAL || attributeTypeSym.IsPredefType(PREDEFTYPE.INDEXERNAME)))
                     return false;
             }
 

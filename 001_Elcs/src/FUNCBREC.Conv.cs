@@ -110,7 +110,6 @@ internal partial class FUNCBREC
         if (src is PTRSYM || dest is PTRSYM)
             return src is PTRSYM && (dest as PTRSYM)?.BaseTypeSym.IsVOIDSYM == true || isExplicit && (src is PTRSYM || IsIntegral(s)) && (dest is PTRSYM || IsIntegral(d)) ? (build ? NewCast(expr, dest, 0) : expr) : null;
         EXPRCONSTANT c = expr as EXPRCONSTANT;
-        // Numeric conversions.
         if (s != PREDEFTYPE.UNDEFINED && d != PREDEFTYPE.UNDEFINED)
         {
             bool ok = isExplicit || ImplicitNumeric(s, d) || (c != null && IsImplicitConstant(c, s, d));
@@ -124,7 +123,6 @@ internal partial class FUNCBREC
         PREDEFTYPE se = NumKind(src, true), de = NumKind(dest, true);
         if (isExplicit && se != PREDEFTYPE.UNDEFINED && de != PREDEFTYPE.UNDEFINED && (src.IsEnumType() || dest.IsEnumType()))
             return build ? BuildNumericConversion(expr, dest, true, tree) : expr;
-        // Reference and boxing conversions.
         if (IsImplicitReferenceOrBoxing(src, dest))
         {
             if (!build) return expr;
@@ -231,7 +229,6 @@ internal partial class FUNCBREC
         }
         if ((s == PREDEFTYPE.DECIMAL) != (d == PREDEFTYPE.DECIMAL))
         {
-            // Through the underlying type for enums.
             TYPESYM from = expr.TypeSym.IsEnumType() ? (TYPESYM)GetPredef(s) : expr.TypeSym;
             TYPESYM to = dest.IsEnumType() ? (TYPESYM)GetPredef(d) : dest;
             EXPR e = from == expr.TypeSym ? expr : NewCast(expr, from, 0);
@@ -429,7 +426,6 @@ internal partial class FUNCBREC
         return BindGrpToDelegate(tree, BindMemberResult(new NAMENODE { Name = "Invoke" }, ml, arg.TypeSym, arg, BSYMMGR.EmptyTypeArray, 0) as EXPRMEMGRP, delType, true);
     }
 
-    // (D)Delegate.Combine(a, b) or Remove.
     EXPR BindDelegateCombine(BASENODE tree, bool add, EXPR a, EXPR b, TYPESYM delType)
     {
         AGGTYPESYM del = GetPredef(PREDEFTYPE.DELEGATE);

@@ -178,7 +178,6 @@ internal partial class FUNCBREC
         }
     }
 
-    // A literal: its type is that of its value.
     EXPR BindConstVal(CONSTVALNODE tree)
     {
         object v = tree.Value.Value;
@@ -369,7 +368,6 @@ internal partial class FUNCBREC
 
     Dictionary<EXPRMEMGRP, MemberLookup> groupLookups = new Dictionary<EXPRMEMGRP, MemberLookup>();
 
-    // A field, property or event found by lookup, through obj.
     EXPR BindMember(BASENODE tree, SymWithType swt, EXPR obj, bool lvalue)
     {
         SYM sym = swt.Sym;
@@ -479,7 +477,6 @@ internal partial class FUNCBREC
         return NewError(tree);
     }
 
-    // A candidate method or indexer of overload resolution.
     class Cand
     {
         internal METHPROPSYM Sym;

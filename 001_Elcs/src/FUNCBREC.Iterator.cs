@@ -184,7 +184,6 @@ internal partial class FUNCBREC
         }
     }
 
-    // The class of the iterator and the body of the method.
     EXPRBLOCK FinishIterator(EXPRBLOCK body)
     {
         Iter it = iter;

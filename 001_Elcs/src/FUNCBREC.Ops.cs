@@ -489,7 +489,6 @@ internal partial class FUNCBREC
         return NewBinop(tree, EXPRKIND.ASSG, left.TypeSym, left, right, EXPRFLAG.ASSGOP);
     }
 
-    // A variable (local, field, array element) for ref/out.
     static bool IsVariable(EXPR e) => e.Kind == EXPRKIND.LOCAL || e.Kind == EXPRKIND.FIELD || e.Kind == EXPRKIND.ARRINDEX;
 
     // Can e be assigned? Reports CS0131, CS0191, CS0200, CS1612, CS1656 (CS1059 for ++/--).

@@ -19,7 +19,6 @@ internal partial class FUNCBREC
     BSYMMGR symmgr => Compiler.MainSymbolManager;
     LSYMMGR lsymmgr => Compiler.LocalSymbolManager;
 
-    // The member being bound.
     METHSYM methSym;
     METHINFO methInfo;
     AGGSYM parentAgg;
@@ -28,7 +27,6 @@ internal partial class FUNCBREC
     LOCVARSYM thisPointer;
     bool isStatic, inFieldInit, checkedMode, constChecked;   // constChecked: constants overflow unless in unchecked
 
-    // Scopes, blocks and jumps.
     SCOPESYM outerScope, curScope;
     EXPRBLOCK curBlock;
     EXPRLABEL breakLabel, contLabel;
@@ -593,7 +591,6 @@ internal partial class FUNCBREC
         return local;
     }
 
-    // A local made by the compiler (foreach, using, lock).
     LOCVARSYM NewTemp(TYPESYM type, string name)
     {
         LOCVARSYM local = lsymmgr.CreateLocalSym(SYMKIND.LOCVARSYM, "<" + name + ">" + CObjectID.GenerateID(), curScope) as LOCVARSYM;
@@ -1019,7 +1016,6 @@ internal partial class FUNCBREC
         list.Add(g);
     }
 
-    // User gotos find their label in an enclosing scope.
     void ResolveGotos()
     {
         foreach (EXPRGOTO g in userGotos)

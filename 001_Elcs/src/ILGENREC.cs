@@ -377,7 +377,6 @@ namespace Elcs
             return (sense ? (un ? brUnsigned : brSigned) : (un || fl ? brNotUnordered : brNotSigned))[k - EXPRKIND.EQ];
         }
 
-        // Jumps to dest when e has the value sense.
         void GenCondBranch(EXPR e, BBLOCK dest, bool sense)
         {
             EXPRBINOP b = e as EXPRBINOP;
@@ -410,7 +409,6 @@ namespace Elcs
             StartBB(null, sense ? ILCODE.BRTRUE : ILCODE.BRFALSE, dest, sense ? ILCODE.BRFALSE : ILCODE.BRTRUE);
         }
 
-        // A condition as the value 1 or 0.
         void GenBoolValue(EXPR e)
         {
             BBLOCK f = NewBB(), end = NewBB();
@@ -743,7 +741,6 @@ namespace Elcs
             return !m.IsCtor && m.ReturnTypeSym != null && !m.ReturnTypeSym.IsVOIDSYM;
         }
 
-        // Whether the address of e can be taken without copying it.
         bool IsAddressable(EXPR e)
         {
             switch (e.Kind)

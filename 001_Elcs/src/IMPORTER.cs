@@ -141,7 +141,6 @@ namespace Elcs
             return ns;
         }
 
-        // The declaration of ns in the metadata file infile.
         NSDECLSYM DeclOf(INFILESYM infile, NSSYM ns)
         {
             NSDECLSYM decl;
@@ -354,7 +353,6 @@ namespace Elcs
             return agg;
         }
 
-        // The bounds of the type variables of agg (state Bounds).
         internal void DefineBounds(AGGSYM agg)
         {
             ResolveInheritance(agg);

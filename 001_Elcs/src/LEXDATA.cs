@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 namespace Elcs
 {
-    // What the lexer produces for a source file.
     internal class LEXDATA
     {
         internal List<POSDATA> Tokens = new List<POSDATA>();

@@ -66,7 +66,6 @@ namespace Elcs
         internal static bool IsRequired(PREDEFTYPE pt) => names[(int)pt][0] == '!';
     }
 
-    // How a type is represented at run time.
     internal enum FUNDTYPE
     {
         NONE, I1, I2, I4, U1, U2, U4, I8, U8, R4, R8, REF, STRUCT, PTR, VAR,

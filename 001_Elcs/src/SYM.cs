@@ -120,6 +120,7 @@ namespace Elcs
                 case MEMBVARSYM f: return f.GetAttributesNode();
                 case EVENTSYM e: return e.GetAttributesNode();
                 case AGGSYM a: return AttrBind.AttributesOf(a);
+                case TYVARSYM t: return (t.ParseTreeNode?.ParentNode as TYPEWITHATTRNODE)?.AttributesNode;
                 default: return null;
             }
         }
@@ -269,7 +270,6 @@ namespace Elcs
         internal bool IsInterfaceType() => GetAggregate()?.AggKind == AggKindEnum.Interface;
         internal bool IsStaticClass() => GetNakedAgg(false)?.IsStatic == true;
 
-        // Derives from System.Security.Permissions.SecurityAttribute.
         internal bool IsSecurityAttribute()
         {
             for (AGGSYM agg = GetAggregate(); agg != null; agg = agg.GetBaseAgg()) if (agg.IsPredefAgg(PREDEFTYPE.SECURITYATTRIBUTE)) return true;

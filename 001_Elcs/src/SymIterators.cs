@@ -34,7 +34,6 @@ namespace Elcs
         }
     }
 
-    // The input files of one output file.
     internal class InFileIterator : SymIterator<INFILESYM>
     {
         internal INFILESYM Reset(OUTFILESYM outfile) => Start(Children<INFILESYM>(outfile));
@@ -52,7 +51,6 @@ namespace Elcs
         }
     }
 
-    // All source files of all output files.
     internal class SourceFileIterator : SymIterator<INFILESYM>
     {
         internal INFILESYM Reset(COMPILER compiler) => Start(SourceOutFileIterator.OutFiles(compiler).SelectMany(o => Children<INFILESYM>(o)));

@@ -33,7 +33,6 @@ namespace Elcs
         internal EVENTSYM EventSym => Sym as EVENTSYM;
     }
 
-    // A method or property with its method type arguments as well.
     internal class MethPropWithInst : MethPropWithType
     {
         internal TypeArray TypeArguments;

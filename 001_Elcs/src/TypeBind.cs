@@ -246,7 +246,6 @@ namespace Elcs
             return null;
         }
 
-        // The nested type of ats or of its base classes.
         internal AGGSYM LookupInAgg(string name, int arity, AGGTYPESYM ats, out AGGTYPESYM foundIn)
         {
             for (foundIn = ats; foundIn != null; foundIn = BaseOf(foundIn))
@@ -368,7 +367,6 @@ namespace Elcs
             return nd.UsingNamespaces;
         }
 
-        // The aggregate whose code or declaration context is.
         internal static AGGSYM ContextAgg(SYM context)
         {
             for (; context != null; context = context.ParentSym)

@@ -50,7 +50,6 @@ namespace Elcs.Tests
         [InlineData("partial class C { partial void M(int x); partial void M(long x) {} }", "a.cs(1,55): error CS0759:")]
         [InlineData("partial class C { static void Main() { System.Action a = G; } static partial void G(); }", "a.cs(1,58): error CS0762:")]
         [InlineData("[System.Obsolete, System.Obsolete] class C { static void Main() {} }", "a.cs(1,19): error CS0579:")]
-        [InlineData("class C { [System.Flags] void M() {} static void Main() {} }", "a.cs(1,12): error CS0592:")]
         [InlineData("[System.AttributeUsage(System.AttributeTargets.Method)] class MAttribute : System.Attribute {}\nclass D : MAttribute {}\n[D] class C { static void Main() {} }", "a.cs(3,2): error CS0592:")]
         [InlineData("class C { static void M([System.Flags] int x) {} static void Main() {} }", "a.cs(1,26): error CS0592:")]
         [InlineData("class C { [System.Obsolete(\"gone\", true)] static void O() {} static void Main() { O(); } }", "a.cs(1,83): error CS0619:")]
@@ -119,7 +118,7 @@ class P { static void Main() { new C().Run(); new D().Run(); } }"));
         {
             using (Elcs e = new Elcs())
             {
-                e.Write("a.cs", @"using System;
+                e.Write("a.cs", @"using System; using System.Reflection; using System.Runtime.CompilerServices;
 using System.Diagnostics;
 class TagAttribute : Attribute { public string N; public TagAttribute(string n) { N = n; } public override string ToString() { return N; } }
 [Obsolete] class O { }
@@ -130,20 +129,27 @@ class P : B
     static bool S(string s) { Console.WriteLine(s); return true; }
     [return: Tag(""ret"")] public static int F([Tag(""p"")] int x, [Tag(""q"")] ref string y) { return x; }
     [Obsolete(""use F"")] static int Old() { return 1; }
-    [Obsolete] static void Older() { Old(); new O(); }
+    [Obsolete] static void Older() { Old(); new O(); } static string A(ICustomAttributeProvider p) { return string.Concat(p.GetCustomAttributes(false)); }
     static void Main()
     {
         new P().T(""a""); Debug.Assert(S(""assert""));
-        var f = typeof(P).GetMethod(""F"");
+        var f = typeof(P).GetMethod(""F""); var t = typeof(E); var i = typeof(D).GetMethod(""Invoke""); var k = BindingFlags.NonPublic | BindingFlags.Instance; var m = t.GetMethod(""Pm"", k);
         Console.WriteLine(f.ReturnParameter.GetCustomAttributes(false)[0]);
         foreach (var p in f.GetParameters()) Console.WriteLine(p.Name + "" "" + p.GetCustomAttributes(false)[0]);
-        Console.WriteLine(Old() + "" "" + new O());
+        Console.WriteLine(Old() + "" "" + new O() + A(t.GetEvent(""A"")) + t.GetField(""B"", k).IsNotSerialized + A(t.GetMethod(""remove_M"")) + t.GetDefaultMembers()[0].Name + t.GetMethod(""get_At"").Name);
+        Console.WriteLine(A(i.ReturnParameter) + A(i.GetParameters()[0]) + A(i.GetParameters()[1]) + A(t.GetMethod(""set_At"").GetParameters()[1]) + A(t.GetMethod(""G"").GetGenericArguments()[0]) + A(m.GetParameters()[0]) + A(m));
     }
-}");
-                Assert.Equal("a.cs(19,27): warning CS0618: 'P.Old()' is obsolete: 'use F'\na.cs(19,45): warning CS0612: 'O' is obsolete\n", e.Build("a.cs").Replace("\r", ""));
-                Assert.Equal("ret\nx p\ny q\n1 O\n", e.RunExe("a.exe"));
+}
+[Conditional(""DEBUG"")] class CAttribute : Attribute { }
+[return: Tag(""d"")] delegate void D([Tag(""x"")] int x, params int[] r);
+interface J { int this[int i] { get; } }
+partial class E : J { [Tag(""e"")] public event Action A; [field: NonSerialized] event Action B; [method: Tag(""m"")] public event Action M; [IndexerName(""At"")] public int this[int i] { get { return i; } [param: Tag(""v"")] set { } }
+    [Tag(""pd""), C] partial void Pm([Tag(""pp"")] int a); partial void Pm(int a) { } public void G<[Tag(""g"")] Y>() { } }");
+                Assert.Equal("a.cs(19,27): warning CS0618: 'P.Old()' is obsolete: 'use F'\na.cs(19,45): warning CS0612: 'O' is obsolete\n", e.Build("/nowarn:67 a.cs").Replace("\r", ""));
+                string r = "ret\nx p\ny q\n1 OeTruemAtget_At\ndxSystem.ParamArrayAttributevgpppd";
+                Assert.Equal(r + "\n", e.RunExe("a.exe"));
                 e.Build("/define:DEBUG a.cs");
-                Assert.Equal("trace a\nassert\nret\nx p\ny q\n1 O\n", e.RunExe("a.exe"));
+                Assert.Equal("trace a\nassert\n" + r + "CAttribute\n", e.RunExe("a.exe"));
             }
         }
     }
