@@ -21,7 +21,7 @@ namespace Elcs
         protected PREDEFATTR predefinedAttribute;
         protected EXPR ctorExpr;
         protected EXPR namedArgumentsExpr;
-        protected bool hasLinkDemand;
+        protected bool hasLinkDemand, onlyTargeted;
 
         protected AttrBind(COMPILER compiler, bool isEarly) { this.compiler = compiler; this.isEarly = isEarly; }
 
@@ -31,6 +31,7 @@ namespace Elcs
             contextSym = sym.ContainingDeclaration() as PARENTSYM ?? sym.ParentSym as PARENTSYM;
             attributeTargets = ElementKind(sym);
             attrTarget = TargetOf(attributeTargets);
+            onlyTargeted = sym is METHSYM && sym.GetParseTree() is VARDECLNODE || (sym as MEMBVARSYM)?.IsEvent == true;
         }
 
         protected void Init(AttributeTargets targets, PARENTSYM context)
@@ -87,12 +88,14 @@ namespace Elcs
         protected void ProcessAll(BASENODE attributes, Dictionary<SecurityAction, PermissionSet> permissionSets)
         {
             checkUsage = !isEarly && permissionSets == null;
+            perms = permissionSets ?? perms;
             if (sym is AGGSYM) ProcessAll(sym as AGGSYM, permissionSets);
             else
             {
                 ProcessSections(attributes);
                 ValidateAttrs();
             }
+            if (checkUsage) foreach (var p in perms) if (sym is METHSYM m) if (m.IsCtor) m.ConstructorBuilder.AddDeclarativeSecurity(p.Key, p.Value); else m.MethodBuilder.AddDeclarativeSecurity(p.Key, p.Value); else (sym as AGGSYM).TypeBuilder.AddDeclarativeSecurity(p.Key, p.Value);
         }
 
         // The attributes of each declaration of agg, in its context.
@@ -122,19 +125,20 @@ namespace Elcs
             // A global attribute symbol holds one section of the chain.
             foreach (ATTRDECLNODE section in (sym is GLOBALATTRSYM ? new[] { attributes } : TypeBind.Nodes(attributes)).OfType<ATTRDECLNODE>())
             {
-                if (attrTarget == ATTRTARGET.UNKNOWN || section.Target != attrTarget && (section.Target != ATTRTARGET.UNKNOWN || attrTarget == ATTRTARGET.RETURN)) continue;
+                if (attrTarget == ATTRTARGET.UNKNOWN || section.Target != attrTarget && (section.Target != ATTRTARGET.UNKNOWN || onlyTargeted)) continue;
                 foreach (ATTRNODE attr in TypeBind.Nodes(section.AttributesNode).OfType<ATTRNODE>())
                 {
                     attributeTypeSym = BindAttributeType(attr.NameNode);
-                    if (attributeTypeSym == null || (checkUsage ? !ValidUsage(attr.NameNode) : !isEarly && !attributeTypeSym.IsSecurityAttribute())) continue;
+                    if (attributeTypeSym == null || checkUsage && !ValidUsage(attr.NameNode) || this is GlobalAttrBind && attributeTypeSym.IsSecurityAttribute() == checkUsage) continue;
                     predefinedAttribute = PredefAttrOf(attributeTypeSym);
                     ctorExpr = namedArgumentsExpr = null;
-                    if (BindAttr(attr) && (isEarly || checkUsage)) VerifyAndEmitPredef(attr);
+                    if (BindAttr(attr)) VerifyAndEmitPredef(attr);
                 }
             }
         }
 
         bool checkUsage;
+        Dictionary<SecurityAction, PermissionSet> perms = new Dictionary<SecurityAction, PermissionSet>();
         HashSet<AGGSYM> used = new HashSet<AGGSYM>();
 
         // CS0592 if the AttributeUsage of the class (or of its nearest base that has one) leaves out this target,
@@ -207,6 +211,7 @@ namespace Elcs
             predefinedAttribute = PredefAttrOf(attrType);
             ctorExpr = ((ctor as EXPRBLOCK)?.StatementsExpr as EXPRSTMTAS)?.Expr ?? ctor;
             namedArgumentsExpr = namedArgs;
+            perms = permissionSets ?? perms;
             if (ctor != null) VerifyAndEmitCore(null);
         }
 
@@ -231,6 +236,7 @@ namespace Elcs
                 case PROPSYM p: p.SetCustomAttribute(caBuilder, out ex); break;
                 case MEMBVARSYM f: f.SetCustomAttribute(caBuilder, out ex); break;
                 case EVENTSYM e: e.SetCustomAttribute(caBuilder, out ex); break;
+                case TYVARSYM t: ((System.Reflection.Emit.GenericTypeParameterBuilder)((t.ParentSym as METHSYM)?.GenericParameterTypes ?? (t.ParentSym as AGGSYM).GenericParameterTypes)[t.TotalIndex]).SetCustomAttribute(caBuilder); break;
                 case AGGSYM a:
                     try { a.TypeBuilder?.SetCustomAttribute(caBuilder); }
                     catch (ArgumentException e) { ex = e; }
@@ -257,6 +263,8 @@ namespace Elcs
                 GetValue(first, out name);
                 sym.SetDeprecated(GetValue(ILGENREC.Items((ctorExpr as EXPRCALL).ArgumentsExpr).ElementAtOrDefault(1), out isCLS) && isCLS, name);
             }
+            else if (attributeTypeSym.IsPredefType(PREDEFTYPE.INDEXERNAME) && GetValue(first, out name) && sym is INDEXERSYM ix)
+                foreach (METHSYM a in new[] { ix.GetMethodSym, ix.SetMethodSym }) if (a != null) a.Name = a.Name.Substring(0, 4) + (ix.RealName = name);
             if (!isEarly) VerifyAndEmitCore(attrNode);
         }
 
@@ -271,7 +279,8 @@ namespace Elcs
         {
             EXPRCALL call = ctorExpr as EXPRCALL;
             ConstructorInfo ctor = call?.MethodWithInst.MethSym?.ConstructorInfo;
-            if (ctor == null || (attrNode != null && attrNode.Emitted)) return;
+            List<string> cond = attributeTypeSym.GetAggregate().ConditionalSymbolNameList;
+            if (ctor == null || cond.Count > 0 && !cond.Exists(contextSym.GetInputFile().SourceData.Module.IsSymbolDefined)) return;
             List<PropertyInfo> props = new List<PropertyInfo>();
             List<FieldInfo> fields = new List<FieldInfo>();
             List<object> propValues = new List<object>(), fieldValues = new List<object>();
@@ -282,11 +291,18 @@ namespace Elcs
                 if (lhs.Kind == EXPRKIND.FIELD) { fields.Add((lhs as EXPRFIELD).FieldWithType.FieldSym.FieldInfo); fieldValues.Add(value); }
                 else { props.Add(((lhs as EXPRPROP).SlotPropWithType.Sym as PROPSYM).PropertyInfo); propValues.Add(value); }
             }
+            if (attributeTypeSym.IsSecurityAttribute())
+            {
+                SecurityAttribute a = (SecurityAttribute)ctor.Invoke(ILGENREC.Items(call.ArgumentsExpr).Select(ValueOf).ToArray());
+                for (int i = 0; i < props.Count; i++) props[i].SetValue(a, propValues[i]);
+                if (!perms.ContainsKey(a.Action)) perms[a.Action] = new PermissionSet(null);
+                perms[a.Action].AddPermission(a.CreatePermission());
+                return;
+            }
             try
             {
                 EmitCustomAttribute(ReflectionUtil.CreateCustomAttributeBuilder(ctor, ILGENREC.Items(call.ArgumentsExpr).Select(ValueOf).ToArray(),
                     props.ToArray(), propValues.ToArray(), fields.ToArray(), fieldValues.ToArray()));
-                if (attrNode != null) attrNode.Emitted = true;
             }
             catch (ArgumentException e) { compiler.Error(attrNode, ERRORKIND.ERROR, e); }
         }

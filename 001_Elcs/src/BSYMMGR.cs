@@ -165,7 +165,6 @@ namespace Elcs
 
         internal static bool FindAts(AGGTYPESYM ats, List<AGGTYPESYM> list) => list.Contains(ats);
 
-        // The C# keyword of a predefined type, or null.
         internal static string GetNiceName(AGGSYM agg) => agg != null && agg.IsPredefined ? GetNiceName(agg.PredefinedTypeID) : null;
 
         internal static string GetNiceName(PREDEFTYPE pt)
@@ -373,7 +372,6 @@ namespace Elcs
             return types;
         }
 
-        // Whether substituting context into src gives dst.
         internal bool SubstEqualTypeArrays(TypeArray dst, TypeArray src, SubstContext context)
         {
             if (dst == src) return true;

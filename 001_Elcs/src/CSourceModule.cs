@@ -68,7 +68,6 @@ namespace Elcs
         }
     }
 
-    // A client's handle on a CSourceModule.
     internal class CSourceData
     {
         internal CSourceModule Module;

@@ -110,7 +110,6 @@ internal partial class FUNCBREC
         if (src is PTRSYM || dest is PTRSYM)
             return src is PTRSYM && (dest as PTRSYM)?.BaseTypeSym.IsVOIDSYM == true || isExplicit && (src is PTRSYM || IsIntegral(s)) && (dest is PTRSYM || IsIntegral(d)) ? (build ? NewCast(expr, dest, 0) : expr) : null;
         EXPRCONSTANT c = expr as EXPRCONSTANT;
-        // Numeric conversions.
         if (s != PREDEFTYPE.UNDEFINED && d != PREDEFTYPE.UNDEFINED)
         {
             bool ok = isExplicit || ImplicitNumeric(s, d) || (c != null && IsImplicitConstant(c, s, d));
@@ -430,7 +429,6 @@ internal partial class FUNCBREC
         return BindGrpToDelegate(tree, BindMemberResult(new NAMENODE { Name = "Invoke" }, ml, arg.TypeSym, arg, BSYMMGR.EmptyTypeArray, 0) as EXPRMEMGRP, delType, true);
     }
 
-    // (D)Delegate.Combine(a, b) or Remove.
     EXPR BindDelegateCombine(BASENODE tree, bool add, EXPR a, EXPR b, TYPESYM delType)
     {
         AGGTYPESYM del = GetPredef(PREDEFTYPE.DELEGATE);

@@ -370,7 +370,6 @@ internal partial class FUNCBREC
 
     Dictionary<EXPRMEMGRP, MemberLookup> groupLookups = new Dictionary<EXPRMEMGRP, MemberLookup>();
 
-    // A field, property or event found by lookup, through obj.
     EXPR BindMember(BASENODE tree, SymWithType swt, EXPR obj, bool lvalue)
     {
         SYM sym = swt.Sym;

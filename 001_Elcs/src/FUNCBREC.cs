@@ -590,7 +590,6 @@ internal partial class FUNCBREC
         return local;
     }
 
-    // A local made by the compiler (foreach, using, lock).
     LOCVARSYM NewTemp(TYPESYM type, string name)
     {
         LOCVARSYM local = lsymmgr.CreateLocalSym(SYMKIND.LOCVARSYM, "<" + name + ">" + CObjectID.GenerateID(), curScope) as LOCVARSYM;

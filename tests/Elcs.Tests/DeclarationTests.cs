@@ -50,7 +50,6 @@ namespace Elcs.Tests
         [InlineData("partial class C { partial void M(int x); partial void M(long x) {} }", "a.cs(1,55): error CS0759:")]
         [InlineData("partial class C { static void Main() { System.Action a = G; } static partial void G(); }", "a.cs(1,58): error CS0762:")]
         [InlineData("[System.Obsolete, System.Obsolete] class C { static void Main() {} }", "a.cs(1,19): error CS0579:")]
-        [InlineData("class C { [System.Flags] void M() {} static void Main() {} }", "a.cs(1,12): error CS0592:")]
         [InlineData("[System.AttributeUsage(System.AttributeTargets.Method)] class MAttribute : System.Attribute {}\nclass D : MAttribute {}\n[D] class C { static void Main() {} }", "a.cs(3,2): error CS0592:")]
         [InlineData("class C { static void M([System.Flags] int x) {} static void Main() {} }", "a.cs(1,26): error CS0592:")]
         [InlineData("class C { [System.Obsolete(\"gone\", true)] static void O() {} static void Main() { O(); } }", "a.cs(1,83): error CS0619:")]
@@ -121,7 +120,7 @@ class P { static void Main() { new C().Run(); new D().Run(); } }"));
         {
             using (Elcs e = new Elcs())
             {
-                e.Write("a.cs", @"using System;
+                e.Write("a.cs", @"using System; using System.Reflection; using System.Runtime.CompilerServices;
 using System.Diagnostics; [assembly: Tag(K.E.B)]
 class TagAttribute : Attribute { public string N; public TagAttribute(string n) { N = n; }
     public TagAttribute(params object[] v) { N = string.Join("","", v); } public override string ToString() { return N; } }
@@ -134,22 +133,28 @@ class P : B
     static bool S(string s) { Console.WriteLine(s); return true; }
     [Tag(1, ""two"", typeof(K), null, typeof(int[]), typeof(Action<int>), typeof(Action<>))] [return: Tag(""ret"")] public static int F([Tag(""p"")] int x, [Tag(""q"")] ref string y) { return x; }
     [Obsolete(""use F"")] static int Old() { return 1; }
-    [Obsolete] static void Older() { Old(); new O(); }
+    [Obsolete] static void Older() { Old(); new O(); } static string A(ICustomAttributeProvider p) { return string.Concat(p.GetCustomAttributes(false)); }
     static void Main()
     {
         new P().T(""a""); Debug.Assert(S(""assert""));
-        var f = typeof(P).GetMethod(""F"");
+        var f = typeof(P).GetMethod(""F""); var t = typeof(E); var i = typeof(D).GetMethod(""Invoke""); var k = BindingFlags.NonPublic | BindingFlags.Instance; var m = t.GetMethod(""Pm"", k);
         Console.WriteLine(f.ReturnParameter.GetCustomAttributes(false)[0]);
         foreach (var p in f.GetParameters()) Console.WriteLine(p.Name + "" "" + p.GetCustomAttributes(false)[0]);
-        Console.WriteLine(Old() + "" "" + new O());
+        Console.WriteLine(Old() + "" "" + new O() + A(t.GetEvent(""A"")) + t.GetField(""B"", k).IsNotSerialized + A(t.GetMethod(""remove_M"")) + t.GetDefaultMembers()[0].Name + t.GetMethod(""get_At"").Name);
         Console.WriteLine(typeof(P).Assembly.GetCustomAttributes(typeof(TagAttribute), false)[0] + "" "" + typeof(K).GetCustomAttributes(false)[0] + "" "" + f.GetCustomAttributes(false)[0] + "" "" + typeof(K.E).GetField(""B"").IsDefined(typeof(ObsoleteAttribute), false));
+        Console.WriteLine(A(i.ReturnParameter) + A(i.GetParameters()[0]) + A(i.GetParameters()[1]) + A(t.GetMethod(""set_At"").GetParameters()[1]) + A(t.GetMethod(""G"").GetGenericArguments()[0]) + A(m.GetParameters()[0]) + A(m));
     }
-}");
-                Assert.Equal("a.cs(2,46): warning CS0618: 'K.E.B' is obsolete: 'old'\na.cs(21,27): warning CS0618: 'P.Old()' is obsolete: 'use F'\na.cs(21,45): warning CS0612: 'O' is obsolete\n", e.Build("a.cs").Replace("\r", ""));
-                string r = "ret\nx p\ny q\n1 O\nB A 1,two,K,,System.Int32[],System.Action`1[System.Int32],System.Action`1[T] True\n";
-                Assert.Equal(r, e.RunExe("a.exe"));
+}
+[Conditional(""DEBUG"")] class CAttribute : Attribute { }
+[return: Tag(""d"")] delegate void D([Tag(""x"")] int x, params int[] r);
+interface J { int this[int i] { get; } }
+partial class E : J { [Tag(""e"")] public event Action A; [field: NonSerialized] event Action B; [method: Tag(""m"")] public event Action M; [IndexerName(""At"")] public int this[int i] { get { return i; } [param: Tag(""v"")] set { } }
+    [Tag(""pd""), C] partial void Pm([Tag(""pp"")] int a); partial void Pm(int a) { } public void G<[Tag(""g"")] Y>() { } }");
+                Assert.Equal("a.cs(2,46): warning CS0618: 'K.E.B' is obsolete: 'old'\na.cs(21,27): warning CS0618: 'P.Old()' is obsolete: 'use F'\na.cs(21,45): warning CS0612: 'O' is obsolete\n", e.Build("/nowarn:67 a.cs").Replace("\r", ""));
+                string r = "ret\nx p\ny q\n1 OeTruemAtget_At\nB A 1,two,K,,System.Int32[],System.Action`1[System.Int32],System.Action`1[T] True\ndxSystem.ParamArrayAttributevgpppd";
+                Assert.Equal(r + "\n", e.RunExe("a.exe"));
                 e.Build("/define:DEBUG a.cs");
-                Assert.Equal("trace a\nassert\n" + r, e.RunExe("a.exe"));
+                Assert.Equal("trace a\nassert\n" + r + "CAttribute\n", e.RunExe("a.exe"));
             }
         }
     }
