@@ -55,7 +55,7 @@ internal partial class FUNCBREC
 
     static AGGTYPESYM TreeDel(TYPESYM t) => (t?.IsPredefType(PREDEFTYPE.G_EXPRESSION) == true ? (t as AGGTYPESYM).AllTypeArguments[0] : t) as AGGTYPESYM;
 
-    // An unbound anonymous method converted to dest; without build only whether it converts.
+    // Without build only whether it converts.
     EXPR ConvertAnon(EXPRANONMETH e, TYPESYM dest, bool build)
     {
         AGGTYPESYM del = TreeDel(dest);
@@ -217,8 +217,6 @@ internal partial class FUNCBREC
         return true;
     }
 
-    // Closures
-
     class Disp
     {
         internal AGGSYM Agg; internal AGGTYPESYM Type; internal METHSYM Ctor; internal SCOPESYM Scope, Up;
@@ -232,7 +230,7 @@ internal partial class FUNCBREC
     Dictionary<EXPR, EXPR> seen;
     static Dictionary<Type, FieldInfo[]> exprFields = new Dictionary<Type, FieldInfo[]>();
 
-    // A compiler-made sealed class (display class, anonymous type) under parent; EmitGenAgg defines it.
+    // A compiler-made sealed class (display class, anonymous type); EmitGenAgg defines it.
     AGGSYM NewGenAgg(string name, PARENTSYM parent, ACCESS access)
     {
         AGGSYM agg = symmgr.CreateGlobalSym(SYMKIND.AGGSYM, name, parent) as AGGSYM;
@@ -468,7 +466,7 @@ internal partial class ILGENREC
 
     Type Inits(IEnumerable<EXPR> adds) { List<EXPR> l = adds.ToList(); return TreeArray(typeof(ElementInit), l.Count, i => Factory("ElementInit", MemberOf(l[i]), TreeArgs(((EXPRCALL)l[i]).ArgumentsExpr))); }
 
-    // The FieldInfo, MethodInfo or ConstructorInfo m of type t: ldtoken, Get..FromHandle.
+    // ldtoken, Get..FromHandle.
     Type MemberOf(MemberInfo m, Type t)
     {
         if (m is FieldInfo) Op(ILCODE.LDTOKEN, (FieldInfo)m); else if (m is MethodInfo) Op(ILCODE.LDTOKEN, (MethodInfo)m); else Op(ILCODE.LDTOKEN, (ConstructorInfo)m);
@@ -477,7 +475,7 @@ internal partial class ILGENREC
         return m.GetType();
     }
 
-    // That of the member of a FIELD, CALL or PROP (its getter, or with set its setter).
+    // Of the member of a FIELD, CALL or PROP (its getter, or with set its setter).
     Type MemberOf(EXPR e, bool set = false)
     {
         EXPRPROP p = e as EXPRPROP;
@@ -542,7 +540,7 @@ internal partial class ILGENREC
                 }
                 return r;
             case EXPRKIND.SEQUENCE:
-                // an initializer (FUNCBREC.BindNew): SEQUENCE(tmp = new T(..), SEQUENCE(each member set or Add, .. tmp))
+                // an initializer (see FUNCBREC.BindNew)
                 List<EXPR> steps = new List<EXPR>();
                 for (EXPR x = b.Operand2; x.Kind == EXPRKIND.SEQUENCE; x = ((EXPRBINOP)x).Operand2) steps.Add(((EXPRBINOP)x).Operand1);
                 bool list = Obj(steps.FirstOrDefault()) is EXPRLOCAL;

@@ -39,13 +39,13 @@ internal partial class FUNCBREC
 
     bool CanConvert(EXPR expr, TYPESYM dest, ConvKind kind) => Convert(expr, dest, kind, null, false) != null;
 
-    // A type-to-type implicit conversion (no constant or literal rules).
+    // No constant or literal rules.
     bool CanConvertType(TYPESYM src, TYPESYM dest) => Convert(TypeOnly(src), dest, ConvKind.Implicit, null, false) != null;
 
     // A stand-in value of a type, for questions about conversions (never put in a tree).
     static EXPR TypeOnly(TYPESYM t) => NewExpr<EXPRCLASS>(null, EXPRKIND.LDTMP, t);
 
-    // expr converted implicitly to dest; CS0029 (and friends) when it cannot be.
+    // CS0029 (and friends) when it cannot be.
     EXPR MustConvert(EXPR expr, TYPESYM dest, BASENODE tree)
     {
         EXPR result = Convert(expr, dest, ConvKind.Implicit, tree, true);
@@ -67,7 +67,7 @@ internal partial class FUNCBREC
         return NewError(tree);
     }
 
-    // An explicit conversion (a cast); CS0030 when there is none.
+    // CS0030 when there is none.
     EXPR MustCast(EXPR expr, TYPESYM dest, BASENODE tree)
     {
         EXPR result = Convert(expr, dest, ConvKind.Explicit, tree, true);
@@ -258,8 +258,8 @@ internal partial class FUNCBREC
         return null;
     }
 
-    // A constant converted to a numeric type (enums: to their underlying type); OverflowException when it
-    // does not fit and check is set (unchecked integral conversions keep the low bits).
+    // Enums: to their underlying type; OverflowException when it does not fit and check is set (unchecked
+    // integral conversions keep the low bits).
     static object ConvertConst(object v, PREDEFTYPE d, bool check)
     {
         if (v is char) v = (int)(char)v;
@@ -353,9 +353,7 @@ internal partial class FUNCBREC
         return Convert(call, dest, kind, tree, true, false);
     }
 
-    // Delegates
-
-    // A method group converted to a delegate: new D(object, &method).
+    // new D(object, &method).
     EXPR BindGrpToDelegate(BASENODE tree, EXPRMEMGRP grp, AGGTYPESYM delType, bool build)
     {
         MemberLookup inv = new MemberLookup();

@@ -17,8 +17,6 @@ internal partial class FUNCBREC
 {
     HashSet<EXPR> implicitObjects = new HashSet<EXPR>();   // the implied this (or class) of a simple name
 
-    // Factory
-
     static T NewExpr<T>(BASENODE tree, EXPRKIND kind, TYPESYM type) where T : EXPR, new()
     {
         T e = new T();
@@ -109,11 +107,9 @@ internal partial class FUNCBREC
 
     static bool TypeOK(TYPESYM t) => t != null && !t.IsERRORSYM;
 
-    // Expressions
-
     internal EXPR BindRValue(BASENODE tree) => CheckRValue(BindExprCore(tree, 0), false);
 
-    // A value: types, namespaces and method groups are errors; a property needs its getter.
+    // Types, namespaces and method groups are errors; a property needs its getter.
     EXPR CheckRValue(EXPR e, bool statement)
     {
         switch (e.Kind)
@@ -241,7 +237,7 @@ internal partial class FUNCBREC
 
     const SYMBMASK MemberMask = SYMBMASK.METHSYM | SYMBMASK.PROPSYM | SYMBMASK.MEMBVARSYM | SYMBMASK.EVENTSYM | SYMBMASK.AGGSYM;
 
-    // A simple name: a local, a member of an enclosing type, a type or a namespace (CS0103).
+    // A local, a member of an enclosing type, a type or a namespace (CS0103).
     EXPR BindName(NAMENODE name, BindFlags flags)
     {
         TypeArray typeArgs = BindTypeArgs(name);
@@ -341,7 +337,7 @@ internal partial class FUNCBREC
         return e;
     }
 
-    // The result of a member lookup, seen through obj (an instance, or an EXPRCLASS for a type).
+    // obj: an instance, or an EXPRCLASS for a type.
     EXPR BindMemberResult(NAMENODE name, MemberLookup ml, TYPESYM typeSrc, EXPR obj, TypeArray typeArgs, BindFlags flags)
     {
         SYM first = ml.First;
@@ -429,8 +425,6 @@ internal partial class FUNCBREC
         if (obj.Kind == EXPRKIND.CLASS) return Err(tree, inFieldInit && implicitObj ? CSCERRID.ERR_FieldInitRefNonstatic : CSCERRID.ERR_ObjectRequired, new ErrArg(sym));
         return obj;
     }
-
-    // Calls and overload resolution
 
     void BindArgs(BASENODE argsNode, List<EXPR> args, List<BASENODE> nodes)
     {
@@ -580,7 +574,7 @@ internal partial class FUNCBREC
         return -1;
     }
 
-    // Resolves the call and binds it (reporting CS1501, CS1502/CS1503, CS0121 ...); obj: instance or class.
+    // Reports CS1501, CS1502/CS1503, CS0121 ...; obj: instance or class.
     EXPR BindCallToCandidates(BASENODE tree, MemberLookup ml, EXPR obj, List<EXPR> args, List<BASENODE> nodes, TypeArray typeArgs, string name)
     {
         foreach (EXPR a in args) if (!a.IsOK) return NewError(tree);
@@ -761,8 +755,6 @@ internal partial class FUNCBREC
         return BindCallToCandidates(tree, ml, NewClassExpr(tree, type), new List<EXPR>(args), null, null, name);
     }
 
-    // Object and array creation
-
     EXPR BindNewNode(NEWNODE tree)
     {
         if (tree.IsAnonymousObjectCreation) return BindAnonObject(tree);
@@ -921,8 +913,6 @@ internal partial class FUNCBREC
         else if (dimSizes[dim] != count) { Compiler.Error(init, CSCERRID.ERR_ArrayInitializerIncorrectLength, new ErrArg(dimSizes[dim])); ok = false; }
         return ok;
     }
-
-    // Element access
 
     EXPR BindElementAccess(CALLNODE tree)
     {

@@ -42,7 +42,7 @@ internal partial class FUNCBREC
         r.ObjectExpr = v;
         return r;
     }
-    // A field of the iterator object: seen from the method while binding it, else from the class.
+    // Seen from the method while binding it, else from the class.
     EXPR ItField(Iter it, MEMBVARSYM f) => NewField(null, f, iter == it ? it.Type : thisType, NewLocal(null, it.It));
     EXPR StateIs(EXPR state, EXPRKIND ek, int n) => NewBinop(null, ek, BoolType, state, IntConst(n));
     EXPR NewIter(Iter it, AGGTYPESYM type, int state)
@@ -76,7 +76,7 @@ internal partial class FUNCBREC
         return m;
     }
 
-    // The iterator of the method, made at its first yield; null when the method cannot be one (CS1624).
+    // Made at the first yield; null when the method cannot be one (CS1624).
     Iter StartIterator(BASENODE tree)
     {
         if (iter != null || methInfo.IsIterator) return iter;
@@ -265,7 +265,7 @@ internal partial class FUNCBREC
         }
     }
 
-    // The bodies of the iterator's members, in their own context (this: the iterator).
+    // In their own context (this: the iterator).
     EXPRBLOCK BindIterMember(METHSYM m)
     {
         Iter it = iterClasses[m.ClassSym];

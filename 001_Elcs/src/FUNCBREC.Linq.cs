@@ -14,9 +14,7 @@ internal partial class FUNCBREC
     Dictionary<string, METHSYM> anonTypes = new Dictionary<string, METHSYM>();    // property names -> constructor
     Dictionary<BASENODE, EXPR> prebound;    // elements of an implicitly typed array, bound for its type
 
-    // Extension methods
-
-    // The extension methods named name, a lookup per enclosing namespace, then one for its declaration's usings.
+    // A lookup per enclosing namespace, then one for its declaration's usings.
     IEnumerable<MemberLookup> ExtensionLevels(string name)
     {
         for (NSDECLSYM nd = TypeBind.DeclOf(declContext); nd != null; nd = nd.ParentDeclSym as NSDECLSYM)
@@ -84,8 +82,6 @@ internal partial class FUNCBREC
         return BindExtensionCall(grp, list, null) ?? (ml.Results.Count > 0 ? BindCallToCandidates(tree, ml, recv, list, null, grp.TypeArguments, name)
             : Err(tree, CSCERRID.ERR_QueryNoProvider, new ErrArg(recv.TypeSym), new ErrArg(name)));
     }
-
-    // Implicitly typed arrays and anonymous types
 
     // new[] { ... }: the elements are bound once for their best type, then converted.
     EXPR BindImplicitArray(NEWNODE tree)
@@ -231,7 +227,7 @@ internal partial class FUNCBREC
         return ctor;
     }
 
-    // A method of a compiler-made class, out of the lookup table.
+    // Out of the lookup table.
     METHSYM NewGenMethod(AGGSYM agg, TypeArray pars, TYPESYM ret, string name = ".ctor")
     {
         METHSYM m = symmgr.CreateGlobalSym(SYMKIND.METHSYM, null, agg) as METHSYM;
@@ -242,8 +238,6 @@ internal partial class FUNCBREC
         m.TypeVariables = BSYMMGR.EmptyTypeArray;
         return m;
     }
-
-    // Query expressions
 
     EXPR BindQuery(QUERYEXPRNODE q) =>
         BindQueryBody(q.QueryBodyNode, QuerySource(q.FromNode, BindRValue(q.FromNode.ExpressionNode)), new List<string> { q.FromNode.ParameterNode.NameNode.Name });

@@ -88,8 +88,7 @@ internal partial class FUNCBREC
         }
     }
 
-    // The best predefined operator type for the operands (overload resolution among the predefined
-    // operators). ambiguous: several applicable, none best (CS0034).
+    // Overload resolution among the predefined operators; ambiguous: several applicable, none best (CS0034).
     TYPESYM BestOperatorType(PREDEFTYPE[] candidates, out bool ambiguous, params EXPR[] operands)
     {
         List<TYPESYM> ok = new List<TYPESYM>();
@@ -249,7 +248,7 @@ internal partial class FUNCBREC
 
     static bool IsReferenceOrNull(TYPESYM t) => t is NULLSYM || t.IsReferenceType();
 
-    // Enum operators, done on the underlying type: E op E (compare, &, |, ^), E + U, U + E, E - U, E - E.
+    // Done on the underlying type: E op E (compare, &, |, ^), E + U, U + E, E - U, E - E.
     EXPR BindEnumOp(BASENODE tree, EXPRKIND ek, EXPR a, EXPR b)
     {
         TYPESYM e = a.TypeSym.IsEnumType() ? a.TypeSym : b.TypeSym;
@@ -289,7 +288,7 @@ internal partial class FUNCBREC
         return concat;
     }
 
-    // A user-defined operator of an operand's type (or a base); null when none applies.
+    // Of an operand's type (or a base); null when none applies.
     EXPR BindUserOp(BASENODE tree, string name, params EXPR[] args)
     {
         if (name == null) return null;
@@ -307,8 +306,6 @@ internal partial class FUNCBREC
         EXPR call = BindCallToCandidates(tree, all, null, list, null, null, name);
         return call;
     }
-
-    // Constant folding
 
     EXPR FoldUnary(BASENODE tree, EXPRKIND ek, TYPESYM t, EXPRCONSTANT a)
     {
@@ -404,8 +401,6 @@ internal partial class FUNCBREC
         }
     }
 
-    // &&, ||, ?:, ??, is, as
-
     EXPR BindLogical(BINOPNODE tree, EXPRKIND ek)
     {
         EXPR a = BindRValue(tree.Operand1), b = BindRValue(tree.Operand2);
@@ -476,8 +471,6 @@ internal partial class FUNCBREC
         return NewBinop(tree, isAs ? EXPRKIND.AS : EXPRKIND.IS, isAs ? t : GetPredef(PREDEFTYPE.BOOL), a, NewClassExpr(tree.Operand2, t));
     }
 
-    // Assignment
-
     EXPR BindAssign(BINOPNODE tree)
     {
         EXPR left = BindExprCore(tree.Operand1, BindFlags.LValue | BindFlags.Assign);
@@ -491,7 +484,7 @@ internal partial class FUNCBREC
 
     static bool IsVariable(EXPR e) => e.Kind == EXPRKIND.LOCAL || e.Kind == EXPRKIND.FIELD || e.Kind == EXPRKIND.ARRINDEX;
 
-    // Can e be assigned? Reports CS0131, CS0191, CS0200, CS1612, CS1656 (CS1059 for ++/--).
+    // Reports CS0131, CS0191, CS0200, CS1612, CS1656 (CS1059 for ++/--).
     bool CheckLvalue(EXPR e, BASENODE tree, bool incDec)
     {
         switch (e.Kind)

@@ -4,9 +4,8 @@ using System.Linq;
 
 namespace Elcs {
 // Binds method bodies, constant initializers and attribute arguments into EXPR trees (SSCLI FUNCBREC).
-// Entry points: CompileMethod(meth, tree, info, aggInfo) (tree: meth.ParseTreeNode, null without a body;
-//   info.OuterScopeSym holds this and the parameters), BindConstInitializer(field, tree), BindAttribute(context,
-//   attrType, attr, out namedArgs) (namedArgs a LIST of ASSG(member without object, value)).
+// Entry points: CompileMethod (tree: meth.ParseTreeNode, null without a body; info.OuterScopeSym holds this and
+//   the parameters), BindConstInitializer, BindAttribute (namedArgs a LIST of ASSG(member without object, value)).
 // Statements are lowered to GOTO/GOTOIF and LABELs, e.g. while: GOTO Lcont; Lbody: body; Lcont: GOTOIF(cond)->Lbody;
 //   Lbreak:. foreach over an array indexes it; else en = e.GetEnumerator() in a TRY whose finally disposes it;
 //   using and lock are TRY/finally too; switch: BLOCK{SWITCH; Lbreak:}.
@@ -58,8 +57,6 @@ internal partial class FUNCBREC
 
     internal bool IsThisPointer(EXPR expr) => expr.Kind == EXPRKIND.LOCAL && ((EXPRLOCAL)expr).LocVarSym.IsThis;
 
-    // Entry points
-
     internal EXPRBLOCK CompileMethod(METHSYM meth, BASENODE tree, METHINFO info, AGGINFO aggInfo)
     {
         DiscardLocalState();
@@ -94,7 +91,7 @@ internal partial class FUNCBREC
         return iter != null ? FinishIterator(body) : body;
     }
 
-    // The value of a const field or enum member; null after an error.
+    // Enum members too; null after an error.
     internal EXPR BindConstInitializer(MEMBVARSYM field, BASENODE tree)
     {
         if (tree == null) return null;
@@ -126,7 +123,7 @@ internal partial class FUNCBREC
 
     static HashSet<MEMBVARSYM> evaluating = new HashSet<MEMBVARSYM>();
 
-    // The value of a constant field met while binding (CS0110 on a cycle); CLSDREC evaluates it on a binder of its own.
+    // Met while binding (CS0110 on a cycle); CLSDREC evaluates it on a binder of its own.
     CONSTVAL GetFieldConstant(MEMBVARSYM field, BASENODE tree)
     {
         if (evaluating.Contains(field)) { Compiler.Error(tree, CSCERRID.ERR_CircConstValue, new ErrArg(field)); return null; }
@@ -171,8 +168,7 @@ internal partial class FUNCBREC
         return ctor.IsOK ? ctor : null;
     }
 
-    // The constructor call of a predefined attribute; the form with arguments wraps it in an EXPRBLOCK
-    // (one EXPRSTMTAS), as its callers declare.
+    // The form with arguments wraps the call in an EXPRBLOCK (one EXPRSTMTAS), as its callers declare.
     internal EXPR BindSimplePredefinedAttribute(PREDEFTYPE pt)
     {
         AGGTYPESYM type = Compiler.GetOptPredefType(pt, true);
@@ -230,8 +226,6 @@ internal partial class FUNCBREC
         return NewBinop(null, EXPRKIND.ASSG, lhs.TypeSym, lhs, NewConst(Compiler.GetReqPredefType(PREDEFTYPE.BOOL, false), value, null), EXPRFLAG.ASSGOP);
     }
 
-    // Context
-
     void InitContext(AGGSYM agg, PARENTSYM context, bool isStatic)
     {
         parentAgg = agg;
@@ -279,7 +273,7 @@ internal partial class FUNCBREC
 
     List<LOCVARSYM> outParams = new List<LOCVARSYM>();
 
-    // Parameter names: METHINFO, else the parse tree (with value for setters and event accessors).
+    // From METHINFO, else the parse tree (with value for setters and event accessors).
     List<string> ParameterNames(METHSYM meth, BASENODE tree)
     {
         List<string> names = new List<string>();
@@ -297,8 +291,6 @@ internal partial class FUNCBREC
     }
 
     BASENODE MethodNameNode(BASENODE tree) => (tree as METHODNODE)?.NameNode ?? tree;
-
-    // Constructors and synthesized bodies
 
     void BindCtorPreamble(CTORMETHODNODE tree, List<EXPRSTMT> list)
     {
@@ -323,7 +315,7 @@ internal partial class FUNCBREC
         list.Add(NewStmtAs(errNode, ctor));
     }
 
-    // Field initializers of the class being compiled, static or instance as the constructor.
+    // Static or instance ones, as the constructor.
     void BindFieldInitializers(List<EXPRSTMT> list)
     {
         for (SYM s = parentAgg.FirstChildSym; s != null; s = s.NextSym)
@@ -345,7 +337,7 @@ internal partial class FUNCBREC
         }
     }
 
-    // The initializer of a declarator: ArgumentsNode, or its right side when the parser made it an assignment.
+    // ArgumentsNode, or its right side when the parser made it an assignment.
     internal static BASENODE InitializerNode(VARDECLNODE decl)
     {
         BASENODE init = decl?.ArgumentsNode;
@@ -378,8 +370,6 @@ internal partial class FUNCBREC
         EXPR op = BindDelegateCombine(tree, meth == ev.AddMethodSym, f, value, field.TypeSym);
         list.Add(NewStmtAs(tree, NewBinop(tree, EXPRKIND.ASSG, f.TypeSym, f, op, EXPRFLAG.ASSGOP)));
     }
-
-    // Statements
 
     static EXPRSTMT Link(List<EXPRSTMT> list)
     {
@@ -542,7 +532,7 @@ internal partial class FUNCBREC
         }
     }
 
-    // A type; null after an error (void only where allowed: CS1547).
+    // Null after an error (void only where allowed: CS1547).
     TYPESYM BindType(BASENODE node, bool allowVoid = false)
     {
         TYPESYM t = Compiler.ClsDeclRec.TypeBinder.BindType(node, declContext);
@@ -550,7 +540,7 @@ internal partial class FUNCBREC
         return t.IsERRORSYM || t.IsVOIDSYM && !allowVoid ? null : t;
     }
 
-    // The type of a local declaration; null for var.
+    // Null for var.
     TYPESYM BindLocalType(TYPEBASENODE node)
     {
         if (node == null || node.Kind == NODEKIND.IMPLICITTYPE) return null;
@@ -559,7 +549,7 @@ internal partial class FUNCBREC
         return BindType(node) ?? symmgr.GetErrorSym();
     }
 
-    // An initializer: an array initializer needs the array type it initializes.
+    // An array initializer needs the array type it initializes.
     EXPR BindInitializerValue(BASENODE init, TYPESYM type)
     {
         if (init.Kind == NODEKIND.ARRAYINIT)
@@ -606,7 +596,7 @@ internal partial class FUNCBREC
         return d;
     }
 
-    // A condition: converted to bool (or operator true).
+    // Converted to bool (or operator true).
     EXPR BindCondition(BASENODE tree)
     {
         AGGTYPESYM bt = GetPredef(PREDEFTYPE.BOOL);
@@ -699,7 +689,7 @@ internal partial class FUNCBREC
             return;
         }
         if (arr != null) coll = MustConvert(coll, GetPredef(PREDEFTYPE.IENUMERABLE), tree.ExpressionNode);
-        // The GetEnumerator pattern (IEnumerable's GetEnumerator is found the same way).
+        // IEnumerable's GetEnumerator is found the same way.
         EXPR getEnum = BindPatternCall(tree.ExpressionNode, coll, "GetEnumerator");
         if (getEnum == null)    // else the one IEnumerable<X> implemented, or IEnumerable
         {
@@ -731,7 +721,7 @@ internal partial class FUNCBREC
         list.Add(PopBlock(block, inner));
     }
 
-    // BLOCK{ DECL x = (T)value; body } of a foreach.
+    // BLOCK{ DECL x = (T)value; body }
     EXPRBLOCK BindForeachBody(FORSTMTNODE tree, TYPESYM declType, VARDECLNODE varNode, EXPR value, EXPRLABEL lBreak, EXPRLABEL lCont)
     {
         EXPRBLOCK block = PushBlock(tree.StatementNode ?? tree, 0);
@@ -930,7 +920,7 @@ internal partial class FUNCBREC
         return t;
     }
 
-    // Does a jump from the current scope to target leave a try or catch block? (CS0157 out of a finally)
+    // From the current scope; a catch block counts too (CS0157 out of a finally).
     bool LeavesTry(SCOPESYM target, BASENODE tree)
     {
         bool leave = false;

@@ -60,8 +60,6 @@ namespace Elcs
         }
         internal static bool ILCodeToOpCode(ILCODE code, out OpCode op) => opMap.TryGetValue(code, out op);
 
-        // Method
-
         internal void Compile(METHSYM meth, METHINFO info, EXPRBLOCK body)
         {
             method = meth;
@@ -91,8 +89,6 @@ namespace Elcs
             Optimize();
             EmitBlocks();
         }
-
-        // Blocks and instructions
 
         static BBLOCK NewBB() => new BBLOCK { CodeList = new List<ILInstruction>() };
 
@@ -159,8 +155,6 @@ namespace Elcs
 
         Type T(TYPESYM t) => Compiler.Emitter.GetType(t is PARAMMODSYM ? ((PARAMMODSYM)t).ParamTypeSym : t, cls, method);
 
-        // Locals and temporaries
-
         LOCSLOTINFO Slot(LOCVARSYM l)
         {
             LOCSLOTINFO s = l.LocSlotInfo;
@@ -193,8 +187,6 @@ namespace Elcs
         static void FreeTemp(LOCSLOTINFO s) { s.IsTaken = false; }
 
         LOCSLOTINFO Spill(Type t) { LOCSLOTINFO s = AllocTemp(t); StoreSlot(s); return s; }
-
-        // Statements
 
         void GenStmts(EXPRSTMT s) { for (; s != null; s = s.NextStatement) GenStmt(s); }
 
@@ -361,8 +353,6 @@ namespace Elcs
             if (s.BreakLabelExpr == null) StartBB(brk);
         }
 
-        // Conditions
-
         static readonly ILCODE[] brSigned = { ILCODE.BEQ, ILCODE.BNE_UN, ILCODE.BLT, ILCODE.BLE, ILCODE.BGT, ILCODE.BGE };
         static readonly ILCODE[] brUnsigned = { ILCODE.BEQ, ILCODE.BNE_UN, ILCODE.BLT_UN, ILCODE.BLE_UN, ILCODE.BGT_UN, ILCODE.BGE_UN };
         static readonly ILCODE[] brNotSigned = { ILCODE.BNE_UN, ILCODE.BEQ, ILCODE.BGE, ILCODE.BGT, ILCODE.BLE, ILCODE.BLT };
@@ -416,8 +406,6 @@ namespace Elcs
             StartBB(end);
         }
 
-        // Expressions
-
         static FUNDTYPE FT(EXPR e) => e.TypeSym.FundamentalType();
         static bool IsFloat(FUNDTYPE f) => f == FUNDTYPE.R4 || f == FUNDTYPE.R8;
         static bool IsUnsigned(FUNDTYPE f) => f == FUNDTYPE.U1 || f == FUNDTYPE.U2 || f == FUNDTYPE.U4 || f == FUNDTYPE.U8 || f == FUNDTYPE.PTR;
@@ -434,7 +422,7 @@ namespace Elcs
 
         void GenExpr(EXPR e, bool used = true) { if (Gen(e, used) && !used) Op(ILCODE.POP); }
 
-        // Generates e; true when it left a value that is popped if unused (false: used was taken care of).
+        // True when it left a value that is popped if unused (false: used was taken care of).
         bool Gen(EXPR e, bool used)
         {
             if (e.TypeSym is PARAMMODSYM && e.Kind != EXPRKIND.CALL) { GenAddr(e); return true; }
@@ -700,7 +688,7 @@ namespace Elcs
 
         MethodInfo MethodOf(METHSYM m, AGGTYPESYM ats, TypeArray args) => Compiler.Emitter.GetMethodInfo(m, ats, args, cls, method);
 
-        // The call instruction for m on obj; cons: the type of a constrained call.
+        // cons: the type of a constrained call.
         ILCODE CallCode(METHSYM m, EXPR obj, EXPRFLAG flags, out Type cons)
         {
             cons = null;
@@ -752,7 +740,7 @@ namespace Elcs
             }
         }
 
-        // Pushes the address of e; a value that has none is copied to a temporary first.
+        // A value with no address is copied to a temporary first.
         void GenAddr(EXPR e)
         {
             if (!IsAddressable(e))
@@ -791,8 +779,6 @@ namespace Elcs
             w.LocSlotInfo = AllocTemp(T(w.TypeSym ?? w.Expr.TypeSym), w.TempKind, w.NeedEmptySlot, w.IsPinned);
             StoreSlot(w.LocSlotInfo);
         }
-
-        // Assignments
 
         // Pushes what a store into e takes before the value (multi: for a read and a write); the count of values.
         int GenLvalPrefix(EXPR e, MultiOpInfo multi)
@@ -836,7 +822,6 @@ namespace Elcs
             }
         }
 
-        // After GenLvalPrefix for a MULTI: reads the current value.
         void GenLoadAfterPrefix(EXPR e, MultiOpInfo multi)
         {
             switch (e.Kind)
@@ -914,8 +899,6 @@ namespace Elcs
             if (info.Slot != null) { LoadSlot(info.Slot); FreeTemp(info.Slot); }
             if (info.Temps != null) foreach (LOCSLOTINFO t in info.Temps) FreeTemp(t);
         }
-
-        // Conversions, arrays, strings, defaults
 
         static readonly ILCODE[] conv = { ILCODE.ILLEGAL, ILCODE.CONV_I1, ILCODE.CONV_I2, ILCODE.CONV_I4, ILCODE.CONV_U1, ILCODE.CONV_U2, ILCODE.CONV_U4, ILCODE.CONV_I8, ILCODE.CONV_U8 };
         static readonly ILCODE[] convOvf = { ILCODE.ILLEGAL, ILCODE.CONV_OVF_I1, ILCODE.CONV_OVF_I2, ILCODE.CONV_OVF_I4, ILCODE.CONV_OVF_U1, ILCODE.CONV_OVF_U2, ILCODE.CONV_OVF_U4, ILCODE.CONV_OVF_I8, ILCODE.CONV_OVF_U8 };
@@ -1062,8 +1045,6 @@ namespace Elcs
                 default: LdcI4(0); break;
             }
         }
-
-        // Optimisation: reachability, jump threading, leaves, short branches
 
         static bool IsCond(ILCODE c) => c >= ILCODE.BRFALSE && c <= ILCODE.BLT_UN;
         static bool IsJump(ILCODE c) => c >= ILCODE.BR && c <= ILCODE.BLT_UN || c == ILCODE.LEAVE;
@@ -1245,7 +1226,7 @@ namespace Elcs
             if (atMark) { il.Emit(OpCodes.Ldnull); il.Emit(OpCodes.Throw); }
         }
 
-        // A sequence point (/debug) before the next instruction; emits no code.
+        // /debug: before the next instruction; emits no code.
         class SEQUENCEPOINT : ILInstruction
         {
             readonly ISymbolDocumentWriter doc;
@@ -1255,7 +1236,7 @@ namespace Elcs
         }
     }
 
-    // IL opcodes in opcode.def order (unused and prefix codes left out), then pseudo codes.
+    // In opcode.def order (unused and prefix codes left out), then pseudo codes.
     internal enum ILCODE
     {
         NOP, BREAK, LDARG_0, LDARG_1, LDARG_2, LDARG_3, LDLOC_0, LDLOC_1, LDLOC_2, LDLOC_3, STLOC_0, STLOC_1, STLOC_2,
