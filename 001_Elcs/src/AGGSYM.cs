@@ -27,7 +27,6 @@ namespace Elcs
         internal Type[] GenericParameterTypes;
         internal AGGDECLSYM FirstDeclSym, LastDeclSym;
 
-        // Setting the builder also sets the type; setting the type clears the builder.
         internal Type Type { get { return type; } set { type = value; typeBuilder = null; } }
         internal TypeBuilder TypeBuilder { get { return typeBuilder; } set { type = typeBuilder = value; } }
 

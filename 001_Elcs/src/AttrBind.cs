@@ -7,8 +7,8 @@ using System.Security.Permissions;
 
 namespace Elcs
 {
-    // Base of the attribute binders (SSCLI ATTRBIND). Init stores the symbol and context; ProcessAll
-    // walks the attribute declarations, binds each attribute and calls the virtuals below.
+    // Base of the attribute binders (SSCLI ATTRBIND). ProcessAll walks the attribute declarations, binds each
+    // attribute and calls the virtuals below.
     internal class AttrBind
     {
         protected COMPILER compiler;
@@ -98,7 +98,6 @@ namespace Elcs
             if (checkUsage) foreach (var p in perms) if (sym is METHSYM m) if (m.IsCtor) m.ConstructorBuilder.AddDeclarativeSecurity(p.Key, p.Value); else m.MethodBuilder.AddDeclarativeSecurity(p.Key, p.Value); else (sym as AGGSYM).TypeBuilder.AddDeclarativeSecurity(p.Key, p.Value);
         }
 
-        // The attributes of each declaration of agg, in its context.
         protected void ProcessAll(AGGSYM agg, Dictionary<SecurityAction, PermissionSet> permissionSets)
         {
             PARENTSYM context = contextSym;
@@ -113,7 +112,6 @@ namespace Elcs
 
         static BASENODE AttributesOf(AGGDECLSYM decl) => (decl.ParseTreeNode as AGGREGATENODE)?.AttributesNode ?? (decl.ParseTreeNode as DELEGATENODE)?.AttributesNode;
 
-        // The attributes of the first declaration of agg that has any.
         internal static BASENODE AttributesOf(AGGSYM agg)
         {
             for (AGGDECLSYM decl = agg.FirstDeclSym; decl != null; decl = decl.NextDeclSym) if (AttributesOf(decl) != null) return AttributesOf(decl);

@@ -24,7 +24,6 @@ namespace Elcs
                 default: return IsStatement;
             }
         }
-        // alias::name is a DOT whose left side is an ALIASNAME.
         internal bool IsDoubleColon => Kind == NODEKIND.DOT && AsDOT.Operand1 != null && AsDOT.Operand1.Kind == NODEKIND.ALIASNAME;
 
         internal BINOPNODE AsANYBINOP => this as BINOPNODE;

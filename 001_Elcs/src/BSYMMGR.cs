@@ -6,8 +6,7 @@ using System.Runtime.CompilerServices;
 
 namespace Elcs
 {
-    // The global symbol table: symbol creation, the (name, parent) lookup table, assembly ids,
-    // shared type arrays and the predefined types.
+    // The global symbol table.
     internal class BSYMMGR
     {
         // Assembly ids: global alias, error assembly, this assembly, unresolved; then assigned ids; then modules.
@@ -56,7 +55,6 @@ namespace Elcs
             MsCorLibSym = SystemDllSym = SystemCoreDllSym = null;
         }
 
-        // A new symbol of the given kind (of the class named like the kind, if there is one).
         internal static SYM MakeSym(SYMKIND kind)
         {
             Type t = symTypes[(int)kind] ?? (symTypes[(int)kind] = Type.GetType("Elcs." + kind) ?? typeof(SYM));
@@ -73,7 +71,7 @@ namespace Elcs
             return sym;
         }
 
-        // Creates a symbol named name as the last child of parent; a named child goes into the lookup table.
+        // The last child of parent; a named child goes into the lookup table.
         internal SYM CreateGlobalSym(SYMKIND kind, string name, PARENTSYM parent) => AddGlobalSym(NewSym(kind), name, parent);
 
         internal SYM AddGlobalSym(SYM sym, string name, PARENTSYM parent)
@@ -135,7 +133,6 @@ namespace Elcs
             return null;
         }
 
-        // Shared type arrays: equal contents give the same TypeArray.
         internal TypeArray AllocParams(IEnumerable<TYPESYM> types)
         {
             TypeArray ta = new TypeArray(types), found;
@@ -383,7 +380,6 @@ namespace Elcs
         internal NSSYM GetNamespace(string name, NSSYM parent) =>
             LookupGlobalSymCore(name, parent, SYMBMASK.NSSYM) as NSSYM ?? CreateGlobalSym(SYMKIND.NSSYM, name, parent) as NSSYM;
 
-        // A declaration of ns in infile (in parentDecl); the namespace and its parents become visible through infile's aliases.
         internal NSDECLSYM CreateNamespaceDecl(NSSYM ns, NSDECLSYM parentDecl, INFILESYM infile, BASENODE tree)
         {
             NSDECLSYM decl = CreateGlobalSym(SYMKIND.NSDECLSYM, null, parentDecl) as NSDECLSYM;
@@ -395,7 +391,6 @@ namespace Elcs
             return decl;
         }
 
-        // A new aggregate in the namespace or aggregate of declPar, visible through the aliases of its file.
         internal AGGSYM CreateAgg(string name, DECLSYM declPar)
         {
             PARENTSYM bag = declPar is NSDECLSYM ? (PARENTSYM)((NSDECLSYM)declPar).NamespaceSym : ((AGGDECLSYM)declPar).AggSym;
@@ -424,7 +419,6 @@ namespace Elcs
         }
     }
 
-    // The global symbol manager of a compilation: creates the file symbols.
     internal class SYMMGR : BSYMMGR
     {
         internal SYMMGR(CController controller, COMPILER compiler) { Controller = controller; Compiler = compiler; }

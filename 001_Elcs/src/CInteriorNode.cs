@@ -11,7 +11,7 @@ namespace Elcs
         internal CInteriorNode(CSourceModuleBase module, BASENODE container) { Module = module; ContainerNode = container; }
     }
 
-    // The parsed body of a method or accessor node; CreateInstance parses it if it is not parsed yet.
+    // The parsed body of a method or accessor node.
     internal class CInteriorTree
     {
         internal BASENODE Node;

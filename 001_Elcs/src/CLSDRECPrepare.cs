@@ -43,7 +43,7 @@ namespace Elcs
 
         static bool IsMember(SYM s) => s is AGGSYM || s is MEMBVARSYM || s is METHPROPSYM || s is EVENTSYM;
 
-        // The method that tells whether a member is virtual: itself, or an accessor of a property or event.
+        // The method that tells whether a member is virtual.
         static METHSYM MethodOf(SYM s) => s as METHSYM ?? (s as PROPSYM)?.GetMethodSym ?? (s as PROPSYM)?.SetMethodSym ?? (s as EVENTSYM)?.AddMethodSym;
 
         internal static bool IsStatic(SYM s) => (s as METHPROPSYM)?.IsStatic ?? (s as EVENTSYM)?.IsStatic ?? (s as MEMBVARSYM)?.IsStatic ?? false;
@@ -169,7 +169,7 @@ namespace Elcs
             }
         }
 
-        // The explicit interface member implementations of agg: CS0540, CS0539.
+        // CS0540, CS0539.
         void CheckExplicitImpls(AGGSYM agg, List<SYM> members)
         {
             foreach (SYM m in members)
@@ -302,7 +302,6 @@ namespace Elcs
 
         #region Signatures
 
-        // The accessibility of sym where it is declared, narrowed by its enclosing aggregates.
         static ACCESS EffectiveAccess(SYM sym)
         {
             ACCESS r = ACCESS.PUBLIC;
@@ -459,7 +458,6 @@ namespace Elcs
             foreach (AGGSYM agg in Aggs(nsDecl)) CreateType(agg);
         }
 
-        // Creates the runtime type of agg after its enclosing type, base class and interfaces.
         void CreateType(AGGSYM agg)
         {
             if (agg == null || !agg.IsSource || agg.TypeBuilder == null || compiler.FAbortOutFile() || !created.Add(agg)) return;

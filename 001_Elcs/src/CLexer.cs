@@ -243,8 +243,7 @@ namespace Elcs
             return suffix == 'F' ? new CONSTVAL((float)d) : suffix == 'M' ? new CONSTVAL(0m) : new CONSTVAL(d);
         }
 
-        // preprocessor
-        // Reads '#name rest' at pos: gives name; the rest of the line goes in dirText, its column in dirPos.
+        // Reads '#name rest' at pos: gives name.
         string ReadDirective(out int hashCol)
         {
             hashCol = Col;

@@ -71,7 +71,6 @@ namespace Elcs
 
         static string[] Split(string value) { return value.Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries); }
 
-        // Fills this and inputSet from the arguments; errors go to the controller.
         internal void ProcessArgs(CController controller, List<string> args, CInputSet inputSet)
         {
             foreach (string arg in args)

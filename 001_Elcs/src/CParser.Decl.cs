@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 namespace Elcs
 {
-    // Namespaces, type declarations, attributes, modifiers, type parameters, constraints, parameters.
     internal partial class CParser
     {
         internal NAMESPACENODE ParseSourceModule()
@@ -100,7 +99,7 @@ namespace Elcs
             return null;
         }
 
-        // Skips to the end of the current member: past a ';' or a balanced {...}.
+        // Past a ';' or a balanced {...}.
         void SkipMember()
         {
             while (CurID != TOKENID.ENDFILE && CurID != TOKENID.CLOSECURLY)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 namespace Elcs
 {
-    // Object creation and initializers, anonymous methods, lambdas and query expressions.
     internal partial class CParser
     {
         BASENODE ParseNew(BASENODE parent)
@@ -134,7 +133,6 @@ namespace Elcs
             return l;
         }
 
-        // query expressions
         bool IsQueryStart()
         {
             if (!CurIs("from")) return false;

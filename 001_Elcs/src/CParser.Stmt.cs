@@ -51,7 +51,6 @@ namespace Elcs
             return e;
         }
 
-        // A node at the current keyword, which is consumed.
         T Keyword<T>(NODEKIND kind, BASENODE parent, NODEFLAGS flags = NODEFLAGS.NONE) where T : BASENODE, new()
         {
             T n = Alloc<T>(kind, parent);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 namespace Elcs
 {
-    // Names, types, attributes, parameters and constraints.
     internal partial class CParser
     {
         NAMENODE ParseIdentifier(BASENODE parent)
@@ -158,7 +157,6 @@ namespace Elcs
             }
         }
 
-        // look-ahead without nodes
         bool ScanType(ref int i)
         {
             if (IsPredefType(TokID(i))) i++;

@@ -31,7 +31,6 @@ namespace Elcs
         internal static TOKINFO GetTokenInfo(TOKENID id) { return TokenTables.Tokens[(int)id]; }
         internal static OPINFO GetOperatorInfo(OPERATOR op) { return TokenTables.Operators[(int)op]; }
 
-        // token stream
         CSTOKEN Tok(int i) { return (CSTOKEN)tokens[Math.Min(i, tokens.Count - 1)]; }
         TOKENID TokID(int i) { return Tok(i).TokenID; }
         CSTOKEN CurTok => Tok(cur);
@@ -57,7 +56,6 @@ namespace Elcs
             }
         }
 
-        // errors
         void ErrorAtTok(int i, CSCERRID id, params string[] args)
         {
             CSTOKEN t = Tok(i);
@@ -95,7 +93,6 @@ namespace Elcs
             return -1;
         }
 
-        // nodes
         T Alloc<T>(NODEKIND kind, BASENODE parent, int tok = -1) where T : BASENODE, new()
         {
             return new T { Kind = kind, ParentNode = parent, TokenIndex = tok < 0 ? cur : tok };
@@ -130,7 +127,6 @@ namespace Elcs
             return Adopt(node, parent);
         }
 
-        // Links the items through NextNode; gives the first.
         static T Chain<T>(List<T> items, BASENODE parent) where T : BASENODE
         {
             for (int i = 0; i < items.Count; i++)

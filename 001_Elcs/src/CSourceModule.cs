@@ -49,7 +49,7 @@ namespace Elcs
             return node;
         }
 
-        // Records an error of the current category at (line, col)-(endLine, endCol), with its #line mapping.
+        // With its #line mapping.
         internal void ErrorAt(ERRORCATEGORY category, CSCERRID id, int line, int col, int endLine, int endCol, params string[] args)
         {
             if (!reported.Add((int)id + " " + line + " " + col)) return;

@@ -45,8 +45,6 @@ namespace Elcs
 
         internal void CreateGlobalType() { globalType?.CreateType(); }
 
-        // Entry point
-
         internal void FindEntryPoint(OUTFILESYM outfileSym)
         {
             string mainClass = outfileSym.MainClassName;
@@ -111,7 +109,7 @@ namespace Elcs
             for (SYM s = agg.FirstChildSym; s != null; s = s.NextSym) if (s is AGGSYM) ForEachNested((AGGSYM)s, action);
         }
 
-        // The C# name: namespaces and outer types joined by dots.
+        // The C# name.
         static string FullName(SYM s) =>
             s.ParentSym is AGGSYM || s.ParentSym is NSSYM && !string.IsNullOrEmpty(s.ParentSym.Name) ? FullName(s.ParentSym) + "." + s.Name : s.Name;
 
@@ -126,8 +124,6 @@ namespace Elcs
         // An explicit interface implementation is named after the interface member: "N.I.M".
         static string MemberName(METHPROPSYM s) =>
             s.IsExplicitImplementation ? TypeName(s.SlotSymWithType.AggTypeSym) + "." + s.SlotSymWithType.Sym.Name : s is PROPSYM ? ((PROPSYM)s).GetRealName() : s.Name;
-
-        // Definitions
 
         // The access bits, equal in TypeAttributes (nested), MethodAttributes and FieldAttributes.
         static int AccessBits(ACCESS a)
@@ -341,8 +337,6 @@ namespace Elcs
                     SymLanguageType.CSharp, SymLanguageVendor.Microsoft, SymDocumentType.Text);
             return doc;
         }
-
-        // References (the type variables resolve in the context of ctxAgg and ctxMeth)
 
         internal Type GetType(TYPESYM type, AGGSYM ctxAgg, METHSYM ctxMeth) => SymUtil.GetSystemTypeFromSym(type, ctxAgg, ctxMeth);
 

@@ -166,7 +166,7 @@ namespace Elcs
             }
         }
 
-        // Writes the file (and the modules of its assembly) unless save is false.
+        // Writes the file (and the modules of its assembly).
         internal void EndAssemblyOutputFile(bool save)
         {
             if (!save || !ownsAssembly) return;

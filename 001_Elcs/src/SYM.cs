@@ -36,7 +36,7 @@ namespace Elcs
         internal SYMBMASK Mask => (SYMBMASK)(1UL << (int)Kind);
         internal void SetBogus(bool b) { IsBogus = b; HasBogus = true; }
 
-        // [Obsolete(message, isError)]; the message goes to the field of the symbol's kind.
+        // [Obsolete(message, isError)]
         internal void SetDeprecated(bool isError, string message)
         {
             IsDeprecated = true;

@@ -19,7 +19,6 @@ namespace Elcs
             if (!quiet) compiler.Error(node, id, args);
         }
 
-        // The type or namespace of a name, or null; reports nothing.
         internal SYM BindQuietly(BASENODE name, PARENTSYM context)
         {
             bool saved = quiet;
@@ -77,7 +76,6 @@ namespace Elcs
 
         static TYPESYM Derive(TYPESYM t, Func<TYPESYM, TYPESYM> make) => t.IsERRORSYM ? t : make(t);
 
-        // Inside an unsafe block, or a member or type declared unsafe.
         internal static bool IsUnsafeContext(BASENODE n)
         {
             for (; n != null; n = n.ParentNode)
@@ -150,7 +148,6 @@ namespace Elcs
             return null;
         }
 
-        // Checks access and instantiates a found aggregate with the type arguments of the name.
         SYM Finish(SYM sym, NAMENODE name, PARENTSYM context, AGGTYPESYM outer)
         {
             AGGSYM agg = sym as AGGSYM;
