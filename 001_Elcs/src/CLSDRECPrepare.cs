@@ -455,19 +455,19 @@ namespace Elcs
 
         internal void CreateTypesInNamespace(NSDECLSYM nsDecl)
         {
-            foreach (AGGSYM agg in Aggs(nsDecl)) CreateType(agg);
+            foreach (AGGSYM agg in Aggs(nsDecl)) CreateType(agg.GetThisType());
         }
 
-        void CreateType(AGGSYM agg)
+        void CreateType(TYPESYM t)
         {
-            if (agg == null || !agg.IsSource || agg.TypeBuilder == null || compiler.FAbortOutFile() || !created.Add(agg)) return;
-            CreateType(agg.ParentSym as AGGSYM);
-            CreateType(agg.GetBaseAgg());
-            foreach (AGGTYPESYM iface in agg.Interfaces.List.OfType<AGGTYPESYM>()) CreateType(iface.GetAggregate());
+            (t as AGGTYPESYM)?.AllTypeArguments.List.ForEach(CreateType);
+            AGGSYM agg = t?.GetNakedAgg(true);
+            if (agg?.TypeBuilder == null || compiler.FAbortOutFile() || !created.Add(agg)) return;
+            agg.Interfaces.List.Append(agg.BaseClassSym).Concat(Members(agg).OfType<MEMBVARSYM>().Select(f => f.TypeSym).Where(f => f.IsValueType())).ToList().ForEach(CreateType);
             foreach (METHSYM m in Members(agg).OfType<METHSYM>()) if (m.IsExplicitImplementation || (m.SlotSymWithType.Sym as METHSYM)?.ClassSym.IsInterface == true) compiler.Emitter.EmitMethodImpl(m);
             try { agg.TypeBuilder.CreateType(); }
             catch (Exception e) { compiler.Error(ERRORKIND.ERROR, e); }
-            foreach (AGGSYM g in SymIterator<SYM>.Children<AGGSYM>(agg).Where(a => a.FirstDeclSym == null).ToList()) CreateType(g);   // compiler-made
+            foreach (AGGSYM g in SymIterator<SYM>.Children<AGGSYM>(agg).Where(a => a.FirstDeclSym == null).ToList()) CreateType(g.GetThisType());   // compiler-made
         }
 
         #endregion

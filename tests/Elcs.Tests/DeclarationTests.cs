@@ -78,7 +78,6 @@ namespace Elcs.Tests
             Assert.Equal("D explicit d:7 6 True s2\n", Elcs.Program(@"using System;
 using Con = System.Console;
 namespace N.M {
-    enum E { A, B = 5, C }
     interface I { string Name { get; } }
     abstract class Base : I {
         public const int K = (int)E.C + 1;
@@ -95,13 +94,14 @@ namespace N.M {
     }
     [Serializable] partial class D {
         public override string Say() { return ""d:"" + Inner.V; }
-        class Inner { public static int V = K; }
+        class Inner { public static E V = E.C + 1; }
         static T New<T>() where T : new() { return new T(); }
         static void Main() {
             Base b = New<D>();
             Con.WriteLine(b.Name + "" "" + ((I)b).Name + "" "" + b.Say() + "" "" + (int)E.C + "" "" + typeof(D).IsSerializable + "" "" + b.As<string>(""s"") + new D().M(1, 2));
         }
     }
+    enum E { A, B = 5, C }
 }
 "));
         }
