@@ -278,6 +278,7 @@ namespace Elcs
             EXPRCALL call = ctorExpr as EXPRCALL;
             ConstructorInfo ctor = call?.MethodWithInst.MethSym?.ConstructorInfo;
             List<string> cond = attributeTypeSym.GetAggregate().ConditionalSymbolNameList;
+            compiler.ClsDeclRec.CreateType(attributeTypeSym);
             if (ctor == null || cond.Count > 0 && !cond.Exists(contextSym.GetInputFile().SourceData.Module.IsSymbolDefined)) return;
             List<PropertyInfo> props = new List<PropertyInfo>();
             List<FieldInfo> fields = new List<FieldInfo>();

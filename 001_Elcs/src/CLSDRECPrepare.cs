@@ -397,7 +397,7 @@ namespace Elcs
 
         internal void CompileNamespace(NSDECLSYM nsDecl)
         {
-            foreach (AGGSYM agg in Aggs(nsDecl)) if (!created.Contains(agg)) Compile(agg);
+            foreach (AGGSYM agg in Aggs(nsDecl)) if (preparing.Remove(agg) | !created.Contains(agg)) Compile(agg);
         }
 
         // Mono's attribute encoder needs a source enum's runtime type: the enum is compiled and created first.
@@ -405,7 +405,7 @@ namespace Elcs
         {
             AGGSYM a = t.GetAggregate();
             if (a?.TypeBuilder == null || !a.IsEnum) return compiler.Emitter.GetType(t, null, null);
-            if (created.Add(a)) Compile(a);
+            CreateType(t);
             return a.TypeBuilder.CreateType();
         }
 
@@ -458,11 +458,12 @@ namespace Elcs
             foreach (AGGSYM agg in Aggs(nsDecl)) CreateType(agg.GetThisType());
         }
 
-        void CreateType(TYPESYM t)
+        internal void CreateType(TYPESYM t)
         {
             (t as AGGTYPESYM)?.AllTypeArguments.List.ForEach(CreateType);
             AGGSYM agg = t?.GetNakedAgg(true);
-            if (agg?.TypeBuilder == null || compiler.FAbortOutFile() || !created.Add(agg)) return;
+            if (preparing.Remove(agg)) Compile(agg);
+            if (agg?.TypeBuilder == null || !created.Add(agg) || compiler.FAbortOutFile()) return;
             agg.Interfaces.List.Append(agg.BaseClassSym).Concat(Members(agg).OfType<MEMBVARSYM>().Select(f => f.TypeSym).Where(f => f.IsValueType())).ToList().ForEach(CreateType);
             foreach (METHSYM m in Members(agg).OfType<METHSYM>()) if (m.IsExplicitImplementation || (m.SlotSymWithType.Sym as METHSYM)?.ClassSym.IsInterface == true) compiler.Emitter.EmitMethodImpl(m);
             try { agg.TypeBuilder.CreateType(); }

@@ -122,8 +122,6 @@ class P { static void Main() { new C().Run(); new D().Run(); } }"));
             {
                 e.Write("a.cs", @"using System; using System.Reflection; using System.Runtime.CompilerServices;
 using System.Diagnostics; [assembly: Tag(K.E.B)]
-class TagAttribute : Attribute { public string N; public TagAttribute(string n) { N = n; }
-    public TagAttribute(params object[] v) { N = string.Join("","", v); } public override string ToString() { return N; } }
 [Tag(K.E.A)] class K { public enum E : byte { A, [Obsolete(""old"")] B } }
 [Obsolete] class O { }
 class B { [Conditional(""DEBUG"")] public virtual void T(string s) { Console.WriteLine(""trace "" + s); } }
@@ -146,11 +144,13 @@ class P : B
     }
 }
 [Conditional(""DEBUG"")] class CAttribute : Attribute { }
+class TagAttribute : Attribute { public string N; public TagAttribute(string n) { N = n; }
+    public TagAttribute(params object[] v) { N = string.Join("","", v); } public override string ToString() { return N; } }
 [return: Tag(""d"")] delegate void D([Tag(""x"")] int x, params int[] r);
 interface J { int this[int i] { get; } }
 partial class E : J { [Tag(""e"")] public event Action A; [field: NonSerialized] event Action B; [method: Tag(""m"")] public event Action M; [IndexerName(""At"")] public int this[int i] { get { return i; } [param: Tag(""v"")] set { } }
     [Tag(""pd""), C] partial void Pm([Tag(""pp"")] int a); partial void Pm(int a) { } public void G<[Tag(""g"")] Y>() { } }");
-                Assert.Equal("a.cs(2,46): warning CS0618: 'K.E.B' is obsolete: 'old'\na.cs(21,27): warning CS0618: 'P.Old()' is obsolete: 'use F'\na.cs(21,45): warning CS0612: 'O' is obsolete\n", e.Build("/nowarn:67 a.cs").Replace("\r", ""));
+                Assert.Equal("a.cs(2,46): warning CS0618: 'K.E.B' is obsolete: 'old'\na.cs(19,27): warning CS0618: 'P.Old()' is obsolete: 'use F'\na.cs(19,45): warning CS0612: 'O' is obsolete\n", e.Build("/nowarn:67 a.cs").Replace("\r", ""));
                 string r = "ret\nx p\ny q\n1 OeTruemAtget_At\nB A 1,two,K,,System.Int32[],System.Action`1[System.Int32],System.Action`1[T] True\ndxSystem.ParamArrayAttributevgpppd";
                 Assert.Equal(r + "\n", e.RunExe("a.exe"));
                 e.Build("/define:DEBUG a.cs");
