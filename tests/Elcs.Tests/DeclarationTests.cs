@@ -87,6 +87,7 @@ namespace N.M {
         public virtual int M(params int[] a) { return 1; }
         public virtual U As<U>(object o) where U : class { return null; }
     }
+    class L : F<D> { } class F<T> where T : new() { }
     partial class D : Base {
         public override string Name { get { return ""D""; } }
         public override int M(int[] a) { return 2; }
