@@ -426,21 +426,21 @@ namespace Elcs
         // Emits the parameters, binds the body (FUNCBREC) and generates its IL (ILGENREC); delegates have none.
         void CompileMethod(METHSYM meth, AGGINFO aggInfo)
         {
-            if (meth.ClassSym.IsDelegate && !meth.IsInvoke) return;
             BASENODE node = meth.ParseTreeNode;
-            BASENODE parameters = (node as METHODBASENODE)?.ParametersNode ?? (meth.PropertySym?.ParseTreeNode as PROPERTYNODE)?.ParametersNode ?? (node as DELEGATENODE)?.ParametersNode;
-            List<PARAMETERNODE> paramNodes = Nodes(parameters).OfType<PARAMETERNODE>().ToList();
+            BASENODE parameters = (node as METHODBASENODE)?.ParametersNode ?? (meth.PropertySym?.ParseTreeNode as PROPERTYNODE)?.ParametersNode ?? (meth.IsCtor ? null : node as DELEGATENODE)?.ParametersNode;
+            List<PARAMETERNODE> paramNodes = Nodes(parameters).OfType<PARAMETERNODE>().Where(p => !(node is DELEGATENODE) || meth.Name[0] != 'E' || (p.Flags & (NODEFLAGS.PARMMOD_REF | NODEFLAGS.PARMMOD_OUT)) != 0).ToList();
             METHINFO info = new METHINFO { MethodSym = meth, ParametersNode = parameters, AttributesNode = meth.GetAttributesNode() ?? (node as DELEGATENODE)?.AttributesNode };
             for (int i = 0; i < meth.ParameterTypes.Count; i++)
             {
                 PARAMETERNODE p = i < paramNodes.Count ? paramNodes[i] : null;
                 info.ParameterInfos.Add(new PARAMINFO
                 {
-                    Name = p?.NameNode?.Name ?? "value", TypeSym = meth.ParameterTypes[i], ParameterNode = p, AttrBaseNode = p == null ? info.AttributesNode : p.AttributesNode,
+                    Name = p?.NameNode?.Name ?? (node is DELEGATENODE ? (meth.IsCtor ? "object method" : meth.Name[0] == 'E' ? "result" : "callback object").Split()[i - paramNodes.Count] : "value"), TypeSym = meth.ParameterTypes[i], ParameterNode = p, AttrBaseNode = p == null ? info.AttributesNode : p.AttributesNode,
                     IsOut = (meth.ParameterTypes[i] as PARAMMODSYM)?.IsOut == true, IsParametersArray = p != null && (p.Flags & NODEFLAGS.PARMMOD_PARAMS) != 0,
                 });
             }
             compiler.Emitter.EmitMethodInfo(meth, info);
+            if (meth.ClassSym.IsDelegate && !meth.IsInvoke) return;
             foreach (SYM tv in meth.TypeVariables.List) DefaultAttrBind.CompileAndEmit(compiler, tv);
             foreach (PARAMINFO p in info.ParameterInfos) DefaultAttrBind.CompileParam(compiler, meth, p, p.AttrBaseNode, AttributeTargets.Parameter);
             if (!meth.IsCtor) DefaultAttrBind.CompileParam(compiler, meth, info.ReturnValueInfo, info.AttributesNode, AttributeTargets.ReturnValue);
