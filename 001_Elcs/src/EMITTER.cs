@@ -200,7 +200,7 @@ namespace Elcs
                 gp.SetGenericParameterAttributes(ga);
                 if (tv.BoundArray == null) continue;
                 TYPESYM cls = tv.BoundArray.List.FirstOrDefault(b => !b.IsInterfaceType());
-                if (cls != null) gp.SetBaseTypeConstraint(GetType(cls, agg, meth));
+                if (cls != null || tv.HasValueConstraint()) gp.SetBaseTypeConstraint(cls == null ? typeof(ValueType) : GetType(cls, agg, meth));
                 gp.SetInterfaceConstraints(tv.BoundArray.List.Where(b => b.IsInterfaceType()).Select(b => GetType(b, agg, meth)).ToArray());
             }
         }
