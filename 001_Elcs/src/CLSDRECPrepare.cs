@@ -252,7 +252,7 @@ namespace Elcs
                         else compiler.Error(ErrNode(agg), CSCERRID.ERR_UnimplementedInterfaceMember, new ErrArg(agg), member);
                         continue;
                     }
-                    foreach (METHSYM m in new[] { impl as METHSYM, (impl as PROPSYM)?.GetMethodSym, (impl as PROPSYM)?.SetMethodSym, (impl as EVENTSYM)?.AddMethodSym, (impl as EVENTSYM)?.RemoveMethodSym })
+                    foreach (METHSYM m in new[] { impl as METHSYM, (impl as PROPSYM)?.GetMethodSym, (s as PROPSYM)?.SetMethodSym == null ? null : (impl as PROPSYM).SetMethodSym, (impl as EVENTSYM)?.AddMethodSym, (impl as EVENTSYM)?.RemoveMethodSym })
                         if (m != null && m.ClassSym.IsSource && !m.IsMetadataVirtual) m.IsMetadataVirtual = m.IsNewSlot = true;
                     if (impl is PROPSYM p && p.SlotSymWithType.Sym == null && p.GetRealName() != (s as PROPSYM).GetRealName()) SetSlot(p, s, iface);
                 }

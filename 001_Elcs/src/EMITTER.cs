@@ -123,7 +123,7 @@ namespace Elcs
 
         // An explicit interface implementation is named after the interface member: "N.I.M".
         static string MemberName(METHPROPSYM s) =>
-            s.IsExplicitImplementation ? TypeName(s.SlotSymWithType.AggTypeSym) + "." + s.SlotSymWithType.Sym.Name : s is PROPSYM ? ((PROPSYM)s).GetRealName() : s.Name;
+            s.IsExplicitImplementation ? TypeName(s.SlotSymWithType.AggTypeSym) + "." + MemberName((METHPROPSYM)s.SlotSymWithType.Sym) : s is PROPSYM ? ((PROPSYM)s).GetRealName() : s.Name;
 
         // The access bits, equal in TypeAttributes (nested), MethodAttributes and FieldAttributes.
         static int AccessBits(ACCESS a)
@@ -253,8 +253,7 @@ namespace Elcs
             if (meth.IsVarargs) cc |= CallingConventions.VarArgs;
             if (meth.IsCtor)
             {
-                meth.ConstructorBuilder = meth.IsStatic ? agg.TypeBuilder.DefineTypeInitializer()
-                    : agg.TypeBuilder.DefineConstructor(attrs | MethodAttributes.RTSpecialName, cc, GetTypes(meth.ParameterTypes, agg, meth));
+                meth.ConstructorBuilder = agg.TypeBuilder.DefineConstructor(attrs | MethodAttributes.RTSpecialName, cc, GetTypes(meth.ParameterTypes, agg, meth));
                 if (agg.IsDelegate) meth.ConstructorBuilder.SetImplementationFlags(MethodImplAttributes.Runtime | MethodImplAttributes.Managed);
                 return;
             }

@@ -140,7 +140,7 @@ class P : B
         var f = typeof(P).GetMethod(""F""); var t = typeof(E); var i = typeof(D).GetMethod(""Invoke""); var k = BindingFlags.NonPublic | BindingFlags.Instance; var m = t.GetMethod(""Pm"", k); var y = t.GetMethod(""G"").GetGenericArguments()[0];
         Console.WriteLine(f.ReturnParameter.GetCustomAttributes(false)[0]);
         foreach (var p in f.GetParameters()) Console.WriteLine(p.Name + "" "" + p.GetCustomAttributes(false)[0]);
-        Console.WriteLine(Old() + "" "" + new O() + A(t.GetEvent(""A"")) + t.GetField(""B"", k).IsNotSerialized + A(t.GetMethod(""remove_M"")) + t.GetDefaultMembers()[0].Name + t.GetMethod(""get_At"").Name);
+        Console.WriteLine(Old() + "" "" + new O() + A(t.GetEvent(""A"")) + t.GetField(""B"", k).IsNotSerialized + A(t.GetMethod(""remove_M"")) + t.GetDefaultMembers()[0].Name + t.GetMethod(""get_At"").Name + t.GetMethod(""set_At"").IsVirtual + t.TypeInitializer.IsPrivate + A(t.GetProperty(""At"")));
         Console.WriteLine(typeof(P).Assembly.GetCustomAttributes(typeof(TagAttribute), false)[0] + "" "" + typeof(K).GetCustomAttributes(false)[0] + "" "" + f.GetCustomAttributes(false)[0] + "" "" + typeof(K.E).GetField(""B"").IsDefined(typeof(ObsoleteAttribute), false));
         Console.WriteLine(A(i.ReturnParameter) + A(i.GetParameters()[0]) + A(i.GetParameters()[1]) + A(t.GetMethod(""set_At"").GetParameters()[1]) + A(y) + y.GetGenericParameterConstraints().Length + A(m.GetParameters()[0]) + typeof(D).GetMethod(""BeginInvoke"").GetParameters()[0].Name + A(m));
     }
@@ -148,10 +148,10 @@ class P : B
 [Conditional(""DEBUG"")] class CAttribute : Attribute { }
 [return: Tag(""d"")] delegate void D([Tag(""x"")] int x, params int[] r);
 interface J { int this[int i] { get; } }
-partial class E : J { [Tag(""e"")] public event Action A; [field: NonSerialized] event Action B; [method: Tag(""m"")] public event Action M; [IndexerName(""At"")] public int this[int i] { get { return i; } [param: Tag(""v"")] set { } }
+partial class E : J { static E() { } [Tag(""e"")] public event Action A; [field: NonSerialized] event Action B; [method: Tag(""m"")] public event Action M; [IndexerName(""At"")] public int this[int i] { get { return i; } [param: Tag(""v"")] set { } }
     [Tag(""pd""), C] partial void Pm([Tag(""pp"")] int a); partial void Pm(int a) { } public void G<[Tag(""g"")] Y>() where Y : struct { } }");
                 Assert.Equal("a.cs(2,46): warning CS0618: 'K.E.B' is obsolete: 'old'\na.cs(21,27): warning CS0618: 'P.Old()' is obsolete: 'use F'\na.cs(21,45): warning CS0612: 'O' is obsolete\n", e.Build("/nowarn:67 a.cs").Replace("\r", ""));
-                string r = "ret\nx p\ny q\n1 OeTruemAtget_At\nB A 1,two,K,,System.Int32[],System.Action`1[System.Int32],System.Action`1[T] True\ndxSystem.ParamArrayAttributevg1ppxpd";
+                string r = "ret\nx p\ny q\n1 OeTruemAtget_AtFalseTrue\nB A 1,two,K,,System.Int32[],System.Action`1[System.Int32],System.Action`1[T] True\ndxSystem.ParamArrayAttributevg1ppxpd";
                 Assert.Equal(r + "\n", e.RunExe("a.exe"));
                 e.Build("/define:DEBUG a.cs");
                 Assert.Equal("trace a\nassert\n" + r + "CAttribute\n", e.RunExe("a.exe"));
