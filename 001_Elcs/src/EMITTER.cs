@@ -195,12 +195,12 @@ namespace Elcs
                 GenericTypeParameterBuilder gp = (GenericTypeParameterBuilder)builders[i];
                 GenericParameterAttributes ga = GenericParameterAttributes.None;
                 if (tv.HasReferenceConstraint()) ga |= GenericParameterAttributes.ReferenceTypeConstraint;
-                if (tv.HasValueConstraint()) ga |= GenericParameterAttributes.NotNullableValueTypeConstraint | GenericParameterAttributes.DefaultConstructorConstraint;
+                if (tv.HasValueConstraint()) { ga |= GenericParameterAttributes.NotNullableValueTypeConstraint | GenericParameterAttributes.DefaultConstructorConstraint; gp.SetBaseTypeConstraint(typeof(ValueType)); }
                 if (tv.HasNewConstraint()) ga |= GenericParameterAttributes.DefaultConstructorConstraint;
                 gp.SetGenericParameterAttributes(ga);
                 if (tv.BoundArray == null) continue;
                 TYPESYM cls = tv.BoundArray.List.FirstOrDefault(b => !b.IsInterfaceType());
-                if (cls != null || tv.HasValueConstraint()) gp.SetBaseTypeConstraint(cls == null ? typeof(ValueType) : GetType(cls, agg, meth));
+                if (cls != null) gp.SetBaseTypeConstraint(GetType(cls, agg, meth));
                 gp.SetInterfaceConstraints(tv.BoundArray.List.Where(b => b.IsInterfaceType()).Select(b => GetType(b, agg, meth)).ToArray());
             }
         }
