@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-
 namespace Elcs
 {
     // Facts about an aggregate gathered from its attributes while its members are defined.

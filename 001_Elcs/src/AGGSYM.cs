@@ -4,7 +4,6 @@ using System.Reflection.Emit;
 
 namespace Elcs
 {
-    // An aggregate: class, struct, interface, enum or delegate; children are its members.
     internal class AGGSYM : BAGSYM
     {
         Type type;
@@ -42,7 +41,6 @@ namespace Elcs
         internal bool IsPredefAgg(PREDEFTYPE pt) => IsPredefined && PredefinedTypeID == pt;
         internal AGGSYM GetBaseAgg() => BaseClassSym?.GetAggregate();
 
-        // The instance type (the aggregate instantiated with its own type variables).
         internal AGGTYPESYM GetThisType() => thisType ?? (thisType = SymbolManager.GetInstAgg(this, AllTypeVariables));
 
         internal void AddDecl(AGGDECLSYM decl)
@@ -53,7 +51,7 @@ namespace Elcs
         }
     }
 
-    // One (partial) declaration of an aggregate; a child of the enclosing NSDECLSYM or AGGDECLSYM.
+    // One (partial) declaration; a child of the enclosing NSDECLSYM or AGGDECLSYM.
     internal class AGGDECLSYM : DECLSYM
     {
         internal AGGSYM AggSym;

@@ -272,7 +272,6 @@ namespace Elcs
             return args != null && args.Kind == EXPRKIND.LIST ? args.AsBIN.Operand1 : args;
         }
 
-        // Builds the CustomAttributeBuilder from the bound constructor and named arguments and emits it.
         protected virtual void VerifyAndEmitCore(ATTRNODE attrNode)
         {
             EXPRCALL call = ctorExpr as EXPRCALL;

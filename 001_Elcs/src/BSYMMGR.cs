@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 
 namespace Elcs
 {
-    // The global symbol table.
     internal class BSYMMGR
     {
         // Assembly ids: global alias, error assembly, this assembly, unresolved; then assigned ids; then modules.
@@ -178,14 +177,10 @@ namespace Elcs
         internal AGGSYM GetReqPredefAgg(PREDEFTYPE pt) => predefSyms[(int)pt];
         internal AGGSYM GetNullable() => GetOptPredefAgg(PREDEFTYPE.G_OPTIONAL);
 
-        // Compares the substituted type arguments with the constraints of the type variables.
         internal class UnifyContext
         {
-            internal TypeArray ClassTypeVariables, MethodTypeVariables;
             internal UnifyContext(TypeArray classTypeVariables, TypeArray methodTypeVariables)
             {
-                ClassTypeVariables = classTypeVariables;
-                MethodTypeVariables = methodTypeVariables;
             }
         }
 

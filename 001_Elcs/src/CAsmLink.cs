@@ -12,15 +12,13 @@ namespace Elcs
     {
         internal CController Controller;
         internal CAssemblyBuilderEx AssemblyBuilderEx;
-        internal PortableExecutableKinds PEKind;
-        internal ImageFileMachine Machine;
         internal List<INFILESYM> Imports = new List<INFILESYM>();
 
         internal CAsmLink(CController controller) { Controller = controller; }
 
         internal void Init() { AssemblyBuilderEx = null; Imports.Clear(); }
         internal bool SetAssemblyFile(CAssemblyBuilderEx asm) { AssemblyBuilderEx = asm; return asm != null; }
-        internal void SetPEKind(PortableExecutableKinds peKind, ImageFileMachine machine) { PEKind = peKind; Machine = machine; }
+        internal void SetPEKind(PortableExecutableKinds peKind, ImageFileMachine machine) { }
         // A module to link into the assembly (false if it is there already).
         internal bool AddImport(INFILESYM moduleSym)
         {

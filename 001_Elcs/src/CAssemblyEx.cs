@@ -30,7 +30,6 @@ namespace Elcs
         }
 
         internal override Type GetType(string typeName) => Assembly?.GetType(typeName, false);
-        internal override Module[] GetModules() => Assembly.GetModules();
         internal override Type[] GetAllTypes() => TypesOf(Assembly.GetTypes);
 
         internal static Type[] TypesOf(Func<Type[]> get)
@@ -85,7 +84,6 @@ namespace Elcs
             stubDirs.Clear();
         }
 
-        internal override Module[] GetModules() => new[] { Module };
         internal override Type[] GetAllTypes() => CAssemblyEx.TypesOf(Module.GetTypes);
 
         // Mono names a module's own image where code refers to its types, so the added modules are loaded again in one

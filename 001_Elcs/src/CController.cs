@@ -23,7 +23,7 @@ namespace Elcs
         internal COptionManager OptionManager = new COptionManager();
         internal CNameManager NameManager = new CNameManager();
         internal COMPILER Compiler;
-        internal int CountOfReportedErrors, CountOfWarnsReportedAsErrors, CountOfReportedWarnings;
+        internal int CountOfReportedErrors, CountOfWarnsReportedAsErrors;
         ConsoleOutput output;
         CompilerCreationFlags flags = CompilerCreationFlags.NONE;
 
@@ -100,8 +100,7 @@ namespace Elcs
         internal void SubmitError(CError error)
         {
             if (error == null) return;
-            if (error.Kind == ERRORKIND.WARNING) CountOfReportedWarnings++;
-            else
+            if (error.Kind != ERRORKIND.WARNING)
             {
                 CountOfReportedErrors++;
                 if (error.WasWarning) CountOfWarnsReportedAsErrors++;

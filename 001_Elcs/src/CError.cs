@@ -1,20 +1,19 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 
 namespace Elcs
 {
     // FATAL stops the compilation (COMPILER.SubmitError throws); NONE lets the error id choose.
     internal enum ERRORKIND { NONE, FATAL, ERROR, WARNING }
 
-    internal enum ERRORCATEGORY { TOKENIZATION, TOPLEVELPARSE, METHODPARSE }
+    internal enum ERRORCATEGORY { TOKENIZATION, TOPLEVELPARSE }
 
     internal class CError
     {
         internal class Location
         {
             internal string File, MapFile;
-            internal POSDATA Start, End, MapStart, MapEnd;
+            internal POSDATA Start, End, MapStart;
         }
 
         internal CSCERRID ErrorID;
@@ -32,7 +31,7 @@ namespace Elcs
 
         internal bool AddLocation(string file, POSDATA start, POSDATA end, string mapFile, POSDATA mapStart, POSDATA mapEnd)
         {
-            Locations.Add(new Location { File = file, Start = start, End = end, MapFile = mapFile, MapStart = mapStart, MapEnd = mapEnd });
+            Locations.Add(new Location { File = file, Start = start, End = end, MapFile = mapFile, MapStart = mapStart });
             return true;
         }
 
@@ -111,12 +110,12 @@ namespace Elcs
 
     internal enum ErrArgKindEnum
     {
-        Int, Hresult, ResNo, SymKind, AggKind, Sym, Name, Str, PredefName, LocNode, NameNode, TypeNode, Ptr,
-        SymWithType, MethWithInst, Lim
+        Int, ResNo, SymKind, AggKind, Sym, Name, Str, PredefName, LocNode, NameNode, TypeNode, Ptr,
+        SymWithType, MethWithInst
     }
 
     [Flags]
-    internal enum ErrArgFlagsEnum { None = 0, Ref = 1, NoStr = 2, RefOnly = Ref | NoStr, Unique = 4, UseGetErrorInfo = 8 }
+    internal enum ErrArgFlagsEnum { None = 0, Ref = 1, NoStr = 2, Unique = 4 }
 
     internal class ErrArg
     {

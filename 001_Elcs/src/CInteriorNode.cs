@@ -7,11 +7,9 @@ namespace Elcs
     internal abstract class CInteriorNode
     {
         internal CSourceModuleBase Module;
-        internal BASENODE ContainerNode;
-        internal CInteriorNode(CSourceModuleBase module, BASENODE container) { Module = module; ContainerNode = container; }
+        internal CInteriorNode(CSourceModuleBase module, BASENODE container) { Module = module; }
     }
 
-    // The parsed body of a method or accessor node.
     internal class CInteriorTree
     {
         internal BASENODE Node;

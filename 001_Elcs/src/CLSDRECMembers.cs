@@ -348,7 +348,6 @@ namespace Elcs
             { OPERATOR.GE, "op_GreaterThanOrEqual" }, { OPERATOR.IMPLICIT, "op_Implicit" }, { OPERATOR.EXPLICIT, "op_Explicit" },
         };
 
-        // Operators that must be declared in pairs (each with the other of its pair).
         static readonly OPERATOR[] opPairs = { OPERATOR.EQ, OPERATOR.NEQ, OPERATOR.LT, OPERATOR.GT, OPERATOR.LE, OPERATOR.GE, OPERATOR.TRUE, OPERATOR.FALSE };
 
         internal OPERATOR OperatorOfName(string name)
@@ -492,7 +491,6 @@ namespace Elcs
             DefineAccessor(ev, p?.SetNode, "remove_" + nameNode.Name, SymMgr.GetVoid(), ps, flags, agg, decl, nameNode);
         }
 
-        // The constructor and Invoke, BeginInvoke and EndInvoke of a delegate.
         void DefineDelegate(AGGSYM agg, AGGDECLSYM decl)
         {
             DELEGATENODE node = decl.ParseTreeNode as DELEGATENODE;

@@ -169,7 +169,6 @@ namespace Elcs
             }
         }
 
-        // CS0540, CS0539.
         void CheckExplicitImpls(AGGSYM agg, List<SYM> members)
         {
             foreach (SYM m in members)

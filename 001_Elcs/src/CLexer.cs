@@ -5,7 +5,6 @@ using System.Text;
 
 namespace Elcs
 {
-    // A token: its start (the POSDATA), end, id, and the name or value it carries.
     internal class CSTOKEN : POSDATA
     {
         internal TOKENID TokenID;

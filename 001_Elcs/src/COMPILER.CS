@@ -2233,7 +2233,7 @@ namespace Elcs
 
                 // System.Deployment.dll
                 case "system.deployment.dll":
-                    containingAssembly = Type.GetType("System.Deployment.Application.DeploymentServiceCom, System.Deployment, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")?.Assembly;    // System.Deployment.Application.DeploymentServiceCom
+                    containingAssembly = Type.GetType("System.Deployment.Application.DeploymentServiceCom, System.Deployment, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")?.Assembly;
                     break;
 
                 // System.DirectoryServices.dll
@@ -2308,12 +2308,12 @@ namespace Elcs
 
                 // System.Web.Mobile.dll
                 case "system.web.mobile.dll":
-                    containingAssembly = Type.GetType("System.Web.Mobile.MobileCapabilities, System.Web.Mobile, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")?.Assembly;    // System.Web.Mobile.MobileCapabilities
+                    containingAssembly = Type.GetType("System.Web.Mobile.MobileCapabilities, System.Web.Mobile, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")?.Assembly;
                     break;
 
                 // System.Web.RegularExpressions.dll
                 case "system.web.regularexpressions.dll":
-                    containingAssembly = Type.GetType("System.Web.RegularExpressions.TagRegex, System.Web.RegularExpressions, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")?.Assembly;    // System.Web.RegularExpressions.TagRegex
+                    containingAssembly = Type.GetType("System.Web.RegularExpressions.TagRegex, System.Web.RegularExpressions, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")?.Assembly;
                     break;
 
                 // System.Web.Services.dll
@@ -2328,17 +2328,17 @@ namespace Elcs
 
                 // System.Workflow.Activities.dll
                 case "system.workflow.activities.dll":
-                    containingAssembly = Type.GetType("System.Workflow.Activities.WorkflowRole, System.Workflow.Activities, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")?.Assembly;    // System.Workflow.Activities.WorkflowRole
+                    containingAssembly = Type.GetType("System.Workflow.Activities.WorkflowRole, System.Workflow.Activities, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")?.Assembly;
                     break;
 
                 // System.Workflow.ComponentModel.dll
                 case "system.workflow.componentmodel.dll":
-                    containingAssembly = Type.GetType("System.Workflow.ComponentModel.CompositeActivity, System.Workflow.ComponentModel, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")?.Assembly;    // System.Workflow.ComponentModel.CompositeActivity
+                    containingAssembly = Type.GetType("System.Workflow.ComponentModel.CompositeActivity, System.Workflow.ComponentModel, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")?.Assembly;
                     break;
 
                 // System.Workflow.Runtime.dll
                 case "system.workflow.runtime.dll":
-                    containingAssembly = Type.GetType("System.Workflow.Runtime.WorkflowRuntime, System.Workflow.Runtime, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")?.Assembly;    // System.Workflow.Runtime.WorkflowRuntime
+                    containingAssembly = Type.GetType("System.Workflow.Runtime.WorkflowRuntime, System.Workflow.Runtime, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")?.Assembly;
                     break;
 
                 // System.Xml.dll

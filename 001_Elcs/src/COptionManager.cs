@@ -16,7 +16,7 @@ namespace Elcs
 
     internal class COptionManager
     {
-        internal bool NoLogo, NoStdLib, Unsafe, CheckOverflow, GenerateDebugInfo, Optimize, FullPaths, WarnAsError, DelaySign;
+        internal bool NoStdLib, Unsafe, CheckOverflow, GenerateDebugInfo, Optimize, FullPaths, WarnAsError, DelaySign;
         internal int WarningLevel = 4;
         internal LangVersionEnum LangVersion;
         internal PlatformEnum Platform;
@@ -125,7 +125,7 @@ namespace Elcs
                     case "o":
                     case "optimize": Optimize = Switch(value, Optimize); needsValue = false; break;
                     case "fullpaths": FullPaths = true; needsValue = false; break;
-                    case "nologo": NoLogo = true; needsValue = false; break;
+                    case "nologo": needsValue = false; break;
                     case "delaysign": DelaySign = Switch(value, DelaySign); needsValue = false; break;
                     case "warnaserror":
                         if (value == "" || value == "+" || value == "-") WarnAsError = value != "-";

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 namespace Elcs
@@ -247,7 +246,6 @@ namespace Elcs
             return p;
         }
 
-        // { get {..} set; } or { add {..} remove {..} }
         void ParseAccessors(PROPERTYNODE p, bool isEvent, NODEFLAGS mods)
         {
             p.OpenCurlyIndex = Eat(TOKENID.OPENCURLY);

@@ -39,7 +39,6 @@ namespace Elcs
         internal TOKENID CurrentTokenID() { return CurID; }
         internal int Rewind(int tokenIndex) { int old = cur; cur = tokenIndex; return old; }
         int Next() { int i = cur; if (CurID != TOKENID.ENDFILE) cur++; return i; }
-        // A contextual keyword (an identifier with this name) at token i.
         bool IsId(int i, string name) { return TokID(i) == TOKENID.IDENTIFIER && Tok(i).Name == name; }
         bool CurIs(string name) { return IsId(cur, name); }
         static bool IsKeyword(TOKENID id) { return id <= TOKENID.REFVALUE; }

@@ -8,7 +8,7 @@ namespace Elcs
     // ParseInteriorNode parses a method body again on demand, without its errors.
     internal class CSourceModule : CSourceModuleBase
     {
-        readonly CErrorContainer[] errors = { new CErrorContainer(), new CErrorContainer(), new CErrorContainer() };
+        readonly CErrorContainer[] errors = { new CErrorContainer(), new CErrorContainer() };
         readonly HashSet<string> reported = new HashSet<string>();
         bool parsed;
         internal ERRORCATEGORY Category = ERRORCATEGORY.TOKENIZATION;
@@ -40,13 +40,6 @@ namespace Elcs
             }
             ppNode = treeTopNode;
             return ppNode != null;
-        }
-
-        internal override CInteriorNode GetInteriorNode(CSourceData pData, BASENODE pNode)
-        {
-            CInteriorNode node = GetInteriorNodeAddress(pNode);
-            if (node != null) GetInteriorParseTree(pData, pNode);
-            return node;
         }
 
         // With its #line mapping.

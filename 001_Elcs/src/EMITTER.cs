@@ -109,7 +109,6 @@ namespace Elcs
             for (SYM s = agg.FirstChildSym; s != null; s = s.NextSym) if (s is AGGSYM) ForEachNested((AGGSYM)s, action);
         }
 
-        // The C# name.
         static string FullName(SYM s) =>
             s.ParentSym is AGGSYM || s.ParentSym is NSSYM && !string.IsNullOrEmpty(s.ParentSym.Name) ? FullName(s.ParentSym) + "." + s.Name : s.Name;
 

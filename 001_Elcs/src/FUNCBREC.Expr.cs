@@ -6,7 +6,6 @@ namespace Elcs {
 [Flags]
 internal enum BindFlags
 {
-    None = 0,
     LValue = 1,         // the target of an assignment or a ref/out argument
     Statement = 2,      // an expression statement: the value is not used
     Assign = 4,         // x in x = v: not a read

@@ -113,7 +113,6 @@ internal partial class FUNCBREC
         return prebound != null && prebound.TryGetValue(n, out e) ? e : BindRValue(n);
     }
 
-    // new { a = e, b, x.c }
     EXPR BindAnonObject(NEWNODE tree)
     {
         List<string> names = new List<string>();

@@ -484,7 +484,6 @@ internal partial class FUNCBREC
 
     static bool IsVariable(EXPR e) => e.Kind == EXPRKIND.LOCAL || e.Kind == EXPRKIND.FIELD || e.Kind == EXPRKIND.ARRINDEX;
 
-    // Reports CS0131, CS0191, CS0200, CS1612, CS1656 (CS1059 for ++/--).
     bool CheckLvalue(EXPR e, BASENODE tree, bool incDec)
     {
         switch (e.Kind)

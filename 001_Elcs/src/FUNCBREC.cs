@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -209,7 +208,6 @@ internal partial class FUNCBREC
         return NewConst(modes, value, null);
     }
 
-    // FixedBufferAttribute(typeof(element), length).
     internal EXPR BindFixedBufferArgs(MEMBVARSYM fieldSym)
     {
         TYPESYM elem = (fieldSym.TypeSym as PTRSYM)?.BaseTypeSym ?? fieldSym.TypeSym;

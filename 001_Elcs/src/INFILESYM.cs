@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Reflection.Emit;
@@ -30,7 +29,7 @@ namespace Elcs
         internal bool InAlias(int aid) => AliasBits.TestBit(aid);
     }
 
-    // An output file; its children are its INFILESYMs and RESFILESYMs.
+    // Its children are its INFILESYMs and RESFILESYMs.
     internal class OUTFILESYM : PARENTSYM
     {
         internal FileInfo FileInfo;
@@ -38,7 +37,7 @@ namespace Elcs
         internal string MainClassName, PDBFileName;
         internal FileInfo Win32ResourceFileInfo, Win32IconFileInfo;
         internal ulong ImageBaseAddress;
-        internal int FileAlignment, FileID, ModuleID;
+        internal int FileAlignment, FileID;
         internal bool IsManifest, IsResource, HasSigningAttribute;
         internal CharSet DefaultCharSet;
         internal AssemblyFlagsEnum AssemblyBuilderFlags;
@@ -51,7 +50,7 @@ namespace Elcs
 
         internal bool IsUnnamed => string.IsNullOrEmpty(Name);
         internal void SetFileInfo(FileInfo fi) { FileInfo = fi; }
-        internal void SetModuleID(int id) { ModuleID = id; }
+        internal void SetModuleID(int id) { }
 
         internal OUTFILESYM NextOutputFile()
         {
@@ -178,7 +177,7 @@ namespace Elcs
         }
     }
 
-    // A resource; Name is its logical name.
+    // Name is its logical name.
     internal class RESFILESYM : SYM
     {
         internal FileInfo FileInfo;

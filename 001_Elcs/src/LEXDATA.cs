@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 namespace Elcs
@@ -25,7 +24,7 @@ namespace Elcs
         }
     }
 
-    // A position in source: 0-based line and character; -1 when uninitialized. Compares by value.
+    // 0-based line and character; -1 when uninitialized. Compares by value.
     internal class POSDATA
     {
         internal int LineIndex = -1, CharIndex = -1;

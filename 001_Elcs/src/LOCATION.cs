@@ -1,5 +1,3 @@
-using System;
-
 namespace Elcs
 {
     // What the compiler is working on, kept as a stack (COMPILER.SetLocation/PopLocation).
@@ -29,8 +27,7 @@ namespace Elcs
 
     internal class STAGELOCATION : LOCATION
     {
-        internal COMPILER.STAGE Stage;
-        internal STAGELOCATION(COMPILER.STAGE stage) { Stage = stage; }
+        internal STAGELOCATION(COMPILER.STAGE stage) { }
     }
 
     internal class SYMLOCATION : LOCATION

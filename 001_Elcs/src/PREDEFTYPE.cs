@@ -1,9 +1,6 @@
-using System;
-using System.Collections.Generic;
-
 namespace Elcs
 {
-    // Predefined types; the simple types come first (BYTE..ULONG), SBYTE..ULONG are the non-CLS ones.
+    // The simple types come first (BYTE..ULONG), SBYTE..ULONG are the non-CLS ones.
     internal enum PREDEFTYPE
     {
         BYTE, SHORT, INT, LONG, FLOAT, DOUBLE, DECIMAL, CHAR, BOOL, SBYTE, USHORT, UINT, ULONG,

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Elcs
 {
-    // Base of all symbols. Kind defaults to the SYMKIND named like the class (or its nearest base).
+    // Kind defaults to the SYMKIND named like the class (or its nearest base).
     internal class SYM
     {
         static readonly Dictionary<Type, SYMKIND> kinds = new Dictionary<Type, SYMKIND>();
@@ -36,7 +36,6 @@ namespace Elcs
         internal SYMBMASK Mask => (SYMBMASK)(1UL << (int)Kind);
         internal void SetBogus(bool b) { IsBogus = b; HasBogus = true; }
 
-        // [Obsolete(message, isError)]
         internal void SetDeprecated(bool isError, string message)
         {
             IsDeprecated = true;
@@ -340,14 +339,12 @@ namespace Elcs
         }
     }
 
-    // Array of ElementTypeSym (the parent) with Rank.
     internal class ARRAYSYM : TYPESYM
     {
         internal int Rank;
         internal TYPESYM ElementTypeSym => ParentSym as TYPESYM;
     }
 
-    // ref or out type of ParamTypeSym (the parent).
     internal class PARAMMODSYM : TYPESYM
     {
         internal bool IsRef, IsOut;
@@ -363,24 +360,19 @@ namespace Elcs
         INFILESYM, MODULESYM, RESFILESYM, OUTFILESYM, XMLFILESYM,
     }
 
-    // One bit per SYMKIND (SYM.Mask).
     [Flags]
     internal enum SYMBMASK : ulong
     {
         NSSYM = 1UL << (int)SYMKIND.NSSYM,
         AGGSYM = 1UL << (int)SYMKIND.AGGSYM,
-        FWDAGGSYM = 1UL << (int)SYMKIND.FWDAGGSYM,
-        TYVARSYM = 1UL << (int)SYMKIND.TYVARSYM,
         MEMBVARSYM = 1UL << (int)SYMKIND.MEMBVARSYM,
         LOCVARSYM = 1UL << (int)SYMKIND.LOCVARSYM,
         INFILESYM = 1UL << (int)SYMKIND.INFILESYM,
         METHSYM = 1UL << (int)SYMKIND.METHSYM,
         PROPSYM = 1UL << (int)SYMKIND.PROPSYM,
         EVENTSYM = 1UL << (int)SYMKIND.EVENTSYM,
-        ALIASSYM = 1UL << (int)SYMKIND.ALIASSYM,
         EXTERNALIASSYM = 1UL << (int)SYMKIND.EXTERNALIASSYM,
         LABELSYM = 1UL << (int)SYMKIND.LABELSYM,
-        ALL = ~0UL,
     }
 
     internal enum ACCESS

@@ -1,9 +1,5 @@
-using System;
-using System.Collections.Generic;
-
 namespace Elcs
 {
-    // A member symbol together with the (instantiated) type it is found in.
     internal class SymWithType
     {
         internal SYM Sym;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Elcs
 {
-    // A list of types. Arrays made by BSYMMGR.AllocParams are shared, so equal arrays are the same object.
+    // Arrays made by BSYMMGR.AllocParams are shared, so equal arrays are the same object.
     internal class TypeArray
     {
         internal readonly List<TYPESYM> List;
@@ -17,7 +17,6 @@ namespace Elcs
         internal static int Size(TypeArray ta) => ta == null ? 0 : ta.Count;
     }
 
-    // The type arguments that replace the class and method type variables in a substitution.
     internal class SubstContext
     {
         internal TypeArray ClassTypes, MethodTypes;

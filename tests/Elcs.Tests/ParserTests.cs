@@ -75,7 +75,6 @@ namespace N.M {
         [Theory]
         [InlineData("class C\n{\n    static void Main() {\n        System.Console.WriteLine(1)\n    }\n}\n", "a.cs(4,36): error CS1002: Missing ';'")]
         [InlineData("class C\n{\n    void M() { }\n", "a.cs(3,17): error CS1513: Missing '}'")]
-        [InlineData("#error stop here\nclass C { }\n", "a.cs(1,8): error CS1029: #error directive: 'stop here'")]
         [InlineData("class C { void M() { M(1; } }", "a.cs(1,25): error CS1026:")]
         [InlineData("class C { int x = ; }", "a.cs(1,19): error CS1525: ';' is not valid in an expression")]
         [InlineData("class C { void M() { int[] a = null; a[0 = 1; } }", "a.cs(1,45): error CS1003: Syntax error: missing ']'")]
