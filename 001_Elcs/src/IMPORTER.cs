@@ -419,7 +419,7 @@ namespace Elcs
                         // A fixed buffer: its type is a pointer to the element; the nested struct holds the storage.
                         TYPESYM elem = ImportTypeRef((Type)a.ConstructorArguments[0].Value, agg, null);
                         if (elem == null) continue;
-                        field.FixedAggSym = type.GetAggregate();
+                        DefineImportedType(field.FixedAggSym = type.GetAggregate());
                         field.TypeSym = Mgr.GetPtrType(elem);
                     }
             }
