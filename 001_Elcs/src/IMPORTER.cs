@@ -51,7 +51,7 @@ namespace Elcs
         // Opens every metadata file and notes, for each namespace, which files have types in it.
         internal void ImportAllTypes()
         {
-            List<INFILESYM> infiles = SymIterator<SYM>.Children<INFILESYM>(Mgr.MetadataFileRootSym).ToList();
+            List<INFILESYM> infiles = SymIterator<SYM>.Children<INFILESYM>(Mgr.MetadataFileRootSym).OrderBy(i => i.IsModule).ToList();
             foreach (INFILESYM infile in infiles) infile.AddToAlias(infile.GetAssemblyID());
             List<Type[]> allTypes = infiles.ConvertAll(OpenFile);
             for (int f = 0; f < infiles.Count; f++)

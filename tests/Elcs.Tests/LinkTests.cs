@@ -31,8 +31,8 @@ namespace Elcs.Tests
         {
             using (Elcs e = new Elcs())
             {
-                e.Build("/target:module /out:m.netmodule " + e.Write("m.cs", "namespace M { interface S { } }"));
-                e.Build("/target:library /out:l.dll /addmodule:m.netmodule " + e.Write("l.cs", "interface Z : M.S {}"));
+                e.Build("/target:module /out:m.netmodule " + e.Write("m.cs", "namespace M { interface S { } class A : System.Attribute { } }"));
+                e.Build("/target:library /out:l.dll /addmodule:m.netmodule " + e.Write("l.cs", "[M.A] interface Z : M.S {}"));
                 MetadataReader md = Pe(e, "l.dll").GetMetadataReader();
                 Assert.Equal("m.netmodule", md.GetString(md.GetAssemblyFile(md.AssemblyFiles.Single()).Name));
                 Assert.Contains("w.cs(1,17): error CS0122:", e.Build("/target:library /r:l.dll " + e.Write("w.cs", "interface W : M.S {}"), 1));
