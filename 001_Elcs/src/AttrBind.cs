@@ -312,9 +312,9 @@ namespace Elcs
             CLSDREC c = compiler.ClsDeclRec;
             if (t != null) return (t.Flags & EXPRFLAG.OPENTYPE) != 0 ? t.SourceTypeSym.GetAggregate().Type : c.RuntimeType(t.SourceTypeSym);
             if (expr is EXPRCAST) return ValueOf((expr as EXPRCAST).Operand);
-            if (expr is EXPRARRINIT)
+            if (expr is EXPRARRINIT || expr.Kind == EXPRKIND.NEWARRAY)
             {
-                object[] v = ILGENREC.Items((expr as EXPRARRINIT).ArgumentsExpr).Select(ValueOf).ToArray();
+                object[] v = ILGENREC.Items((expr as EXPRARRINIT)?.ArgumentsExpr).Select(ValueOf).ToArray();
                 Array a = Array.CreateInstance(c.RuntimeType((expr.TypeSym as ARRAYSYM).ElementTypeSym), v.Length);
                 Array.Copy(v, a, v.Length);
                 return a;

@@ -131,7 +131,7 @@ class P : B
 {
     public override void T(string s) { base.T(s); }
     static bool S(string s) { Console.WriteLine(s); return true; }
-    [Tag(1, ""two"", typeof(K), null, typeof(int[]), typeof(Action<int>), typeof(Action<>))] [return: Tag(""ret"")] public static int F([Tag(""p"")] int x, [Tag(""q"")] ref string y) { return x; }
+    [Tag(1, ""two"", typeof(K), null, typeof(int[]), typeof(Action<int>), typeof(Action<>), new int[0])] [return: Tag(""ret"")] public static int F([Tag(""p"")] int x, [Tag(""q"")] ref string y) { return x; }
     [Obsolete(""use F"")] static int Old() { return 1; }
     [Obsolete] static void Older() { Old(); new O(); } static string A(ICustomAttributeProvider p) { return string.Concat(p.GetCustomAttributes(false)); }
     static void Main()
@@ -151,7 +151,7 @@ interface J { int this[int i] { get; } }
 partial class E : J { [Tag(""e"")] public event Action A; [field: NonSerialized] event Action B; [method: Tag(""m"")] public event Action M; [IndexerName(""At"")] public int this[int i] { get { return i; } [param: Tag(""v"")] set { } }
     [Tag(""pd""), C] partial void Pm([Tag(""pp"")] int a); partial void Pm(int a) { } public void G<[Tag(""g"")] Y>() { } }");
                 Assert.Equal("a.cs(2,46): warning CS0618: 'K.E.B' is obsolete: 'old'\na.cs(21,27): warning CS0618: 'P.Old()' is obsolete: 'use F'\na.cs(21,45): warning CS0612: 'O' is obsolete\n", e.Build("/nowarn:67 a.cs").Replace("\r", ""));
-                string r = "ret\nx p\ny q\n1 OeTruemAtget_At\nB A 1,two,K,,System.Int32[],System.Action`1[System.Int32],System.Action`1[T] True\ndxSystem.ParamArrayAttributevgpppd";
+                string r = "ret\nx p\ny q\n1 OeTruemAtget_At\nB A 1,two,K,,System.Int32[],System.Action`1[System.Int32],System.Action`1[T],System.Int32[] True\ndxSystem.ParamArrayAttributevgpppd";
                 Assert.Equal(r + "\n", e.RunExe("a.exe"));
                 e.Build("/define:DEBUG a.cs");
                 Assert.Equal("trace a\nassert\n" + r + "CAttribute\n", e.RunExe("a.exe"));
