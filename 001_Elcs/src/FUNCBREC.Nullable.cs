@@ -25,7 +25,7 @@ internal partial class FUNCBREC
     }
 
     // has ? new T?(v) : default(T?)
-    static EXPR NubCond(BASENODE tree, EXPR has, EXPR v, NUBSYM nub)
+    static EXPR NubCond(BASENODE tree, EXPR has, EXPR v, TYPESYM nub)
         => NewBinop(tree, EXPRKIND.QMARK, nub, has, NewBinop(tree, EXPRKIND.BINOP, nub, v, NewExpr<EXPRZEROINIT>(tree, EXPRKIND.ZEROINIT, nub)));
 
     // S -> T? and S? -> T? (lifted) for a conversion S -> T; S? -> T explicitly (Value). Null is Convert's.

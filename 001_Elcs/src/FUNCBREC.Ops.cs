@@ -602,9 +602,11 @@ internal partial class FUNCBREC
         }
         else
         {
-            value = BindUserOp(tree, inc ? "op_Increment" : "op_Decrement", get);
+            EXPRWRAP w = Wrap(get);
+            value = BindUserOp(tree, inc ? "op_Increment" : "op_Decrement", t is NUBSYM ? NubValue(w) : get);
             if (value == null) return OpError(tree, CSCERRID.ERR_BadUnaryOp, inc ? "++" : "--", left);
             value = MustConvert(value, t, tree);
+            if (t is NUBSYM) value = NubCond(tree, NubHas(w), value, t);
         }
         if (simple) return NewBinop(tree, EXPRKIND.ASSG, t, left, value, EXPRFLAG.ASSGOP);
         multi.OperandExpr = value;

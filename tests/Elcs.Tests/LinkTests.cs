@@ -126,7 +126,7 @@ class TagAttribute : Attribute { }
 namespace N { public class C { public static string Hi() { return ""hi""; } } public unsafe struct B { public fixed int D[2]; } }"));
                 e.Write("t.txt", "text of t");
                 e.Build("/unsafe /lib:lib /r:l.dll /r:A=lib/l.dll /resource:t.txt,T /out:lib/p.exe " + e.Write("p.cs", @"extern alias A; using System;
-unsafe class P { static void Main() { N.B b = new N.B(); b.D[1] = 5; Console.WriteLine(N.C.Hi() + A::N.C.Hi() + b.D[1]); var n = typeof(N.C).Assembly.GetName();
+unsafe class P { static void Main() { var b = new N.B(); b.D[1] = 5; Console.WriteLine(N.C.Hi() + A::N.C.Hi() + b.D[1]); var n = typeof(N.C).Assembly.GetName();
 Console.WriteLine(new System.IO.StreamReader(typeof(P).Assembly.GetManifestResourceStream(""T"")).ReadToEnd() + n.Version + n.GetPublicKeyToken().Length); } }"));
                 Assert.Equal("hihi5\ntext of t1.2.3.48\n", e.RunExe("lib/p.exe"));
             }

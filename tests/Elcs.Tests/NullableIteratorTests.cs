@@ -13,9 +13,9 @@ class P {
     }
     static IEnumerable<int> Nums() { for (int i = 1; ; i++) try { yield return i; } finally { Console.Write(""f"" + i); } }
     static void Main() {
-        int? a = 5, b = null; bool? t = true, n = null;
+        int? a = 5, b = null; bool? t = true, n = null; decimal? d = 1; d++;
         Console.WriteLine((a + 1) + "" "" + (a + b == null) + (a > b) + (b == null) + (a != 5) + (b ?? 7) + (int)a);
-        object o = b; Console.WriteLine((o == null) + "" "" + (t & n) + (false & n) + (long?)a * 2 + (o is int?));
+        object o = b; Console.WriteLine((o == null) + "" "" + (t & n) + (false & n) + (long?)a * 2 + (o is int?) + d);
         foreach (int i in Take(Nums(), 2)) foreach (string s in Take(new List<string>(new string[] { ""x"", ""y"" }), i)) Console.Write(s);
         Console.WriteLine();
         foreach (int i in Nums()) { if (i == 2) break; Console.Write(i); }
@@ -25,7 +25,7 @@ class P {
         [Fact]
         public void NullableAndIteratorProgramRuns()
         {
-            Assert.Equal("6 TrueFalseTrueFalse75\nTrue False10False\nxFf1xyFf2f3F\n1f1f2", Elcs.Program(Program));
+            Assert.Equal("6 TrueFalseTrueFalse75\nTrue False10False2\nxFf1xyFf2f3F\n1f1f2", Elcs.Program(Program));
         }
 
         // Lambdas in iterators capture the iterator's locals, parameters and this (in a generic class too).
