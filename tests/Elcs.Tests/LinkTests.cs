@@ -31,8 +31,8 @@ namespace Elcs.Tests
         {
             using (Elcs e = new Elcs())
             {
-                e.Build("/target:module /out:m.netmodule " + e.Write("m.cs", "namespace M { interface S { } }"));
-                e.Build("/target:library /out:l.dll /addmodule:m.netmodule " + e.Write("l.cs", "interface Z : M.S {}"));
+                e.Build("/target:module /out:m.netmodule " + e.Write("m.cs", "namespace M { interface S { } class A : System.Attribute { } }"));
+                e.Build("/target:library /out:l.dll /addmodule:m.netmodule " + e.Write("l.cs", "[M.A] interface Z : M.S {}"));
                 MetadataReader md = Pe(e, "l.dll").GetMetadataReader();
                 Assert.Equal("m.netmodule", md.GetString(md.GetAssemblyFile(md.AssemblyFiles.Single()).Name));
                 Assert.Contains("w.cs(1,17): error CS0122:", e.Build("/target:library /r:l.dll " + e.Write("w.cs", "interface W : M.S {}"), 1));
@@ -122,13 +122,13 @@ class TagAttribute : Attribute { }
             using (Elcs e = new Elcs())
             {
                 Directory.CreateDirectory(e.Dir + "/lib");
-                e.Build("/target:library /out:lib/l.dll" + Key(e, new RSACryptoServiceProvider(1024)) + e.Write("l.cs", @"[assembly: System.Reflection.AssemblyVersion(""1.2.3.4"")]
-namespace N { public class C { public static string Hi() { return ""hi""; } } }"));
+                e.Build("/unsafe /target:library /out:lib/l.dll" + Key(e, new RSACryptoServiceProvider(1024)) + e.Write("l.cs", @"[assembly: System.Reflection.AssemblyVersion(""1.2.3.4"")]
+namespace N { public class C { public static string Hi() { return ""hi""; } } public unsafe struct B { public fixed int D[2]; } }"));
                 e.Write("t.txt", "text of t");
-                e.Build("/lib:lib /r:l.dll /r:A=lib/l.dll /resource:t.txt,T /out:lib/p.exe " + e.Write("p.cs", @"extern alias A; using System;
-class P { static void Main() { Console.WriteLine(N.C.Hi() + A::N.C.Hi()); var n = typeof(N.C).Assembly.GetName();
+                e.Build("/unsafe /lib:lib /r:l.dll /r:A=lib/l.dll /resource:t.txt,T /out:lib/p.exe " + e.Write("p.cs", @"extern alias A; using System;
+unsafe class P { static void Main() { var b = new N.B(); b.D[1] = 5; Console.WriteLine(N.C.Hi() + A::N.C.Hi() + b.D[1]); var n = typeof(N.C).Assembly.GetName();
 Console.WriteLine(new System.IO.StreamReader(typeof(P).Assembly.GetManifestResourceStream(""T"")).ReadToEnd() + n.Version + n.GetPublicKeyToken().Length); } }"));
-                Assert.Equal("hihi\ntext of t1.2.3.48\n", e.RunExe("lib/p.exe"));
+                Assert.Equal("hihi5\ntext of t1.2.3.48\n", e.RunExe("lib/p.exe"));
             }
         }
     }
