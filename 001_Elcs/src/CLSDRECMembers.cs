@@ -150,7 +150,7 @@ namespace Elcs
                 field.IsUnsafe = (flags & NODEFLAGS.MOD_UNSAFE) != 0;
                 if ((node.Flags & NODEFLAGS.FIXED_BUFFER) != 0) DeclareFixedBuffer(field, decl);
                 if (agg.IsStatic && !field.IsStatic) compiler.Error(v.NameNode, CSCERRID.ERR_InstanceMemberInStaticClass, new ErrArg(field));
-                if (v.ArgumentsNode == null || isConst || field.FixedAggSym != null) continue;
+                if (v.ArgumentsNode == null || isConst && !type.IsPredefType(PREDEFTYPE.DECIMAL) || field.FixedAggSym != null) continue;
                 if (field.IsStatic) staticInit = true;
                 else if (agg.IsStruct) compiler.Error(v.NameNode, CSCERRID.ERR_FieldInitializerInStruct, new ErrArg(field));
             }

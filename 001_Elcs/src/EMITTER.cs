@@ -216,15 +216,7 @@ namespace Elcs
             else if (field.IsConst) attrs |= FieldAttributes.Static | FieldAttributes.Literal | FieldAttributes.HasDefault;
             field.FieldBuilder = agg.TypeBuilder.DefineField(field.Name, GetType(field.FixedAggSym?.GetThisType() ?? field.TypeSym, agg, null),
                 field.IsVolatile ? new Type[] { typeof(System.Runtime.CompilerServices.IsVolatile) } : null, null, attrs);
-            if (dec)
-            {
-                // decimal constants are static readonly fields marked with DecimalConstantAttribute
-                int[] bits = decimal.GetBits(field.ConstVal.GetDecimal());
-                field.FieldBuilder.SetCustomAttribute(new CustomAttributeBuilder(
-                    typeof(System.Runtime.CompilerServices.DecimalConstantAttribute).GetConstructor(new[] { typeof(byte), typeof(byte), typeof(uint), typeof(uint), typeof(uint) }),
-                    new object[] { (byte)(bits[3] >> 16), (byte)(bits[3] < 0 ? 1 : 0), (uint)bits[2], (uint)bits[1], (uint)bits[0] }));
-            }
-            else if (field.IsConst)
+            if (field.IsConst && !dec)
             {
                 TYPESYM ct = field.TypeSym.IsEnumType() ? field.TypeSym.GetAggregate().UnderlyingTypeSym : field.TypeSym;
                 Type pt = GetType(ct, agg, null);

@@ -321,7 +321,7 @@ internal partial class FUNCBREC
         for (SYM s = parentAgg.FirstChildSym; s != null; s = s.NextSym)
         {
             MEMBVARSYM field = s as MEMBVARSYM;
-            if (field == null || field.IsConst || field.IsStatic != isStatic || field.FixedAggSym != null) continue;
+            if (field == null || field.IsConst && !field.TypeSym.IsPredefType(PREDEFTYPE.DECIMAL) || field.IsStatic != isStatic || field.FixedAggSym != null) continue;
             VARDECLNODE decl = field.ParseTreeNode as VARDECLNODE;
             BASENODE init = InitializerNode(decl);
             if (init == null) continue;

@@ -101,7 +101,7 @@ class P {
         [Fact]
         public void StructConversionOperatorNullableRules()
         {
-            Assert.Equal("3 FalseTrue86.5B55notortwonullTrueList`1", Elcs.Program(@"using System;
+            Assert.Equal("3 FalseTrue86.5B55notortwonullTrueList`12", Elcs.Program(@"using System;
 struct S { public int X; public S(int x) : this() { X = x; } }
 class B {
     public bool V; public B(bool v) { V = v; }
@@ -109,7 +109,7 @@ class B {
     public static B operator &(B a, B b) { return a.V ? b : a; } public static B operator |(B a, B b) { return a.V ? a : b; }
 }
 class P {
-    static int f;
+    public const decimal K = 2; static int f;
     static bool IsNull<T>(T x) { return x == null; }
     static T Cast<T>(object o) { return (T)o; }
     static string Sw(int? x) { switch (x) { case 2: return ""two""; case null: return ""null""; } return """"; }
@@ -119,7 +119,7 @@ class P {
         Action a = () => Console.Write(new S(3).X), d = new Action(a); d();
         Run(delegate { f = 5; });
         if (t) Console.Write("" "" + IsNull(1) + IsNull<string>(null) + (c + 1) + (double)m + (char)(m + 60) + Cast<int>(5) + f + (t && u ? ""both"" : ""not""));
-        Console.Write((u || t ? ""or"" : """") + Sw(2) + Sw(null) + (r == null) + typeof(System.Collections.Generic.List<>).Name);
+        Console.Write((u || t ? ""or"" : """") + Sw(2) + Sw(null) + (r == null) + typeof(System.Collections.Generic.List<>).Name + typeof(P).GetField(""K"").GetValue(null));
     }
 }"));
         }
