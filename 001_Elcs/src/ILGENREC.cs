@@ -626,7 +626,7 @@ namespace Elcs
                 case FUNDTYPE.I8: case FUNDTYPE.U8: LdcI8(v.GetLong()); break;
                 case FUNDTYPE.R4: Put(new ILInstruction_Single(ILCODE.LDC_R4, (float)v.GetDouble())); break;
                 case FUNDTYPE.R8: Put(new ILInstruction_Double(ILCODE.LDC_R8, v.GetDouble())); break;
-                case FUNDTYPE.REF:
+                case FUNDTYPE.REF: case FUNDTYPE.VAR:
                     string s = c.GetStringValue();
                     if (s == null) Op(ILCODE.LDNULL); else Put(new ILInstruction_String(ILCODE.LDSTR, s));
                     break;

@@ -111,7 +111,7 @@ class B {
 class P {
     public const decimal K = 2; static int f;
     static bool IsNull<T>(T x) { return x == null; }
-    static T Cast<T>(object o) { return (T)o; }
+    static T Cast<T>(object o) { return (T)o; } static T N<T>() where T : class { return null; }
     static string Sw(int? x) { switch (x) { case 2: return ""two""; case null: return ""null""; } return """"; }
     static void Run(Action a) { a(); }
     static void Main() {
@@ -119,7 +119,7 @@ class P {
         Action a = () => Console.Write(new S(3).X), d = new Action(a); d();
         Run(delegate { f = 5; });
         if (t) Console.Write("" "" + IsNull(1) + IsNull<string>(null) + (c + 1) + (double)m + (char)(m + 60) + Cast<int>(5) + f + (t && u ? ""both"" : ""not""));
-        Console.Write((u || t ? ""or"" : """") + Sw(2) + Sw(null) + (r == null) + typeof(System.Collections.Generic.List<>).Name + typeof(P).GetField(""K"").GetValue(null));
+        Console.Write((u || t ? ""or"" : """") + N<string>() + Sw(2) + Sw(null) + (r == null) + typeof(System.Collections.Generic.List<>).Name + typeof(P).GetField(""K"").GetValue(null));
     }
 }"));
         }
