@@ -78,7 +78,7 @@ internal partial class FUNCBREC
         EXPRFIELD f = NewExpr<EXPRFIELD>(tree, EXPRKIND.FIELD, symmgr.SubstType(field.TypeSym, ats));
         f.FieldWithType.Sym = field;
         f.FieldWithType.AggTypeSym = ats;
-        f.ObjectExpr = field.IsStatic ? null : obj;
+        f.ObjectExpr = field.IsStatic ? null : obj?.TypeSym is TYVARSYM ? NewCast(obj, ats, 0) : obj;
         return f;
     }
 

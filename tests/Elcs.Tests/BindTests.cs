@@ -33,7 +33,7 @@ class P {
     static string Ov(int x) { return ""int""; }
     static string Ov(object x) { return ""object""; }
     static int fired;
-    static T Pick<T>(T a, T b) { return b; }
+    static T Pick<T>(T a, T b) { return b; } static Color G<T>(T b) where T : Bag { return b.Color; }
     static void OnChanged(object s, EventArgs e) { fired++; }
     static void Main() {
         int a = 7, b = 3; long big = int.MaxValue; big++;
@@ -42,7 +42,7 @@ class P {
         Console.WriteLine(a + "","" + b + "" "" + s + "" "" + Sum() + Sum(1, 2, 3) + "" "" + Ov(1) + Ov(""x""));
         Money m = 5; m = m + new Money(50); Console.WriteLine(m);
         Bag bag = new Bag(); bag[0] = 40; bag[1] += 2; bag.Changed += OnChanged; bag.Fire();
-        Console.WriteLine(bag.Total + "" "" + Pick(0, fired) + bag + bag.Color);
+        Console.WriteLine(bag.Total + "" "" + Pick(0, fired) + bag + bag.Color + G(bag));
         int[] arr = { 3, 1, 2 }; Color Color = Color.Blue; int[,] grid = new int[2, 3]; grid[1, 2] = arr[arr.Length - 1]++;
         Console.WriteLine(grid[1, 2] + "" "" + arr[2] + "" "" + (Color.Green | Color.Red) + "" "" + (int)Color + new D(Sum)(arr));
         foreach (string w in new string[] { ""go"", ""stop"", ""x"" })
@@ -63,7 +63,7 @@ class P {
         [Fact]
         public void FeaturesPrintWhatCSharpPrints()
         {
-            Assert.Equal("2 1 28 2147483648 3.5 c\n3,7 out 06 intobject\n$5\n42 1bGreen\n2 3 Green 67\n1233.1..3..5...\nx!sdfltstrInt328\noverflow 3\nTuesday1X", Elcs.Program(Features));
+            Assert.Equal("2 1 28 2147483648 3.5 c\n3,7 out 06 intobject\n$5\n42 1bGreenGreen\n2 3 Green 67\n1233.1..3..5...\nx!sdfltstrInt328\noverflow 3\nTuesday1X", Elcs.Program(Features));
         }
 
         [Theory]
