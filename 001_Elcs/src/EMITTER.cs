@@ -371,7 +371,7 @@ namespace Elcs
             if (t == null) return field.FieldInfo;
             TypeMemTokMap.Entry e = TypeMemTokMap.GetEntry(field, ats.AllTypeArguments, null);
             FieldInfo fi = field.FieldInfo;
-            return (FieldInfo)(e.MemberInfo ?? (e.MemberInfo = IsBuilt(t) ? TypeBuilder.GetField(t, fi) : FieldInfo.GetFieldFromHandle(fi.FieldHandle, t.TypeHandle)));
+            return (FieldInfo)(e.MemberInfo ?? (e.MemberInfo = TypeBuilder.GetField(t, fi)));
         }
 
         // Get, Set, Address or .ctor of a multi-dimensional array type.

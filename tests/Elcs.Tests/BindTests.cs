@@ -101,7 +101,7 @@ class P {
         [Fact]
         public void StructConversionOperatorNullableRules()
         {
-            Assert.Equal("3 FalseTrue86.5B55notortwonullTrueList`12", Elcs.Program(@"using System;
+            Assert.Equal("3 FalseTrue86.5B55notortwonullTrueList`124", Elcs.Program(@"using System;
 struct S { public int X; public S(int x) : this() { X = x; } }
 class B {
     public bool V; public B(bool v) { V = v; }
@@ -119,7 +119,7 @@ class P {
         Action a = () => Console.Write(new S(3).X), d = new Action(a); d();
         Run(delegate { f = 5; });
         if (t) Console.Write("" "" + IsNull(1) + IsNull<string>(null) + (c + 1) + (double)m + (char)(m + 60) + Cast<int>(5) + f + (t && u ? ""both"" : ""not""));
-        Console.Write((u || t ? ""or"" : """") + N<string>() + Sw(2) + Sw(null) + (r == null) + typeof(System.Collections.Generic.List<>).Name + typeof(P).GetField(""K"").GetValue(null));
+        Console.Write((u || t ? ""or"" : """") + N<string>() + Sw(2) + Sw(null) + (r == null) + typeof(System.Collections.Generic.List<>).Name + typeof(P).GetField(""K"").GetValue(null) + new ValueTuple<int>(4).Item1);
     }
 }"));
         }
