@@ -109,7 +109,6 @@ namespace Elcs
             for (SYM s = agg.FirstChildSym; s != null; s = s.NextSym) if (s is AGGSYM) ForEachNested((AGGSYM)s, action);
         }
 
-        // The C# name.
         static string FullName(SYM s) =>
             s.ParentSym is AGGSYM || s.ParentSym is NSSYM && !string.IsNullOrEmpty(s.ParentSym.Name) ? FullName(s.ParentSym) + "." + s.Name : s.Name;
 
@@ -216,15 +215,7 @@ namespace Elcs
             else if (field.IsConst) attrs |= FieldAttributes.Static | FieldAttributes.Literal | FieldAttributes.HasDefault;
             field.FieldBuilder = agg.TypeBuilder.DefineField(field.Name, GetType(field.FixedAggSym?.GetThisType() ?? field.TypeSym, agg, null),
                 field.IsVolatile ? new Type[] { typeof(System.Runtime.CompilerServices.IsVolatile) } : null, null, attrs);
-            if (dec)
-            {
-                // decimal constants are static readonly fields marked with DecimalConstantAttribute
-                int[] bits = decimal.GetBits(field.ConstVal.GetDecimal());
-                field.FieldBuilder.SetCustomAttribute(new CustomAttributeBuilder(
-                    typeof(System.Runtime.CompilerServices.DecimalConstantAttribute).GetConstructor(new[] { typeof(byte), typeof(byte), typeof(uint), typeof(uint), typeof(uint) }),
-                    new object[] { (byte)(bits[3] >> 16), (byte)(bits[3] < 0 ? 1 : 0), (uint)bits[2], (uint)bits[1], (uint)bits[0] }));
-            }
-            else if (field.IsConst)
+            if (field.IsConst && !dec)
             {
                 TYPESYM ct = field.TypeSym.IsEnumType() ? field.TypeSym.GetAggregate().UnderlyingTypeSym : field.TypeSym;
                 Type pt = GetType(ct, agg, null);
@@ -378,7 +369,7 @@ namespace Elcs
             if (t == null) return field.FieldInfo;
             TypeMemTokMap.Entry e = TypeMemTokMap.GetEntry(field, ats.AllTypeArguments, null);
             FieldInfo fi = field.FieldInfo;
-            return (FieldInfo)(e.MemberInfo ?? (e.MemberInfo = IsBuilt(t) ? TypeBuilder.GetField(t, fi) : FieldInfo.GetFieldFromHandle(fi.FieldHandle, t.TypeHandle)));
+            return (FieldInfo)(e.MemberInfo ?? (e.MemberInfo = TypeBuilder.GetField(t, fi)));
         }
 
         // Get, Set, Address or .ctor of a multi-dimensional array type.

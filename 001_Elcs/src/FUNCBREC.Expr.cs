@@ -6,7 +6,6 @@ namespace Elcs {
 [Flags]
 internal enum BindFlags
 {
-    None = 0,
     LValue = 1,         // the target of an assignment or a ref/out argument
     Statement = 2,      // an expression statement: the value is not used
     Assign = 4,         // x in x = v: not a read
@@ -78,7 +77,7 @@ internal partial class FUNCBREC
         EXPRFIELD f = NewExpr<EXPRFIELD>(tree, EXPRKIND.FIELD, symmgr.SubstType(field.TypeSym, ats));
         f.FieldWithType.Sym = field;
         f.FieldWithType.AggTypeSym = ats;
-        f.ObjectExpr = field.IsStatic ? null : obj;
+        f.ObjectExpr = field.IsStatic ? null : obj?.TypeSym is TYVARSYM ? NewCast(obj, ats, 0) : obj;
         return f;
     }
 

@@ -51,7 +51,7 @@ namespace Elcs
         // Opens every metadata file and notes, for each namespace, which files have types in it.
         internal void ImportAllTypes()
         {
-            List<INFILESYM> infiles = SymIterator<SYM>.Children<INFILESYM>(Mgr.MetadataFileRootSym).ToList();
+            List<INFILESYM> infiles = SymIterator<SYM>.Children<INFILESYM>(Mgr.MetadataFileRootSym).OrderBy(i => i.IsModule).ToList();
             foreach (INFILESYM infile in infiles) infile.AddToAlias(infile.GetAssemblyID());
             List<Type[]> allTypes = infiles.ConvertAll(OpenFile);
             for (int f = 0; f < infiles.Count; f++)
@@ -419,7 +419,7 @@ namespace Elcs
                         // A fixed buffer: its type is a pointer to the element; the nested struct holds the storage.
                         TYPESYM elem = ImportTypeRef((Type)a.ConstructorArguments[0].Value, agg, null);
                         if (elem == null) continue;
-                        field.FixedAggSym = type.GetAggregate();
+                        DefineImportedType(field.FixedAggSym = type.GetAggregate());
                         field.TypeSym = Mgr.GetPtrType(elem);
                     }
             }
