@@ -261,8 +261,8 @@ namespace Elcs
                 GetValue(first, out name);
                 sym.SetDeprecated(GetValue(ILGENREC.Items((ctorExpr as EXPRCALL).ArgumentsExpr).ElementAtOrDefault(1), out isCLS) && isCLS, name);
             }
-            else if (attributeTypeSym.IsPredefType(PREDEFTYPE.INDEXERNAME) && GetValue(first, out name) && sym is INDEXERSYM ix)
-                foreach (METHSYM a in new[] { ix.GetMethodSym, ix.SetMethodSym }) if (a != null) a.Name = a.Name.Substring(0, 4) + (ix.RealName = name);
+            else if (attributeTypeSym.IsPredefType(PREDEFTYPE.INDEXERNAME) && GetValue(first, out name) && sym is INDEXERSYM ix) {
+                foreach (METHSYM a in new[] { ix.GetMethodSym, ix.SetMethodSym }) if (a != null) a.Name = a.Name.Substring(0, 4) + (ix.RealName = name); return; }
             if (!isEarly) VerifyAndEmitCore(attrNode);
         }
 
@@ -272,7 +272,6 @@ namespace Elcs
             return args != null && args.Kind == EXPRKIND.LIST ? args.AsBIN.Operand1 : args;
         }
 
-        // Builds the CustomAttributeBuilder from the bound constructor and named arguments and emits it.
         protected virtual void VerifyAndEmitCore(ATTRNODE attrNode)
         {
             EXPRCALL call = ctorExpr as EXPRCALL;
@@ -313,9 +312,9 @@ namespace Elcs
             CLSDREC c = compiler.ClsDeclRec;
             if (t != null) return (t.Flags & EXPRFLAG.OPENTYPE) != 0 ? t.SourceTypeSym.GetAggregate().Type : c.RuntimeType(t.SourceTypeSym);
             if (expr is EXPRCAST) return ValueOf((expr as EXPRCAST).Operand);
-            if (expr is EXPRARRINIT)
+            if (expr is EXPRARRINIT || expr.Kind == EXPRKIND.NEWARRAY)
             {
-                object[] v = ILGENREC.Items((expr as EXPRARRINIT).ArgumentsExpr).Select(ValueOf).ToArray();
+                object[] v = ILGENREC.Items((expr as EXPRARRINIT)?.ArgumentsExpr).Select(ValueOf).ToArray();
                 Array a = Array.CreateInstance(c.RuntimeType((expr.TypeSym as ARRAYSYM).ElementTypeSym), v.Length);
                 Array.Copy(v, a, v.Length);
                 return a;

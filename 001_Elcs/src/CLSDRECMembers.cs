@@ -150,7 +150,7 @@ namespace Elcs
                 field.IsUnsafe = (flags & NODEFLAGS.MOD_UNSAFE) != 0;
                 if ((node.Flags & NODEFLAGS.FIXED_BUFFER) != 0) DeclareFixedBuffer(field, decl);
                 if (agg.IsStatic && !field.IsStatic) compiler.Error(v.NameNode, CSCERRID.ERR_InstanceMemberInStaticClass, new ErrArg(field));
-                if (v.ArgumentsNode == null || isConst || field.FixedAggSym != null) continue;
+                if (v.ArgumentsNode == null || isConst && !type.IsPredefType(PREDEFTYPE.DECIMAL) || field.FixedAggSym != null) continue;
                 if (field.IsStatic) staticInit = true;
                 else if (agg.IsStruct) compiler.Error(v.NameNode, CSCERRID.ERR_FieldInitializerInStruct, new ErrArg(field));
             }
@@ -348,7 +348,6 @@ namespace Elcs
             { OPERATOR.GE, "op_GreaterThanOrEqual" }, { OPERATOR.IMPLICIT, "op_Implicit" }, { OPERATOR.EXPLICIT, "op_Explicit" },
         };
 
-        // Operators that must be declared in pairs (each with the other of its pair).
         static readonly OPERATOR[] opPairs = { OPERATOR.EQ, OPERATOR.NEQ, OPERATOR.LT, OPERATOR.GT, OPERATOR.LE, OPERATOR.GE, OPERATOR.TRUE, OPERATOR.FALSE };
 
         internal OPERATOR OperatorOfName(string name)
@@ -492,7 +491,6 @@ namespace Elcs
             DefineAccessor(ev, p?.SetNode, "remove_" + nameNode.Name, SymMgr.GetVoid(), ps, flags, agg, decl, nameNode);
         }
 
-        // The constructor and Invoke, BeginInvoke and EndInvoke of a delegate.
         void DefineDelegate(AGGSYM agg, AGGDECLSYM decl)
         {
             DELEGATENODE node = decl.ParseTreeNode as DELEGATENODE;

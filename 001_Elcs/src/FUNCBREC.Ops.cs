@@ -484,7 +484,6 @@ internal partial class FUNCBREC
 
     static bool IsVariable(EXPR e) => e.Kind == EXPRKIND.LOCAL || e.Kind == EXPRKIND.FIELD || e.Kind == EXPRKIND.ARRINDEX;
 
-    // Reports CS0131, CS0191, CS0200, CS1612, CS1656 (CS1059 for ++/--).
     bool CheckLvalue(EXPR e, BASENODE tree, bool incDec)
     {
         switch (e.Kind)
@@ -602,9 +601,11 @@ internal partial class FUNCBREC
         }
         else
         {
-            value = BindUserOp(tree, inc ? "op_Increment" : "op_Decrement", get);
+            EXPRWRAP w = Wrap(get);
+            value = BindUserOp(tree, inc ? "op_Increment" : "op_Decrement", t is NUBSYM ? NubValue(w) : get);
             if (value == null) return OpError(tree, CSCERRID.ERR_BadUnaryOp, inc ? "++" : "--", left);
             value = MustConvert(value, t, tree);
+            if (t is NUBSYM) value = NubCond(tree, NubHas(w), value, t);
         }
         if (simple) return NewBinop(tree, EXPRKIND.ASSG, t, left, value, EXPRFLAG.ASSGOP);
         multi.OperandExpr = value;

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -209,7 +208,6 @@ internal partial class FUNCBREC
         return NewConst(modes, value, null);
     }
 
-    // FixedBufferAttribute(typeof(element), length).
     internal EXPR BindFixedBufferArgs(MEMBVARSYM fieldSym)
     {
         TYPESYM elem = (fieldSym.TypeSym as PTRSYM)?.BaseTypeSym ?? fieldSym.TypeSym;
@@ -321,7 +319,7 @@ internal partial class FUNCBREC
         for (SYM s = parentAgg.FirstChildSym; s != null; s = s.NextSym)
         {
             MEMBVARSYM field = s as MEMBVARSYM;
-            if (field == null || field.IsConst || field.IsStatic != isStatic || field.FixedAggSym != null) continue;
+            if (field == null || field.IsConst && !field.TypeSym.IsPredefType(PREDEFTYPE.DECIMAL) || field.IsStatic != isStatic || field.FixedAggSym != null) continue;
             VARDECLNODE decl = field.ParseTreeNode as VARDECLNODE;
             BASENODE init = InitializerNode(decl);
             if (init == null) continue;
