@@ -396,7 +396,7 @@ namespace Elcs
 
         internal void CompileNamespace(NSDECLSYM nsDecl)
         {
-            foreach (AGGSYM agg in Aggs(nsDecl)) if (!created.Contains(agg)) Compile(agg);
+            foreach (AGGSYM agg in Aggs(nsDecl)) if (preparing.Remove(agg) | !created.Contains(agg)) Compile(agg);
         }
 
         // Mono's attribute encoder needs a source enum's runtime type: the enum is compiled and created first.
@@ -404,7 +404,7 @@ namespace Elcs
         {
             AGGSYM a = t.GetAggregate();
             if (a?.TypeBuilder == null || !a.IsEnum) return compiler.Emitter.GetType(t, null, null);
-            if (created.Add(a)) Compile(a);
+            CreateType(t);
             return a.TypeBuilder.CreateType();
         }
 
@@ -454,19 +454,20 @@ namespace Elcs
 
         internal void CreateTypesInNamespace(NSDECLSYM nsDecl)
         {
-            foreach (AGGSYM agg in Aggs(nsDecl)) CreateType(agg);
+            foreach (AGGSYM agg in Aggs(nsDecl)) CreateType(agg.GetThisType());
         }
 
-        void CreateType(AGGSYM agg)
+        internal void CreateType(TYPESYM t)
         {
-            if (agg == null || !agg.IsSource || agg.TypeBuilder == null || compiler.FAbortOutFile() || !created.Add(agg)) return;
-            CreateType(agg.ParentSym as AGGSYM);
-            CreateType(agg.GetBaseAgg());
-            foreach (AGGTYPESYM iface in agg.Interfaces.List.OfType<AGGTYPESYM>()) CreateType(iface.GetAggregate());
+            (t as AGGTYPESYM)?.AllTypeArguments.List.ForEach(CreateType);
+            AGGSYM agg = t?.GetNakedAgg(true);
+            if (preparing.Remove(agg)) Compile(agg);
+            if (agg?.TypeBuilder == null || !created.Add(agg) || compiler.FAbortOutFile()) return;
+            agg.Interfaces.List.Append(agg.BaseClassSym).Concat(Members(agg).OfType<MEMBVARSYM>().Select(f => f.TypeSym).Where(f => f.IsValueType())).ToList().ForEach(CreateType);
             foreach (METHSYM m in Members(agg).OfType<METHSYM>()) if (m.IsExplicitImplementation || (m.SlotSymWithType.Sym as METHSYM)?.ClassSym.IsInterface == true) compiler.Emitter.EmitMethodImpl(m);
             try { agg.TypeBuilder.CreateType(); }
             catch (Exception e) { compiler.Error(ERRORKIND.ERROR, e); }
-            foreach (AGGSYM g in SymIterator<SYM>.Children<AGGSYM>(agg).Where(a => a.FirstDeclSym == null).ToList()) CreateType(g);   // compiler-made
+            foreach (AGGSYM g in SymIterator<SYM>.Children<AGGSYM>(agg).Where(a => a.FirstDeclSym == null).ToList()) CreateType(g.GetThisType());   // compiler-made
         }
 
         #endregion

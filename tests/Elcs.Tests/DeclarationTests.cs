@@ -78,7 +78,6 @@ namespace Elcs.Tests
             Assert.Equal("D explicit d:7 6 True s2\n", Elcs.Program(@"using System;
 using Con = System.Console;
 namespace N.M {
-    enum E { A, B = 5, C }
     interface I { string Name { get; } }
     abstract class Base : I {
         public const int K = (int)E.C + 1;
@@ -88,6 +87,7 @@ namespace N.M {
         public virtual int M(params int[] a) { return 1; }
         public virtual U As<U>(object o) where U : class { return null; }
     }
+    class L : F<D> { } class F<T> where T : new() { }
     partial class D : Base {
         public override string Name { get { return ""D""; } }
         public override int M(int[] a) { return 2; }
@@ -95,13 +95,14 @@ namespace N.M {
     }
     [Serializable] partial class D {
         public override string Say() { return ""d:"" + Inner.V; }
-        class Inner { public static int V = K; }
+        class Inner { public static E V = E.C + 1; }
         static T New<T>() where T : new() { return new T(); }
         static void Main() {
             Base b = New<D>();
             Con.WriteLine(b.Name + "" "" + ((I)b).Name + "" "" + b.Say() + "" "" + (int)E.C + "" "" + typeof(D).IsSerializable + "" "" + b.As<string>(""s"") + new D().M(1, 2));
         }
     }
+    enum E { A, B = 5, C }
 }
 "));
         }
@@ -122,8 +123,6 @@ class P { static void Main() { new C().Run(); new D().Run(); } }"));
             {
                 e.Write("a.cs", @"using System; using System.Reflection; using System.Runtime.CompilerServices;
 using System.Diagnostics; [assembly: Tag(K.E.B)]
-class TagAttribute : Attribute { public string N; public TagAttribute(string n) { N = n; }
-    public TagAttribute(params object[] v) { N = string.Join("","", v); } public override string ToString() { return N; } }
 [Tag(K.E.A)] class K { public enum E : byte { A, [Obsolete(""old"")] B } }
 [Obsolete] class O { }
 class B { [Conditional(""DEBUG"")] public virtual void T(string s) { Console.WriteLine(""trace "" + s); } }
@@ -146,11 +145,13 @@ class P : B
     }
 }
 [Conditional(""DEBUG"")] class CAttribute : Attribute { }
+class TagAttribute : Attribute { public string N; public TagAttribute(string n) { N = n; }
+    public TagAttribute(params object[] v) { N = string.Join("","", v); } public override string ToString() { return N; } }
 [return: Tag(""d"")] delegate void D([Tag(""x"")] int x, params int[] r);
 interface J { int this[int i] { get; } }
 partial class E : J { static E() { } [Tag(""e"")] public event Action A; [field: NonSerialized] event Action B; [method: Tag(""m"")] public event Action M; [IndexerName(""At"")] public int this[int i] { get { return i; } [param: Tag(""v"")] set { } }
     [Tag(""pd""), C] partial void Pm([Tag(""pp"")] int a); partial void Pm(int a) { } public void G<[Tag(""g"")] Y>() where Y : struct { } }");
-                Assert.Equal("a.cs(2,46): warning CS0618: 'K.E.B' is obsolete: 'old'\na.cs(21,27): warning CS0618: 'P.Old()' is obsolete: 'use F'\na.cs(21,45): warning CS0612: 'O' is obsolete\n", e.Build("/nowarn:67 a.cs").Replace("\r", ""));
+                Assert.Equal("a.cs(2,46): warning CS0618: 'K.E.B' is obsolete: 'old'\na.cs(19,27): warning CS0618: 'P.Old()' is obsolete: 'use F'\na.cs(19,45): warning CS0612: 'O' is obsolete\n", e.Build("/nowarn:67 a.cs").Replace("\r", ""));
                 string r = "ret\nx p\ny q\n1 OeTruemAtget_AtFalseTrue\nB A 1,two,K,,System.Int32[],System.Action`1[System.Int32],System.Action`1[T],System.Int32[] True\ndxSystem.ParamArrayAttributevg1ppxpd";
                 Assert.Equal(r + "\n", e.RunExe("a.exe"));
                 e.Build("/define:DEBUG a.cs");
