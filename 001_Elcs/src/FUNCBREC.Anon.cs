@@ -557,7 +557,7 @@ internal partial class ILGENREC
         // anything else is a value: Constant(value, type)
         GenExpr(e);
         if (FT(e) != FUNDTYPE.REF) Op(ILCODE.BOX, T(e.TypeSym));
-        return Factory("Constant", typeof(object), TypeOf(T(e.TypeSym)));
+        return Factory("Constant", typeof(object), TypeOf(T(e.TypeSym) ?? typeof(object)));
     }
 }
 }

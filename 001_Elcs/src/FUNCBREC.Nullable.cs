@@ -63,6 +63,11 @@ internal partial class FUNCBREC
             ops[i] = o.TypeSym is NUBSYM ? NubValue(w) : w;
         }
         EXPR all = b == null ? has[0] : NewBinop(tree, EXPRKIND.BITAND, bt, has[0], has[1]);
+        EXPR r = b == null ? BindUnaryOp(tree, ek, ops[0]) : BindBinaryOp(tree, ek, ops[0], ops[1]);
+        if (!r.IsOK) return r;
+        NUBSYM nub = symmgr.GetNubType(r.TypeSym);
+        if (curAnon?.Tree != null && b != null && r is EXPRBINOP x)
+            return NewBinop(tree, ek, IsRelational(ek) ? r.TypeSym : nub, MustCast(a, symmgr.GetNubType(x.Operand1.TypeSym), tree), MustCast(b, symmgr.GetNubType(x.Operand2.TypeSym), tree));
         NUBSYM nb = symmgr.GetNubType(bt);
         if ((ek == EXPRKIND.BITAND || ek == EXPRKIND.BITOR) && StripNub(a.TypeSym) == bt && StripNub(b.TypeSym) == bt)
         {
@@ -72,11 +77,8 @@ internal partial class FUNCBREC
             return NewBinop(tree, EXPRKIND.QMARK, nb, NewBinop(tree, EXPRKIND.BITOR, bt, decides(0), decides(1)),
                 NewBinop(tree, EXPRKIND.BINOP, nb, NubNew(NewConst(bt, or, tree), nb), NubCond(tree, all, NubNew(NewConst(bt, !or, tree), nb), nb)));
         }
-        EXPR r = b == null ? BindUnaryOp(tree, ek, ops[0]) : BindBinaryOp(tree, ek, ops[0], ops[1]);
-        if (!r.IsOK) return r;
         if (eq) return NewBinop(tree, ek == EXPRKIND.EQ ? EXPRKIND.LOGAND : EXPRKIND.LOGOR, bt, NewBinop(tree, ek, bt, has[0], has[1]), r);
         if (IsRelational(ek)) return NewBinop(tree, EXPRKIND.LOGAND, bt, all, r);
-        NUBSYM nub = symmgr.GetNubType(r.TypeSym);
         return NubCond(tree, all, NubNew(r, nub), nub);
     }
 }

@@ -66,8 +66,8 @@ class In { public int X; public System.Collections.Generic.List<int> L = new Sys
 class P {
     static int Twice(int x) { return 2 * x; }
     static void Main() {
-        int limit = 10;
-        Expression<Func<Item, bool>> cheap = i => i.Price < limit && i.Name != null;
+        int? limit = 10;
+        Expression<Func<Item, bool>> cheap = i => i.Price < limit && i != null;
         Expression<Func<int, string>> show = n => n > 0 ? ""pos"" + Twice(n) : ((double)n).ToString();
         Expression<Func<string, Item>> make = s => new Item(s, s.Length);
         Expression<Func<int[], int>> first = a => a[0] + a.Length;
