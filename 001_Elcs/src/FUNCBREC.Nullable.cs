@@ -36,6 +36,7 @@ internal partial class FUNCBREC
         if (nd == null && (ns == null || kind == ConvKind.Implicit)) return null;
         if (Convert(ns != null ? TypeOnly(ns.BaseTypeSym) : expr, d, kind, null, false, userDefined) == null) return null;
         if (!build) return expr;
+        if (curAnon?.Tree != null) return NewCast(expr, dest, 0);
         if (ns == null) return NubNew(Convert(expr, d, kind, tree, true, userDefined), nd);
         if (nd == null) return Convert(BindPatternProperty(tree, expr, "Value"), d, kind, tree, true, userDefined);
         EXPRWRAP w = Wrap(expr);
