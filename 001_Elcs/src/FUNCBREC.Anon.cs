@@ -511,6 +511,7 @@ internal partial class ILGENREC
         LOCSLOTINFO s;
         Type r = null;
         string ck = (e.Flags & EXPRFLAG.CHECKOVERFLOW) != 0 ? "Checked" : "";
+        int k = (c == null ? e.Kind : FUNCBREC.KindOfOp(Compiler.ClsDeclRec.OperatorOfName(c.MethodWithInst.Sym.Name))) - EXPRKIND.ADD;
         switch (e.Kind)
         {
             case EXPRKIND.LAMBDAEXPR:
@@ -525,7 +526,7 @@ internal partial class ILGENREC
                 return Factory("Coalesce", GenTree(q.TestExpr as EXPRWRAP ?? (q.TestExpr as EXPRPROP).ObjectExpr), GenTree(q.ElseExpr));
             case EXPRKIND.ARRINIT: case EXPRKIND.NEWARRAY:
                 return Factory(b == null ? "NewArrayInit" : "NewArrayBounds", TypeOf(T(((ARRAYSYM)e.TypeSym).ElementTypeSym)), TreeArgs(b?.Operand1 ?? ((EXPRARRINIT)e).ArgumentsExpr));
-            case EXPRKIND.FIELD: case EXPRKIND.PROP: case EXPRKIND.CALL:
+            case EXPRKIND.FIELD: case EXPRKIND.PROP: case EXPRKIND.CALL when k < 0:
                 EXPR obj = Obj(e), args = p?.ArgumentsExpr ?? c?.ArgumentsExpr;
                 bool ctor = (e.Flags & EXPRFLAG.NEWOBJCALL) != 0;
                 r = obj != null ? GenTree(obj) : EX;
@@ -546,13 +547,14 @@ internal partial class ILGENREC
                 bool list = Obj(steps.FirstOrDefault()) is EXPRLOCAL;
                 return Factory(list ? "ListInit" : "MemberInit", GenTree(((EXPRBINOP)b.Operand1).Operand2), list ? Inits(steps) : Bindings(steps, null));
         }
-        int k = e.Kind - EXPRKIND.ADD;
         if (k >= 0 && k < treeOps.Length && treeOps[k] != "")
         {
-            // the operands (a CLASS: the type of IS, AS), a QMARK's three
+            // the operands (a CLASS: the type of IS, AS), a QMARK's three; an operator's arguments
             EXPRBINOP alt = e.Kind == EXPRKIND.QMARK ? (EXPRBINOP)b.Operand2 : null;
-            return Factory(treeOps[k] + ck, new[] { b.Operand1, alt?.Operand1 ?? b.Operand2, alt?.Operand2 }.Where(x => x != null)
-                .Select(x => x.Kind == EXPRKIND.CLASS ? TypeOf(T(x.TypeSym)) : GenTree(x)).ToArray());
+            var ts = (c != null ? Items(c.ArgumentsExpr) : new[] { b.Operand1, alt?.Operand1 ?? b.Operand2, alt?.Operand2 }.Where(x => x != null))
+                .Select(x => x.Kind == EXPRKIND.CLASS ? TypeOf(T(x.TypeSym)) : GenTree(x)).ToList();
+            if (c != null) { if (k > 12 && k < 19) { LdcI4(0); ts.Add(typeof(bool)); } ts.Add(MemberOf(e)); }
+            return Factory(treeOps[k] + ck, ts.ToArray());
         }
         // anything else is a value: Constant(value, type)
         GenExpr(e);

@@ -30,7 +30,7 @@ internal partial class FUNCBREC
     static string OpText(EXPRKIND ek) => CParser.GetTokenInfo(CParser.GetOperatorInfo(opOfKind[ek]).TokenID).Text;
     static string OpName(EXPRKIND ek) { string n; return CLSDREC.opNames.TryGetValue(opOfKind[ek], out n) ? n : null; }
 
-    static EXPRKIND KindOfOp(OPERATOR op) { EXPRKIND ek; return opKinds.TryGetValue(op, out ek) && ek != EXPRKIND.LOGAND && ek != EXPRKIND.LOGOR ? ek : EXPRKIND.ERROR; }
+    internal static EXPRKIND KindOfOp(OPERATOR op) { EXPRKIND ek; return opKinds.TryGetValue(op, out ek) && ek != EXPRKIND.LOGAND && ek != EXPRKIND.LOGOR ? ek : EXPRKIND.ERROR; }
 
     static bool IsRelational(EXPRKIND ek) => ek >= EXPRKIND.EQ && ek <= EXPRKIND.GE;
 

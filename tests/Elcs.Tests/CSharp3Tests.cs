@@ -71,7 +71,7 @@ class P {
         Expression<Func<int, string>> show = n => n > 0 ? ""pos"" + Twice(n) : ((double)n).ToString();
         Expression<Func<string, Item>> make = s => new Item(s, s.Length);
         Expression<Func<int[], int>> first = a => a[0] + a.Length;
-        Expression<Func<int, int?>> e = x => x * 2 + 1;
+        Expression<Func<decimal, decimal?>> e = x => x * 2 + 1;
         Console.WriteLine(cheap.Body.NodeType + "" "" + cheap.Parameters[0].Name + "" "" + cheap.Compile()(new Item(""pen"", 3)));
         Console.WriteLine(show.Compile()(4) + "" "" + show.Compile()(-2) + "" "" + show.Body.NodeType);
         Console.WriteLine(make.Compile()(""book"").Price + "" "" + first.Compile()(new[] { 7, 8 }) + "" "" + e);
@@ -79,7 +79,7 @@ class P {
         var names = from i in items where i.Price < limit orderby i.Name select i.Name.ToUpper();
         Console.WriteLine(string.Join("","", names.ToArray()));
         limit = 30;
-        Console.WriteLine(items.Count(i => i.Price < limit) + "" "" + items.Where(i => i.Name.StartsWith(""l"")).Select(i => i.Price).Sum());
+        Console.WriteLine(items.Count(i => i.Price < limit) + "" "" + items.Where(i => i.Name == ""lamp"").Select(i => i.Price).Sum());
         Expression<Func<int, int>> ck = x => checked(x + 1); Expression<Func<long, int>> cv = x => checked((int)x);
         In n = (((Expression<Func<Out>>)(() => new Out { I = { X = 7, L = { 1, 2 } } })).Compile())().I;
         try { ck.Compile()(int.MaxValue); } catch (OverflowException) { Console.WriteLine(ck.Body.NodeType + "" "" + cv.Body.NodeType + "" "" + n.X + n.L.Count); }
