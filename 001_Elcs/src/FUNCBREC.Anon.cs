@@ -433,7 +433,7 @@ internal partial class ILGENREC
         "LessThan LessThanOrEqual GreaterThan GreaterThanOrEqual AndAlso OrElse Not    ArrayIndex    Condition ArrayLength TypeIs TypeAs").Split(' ');
     readonly Dictionary<LOCVARSYM, LOCSLOTINFO> treePars = new Dictionary<LOCVARSYM, LOCSLOTINFO>();
 
-    Type Factory(string name, params Type[] ps) { MethodInfo m = EX.GetMethod(name, ps); Op(ILCODE.CALL, m); return m.ReturnType; }
+    Type Factory(string name, params Type[] ps) { MethodInfo m = EX.GetMethod(name, ps.Where(t => t != null).ToArray()); Op(ILCODE.CALL, m); return m.ReturnType; }
 
     Type TypeOf(Type t) { Op(ILCODE.LDTOKEN, t); Op(ILCODE.CALL, TY.GetMethod("GetTypeFromHandle")); return TY; }
 
@@ -520,7 +520,7 @@ internal partial class ILGENREC
             case EXPRKIND.LOCAL when treePars.TryGetValue(((EXPRLOCAL)e).LocVarSym, out s): LoadSlot(s); return EX;
             case EXPRKIND.WRAP: return GenTree(((EXPRWRAP)e).Expr);
             case EXPRKIND.ZEROINIT: return Factory("New", TypeOf(T(e.TypeSym)));
-            case EXPRKIND.CAST: return Factory("Convert" + ck, GenTree(((EXPRCAST)e).Operand), TypeOf(T(e.TypeSym)));
+            case EXPRKIND.CAST: case EXPRKIND.CALL when e.Flags.HasFlag(EXPRFLAG.USERDEFINEDCONVERSION): return Factory("Convert" + ck, GenTree((e as EXPRCAST)?.Operand ?? c.ArgumentsExpr), TypeOf(T(e.TypeSym)), c == null ? null : MemberOf(e));
             case EXPRKIND.DBLQMARK:
                 EXPRDBLQMARK q = (EXPRDBLQMARK)e;
                 return Factory("Coalesce", GenTree(q.TestExpr as EXPRWRAP ?? (q.TestExpr as EXPRPROP).ObjectExpr), GenTree(q.ElseExpr));
