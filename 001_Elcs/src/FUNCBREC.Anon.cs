@@ -532,6 +532,7 @@ internal partial class ILGENREC
                 r = obj != null ? GenTree(obj) : EX;
                 if (obj == null && !ctor) Op(ILCODE.LDNULL);
                 Type m = MemberOf(e);
+                if (ctor && e.TypeSym.Name?[0] == '<') { Type ta = TreeArgs(args); TypeOf(T(e.TypeSym)); Op(ILCODE.CALL, TY.GetMethod("GetProperties", Type.EmptyTypes)); return Factory("New", m, ta, typeof(PropertyInfo[])); }
                 return f != null ? Factory("Field", r, m) : p != null && args == null ? Factory("Property", r, m) : ctor ? Factory("New", m, TreeArgs(args)) : Factory("Call", r, m, TreeArgs(args));
             case EXPRKIND.CONCAT:
                 foreach (EXPR x in Items(((EXPRCONCAT)e).List))
@@ -549,10 +550,10 @@ internal partial class ILGENREC
         }
         if (k >= 0 && k < treeOps.Length && treeOps[k] != "")
         {
-            // the operands (a CLASS: the type of IS, AS), a QMARK's three; an operator's arguments
+            // the operands (a CLASS: the type of IS, AS), a QMARK's three and type; an operator's arguments
             EXPRBINOP alt = e.Kind == EXPRKIND.QMARK ? (EXPRBINOP)b.Operand2 : null;
-            var ts = (c != null ? Items(c.ArgumentsExpr) : new[] { b.Operand1, alt?.Operand1 ?? b.Operand2, alt?.Operand2 }.Where(x => x != null))
-                .Select(x => x.Kind == EXPRKIND.CLASS ? TypeOf(T(x.TypeSym)) : GenTree(x)).ToList();
+            var ts = (c != null ? Items(c.ArgumentsExpr) : new[] { b.Operand1, alt?.Operand1 ?? b.Operand2, alt?.Operand2, alt != null ? e : null }.Where(x => x != null))
+                .Select(x => x.Kind == EXPRKIND.CLASS || x == e ? TypeOf(T(x.TypeSym)) : GenTree(x)).ToList();
             if (c != null) { if (k > 12 && k < 19) { LdcI4(0); ts.Add(typeof(bool)); } ts.Add(MemberOf(e)); }
             return Factory(treeOps[k] + ck, ts.ToArray());
         }

@@ -127,7 +127,7 @@ internal partial class FUNCBREC
         {
             if (!build) return expr;
             if (src.IsValueType()) return NewCast(expr, dest, 0);
-            return c != null && c.ConstVal.IsNull ? (EXPR)NewConst(dest, null, expr.TreeNode) : NewCast(expr, dest, 0);
+            return c != null && c.ConstVal.IsNull ? (EXPR)NewConst(dest, null, expr.TreeNode) : isExplicit || curAnon?.Tree == null || src is TYVARSYM ? NewCast(expr, dest, 0) : expr;
         }
         if (isExplicit)
         {

@@ -60,7 +60,7 @@ class P {
         [Fact]
         public void LambdasToExpressionTrees()
         {
-            Assert.Equal("AndAlso i True\npos8 -2 Conditional\n4 9 x => Convert(((x * 2) + 1), Nullable`1)\nCUP,PEN\n3 25\nAddChecked ConvertChecked 72d => Convert(d, DateTimeOffset)\n", Elcs.Program(@"using System; using System.Linq; using System.Linq.Expressions;
+            Assert.Equal("AndAlso i True\npos8 -2 Conditional\n4 9 x => Convert(((x * 2) + 1), Nullable`1)\nCUP,PEN\n3 25\nAddChecked ConvertChecked 72d => new <>f__AnonymousType0`1(T = Convert(d, DateTimeOffset))\n", Elcs.Program(@"using System; using System.Linq; using System.Linq.Expressions;
 class Item { public string Name; public int Price; public Item(string n, int p) { Name = n; Price = p; } }
 class In { public int X; public System.Collections.Generic.List<int> L = new System.Collections.Generic.List<int>(); } class Out { public In I = new In(); }
 class P {
@@ -80,7 +80,7 @@ class P {
         Console.WriteLine(string.Join("","", names.ToArray()));
         limit = 30;
         Console.WriteLine(items.Count(i => i.Price < limit) + "" "" + items.Where(i => i.Name == ""lamp"").Select(i => i.Price).Sum());
-        Expression<Func<int, int>> ck = x => checked(x + 1); Expression<Func<long, int>> cv = x => checked((int)x); Expression<Func<DateTime, DateTimeOffset>> t = d => d;
+        Expression<Func<int, int>> ck = x => checked(x + 1); Expression<Func<long, int>> cv = x => checked((int)x); Expression<Func<DateTime, object>> t = d => new { T = (DateTimeOffset)d };
         In n = (((Expression<Func<Out>>)(() => new Out { I = { X = 7, L = { 1, 2 } } })).Compile())().I;
         try { ck.Compile()(int.MaxValue); } catch (OverflowException) { Console.WriteLine(ck.Body.NodeType + "" "" + cv.Body.NodeType + "" "" + n.X + n.L.Count + t); }
     }
