@@ -536,10 +536,7 @@ internal partial class ILGENREC
                 return f != null ? Factory("Field", r, m) : p != null && args == null ? Factory("Property", r, m) : ctor ? Factory("New", m, TreeArgs(args)) : Factory("Call", r, m, TreeArgs(args));
             case EXPRKIND.CONCAT:
                 foreach (EXPR x in Items(((EXPRCONCAT)e).List))
-                {
-                    Type t = FT(x) == FUNDTYPE.REF ? GenTree(x) : Factory("Convert", GenTree(x), TypeOf(typeof(object)));
-                    r = r == null ? t : Factory("Add", r, t, MemberOf(typeof(string).GetMethod("Concat", new[] { typeof(object), typeof(object) }), typeof(string)));
-                }
+                    r = r == null ? GenTree(x) : Factory("Add", r, GenTree(x), MemberOf(typeof(string).GetMethod("Concat", new[] { typeof(object), typeof(object) }), typeof(string)));
                 return r;
             case EXPRKIND.SEQUENCE:
                 // an initializer (see FUNCBREC.BindNew)
