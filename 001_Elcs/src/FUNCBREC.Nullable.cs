@@ -67,8 +67,13 @@ internal partial class FUNCBREC
         EXPR r = b == null ? BindUnaryOp(tree, ek, ops[0]) : BindBinaryOp(tree, ek, ops[0], ops[1]);
         if (!r.IsOK) return r;
         NUBSYM nub = symmgr.GetNubType(r.TypeSym);
-        if (curAnon?.Tree != null && b != null && r is EXPRBINOP x)
-            return NewBinop(tree, ek, IsRelational(ek) ? r.TypeSym : nub, MustCast(a, symmgr.GetNubType(x.Operand1.TypeSym), tree), MustCast(b, symmgr.GetNubType(x.Operand2.TypeSym), tree));
+        if (curAnon?.Tree != null && b != null && ((r as EXPRCALL)?.ArgumentsExpr ?? r) is EXPRBINOP x)
+        {
+            x.Operand1 = MustCast(a, symmgr.GetNubType(x.Operand1.TypeSym), tree);
+            x.Operand2 = MustCast(b, symmgr.GetNubType(x.Operand2.TypeSym), tree);
+            if (!IsRelational(ek)) r.TypeSym = nub;
+            return r;
+        }
         NUBSYM nb = symmgr.GetNubType(bt);
         if ((ek == EXPRKIND.BITAND || ek == EXPRKIND.BITOR) && StripNub(a.TypeSym) == bt && StripNub(b.TypeSym) == bt)
         {

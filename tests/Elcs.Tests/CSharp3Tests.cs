@@ -60,7 +60,7 @@ class P {
         [Fact]
         public void LambdasToExpressionTrees()
         {
-            Assert.Equal("AndAlso i True\npos8 -2 Conditional\n4 9 x => Convert(((x * 2) + 1), Nullable`1)\nCUP,PEN\n3 25\nAddChecked ConvertChecked 72d => new <>f__AnonymousType0`1(T = Convert(d, DateTimeOffset))\n", Elcs.Program(@"using System; using System.Linq; using System.Linq.Expressions;
+            Assert.Equal("AndAlso i True\npos8 -2 Conditional\n4 9 x => ((x * Convert(2, Nullable`1)) + Convert(1, Nullable`1))\nCUP,PEN\n3 25\nAddChecked ConvertChecked 72d => new <>f__AnonymousType0`1(T = Convert(d, DateTimeOffset))\n", Elcs.Program(@"using System; using System.Linq; using System.Linq.Expressions;
 class Item { public string Name; public int Price; public Item(string n, int p) { Name = n; Price = p; } }
 class In { public int X; public System.Collections.Generic.List<int> L = new System.Collections.Generic.List<int>(); } class Out { public In I = new In(); }
 class P {
@@ -71,7 +71,7 @@ class P {
         Expression<Func<int, string>> show = n => n > 0 ? ""pos"" + Twice(n) : ((double)n).ToString();
         Expression<Func<string, Item>> make = s => new Item(s, s.Length);
         Expression<Func<int[], int>> first = a => a[0] + a.Length;
-        Expression<Func<decimal, decimal?>> e = x => x * 2 + 1;
+        Expression<Func<decimal?, decimal?>> e = x => x * 2 + 1;
         Console.WriteLine(cheap.Body.NodeType + "" "" + cheap.Parameters[0].Name + "" "" + cheap.Compile()(new Item(""pen"", 3)));
         Console.WriteLine(show.Compile()(4) + "" "" + show.Compile()(-2) + "" "" + show.Body.NodeType);
         Console.WriteLine(make.Compile()(""book"").Price + "" "" + first.Compile()(new[] { 7, 8 }) + "" "" + e);
