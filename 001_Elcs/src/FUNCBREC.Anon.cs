@@ -433,7 +433,7 @@ internal partial class ILGENREC
         "LessThan LessThanOrEqual GreaterThan GreaterThanOrEqual AndAlso OrElse Not    ArrayIndex    Condition ArrayLength TypeIs TypeAs").Split(' ');
     readonly Dictionary<LOCVARSYM, LOCSLOTINFO> treePars = new Dictionary<LOCVARSYM, LOCSLOTINFO>();
 
-    Type Factory(string name, params Type[] ps) { MethodInfo m = EX.GetMethod(name, ps); Op(ILCODE.CALL, m); return m.ReturnType; }
+    Type Factory(string name, params Type[] ps) { MethodInfo m = EX.GetMethod(name, ps.Where(t => t != null).ToArray()); Op(ILCODE.CALL, m); return m.ReturnType; }
 
     Type TypeOf(Type t) { Op(ILCODE.LDTOKEN, t); Op(ILCODE.CALL, TY.GetMethod("GetTypeFromHandle")); return TY; }
 
@@ -511,6 +511,7 @@ internal partial class ILGENREC
         LOCSLOTINFO s;
         Type r = null;
         string ck = (e.Flags & EXPRFLAG.CHECKOVERFLOW) != 0 ? "Checked" : "";
+        int k = (c == null ? e.Kind : FUNCBREC.KindOfOp(Compiler.ClsDeclRec.OperatorOfName(c.MethodWithInst.Sym.Name))) - EXPRKIND.ADD;
         switch (e.Kind)
         {
             case EXPRKIND.LAMBDAEXPR:
@@ -519,25 +520,23 @@ internal partial class ILGENREC
             case EXPRKIND.LOCAL when treePars.TryGetValue(((EXPRLOCAL)e).LocVarSym, out s): LoadSlot(s); return EX;
             case EXPRKIND.WRAP: return GenTree(((EXPRWRAP)e).Expr);
             case EXPRKIND.ZEROINIT: return Factory("New", TypeOf(T(e.TypeSym)));
-            case EXPRKIND.CAST: return Factory("Convert" + ck, GenTree(((EXPRCAST)e).Operand), TypeOf(T(e.TypeSym)));
+            case EXPRKIND.CAST: case EXPRKIND.CALL when e.Flags.HasFlag(EXPRFLAG.USERDEFINEDCONVERSION): return Factory("Convert" + ck, GenTree((e as EXPRCAST)?.Operand ?? c.ArgumentsExpr), TypeOf(T(e.TypeSym)), c == null ? null : MemberOf(e));
             case EXPRKIND.DBLQMARK:
                 EXPRDBLQMARK q = (EXPRDBLQMARK)e;
                 return Factory("Coalesce", GenTree(q.TestExpr as EXPRWRAP ?? (q.TestExpr as EXPRPROP).ObjectExpr), GenTree(q.ElseExpr));
             case EXPRKIND.ARRINIT: case EXPRKIND.NEWARRAY:
                 return Factory(b == null ? "NewArrayInit" : "NewArrayBounds", TypeOf(T(((ARRAYSYM)e.TypeSym).ElementTypeSym)), TreeArgs(b?.Operand1 ?? ((EXPRARRINIT)e).ArgumentsExpr));
-            case EXPRKIND.FIELD: case EXPRKIND.PROP: case EXPRKIND.CALL:
+            case EXPRKIND.FIELD: case EXPRKIND.PROP: case EXPRKIND.CALL when k < 0:
                 EXPR obj = Obj(e), args = p?.ArgumentsExpr ?? c?.ArgumentsExpr;
                 bool ctor = (e.Flags & EXPRFLAG.NEWOBJCALL) != 0;
                 r = obj != null ? GenTree(obj) : EX;
                 if (obj == null && !ctor) Op(ILCODE.LDNULL);
                 Type m = MemberOf(e);
+                if (ctor && e.TypeSym.Name?[0] == '<') { Type ta = TreeArgs(args); TypeOf(T(e.TypeSym)); Op(ILCODE.CALL, TY.GetMethod("GetProperties", Type.EmptyTypes)); return Factory("New", m, ta, typeof(PropertyInfo[])); }
                 return f != null ? Factory("Field", r, m) : p != null && args == null ? Factory("Property", r, m) : ctor ? Factory("New", m, TreeArgs(args)) : Factory("Call", r, m, TreeArgs(args));
             case EXPRKIND.CONCAT:
                 foreach (EXPR x in Items(((EXPRCONCAT)e).List))
-                {
-                    Type t = FT(x) == FUNDTYPE.REF ? GenTree(x) : Factory("Convert", GenTree(x), TypeOf(typeof(object)));
-                    r = r == null ? t : Factory("Add", r, t, MemberOf(typeof(string).GetMethod("Concat", new[] { typeof(object), typeof(object) }), typeof(string)));
-                }
+                    r = r == null ? GenTree(x) : Factory("Add", r, GenTree(x), MemberOf(typeof(string).GetMethod("Concat", new[] { typeof(object), typeof(object) }), typeof(string)));
                 return r;
             case EXPRKIND.SEQUENCE:
                 // an initializer (see FUNCBREC.BindNew)
@@ -546,18 +545,19 @@ internal partial class ILGENREC
                 bool list = Obj(steps.FirstOrDefault()) is EXPRLOCAL;
                 return Factory(list ? "ListInit" : "MemberInit", GenTree(((EXPRBINOP)b.Operand1).Operand2), list ? Inits(steps) : Bindings(steps, null));
         }
-        int k = e.Kind - EXPRKIND.ADD;
         if (k >= 0 && k < treeOps.Length && treeOps[k] != "")
         {
-            // the operands (a CLASS: the type of IS, AS), a QMARK's three
+            // the operands (a CLASS: the type of IS, AS), a QMARK's three and type; an operator's arguments
             EXPRBINOP alt = e.Kind == EXPRKIND.QMARK ? (EXPRBINOP)b.Operand2 : null;
-            return Factory(treeOps[k] + ck, new[] { b.Operand1, alt?.Operand1 ?? b.Operand2, alt?.Operand2 }.Where(x => x != null)
-                .Select(x => x.Kind == EXPRKIND.CLASS ? TypeOf(T(x.TypeSym)) : GenTree(x)).ToArray());
+            var ts = (c != null ? Items(c.ArgumentsExpr) : new[] { b.Operand1, alt?.Operand1 ?? b.Operand2, alt?.Operand2, alt != null ? e : null }.Where(x => x != null))
+                .Select(x => x.Kind == EXPRKIND.CLASS || x == e ? TypeOf(T(x.TypeSym)) : GenTree(x)).ToList();
+            if (c != null) { if (k > 12 && k < 19) { LdcI4(0); ts.Add(typeof(bool)); } ts.Add(MemberOf(e)); }
+            return Factory(treeOps[k] + ck, ts.ToArray());
         }
         // anything else is a value: Constant(value, type)
         GenExpr(e);
         if (FT(e) != FUNDTYPE.REF) Op(ILCODE.BOX, T(e.TypeSym));
-        return Factory("Constant", typeof(object), TypeOf(T(e.TypeSym)));
+        return Factory("Constant", typeof(object), TypeOf(T(e.TypeSym) ?? typeof(object)));
     }
 }
 }

@@ -36,6 +36,7 @@ internal partial class FUNCBREC
         if (nd == null && (ns == null || kind == ConvKind.Implicit)) return null;
         if (Convert(ns != null ? TypeOnly(ns.BaseTypeSym) : expr, d, kind, null, false, userDefined) == null) return null;
         if (!build) return expr;
+        if (curAnon?.Tree != null) return NewCast(expr, dest, 0);
         if (ns == null) return NubNew(Convert(expr, d, kind, tree, true, userDefined), nd);
         if (nd == null) return Convert(BindPatternProperty(tree, expr, "Value"), d, kind, tree, true, userDefined);
         EXPRWRAP w = Wrap(expr);
@@ -63,6 +64,16 @@ internal partial class FUNCBREC
             ops[i] = o.TypeSym is NUBSYM ? NubValue(w) : w;
         }
         EXPR all = b == null ? has[0] : NewBinop(tree, EXPRKIND.BITAND, bt, has[0], has[1]);
+        EXPR r = b == null ? BindUnaryOp(tree, ek, ops[0]) : BindBinaryOp(tree, ek, ops[0], ops[1]);
+        if (!r.IsOK) return r;
+        NUBSYM nub = symmgr.GetNubType(r.TypeSym);
+        if (curAnon?.Tree != null && b != null && ((r as EXPRCALL)?.ArgumentsExpr ?? r) is EXPRBINOP x)
+        {
+            x.Operand1 = MustCast(a, symmgr.GetNubType(x.Operand1.TypeSym), tree);
+            x.Operand2 = MustCast(b, symmgr.GetNubType(x.Operand2.TypeSym), tree);
+            if (!IsRelational(ek)) r.TypeSym = nub;
+            return r;
+        }
         NUBSYM nb = symmgr.GetNubType(bt);
         if ((ek == EXPRKIND.BITAND || ek == EXPRKIND.BITOR) && StripNub(a.TypeSym) == bt && StripNub(b.TypeSym) == bt)
         {
@@ -72,11 +83,8 @@ internal partial class FUNCBREC
             return NewBinop(tree, EXPRKIND.QMARK, nb, NewBinop(tree, EXPRKIND.BITOR, bt, decides(0), decides(1)),
                 NewBinop(tree, EXPRKIND.BINOP, nb, NubNew(NewConst(bt, or, tree), nb), NubCond(tree, all, NubNew(NewConst(bt, !or, tree), nb), nb)));
         }
-        EXPR r = b == null ? BindUnaryOp(tree, ek, ops[0]) : BindBinaryOp(tree, ek, ops[0], ops[1]);
-        if (!r.IsOK) return r;
         if (eq) return NewBinop(tree, ek == EXPRKIND.EQ ? EXPRKIND.LOGAND : EXPRKIND.LOGOR, bt, NewBinop(tree, ek, bt, has[0], has[1]), r);
         if (IsRelational(ek)) return NewBinop(tree, EXPRKIND.LOGAND, bt, all, r);
-        NUBSYM nub = symmgr.GetNubType(r.TypeSym);
         return NubCond(tree, all, NubNew(r, nub), nub);
     }
 }

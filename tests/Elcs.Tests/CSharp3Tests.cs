@@ -60,18 +60,18 @@ class P {
         [Fact]
         public void LambdasToExpressionTrees()
         {
-            Assert.Equal("AndAlso i True\npos8 -2 Conditional\n4 9 x => ((x * 2) + 1)\nCUP,PEN\n3 25\nAddChecked ConvertChecked 72\n", Elcs.Program(@"using System; using System.Linq; using System.Linq.Expressions;
+            Assert.Equal("AndAlso i True\npos8 -2 Conditional\n4 9 x => ((x * Convert(2, Nullable`1)) + Convert(1, Nullable`1))\nCUP,PEN\n3 25\nAddChecked ConvertChecked 72d => new <>f__AnonymousType0`1(T = Convert(d, DateTimeOffset))\n", Elcs.Program(@"using System; using System.Linq; using System.Linq.Expressions;
 class Item { public string Name; public int Price; public Item(string n, int p) { Name = n; Price = p; } }
 class In { public int X; public System.Collections.Generic.List<int> L = new System.Collections.Generic.List<int>(); } class Out { public In I = new In(); }
 class P {
     static int Twice(int x) { return 2 * x; }
     static void Main() {
-        int limit = 10;
-        Expression<Func<Item, bool>> cheap = i => i.Price < limit && i.Name != null;
+        int? limit = 10;
+        Expression<Func<Item, bool>> cheap = i => i.Price < limit && i != null;
         Expression<Func<int, string>> show = n => n > 0 ? ""pos"" + Twice(n) : ((double)n).ToString();
         Expression<Func<string, Item>> make = s => new Item(s, s.Length);
         Expression<Func<int[], int>> first = a => a[0] + a.Length;
-        Expression<Func<int, int>> e = x => x * 2 + 1;
+        Expression<Func<decimal?, decimal?>> e = x => x * 2 + 1;
         Console.WriteLine(cheap.Body.NodeType + "" "" + cheap.Parameters[0].Name + "" "" + cheap.Compile()(new Item(""pen"", 3)));
         Console.WriteLine(show.Compile()(4) + "" "" + show.Compile()(-2) + "" "" + show.Body.NodeType);
         Console.WriteLine(make.Compile()(""book"").Price + "" "" + first.Compile()(new[] { 7, 8 }) + "" "" + e);
@@ -79,10 +79,10 @@ class P {
         var names = from i in items where i.Price < limit orderby i.Name select i.Name.ToUpper();
         Console.WriteLine(string.Join("","", names.ToArray()));
         limit = 30;
-        Console.WriteLine(items.Count(i => i.Price < limit) + "" "" + items.Where(i => i.Name.StartsWith(""l"")).Select(i => i.Price).Sum());
-        Expression<Func<int, int>> ck = x => checked(x + 1); Expression<Func<long, int>> cv = x => checked((int)x);
+        Console.WriteLine(items.Count(i => i.Price < limit) + "" "" + items.Where(i => i.Name == ""lamp"").Select(i => i.Price).Sum());
+        Expression<Func<int, int>> ck = x => checked(x + 1); Expression<Func<long, int>> cv = x => checked((int)x); Expression<Func<DateTime, object>> t = d => new { T = (DateTimeOffset)d };
         In n = (((Expression<Func<Out>>)(() => new Out { I = { X = 7, L = { 1, 2 } } })).Compile())().I;
-        try { ck.Compile()(int.MaxValue); } catch (OverflowException) { Console.WriteLine(ck.Body.NodeType + "" "" + cv.Body.NodeType + "" "" + n.X + n.L.Count); }
+        try { ck.Compile()(int.MaxValue); } catch (OverflowException) { Console.WriteLine(ck.Body.NodeType + "" "" + cv.Body.NodeType + "" "" + n.X + n.L.Count + t); }
     }
 }"));
         }
