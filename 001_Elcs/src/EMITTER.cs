@@ -33,12 +33,16 @@ namespace Elcs
         }
 
         // Mono's writer takes no MethodOnTypeBuilderInst as a MethodImpl: once the types exist, their runtime method.
-        internal void EndOutputFile(bool writeFile)
+        // It writes an interface method's token as defined: make it the row Save gives (rows go by type).
+        internal unsafe void EndOutputFile(bool writeFile)
         {
             FieldInfo f = typeof(MethodBuilder).GetField("override_methods", BindingFlags.NonPublic | BindingFlags.Instance);
             MethodInfo resolve = typeof(ModuleBuilder).GetMethod("RuntimeResolve", BindingFlags.NonPublic | BindingFlags.Static);
             foreach (MethodInfo[] o in implsOnBuilders.Select(mb => (MethodInfo[])f.GetValue(mb)))
                 for (int i = 0; i < o.Length; i++) o[i] = (MethodInfo)resolve.Invoke(null, new object[] { o[i] });
+            var a = new List<MethodBase>(); int n = 0x6000001;
+            try { for (;;) a.Add(outfile.ModuleBuilder.ResolveMethod(n + a.Count)); } catch { }
+            foreach (var m in a.OrderBy(m => m.DeclaringType.MetadataToken)) if (n++ > 0 && m.DeclaringType.IsInterface && !m.DeclaringType.IsGenericType) *(int*)(m.MethodHandle.Value + 4) = n - 1;
             implsOnBuilders.Clear();
             outfile = null;
         }

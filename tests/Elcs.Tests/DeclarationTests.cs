@@ -78,6 +78,7 @@ namespace Elcs.Tests
             Assert.Equal("D explicit d:7 6 True s2\n", Elcs.Program(@"using System;
 using Con = System.Console;
 namespace N.M {
+    class H { Action a = () => { }; }
     interface I { string Name { get; } }
     abstract class Base : I {
         public const int K = (int)E.C + 1;
