@@ -186,7 +186,8 @@ namespace Elcs
         {
             TypeBuilder tb = agg.TypeBuilder;
             if (!agg.IsInterface && agg.BaseClassSym != null) tb.SetParent(GetType(agg.BaseClassSym, agg, null));
-            if (agg.Interfaces != null) foreach (TYPESYM i in agg.Interfaces.List) tb.AddInterfaceImplementation(GetType(i, agg, null));
+            // agg<T> as agg itself where implemented explicitly, or Mono cannot load agg<int>
+            if (agg.Interfaces != null) foreach (AGGTYPESYM i in agg.Interfaces.List) tb.AddInterfaceImplementation(i.AllTypeArguments.Count > 0 && SymIterator<SYM>.Children<METHSYM>(agg).Any(m => m.SlotSymWithType.AggTypeSym == i) ? i.GetAggregate().Type.MakeGenericType(i.AllTypeArguments.List.Select(a => a == agg.GetThisType() ? tb : GetType(a, agg, null)).ToArray()) : GetType(i, agg, null));
             EmitTypeVarBounds(agg.AllTypeVariables, agg.GenericParameterTypes, agg, null);
         }
 

@@ -95,15 +95,17 @@ class Square : Shape {
         [Fact]
         public void ForeachOverExplicitGenericInterfaceRuns()
         {
-            Assert.Equal("125\n", Elcs.Program(@"using System; using System.Collections; using System.Collections.Generic;
+            Assert.Equal("1245\n", Elcs.Program(@"using System; using System.Collections; using System.Collections.Generic;
 class Bag<T> : IEnumerable<T> {
     List<T> items = new List<T>();
     public void Add(T t) { items.Add(t); }
     IEnumerator<T> IEnumerable<T>.GetEnumerator() { return items.GetEnumerator(); }
     IEnumerator IEnumerable.GetEnumerator() { return items.GetEnumerator(); }
 }
+class N<T> : IComparable<N<T>>, IComparable<C> { int IComparable<N<T>>.CompareTo(N<T> o) { return 3; } int IComparable<C>.CompareTo(C o) { return 4; } }
+class M : N<int> { }
 class C : IComparable<C> { int v; int IComparable<C>.CompareTo(C o) { return v - o.v; }
-    static void Main() { Bag<int> b = new Bag<int>(); b.Add(1); b.Add(2); foreach (int i in b) Console.Write(i);
+    static void Main() { Bag<int> b = new Bag<int>(); b.Add(1); b.Add(2); foreach (int i in b) Console.Write(i); Console.Write(((IComparable<C>)new M()).CompareTo(null));
         C c = new C(); c.v = 5; Console.WriteLine(((IComparable<C>)c).CompareTo(new C())); } }"));
         }
 
