@@ -49,20 +49,20 @@ namespace Elcs
         internal static bool IsStatic(SYM s) => (s as METHPROPSYM)?.IsStatic ?? (s as EVENTSYM)?.IsStatic ?? (s as MEMBVARSYM)?.IsStatic ?? false;
 
         TypeArray Subst(TypeArray types, AGGTYPESYM ats, TypeArray methodArgs) =>
-            TypeArray.Size(ats?.AllTypeArguments) == 0 && TypeArray.Size(methodArgs) == 0 ? types : SymMgr.SubstTypeArray(types, ats.AllTypeArguments, methodArgs, SubstTypeFlagsEnum.NormNone);
+            TypeArray.Size(ats?.AllTypeArguments) == 0 && TypeArray.Size(methodArgs) == 0 ? types : SymMgr.SubstTypeArray(types, ats?.AllTypeArguments, methodArgs, SubstTypeFlagsEnum.NormNone);
 
         TYPESYM Subst(TYPESYM type, AGGTYPESYM ats, TypeArray methodArgs) =>
             TypeArray.Size(ats?.AllTypeArguments) == 0 && TypeArray.Size(methodArgs) == 0 ? type : SymMgr.SubstType(type, ats.AllTypeArguments, methodArgs, SubstTypeFlagsEnum.NormNone);
 
-        // Whether member a has the signature of member b of the type bIn (refOut: ref and out alike).
-        bool SameSignature(SYM a, SYM b, AGGTYPESYM bIn, bool refOut = false)
+        // Whether member a (of aIn) has the signature of member b of the type bIn (refOut: ref and out alike).
+        bool SameSignature(SYM a, SYM b, AGGTYPESYM bIn, bool refOut = false, AGGTYPESYM aIn = null)
         {
             METHPROPSYM x = a as METHPROPSYM, y = b as METHPROPSYM;
             if (x == null || y == null) return true;
             TypeArray tv = (x as METHSYM)?.TypeVariables;
             if (TypeArray.Size(tv) != TypeArray.Size((y as METHSYM)?.TypeVariables)) return false;
-            TypeArray ys = Subst(y.ParameterTypes, bIn, tv);
-            return x.ParameterTypes.Count == ys.Count && x.ParameterTypes.List.Zip(ys.List, (p, q) => p == q ||
+            TypeArray ys = Subst(y.ParameterTypes, bIn, tv), xs = Subst(x.ParameterTypes, aIn, tv);
+            return xs.Count == ys.Count && xs.List.Zip(ys.List, (p, q) => p == q ||
                 refOut && p is PARAMMODSYM && q is PARAMMODSYM && (p as PARAMMODSYM).ParamTypeSym == (q as PARAMMODSYM).ParamTypeSym).All(same => same);
         }
 
@@ -213,7 +213,7 @@ namespace Elcs
                 {
                     METHSYM m = MethodOf(s);
                     if (m == null || !m.IsAbstract || (s as METHSYM)?.IsAnyAccessor == true || s.Name == null) continue;
-                    bool done = BaseClasses(self, t).Any(c => Named(s.Name, c.GetAggregate()).Any(o => o.Kind == s.Kind && (MethodOf(o)?.IsOverride ?? false) && SameSignature(o, s, t)));
+                    bool done = BaseClasses(self, t).Any(c => Named(s.Name, c.GetAggregate()).Any(o => o.Kind == s.Kind && (MethodOf(o)?.IsOverride ?? false) && SameSignature(o, s, t, false, c)));
                     if (!done) compiler.Error(ErrNode(agg), CSCERRID.ERR_UnimplementedAbstractMethod, new ErrArg(agg), new ErrArg(new SymWithType { Sym = s, AggTypeSym = t }));
                 }
             }
@@ -227,7 +227,7 @@ namespace Elcs
             AGGSYM baseAgg = agg.GetBaseAgg();
             foreach (AGGTYPESYM iface in agg.AllInterfaces.List.OfType<AGGTYPESYM>())
             {
-                bool inherited = baseAgg != null && compiler.IsBaseType(baseAgg.GetThisType(), iface);
+                bool inherited = baseAgg != null && compiler.IsBaseType(self.GetBaseClass(), iface);
                 foreach (SYM s in Members(iface.GetAggregate()))
                 {
                     if ((s as METHSYM)?.IsAnyAccessor == true || s is MEMBVARSYM || s.Name == null) continue;

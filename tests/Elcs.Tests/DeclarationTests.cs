@@ -64,7 +64,7 @@ namespace Elcs.Tests
         [InlineData("class B { public void M() {} }\nclass C : B { public void M() {} static void Main() {} }\n", "a.cs(2,27): warning CS0108:")]
         [InlineData("class B { public virtual void M() {} }\nclass C : B { public void M() {} static void Main() {} }\n", "a.cs(2,27): warning CS0114:")]
         [InlineData("class C { public new void M() {} static void Main() {} }\n", "a.cs(1,27): warning CS0109:")]
-        [InlineData("class C {\n    int x;\n    static void Main() {}\n}\n", "a.cs(2,9): warning CS0169:")]
+        [InlineData("class C {\n    int x;\n    static void Main() {}\n}\nabstract class B<X> { public abstract void M(X x); }\ninterface I<Z> { void N(); }\nclass D<T> : B<T>, I<T> { public override void M(T t) {} void I<T>.N() {} }\nclass L : D<int>, I<int> {}\n", "a.cs(2,9): warning CS0169:")]
         public void DeclarationWarnings(string source, string expected)
         {
             int exit;
