@@ -558,6 +558,7 @@ internal partial class FUNCBREC
             call.MethodWithInst.Sym = acc;
             call.MethodWithInst.AggTypeSym = ev.EventWithType.AggTypeSym;
             call.ObjectExpr = ev.ObjectExpr;
+            if (IsBase(call.ObjectExpr)) call.Flags |= EXPRFLAG.BASECALL;
             call.ArgumentsExpr = MustConvert(right, ev.TypeSym, tree.Operand2);
             return call;
         }

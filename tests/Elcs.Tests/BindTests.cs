@@ -22,9 +22,10 @@ class Bag {
     public int this[int i] { get { return items[i]; } set { items[i] = value; } }
     public int Total { get { return items[0] + items[1]; } }
     public Color Color = Color.Green;
-    public event EventHandler Changed;
+    public virtual event EventHandler Changed;
     public void Fire() { if (Changed != null) Changed(this, EventArgs.Empty); } public static implicit operator string(Bag b) { return ""b""; }
 }
+class Bag2 : Bag { public override event EventHandler Changed { add { base.Changed += value; } remove { } } }
 class P {
     delegate int D(int[] x);
     static int Sum(params int[] xs) { int s = 0; foreach (int x in xs) s += x; return s; }
@@ -41,7 +42,7 @@ class P {
         Swap(ref a, ref b); string s; Get(out s);
         Console.WriteLine(a + "","" + b + "" "" + s + "" "" + Sum() + Sum(1, 2, 3) + "" "" + Ov(1) + Ov(""x""));
         Money m = 5; m = m + new Money(50); Console.WriteLine(m);
-        Bag bag = new Bag(); bag[0] = 40; bag[1] += 2; bag.Changed += OnChanged; bag.Fire();
+        Bag bag = new Bag2(); bag[0] = 40; bag[1] += 2; bag.Changed += OnChanged; bag.Fire();
         Console.WriteLine(bag.Total + "" "" + Pick(0, fired) + bag + bag.Color + G(bag));
         int[] arr = { 3, 1, 2 }; Color Color = Color.Blue; int[,] grid = new int[2, 3]; grid[1, 2] = arr[arr.Length - 1]++;
         Console.WriteLine(grid[1, 2] + "" "" + arr[2] + "" "" + (Color.Green | Color.Red) + "" "" + (int)Color + new D(Sum)(arr));
