@@ -142,18 +142,18 @@ class P : B
         foreach (var p in f.GetParameters()) Console.WriteLine(p.Name + "" "" + p.GetCustomAttributes(false)[0]);
         Console.WriteLine(Old() + "" "" + new O() + A(t.GetEvent(""A"")) + t.GetField(""B"", k).IsNotSerialized + A(t.GetMethod(""remove_M"")) + t.GetDefaultMembers()[0].Name + t.GetMethod(""get_At"").Name + t.GetMethod(""set_At"").IsVirtual + t.TypeInitializer.IsPrivate + A(t.GetProperty(""At"")));
         Console.WriteLine(typeof(P).Assembly.GetCustomAttributes(typeof(TagAttribute), false)[0] + "" "" + typeof(K).GetCustomAttributes(false)[0] + "" "" + f.GetCustomAttributes(false)[0] + "" "" + typeof(K.E).GetField(""B"").IsDefined(typeof(ObsoleteAttribute), false));
-        Console.WriteLine(A(i.ReturnParameter) + A(i.GetParameters()[0]) + A(i.GetParameters()[1]) + A(t.GetMethod(""set_At"").GetParameters()[1]) + A(y) + y.GetGenericParameterConstraints().Length + A(m.GetParameters()[0]) + typeof(D).GetMethod(""BeginInvoke"").GetParameters()[0].Name + A(m));
+        Console.WriteLine(A(i.ReturnParameter) + A(i.GetParameters()[0]) + A(i.GetParameters()[1]) + A(t.GetMethod(""set_At"").GetParameters()[1]) + A(y) + y.GetGenericParameterConstraints().Length + A(m.GetParameters()[0]) + typeof(D).GetMethod(""BeginInvoke"").GetParameters()[0].Name + t.GetProperty(""Q.Item"", k).Name + A(m));
     }
 }
 [Conditional(""DEBUG"")] class CAttribute : Attribute { }
 class TagAttribute : Attribute { public string N; public TagAttribute(string n) { N = n; }
     public TagAttribute(params object[] v) { N = string.Join("","", v); } public override string ToString() { return N; } }
 [return: Tag(""d"")] delegate void D([Tag(""x"")] int x, params int[] r);
-interface J { int this[int i] { get; } }
-partial class E : J { static E() { } [Tag(""e"")] public event Action A; [field: NonSerialized] event Action B; [method: Tag(""m"")] public event Action M; [IndexerName(""At"")] public int this[int i] { get { return i; } [param: Tag(""v"")] set { } }
+interface J { int this[int i] { get; } } interface Q { int this[int i] { get; } }
+partial class E : J, Q { int Q.this[int i] { get { return 0; } } static E() { } [Tag(""e"")] public event Action A; [field: NonSerialized] event Action B; [method: Tag(""m"")] public event Action M; [IndexerName(""At"")] public int this[int i] { get { return i; } [param: Tag(""v"")] set { } }
     [Tag(""pd""), C] partial void Pm([Tag(""pp"")] int a); partial void Pm(int a) { } public void G<[Tag(""g"")] Y>() where Y : struct { } }");
                 Assert.Equal("a.cs(2,46): warning CS0618: 'K.E.B' is obsolete: 'old'\na.cs(19,27): warning CS0618: 'P.Old()' is obsolete: 'use F'\na.cs(19,45): warning CS0612: 'O' is obsolete\n", e.Build("/nowarn:67 a.cs").Replace("\r", ""));
-                string r = "ret\nx p\ny q\n1 OeTruemAtget_AtFalseTrue\nB A 1,two,K,,System.Int32[],System.Action`1[System.Int32],System.Action`1[T],System.Int32[] True\ndxSystem.ParamArrayAttributevg1ppxpd";
+                string r = "ret\nx p\ny q\n1 OeTruemAtget_AtFalseTrue\nB A 1,two,K,,System.Int32[],System.Action`1[System.Int32],System.Action`1[T],System.Int32[] True\ndxSystem.ParamArrayAttributevg1ppxQ.Itempd";
                 Assert.Equal(r + "\n", e.RunExe("a.exe"));
                 e.Build("/define:DEBUG a.cs");
                 Assert.Equal("trace a\nassert\n" + r + "CAttribute\n", e.RunExe("a.exe"));
