@@ -261,8 +261,11 @@ namespace Elcs
                 GetValue(first, out name);
                 sym.SetDeprecated(GetValue(ILGENREC.Items((ctorExpr as EXPRCALL).ArgumentsExpr).ElementAtOrDefault(1), out isCLS) && isCLS, name);
             }
-            else if (attributeTypeSym.IsPredefType(PREDEFTYPE.INDEXERNAME) && GetValue(first, out name) && sym is INDEXERSYM ix) {
-                foreach (METHSYM a in new[] { ix.GetMethodSym, ix.SetMethodSym }) if (a != null) a.Name = a.Name.Substring(0, 4) + (ix.RealName = name); return; }
+            else if (attributeTypeSym.IsPredefType(PREDEFTYPE.INDEXERNAME) && GetValue(first, out name) && sym is INDEXERSYM ix)
+            {
+                foreach (METHSYM a in new[] { ix.GetMethodSym, ix.SetMethodSym }) if (a != null) a.Name = a.Name.Substring(0, 4) + (ix.RealName = name);
+                return;
+            }
             if (!isEarly) VerifyAndEmitCore(attrNode);
         }
 

@@ -394,6 +394,7 @@ namespace Elcs
             }
         }
 
+        // preparing holds the prepared aggregates not compiled yet (CreateType compiles some early).
         internal void CompileNamespace(NSDECLSYM nsDecl)
         {
             foreach (AGGSYM agg in Aggs(nsDecl)) if (preparing.Remove(agg) | !created.Contains(agg)) Compile(agg);
@@ -426,15 +427,16 @@ namespace Elcs
         void CompileMethod(METHSYM meth, AGGINFO aggInfo)
         {
             BASENODE node = meth.ParseTreeNode;
+            bool end = node is DELEGATENODE && meth.Name == "EndInvoke";
             BASENODE parameters = (node as METHODBASENODE)?.ParametersNode ?? (meth.PropertySym?.ParseTreeNode as PROPERTYNODE)?.ParametersNode ?? (meth.IsCtor ? null : node as DELEGATENODE)?.ParametersNode;
-            List<PARAMETERNODE> paramNodes = Nodes(parameters).OfType<PARAMETERNODE>().Where(p => !(node is DELEGATENODE) || meth.Name[0] != 'E' || (p.Flags & (NODEFLAGS.PARMMOD_REF | NODEFLAGS.PARMMOD_OUT)) != 0).ToList();
+            List<PARAMETERNODE> paramNodes = Nodes(parameters).OfType<PARAMETERNODE>().Where(p => !end || (p.Flags & (NODEFLAGS.PARMMOD_REF | NODEFLAGS.PARMMOD_OUT)) != 0).ToList();
             METHINFO info = new METHINFO { MethodSym = meth, ParametersNode = parameters, AttributesNode = meth.GetAttributesNode() ?? (node as DELEGATENODE)?.AttributesNode };
             for (int i = 0; i < meth.ParameterTypes.Count; i++)
             {
                 PARAMETERNODE p = i < paramNodes.Count ? paramNodes[i] : null;
                 info.ParameterInfos.Add(new PARAMINFO
                 {
-                    Name = p?.NameNode?.Name ?? (node is DELEGATENODE ? (meth.IsCtor ? "object method" : meth.Name[0] == 'E' ? "result" : "callback object").Split()[i - paramNodes.Count] : "value"), TypeSym = meth.ParameterTypes[i], ParameterNode = p, AttrBaseNode = p == null ? info.AttributesNode : p.AttributesNode,
+                    Name = p?.NameNode?.Name ?? (node is DELEGATENODE ? (meth.IsCtor ? "object method" : end ? "result" : "callback object").Split()[i - paramNodes.Count] : "value"), TypeSym = meth.ParameterTypes[i], ParameterNode = p, AttrBaseNode = p == null ? info.AttributesNode : p.AttributesNode,
                     IsOut = (meth.ParameterTypes[i] as PARAMMODSYM)?.IsOut == true, IsParametersArray = p != null && (p.Flags & NODEFLAGS.PARMMOD_PARAMS) != 0,
                 });
             }

@@ -42,7 +42,11 @@ namespace Elcs
                 for (int i = 0; i < o.Length; i++) o[i] = (MethodInfo)resolve.Invoke(null, new object[] { o[i] });
             var a = new List<MethodBase>(); int n = 0x6000001;
             try { for (;;) a.Add(outfile.ModuleBuilder.ResolveMethod(n + a.Count)); } catch { }
-            foreach (var m in a.OrderBy(m => m.DeclaringType.MetadataToken)) if (n++ > 0 && m.DeclaringType.IsInterface && !m.DeclaringType.IsGenericType) *(int*)(m.MethodHandle.Value + 4) = n - 1;
+            foreach (var m in a.OrderBy(m => m.DeclaringType.MetadataToken))
+            {
+                if (m.DeclaringType.IsInterface && !m.DeclaringType.IsGenericType) *(int*)(m.MethodHandle.Value + 4) = n;
+                n++;
+            }
             implsOnBuilders.Clear();
             outfile = null;
         }

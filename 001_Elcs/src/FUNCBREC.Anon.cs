@@ -551,7 +551,7 @@ internal partial class ILGENREC
             EXPRBINOP alt = e.Kind == EXPRKIND.QMARK ? (EXPRBINOP)b.Operand2 : null;
             var ts = (c != null ? Items(c.ArgumentsExpr) : new[] { b.Operand1, alt?.Operand1 ?? b.Operand2, alt?.Operand2, alt != null ? e : null }.Where(x => x != null))
                 .Select(x => x.Kind == EXPRKIND.CLASS || x == e ? TypeOf(T(x.TypeSym)) : GenTree(x)).ToList();
-            if (c != null) { if (k > 12 && k < 19) { LdcI4(0); ts.Add(typeof(bool)); } ts.Add(MemberOf(e)); }
+            if (c != null) { if (FUNCBREC.IsRelational(k + EXPRKIND.ADD)) { LdcI4(0); ts.Add(typeof(bool)); } ts.Add(MemberOf(e)); }
             return Factory(treeOps[k] + ck, ts.ToArray());
         }
         // anything else is a value: Constant(value, type)

@@ -32,7 +32,7 @@ internal partial class FUNCBREC
 
     internal static EXPRKIND KindOfOp(OPERATOR op) { EXPRKIND ek; return opKinds.TryGetValue(op, out ek) && ek != EXPRKIND.LOGAND && ek != EXPRKIND.LOGOR ? ek : EXPRKIND.ERROR; }
 
-    static bool IsRelational(EXPRKIND ek) => ek >= EXPRKIND.EQ && ek <= EXPRKIND.GE;
+    internal static bool IsRelational(EXPRKIND ek) => ek >= EXPRKIND.EQ && ek <= EXPRKIND.GE;
 
     // Types whose operators are user-defined (decimal's and string's are declared in their classes).
     static bool IsUserOperand(TYPESYM t) => t is AGGTYPESYM && !t.IsEnumType() && (!t.IsSimpleType() || t.IsPredefType(PREDEFTYPE.DECIMAL));
