@@ -9,7 +9,7 @@ namespace Elcs
     internal class BSYMMGR
     {
         // Assembly ids: global alias, error assembly, this assembly, unresolved; then assigned ids; then modules.
-        internal const int kaidNil = -1, kaidGlobal = 0, kaidErrorAssem = 1, kaidThisAssembly = 2, kaidUnresolved = 3;
+        internal const int kaidNil = -1, kaidGlobal = 0, kaidThisAssembly = 2, kaidUnresolved = 3;
         internal const int kaidStartAssigning = 4, kaidMinModule = 0x10000000;
 
         internal static readonly TypeArray EmptyTypeArray = new TypeArray();

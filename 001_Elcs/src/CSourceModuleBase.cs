@@ -164,11 +164,12 @@ namespace Elcs
 		// mapping methods
 		internal virtual void MapLocation(POSDATA pos, out string fileName, out bool isHidden, out bool isMapped)
 		{
-			// The mapped file name from the line map is discarded. The name reported is always
-			// this module's own source file, which becomes null when SourceText is null.
+			// A #line maps pos's line and the file; else the file is this module's own (null without SourceText).
 			string mappedFileName = null;
-			LineMap.Map(pos.LineIndex, out mappedFileName, out isHidden, out isMapped);			
-			if (SourceFileInfo != null)
+			pos.LineIndex = LineMap.Map(pos.LineIndex, out mappedFileName, out isHidden, out isMapped);
+			if (isMapped)
+				fileName = mappedFileName;
+			else if (SourceFileInfo != null)
 				fileName = IOUtil.SelectFileName(SourceFileInfo, OptionManager.FullPaths);
 			else
 				fileName = null;

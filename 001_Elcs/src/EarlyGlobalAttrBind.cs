@@ -242,14 +242,14 @@ namespace Elcs
                             int num;
                             this.GetValue(oneExpr, out num);
 
-                            // The valid range is 0 to (int)CharSet.Auto. On an out-of-range value,
-                            // the error is reported and the field is then set to the raw number.
+                            // The valid range is 0 to (int)CharSet.Auto; an out-of-range value is reported and stored as 0.
                             if (num < 0 || num > (int)CharSet.Auto)
                             {
                                 compiler.Error(oneExpr.TreeNode, CSCERRID.ERR_InvalidDefaultCharSetValue);
                                 outFile.DefaultCharSet = (CharSet)0;
                             }
-                            outFile.DefaultCharSet = (CharSet)num;
+                            else
+                                outFile.DefaultCharSet = (CharSet)num;
                             break;
                         }
                     }
