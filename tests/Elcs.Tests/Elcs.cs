@@ -17,11 +17,11 @@ namespace Elcs.Tests
         {
             for (DirectoryInfo d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
             {
-                string bin = Path.Combine(d.FullName, "001_Elcs", "bin");
+                string bin = Path.Combine(d.FullName, "Elcs", "bin");
                 if (Directory.Exists(bin))
                     foreach (string exe in Directory.GetFiles(bin, "elcs.exe", SearchOption.AllDirectories)) return exe;
             }
-            throw new FileNotFoundException("elcs.exe: build 001_Elcs/Elcs.csproj first");
+            throw new FileNotFoundException("elcs.exe: build Elcs/Elcs.csproj first");
         }
 
         public string Write(string name, string text) { File.WriteAllText(Path.Combine(Dir, name), text); return name; }

@@ -110,8 +110,8 @@ class TagAttribute : Attribute { }
         {
             using (Elcs e = new Elcs())
             {
-                e.Build("/target:module /out:Sub.netmodule " + Sample("002_Sub/src/Sub.Prog1.cs"));
-                e.Build("/addmodule:Sub.netmodule /out:part.exe " + Sample("003_part/src/Program.cs"));
+                e.Build("/target:module /out:Sub.netmodule " + Sample("Sub/src/Sub.Prog1.cs"));
+                e.Build("/addmodule:Sub.netmodule /out:part.exe " + Sample("part/src/Program.cs"));
                 Assert.Equal("Sub Program: Called from Main\n", e.RunExe("part.exe"));
             }
         }
