@@ -16,7 +16,7 @@ namespace Elcs
         internal bool IsPredefined;
         internal PREDEFTYPE PredefinedTypeID = PREDEFTYPE.UNDEFINED;
         internal bool IsSource, HasParseTree, IsAbstract, IsSealed, HasExternReference;
-        internal bool IsAttribute, IsMultipleAttribute, IsComImport, HasLinkDemand, IsParameterProcuct;
+        internal bool IsAttribute, IsMultipleAttribute, IsComImport, HasLinkDemand, IsParameterProduct;
         internal AttributeTargets AttributeClass;
         internal string ComImportCoClass, DeprecatedMessage;
         internal bool HasExtensionMethods;

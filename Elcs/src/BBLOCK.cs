@@ -55,7 +55,7 @@ namespace Elcs
             internal int StartOffset;
 
             internal BBLOCK MarkedWithBBlock;
-            internal SWITCHDESTGOTO MarkedWithSwith;
+            internal SWITCHDESTGOTO MarkedWithSwitch;
 
             // the IL instructions of this block.
             internal List<ILInstruction> CodeList;

@@ -463,7 +463,7 @@ namespace Elcs
         internal RESFILESYM CreateEmbeddedResourceFile(FileInfo fileInfo, string logicalName, ResourceAttributes access)
             => CreateResourceFile(fileInfo, MetadataFileRootSym, logicalName, access);
 
-        internal RESFILESYM CreateSeperateResourceFile(FileInfo fileInfo, OUTFILESYM holder, string logicalName, ResourceAttributes access)
+        internal RESFILESYM CreateSeparateResourceFile(FileInfo fileInfo, OUTFILESYM holder, string logicalName, ResourceAttributes access)
             => CreateResourceFile(fileInfo, holder, logicalName, access);
 
         // Null if a resource of this logical name exists already.

@@ -72,7 +72,7 @@ namespace Elcs
             globalSymbolManager = new SYMMGR(Controller, this);
             CCSymbolTable = new NAMETABLE();
             OptionManager = Controller.OptionManager;
-            nameManger = manager;
+            nameManager = manager;
             Importer = new IMPORTER(this);
             FuncBRec = new FUNCBREC(this);
             ClsDeclRec = new CLSDREC(this);
@@ -84,7 +84,7 @@ namespace Elcs
 
         public CNameManager NameManager
         {
-            get { return nameManger; }
+            get { return nameManager; }
         }
 
         internal LSYMMGR LocalSymbolManager
@@ -103,7 +103,7 @@ namespace Elcs
         }
 
         #region Private Constants and Fields
-        private CNameManager nameManger;
+        private CNameManager nameManager;
         protected SYMMGR globalSymbolManager;
         #endregion
 
@@ -117,7 +117,7 @@ namespace Elcs
 
         internal NAMETABLE CCSymbolTable;
 
-        internal PARENTSYM ExternalAilasParentSym
+        internal PARENTSYM ExternAliasParentSym
         {
             get { return privExternAliasParentSym; }
         }
@@ -1063,7 +1063,7 @@ namespace Elcs
         }
 
         /// <remarks>
-        /// Excplicitly defining CSCERRID as the type of the argument in order to use overloading
+        /// Explicitly defining CSCERRID as the type of the argument in order to use overloading
         ///  to access different localized string resources depending on the type.
         /// </remarks>
         internal void ErrAppendId(CSCERRID eid)
@@ -2119,7 +2119,7 @@ namespace Elcs
                 {
                     OUTFILESYM resourceFileHolderSym = GlobalSymbolManager.CreateOutFile(entry.Value.SearchName, TargetType.None, null, null, null, null);
                     resourceFileHolderSym.IsResource = true;
-                    resFileSym = GlobalSymbolManager.CreateSeperateResourceFile(entry.Value.FileInfo, resourceFileHolderSym, logicalFileName, entry.Value.Access);
+                    resFileSym = GlobalSymbolManager.CreateSeparateResourceFile(entry.Value.FileInfo, resourceFileHolderSym, logicalFileName, entry.Value.Access);
                     if (resFileSym != null)
                     {
                         resFileSym.IsEmbedded = false;
@@ -2376,9 +2376,9 @@ namespace Elcs
         }
 
 
-        internal INFILESYM AddOneMetadataFile(string file, int assemlyId)
+        internal INFILESYM AddOneMetadataFile(string file, int assemblyId)
         {
-            return GlobalSymbolManager.CreateMetadataFile(file, assemlyId, MainSymbolManager.MetadataFileRootSym);
+            return GlobalSymbolManager.CreateMetadataFile(file, assemblyId, MainSymbolManager.MetadataFileRootSym);
         }
 
         internal void AddStandardMetadata()
@@ -2503,14 +2503,14 @@ namespace Elcs
         {
             SYM sym = null;
             EXTERNALIASSYM externalAliasSym = null;
-            sym = LookupGlobalSym(aliasName, ExternalAilasParentSym, SYMBMASK.EXTERNALIASSYM);
+            sym = LookupGlobalSym(aliasName, ExternAliasParentSym, SYMBMASK.EXTERNALIASSYM);
             if (sym != null)
             {
                 externalAliasSym = sym as EXTERNALIASSYM;
             }
             if (externalAliasSym == null)
             {
-                externalAliasSym = MainSymbolManager.CreateGlobalSym(SYMKIND.EXTERNALIASSYM, aliasName, ExternalAilasParentSym) as EXTERNALIASSYM;
+                externalAliasSym = MainSymbolManager.CreateGlobalSym(SYMKIND.EXTERNALIASSYM, aliasName, ExternAliasParentSym) as EXTERNALIASSYM;
                 externalAliasSym.SetAssemblyID(MainSymbolManager.AllocateAssemblyID(externalAliasSym));
                 externalAliasSym.NsAidSym = MainSymbolManager.GetRootNsAid(externalAliasSym.GetAssemblyID());
             }

@@ -271,7 +271,7 @@ namespace Elcs
         // The parameters of a method: names, ref/out and params.
         internal void EmitMethodInfo(METHSYM meth, METHINFO info)
         {
-            meth.PrameterBuilderList = new List<ParameterBuilder>();
+            meth.ParameterBuilderList = new List<ParameterBuilder>();
             for (int i = 0; i < info.ParameterInfoCount; i++)
             {
                 PARAMINFO p = info.ParameterInfos[i];
@@ -279,7 +279,7 @@ namespace Elcs
                     : meth.MethodBuilder.DefineParameter(i + 1, p.GetParameterAttributes(), p.Name);
                 if (p.IsParametersArray)
                     p.ParameterBuilder.SetCustomAttribute(new CustomAttributeBuilder(typeof(ParamArrayAttribute).GetConstructor(Type.EmptyTypes), new object[0]));
-                meth.PrameterBuilderList.Add(p.ParameterBuilder);
+                meth.ParameterBuilderList.Add(p.ParameterBuilder);
             }
         }
 

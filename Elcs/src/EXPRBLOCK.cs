@@ -7,7 +7,7 @@ namespace Elcs
         /// </summary>
         internal BitSet ExitBitSet = new BitSet();
         internal EXPRSTMT StatementsExpr;
-        internal EXPRBLOCK OwingBlockExpr;
+        internal EXPRBLOCK OwningBlockExpr;
         internal SCOPESYM ScopeSym;
 
     }

@@ -301,7 +301,7 @@ internal partial class FUNCBREC
     EXPR NoteAssign(EXPR left, EXPR value)
     {
         LOCSLOTINFO s = (left as EXPRLOCAL)?.LocVarSym.LocSlotInfo;
-        if (s != null) { s.IsReferencedAssignement = true; s.IsReferenced |= value.Kind != EXPRKIND.CONSTANT; }
+        if (s != null) { s.IsReferencedAssignment = true; s.IsReferenced |= value.Kind != EXPRKIND.CONSTANT; }
         return left;
     }
 
@@ -314,7 +314,7 @@ internal partial class FUNCBREC
             if (s is SCOPESYM sc && (sc.ScopeFlags & SCOPEFLAGS.ARGSCOPE) == 0) ReportUnused(sc);
             BASENODE at = (l?.DeclTreeNode as VARDECLNODE)?.NameNode ?? (l?.DeclTreeNode as CATCHNODE)?.NameNode;
             if (at != null && !l.LocSlotInfo.IsReferenced && !l.IsConst && !l.IsNonWriteable)
-                Compiler.Error(at, l.LocSlotInfo.IsReferencedAssignement ? CSCERRID.WRN_UnreferencedVarAssg : CSCERRID.WRN_UnreferencedVar, new ErrArg(l.Name));
+                Compiler.Error(at, l.LocSlotInfo.IsReferencedAssignment ? CSCERRID.WRN_UnreferencedVarAssg : CSCERRID.WRN_UnreferencedVar, new ErrArg(l.Name));
         }
     }
 

@@ -299,7 +299,7 @@ internal partial class FUNCBREC
                     break;
                 case ORDERBYCLAUSENODE o:
                     for (ORDERBYCLAUSENODE.Ordering k = o.FirstOrdering; k != null && src.IsOK; k = k.Next)
-                        src = BindQueryCall(c, src, (k == o.FirstOrdering ? "OrderBy" : "ThenBy") + (k.ByDesending ? "Descending" : ""), null, lam(v, null, val(k.LambdaExpressionNode.ExpressionNode)));
+                        src = BindQueryCall(c, src, (k == o.FirstOrdering ? "OrderBy" : "ThenBy") + (k.ByDescending ? "Descending" : ""), null, lam(v, null, val(k.LambdaExpressionNode.ExpressionNode)));
                     break;
                 case SELECTCLAUSENODE s:
                     if (i == 0 || !same(s.LambdaExpressionNode)) src = BindQueryCall(c, src, "Select", null, lam(v, null, val(s.LambdaExpressionNode.ExpressionNode)));

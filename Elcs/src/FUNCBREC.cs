@@ -387,7 +387,7 @@ internal partial class FUNCBREC
     EXPRBLOCK PushBlock(BASENODE tree, SCOPEFLAGS flags)
     {
         EXPRBLOCK block = NewExpr<EXPRBLOCK>(tree, EXPRKIND.BLOCK, null);
-        block.OwingBlockExpr = curBlock;
+        block.OwningBlockExpr = curBlock;
         block.ScopeSym = curScope = NewScope(flags);
         if ((flags & SCOPEFLAGS.TRYSCOPE) == 0) block.ScopeSym.BlockExpr = block;
         block.ScopeSym.TreeNode = tree;
@@ -399,7 +399,7 @@ internal partial class FUNCBREC
     {
         block.StatementsExpr = Link(list);
         curScope = block.ScopeSym.ParentSym as SCOPESYM;
-        curBlock = block.OwingBlockExpr;
+        curBlock = block.OwningBlockExpr;
         return block;
     }
 

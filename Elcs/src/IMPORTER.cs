@@ -97,7 +97,7 @@ namespace Elcs
                 {
                     // The same assembly referenced twice: the first file stands for both, with the aliases of both.
                     first.AliasBits.Union(infile.AliasBits);
-                    for (SYM s = Compiler.ExternalAilasParentSym.FirstChildSym; s != null; s = s.NextSym)
+                    for (SYM s = Compiler.ExternAliasParentSym.FirstChildSym; s != null; s = s.NextSym)
                         if (((EXTERNALIASSYM)s).AssembliesBitset.TestBit(infile.GetAssemblyID())) ((EXTERNALIASSYM)s).AssembliesBitset.SetBit(first.GetAssemblyID());
                     return null;
                 }

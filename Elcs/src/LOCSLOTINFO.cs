@@ -16,7 +16,7 @@ namespace Elcs
         internal bool IsTemporary;
         internal bool HasInit;
         internal bool IsReferenced;
-        internal bool IsReferencedAssignement;
+        internal bool IsReferencedAssignment;
         internal bool MustBePinned;
         internal bool IsPinned;
         internal bool AliasPossible;

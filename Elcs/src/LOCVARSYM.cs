@@ -44,9 +44,9 @@ namespace Elcs
         //////////////////////////////////////////////////////////////////////////////////////
         // for line number debug information
         //
-        internal BBLOCK DegubBlockFirstUsed;  
+        internal BBLOCK DebugBlockFirstUsed;  
         /// <summary>
-        /// Paired with DegubBlockFirstUsed to locate the first use for debug scopes.
+        /// Paired with DebugBlockFirstUsed to locate the first use for debug scopes.
         /// </summary>
         internal int DebugOffsetFirstUsed;		//  offset into the first block.
 

@@ -27,7 +27,7 @@ namespace Elcs
         internal MemberInfo EmittedMemberInfo;
         internal TYPESYM ReturnTypeSym;
         internal TypeArray ParameterTypes;
-        internal List<System.Reflection.Emit.ParameterBuilder> PrameterBuilderList;
+        internal List<System.Reflection.Emit.ParameterBuilder> ParameterBuilderList;
         internal BASENODE ParseTreeNode;
         internal AGGDECLSYM ContainingAggDeclSym;
         internal SymWithType SlotSymWithType = new SymWithType();
@@ -77,7 +77,7 @@ namespace Elcs
 
     internal class AnonScopeInfo
     {
-        internal AnonMethInfo FirstAnonyousMethodInfo;
+        internal AnonMethInfo FirstAnonymousMethodInfo;
         internal AGGSYM HoistedAggSym;
         internal EXPRLOCAL LocalExpr;
     }
@@ -104,7 +104,7 @@ namespace Elcs
         private MethodKindEnum methodKind;
         internal CanInferStateEnum CanInferState;
         internal TypeArray TypeVariables;
-        internal uint EmittedTypeVariablestoken;
+        internal uint EmittedTypeVariablesToken;
         internal Type[] GenericParameterTypes;
         internal List<string> ConditionalSymbolNameList;
         private object obj;
@@ -419,7 +419,7 @@ namespace Elcs
         internal bool IsParametersArray;
         internal System.Reflection.Emit.ParameterBuilder ParameterBuilder;
 
-        internal bool IsParameterProcuct
+        internal bool IsParameterProduct
         {
             get
             {
@@ -428,7 +428,7 @@ namespace Elcs
                 {
                     return false;
                 }
-                return aggts.IsParameterProcuct;
+                return aggts.IsParameterProduct;
             }
         }
 
@@ -658,6 +658,6 @@ namespace Elcs
 
     internal class PROPINFO
     {
-        internal PARAMINFO[] ParmeterInfos;
+        internal PARAMINFO[] ParameterInfos;
     }
 }

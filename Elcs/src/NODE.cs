@@ -563,7 +563,7 @@ namespace Elcs
         internal class Ordering
         {
             internal LAMBDAEXPRNODE LambdaExpressionNode;
-            internal bool ByDesending;
+            internal bool ByDescending;
             internal Ordering Next;
         }
 
@@ -579,7 +579,7 @@ namespace Elcs
         {
             Ordering ordering = new Ordering();
             ordering.LambdaExpressionNode = expr;
-            ordering.ByDesending = descend;
+            ordering.ByDescending = descend;
 
             // The first entry is both head and tail.
             if (FirstOrdering == null)

@@ -330,7 +330,7 @@ namespace Elcs
             NSDECLSYM nd = alias.ParentSym as NSDECLSYM;
             if (alias.IsExtern)
             {
-                EXTERNALIASSYM ea = compiler.LookupGlobalSym(alias.Name, compiler.ExternalAilasParentSym, Mask(SYMKIND.EXTERNALIASSYM)) as EXTERNALIASSYM;
+                EXTERNALIASSYM ea = compiler.LookupGlobalSym(alias.Name, compiler.ExternAliasParentSym, Mask(SYMKIND.EXTERNALIASSYM)) as EXTERNALIASSYM;
                 if (ea == null) Err(node.AliasNode, CSCERRID.ERR_BadExternAlias, new ErrArg(alias.Name));
                 else alias.Sym = ea.NsAidSym;
                 return alias.Sym;

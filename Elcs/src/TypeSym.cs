@@ -44,11 +44,11 @@ namespace Elcs
         /// </summary>
         internal bool IsBitDefAssgCountSet { get { return bitDefAssgCount > 0; } }
 
-        internal bool IsParameterProcuct
+        internal bool IsParameterProduct
         {
             get
             {
-                return GetAggregate().IsParameterProcuct;
+                return GetAggregate().IsParameterProduct;
             }
         }
 

@@ -114,18 +114,18 @@ internal class EXPRGOTO : EXPRSTMT
     /// Holds either the label name or the resolved label expression. Setting one property replaces
     /// the other, and the getter for the kind not stored returns null.
     /// </summary>
-    private object labelObjct;
+    private object labelObject;
     
     internal string LabelName
     {
-        get { return labelObjct as string; }
-        set { labelObjct = value; }
+        get { return labelObject as string; }
+        set { labelObject = value; }
     }
 
     internal EXPRLABEL LabelExpr
     {
-        get { return labelObjct as EXPRLABEL; }
-        set { labelObjct = value; }
+        get { return labelObject as EXPRLABEL; }
+        set { labelObject = value; }
     }
 
     internal SCOPESYM    CurrentScopeSym;  // For finally-setting for leave changes.
