@@ -202,7 +202,6 @@ namespace Elcs
         internal NAMENODE NameNode;
     }
 
-    // Not yet in the grammar.
     class NESTEDTYPENODE : MEMBERNODE
     {
         internal BASENODE TypeNode;
