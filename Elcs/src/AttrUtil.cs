@@ -11,13 +11,13 @@ namespace Elcs
         internal static string BuildAttrTargetString(System.AttributeTargets validTargets)
         {
             StringBuilder stringBuilder = new StringBuilder();
-            uint num1 = (uint)(int)validTargets;
+            uint bits = (uint)validTargets;
             int length = AttributeTargetStrings.Length;
             int index = 0;
             // The loop stops as soon as no set bits remain, so high zero bits cost nothing.
-            while ((long)num1 != 0L && index < length)
+            while (bits != 0 && index < length)
             {
-                if (((int)num1 & 1) != 0)
+                if ((bits & 1) != 0)
                 {
                     if (stringBuilder.Length > 0)
                     {
@@ -25,7 +25,7 @@ namespace Elcs
                     }
                     stringBuilder.Append(AttributeTargetStrings[index]);
                 }
-                num1 >>= 1;
+                bits >>= 1;
                 ++index;
             }
             return stringBuilder.ToString();
@@ -45,7 +45,7 @@ namespace Elcs
             switch (typeSym.Kind)
             {
                 case SYMKIND.ARRAYSYM:
-                    ARRAYSYM arraysym = (object)typeSym as ARRAYSYM;
+                    ARRAYSYM arraysym = typeSym as ARRAYSYM;
                     StoreEncodedType(valueList, arraysym.ElementTypeSym, compiler);
                     break;
                 case SYMKIND.AGGTYPESYM:
@@ -53,8 +53,7 @@ namespace Elcs
                     {
                         // The predefined-type index selects a serialization type code from the
                         // table.
-                        byte num = (byte)PredefType.SerializationTypeTable[(int)typeSym.GetPredefType()];
-                        valueList.Add((object)num);
+                        valueList.Add(PredefType.SerializationTypeTable[(int)typeSym.GetPredefType()]);
                         break;
                     }
                     break;

@@ -265,8 +265,6 @@ namespace Elcs
 
         internal bool InitWorker()
         {
-            bool succeeded = true;
-
             // We are intited now
             //
             isInited = true;
@@ -327,7 +325,7 @@ namespace Elcs
                 }
             }
 
-            return succeeded;
+            return true;
         }
 
         internal void SetDefaultOutputDirectory(string dir)
@@ -647,7 +645,7 @@ namespace Elcs
                     switch (errArg.ErrorArgumentKind)
                     {
                         case ErrArgKindEnum.Int:
-                            str = ((int)errArg.Int).ToString();
+                            str = errArg.Int.ToString();
                             break;
 
                         case ErrArgKindEnum.ResNo:
@@ -1068,8 +1066,7 @@ namespace Elcs
         /// </remarks>
         internal void ErrAppendId(CSCERRID eid)
         {
-            ResNo errorResource = CSCErrorInfo.Manager.GetResourceNumber(eid);
-            ErrAppendId(errorResource);
+            ErrAppendId(CSCErrorInfo.Manager.GetResourceNumber(eid));
         }
         #region COMPILER.ErrAppendSym members
         internal void ErrAppendSym(SYM sym, SubstContext context, bool fArgs)
@@ -1520,7 +1517,7 @@ namespace Elcs
             {
                 if (parentSym is AGGSYM && ((AGGSYM)parentSym).AllTypeVariables.Count > 0)
                 {
-                    parentSym = MainSymbolManager.SubstType((AGGTYPESYM)((AGGSYM)parentSym).GetThisType(), context);
+                    parentSym = MainSymbolManager.SubstType(((AGGSYM)parentSym).GetThisType(), context);
                 }
             }
 
@@ -1557,7 +1554,7 @@ namespace Elcs
             {
                 ErrAppendParentSym(methSym, context);
                 errorSym = MainSymbolManager.SubstType(
-                    (TYPESYM)methSym.SlotSymWithType.AggTypeSym, context);
+                    methSym.SlotSymWithType.AggTypeSym, context);
 
                 SubstContext subContext = new SubstContext(
                     errorSym as AGGTYPESYM, null, SubstTypeFlagsEnum.NormNone);
@@ -1669,7 +1666,7 @@ namespace Elcs
             if (propSym.IsExplicitImplementation && propSym.SlotSymWithType.Sym != null)
             {
                 SubstContext pctx = new SubstContext(
-                    MainSymbolManager.SubstType((TYPESYM)propSym.SlotSymWithType.AggTypeSym, context) as AGGTYPESYM, null, SubstTypeFlagsEnum.NormNone);
+                    MainSymbolManager.SubstType(propSym.SlotSymWithType.AggTypeSym, context) as AGGTYPESYM, null, SubstTypeFlagsEnum.NormNone);
 
                 ErrAppendSym(propSym.SlotSymWithType.Sym, pctx, true);
             }
@@ -1705,7 +1702,7 @@ namespace Elcs
             if (sym.SlotEventWithType.Sym != null && sym.IsExpImpl)
             {
                 SubstContext pctx = new SubstContext(
-                    MainSymbolManager.SubstType((TYPESYM)sym.SlotEventWithType.AggTypeSym, context) as AGGTYPESYM, null, SubstTypeFlagsEnum.NormNone);
+                    MainSymbolManager.SubstType(sym.SlotEventWithType.AggTypeSym, context) as AGGTYPESYM, null, SubstTypeFlagsEnum.NormNone);
 
                 ErrAppendSym(sym.SlotEventWithType.EventSym, pctx, true);
             }
@@ -1965,8 +1962,7 @@ namespace Elcs
         /// </summary>
         internal bool IsBuildingMSCORLIB()
         {
-            AGGSYM aggSym = GetReqPredefAgg(PREDEFTYPE.OBJECT, false);
-            return aggSym.IsSource;
+            return GetReqPredefAgg(PREDEFTYPE.OBJECT, false).IsSource;
         }
         #endregion
 
@@ -2566,8 +2562,7 @@ namespace Elcs
             if (aggSym.Access != ACCESS.PROTECTED && aggSym.Access != ACCESS.INTERNALPROTECTED)
                 return true;
 
-            AGGTYPESYM aggTypeSym = typeSym as AGGTYPESYM;
-            AGGTYPESYM outerTypeSym = aggTypeSym.OuterTypeSym;
+            AGGTYPESYM outerTypeSym = (typeSym as AGGTYPESYM).OuterTypeSym;
             if (outerTypeSym.AllTypeArguments.Count <= 0)
                 return true;
 
@@ -2576,13 +2571,13 @@ namespace Elcs
             {
                 if (contextSym == outerAggSym)
                 {
-                    return MainSymbolManager.SubstEqualTypeArrays(contextSym.AllTypeVariables, outerTypeSym.AllTypeArguments, (SubstContext)null);
+                    return MainSymbolManager.SubstEqualTypeArrays(contextSym.AllTypeVariables, outerTypeSym.AllTypeArguments, null);
                 }
 
                 AGGTYPESYM baseTypeSym = contextSym.GetThisType().FindBaseType(outerAggSym);
                 if (baseTypeSym != null)
                 {
-                    return MainSymbolManager.SubstEqualTypeArrays(baseTypeSym.AllTypeArguments, outerTypeSym.AllTypeArguments, (SubstContext)null);
+                    return MainSymbolManager.SubstEqualTypeArrays(baseTypeSym.AllTypeArguments, outerTypeSym.AllTypeArguments, null);
                 }
 
                 if (contextSym.ParentSym == null || !contextSym.ParentSym.IsAGGSYM)
@@ -3132,8 +3127,7 @@ namespace Elcs
 
         internal void SetIfaces(AGGSYM aggSym, AGGTYPESYM[] ifaceArray)
         {
-            TypeArray typeArray = new TypeArray(ifaceArray);
-            SetIfaces(aggSym, typeArray);
+            SetIfaces(aggSym, new TypeArray(ifaceArray));
         }
 
         internal void SetBounds(TYVARSYM typeVarSym, TypeArray boundArray, bool reset)
@@ -3753,12 +3747,11 @@ namespace Elcs
                     }
                 }
 
-                string assemblyName = unresAggSym.AssemblyName;
                 CError error = MakeError(
                     (node != null && infileSym != null) ? node : null,
                     CSCERRID.ERR_NoTypeDef,
                     new ErrArgRef(unresAggSym),
-                    new ErrArg(assemblyName));
+                    new ErrArg(unresAggSym.AssemblyName));
 
                 SYM prevSym = null;
                 for (LOCATION loc = Location; loc != location; loc = loc.PreviousLocation)
@@ -3925,8 +3918,7 @@ namespace Elcs
             AssemblyOutfileSym = GetManifestOutFile();
             if (AssemblyOutfileSym == null)
             {
-                SourceOutFileIterator firstIterator = new SourceOutFileIterator();
-                AssemblyOutfileSym = firstIterator.Reset(this);
+                AssemblyOutfileSym = new SourceOutFileIterator().Reset(this);
             }
             AssemblyOutfileSym.FileID = 0;
             AssemblyOutfileSym.AssemblyBuilderFlags =

@@ -19,15 +19,14 @@ namespace Elcs
                 return compilerGeneratedAttributeBuilder;
             }
 
-            var expr = compiler.FuncBRec.BindSimplePredefinedAttribute(PREDEFTYPE.COMPILERGENERATED);
-            EXPRCALL expr2 = expr as EXPRCALL;
-            if (expr2 == null || expr2.MethodWithInst == null || expr2.MethodWithInst.IsNull || expr2.MethodWithInst.MethSym == null)
+            EXPRCALL callExpr = compiler.FuncBRec.BindSimplePredefinedAttribute(PREDEFTYPE.COMPILERGENERATED) as EXPRCALL;
+            if (callExpr == null || callExpr.MethodWithInst == null || callExpr.MethodWithInst.IsNull || callExpr.MethodWithInst.MethSym == null)
             {
                 DebugUtil.VsFail("CompilerGeneratedAttrBind.GetCompilerGeneratedAttribute");
                 return null;
             }
 
-            var ctorInfo = expr2.MethodWithInst.MethSym.ConstructorInfo;
+            var ctorInfo = callExpr.MethodWithInst.MethSym.ConstructorInfo;
             if (ctorInfo == null)
             {
                 DebugUtil.VsFail("CompilerGeneratedAttrBind.GetCompilerGeneratedAttribute");

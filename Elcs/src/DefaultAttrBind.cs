@@ -53,7 +53,7 @@ namespace Elcs
 
             // The attributes are first bound in the context of the containing declaration. The
             // full DefaultAttrBind pass then processes the same node.
-            UnknownAttrBind.Compile(compiler, (PARENTSYM)sym.ContainingDeclaration(), attributesNode);
+            UnknownAttrBind.Compile(compiler, sym.ContainingDeclaration(), attributesNode);
 
             DefaultAttrBind attrBind = new DefaultAttrBind(compiler, sym, false);
             attrBind.ProcessAll(attributesNode, null);

@@ -80,11 +80,7 @@ namespace Elcs
         /// </summary>
         internal int IsTrue(bool sense)
         {
-            bool flag = this.Kind == EXPRKIND.CONSTANT && (((EXPRCONSTANT)this).ConstVal.GetInt() ^ (sense ? 1 : 0)) == 0;
-            if (!flag)
-                return 0;
-            else
-                return 1;
+            return this.Kind == EXPRKIND.CONSTANT && (((EXPRCONSTANT)this).ConstVal.GetInt() ^ (sense ? 1 : 0)) == 0 ? 1 : 0;
         }
 
         internal bool IsFalse(bool sense)
@@ -188,7 +184,7 @@ namespace Elcs
                         // counts as zero.
                         return ((EXPRCONSTANT)this).ConstVal.GetDouble() == 0;
                     case FUNDTYPE.STRUCT:
-                        return ((EXPRCONSTANT)this).ConstVal.GetDecimal() == new decimal(0);
+                        return ((EXPRCONSTANT)this).ConstVal.GetDecimal() == 0m;
                     case FUNDTYPE.REF:
                         return fDefValue && this.IsNull();
                 }
@@ -211,11 +207,11 @@ namespace Elcs
         {
             // The unary and no-inline call flags mark a side effect at once. For a binary
             // operator, either operand can have one, and a missing Operand2 counts as none.
-            if ((this.Flags & (EXPRFLAG.UNARY | EXPRFLAG.CALLCNOINLINE)) != (EXPRFLAG)0)
+            if ((this.Flags & (EXPRFLAG.UNARY | EXPRFLAG.CALLCNOINLINE)) != 0)
                 return true;
-            if ((this.Flags & EXPRFLAG.BINOP) != (EXPRFLAG)0)
+            if ((this.Flags & EXPRFLAG.BINOP) != 0)
             {
-                return (this as EXPRBINOP).Operand1.HasSideEffects(compiler) || (this as EXPRBINOP).Operand2 != null && ((EXPR)(this as EXPRBINOP).Operand2).HasSideEffects(compiler);
+                return (this as EXPRBINOP).Operand1.HasSideEffects(compiler) || (this as EXPRBINOP).Operand2 != null && (this as EXPRBINOP).Operand2.HasSideEffects(compiler);
             }
             switch (this.Kind)
             {
@@ -237,11 +233,11 @@ namespace Elcs
                 case EXPRKIND.LAMBDAEXPR:
                     return false;
                 case EXPRKIND.ZEROINIT:
-                    EXPR obj1 = (this as EXPRZEROINIT).Operand;
+                    EXPR operand = (this as EXPRZEROINIT).Operand;
                     // Zero-initializing a local whose slot has no type counts as free. Any other
                     // target counts as a side effect.
-                    if (obj1 != null)
-                        return obj1.Kind != EXPRKIND.LOCAL || (obj1 as EXPRLOCAL)
+                    if (operand != null)
+                        return operand.Kind != EXPRKIND.LOCAL || (operand as EXPRLOCAL)
                             .LocVarSym.LocSlotInfo.TypeSym != null;
                     else
                         return false;
@@ -251,20 +247,20 @@ namespace Elcs
                     else
                         return false;
                 case EXPRKIND.FIELD:
-                    EXPR obj2;
+                    EXPR objectExpr;
                     // Reading a static field, a volatile field, or a field through a reference
                     // other than this counts as a side effect, since it may be observable or may
                     // throw.
-                    if ((obj2 = (this as EXPRFIELD).ObjectExpr) == null || (this as EXPRFIELD).FieldWithType.FieldSym.IsVolatile || (obj2.TypeSym.FundamentalType() == FUNDTYPE.REF && !compiler.FuncBRec.IsThisPointer(obj2)))
+                    if ((objectExpr = (this as EXPRFIELD).ObjectExpr) == null || (this as EXPRFIELD).FieldWithType.FieldSym.IsVolatile || (objectExpr.TypeSym.FundamentalType() == FUNDTYPE.REF && !compiler.FuncBRec.IsThisPointer(objectExpr)))
                         return true;
                     else
-                        return obj2.HasSideEffects(compiler);
+                        return objectExpr.HasSideEffects(compiler);
                 case EXPRKIND.WRAP:
                     return (this as EXPRWRAP).Expr.HasSideEffects(compiler);
                 case EXPRKIND.CAST:
                     // User-defined conversions and the other flagged casts can run code, so they
                     // count as side effects.
-                    if ((this.Flags & (EXPRFLAG.USERDEFINEDCONVERSION | EXPRFLAG.ASSGOP | EXPRFLAG.ARRAYINIT | EXPRFLAG.CSHARP2)) != (EXPRFLAG)0)
+                    if ((this.Flags & (EXPRFLAG.USERDEFINEDCONVERSION | EXPRFLAG.ASSGOP | EXPRFLAG.ARRAYINIT | EXPRFLAG.CSHARP2)) != 0)
                         return true;
                     else
                         return (this as EXPRCAST).Operand.HasSideEffects(compiler);
@@ -299,18 +295,18 @@ namespace Elcs
         /// </summary>
         internal EXPR GetSeqVal()
         {
-            EXPR obj = this;
+            EXPR expr = this;
             while (true)
             {
-                switch (obj.Kind)
+                switch (expr.Kind)
                 {
                     default:
-                        return obj;
+                        return expr;
                     case EXPRKIND.SEQUENCE:
-                        obj = (obj as EXPRBINOP).Operand2;
+                        expr = (expr as EXPRBINOP).Operand2;
                         continue;
                     case EXPRKIND.SEQREV:
-                        obj = (obj as EXPRBINOP).Operand1;
+                        expr = (expr as EXPRBINOP).Operand1;
                         continue;
                 }
             }

@@ -24,8 +24,8 @@ namespace Elcs
         }
         internal void ClearList()
         {
-            this.List = (EXPR)null;
-            this.ListLast = (EXPR)null;
+            this.List = null;
+            this.ListLast = null;
         }
         /// <summary>
         /// Appends each constant piece of the chain to the current string, then clears the list so
@@ -39,8 +39,8 @@ namespace Elcs
             string str = this.constValue.GetString();
             if (str != null)
                 stringBuilder.Append(str);
-            for (EXPR exp = this.List; exp != null; exp = exp.Kind == EXPRKIND.LIST ? (EXPR)((EXPRBINOP)exp)
-                .Operand2 : (EXPR)null)
+            for (EXPR exp = this.List; exp != null; exp = exp.Kind == EXPRKIND.LIST ? ((EXPRBINOP)exp)
+                .Operand2 : null)
             {
                 EXPR expr = exp.Kind == EXPRKIND.LIST ? ((EXPRBINOP)exp).Operand1 : exp;
                 EXPRCONSTANT exprconstant = expr as EXPRCONSTANT;
@@ -52,8 +52,8 @@ namespace Elcs
                 }
             }
             this.constValue.SetString(stringBuilder.ToString());
-            this.List = (EXPR)null;
-            this.ListLast = (EXPR)null;
+            this.List = null;
+            this.ListLast = null;
         }
         internal bool IsNull()
         {

@@ -7,12 +7,12 @@ namespace Elcs
 
         internal bool Reachable()
         {
-            return (this.Flags & EXPRFLAG.UNREACHABLEBEGIN) == (EXPRFLAG)0;
+            return (this.Flags & EXPRFLAG.UNREACHABLEBEGIN) == 0;
         }
 
         internal bool ReachableEnd()
         {
-            return (this.Flags & EXPRFLAG.UNREACHABLEEND) == (EXPRFLAG)0;
+            return (this.Flags & EXPRFLAG.UNREACHABLEEND) == 0;
         }
 
         /// <summary>

@@ -106,8 +106,8 @@ namespace Elcs
 
             // Only the constructor's first argument is read, and it must be a constant. A missing
             // or non-constant argument leaves returnValue false and reports the generic error.
-            EXPRCALL exprCtor1 = ctorExpr as EXPRCALL;
-            EXPR arg1 = exprCtor1 != null ? exprCtor1.ArgumentsExpr : null;
+            EXPRCALL ctorCall = ctorExpr as EXPRCALL;
+            EXPR arg1 = ctorCall != null ? ctorCall.ArgumentsExpr : null;
             EXPRCONSTANT exprConstant = arg1 as EXPRCONSTANT;
             bool returnValue = false;
             Exception exception = null;
@@ -117,12 +117,12 @@ namespace Elcs
                 case CAssemblyInitialAttributes.Kind.HashAlgorithm:
                     if (exprConstant != null && exprConstant.ConstVal != null)
                     {
-                        Object obj = exprConstant.ConstVal.GetObject();
+                        Object value = exprConstant.ConstVal.GetObject();
                         // The exact runtime type must be AssemblyHashAlgorithm. A plain integer
                         // constant does not match, falls through, and reports the generic error.
-                        if (obj.GetType() == typeof(AssemblyHashAlgorithm))
+                        if (value.GetType() == typeof(AssemblyHashAlgorithm))
                         {
-                            returnValue = attrInfo.SetHashAlgorithm((AssemblyHashAlgorithm)obj);
+                            returnValue = attrInfo.SetHashAlgorithm((AssemblyHashAlgorithm)value);
                             if (returnValue)
                             {
                                 // Emitted is set here so the later global pass does not write hash
@@ -239,17 +239,17 @@ namespace Elcs
                                 oneExpr = listExprs;
                                 listExprs = null;
                             }
-                            int num;
-                            this.GetValue(oneExpr, out num);
+                            int charSet;
+                            this.GetValue(oneExpr, out charSet);
 
                             // The valid range is 0 to (int)CharSet.Auto; an out-of-range value is reported and stored as 0.
-                            if (num < 0 || num > (int)CharSet.Auto)
+                            if (charSet < 0 || charSet > (int)CharSet.Auto)
                             {
                                 compiler.Error(oneExpr.TreeNode, CSCERRID.ERR_InvalidDefaultCharSetValue);
                                 outFile.DefaultCharSet = (CharSet)0;
                             }
                             else
-                                outFile.DefaultCharSet = (CharSet)num;
+                                outFile.DefaultCharSet = (CharSet)charSet;
                             break;
                         }
                     }
@@ -299,7 +299,6 @@ namespace Elcs
                 case PREDEFATTR.KEYFILE:
                 case PREDEFATTR.KEYNAME:
                 case PREDEFATTR.DELAYSIGN:
-                    OUTFILESYM sourceOut;
                     // The signing flag goes on the manifest output file when one exists. Otherwise
                     // it goes on the output file of the source that declared the attribute.
                     if (compiler.GetManifestOutFile() != null)
@@ -308,8 +307,7 @@ namespace Elcs
                     }
                     else
                     {
-                        sourceOut = sym.GetInputFile().GetOutFileSym();
-                        sourceOut.HasSigningAttribute = true;
+                        sym.GetInputFile().GetOutFileSym().HasSigningAttribute = true;
                     }
                     break;
             }

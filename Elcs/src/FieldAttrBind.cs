@@ -18,12 +18,12 @@ namespace Elcs
             if (attributesNode != null)
             {
 
-                UnknownAttrBind.Compile(compiler, (PARENTSYM)field.ContainingDeclaration(), attributesNode);
+                UnknownAttrBind.Compile(compiler, field.ContainingDeclaration(), attributesNode);
             }
             FieldAttrBind fieldAttrBind = new FieldAttrBind(compiler, field, info, agginfo);
             // No security-action dictionary is passed, so field attributes collect no permission
             // sets here.
-            fieldAttrBind.ProcessAll(attributesNode, (System.Collections.Generic.Dictionary<System.Security.Permissions.SecurityAction, System.Security.PermissionSet>)null);
+            fieldAttrBind.ProcessAll(attributesNode, null);
             // Fabricated attributes are emitted last, after every source attribute has been
             // processed.
             fieldAttrBind.CompileFabricatedAttr();
@@ -37,7 +37,7 @@ namespace Elcs
             fieldInfo = info;
             aggInfo = agginfo;
             // Init must run after the three fields are set, because later overrides read them.
-            Init((SYM)fieldSym);
+            Init(fieldSym);
         }
 
         protected override void VerifyAndEmitPredef(ATTRNODE attrNode)
@@ -51,12 +51,12 @@ namespace Elcs
                 {
                     if (!aggInfo.HasExplicitLayout)
                     {
-                        compiler.Error((BASENODE)attrNode.NameNode, CSCERRID.ERR_StructOffsetOnBadStruct, new ErrArg[0]);
+                        compiler.Error(attrNode.NameNode, CSCERRID.ERR_StructOffsetOnBadStruct);
                         return;
                     }
                     if (fieldSym.IsConst || fieldSym.IsStatic)
                     {
-                        compiler.Error((BASENODE)attrNode.NameNode, CSCERRID.ERR_StructOffsetOnBadField, new ErrArg[0]);
+                        compiler.Error(attrNode.NameNode, CSCERRID.ERR_StructOffsetOnBadField);
                         return;
                     }
                     // Recording the offset here lets ValidateAttrs tell which fields still lack
@@ -68,7 +68,7 @@ namespace Elcs
             {
                 // The fixed-buffer attribute may not be written by hand; the compiler emits it
                 // itself for fixed-size buffers.
-                compiler.Error((BASENODE)attrNode.NameNode, CSCERRID.ERR_DoNotUseFixedBufferAttr, new ErrArg[0]);
+                compiler.Error(attrNode.NameNode, CSCERRID.ERR_DoNotUseFixedBufferAttr);
                 return;
             }
             base.VerifyAndEmitPredef(attrNode);
@@ -76,12 +76,11 @@ namespace Elcs
 
         protected override void ValidateAttrs()
         {
-            AGGINFO agginfo = aggInfo;
             // Under explicit layout every instance, non-const field needs an offset. Const and
             // static fields are exempt.
-            if (agginfo.HasExplicitLayout && !fieldSym.IsConst && (!fieldSym.IsStatic && !fieldInfo.FoundOffset))
+            if (aggInfo.HasExplicitLayout && !fieldSym.IsConst && (!fieldSym.IsStatic && !fieldInfo.FoundOffset))
             {
-                compiler.ErrorRef((BASENODE)null, CSCERRID.ERR_MissingStructOffset, new ErrArgRef[] { new ErrArgRef((SYM)fieldSym) });
+                compiler.ErrorRef(null, CSCERRID.ERR_MissingStructOffset, new ErrArgRef(fieldSym));
             }
             // A decimal constant has no metadata constant form, so its value is emitted as a
             // DecimalConstant attribute.
@@ -89,7 +88,7 @@ namespace Elcs
             {
                 AGGSYM optPredefAggErr = compiler.GetOptPredefAggErr(PREDEFTYPE.DECIMALCONSTANT, true);
 
-                METHSYM ctor = (compiler.MainSymbolManager.LookupAggMember(compiler.NameManager.GetPredefinedName(PREDEFNAME.CTOR), (PARENTSYM)optPredefAggErr, SYMBMASK.METHSYM) as METHSYM);
+                METHSYM ctor = (compiler.MainSymbolManager.LookupAggMember(compiler.NameManager.GetPredefinedName(PREDEFNAME.CTOR), optPredefAggErr, SYMBMASK.METHSYM) as METHSYM);
                 System.Reflection.ConstructorInfo constructorInfo = ctor.ConstructorInfo;
                 CONSTVAL constVal = fieldSym.ConstVal;
                 // With no constant value there is nothing to encode, so no attribute is emitted.
@@ -97,11 +96,10 @@ namespace Elcs
                 {
                     return;
                 }
-                decimal decimal1 = fieldSym.ConstVal.GetDecimal();
-                object[] argumentValues = Util.GetDecimalConstantAttributeArguments(constructorInfo, decimal1);
-                System.Reflection.Emit.CustomAttributeBuilder attributeBuilder1 = ReflectionUtil.CreateCustomAttributeBuilder(ctor.ConstructorInfo, argumentValues, (System.Reflection.PropertyInfo[])null, (object[])null, (System.Reflection.FieldInfo[])null, (object[])null);
+                object[] argumentValues = Util.GetDecimalConstantAttributeArguments(constructorInfo, fieldSym.ConstVal.GetDecimal());
+                System.Reflection.Emit.CustomAttributeBuilder attributeBuilder = ReflectionUtil.CreateCustomAttributeBuilder(ctor.ConstructorInfo, argumentValues, null, null, null, null);
                 System.Exception ex = null;
-                fieldSym.SetCustomAttribute(attributeBuilder1, out ex);
+                fieldSym.SetCustomAttribute(attributeBuilder, out ex);
                 if (ex != null)
                 {
                     // A failure from SetCustomAttribute is reported as a compiler error rather
@@ -119,7 +117,7 @@ namespace Elcs
                     // this binder's state.
                     FieldAttrBind fieldAttrBind = new FieldAttrBind(compiler, fieldSym, fieldInfo, aggInfo);
                     EXPRBLOCK attributesBlockExpr = compiler.FuncBRec.BindSimplePredefinedAttribute(PREDEFTYPE.FIXEDBUFFER, compiler.FuncBRec.BindFixedBufferArgs(fieldSym));
-                    fieldAttrBind.ProcessSynthAttr(optPredefTypeErr, attributesBlockExpr, (System.Collections.Generic.Dictionary<System.Security.Permissions.SecurityAction, System.Security.PermissionSet>)null);
+                    fieldAttrBind.ProcessSynthAttr(optPredefTypeErr, attributesBlockExpr, null);
                 }
             }
         }

@@ -189,7 +189,7 @@ namespace Elcs
         protected override void VerifyAndEmitPredef(ATTRNODE attrNode)
         {
             BASENODE nameNode = attrNode.NameNode;
-            string prefer_commandLineOptionsString = null;
+            string switchName = null;
 
             // Check if csc defined attributes are specified and warn the user that he should have used
             // the csc option instead.
@@ -198,13 +198,13 @@ namespace Elcs
                 // For signing attributes, this records the compiler switch named in the warning
                 // below.
                 case PREDEFATTR.KEYFILE:
-                    prefer_commandLineOptionsString = "keyfile";
+                    switchName = "keyfile";
                     break;
                 case PREDEFATTR.KEYNAME:
-                    prefer_commandLineOptionsString = "keycontainer";
+                    switchName = "keycontainer";
                     break;
                 case PREDEFATTR.DELAYSIGN:
-                    prefer_commandLineOptionsString = "delaysign";
+                    switchName = "delaysign";
                     break;
                 case PREDEFATTR.DEBUGGABLE:
                     HadDebuggable = true;
@@ -285,7 +285,7 @@ namespace Elcs
                 }
                 if (useSwitchWarning)
                 {
-                    compiler.Error(nameNode, CSCERRID.WRN_UseSwitchInsteadOfAttribute, new ErrArg(prefer_commandLineOptionsString), new ErrArgNameNode(nameNode));
+                    compiler.Error(nameNode, CSCERRID.WRN_UseSwitchInsteadOfAttribute, new ErrArg(switchName), new ErrArgNameNode(nameNode));
                 }
             }
 
@@ -307,11 +307,10 @@ namespace Elcs
             }
 
             OUTFILESYM outFileSym;
-            SYMKIND symKind = contextSym.Kind;
             // A namespace declaration resolves to its input file's output. Any other context must
             // itself be the output file. Otherwise, or without an assembly builder, nothing is
             // emitted.
-            if (symKind == SYMKIND.NSDECLSYM)
+            if (contextSym.Kind == SYMKIND.NSDECLSYM)
             {
                 outFileSym = contextSym.GetInputFile().GetOutFileSym();
             }

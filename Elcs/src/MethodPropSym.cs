@@ -328,18 +328,18 @@ namespace Elcs
             {
                 return null;
             }
-            BASENODE returnStatement = null;
+            BASENODE attrNode = null;
             switch (treeNode.Kind)
             {
                 case NODEKIND.CTOR:
                 case NODEKIND.DTOR:
                 case NODEKIND.OPERATOR:
                 case NODEKIND.METHOD:
-                    returnStatement = treeNode.AsANYMETHOD.AttributesNode;
+                    attrNode = treeNode.AsANYMETHOD.AttributesNode;
                     break;
 
                 case NODEKIND.ACCESSOR:
-                    returnStatement = (treeNode as ACCESSORNODE).AttributesNode;
+                    attrNode = (treeNode as ACCESSORNODE).AttributesNode;
                     break;
 
                 case NODEKIND.VARDECL:
@@ -354,7 +354,7 @@ namespace Elcs
                 case NODEKIND.INDEXER:
                     break;
             }
-            return returnStatement;
+            return attrNode;
         }
 
         /// <summary>

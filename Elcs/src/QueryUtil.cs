@@ -6,18 +6,18 @@ namespace Elcs
 {
     static class QueryUtil
     {
-        private const string parameterProductFormat1 = "<{0}>";
-        private const string parameterProductFormat2 = "ParameterProduct<{0}>";
+        private const string parameterNameFormat = "<{0}>";
+        private const string productCountFormat = "ParameterProduct<{0}>";
         private static int parameterProductCount;
 
         internal static string CreateParameterProductName(string name1, string name2)
         {
             StringBuilder builder = new StringBuilder();
-            builder.AppendFormat(parameterProductFormat1, name1);
-            builder.AppendFormat(parameterProductFormat1, name2);
+            builder.AppendFormat(parameterNameFormat, name1);
+            builder.AppendFormat(parameterNameFormat, name2);
             // Shares the counter with the list overload: ("a","b") at count 0 gives
             // "<a><b>ParameterProduct<0>", and the next call to either overload gets 1.
-            builder.AppendFormat(parameterProductFormat2, parameterProductCount++);
+            builder.AppendFormat(productCountFormat, parameterProductCount++);
             return builder.ToString();
         }
 
@@ -26,11 +26,11 @@ namespace Elcs
             StringBuilder builder = new StringBuilder();
             for (int i = 0; i < paramInfoList.Count; i++)
             {
-                builder.AppendFormat(parameterProductFormat1, paramInfoList[i].Name);
+                builder.AppendFormat(parameterNameFormat, paramInfoList[i].Name);
             }
             // An empty list yields only "ParameterProduct<n>", so the counter alone tells such
             // names apart.
-            builder.AppendFormat(parameterProductFormat2, parameterProductCount++);
+            builder.AppendFormat(productCountFormat, parameterProductCount++);
             return builder.ToString();
         }
     }

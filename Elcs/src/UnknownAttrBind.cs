@@ -14,7 +14,7 @@ namespace Elcs
                 return;
             }
             UnknownAttrBind unknownAttrBind = new UnknownAttrBind(compiler, context);
-            unknownAttrBind.ProcessAll(attributes, (System.Collections.Generic.Dictionary<System.Security.Permissions.SecurityAction, System.Security.PermissionSet>)null);
+            unknownAttrBind.ProcessAll(attributes, null);
         }
 
         /// <summary>
@@ -25,7 +25,7 @@ namespace Elcs
         {
             while (sym != null)
             {
-                UnknownAttrBind.Compile(compiler, (PARENTSYM)sym.ParentSym, (BASENODE)sym.ParseTreeNode);
+                UnknownAttrBind.Compile(compiler, sym.ParentSym, sym.ParseTreeNode);
                 sym = sym.NextAttributeSym;
             }
         }

@@ -75,7 +75,7 @@ namespace Elcs {
         /// </summary>
         internal BBLOCK Pop() {
             try {
-                return (BBLOCK)stack.Pop();
+                return stack.Pop();
             } catch (System.InvalidOperationException) {
                 return null;
             }
