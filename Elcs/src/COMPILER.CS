@@ -295,7 +295,7 @@ namespace Elcs
                         (fileDef.Length == 2) &&
                         !String.IsNullOrEmpty(fileDef[1]))
                     {
-                        INFILESYM infile = FindAndAddMetadataFile(fileDef[1], -1, true);
+                        INFILESYM infile = FindAndAddMetadataFile(fileDef[1], BSYMMGR.kaidNil, true);
                         if (infile != null)
                         {
                             if (!String.IsNullOrEmpty(fileDef[0]))
@@ -304,7 +304,7 @@ namespace Elcs
                             }
                             else
                             {
-                                infile.AddToAlias(0);
+                                infile.AddToAlias(BSYMMGR.kaidGlobal);
                                 // Give ourselves a bit for this assembly id
                                 // We always want to look in the assemblies added this way
                                 MainSymbolManager.GlobalAssemblyBitset.SetBit(infile.GetAssemblyID());
@@ -321,7 +321,7 @@ namespace Elcs
             {
                 for (int i = 0; i < moduleList.Count; i++)
                 {
-                    FindAndAddMetadataFile(moduleList[i], 2, false);
+                    FindAndAddMetadataFile(moduleList[i], BSYMMGR.kaidThisAssembly, false);
                 }
             }
 
@@ -1161,7 +1161,7 @@ namespace Elcs
                     {
                         int assemblyId = ((NSAIDSYM)sym).GetAssemblyID();
                         sym = ((NSAIDSYM)sym).NamespaceSym;
-                        if (assemblyId != 0)
+                        if (assemblyId != BSYMMGR.kaidGlobal)
                         {
                             ErrAppendSym(MainSymbolManager.GetSymForAid(assemblyId), null, true);
                             if (sym == MainSymbolManager.RootNamespaceSym)
@@ -1501,7 +1501,7 @@ namespace Elcs
                 int assemblyId = ((NSAIDSYM)parentSym).GetAssemblyID();
                 parentSym = ((NSAIDSYM)parentSym).NamespaceSym;
 
-                if (assemblyId != 0)
+                if (assemblyId != BSYMMGR.kaidGlobal)
                 {
                     ErrAppendSym(MainSymbolManager.GetSymForAid(assemblyId), null, true);
                     ErrAppendChar(':');
@@ -2398,11 +2398,11 @@ namespace Elcs
                 return;
             }
 
-            INFILESYM fileSym = AddOneMetadataFile(fileInfo.FullName, -1);
+            INFILESYM fileSym = AddOneMetadataFile(fileInfo.FullName, BSYMMGR.kaidNil);
             if (fileSym != null)
             {
                 fileSym.SetFileInfo(fileInfo);
-                fileSym.AddToAlias(0);
+                fileSym.AddToAlias(BSYMMGR.kaidGlobal);
                 MainSymbolManager.MsCorLibSym = fileSym;
                 //give ourselves a bit for this assembly id
                 //we always want to look in the kaidGlobal assembly
@@ -2431,11 +2431,11 @@ namespace Elcs
                 return;
             }
 
-            fileSym = AddOneMetadataFile(fileInfo.FullName, -1);
+            fileSym = AddOneMetadataFile(fileInfo.FullName, BSYMMGR.kaidNil);
             if (fileSym != null)
             {
                 fileSym.SetFileInfo(fileInfo);
-                fileSym.AddToAlias(0);
+                fileSym.AddToAlias(BSYMMGR.kaidGlobal);
                 MainSymbolManager.SystemDllSym = fileSym;
                 //give ourselves a bit for this assembly id
                 //we always want to look in the kaidGlobal assembly
@@ -2464,11 +2464,11 @@ namespace Elcs
                 return;
             }
 
-            fileSym = AddOneMetadataFile(fileInfo.FullName, -1);
+            fileSym = AddOneMetadataFile(fileInfo.FullName, BSYMMGR.kaidNil);
             if (fileSym != null)
             {
                 fileSym.SetFileInfo(fileInfo);
-                fileSym.AddToAlias(0);
+                fileSym.AddToAlias(BSYMMGR.kaidGlobal);
                 MainSymbolManager.SystemCoreDllSym = fileSym;
                 //give ourselves a bit for this assembly id
                 //we always want to look in the kaidGlobal assembly
@@ -3009,7 +3009,7 @@ namespace Elcs
                 (mask & SYMBMASK.AGGSYM) != 0 &&
                 compilationPhase > CompilerPhaseEnum.ImportTypes)
             {
-                Importer.LoadTypesInNsAid(parentSym as NSSYM, -1, null);
+                Importer.LoadTypesInNsAid(parentSym as NSSYM, BSYMMGR.kaidNil, null);
             }
             return MainSymbolManager.LookupGlobalSymCore(name, parentSym, mask);
         }
@@ -3815,7 +3815,7 @@ namespace Elcs
             Exception excp = null;
 
             CurrentOutfileSym = null;
-            AssemblyID = 0x20000000;
+            AssemblyID = AssemblyUtil.AssemblyIsUBM;
             CErrorSuppression errorSuppression = new CErrorSuppression();
 
             if (!AllowCLSErrors())
@@ -4653,12 +4653,12 @@ namespace Elcs
 
             switch (assemblyId)
             {
-                case 2:
+                case BSYMMGR.kaidThisAssembly:
                     if (!nsSym.TypesUnloaded(assemblyId))
                         return;
                     break;
 
-                case 0:
+                case BSYMMGR.kaidGlobal:
                     if (!nsSym.AnyTypesUnloaded(MainSymbolManager.GlobalAssemblyBitset))
                         return;
                     break;
@@ -4690,12 +4690,12 @@ namespace Elcs
 
             switch (assemblyId)
             {
-                case 2:
+                case BSYMMGR.kaidThisAssembly:
                     if (!nsSym.TypesUnloaded(assemblyId))
                         return;
                     break;
 
-                case 0:
+                case BSYMMGR.kaidGlobal:
                     if (!nsSym.AnyTypesUnloaded(MainSymbolManager.GlobalAssemblyBitset))
                         return;
                     break;

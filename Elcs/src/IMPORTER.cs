@@ -70,7 +70,7 @@ namespace Elcs
                     list.Add(new KeyValuePair<INFILESYM, Type>(infile, t));
                     ns.TypesUnloadedBits.SetBit(infile.GetAssemblyID());
                 }
-                if (infile.IsModule) foreach (NSSYM ns in unloaded.Keys.ToList()) LoadTypesInNsAid(ns, -1, infile);
+                if (infile.IsModule) foreach (NSSYM ns in unloaded.Keys.ToList()) LoadTypesInNsAid(ns, BSYMMGR.kaidNil, infile);
             }
         }
 
