@@ -98,7 +98,7 @@ class P {
             Assert.Contains(expected, o);
         }
 
-        // Issue 11: structs, conversions, operators and nullable types
+        // Structs, conversions, operators and nullable types
         [Fact]
         public void StructConversionOperatorNullableRules()
         {

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace Elcs.Tests
 {
-    // Lexer, preprocessor and parser: the CSnnnn lines only (declaration is not written yet).
+    // Lexer, preprocessor and parser: the CSnnnn lines only.
     public class ParserTests
     {
         static string Compile(string source, string args = "") { return Elcs.Compile(source, out int exit, "/warn:4 " + args); }
