@@ -161,7 +161,6 @@ namespace Elcs
         internal int Suppress, Suppressed;  // errors held back while Suppress > 0 (FUNCBREC trying a lambda), and their count
 
         internal LOCATION Location;
-        internal CAsmLink ALinkErro;
         internal SYM StackOverflowLocation;
         internal CController Controller;
         internal COptionManager OptionManager;
